@@ -457,7 +457,7 @@ namespace PriteVel
 
             // Nine-slice border: left, bottom, right, top.
             var border = new Vector4(piece.Sides, piece.Bottom, piece.Sides, piece.Top);
-            var sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height),
+            sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height),
                 new Vector2(0.5f, 0.5f), PixelsPerUnit, 0, SpriteMeshType.FullRect, border);
             sprite.name = texture.name;
             // This is cached by file, not by piece, so every piece naming this file reuses this

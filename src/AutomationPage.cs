@@ -109,7 +109,7 @@ internal sealed class AutomationPage
 
 		var line = Kit.Img(Root, "Line", null, Theme.C(t.glassLine), raycast: true);
 
-		Kit.At(line.rectTransform, -14, 44, 670, 1); Knots.Divider(line, center: false, Theme.C(t.accent));
+		Kit.At(line.rectTransform, -14, 44, 670, 1); Knots.Divider(line, shield: false, Theme.C(t.accent));
 
 		_count = Kit.Text(Root, "Count", "", Fonts.Mono, 11f, Theme.C(t.mute));
 

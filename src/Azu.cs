@@ -100,6 +100,21 @@ namespace PriteVel
             catch (Exception e) { Log.Warn("AzuEPI One Utility Item At A Time: " + e.Message); }
         }
 
+        static float _ruleAt;
+
+        /// <summary>
+        /// Runs every frame from LateUpdate, once every plugin's Awake has run: binds AzuEPI if it
+        /// was not ready at the first ask, and puts our utility rule back (checked once a second)
+        /// if AzuEPI or a server sync rewrote One Utility Item At A Time.
+        /// </summary>
+        internal static void Later()
+        {
+            if (!_on.HasValue) Bind();
+            if (_on != true || Time.unscaledTime < _ruleAt) return;
+            _ruleAt = Time.unscaledTime + 1f;
+            UtilityRule();
+        }
+
         static ConfigEntryBase _quickHud;
         /// <summary>
         /// Whether AzuEPI shows its quick slots on the HUD (true unless its setting is Off).

@@ -128,7 +128,7 @@ namespace PriteVel
             inv.RemoveItem(it);
             return at;
         }
-        static bool Hold(Player p, ItemDrop.ItemData it)
+        internal static bool Hold(Player p, ItemDrop.ItemData it)
         {
             var h = For(p);
             if (h == null) return false;
@@ -136,7 +136,7 @@ namespace PriteVel
             it.m_equipped = false;
             return h.AddItem(it);
         }
-        static Vector2i Free(Inventory inv, int rows)
+        internal static Vector2i Free(Inventory inv, int rows)
         {
             for (int k = 1; k <= rows; k++)
             {

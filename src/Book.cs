@@ -121,34 +121,4 @@ namespace PriteVel
             return (kind.ToString() == "Key" ? "Actions" : "More", "", 1000 + walk);
         }
     }
-
-    // ─────────────────────────────────────────────────────────────────────
-
-    // A toggle drawn as a switch: the track takes the on or off colour and
-    // the knob moves across whenever the value changes.
-    internal class SwitchLook : MonoBehaviour
-    {
-        private UnityEngine.UI.Toggle _tg;
-        private UnityEngine.UI.Image _track;
-        private RectTransform _knob;
-        private Color _on, _off;
-        /// <summary>
-        /// -1 matches neither state, so the first LateUpdate always paints the track and knob.
-        /// </summary>
-        private int _last = -1;
-        internal void Init(UnityEngine.UI.Toggle tg, UnityEngine.UI.Image track, RectTransform knob, Color on, Color off)
-        { _tg = tg; _track = track; _knob = knob; _on = on; _off = off; }
-        /// <summary>
-        /// Init must run before the first frame, or _tg is null here. The knob goes to x 25 when on
-        /// and x 3 when off, as an 18 × 18 square at y 3.
-        /// </summary>
-        private void LateUpdate()
-        {
-            int v = _tg.isOn ? 1 : 0;
-            if (v == _last) return;
-            _last = v;
-            _track.color = v == 1 ? _on : _off;
-            Kit.At(_knob, v == 1 ? 25 : 3, 3, 18, 18);
-        }
-    }
 }

@@ -62,7 +62,7 @@ internal static class BuildStyle
         {
             _l.Off(win.Find("Background")?.GetComponent<Graphic>());
             _l.Off(win.Find("TabContainer/TabBorder")?.GetComponent<Graphic>());
-            var (pnl, _, _) = Kit.Box(win, "elrivia-panel", Theme.C(t.glass), Theme.C(t.glassLine), 14);
+            var (pnl, _) = Kit.Box(win, "elrivia-panel", Theme.C(t.glass), Theme.C(t.glassLine), 14);
             _l.Own(pnl);
             // Placed as first sibling so the panel draws behind the vanilla children; the fill of
             // -6 makes it overhang the window by 6 on every side.

@@ -62,6 +62,28 @@ namespace PriteVel
         private static InventoryGui _g;
         private static ThemeData _t;
         private static RectTransform _frame;
+
+        /// <summary>The panel's root, null until Build.</summary>
+        internal static RectTransform Frame => _frame;
+
+        /// <summary>
+        /// True while the panel is up but clear of the crafting panel, so that one may stay shown.
+        /// Layout puts the panel beside the bag, where the crafting panel stands, so this is false
+        /// unless the crafting panel was moved out of its way.
+        /// </summary>
+        internal static bool Docked
+        {
+            get
+            {
+                var craft = CraftingStyle.Panel;
+                if (_frame == null || craft == null || !_frame.gameObject.activeInHierarchy) return false;
+                var cs = new Vector3[4];
+                craft.GetWorldCorners(cs);
+                _frame.GetWorldCorners(_c);
+                // Corner 0 is bottom-left and 2 top-right: clear when apart on either axis.
+                return _c[2].x <= cs[0].x || cs[2].x <= _c[0].x || _c[2].y <= cs[0].y || cs[2].y <= _c[0].y;
+            }
+        }
         private static RectTransform _tools;
         private static RectTransform _rename;
         private static RectTransform _searchBox;
@@ -278,12 +300,12 @@ namespace PriteVel
             // Take all, Top up, Put all, Stack similar, Sort, Rename, Close;
             // Close moves left into Rename's place when Rename is hidden.
             float x = 0f;
-            x = Icon("put-all", "Take all",
+            x = Icon("take-all", "Take all",
                 "Takes every stack out of the chest into your bag (locked slots stay).",
                 () => Keys(HotKeys.TakeAll, "Ctrl E"), () => Say(Take(false)), x);
             x = Icon("from-chest", "Top up", "Fills up the stacks you already carry from this chest.",
                 () => Keys(HotKeys.TakeSimilar, null), () => Say(Take(true)), x);
-            x = Icon("take-all", "Put all",
+            x = Icon("put-all", "Put all",
                 "Puts everything in your bag into the chest (not the action bar, worn or locked slots).",
                 () => Keys(HotKeys.PutAll, null), () => Say(Put(false)), x);
             x = Icon("stack", "Stack similar",

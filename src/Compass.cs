@@ -22,13 +22,16 @@ namespace PriteVel
         private readonly RectTransform[] _cards = new RectTransform[8];
         internal readonly bool MinimalBuilt;
 
+        /// <summary>The look the setting asks for now; a compass built for the other is rebuilt.</summary>
+        internal static bool WantMinimal => Cfg.CompassMinimal != null && Cfg.CompassMinimal.Value;
+
         internal RectTransform Root { get { return _root; } }
 
         internal Compass(Transform parent, ThemeData t)
         {
             // The layout is fixed at construction, so changing CompassMinimal later needs a
             // rebuild.
-            MinimalBuilt = Cfg.CompassMinimal != null && Cfg.CompassMinimal.Value;
+            MinimalBuilt = WantMinimal;
             W = MinimalBuilt ? 480f : 580f;
             _root = Kit.Node(parent, "Compass");
             _root.anchorMin = _root.anchorMax = _root.pivot = new Vector2(0.5f, 1f);
@@ -187,10 +190,10 @@ namespace PriteVel
                 // Distance is rounded to the nearest 5, so 123 m shows as 125.
                 int d5 = Mathf.RoundToInt(dist / 5f) * 5;
                 int more = _extra.TryGetValue(i, out int m) ? m : 0;
-                // The key packs distance, the extra count and the name setting, so text is rebuilt
-                // only when one of them changes. This only works while the extra count stays below
-                // 100.
-                int key = (d5 * 100 + more) * (Cfg.CompassNames.Value ? -1 : 1);
+                // The key hashes distance, the extra count, the name setting and, with names on,
+                // the pin's name (a pooled view can show another pin at the same distance), so text
+                // is rebuilt only when one of them changes.
+                int key = System.HashCode.Combine(d5, more, Cfg.CompassNames.Value, Cfg.CompassNames.Value ? pin.m_name : null);
                 if (key != v.Shown)
                 {
                     v.Shown = key;

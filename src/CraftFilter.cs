@@ -61,6 +61,18 @@ namespace PriteVel
 
         private static readonly List<GameObject> _ui = new();
         private static readonly List<(Image Box, TextMeshProUGUI Txt, int Idx)> _chips = new();
+
+        /// <summary>
+        /// The category chips, in row order. Another part may add its own chip here under an index
+        /// past Cats (Jewel's Gems chip), and LayChips and Paint then treat it like the others.
+        /// </summary>
+        internal static List<(Image Box, TextMeshProUGUI Txt, int Idx)> Chips => _chips;
+
+        /// <summary>
+        /// Labels that stand in for Cats on the category chips while set (UseLabels), kept so a
+        /// rebuilt row shows them too.
+        /// </summary>
+        private static string[] _labels;
         private static Image _readyBg, _listBg, _gridBg, _availBg;
         private static TextMeshProUGUI _readyTx, _availTx;
         private static RectTransform _subHost;
@@ -145,6 +157,7 @@ namespace PriteVel
                 Chip(c, "By availability", ref x, t, () => { ByAvail = !ByAvail; Apply(); });
             _availBg = availBg;
             _availTx = availTx;
+            if (_labels != null) UseLabels(_labels);
 
             _subHost = Kit.At(Kit.Node(c, "elrivia-subchips"), 4, 189, 636, 26);
             _ui.Add(_subHost.gameObject);
@@ -188,6 +201,51 @@ namespace PriteVel
             return (pill, txt);
         }
 
+        internal static (Image, TextMeshProUGUI) AddChip(RectTransform c, string label, ref float x,
+            ThemeData t, Action on) => Chip(c, label, ref x, t, on);
+
+        /// <summary>
+        /// Lays the chip row out again from the left, because chips can appear, vanish or change
+        /// their label: the shown category chips in list order, then the gap, then "Can craft" and
+        /// "By availability". Each chip is measured again from its text.
+        /// </summary>
+        internal static void LayChips()
+        {
+            float x = 4;
+            foreach (var (box, txt, _) in _chips)
+                if (box != null && txt != null && box.gameObject.activeSelf) Place(box, txt, ref x);
+            x += 8;
+            if (_readyBg != null) Place(_readyBg, _readyTx, ref x);
+            if (_availBg != null) Place(_availBg, _availTx, ref x);
+        }
+
+        private static void Place(Image box, TextMeshProUGUI txt, ref float x)
+        {
+            float w = Kit.W(txt) + 22;
+            Kit.At(box.rectTransform, x, 155, w, 28);
+            Kit.At(txt.rectTransform, x, 155, w, 28);
+            x += w + 6;
+        }
+
+        /// <summary>
+        /// Puts the given labels on the category chips in order (GemTiers' All / Shards / Simple /
+        /// Advanced / Perfect); a chip past the last label is hidden. Null puts the Cats names back.
+        /// A chip added under an index past Cats keeps its own label.
+        /// </summary>
+        internal static void UseLabels(string[] labels)
+        {
+            _labels = labels;
+            foreach (var (box, txt, idx) in _chips)
+            {
+                if (idx >= Cats.Length || box == null || txt == null) continue;
+                bool shown = labels == null || idx < labels.Length;
+                txt.text = shown && labels != null ? labels[idx] : Cats[idx];
+                box.gameObject.SetActive(shown);
+                txt.gameObject.SetActive(shown);
+            }
+            LayChips();
+        }
+
         private static void Paint()
         {
             // Nothing to colour until Build has supplied a theme.
@@ -222,6 +280,14 @@ namespace PriteVel
         }
 
         internal static void Poke()
+        {
+            Apply();
+        }
+
+        /// <summary>
+        /// Repaints the chips and refreshes the crafting panel after another part changed Cat.
+        /// </summary>
+        internal static void Reapply()
         {
             Apply();
         }
@@ -293,12 +359,28 @@ namespace PriteVel
                     StringComparison.OrdinalIgnoreCase) < 0)
                 return false;
             if (ReadyOnly && !p.HaveRequirements(r, false, 1, 1)) return false;
+            // The gem-tier row reuses the chip indices with its own meaning, and the Gems chip's
+            // index lies past Cats; both are Jewel's to decide.
+            if (Jewel.GemTiers.Active) return Jewel.GemTiers.Matches(r, Cat);
+            if (Cat == Jewel.GemCategory.Index) return Jewel.GemCategory.IsGem(r);
+            if (Jewel.GemCategory.HiddenFromOther(r)) return false;
             if (!InCat(it.m_shared, Cats[Cat])) return false;
             // No sub selected means the category test alone decides.
             if (Sub == null) return true;
             foreach (var s in Subs)
                 if (s.Cat == Cats[Cat] && s.Name == Sub) return s.Match(it.m_shared);
             return true;
+        }
+
+        /// <summary>
+        /// The first category after All that takes the item, or "Other" for an item that none
+        /// names, so that a list grouped by category shows every row.
+        /// </summary>
+        internal static string CatOf(ItemDrop.ItemData item)
+        {
+            foreach (string cat in Cats.Skip(1))
+                if (InCat(item.m_shared, cat)) return cat;
+            return "Other";
         }
 
         /// <summary>
@@ -333,7 +415,8 @@ namespace PriteVel
         internal static void Seen(List<Recipe> recipes)
         {
             var subs = new List<string>();
-            string cat = Cats[Cat];
+            // Jewel's rows (gem tiers, Gems) have no sub-types.
+            string cat = !Jewel.GemTiers.Active && Cat >= 0 && Cat < Cats.Length ? Cats[Cat] : null;
             // Must run on the full list before filtering, or subs would vanish once one is
             // selected.
             foreach (var s in Subs)

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using HarmonyLib;
-using Elrivia.Effects;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -54,6 +53,19 @@ namespace PriteVel
         private string _reqKey;
         private string _reqSig;
         private float _reqNext;
+
+        /// <summary>The scrolled content the card's lines are built in.</summary>
+        internal RectTransform Content => _root;
+        /// <summary>The card's own requirements strip.</summary>
+        internal RectTransform Requirements => _reqs;
+        /// <summary>The masked view that scrolls Content.</summary>
+        internal RectTransform View => _view;
+        /// <summary>The "REQUIRES" (compact: "MATERIALS") title over the strip.</summary>
+        internal TMPro.TMP_Text RequiresLabel => _reqLabel;
+        /// <summary>The recipe of vanilla's current selection.</summary>
+        internal Recipe SelectedRecipe => Selected();
+        /// <summary>The item vanilla has selected (on the upgrade tab, the one to upgrade).</summary>
+        internal ItemDrop.ItemData SelectedItemData => SelectedItem();
 
         internal DetailCard(RectTransform desc, InventoryGui g, ThemeData t, Ledger l)
         {
@@ -178,10 +190,10 @@ namespace PriteVel
             if (M) return;
             Btn(st, "Max", 106f, 48f, () => SetQty(MaxQty()));
             var rs = Kit.Box(st, "Reset", Theme.C(t.raised), Theme.C(t.line2), 8f);
-            Kit.At(rs.img.rectTransform, 158f, 0f, 34f, 40f);
-            Kit.At(Kit.IconImg(rs.img.rectTransform, "undo", Theme.C(t.dim), 16f).rectTransform, 9f, 12f, 16f, 16f);
-            rs.img.raycastTarget = true;
-            var rsel = rs.img.gameObject.AddComponent<Button>(); rsel.targetGraphic = rs.fill; rsel.onClick.AddListener(() => SetQty(1));
+            Kit.At(rs.outline.rectTransform, 158f, 0f, 34f, 40f);
+            Kit.At(Kit.IconImg(rs.outline.rectTransform, "undo", Theme.C(t.dim), 16f).rectTransform, 9f, 12f, 16f, 16f);
+            rs.outline.raycastTarget = true;
+            var rsel = rs.outline.gameObject.AddComponent<Button>(); rsel.targetGraphic = rs.fill; rsel.onClick.AddListener(() => SetQty(1));
 
         }
 
@@ -190,13 +202,13 @@ namespace PriteVel
         {
             bool on = RecipeView.IsFav(r);
             var f = Kit.Box(_root, "Fav", on ? Theme.C(_t.raised) : new Color(0, 0, 0, 0), on ? Theme.C(_t.stamina) : Theme.C(_t.line2), 8f);
-            if (M) Kit.At(f.img.rectTransform, 254f, 8f, 26f, 26f);   // top-right
-            else Kit.At(f.img.rectTransform, 330f, 20f, 34f, 34f);
-            var star = Kit.Img(f.img.rectTransform, "S", Kit.Star(), on ? Theme.C(_t.stamina) : Theme.C(_t.mute), false);
+            if (M) Kit.At(f.outline.rectTransform, 254f, 8f, 26f, 26f);   // top-right
+            else Kit.At(f.outline.rectTransform, 330f, 20f, 34f, 34f);
+            var star = Kit.Img(f.outline.rectTransform, "S", Kit.Star(), on ? Theme.C(_t.stamina) : Theme.C(_t.mute), false);
             if (M) Kit.At(star.rectTransform, 6f, 6f, 14f, 14f);
             else Kit.At(star.rectTransform, 9f, 9f, 16f, 16f);
-            f.img.raycastTarget = true;
-            var b = f.img.gameObject.AddComponent<Button>(); b.targetGraphic = f.fill;
+            f.outline.raycastTarget = true;
+            var b = f.outline.gameObject.AddComponent<Button>(); b.targetGraphic = f.fill;
             b.onClick.AddListener(() => RecipeView.ToggleFav(r));
         }
 
@@ -204,13 +216,13 @@ namespace PriteVel
         private void Btn(RectTransform parent, string label, float x, float w, Action on)
         {
             var b = Kit.Box(parent, label, Theme.C(_t.raised), Theme.C(_t.line2), 8f);
-            Kit.At(b.img.rectTransform, x, 0f, w, 40f);
-            var txt = Kit.Text(b.img.rectTransform, "T", label, label == "Max" ? Fonts.Medium : Fonts.Bold,
+            Kit.At(b.outline.rectTransform, x, 0f, w, 40f);
+            var txt = Kit.Text(b.outline.rectTransform, "T", label, label == "Max" ? Fonts.Medium : Fonts.Bold,
                 label == "Max" ? 13f : 16f, Theme.C(_t.text));
             txt.alignment = TMPro.TextAlignmentOptions.Center;
             Kit.Fill(txt.rectTransform, 0f);
-            b.img.raycastTarget = true;
-            var sel = b.img.gameObject.AddComponent<Button>(); sel.targetGraphic = b.fill;
+            b.outline.raycastTarget = true;
+            var sel = b.outline.gameObject.AddComponent<Button>(); sel.targetGraphic = b.fill;
             sel.onClick.AddListener(() => on());
         }
 
@@ -367,7 +379,7 @@ namespace PriteVel
             bool salv = CraftingStyle.Salvaging;   // no blurb, tables, or the enchant chips
             if (salv) { types.Clear(); blurb = null; dmgRows.Clear(); statRows.Clear(); scrolls.Clear(); }
 
-            var ic = Kit.Box(_root, "Icon", Theme.C(_t.raised), Theme.C(_t.glassLine), 10f).img;
+            var ic = Kit.Box(_root, "Icon", Theme.C(_t.raised), Theme.C(_t.glassLine), 10f).outline;
             if (M) Kit.At(ic.rectTransform, 12, 8, 40, 40); else Kit.At(ic.rectTransform, 18, 16, 60, 60);
             if (icon != null) { var i = Kit.Img(ic.rectTransform, "I", icon, Color.white, false); if (M) Kit.At(i.rectTransform, 6, 6, 28, 28); else Kit.At(i.rectTransform, 9, 9, 42, 42); i.preserveAspect = true; }
             var nm = Kit.Text(_root, "Name", name, Fonts.Bold, M ? 15f : 20f, Color.white);
@@ -382,8 +394,9 @@ namespace PriteVel
             float iw = M ? 280f : 350f;                                    // text width, Compact smaller to keep padding both sides
             if (Knots.On)
             {
-                Knots.DividerAt(_root, 18f, 88f, 350f, false, Theme.C(_t.accent));
-                y = 98f;
+                // Under the header in either mode: at 88 and 350 wide in full, at 58 and 280 in Compact.
+                Knots.DividerAt(_root, 18f, y - 2f, iw, false, Theme.C(_t.accent));
+                y += 8f;
             }
 
             // refund breakdown, plain rows, no DAMAGE & DEFENCE / STATS split
@@ -433,7 +446,7 @@ namespace PriteVel
                 {
                     var sname = scrolls[si].GetComponent<ItemDrop>().m_itemData;
                     int have = Ves.Count(scrolls[si]);
-                    var chip = Kit.Box(_root, "Scroll", Theme.C(_t.raised), Theme.C(_t.glassLine), 9f).img;
+                    var chip = Kit.Box(_root, "Scroll", Theme.C(_t.raised), Theme.C(_t.glassLine), 9f).outline;
                     if (M)
                     {
                         Kit.At(chip.rectTransform, 12 + si * 142, y, 138f, 28f);
@@ -508,7 +521,7 @@ namespace PriteVel
                 int have = Stock.Count(p, item.m_shared.m_name);   // counted by name
                 bool enough = have >= need;
 
-                var cell = Kit.Box(_reqs, "Req", Theme.C(_t.raised), Theme.C(_t.glassLine), 9f).img;
+                var cell = Kit.Box(_reqs, "Req", Theme.C(_t.raised), Theme.C(_t.glassLine), 9f).outline;
                 if (M)
                 {
                     // Cell i goes to column i % 2 and row i / 2. In Compact, i = 3 lands at (142,

@@ -6,6 +6,7 @@ using System.Linq;
 using HarmonyLib;
 using TMPro;
 using UnityEngine; using UnityEngine.EventSystems; using UnityEngine.UI;
+using Campfire = Elrivia.Campfire;
 
 namespace PriteVel;
 
@@ -51,8 +52,8 @@ internal static class DevShot {
     // Cleared before StartWorld so a failed start is not retried on every later tick.
     _relogWho = null;
     // If no profile or world has the saved name, who or world is null and goes to StartWorld as it
-    // is.
-    Log.Info("relog: " + (Campfire.Fejd.StartWorld(who, world) ?? "starting"));
+    // is. The world starts as a plain local game: not hosted, no password.
+    Log.Info("relog: " + (Campfire.Fejd.StartWorld(who, world, false, false, false, "") ?? "starting"));
   }
 
   /// <summary>
@@ -180,7 +181,7 @@ internal static class DevShot {
         ?? p.GetInventory().GetAllItems().FirstOrDefault(ModSlots.IsKey);
       // A key still in the main inventory is moved to slot (0,1) before it is picked up.
       if (key != null && p.GetInventory().ContainsItem(key)) ModSlots.Put(p, key, 0, 1);
-      // key is used here whether or not one was found above.
+      if (key == null) { Log.Info("lift: no key to pick"); return; }
       Log.Info($"lift: picked {ModSlots.PickUp(p, key.m_gridPos.x, key.m_gridPos.y)}"); return;
     }
     if (what == "lift-check") { var ig = InventoryGui.instance;
@@ -259,7 +260,7 @@ internal static class DevShot {
     if (what == "ui-gear") {
       // close the inventory first, then open the settings page
       InventoryGui.instance.Hide();
-      ConfigPage.Show(Root.Canvas.transform, Plugin.Instance.ThemeData);
+      ConfigPage.Show(Root.Canvas.transform, Plugin.Instance.ThemeData, false);
       // The gear-page state is logged 30 frames on, once the page has settled.
       _gearCheck = 30; what = "asis";
     }
@@ -511,9 +512,8 @@ internal static class DevShot {
         new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
       what = "asis";
     }
-    // "settings-tab:" also matches here, and int.Parse of ":n" throws, so the later
-    // "settings-tab:" block is never reached.
-    if (what.StartsWith("settings-tab") && Settings.instance != null) {
+    // "settings-tabN"; the "settings-tab:N" form is taken by its own block further down.
+    if (what.StartsWith("settings-tab") && !what.StartsWith("settings-tab:") && Settings.instance != null) {
       Settings.instance.GetComponentInChildren<TabHandler>().SetActiveTab(int.Parse(what.Substring(12)), false, true);
       what = "asis";
     }

@@ -392,8 +392,8 @@ internal static class DevTest
         // for a reload.
         ModSlots.Remove();
         int afterNr = ModSlots.For(p)?.NrOfItems() ?? -1;
-        // eWb is not null-checked here; this line throws when the wishbone effect was missing.
-        bool effDropMs = semMs.HaveStatusEffect(eWb.NameHash());
+        // A missing wishbone effect counts as not kept, so the test fails rather than throws.
+        bool effDropMs = eWb != null && semMs.HaveStatusEffect(eWb.NameHash());
         Log.Info($"MS test: put {saidMs}, effects on {effOnMs}, kept after vanilla rebuild {effKeptMs}, key in bag {bagKeyMs}, door opens with pouch key {doorOpens}, saved {savedMs}, items {bagNr} -> {afterNr} after reload, effects after reload {effDropMs}. " +
                   (saidMs && effOnMs && effKeptMs && !bagKeyMs && doorOpens && savedMs && bagNr == 3 && afterNr == 3 && effDropMs ? "PASS" : "FAIL"));
         return true;

@@ -204,6 +204,8 @@ namespace PriteVel
             // hangs under the bar's right end.
             hr.anchorMin = hr.anchorMax = new Vector2(1f, 0f); hr.pivot = new Vector2(1f, 1f);
             hr.anchoredPosition = new Vector2(0f, -6f); hr.sizeDelta = new Vector2(200f, 14f);
+            // The mark tells PlateFx this is a boss plate, so its HP shows all the time.
+            _l.Own(Kit.Node(health, BossMark));
             _l.Added(tpl.AddComponent<PlateFx>());
             _l.Added(tpl.AddComponent<BossPlace>());
             // Only the frameless boss look registers the editor sample.
@@ -268,7 +270,7 @@ namespace PriteVel
                 _l.Rect(nm.rectTransform, r => r.anchoredPosition = new Vector2(r.anchoredPosition.x, 21f));
                 // knots either side of the name
                 var knotCol = new Color32(0xff, 0x8a, 0x6b, 0xff);
-                if (KnotsNow) _l.Own(Kit.Ornament(nm.transform, KnotL, knotCol, 9f * sc, 11f * sc));
+                if (KnotsNow) _l.Own(Kit.Ornament(nm.transform, KnotL, knotCol, 9f * sc, 11f * sc, false));
                 if (KnotsNow) _l.Own(Kit.Ornament(nm.transform, KnotR, knotCol, 9f * sc, 11f * sc, mirror: true));
             }
             Bars(tr, 110f, 5f);
@@ -313,7 +315,7 @@ namespace PriteVel
                 var knotCol = new Color32(0xff, 0x8a, 0x6b, 0xff);
                 if (KnotsNow)
                 {
-                    _l.Own(Kit.Ornament(nm.transform, KnotL, knotCol, 15f, 18f));
+                    _l.Own(Kit.Ornament(nm.transform, KnotL, knotCol, 15f, 18f, false));
                     _l.Own(Kit.Ornament(nm.transform, KnotR, knotCol, 15f, 18f, mirror: true));
                 }
             }
@@ -581,6 +583,48 @@ namespace PriteVel
                 // on every poll.
                 if (nm.color != want) nm.color = want;
             }
+        }
+    }
+
+    /// <summary>
+    /// On the creature, mount and player plate templates, so every live plate carries one: the
+    /// plate takes the size and opacity that Layout Mode gives the nameplates piece (its sample
+    /// card). The piece's switches and sliders are read by the restyle itself.
+    /// </summary>
+    internal sealed class PlateLayout : MonoBehaviour
+    {
+        private CanvasGroup _group;
+
+        private void LateUpdate()
+        {
+            var s = LayoutStore.Get(NameplatePreview.Id);
+            float k = s != null ? s.scale : 1f;
+            // Written only on a real change.
+            if (Mathf.Abs(transform.localScale.x - k) > 0.0001f) transform.localScale = new Vector3(k, k, 1f);
+            float a = Layout.Alpha(NameplatePreview.Id);
+            // A plate gets its group only once it is first faded.
+            if (_group == null)
+            {
+                if (Mathf.Approximately(a, 1f)) return;
+                _group = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+            }
+            if (!Mathf.Approximately(_group.alpha, a)) _group.alpha = a;
+        }
+    }
+
+    /// <summary>
+    /// On the frameless boss template, so a live boss plate carries one: the plate becomes the
+    /// "boss" layout piece and stands where Layout Mode put the boss bar. While one is on screen
+    /// the editor shows no boss sample (EnemyBars.BossSample looks for it).
+    /// </summary>
+    internal sealed class BossPlace : MonoBehaviour
+    {
+        private void Start()
+        {
+            // The template itself is left where it is; only its clones are placed.
+            var hud = EnemyHud.instance;
+            if (hud != null && gameObject == hud.m_baseHudBoss) return;
+            Layout.Apply("boss", (RectTransform)transform, 1f, false, false, null, false);
         }
     }
 }

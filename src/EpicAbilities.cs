@@ -35,12 +35,18 @@ internal sealed class EpicAbilities
     private static Type _barType;
     private static System.Reflection.FieldInfo _fIcon, _fCd, _fKey, _fSecs;
 
-    internal EpicAbilities(RectTransform dock, ThemeData t)
+    /// <summary>
+    /// With minimal, dock is the minimal dock's 138 × 50 Abilities area, which the three circles
+    /// fill 47 apart; otherwise they sit in the old dock after its bars.
+    /// </summary>
+    internal EpicAbilities(RectTransform dock, ThemeData t, bool minimal = false)
     {
         for (int i = 0; i < 3; i++)
         {
             var c = _c[i] = new Circle();
-            c.Root = Kit.At(Kit.Node(dock, "Ability" + i), 575 + i * 56, 34f, 44f, 44f);
+            c.Root = minimal
+                ? Kit.At(Kit.Node(dock, "Ability" + i), i * 47f, 3f, 44f, 44f)
+                : Kit.At(Kit.Node(dock, "Ability" + i), 575 + i * 56, 34f, 44f, 44f);
             Kit.Fill(Kit.Img(c.Root, "Line", Kit.Circle(), Theme.C(t.glassLine), false).rectTransform, 0f);
             Kit.Fill(Kit.Img(c.Root, "Fill", Kit.Circle(), Theme.C(t.glass), false).rectTransform, 1f);
             c.Icon = Kit.Img(c.Root, "Icon", null, Color.white, false);
@@ -125,7 +131,8 @@ internal sealed class EpicAbilities
 
     internal void Restore()
     {
-        if (_hidden != null) _hidden.alpha = 1f;
+        // The bar takes clicks again as well as showing.
+        if (_hidden != null) { _hidden.alpha = 1f; _hidden.blocksRaycasts = true; }
         // Clearing the bar makes the next Tick look it up again and hide it anew.
         _bar = null;
     }

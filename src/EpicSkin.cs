@@ -119,6 +119,9 @@ namespace PriteVel
                 m.Mat = i.material == i.defaultMaterial ? null : i.material;
                 m.Type = i.type;
                 m.Color = i.color;
+                // Only "selected" gets a new sprite; the others are recoloured, so Restore gives
+                // back just their colour.
+                m.Scrim = i.name != "selected";
                 if (i.name == "selected") { i.sprite = Kit.Rounded(8); i.type = Image.Type.Sliced; }
                 i.color = c.Value;
             }
@@ -559,7 +562,9 @@ namespace PriteVel
             }
             // Puts the small map back before the state is cleared.
             SmallMap(false);
+            // Looked up again on the next Tick.
             _tableUi = null;
+            _tableLooked = false;
             _tabs.Clear();
             _dim = null;
             _panel = null;

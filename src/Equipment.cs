@@ -101,6 +101,24 @@ namespace PriteVel
         /// <summary>The panel the equipment cells sit on.</summary>
         internal RectTransform Root => _root;
 
+        /// <summary>The page shown: 0 character, 1 skills, 2 stats, 3 mods.</summary>
+        internal int Page
+        {
+            get => _page;
+            set => _page = value;
+        }
+
+        /// <summary>Each equipment cell with its name, in build order.</summary>
+        internal IEnumerable<(string Name, RectTransform Rect)> Slots => _slots.Select(s => (s.Name, s.Rect));
+
+        /// <summary>The character's name text on the doll, for labels styled like it.</summary>
+        internal TMP_Text NameText => _name;
+
+        /// <summary>The page tabs themselves, each the parent of its accent line.</summary>
+        internal RectTransform CharacterTab => _tabChar.transform.parent as RectTransform;
+        internal RectTransform SkillsTab => _tabSkills.transform.parent as RectTransform;
+        internal RectTransform StatsTab => _tabStats.transform.parent as RectTransform;
+
         private bool _onSkills => _page == 1;
 
         internal RectTransform PovGems
@@ -551,12 +569,18 @@ namespace PriteVel
             if (_page != 0) return;
 
             _render.Tick(p, InventoryGui.IsVisible());
-            foreach (var s in _slots) s.Tick(p);
+            TickSlots(p);
 
             // The off hand counts only with a block power above 0; otherwise the main hand is
             // used. Nothing held gives 0.
             var held = Off(p) != null && Off(p).m_shared.m_blockPower > 0f ? Off(p) : Main(p);
             Block = held != null ? held.GetBlockPower(p.GetSkillFactor(Skills.SkillType.Blocking)) : 0f;
+        }
+
+        /// <summary>Repaints the equipment cells, also while they are shown away from the doll.</summary>
+        internal void TickSlots(Player p)
+        {
+            foreach (var s in _slots) s.Tick(p);
         }
 
         internal void Idle() => _render.Tick(Player.m_localPlayer, false);

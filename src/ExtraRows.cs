@@ -264,6 +264,8 @@ namespace PriteVel
             if (__instance != Player.m_localPlayer || SlotHost.Other) return;
             int rows = __instance.TryGetUniqueKeyValue("invrows", out var txt) && int.TryParse(txt, out var n)
                 ? Mathf.Clamp(n, 1, 9) : 4;
+            // The vanilla row count is taken up either way, so the special rows start below it.
+            ExtraRows.Base = rows;
             // A grid already big enough is left as is, so a returning character keeps its layout.
             if (__instance.GetInventory().GetHeight() >= rows + ExtraRows.Extra.Value + 4) return;
             __instance.AddUniqueKeyValue("invrows", rows.ToString());

@@ -106,7 +106,7 @@ internal static class FateWoven
             Log.Warn("Fate Woven: its Toggle can't be watched: " + e.Message);
         }
 
-        Log.Info("Fate Woven found: its panel opens from a tab on the inventory's left edge"
+        Log.Info("Fate Woven found: its panel opens from a tab on the inventory's right edge"
             + (_open == null ? " (no open state: the tab isn't lit)" : ""));
         return true;
     }
@@ -228,7 +228,7 @@ internal static class FateWoven
         if (g == null)
             return;
         if (Open)
-            Hold(g, false);
+            Hold(g, keepTitle: !HeaderCopied);
         else
         {
             if (_held.Count > 0)

@@ -51,6 +51,21 @@ namespace PriteVel {
         m.SetFloat("_UnderlayDilate", 0.35f); m.SetFloat("_UnderlaySoftness", 0.5f);
       });
     }
+    // Ink on paper wants flat text: a copy of a text material with its underlay and outline off,
+    // one per source material; a material that has neither is returned as it is.
+    static readonly Dictionary<Material, Material> _plain = new Dictionary<Material, Material>();
+    internal static Material Plain(Material source) {
+      if (source == null) return null;
+      bool under = source.IsKeywordEnabled("UNDERLAY_ON") || source.IsKeywordEnabled("UNDERLAY_INNER");
+      bool outline = source.IsKeywordEnabled("OUTLINE_ON")
+        || (source.HasProperty("_OutlineWidth") && source.GetFloat("_OutlineWidth") > 0f);
+      if (!under && !outline) return source;
+      if (_plain.TryGetValue(source, out Material m) && m != null) return m;
+      m = new Material(source) { name = source.name + " plain" };
+      m.DisableKeyword("UNDERLAY_ON"); m.DisableKeyword("UNDERLAY_INNER"); m.DisableKeyword("OUTLINE_ON");
+      if (m.HasProperty("_OutlineWidth")) m.SetFloat("_OutlineWidth", 0f);
+      return _plain[source] = m;
+    }
     internal static void Load(string cacheDir) {
       string dir = Path.Combine(cacheDir, "elrivia.ui");
       Directory.CreateDirectory(dir);
@@ -98,6 +113,8 @@ namespace PriteVel {
       _made.Clear();
       foreach (Material m in _mats.Values) if (m != null) UnityEngine.Object.Destroy(m);
       _mats.Clear();
+      foreach (Material m in _plain.Values) if (m != null) UnityEngine.Object.Destroy(m);
+      _plain.Clear();
       _game.Clear();
       Mono = null; Bold = null; Medium = null;
     }

@@ -14,7 +14,7 @@ namespace PriteVel;
 /// All reads are off vanilla state, so health / stamina / eitr / gauges and status effects still
 /// come from the game; only the look is ours.
 /// </summary>
-internal sealed class HudView
+internal sealed partial class HudView
 {
 	/// <summary>Icon size of the top strip (buffs + debuffs); the spacing tracks it.</summary>
 	internal const float Size = 48f;
@@ -41,6 +41,10 @@ internal sealed class HudView
 	RectTransform _hintsR;
 	RectTransform _hintsPlace;
 	RectTransform _chestKeys;
+	/// <summary>The bottom-left, combat and build-mode hint blocks (HudLayout hides them).</summary>
+	internal RectTransform HintsLeft => _hintsL;
+	internal RectTransform HintsRight => _hintsR;
+	internal RectTransform HintsPlace => _hintsPlace;
 	readonly RectTransform[] _standIn = new RectTransform[3];
 	readonly List<RectTransform> _parts = new List<RectTransform>();
 	bool _paused;
@@ -998,7 +1002,7 @@ internal sealed class HudView
 
 			// Mono size from the layout options.
 
-			_time = Kit.Text(_pill.rectTransform, "Time", "", Fonts.Mono, Layout.Opt(piece, "text"));
+			_time = Kit.Text(_pill.rectTransform, "Time", "", Fonts.Mono, Layout.Opt(piece, "text"), Color.white);
 			_time.alignment = TextAlignmentOptions.Center;
 			Kit.Fill(_time.rectTransform, 0);
 

@@ -70,6 +70,9 @@ namespace PriteVel
         private static bool _wasOpen;
         private static bool _viaKey;
         private static Image _charBtn;
+        /// <summary>The header's Character button, which shows or hides the character window
+        /// (GearRow hides it while the gear sits in the row below the inventory).</summary>
+        internal static RectTransform GearTab => _charBtn != null ? _charBtn.rectTransform : null;
         internal static bool TabDown;
         private static TextMeshProUGUI _armor;
         private static TextMeshProUGUI _weight;
@@ -873,7 +876,7 @@ namespace PriteVel
                     canvas.overrideSorting = true;
                     canvas.sortingOrder = (_frame.GetComponentInParent<Canvas>()?.rootCanvas.sortingOrder ?? 600) + 1;
                 }
-                Kit.At(tab, 849, 46 + 66 * (EdgeFirst + 2 + i), Header, UbSlot);
+                Kit.At(tab, BagX + BagW - 1, 46 + 66 * (EdgeFirst + 2 + i), Header, UbSlot);
                 var item = _worn[i];
                 // The icon and tooltip are rewritten only when a different item takes this tab.
                 // _bagLit is reset to −1 so the tint is repainted.
@@ -2037,10 +2040,10 @@ namespace PriteVel
             Pov.Lay();
             bool side = _for.m_container != null && _for.m_container.gameObject.activeInHierarchy && !ChestPanel.Docked && !FateWoven.Covers;
             Place(_for.m_crafting, Cfg.Compact ? 1050 : 1066, 102);
-            PriteVel.Layout.Apply("inventory", _bounds ?? _frame, 1, left: false, right: false, win: _for.m_player);
-            if (_charGroup != null) { if (_charGroup.anchoredPosition != Vector2.zero) { _charGroup.anchoredPosition = Vector2.zero; } PriteVel.Layout.Apply("character", _charBounds, 1, left: false, right: false, win: _charGroup); }
+            PriteVel.Layout.Apply("inventory", _bounds ?? _frame, 1, holder: false, ownFade: false, mover: _for.m_player);
+            if (_charGroup != null) { if (_charGroup.anchoredPosition != Vector2.zero) { _charGroup.anchoredPosition = Vector2.zero; } PriteVel.Layout.Apply("character", _charBounds, 1, holder: false, ownFade: false, mover: _charGroup); }
             var panel = _for.m_crafting.Find("elrivia-panel") as RectTransform;
-            PriteVel.Layout.Apply("crafting", panel, 1, left: false, right: true, win: _for.m_crafting);
+            PriteVel.Layout.Apply("crafting", panel, 1, holder: false, ownFade: true, mover: _for.m_crafting);
             Pov.Lay(); Pov.SeeCrafting(_for);
             ChestPanel.Layout();
             BagLink();
@@ -2056,10 +2059,10 @@ namespace PriteVel
                 bool showPages = Pages.Open != null && _bagShown && !side;
                 if (pages.gameObject.activeSelf != showPages) { pages.gameObject.SetActive(showPages); }
                 Place(pages, 1036, 88);
-                PriteVel.Layout.Apply("pages", pages, 1, left: false, right: false, win: null, full: true);
+                PriteVel.Layout.Apply("pages", pages, 1, holder: false, ownFade: false, mover: null, always: true);
             }
             PlaceBy(_for.m_info, _for.m_info.Find("elrivia-panel") as RectTransform, 625, 8);
-            PriteVel.Layout.Apply("tabs", _for.m_info.Find("elrivia-panel") as RectTransform, 1, left: false, right: false, win: _for.m_info);
+            PriteVel.Layout.Apply("tabs", _for.m_info.Find("elrivia-panel") as RectTransform, 1, holder: false, ownFade: false, mover: _for.m_info);
         }
 
         private static void PlaceGrid()

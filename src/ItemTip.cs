@@ -58,6 +58,14 @@ namespace PriteVel
         private static InventoryElement _el;
         private static InventoryGrid _grid;
         private static ItemDrop.ItemData _item;
+
+        /// <summary>The live card for the parts that work on it (TooltipPin copies it,
+        /// SocketTooltip adds to it): its root, the card inside, the drop shadow, and the item
+        /// shown, which is null while the card is hidden.</summary>
+        internal static RectTransform LiveRoot => _root;
+        internal static RectTransform LiveCard => _card;
+        internal static RectTransform LiveShadow => _shadow;
+        internal static ItemDrop.ItemData HoveredItem => _item;
         private static int _stack, _dur, _q;
         private static bool _eq, _knotOn;
         private static string _text;

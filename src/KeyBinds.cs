@@ -113,5 +113,29 @@ namespace PriteVel
                 return false;
             }
         }
+
+        // When the page goes, every key's Button loses its listeners and the list is emptied.
+        [HarmonyPatch(typeof(KeyboardMouseSettings), "OnDestroy")]
+        private static class ClearEveryKey
+        {
+            /// <summary>
+            /// The game's OnDestroy is skipped as well. The list is cleared only after the loop,
+            /// because clearing it inside the foreach would throw.
+            /// </summary>
+            private static bool Prefix(KeyboardMouseSettings __instance)
+            {
+                IList keys = Keys(__instance);
+                if (keys == null)
+                    return true;
+                foreach (object key in keys)
+                {
+                    Button button = ButtonOf(key);
+                    if (button != null)
+                        button.onClick.RemoveAllListeners();
+                }
+                keys.Clear();
+                return false;
+            }
+        }
     }
 }

@@ -32,6 +32,7 @@ namespace PriteVel
             // A destroyed sprite compares equal to null in Unity, so a stale entry is rebuilt
             // rather than returned.
             if (_icons.TryGetValue(name, out Sprite cached) && cached != null) return cached;
+            if (_vanilla.TryGetValue(name, out Sprite borrowed) && borrowed != null) return borrowed;
 
             using (Stream s = typeof(Kit).Assembly.GetManifestResourceStream("icons/" + name + ".png"))
             {
@@ -76,8 +77,37 @@ namespace PriteVel
             }
         }
 
+        // The icon a mod ships beside its plugin (the package's "icon.png"), by the mod's GUID or
+        // name. Null when that mod is not loaded or has no icon. Each call makes a new texture,
+        // and the caller owns destroying it.
+        internal static Sprite ModIcon(string mod)
+        {
+            BepInEx.PluginInfo info = null;
+            foreach (var p in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
+                if (p?.Metadata != null && (string.Equals(p.Metadata.GUID, mod, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(p.Metadata.Name, mod, StringComparison.OrdinalIgnoreCase))) { info = p; break; }
+            if (info == null || string.IsNullOrEmpty(info.Location)) return null;
+            // The icon sits in the package folder, which may be the DLL's folder or one above it,
+            // but never above the plugins folder.
+            string plugins = Path.GetFullPath(BepInEx.Paths.PluginPath);
+            for (string dir = Path.GetDirectoryName(Path.GetFullPath(info.Location)); dir != null; dir = Path.GetDirectoryName(dir))
+            {
+                string file = Path.Combine(dir, "icon.png");
+                if (File.Exists(file))
+                {
+                    var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "elrivia-modicon-" + mod, filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
+                    if (!LoadPng(t, File.ReadAllBytes(file))) { UnityEngine.Object.Destroy(t); return null; }
+                    var sp = Sprite.Create(t, new Rect(0f, 0f, t.width, t.height), new Vector2(0.5f, 0.5f), 100f);
+                    sp.name = t.name;
+                    return sp;
+                }
+                if (string.Equals(dir.TrimEnd(Path.DirectorySeparatorChar), plugins.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) break;
+            }
+            return null;
+        }
+
         private static Func<Texture2D, byte[], bool, bool> _load;
-        private static bool LoadPng(Texture2D tex, byte[] bytes)
+        internal static bool LoadPng(Texture2D tex, byte[] bytes)
         {
             if (_load == null)
             {
@@ -131,13 +161,15 @@ namespace PriteVel
             return rt;
         }
 
-        internal static Image Img(Transform parent, string name, Sprite sprite, Color color, bool sliced = true)
+        // No sprite draws a plain rectangle; no colour is white.
+        internal static Image Img(Transform parent, string name, Sprite sprite = null, Color? color = null, bool sliced = true, bool raycast = false)
         {
             Image im = Node(parent, name).gameObject.AddComponent<Image>();
             im.sprite = sprite;
-            im.color = color;
-            // Decorative images never swallow pointer events meant for controls beneath them.
-            im.raycastTarget = false;
+            im.color = color ?? Color.white;
+            // Decorative images never swallow pointer events meant for controls beneath them,
+            // unless the caller asks for a hit area.
+            im.raycastTarget = raycast;
             // Slicing a sprite without borders, or a null sprite, would draw nothing useful, so
             // those stay Simple.
             im.type = (sliced && sprite != null) ? Image.Type.Sliced : Image.Type.Simple;
@@ -145,14 +177,14 @@ namespace PriteVel
         }
 
         // Solid, uniformly rounded panel (no border).
-        internal static Image Panel(Transform parent, string name, Color fill, float radius)
+        internal static Image Panel(Transform parent, string name, Color fill, float radius = 8f)
         {
             return Img(parent, name, Rounded(Mathf.RoundToInt(radius)), fill);
         }
 
         // Two-layer panel: a ring outline with a rounded fill inset by 1 px inside it.
         // Returns (outline, fill) so callers can size/round the outline.
-        internal static (Image outline, Image fill) Box(Transform parent, string name, Color fill, Color line, float radius)
+        internal static (Image outline, Image fill) Box(Transform parent, string name, Color fill, Color line, float radius = 8f)
         {
             Image outline = Img(parent, name, Ring(Mathf.RoundToInt(radius)), line);
             // The fill radius is one less to follow the ring's inner curve, with a floor of 2.
@@ -389,7 +421,7 @@ namespace PriteVel
             return _fadeLine;
         }
 
-        private static Sprite _circle, _star, _lock, _fadeLine, _glow;
+        private static Sprite _circle, _star, _lock, _fadeLine, _glow, _caret;
 
         // 64² falloff (32px core of full strength, 16px rim to transparent), white, 9-sliced.
         internal static Sprite Glow()
@@ -449,6 +481,35 @@ namespace PriteVel
             return sp;
         }
 
+        // A fold caret: a chevron pointing down (open); turned 90° it points right (shut).
+        internal static Sprite Caret()
+        {
+            if (_caret != null) return _caret;
+            return _caret = Make("elrivia-caret", 32, (x, y) =>
+                Mathf.Min(ToSegment(x, y, 7f, 21f, 16f, 11f), ToSegment(x, y, 16f, 11f, 25f, 21f)) - 2.5f, Vector4.zero);
+        }
+
+        // Distance from (x, y) to the segment a-b.
+        private static float ToSegment(float x, float y, float ax, float ay, float bx, float by)
+        {
+            var ab = new Vector2(bx - ax, by - ay);
+            var ap = new Vector2(x - ax, y - ay);
+            float k = Mathf.Clamp01(Vector2.Dot(ap, ab) / ab.sqrMagnitude);
+            return (ap - ab * k).magnitude;
+        }
+
+        // The usual hover lift on a button: its graphic brightens while pointed at. The target
+        // graphic is set when one is given. Returns the button, for its onClick.
+        internal static Button Lit(Button b, Graphic target = null)
+        {
+            if (target != null) b.targetGraphic = target;
+            ColorBlock cb = b.colors;
+            // Components above 1 brighten the graphic, since the button multiplies its colour.
+            cb.highlightedColor = new Color(1.3f, 1.3f, 1.35f);
+            b.colors = cb;
+            return b;
+        }
+
         // ---- input field caret ------------------------------------------
         // Force an opaque white caret so it stays visible in every font.
         internal static void Caret(TMP_InputField f)
@@ -506,12 +567,12 @@ namespace PriteVel
             foreach (Sprite s in _ring.Values) Kill(s);
             _round.Clear();
             _ring.Clear();
-            Kill(_circle); Kill(_star); Kill(_lock); Kill(_fadeLine); Kill(_glow);
+            Kill(_circle); Kill(_star); Kill(_lock); Kill(_fadeLine); Kill(_glow); Kill(_caret);
             foreach (Sprite s in _vgrads.Values) Kill(s);
             _vgrads.Clear();
             // The single sprites are reset only after Kill, so the next call regenerates them
             // instead of returning destroyed objects.
-            _glow = null; _fadeLine = null; _lock = null; _star = null; _circle = null;
+            _glow = null; _fadeLine = null; _lock = null; _star = null; _circle = null; _caret = null;
             foreach (Sprite s in _icons.Values) Kill(s);
             _icons.Clear();
             _vanilla.Clear();

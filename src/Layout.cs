@@ -418,4 +418,31 @@ namespace PriteVel
 
         static readonly Vector3[] _c = new Vector3[4];
     }
+
+    /// <summary>
+    /// One registered piece, as <see cref="Layout.Apply"/> keeps it: its id and shown name, the
+    /// piece itself, the holder made for it or the node moved in its place, the group that fades
+    /// it, and how it was applied.
+    /// </summary>
+    internal sealed class LayoutPiece
+    {
+        internal string Id;
+        /// <summary>The name Layout Mode and the Options window show; the id until one is given.</summary>
+        internal string Label;
+        internal RectTransform Rt;
+        /// <summary>The holder wrapped around <see cref="Rt"/>, when the piece has one.</summary>
+        internal RectTransform Holder;
+        /// <summary>The node moved instead, for a piece placed without a holder.</summary>
+        internal RectTransform Mover;
+        /// <summary>The group its opacity and pointer blocking are set on.</summary>
+        internal CanvasGroup Group;
+        /// <summary>Multiplies the stored scale.</summary>
+        internal float BaseScale = 1f;
+        /// <summary>The piece fades itself, so the layout leaves its group alone.</summary>
+        internal bool OwnFade;
+        /// <summary>Its box stays pickable in Layout Mode even while the piece is inactive.</summary>
+        internal bool Always;
+        /// <summary>The design box captured from the piece, in the layout's y-down space.</summary>
+        internal Rect Default;
+    }
 }

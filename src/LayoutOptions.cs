@@ -333,6 +333,8 @@ namespace PriteVel
                 _kindBtns[i].label.color = i == _kind ? Color.white : Theme.C(_t.dim);
             }
             foreach (Transform c in _content) UnityEngine.Object.Destroy(c.gameObject);
+            // Destroy waits for the frame's end, so the old rows still count until then.
+            var old = _content.childCount;
             var y = 6f;
             var w = W - Left - 40;
 
@@ -471,7 +473,7 @@ namespace PriteVel
                     y = Slide("Size", y, 0.5f, 2f, st != null ? st.scale : 1, v => Change(piece2, s => s.scale = Mathf.Round(v * 20) / 20), v => Mathf.RoundToInt(Mathf.Round(v * 20) / 20 * 100) + "%");
                     y = Slide("Opacity", y, 0.1f, 1f, st != null ? st.alpha : 1, v => Change(piece2, s => s.alpha = Mathf.Round(v * 20) / 20), v => Mathf.RoundToInt(Mathf.Round(v * 20) / 20 * 100) + "%");
                     // The extra 6 is added only when the piece has options.
-                    y = OptionRows.Draw(_content, _t, pid, y, H, null) + (Layout.OptionsOf(pid).Count > 0 ? 6 : 0);
+                    y = OptionRows.Draw(_content, _t, pid, y, w, null) + (Layout.OptionsOf(pid).Count > 0 ? 6 : 0);
                     // The bags' tabs can be put in another order here.
                     if (pid == "tabs" && InventoryStyle.TabNames.Count > 0)
                         for (var i = 0; i < InventoryStyle.TabNames.Count; i++)
@@ -632,7 +634,7 @@ namespace PriteVel
                 y = Note("The whole UI uses these: there is one accent, one panel fill and one text colour, not one per kind of piece.", y, w);
             }
 
-            if (_content.childCount == 0)
+            if (_content.childCount == old)
                 y = Note("Nothing to set here yet: none of these pieces has been on screen in this session.", y, w);
             // The height is the last y plus 8. The width stays 0 because the content is stretched
             // to the view.

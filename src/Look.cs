@@ -30,7 +30,7 @@ namespace PriteVel
             // The token is matched case-sensitively against the public fields of ThemeData, and
             // only string fields count. No plugin or no theme gives transparent too.
             FieldInfo f = d != null ? typeof(ThemeData).GetField(token) : null;
-            return f != null && f.FieldType == typeof(string) ? UI.Theme.C((string)f.GetValue(d)) : new Color(0, 0, 0, 0);
+            return f != null && f.FieldType == typeof(string) ? Theme.C((string)f.GetValue(d)) : new Color(0, 0, 0, 0);
         }
 
         /// <summary>The name is bold | mono | title | lore | medium; anything else is medium.</summary>
@@ -47,13 +47,13 @@ namespace PriteVel
         }
 
         /// <summary>The shared radius sprite, so a mod's pip meets every pip of ours.</summary>
-        public static Sprite Rounded(int radius) => UI.Kit.Rounded(radius);
+        public static Sprite Rounded(int radius) => Kit.Rounded(radius);
 
         /// <summary>The shared ring sprite (the placed set's own outline symbol).</summary>
-        public static Sprite Ring(int radius) => UI.Kit.Ring(radius);
+        public static Sprite Ring(int radius) => Kit.Ring(radius);
 
         /// <summary>One of our icons by name, or null.</summary>
-        public static Sprite Icon(string name) => UI.Kit.Icon(name);
+        public static Sprite Icon(string name) => Kit.Icon(name);
 
         /// <summary>The theme changed; re-read Color and Font rather than caching them.</summary>
         public static event Action ThemeChanged

@@ -103,7 +103,8 @@ namespace PriteVel
                 bool hot = p == _highlight && on;
                 bool show = !KindOff(p) && (!_grouped.Contains(p) || hot);
                 if (p.m_uiElement.gameObject.activeSelf != show) p.m_uiElement.gameObject.SetActive(show);
-                p.m_uiElement.localScale = hot ? Vector3.one * 1.5f : Vector3.one;
+                // The pin picked on the map keeps the 1.25 MapStyle draws it at.
+                p.m_uiElement.localScale = hot ? Vector3.one * 1.5f : p == MapStyle.Picked ? Vector3.one * 1.25f : Vector3.one;
                 GameObject nameGo = p.m_NamePinData?.PinNameGameObject;
                 // Names are only switched off for hidden pins or switched on for the focused one
                 // when it has a non-empty name; otherwise the vanilla state is left alone.

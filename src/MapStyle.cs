@@ -38,6 +38,8 @@ internal static class MapStyle {
  static TextMeshProUGUI _groupTitle;
  static TextMeshProUGUI _undo;
  static Minimap.PinData _sel;
+ /// <summary>The pin picked on the map (drawn at 1.25×), or null.</summary>
+ internal static Minimap.PinData Picked => _sel;
  static string _chipKey;
  static ValueTuple<Image, RectTransform> _swPublic, _swShared;
  static string _listKey;

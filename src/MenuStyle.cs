@@ -1,5 +1,4 @@
 using BepInEx.Bootstrap;
-using PriteVel.Resources;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -186,7 +185,7 @@ namespace PriteVel
 
             // A zero size delta with the dialog's anchors lets the confirmation span its anchored
             // area, which the full-screen blocker then fills.
-            _l.Rect(conf, r => { r.anchoredPosition = Vector2.zero; r.sizeDelta = Vector2.zero; });
+            _l.Rect(conf as RectTransform, r => { r.anchoredPosition = Vector2.zero; r.sizeDelta = Vector2.zero; });
 
             // the full-screen blocker: a transparent image that still catches raycasts
             var dim = Kit.Img(conf, "elrivia-dim", null, new Color(0,0,0,0), true);
@@ -371,8 +370,13 @@ namespace PriteVel
     internal class TextLift : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         internal RectTransform Label;
+        /// <summary>A graphic that turns to Over while pointed at, and back to its own colour.</summary>
+        internal Graphic Tint;
+        internal Color Over = Color.white;
         private bool  _over;
         private float _k;
+        private Color _rest;
+        private Graphic _restOf;
 
         public void OnPointerEnter(PointerEventData _) => _over = true;
         public void OnPointerExit(PointerEventData _)  => _over = false;
@@ -397,7 +401,17 @@ namespace PriteVel
             float ease = _k * _k * (3 - 2 * _k);
             Label.anchoredPosition = new Vector2(6 * ease, 0);
             Label.localScale = Vector3.one * (1 + 0.04f * ease);
+            if (Tint == null) return;
+            // The tint's own colour is taken the first time it is seen, while still at rest.
+            if (_restOf != Tint) { _restOf = Tint; _rest = Tint.color; }
+            Tint.color = Color.Lerp(_rest, Over, ease);
         }
+    }
+
+    /// <summary>A theme colour from its hex string, as in <c>t.mute.C()</c>.</summary>
+    internal static class HexColour
+    {
+        internal static Color C(this string hex) => Theme.C(hex);
     }
 
     /// <summary>

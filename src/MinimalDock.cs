@@ -118,7 +118,7 @@ internal sealed class MinimalDock
     _held.alignment = TextAlignmentOptions.Center;
     Kit.Fill(_held.rectTransform);
     _held.overflowMode = TextOverflowModes.Ellipsis;
-    Layout.Apply("held", _heldRoot, ltOn: true);
+    Layout.Apply("held", _heldRoot, always: true);
 
     _power = Kit.Node(Root, "Power");
     Layout.Options("power", PieceOption.Switch("panel", "Round panel", false));
@@ -414,7 +414,7 @@ internal sealed class MinimalDock
       Kit.At(_pipsRoot, HotX, (up ? VitUp : VitDown) - PipsUp, 96 * _pipK, 30 * _pipK);   // AND the pips, kept in step
       Layout.Apply("food-pips", _pipsRoot);
       Kit.At(_heldRoot, HotX, (up ? VitUp : VitDown) - 24, VitW, 20);
-      Layout.Apply("held", _heldRoot, ltOn: true);
+      Layout.Apply("held", _heldRoot, always: true);
     }
   }
 

@@ -78,4 +78,84 @@ namespace PriteVel
             _root = null;
         }
     }
+
+    // A sample creature for a preview image: a still copy of the game's greyling, stripped of
+    // its scripts, colliders and bodies, standing far below the world, where a camera and a
+    // light of its own shoot it into a small texture that the image shows. Nothing is made
+    // before the game's prefabs are there; until then it tries again each frame. Everything it
+    // made goes with it.
+    internal sealed class CreatureShot : MonoBehaviour
+    {
+        internal RawImage Into;
+        internal string Prefab = "Greyling";
+        const int Size = 256;
+        const float Fov = 30f;
+        static readonly Vector3 Stage = new Vector3(0f, -5000f, 0f);
+        GameObject _body, _rig;
+        Camera _cam;
+        RenderTexture _tex;
+
+        void Update()
+        {
+            if (_cam == null) Build();
+        }
+
+        void OnEnable() { if (_cam != null) _cam.enabled = true; }
+        void OnDisable() { if (_cam != null) _cam.enabled = false; }
+
+        void Build()
+        {
+            var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Prefab) : null;
+            if (prefab == null || Into == null) return;
+            // Made under an inactive holder, so none of the creature's scripts wakes before it
+            // is stripped.
+            _body = new GameObject("elrivia-creature-shot");
+            _body.SetActive(false);
+            _body.transform.position = Stage;
+            var copy = Instantiate(prefab, _body.transform);
+            copy.transform.localPosition = Vector3.zero;
+            // Turned to face the camera, which stands on its +z side.
+            copy.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            foreach (var mb in copy.GetComponentsInChildren<MonoBehaviour>(true)) DestroyImmediate(mb);
+            foreach (var rb in copy.GetComponentsInChildren<Rigidbody>(true)) DestroyImmediate(rb);
+            foreach (var c in copy.GetComponentsInChildren<Collider>(true)) DestroyImmediate(c);
+            _body.SetActive(true);
+
+            // Framed on the renderers' bounds: far enough that the box's sphere fills the view.
+            var rs = copy.GetComponentsInChildren<Renderer>();
+            var box = new Bounds(Stage + Vector3.up, Vector3.one);
+            if (rs.Length > 0) { box = rs[0].bounds; foreach (var r in rs) box.Encapsulate(r.bounds); }
+            float far = box.extents.magnitude / Mathf.Tan(Fov * 0.5f * Mathf.Deg2Rad);
+
+            _tex = new RenderTexture(Size, Size, 24) { name = "elrivia-creature-shot" };
+            _rig = new GameObject("elrivia-creature-camera");
+            _rig.transform.position = box.center + new Vector3(0f, box.extents.y * 0.3f, far);
+            _rig.transform.LookAt(box.center);
+            _cam = _rig.AddComponent<Camera>();
+            _cam.targetTexture = _tex;
+            _cam.clearFlags = CameraClearFlags.SolidColor;
+            _cam.backgroundColor = new Color(0f, 0f, 0f, 0f);
+            _cam.fieldOfView = Fov;
+            _cam.nearClipPlane = 0.05f;
+            _cam.farClipPlane = far * 2f + 1f;
+            _cam.enabled = isActiveAndEnabled;
+            var lamp = new GameObject("Light").AddComponent<Light>();
+            lamp.transform.SetParent(_rig.transform, false);
+            lamp.transform.localRotation = Quaternion.Euler(20f, -25f, 0f);
+            lamp.type = LightType.Directional;
+            lamp.intensity = 1.2f;
+
+            Into.texture = _tex;
+            Into.enabled = true;
+        }
+
+        void OnDestroy()
+        {
+            if (Into != null) { Into.texture = null; Into.enabled = false; }
+            if (_body != null) Destroy(_body);
+            if (_rig != null) Destroy(_rig);
+            if (_tex != null) { _tex.Release(); Destroy(_tex); }
+            _cam = null;
+        }
+    }
 }

@@ -11,6 +11,9 @@ namespace PriteVel
     {
         internal static string Open;
         private static RectTransform _root;
+        /// <summary>The page overlay ("elrivia-page") that holds every page; null before Build.
+        /// In Compact style the inventory places it as a window of its own.</summary>
+        internal static RectTransform Host => _root != null ? _root.parent as RectTransform : null;
         private static UnlocksPage _unlocks;
         private static CompendiumPage _index;
         private static AchievementsPage _ach;
@@ -170,13 +173,13 @@ namespace PriteVel
             // Corner radius is capped at half the height so short buttons become fully rounded
             // pills.
             var bt = Kit.Box(parent, "Btn", Theme.C(T.raised), Theme.C(T.glassLine), Mathf.Min(14, h / 2));
-            var box = bt.box; var fill = bt.stroke;
+            var box = bt.outline; var fill = bt.fill;
             Kit.At(box.rectTransform, x, y, w, h);
             var txt = Kit.Text(box.rectTransform, "T", label, Fonts.Medium, size, Theme.C(T.dim));
             txt.alignment = TextAlignmentOptions.Center; Kit.Fill(txt.rectTransform); txt.richText = true;
             box.raycastTarget = true;
             var btn = box.gameObject.AddComponent<Button>();
-            // Tinting acts on the stroke image, so hover and press colours change the fill that
+            // Tinting acts on the fill image, so hover and press colours change the fill that
             // Paint also sets.
             btn.targetGraphic = fill;
             // Components above 1 brighten the base colour on hover, since the button multiplies
@@ -192,7 +195,7 @@ namespace PriteVel
         }
         internal static TMP_InputField Search(Transform parent, string placeholder, float x, float y, float w, Action<string> changed)
         {
-            var box = Kit.Box(parent, "Search", Theme.C(T.raised), Theme.C(T.line2), 8).box;
+            var box = Kit.Box(parent, "Search", Theme.C(T.raised), Theme.C(T.line2), 8).outline;
             Kit.At(box.rectTransform, x, y, w, 34);
             Kit.At(Kit.IconImg(box.rectTransform, "search", Theme.C(T.mute), 17).rectTransform, 10, 8.5f, 17, 17);
             var ar = Kit.Fill(Kit.Node(box.rectTransform, "Area"));
@@ -219,7 +222,7 @@ namespace PriteVel
             // label with an icon gives 75, capped at maxW.
             float iw = icon != null ? 26 : 9;
             float w = Mathf.Min(maxW, Kit.W(txt) + iw + 9);
-            var box = Kit.Box(parent, "Pill", new Color(0, 0, 0, dashed ? 0 : 0.2f), Theme.C(dashed ? T.line2 : T.glassLine), 7).box;
+            var box = Kit.Box(parent, "Pill", new Color(0, 0, 0, dashed ? 0 : 0.2f), Theme.C(dashed ? T.line2 : T.glassLine), 7).outline;
             Kit.At(box.rectTransform, x, y, w, 26);
             // The box takes the label's sibling slot, pushing the label one place later so it
             // draws over the box.

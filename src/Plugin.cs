@@ -2,19 +2,18 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using Elrivia.Campfire;
+using Campfire = Elrivia.Campfire;
 using PriteVel.Deeds;
-using PriteVel.Store;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace PriteVel;
 
 [BepInPlugin(Guid, "PriteVel", Version)]
-[BepInDependency("randyknapp.mods.epicloot", DependencyFlags.SoftDependency)]
-[BepInDependency("Azumatt.AzuCraftyBoxes", DependencyFlags.SoftDependency)]
-[BepInDependency("aedenthorn.CraftFromContainers", DependencyFlags.SoftDependency)]
-[BepInDependency("Azumatt.AzuExtendedPlayerInventory", DependencyFlags.SoftDependency)]
+[BepInDependency("randyknapp.mods.epicloot", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("Azumatt.AzuCraftyBoxes", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("aedenthorn.CraftFromContainers", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("Azumatt.AzuExtendedPlayerInventory", BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BaseUnityPlugin
 {
     /// <summary>Per-frame faults already logged: report once, retry next frame.</summary>
@@ -42,6 +41,9 @@ public class Plugin : BaseUnityPlugin
     internal void SetText(string font, float scale) => _theme.SetText(font, scale);
     internal void PreviewColour(string token, string hex) => _theme.Preview(token, hex);
     internal void RevertColours() => _theme.Revert();
+    /// <summary>The opacity knobs or the panel Style changed: the drawn theme is derived again and
+    /// everything restyles with it (theme.json is not rewritten).</summary>
+    internal void RescaleTheme() => _theme?.Rescale();
 
     /// <summary>Restyles the HUD from the current theme and rebuilds the inventory styling.</summary>
     internal void Rebuild()
@@ -53,7 +55,7 @@ public class Plugin : BaseUnityPlugin
             InventoryStyle.Restore();
             CraftingStyle.Restore();
         }
-        if (LayoutMode.On) Layout.Samples(apply: true);
+        if (LayoutMode.On) Layout.Samples(true);
     }
 
     /// <summary>A failing part is logged once, not every frame.</summary>
@@ -288,7 +290,7 @@ public class Plugin : BaseUnityPlugin
         Safe("cursor", CursorSkin.Tick);
         Safe("hover-card", HoverCard.Tick);
         Safe("item-tip", ItemTip.Tick);
-        Safe("tooltip-top", TooltipStyle.Tick);
+        Safe("tooltip-top", TooltipLayer.Tick);
         Safe("epic-skin", EpicSkin.Tick);
         Safe("azu-hold", AzuHold.Tick); // last
     }
@@ -338,7 +340,7 @@ public class Plugin : BaseUnityPlugin
         ExtraRows.Unbind();            // before ExtraRows.Remove
         try { ExtraRows.Remove(); } catch (System.Exception e) { Log.Error($"extra rows: {e}"); }
         // Unpatching comes after the mod slots and extra rows are removed.
-        try { _harmony?.UnpatchSelf(); } catch (System.Exception e) { Log.Warn($"unpatch: {e.Message}"); }
+        try { _harmony?.UnpatchAll(_harmony.Id); } catch (System.Exception e) { Log.Warn($"unpatch: {e.Message}"); }
         Safe("qss-unload", Qss.Unload);
         Safe("dead-mods-stop", DeadMods.Stop);
         Safe("deprecated-unload", DeprecatedMods.Destroy);
@@ -514,6 +516,15 @@ internal static class Root
         _badge = null;
         _badgeText = null;
     }
+}
+
+/// <summary>How this copy of the plugin was loaded.</summary>
+internal static class Entry
+{
+    /// <summary>True when the plugin's assembly came from memory inside another package (a bundle)
+    /// rather than from its own file: it then has no location on disk, and the host that carries it
+    /// owns the game window.</summary>
+    internal static bool InBundle => string.IsNullOrEmpty(typeof(Plugin).Assembly.Location);
 }
 
 /// <summary>Names a fault where a borderless window's shape differs from the monitor's, so clicks land

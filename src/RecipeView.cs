@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using Elrivia.Runtime;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -112,8 +111,10 @@ internal sealed class RecipeView
         sr.scrollSensitivity = 1500f;
         sr.movementType = ScrollRect.MovementType.Clamped;
 
-        // Visible scrollbar — without it nothing said the list scrolled at all.
-        var bar = Kit.At(Kit.Node(_root, "Bar"), 231f, 2f, 4f, 586f);
+        // Visible scrollbar — without it nothing said the list scrolled at all. It runs down the
+        // list's right edge, 5 px in and 2 px short at each end: inside the compact list's 196 × 416
+        // too, where the mask would otherwise clip it away.
+        var bar = Kit.At(Kit.Node(_root, "Bar"), Cfg.Compact ? 191f : 231f, 2f, 4f, Cfg.Compact ? 412f : 586f);
         _bar = bar;
         Graphic track = bar.gameObject.AddComponent<Image>();
         track.color = Color.clear; track.raycastTarget = true;

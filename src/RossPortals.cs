@@ -9,7 +9,7 @@ namespace PriteVel;
 /// </summary>
 internal static class RossPortals
 {
-    private const string Guid = "com.portalwright.rossportals";
+    private const string Guid = RossPortalsSkin.Guid;
 
     private static bool? loaded;
 

@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Valheim.SettingsGui;
-using ThemeData = PriteVel.Theme.Data;
 
 namespace PriteVel
 {

@@ -48,6 +48,28 @@ namespace PriteVel
             _sortBtn.SetActive(false);
         }
 
+        /// <summary>
+        /// Moves the list and its sort button by <paramref name="by"/> px down from where they are
+        /// built (negative: up), for room above them; only a change is written.
+        /// </summary>
+        private float _down;
+        internal void Down(float by)
+        {
+            if (Mathf.Approximately(_down, by)) return;
+            _down = by;
+            Kit.At(_root, 0, 76 + by, 240, _root.sizeDelta.y);
+            Kit.At((RectTransform)_sortBtn.transform, 150, 44 + by, 90, 26);
+        }
+
+        /// <summary>
+        /// Sets the list's visible height (never below 0); rows past it are reached by scrolling.
+        /// </summary>
+        internal void Fit(float height)
+        {
+            height = Mathf.Max(0f, height);
+            if (!Mathf.Approximately(_root.sizeDelta.y, height)) _root.sizeDelta = new Vector2(_root.sizeDelta.x, height);
+        }
+
         internal void Show(bool on, Player p)
         {
             // Active state is only set on a change, so calling Show every frame costs nothing

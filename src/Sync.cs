@@ -71,4 +71,11 @@ namespace PriteVel
             }
         }
     }
+
+    // the settings tag ConfigurationManager reads, and ServerSync finds by its name: ReadOnly
+    // greys out an entry the server has locked (read back by Sync.ReadOnly).
+    internal sealed class ConfigurationManagerAttributes
+    {
+        public bool? ReadOnly;
+    }
 }

@@ -53,10 +53,10 @@ namespace PriteVel
             // while the notice is up.
             root.gameObject.AddComponent<Image>().color = new Color(0, 0, 0, 0.6f);
 
-            var (bg, edge) = Kit.Box(root, "Box", Theme.C(t.glass), Theme.C(t.accent), 14f);
+            var (edge, bg) = Kit.Box(root, "Box", Theme.C(t.glass), Theme.C(t.accent), 14f);
             // The border's alpha is raised to at least 0.97 and never lowered.
             edge.color = new Color(edge.color.r, edge.color.g, edge.color.b, Mathf.Max(edge.color.a, 0.97f));
-            RectTransform c = bg.rectTransform;
+            RectTransform c = edge.rectTransform;
             c.pivot = c.anchorMin = c.anchorMax = new Vector2(0.5f, 0.5f);
             Knots.DialogTop(c, 16, Theme.C(t.accent));      // the valheim title menu's bracket
 

@@ -1047,4 +1047,54 @@ namespace PriteVel
                 .OrderBy(v => Vector3.Distance(v.transform.position, p.transform.position)).Select(v => v.gameObject).FirstOrDefault();
         }
     }
+
+    // The dev "test-panel" request: a card in the middle of the overlay showing the theme as drawn,
+    // its text ladder and every colour of theme.json with its name, to check the look in a shot.
+    // Asked again, it goes.
+    internal static class TestPanel
+    {
+        private static GameObject _panel;
+        internal static bool Open => _panel != null;
+
+        internal static void Toggle()
+        {
+            if (_panel != null) { Object.Destroy(_panel); _panel = null; return; }
+            if (Root.Canvas == null || Plugin.Instance == null) return;
+            ThemeData t = Plugin.Instance.ThemeData;
+            var colours = typeof(ThemeData).GetFields().Where(f => f.FieldType == typeof(string) && f.Name != "font").ToList();
+            const float w = 460f, pad = Card.Pad, cell = (w - pad * 2) / 4f;
+            float top = pad + 24f + 3 * 20f + 8f;
+            float h = top + Mathf.Ceil(colours.Count / 4f) * 34f + pad;
+
+            Image card = Card.Box(Root.Canvas.transform, "elrivia-testpanel", t).Item1;
+            _panel = card.gameObject;
+            RectTransform r = card.rectTransform;
+            r.anchorMin = r.anchorMax = r.pivot = new Vector2(0.5f, 0.5f);
+            r.anchoredPosition = Vector2.zero;
+            r.sizeDelta = new Vector2(w, h);
+
+            Kit.At(Kit.Text(r, "Title", "Test panel · " + t.font + " ×" + t.textScale.ToString("0.##", CultureInfo.InvariantCulture),
+                Fonts.Bold, Card.Title, Theme.C(t.text)).rectTransform, pad, pad, w - pad * 2, 22f);
+            (string, float, string)[] ladder =
+            {
+                ("Title " + Card.Title, Card.Title, t.text), ("Body " + Card.Body, Card.Body, t.dim), ("Meta " + Card.Meta, Card.Meta, t.mute),
+            };
+            float y = pad + 24f;
+            foreach ((string text, float size, string hex) in ladder)
+            {
+                Kit.At(Kit.Text(r, "Sample", text, Fonts.Medium, size, Theme.C(hex)).rectTransform, pad, y, w - pad * 2, 18f);
+                y += 20f;
+            }
+            // Four swatches a row: the colour as drawn (the opacity knobs applied), then its name.
+            for (int i = 0; i < colours.Count; i++)
+            {
+                float x = pad + i % 4 * cell, cy = top + i / 4 * 34f;
+                string hex = (string)colours[i].GetValue(t);
+                Kit.At(Kit.Panel(r, "Swatch " + colours[i].Name, Theme.C(hex), 4f).rectTransform, x, cy, 18f, 18f);
+                Kit.At(Kit.Text(r, "Name", colours[i].Name, Fonts.Mono, Card.Meta, Theme.C(t.dim)).rectTransform, x + 22f, cy + 1f, cell - 24f, 16f);
+            }
+            // Nothing on the panel takes clicks, so the game under it stays usable.
+            foreach (Graphic g in _panel.GetComponentsInChildren<Graphic>(true)) g.raycastTarget = false;
+        }
+    }
 }

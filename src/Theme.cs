@@ -33,7 +33,12 @@ namespace PriteVel
 
     internal sealed class Theme : IDisposable
     {
+        /// <summary>
+        /// The theme as drawn: the file's values with the opacity knobs and the Wood style applied
+        /// (ThemeOpacity). The file itself keeps the raw values in _raw.
+        /// </summary>
         internal ThemeData D { get; private set; } = new ThemeData();
+        private ThemeData _raw = new ThemeData();
         internal event Action<ThemeData> Changed;
 
         private readonly string _file;
@@ -50,7 +55,7 @@ namespace PriteVel
             _file = Path.Combine(dir, "theme.json");
             // The first run writes the defaults out so there is a file to edit and watch; it holds
             // migrated 0, so Migrate then marks it and rewrites it.
-            if (!File.Exists(_file)) File.WriteAllText(_file, JsonUtility.ToJson(D, true));
+            if (!File.Exists(_file)) File.WriteAllText(_file, JsonUtility.ToJson(_raw, true));
             Read();
             Migrate();
             // Editors that save by writing a new file and renaming it fire Created or Renamed
@@ -84,7 +89,7 @@ namespace PriteVel
         private void Migrate()
         {
             // migrated is stored in the file, so this runs once per file.
-            if (D.migrated >= 1) return;
+            if (_raw.migrated >= 1) return;
             ThemeData shipped = new();
             bool any = false;
             foreach ((string k, string v) in Old)
@@ -92,14 +97,15 @@ namespace PriteVel
                 FieldInfo f = typeof(ThemeData).GetField(k);
                 // Only a colour still equal to the old default moves, ignoring case. For example
                 // accent "#22d67e" becomes "#EC8219", while a colour the user changed stays.
-                if (!string.Equals((string)f.GetValue(D), v, StringComparison.OrdinalIgnoreCase)) continue;
-                f.SetValue(D, f.GetValue(shipped));
+                if (!string.Equals((string)f.GetValue(_raw), v, StringComparison.OrdinalIgnoreCase)) continue;
+                f.SetValue(_raw, f.GetValue(shipped));
                 any = true;
             }
             // The file is written even when nothing moved, so the marker persists and the check is
             // not repeated.
-            D.migrated = 1;
-            try { File.WriteAllText(_file, JsonUtility.ToJson(D, true)); if (any) Log.Info("theme.json: the old green defaults moved to the new orange ones"); }
+            _raw.migrated = 1;
+            D = ThemeOpacity.Scaled(_raw);
+            try { File.WriteAllText(_file, JsonUtility.ToJson(_raw, true)); if (any) Log.Info("theme.json: the old green defaults moved to the new orange ones"); }
             catch (Exception e) { Log.Warn("theme.json not updated: " + e.Message); }
         }
 
@@ -113,10 +119,10 @@ namespace PriteVel
             scale = Mathf.Clamp(Mathf.Round(scale * 20f) / 20f, 0.8f, 1.4f);
             // Floats are compared approximately; an unchanged font and scale cause no write and no
             // event.
-            if (D.font == font && Mathf.Approximately(D.textScale, scale)) return;
-            D.font = font; D.textScale = scale;
-            try { File.WriteAllText(_file, JsonUtility.ToJson(D, true)); } catch (Exception e) { Log.Warn("theme.json not saved: " + e.Message); }
-            Changed?.Invoke(D);
+            if (_raw.font == font && Mathf.Approximately(_raw.textScale, scale)) return;
+            _raw.font = font; _raw.textScale = scale;
+            try { File.WriteAllText(_file, JsonUtility.ToJson(_raw, true)); } catch (Exception e) { Log.Warn("theme.json not saved: " + e.Message); }
+            Rescale();
         }
 
         // colour picker: write one colour, keep a ring tint in step, write the file on a real change.
@@ -124,12 +130,20 @@ namespace PriteVel
         {
             // An unknown token or a non-string field writes nothing and raises no event.
             if (!Put(token, hex)) return;
-            try { File.WriteAllText(_file, JsonUtility.ToJson(D, true)); } catch (Exception e) { Log.Warn("theme.json not saved: " + e.Message); }
+            try { File.WriteAllText(_file, JsonUtility.ToJson(_raw, true)); } catch (Exception e) { Log.Warn("theme.json not saved: " + e.Message); }
+            Rescale();
+        }
+
+        // the opacity knobs or the Style changed (or the file's values did): derive the drawn
+        // theme again from the raw one and restyle with it; the file is not touched.
+        internal void Rescale()
+        {
+            D = ThemeOpacity.Scaled(_raw);
             Changed?.Invoke(D);
         }
 
         // dragging: live, not on disk until the picker closes.
-        internal void Preview(string token, string hex) { if (Put(token, hex)) Changed?.Invoke(D); }
+        internal void Preview(string token, string hex) { if (Put(token, hex)) Rescale(); }
         // esc: put back whatever the disk says.
         internal void Revert() { if (Read()) Changed?.Invoke(D); }
 
@@ -138,10 +152,10 @@ namespace PriteVel
         {
             FieldInfo f = typeof(ThemeData).GetField(token);
             if (f == null || f.FieldType != typeof(string)) return false;
-            f.SetValue(D, hex);
+            f.SetValue(_raw, hex);
             // Keeps the #RRGGBB part and fixes the alpha at 24. For example "#EC8219F0" gives
-            // "#EC821924", so the hex needs at least seven characters.
-            if (token == "accent") D.accentSoft = hex.Substring(0, 7) + "24";
+            // "#EC821924"; a shorter value (like "#FFF") leaves accentSoft as it is.
+            if (token == "accent" && hex != null && hex.Length >= 7) _raw.accentSoft = hex.Substring(0, 7) + "24";
             return true;
         }
 
@@ -150,10 +164,12 @@ namespace PriteVel
             try
             {
                 // Reading into a fresh ThemeData lets keys missing from the file take the defaults
-                // instead of the previous values. D is replaced only after the parse succeeds.
+                // instead of the previous values. D and _raw are replaced only after the parse
+                // succeeds.
                 ThemeData d = new();
                 JsonUtility.FromJsonOverwrite(File.ReadAllText(_file), d);
-                D = d;
+                _raw = d;
+                D = ThemeOpacity.Scaled(d);
                 return true;
             }
             catch (Exception e) { Log.Warn("theme.json not applied: " + e.Message); return false; }
@@ -165,6 +181,8 @@ namespace PriteVel
             // The magenta makes an unreadable value visible on screen.
             return ColorUtility.TryParseHtmlString(hex, out Color c) ? c : Color.magenta;
         }
+        // the same colour at another alpha.
+        internal static Color A(Color c, float alpha) { c.a = alpha; return c; }
         // our orange, softened: the warning text colour.
         internal static Color SoftEmber(ThemeData t) { return C(t.warnText); }
 

@@ -9,7 +9,7 @@ namespace PriteVel;
 // glass look, other background images are cleared, and the colour sections, Mask plus child
 // Image pairs the game hides and shows as a whole, are left alone.
 [HarmonyPatch(typeof(UITooltip), nameof(UITooltip.OnHoverStart))]
-[HarmonyAfter("example.mods.epicloot")]
+[HarmonyAfter("randyknapp.mods.epicloot")]
 internal static class TooltipStyle
 {
     /// <summary>

@@ -89,9 +89,9 @@ internal static class UnlockCards
     {
         // A burst is flushed only after Out (0.6 s) has passed with no new unlock.
         if (_burst.Count == 0 || Time.unscaledTime - _burstAt < Out) return;
-        // For example, five unlocks in Few mode queue two cards and a "+3 more" card. With three
+        // For example, five unlocks in Grouped mode queue two cards and a "+3 more" card. With three
         // or fewer unlocks, or in any other mode, every unlock gets its own card.
-        bool many = Cfg.UnlockNotices.Value == NoticeMode.Few && _burst.Count > 3;
+        bool many = Cfg.UnlockNotices.Value == Cfg.Unlock.Grouped && _burst.Count > 3;
         for (int i = 0, n = many ? 2 : _burst.Count; i < n && _queue.Count < 30; i++)
             _queue.Enqueue(_burst[i]);
         if (many)  // more than three at once — show two, fold the rest into one card

@@ -11,6 +11,11 @@ namespace PriteVel {
     // and the same name can belong to two different prefabs.
     internal static class Unlocks {
         internal const byte Recipe = 0, Piece = 1, Material = 2;
+        // The kinds by name, for Entry.Kind. Boss is kept free for a defeated boss's line; nothing
+        // records one yet, so a search for it finds none (-1).
+        internal static class EntryKind {
+            internal const byte Recipe = Unlocks.Recipe, Piece = Unlocks.Piece, Material = Unlocks.Material, Boss = 3;
+        }
         internal const int Max = 2000;
 
         internal sealed class Entry {

@@ -141,11 +141,11 @@ Thanks for the reports and ideas!";
             _fade = _root.gameObject.AddComponent<CanvasGroup>();
             _fade.alpha = 0f;
             var box = Kit.Box(_root, "Box", Theme.C(t.glass), Theme.C(t.line2), 14f);
-            Image bg = box.Item1;
-            Image ol = box.Item2;
+            Image ol = box.Item1;
+            Image bg = box.Item2;
             // The outline stays at least 96% opaque whatever the theme gives.
             ol.color = new Color(ol.color.r, ol.color.g, ol.color.b, Mathf.Max(ol.color.a, 0.96f));
-            RectTransform rt = _box = bg.rectTransform;
+            RectTransform rt = _box = ol.rectTransform;
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = new Vector2(620f, 640f);
             Knots.DialogTop(rt, 16f, Theme.C(t.accent));

@@ -26,6 +26,10 @@ namespace PriteVel
         /// The unscaled time of the next pass.
         /// </summary>
         private static float _next;
+        /// <summary>
+        /// The console's "Console" tab, once built; shown per Extras.ConsoleLabel.
+        /// </summary>
+        private static GameObject _consoleTab;
 
         /// <summary>
         /// While this is null, the main menu panels are skipped.
@@ -176,6 +180,7 @@ namespace PriteVel
             {
                 var tab = Kit.Img(w, "elrivia-tab", Kit.Rounded(4), new Color(0f, 0f, 0f, 0.8f));
                 _l.Own(tab);
+                _consoleTab = tab.gameObject;
                 // With the pivot at the bottom-left, y at -24 and a height of 24, the tab's top
                 // edge meets the window's bottom edge. It hangs just below the window, 8 px in
                 // from the left.
@@ -185,8 +190,19 @@ namespace PriteVel
                 TMP_Text label = Kit.Text(tab.rectTransform, "T", "Console", Fonts.Bold, 12.5f, new Color(1f, 0.82f, 0f));
                 label.alignment = TextAlignmentOptions.Center;
                 Kit.Fill(label.rectTransform, 0f);
+                ShowConsoleLabel();
             }
             WowInput(w.Find("ConsoleInput"), ">", t);
+        }
+
+        /// <summary>
+        /// Shows the console's tab only while HUD/ConsoleLabel is on (off by default, and while the
+        /// setting is not bound, because the tab covers the autocomplete hints).
+        /// </summary>
+        internal static void ShowConsoleLabel()
+        {
+            bool on = Extras.ConsoleLabel != null && Extras.ConsoleLabel.Value;
+            if (_consoleTab != null && _consoleTab.activeSelf != on) _consoleTab.SetActive(on);
         }
 
         private static void Once(Transform w, ThemeData t)

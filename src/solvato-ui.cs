@@ -4,11 +4,9 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Audio;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using UnityEngine.Assertions;
 using TMPro;
 
 namespace PriteVel;
@@ -130,13 +128,4 @@ internal static class HotKeys
         if (Down(ChestSort)) say = ChestPanel.DoSort();
         if (say != null) ActionToast.Show(say, true);
     }
-}
-
-internal static class Card
-{
-    internal const int R = 12;
-    internal const float Pad = 14f, Title = 15f, Body = 12.5f, Meta = 10.5f;
-
-    internal static (Image body, Image edge) Box(Transform parent, string name, ThemeData t)
-        => Kit.Box(parent, name, Theme.C(t.glass), Theme.C(t.glassLine), R);
 }

@@ -62,7 +62,7 @@ namespace PriteVel.Deeds
             _banners.anchoredPosition = new Vector2(0, -96);
             _banners.sizeDelta = new Vector2(560, 420);
             Layout.Apply("tracker", _tracker);
-            Layout.Apply("banners", _banners, scale: 1f);
+            Layout.Apply("banners", _banners, baseScale: 1f);
             // The designer sample is only built when this callback is called with true.
             Layout.SampleFor("banners", BannerSample);
             return;
@@ -116,11 +116,14 @@ namespace PriteVel.Deeds
         internal readonly bool MinimalBuilt;
         // The tracker's foot while it's showing, 0 otherwise.
         internal static float Bottom;
+        // The foot measured from the tracker's top, 0 while hidden.
+        private float _foot;
 
         internal void Tick()
         {
             // The CHEAT badge pushes the tracker down a touch so it never overlaps that strip.
-            float ty = -22f - (CheatFlags.Shown > 0 ? CheatFlags.Shown + 6f : 0f);
+            // The top is the one the constructor sets (26 down), so Bottom counts the push too.
+            float ty = -26f - (CheatFlags.Shown > 0 ? CheatFlags.Shown + 6f : 0f);
             if (_tracker != null && !Mathf.Approximately(_tracker.anchoredPosition.y, ty))
                 _tracker.anchoredPosition = new Vector2(_tracker.anchoredPosition.x, ty);
             var key = HotKeys.Tracker?.Value ??
@@ -135,6 +138,7 @@ namespace PriteVel.Deeds
                 if (!chat) Cfg.TrackerCollapsed.Value = !Cfg.TrackerCollapsed.Value;
             }
             TickTracker();
+            Bottom = _foot > 0 ? _foot - ty : 0;
             TickBanners();
         }
 
@@ -150,7 +154,7 @@ namespace PriteVel.Deeds
                 && Cfg.Tracker.Value;
             if (_tracker.gameObject.activeSelf != show) _tracker.gameObject.SetActive(show);
             // Clearing the key forces a full rebuild the next time the tracker shows.
-            if (!show) { Bottom = 0; _shownKey = null; return; }
+            if (!show) { _foot = 0; _shownKey = null; return; }
             bool min = Cfg.TrackerCollapsed.Value;
             // The key changes when the collapsed flag, the set or order of deeds, done counts or
             // clamped progress change. A trailing "?" marks a missing icon, so the card is rebuilt
@@ -166,11 +170,11 @@ namespace PriteVel.Deeds
             _cards.Clear();
             if (min)
             {
-                Bottom = MinimalBuilt ? 60 : 48f;
+                _foot = MinimalBuilt ? 34f : 26f;
                 return;
             }
             // Cards start below the header and stack with a 6 gap. With one 49-high card, y ends
-            // at 44 + 55 = 99, so Bottom = 121.
+            // at 44 + 55 = 99, so Bottom = 125 (26 + 99) without the cheat strip.
             float y = MinimalBuilt ? 44f : 32f;
             foreach (var d in live)
             {
@@ -178,7 +182,7 @@ namespace PriteVel.Deeds
                 _cards.Add(card);
                 y += card.Height + 6f;
             }
-            Bottom = 22f + y;
+            _foot = y;
         }
 
         private void TickBanners()
@@ -250,7 +254,7 @@ namespace PriteVel.Deeds
                 var edge = Kit.Img(clip.rectTransform, "Edge", null, Theme.C(t.accent), true);
                 Kit.At(edge.rectTransform, 0, 0, 4, Height);
                 edge.raycastTarget = false;
-                var icon = Kit.Img(Root, "Icon", d.A.m_icon);
+                var icon = Kit.Img(Root, "Icon", d.A.m_icon, Color.white, false);
                 Kit.At(icon.rectTransform, 10, 8, 22, 22);
                 icon.preserveAspect = true;
                 var name = Kit.Text(Root, "Name", d.Name, Fonts.Bold, 13.5f, Color.white);
@@ -344,7 +348,7 @@ namespace PriteVel.Deeds
                 var ring = Kit.Box(Root, "Ring", new Color(0.13f, 0.84f, 0.49f, 0.16f),
                     Theme.C(t.accent), 12);
                 _icon = Kit.At(ring.Item1.rectTransform, 14, 14, 76, 76);
-                var icon = Kit.Img(_icon, "Icon", d.A.m_icon);
+                var icon = Kit.Img(_icon, "Icon", d.A.m_icon, Color.white, false);
                 Kit.Fill(icon.rectTransform, 12);
                 icon.preserveAspect = true;
                 var label = Kit.Text(Root, "Label", "ACHIEVEMENT EARNED", Fonts.Mono, 10.5f,

@@ -176,8 +176,12 @@ namespace PriteVel.Deeds
             }
             foreach (var ach in a.m_otherAchievementTriggers)
                 if (ach != null)
-                    list.Add(C(Loc(ach.m_name), ach.m_unlocked ? 1 : 0, 1,
-                        ach.m_unlocked || All.Any(x => x.A == ach && x.IsEarned)));
+                {
+                    // Earned by the game's flag or by our own record; the count follows the same
+                    // answer, so a met prerequisite never reads 0/1.
+                    bool got = ach.m_unlocked || All.Any(x => x.A == ach && x.IsEarned);
+                    list.Add(C(Loc(ach.m_name), got ? 1 : 0, 1, got));
+                }
             return list;
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using PriteVel;
-using Jewelcrafting.GemStones;
+using static Jewelcrafting.GemStones;
 
 namespace PriteVel.Jewel
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using Jewelcrafting.GemStones;
+using static Jewelcrafting.GemStones;
 using UnityEngine;
 
 namespace PriteVel.Jewel

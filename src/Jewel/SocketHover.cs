@@ -35,6 +35,13 @@ internal static class SocketHover
     // The jewel whose sockets were last read, and its gem names; a new jewel, or the same one with a different set, is read again.
     private static ItemDrop.ItemData lastItem;
     private static string lastKey;
+    private static int socketCount;
+
+    /// <summary>How many sockets the selected item had at the last Update, 0 without one.</summary>
+    internal static int SocketCount => socketCount;
+
+    /// <summary>The gem in a socket of the selected item, as last read; null for an empty one.</summary>
+    internal static ItemDrop.ItemData GemIn(int index) => index >= 0 && index < gems.Length ? gems[index] : null;
 
     private static bool looked;
     private static MethodInfo dataMethod;
@@ -76,6 +83,8 @@ internal static class SocketHover
             {
                 lastItem = item;
                 lastKey = key;
+                // The key ends every gem name with '|', so its count is the number of sockets.
+                socketCount = key.Length - key.Replace("|", "").Length;
                 Array.Clear(gems, 0, gems.Length);
                 // An empty key means the item has no sockets, so every cell stays empty.
                 if (item != null && key.Length > 0)

@@ -244,7 +244,7 @@ namespace Elrivia.Campfire
                 pc.m_femaleToggle.isOn = i == 1;
                 pc.SetPlayerModel(i);
                 PaintSex(i);
-            }, fontSize: 13.5f);
+            }, 13.5f);
         }
 
         static void Done()
@@ -312,8 +312,8 @@ namespace Elrivia.Campfire
         {
             row = Row(58);
             CampfireUi.Label(row, label, 0, 0, PI);
-            CampfireUi.Secondary(row, null, 0, 24, 36, 34, left, angleDeg: 90, glyph: Glyphs.Triangle);
-            CampfireUi.Secondary(row, null, 272, 24, 36, 34, right, angleDeg: -90, glyph: Glyphs.Triangle);
+            CampfireUi.Secondary(row, null, 0, 24, 36, 34, left, iconTurn: 90, icon: Glyphs.Triangle);
+            CampfireUi.Secondary(row, null, 272, 24, 36, 34, right, iconTurn: -90, icon: Glyphs.Triangle);
             return CampfireUi.Text(row, "", "title", 19, CampfireUi.White, 44, 24, 220, 34, TMPro.TextAlignmentOptions.Center);
         }
     }
@@ -540,9 +540,9 @@ namespace Elrivia.Campfire
             _win.Buttons("Cancel", "Join", Submit);
             float w = _win.BodyW;
             _host = CampfireUi.Para(_win.Body, "", "medium", 13, CampfireUi.C("mute"), 0, 0, w, 22);
-            _field = CampfireUi.LabelledField(_win.Body, "Password", "Password", 32, w, "lock", Submit);
+            _field = CampfireUi.LabelledField(_win.Body, "Password", "Password", 32, w, "lock", Submit, password: true);
             _remember = CampfireUi.SwitchRow(_win.Body, "Remember on this PC", 0, 106, false,
-                on => Passwords.RememberThis = on, width: 260);
+                on => Passwords.RememberThis = on, w: 260);
         }
 
         // Hands the password to ZNet's private OnPasswordEntered while its pending connection is

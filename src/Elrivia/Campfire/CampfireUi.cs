@@ -41,7 +41,7 @@ namespace Elrivia.Campfire
         internal static void Clear(Transform t) => ElriviaLook.Clear(t);
 
         /// <summary>Rects anchored and pivoted at one point — labels, clock, opener.</summary>
-        internal static RectTransform At(RectTransform r, float ax, float ay, float x, float y, float w, float h)
+        internal static RectTransform At(RectTransform r, float ax, float ay, float x = 0f, float y = 0f, float w = 0f, float h = 0f)
         {
             r.anchorMin = r.anchorMax = r.pivot = new Vector2(ax, ay);
             r.anchoredPosition = new Vector2(x, y);
@@ -73,7 +73,7 @@ namespace Elrivia.Campfire
         // ───────────────────────── drawing ─────────────────────────
         internal static Image Img(Transform parent, Sprite s, Color c, string name = "Image")
             => ElriviaLook.Img(parent, s, c, name);
-        internal static Image Box(Transform parent, string name, Color fill, Color line, int radius)
+        internal static Image Box(Transform parent, string name, Color fill, Color line, int radius = 8)
             => ElriviaLook.Box(parent, name, fill, line, radius);
         /// <summary>The one surface: panel-glass fill with its border.</summary>
         internal static Image Glass(Transform parent, string name)
@@ -147,25 +147,25 @@ namespace Elrivia.Campfire
         }
 
         /// <summary>A text at a font preset, placed at a rect.</summary>
-        internal static TextMeshProUGUI Text(Transform parent, string s, string font, float size,
+        internal static TextMeshProUGUI Text(Transform parent, string s, string kind, float size,
                                       Color c, float x, float y, float w, float h, TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft)
         {
-            var t = ElriviaLook.Text(parent, "", font, size, c, align);
+            var t = ElriviaLook.Text(parent, "", kind, size, c, align);
             Place(t.rectTransform, x, y, w, h);
             // Applied before Set, so the glyph check in Set tests the font that will actually
             // render.
             if (t.font == null && Fallback != null) t.font = Fallback;
-            if (font == "lore") t.fontStyle = FontStyles.Italic;
-            if (font == "title") t.characterSpacing = 3f;
+            if (kind == "lore") t.fontStyle = FontStyles.Italic;
+            if (kind == "title") t.characterSpacing = 3f;
             Set(t, s);
             return t;
         }
 
         /// <summary>A wrapped paragraph box; the caller sizes + positions the rect.</summary>
-        internal static TextMeshProUGUI Para(Transform parent, string s, string font, float size,
+        internal static TextMeshProUGUI Para(Transform parent, string s, string kind, float size,
                                       Color c, float x, float y, float w, float h)
         {
-            var t = Text(parent, s, font, size, c, x, y, w, h, TextAlignmentOptions.TopLeft);
+            var t = Text(parent, s, kind, size, c, x, y, w, h, TextAlignmentOptions.TopLeft);
             t.textWrappingMode = TextWrappingModes.Normal;
             t.overflowMode = TextOverflowModes.Overflow;
             return t;
@@ -189,13 +189,13 @@ namespace Elrivia.Campfire
             ('·', "-"), ('…', "..."), ('×', "x"),
         };
 
-        internal static TextMeshProUGUI Shadowed(Transform parent, string s, string font, float size,
+        internal static TextMeshProUGUI Shadowed(Transform parent, string s, string kind, float size,
                                           Color c, float x, float y, float w, float h, TextAlignmentOptions align)
         {
             // The shadow is created first, so it sits one sibling before the real text and draws
             // beneath it. SetShadowed relies on that order and on the name "Shadow".
-            Text(parent, s, font, size, Shade, x + 1, y + 2, w, h, align).name = "Shadow";
-            return Text(parent, s, font, size, c, x, y, w, h, align);
+            Text(parent, s, kind, size, Shade, x + 1, y + 2, w, h, align).name = "Shadow";
+            return Text(parent, s, kind, size, c, x, y, w, h, align);
         }
 
         internal static void SetShadowed(TMP_Text t, string s)

@@ -88,10 +88,13 @@ internal static class CharScreen
             _serversTab = Module.LastTab.Value == "servers";
             _sel = profiles.FirstOrDefault(p => p.GetFilename() == Module.LastCharacter.Value);
         }
-        // Fejd.Reload may hand back a fresh list, so the selection is kept only if the same object
-        // is still in it. Otherwise vanilla's index is used, clamped into range. On an empty list
-        // the clamp yields -1, and ElementAtOrDefault gives null rather than throwing.
-        if (_sel == null || !profiles.Contains(_sel))
+        // Fejd.Reload hands back freshly loaded profiles, so the selection is matched by file
+        // name, as worlds are by m_worldName below. A character that has gone away falls back to
+        // vanilla's index, clamped into range. On an empty list the clamp yields -1, and
+        // ElementAtOrDefault gives null rather than throwing.
+        var had = _sel?.GetFilename();
+        _sel = had == null ? null : profiles.FirstOrDefault(p => p.GetFilename() == had);
+        if (_sel == null)
             _sel = profiles.ElementAtOrDefault(Mathf.Clamp(Fejd.ProfileIndex, 0, profiles.Count - 1));
 
         var worlds = Fejd.Worlds;
@@ -896,11 +899,11 @@ internal static class CharScreen
 
     private static void ShowPendingToast()
     {
-        // The field is read once into a local, so a toast arriving in between is not lost by
-        // clearing a different value.
-        var t = _pendingToast;
-        if (t == null || _toast == null) return;
-        _pendingToast = null;
+        // The field is taken and cleared in one step, so a toast posted from another thread in
+        // between is never lost.
+        if (_toast == null) return;
+        var t = System.Threading.Interlocked.Exchange(ref _pendingToast, null);
+        if (t == null) return;
         CampfireUi.Set(_toast, t);
         // The box fits the text plus 20 on each side, up to 900 wide.
         _toastBox.sizeDelta = new Vector2(Mathf.Min(900f, CampfireUi.Width(_toast) + 40f), 38f);

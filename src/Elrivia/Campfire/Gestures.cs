@@ -69,6 +69,13 @@ internal static class AfterNewCharacterCancel
 
     NewCharView.Hide();
 
+    // With no characters (the very first one cancelled) the vanilla flow is left alone, as in
+    // ShowOurs.
+    if ( SaveSystem.GetAllPlayerProfiles().Count == 0 )
+    {
+      return;
+    }
+
     __instance.m_selectCharacterPanel.SetActive( false );
 
     CharScreen.Show();

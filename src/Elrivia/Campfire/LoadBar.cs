@@ -127,11 +127,12 @@ namespace Elrivia.Campfire
             if (vanillaFont != null && CampfireUi.Fallback == null) CampfireUi.Fallback = vanillaFont;
             if (_root == null) Build(true);
             _startupAt = Time.unscaledTime;
+            bool was = _root.gameObject.activeSelf;
             _root.gameObject.SetActive(true);
             _root.SetAsLastSibling();
-            // If the root was just made inactive the old value is dropped; otherwise progress
+            // If the bar was hidden before this call the old value is dropped; otherwise progress
             // never moves backward.
-            _shown = Mathf.Max(_root.gameObject.activeSelf ? _shown : 0f, Mathf.Clamp01(progress));
+            _shown = Mathf.Max(was ? _shown : 0f, Mathf.Clamp01(progress));
             Paint("Valheim", "Loading the game…");
         }
 

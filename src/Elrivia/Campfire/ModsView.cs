@@ -108,7 +108,7 @@ namespace Elrivia.Campfire
                 var stacked = width > w - 2 * side - 190f;   // larga demais para a linha: rotulo em cima, trilho embaixo
                 var t = Row(Words(s.m_modifier.ToString()), Loc(s.m_toolTip), y, stacked ? 96f : 58f, stacked ? w - 2 * side : w - 2 * side - width - 16f);
                 CampfireUi.Seg(t, stacked ? side : w - side - width, stacked ? 58f : 14f, 0f, labels, step,
-                    i => { if (slider != null) slider.value = i; Paint(); }, fsz: 12.5f);
+                    i => { if (slider != null) slider.value = i; Paint(); }, 12.5f);
                 y += t.sizeDelta.y + 6f;
             }
 
