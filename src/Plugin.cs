@@ -92,6 +92,7 @@ public class Plugin : BaseUnityPlugin
         Cfg.Detect(Config);
         ExtraRows.Bind(Config);
         Cfg.Bind(Config);
+        Extras.Bind(Config);
         Knots.Bind();
         Cfg.Look.SettingChanged += (_, _) =>
         {

@@ -33,7 +33,7 @@ namespace ServerSync
         public readonly string Name;
         public string DisplayName;
         public string CurrentVersion;
-        /// <summary>Peers older than this get no values (and this side takes none from them).</summary>
+        /// <summary>A client older than this does not take the server's values (it learns the minimum with them); a client does not follow a server older than its own minimum.</summary>
         public string MinimumRequiredVersion;
 
         private readonly Assembly _owner;

@@ -26,8 +26,6 @@ public class FejdStartup : MonoBehaviour
     public GameObject m_creditsPanel;
     public GameObject m_removeCharacterDialog;
     public GameObject m_removeWorldDialog;
-    public GameObject m_connectionFailedPanel;
-    public TMP_Text m_connectionFailedError;
     public GameObject m_newCharacterError;
     public TMP_InputField m_csNewCharacterName;
     public TMP_Text m_csName;
@@ -215,11 +213,6 @@ public class FejdStartup : MonoBehaviour
         options.SetActive(false);
         m_startGamePanel.SetActive(false);
 
-        m_connectionFailedPanel = GuiKit.Go(gui, "ConnectionFailed");
-        m_connectionFailedError = GuiKit.Text(m_connectionFailedPanel.transform, "Error");
-        GuiKit.Button(m_connectionFailedPanel.transform, "Ok", "$menu_ok").onClick.AddListener(() => m_connectionFailedPanel.SetActive(false));
-        m_connectionFailedPanel.SetActive(false);
-
         m_loading = GuiKit.Go(gui, "Loading");
         GuiKit.Text(m_loading.transform, "Text", "$menu_loading");
         m_loading.AddComponent<LoadingIndicator>();
@@ -239,6 +232,7 @@ public class FejdStartup : MonoBehaviour
         string last = PlayerPrefs.GetString("profile", "");
         int index = m_profiles.FindIndex(p => p.GetFilename() == last);
         m_profileIndex = index >= 0 ? index : 0;
+        ShowConnectError();
     }
 
     public void Update()
@@ -595,8 +589,7 @@ public class FejdStartup : MonoBehaviour
     {
         ZNet.ConnectionStatus status = statusOverride == ZNet.ConnectionStatus.None ? ZNet.GetConnectionStatus() : statusOverride;
         if (status == ZNet.ConnectionStatus.Connected || status == ZNet.ConnectionStatus.None) return;
-        m_connectionFailedPanel.SetActive(true);
-        m_connectionFailedError.text = Localization.instance.Localize("$error_" + status.ToString().ToLowerInvariant());
+        UnifiedPopup.Push(Localization.instance.Localize("$menu_connectionfailed"), Localization.instance.Localize("$error_" + status.ToString().ToLowerInvariant()));
     }
 }
 
@@ -643,8 +636,6 @@ public class PlayerCustomizaton : MonoBehaviour
         m_beardPanel.gameObject.SetActive(index == 0);
     }
 
-    public int GetPlayerModel() => m_model;
-
     public void OnHairLeft() => SetHair(m_hair - 1);
 
     public void OnHairRight() => SetHair(m_hair + 1);
@@ -664,8 +655,4 @@ public class PlayerCustomizaton : MonoBehaviour
         m_beard = (index + s_beards.Length) % s_beards.Length;
         m_selectedBeard.text = Localization.instance.Localize(s_beards[m_beard]);
     }
-
-    public string GetHair() => s_hairs[m_hair];
-
-    public string GetBeard() => s_beards[m_beard];
 }

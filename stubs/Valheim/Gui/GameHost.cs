@@ -88,6 +88,16 @@ public static class GameHost
         fejd.transform.SetParent(StartGui.transform, false);
         fejd.AddComponent<FejdStartup>();
         GuiKit.Go(StartGui.transform, "UnifiedPopup").AddComponent<UnifiedPopup>();
+        EnsureConsole();
+    }
+
+    /// <summary>The console lives across scenes, as the game keeps it.</summary>
+    private static void EnsureConsole()
+    {
+        if (Console.instance != null) return;
+        var console = GuiRoot("Console");
+        Object.DontDestroyOnLoad(console);
+        console.AddComponent<Console>();
     }
 
     /// <summary>The world scene: the session (network, world, game, local player unless dedicated) and the in-game GUI.</summary>
@@ -136,8 +146,7 @@ public static class GameHost
         GuiKit.Go(t, "MessageHud").AddComponent<MessageHud>();
         GuiKit.Go(t, "Menu").AddComponent<Menu>();
         GuiKit.Go(t, "UnifiedPopup").AddComponent<UnifiedPopup>();
-        var console = GuiRoot("Console");
-        console.AddComponent<Console>();
+        EnsureConsole();
     }
 
     // ---------- title screen ----------

@@ -536,11 +536,6 @@ public class InventoryGui : MonoBehaviour
         m_skillsDialog.gameObject.SetActive(true);
     }
 
-    public void OnCloseSkills()
-    {
-        m_skillsDialog.gameObject.SetActive(false);
-    }
-
     public void OnOpenTexts()
     {
         if (Player.m_localPlayer != null) m_textsDialog.Setup(Player.m_localPlayer);
@@ -560,12 +555,6 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_selectedRecipe.Recipe == null) return;
         m_variantDialog.gameObject.SetActive(true);
-    }
-
-    public void SetVariant(int variant)
-    {
-        m_selectedVariant = variant;
-        m_variantDialog.gameObject.SetActive(false);
     }
 
     // ---------- crafting ----------

@@ -65,8 +65,6 @@ public class Menu : MonoBehaviour
 
     public static bool IsVisible() => instance != null && (instance.m_visible || instance.m_hiddenFrame == Time.frameCount);
 
-    public static bool IsActive() => instance != null && instance.m_visible;
-
     public void Show()
     {
         m_visible = true;

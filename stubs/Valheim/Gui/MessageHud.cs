@@ -97,8 +97,6 @@ public class MessageHud : MonoBehaviour
         while (m_messageLog.Count > m_maxLogMessages) m_messageLog.RemoveAt(0);
     }
 
-    public List<string> GetLog() => m_messageLog;
-
     public void ShowBiomeFoundMsg(string text, bool playStinger)
     {
         if (m_biomeMsgInstance != null) Object.Destroy(m_biomeMsgInstance);

@@ -96,7 +96,6 @@ public class Minimap : MonoBehaviour
     private PinType m_selectedType = PinType.Icon0;
     private bool m_showSharedMapData = true;
     private PinData m_namePin;
-    private PinData m_deathPin;
     private PinData m_spawnPointPin;
     private bool m_hasGenerated;
     private float m_largeZoom = 0.1f;
@@ -430,26 +429,11 @@ public class Minimap : MonoBehaviour
 
     private bool m_fogDirty;
 
-    public bool IsExplored(Vector3 worldPos)
-    {
-        WorldToPixel(worldPos, out int x, out int y);
-        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize) return false;
-        int i = y * m_textureSize + x;
-        return m_explored[i] || (m_showSharedMapData && m_exploredOthers[i]);
-    }
-
     public void ExploreAll()
     {
         for (int y = 0; y < m_textureSize; y++)
             for (int x = 0; x < m_textureSize; x++)
                 Explore(x, y);
-    }
-
-    public void Reset()
-    {
-        if (m_explored == null) return;
-        m_explored.SetAll(false);
-        m_exploredOthers.SetAll(false);
     }
 
     // ---------- coordinates ----------
@@ -530,13 +514,6 @@ public class Minimap : MonoBehaviour
         return true;
     }
 
-    public bool HaveSimilarPin(Vector3 pos, PinType type, string name, bool save)
-    {
-        foreach (PinData p in m_pins)
-            if (p.m_name == name && p.m_type == type && p.m_save == save && Vector3.Distance(pos, p.m_pos) < 1f) return true;
-        return false;
-    }
-
     private PinData GetClosestPin(Vector3 pos, float radius)
     {
         PinData best = null;
@@ -549,15 +526,6 @@ public class Minimap : MonoBehaviour
         }
         return best;
     }
-
-    public void ClearPins()
-    {
-        foreach (PinData p in m_pins) DestroyPinMarker(p);
-        m_pins.Clear();
-        m_deathPin = null;
-    }
-
-    public List<PinData> GetPins() => m_pins;
 
     private Sprite GetSprite(PinType type)
     {
@@ -620,12 +588,6 @@ public class Minimap : MonoBehaviour
     {
         PinData ping = AddPin(point, PinType.Ping, name, false, false, 0L);
         ping.m_animate = true;
-    }
-
-    public void SetDeathPin(Vector3 pos)
-    {
-        if (m_deathPin != null) RemovePin(m_deathPin);
-        m_deathPin = AddPin(pos, PinType.Death, "", true, false, 0L);
     }
 
     /// <summary>Lays the pins on the open map: a marker (and a name) for each visible pin, none for the rest.</summary>

@@ -8,8 +8,6 @@ namespace Splatform
     /// <summary>A user on a platform: "Platform_id" (for example "Steam_76561198000000000"); default is nobody.</summary>
     public struct PlatformUserID : IEquatable<PlatformUserID>
     {
-        public static readonly PlatformUserID None = default(PlatformUserID);
-
         public readonly string m_platform;
         public readonly string m_userID;
 
@@ -44,8 +42,6 @@ namespace Splatform
     /// <summary>The platform this game runs on, and the local user there.</summary>
     public static class PlatformManager
     {
-        public static string PlatformName { get; set; } = "Steam";
-
         public static PlatformUserID LocalUser { get; set; } = new PlatformUserID("Steam", "76561190000000001");
     }
 }
@@ -115,12 +111,6 @@ public static class PlatformPrefs
     public static string GetString(string key, string defaultValue = "") => PlayerPrefs.GetString(Key(key), defaultValue);
 
     public static void SetString(string key, string value) => PlayerPrefs.SetString(Key(key), value);
-
-    public static int GetInt(string key, int defaultValue = 0) => PlayerPrefs.GetInt(Key(key), defaultValue);
-
-    public static void SetInt(string key, int value) => PlayerPrefs.SetInt(Key(key), value);
-
-    public static void Save() => PlayerPrefs.Save();
 }
 
 /// <summary>The crossplay session's join code (empty when the session is not listed for crossplay).</summary>

@@ -63,8 +63,6 @@ public struct ServerJoinData : IEquatable<ServerJoinData>
 
     public bool IsValid => m_dedicated != null && m_dedicated.IsValid;
 
-    public ServerJoinDataDedicated Dedicated => m_dedicated;
-
     public override string ToString() => m_dedicated != null ? m_dedicated.ToString() : "";
 
     public bool Equals(ServerJoinData other) => ToString() == other.ToString();

@@ -114,13 +114,6 @@ namespace Steamworks
 
         public static string GetAchievementName(uint index) => SteamAPI.s_running && index < s_achievements.Count ? s_achievements[(int)index].m_id : "";
 
-        public static bool GetAchievement(string name, out bool achieved)
-        {
-            Ach a = Find(name);
-            achieved = a != null && a.m_achieved;
-            return a != null;
-        }
-
         public static bool GetAchievementAndUnlockTime(string name, out bool achieved, out uint unlockTime)
         {
             Ach a = Find(name);
@@ -140,17 +133,6 @@ namespace Steamworks
             }
             return true;
         }
-
-        public static bool ClearAchievement(string name)
-        {
-            Ach a = Find(name);
-            if (a == null) return false;
-            a.m_achieved = false;
-            a.m_unlockTime = 0u;
-            return true;
-        }
-
-        public static bool StoreStats() => SteamAPI.s_running;
 
         public static string GetAchievementDisplayAttribute(string name, string key)
         {
@@ -236,8 +218,6 @@ namespace Steamworks
             return cb;
         }
 
-        public void Unregister() => s_registered.Remove(this);
-
         /// <summary>Stand-in only: Steam sending this notice (delivered on the next RunCallbacks).</summary>
         public static void Post(T param)
         {
@@ -270,10 +250,6 @@ namespace Steamworks
             m_call = hAPICall;
             m_active = hAPICall.m_SteamAPICall != 0;
         }
-
-        public bool IsActive() => m_active;
-
-        public void Cancel() => m_active = false;
 
         private void OnResult(object result, SteamAPICall_t call, bool failed)
         {

@@ -68,6 +68,7 @@ public class Chat : Terminal
         GuiKit.Image(root, "bkg");
         m_output = GuiKit.Text(root, "Text");
         m_input = GuiKit.Add<TMP_InputField>(root, "ChatInput");
+        m_input.gameObject.AddComponent<Image>();
         m_input.textComponent = GuiKit.Text(m_input.transform, "Text Area/Text");
         GuiKit.Text(m_input.transform, "Text Area/Placeholder");
         m_input.gameObject.SetActive(false);
@@ -79,8 +80,6 @@ public class Chat : Terminal
     }
 
     public bool HasFocus() => m_chatWindow != null && m_chatWindow.gameObject.activeInHierarchy && m_input.gameObject.activeSelf;
-
-    public bool IsChatDialogWindowVisible() => m_chatWindow.gameObject.activeSelf;
 
     public void Update()
     {
@@ -137,6 +136,7 @@ public class Console : Terminal
         m_chatWindow.gameObject.AddComponent<Image>();
         m_output = GuiKit.Text(m_chatWindow, "Output");
         m_input = GuiKit.Add<TMP_InputField>(m_chatWindow, "ConsoleInput");
+        m_input.gameObject.AddComponent<Image>();
         m_input.textComponent = GuiKit.Text(m_input.transform, "Text Area/Text");
         m_chatWindow.gameObject.SetActive(false);
     }

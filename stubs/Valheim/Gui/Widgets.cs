@@ -47,8 +47,6 @@ public class GuiBar : MonoBehaviour
         Apply();
     }
 
-    public float GetValue() => m_value;
-
     public void SetMaxValue(float max)
     {
         m_maxValue = max;
@@ -60,8 +58,6 @@ public class GuiBar : MonoBehaviour
         Image img = m_bar.GetComponent<Image>();
         if (img != null) img.color = color;
     }
-
-    public void ResetColor() => SetColor(m_originalColor);
 
     private void Apply()
     {
@@ -335,7 +331,7 @@ public class UnifiedPopup : MonoBehaviour
         GuiKit.Image(popup, "bkg");
         m_headerText = GuiKit.Text(popup, "HeaderText");
         m_bodyText = GuiKit.Text(popup, "BodyText");
-        foreach (string b in new[] { "ButtonYes", "ButtonNo", "ButtonOk", "ButtonConfirm" }) GuiKit.Button(popup, b, b.Substring(6));
+        foreach (string b in new[] { "ButtonYes", "ButtonNo", "ButtonOk", "ButtonConfirm" }) GuiKit.Button(popup, b, b.Substring(6)).onClick.AddListener(Pop);
         GuiKit.Text(popup, "GUIInputField/Text Area/Text");
         GuiKit.Text(popup, "GUIInputField/Text Area/Placeholder");
         m_popupRoot.SetActive(false);
@@ -365,8 +361,6 @@ public class UnifiedPopup : MonoBehaviour
         instance.m_headerText.text = top[0];
         instance.m_bodyText.text = top.Length > 1 ? top[1] : "";
     }
-
-    public static bool IsVisible() => instance != null && instance.m_popupRoot.activeSelf;
 }
 
 public class LoadingIndicator : MonoBehaviour
@@ -385,16 +379,6 @@ public class LoadingIndicator : MonoBehaviour
         m_spinner = GuiKit.Image(transform, "Spinner");
         m_progressIndicator = GuiKit.Image(transform, "Progress");
         m_text = GuiKit.Text(transform, "Text");
-    }
-
-    public static void SetProgressVisibility(bool visible)
-    {
-        if (s_instance != null) s_instance.gameObject.SetActive(visible);
-    }
-
-    public static void SetText(string text)
-    {
-        if (s_instance != null) s_instance.m_text.text = text;
     }
 
     public void SetProgress(float progress)

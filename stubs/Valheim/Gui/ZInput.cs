@@ -91,10 +91,6 @@ public class ZInput
         else Add(name, key);
     }
 
-    public KeyCode GetBoundKey(string name) => m_buttons.TryGetValue(name, out ButtonDef def) ? def.m_key : KeyCode.None;
-
-    public string GetBoundKeyString(string name) => GetBoundKey(name).ToString();
-
     /// <summary>Waits for the next key press to become the button's key (the settings page's rebinding).</summary>
     public void StartBindKey(string name) => m_bindingButton = name;
 
@@ -162,8 +158,6 @@ public class ZInput
     public static bool IsGamepadActive() => s_gamepadActive;
 
     public static bool IsMouseActive() => !s_gamepadActive;
-
-    public static bool IsGamepadEnabled() => s_gamepadActive;
 
     /// <summary>Switches between gamepad and keyboard-and-mouse input, as the last device used would.</summary>
     public static void SetGamepadActive(bool active) => s_gamepadActive = active;

@@ -1,0 +1,93 @@
+// The host's part, as BepInEx and the game do it: loads PriteVel (and any mod stand-ins named on the
+// command line) through the Chainloader, runs frames on the title screen, enters a world with a local
+// player, opens and closes the inventory, a chest, the map and the pause menu, leaves and quits.
+// With --server it starts as a dedicated server (no graphics device) instead.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using UnityEngine.Rendering;
+
+namespace PriteVel.Example
+{
+    public static class Run
+    {
+        public static int Main(string[] args)
+        {
+            bool server = args.Contains("--server");
+            var mods = args.Where(a => !a.StartsWith("--")).ToArray();
+            List<string> log = server ? Server(mods) : Client(mods);
+            System.Console.WriteLine($"{log.Count} log lines");
+            return 0;
+        }
+
+        /// <summary>A fresh game folder, the boot scene, and the plugins loaded as BepInEx loads them.</summary>
+        static void Load(string[] mods, bool server)
+        {
+            Host.Reset();
+            string root = Path.Combine(Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
+            Paths.SetRoot(root);
+            SaveSystem.m_saveRoot = Path.Combine(root, "saves");
+            Application.persistentDataPath = root;
+            // The graphics device is known before any plugin loads; a dedicated server has none.
+            SystemInfo.graphicsDeviceType = server ? GraphicsDeviceType.Null : GraphicsDeviceType.Direct3D11;
+            lock (ManualLogSource.Lines) ManualLogSource.Lines.Clear();
+            GameHost.Boot();
+            var assemblies = new List<Assembly> { typeof(Plugin).Assembly };
+            assemblies.AddRange(mods.Select(m => Assembly.Load(new AssemblyName(m))));
+            Chainloader.Start(assemblies.ToArray());
+        }
+
+        /// <summary>The client path: title screen, a world, each window opened and closed, back out, quit.</summary>
+        public static List<string> Client(params string[] mods)
+        {
+            Load(mods, false);
+            Host.FrameUntil(() => FejdStartup.instance != null);
+            Host.Frame(30);
+            GameHost.CreateCharacter("Tester");
+            Host.Frame(10);
+            Player player = GameHost.EnterWorld("Tester", "Example");
+            Host.Frame(60);
+
+            // The game's own chest, and something to carry.
+            WorldSession.AddItemPrefab("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f);
+            player.GetInventory().AddItem("Wood", 20, 1, 0, 0L, "");
+            var prefab = new GameObject("piece_chest_wood");
+            prefab.transform.SetParent(WorldSession.PrefabRoot, false);
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Piece>().m_name = "$piece_chestwood";
+            prefab.AddComponent<Container>().m_name = "$piece_chestwood";
+            WorldSession.AddPrefab(prefab);
+            var chest = WorldSession.Spawn("piece_chest_wood", player.transform.position + Vector3.forward * 2f).GetComponent<Container>();
+            Host.Frame(5);
+
+            GameHost.OpenInventory(); Host.Frame(30);
+            GameHost.CloseInventory(); Host.Frame(10);
+            GameHost.OpenContainer(chest); Host.Frame(30);
+            GameHost.CloseContainer(); Host.Frame(10);
+            GameHost.OpenMap(); Host.Frame(30);
+            GameHost.CloseMap(); Host.Frame(10);
+            GameHost.OpenMenu(); Host.Frame(30);
+            GameHost.CloseMenu(); Host.Frame(10);
+
+            GameHost.LeaveWorld();
+            Host.Frame(30);
+            Host.Quit();
+            lock (ManualLogSource.Lines) return new List<string>(ManualLogSource.Lines);
+        }
+
+        /// <summary>The dedicated server: no graphics device, a world with no local player, its ticks, quit.</summary>
+        public static List<string> Server(params string[] mods)
+        {
+            Load(mods, true);
+            GameHost.StartDedicated("Example");
+            Host.Frame(120);
+            Host.Quit();
+            lock (ManualLogSource.Lines) return new List<string>(ManualLogSource.Lines);
+        }
+    }
+}
