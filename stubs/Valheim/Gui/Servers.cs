@@ -228,5 +228,6 @@ public static class MultiBackendMatchmaking
 
     public static bool TryGetServerName(ServerJoinData server, out string name) => s_names.TryGetValue(server.ToString(), out name);
 
+    /// <summary>Stand-in only: the name a server answers with (what the matchmaking backend would report).</summary>
     public static void SetServerName(ServerJoinData server, string name) => s_names[server.ToString()] = name;
 }

@@ -159,6 +159,6 @@ public class ZInput
 
     public static bool IsMouseActive() => !s_gamepadActive;
 
-    /// <summary>Switches between gamepad and keyboard-and-mouse input, as the last device used would.</summary>
+    /// <summary>Stand-in only: switches between gamepad and keyboard-and-mouse input, as the last device used would.</summary>
     public static void SetGamepadActive(bool active) => s_gamepadActive = active;
 }
