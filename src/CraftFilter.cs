@@ -164,6 +164,8 @@ namespace PriteVel
             // The new host is empty, so the remembered sub list must match it.
             _subShown.Clear();
 
+            // Jewel's Gems chip joins the row before it is painted.
+            Jewel.GemCategory.AfterBuild(c, t);
             Paint();
         }
 

@@ -833,6 +833,7 @@ namespace PriteVel
             if (_craftType != null) { _craftType.alpha = 1f; }
             _craftType = null;
             _tabs.Clear(); _view = null; _card = null;
+            CraftingText.Restore();
             _craftFace = null; _craftText = null; _progress = null; _repair = default;
             _enchant = null; _station = null; _stationIcon = null; _stationChip = null; _knotL = _knotR = null;
             _upLocked = null; CraftFilter.Destroy(); Pages.Destroy();

@@ -340,8 +340,9 @@ namespace PriteVel
             // The craft tab uses the recipe's item prefab. Other tabs use the selected item's drop
             // prefab, which may be null and then yields no scrolls.
             string prefab = r != null && r.m_item != null ? r.m_item.gameObject.name : (!_g.InCraftTab() ? SelectedItem()?.m_dropPrefab?.name : null);
-            Build(name, _g.m_recipeIcon != null ? _g.m_recipeIcon.sprite : null, desc, prefab);
+            Build(name, _g.m_recipeIcon != null ? _g.m_recipeIcon.sprite : null, UpgradeStats.ShowChanges(this, desc), prefab);
             if (r != null) FavBtn(r);
+            CraftingText.AfterBuild(this);
         }
 
         private void Build(string name, Sprite icon, string tooltip, string prefab)
@@ -553,6 +554,7 @@ namespace PriteVel
             _reqs.sizeDelta = new Vector2(M ? 280f : 358f, ch);
             (_reqLabel as TMPro.TextMeshProUGUI).rectTransform.anchoredPosition = new Vector2(P, rqy + ch + (M ? 4f : 6f));
             _view.offsetMin = new Vector2(0f, rqy + ch + (M ? 20f : 26f));
+            CraftingText.AfterRequirements(this);
         }
 
 

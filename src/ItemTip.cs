@@ -103,6 +103,7 @@ namespace PriteVel
             if (du == null || !du.activeSelf || tip == null || Root.Canvas == null)
             {
                 Hide();
+                Jewel.SocketTooltip.AfterTick();
                 return;
             }
             // The owner changed, so its source and grid lookups are redone. Clearing _item makes
@@ -122,7 +123,7 @@ namespace PriteVel
             ItemDrop.ItemData item = _src != null ? _src.Item?.Invoke()
                 : (_grid != null && _grid.GetInventory() != null)
                     ? _grid.GetInventory().GetItemAt(_el.Position.x, _el.Position.y) : null;
-            if (item == null) { Hide(); return; }
+            if (item == null) { Hide(); Jewel.SocketTooltip.AfterTick(); return; }
             if (_root == null) Build();
             // A new stock tooltip object gets its own hiding group. Clearing the inner list makes
             // the next step rescan the new object's children at once.
@@ -165,6 +166,7 @@ namespace PriteVel
                 if (!_root.gameObject.activeSelf) _root.gameObject.SetActive(true);
                 Fill(item, q, _src != null && _src.Crafting);
                 Place((RectTransform)tip.transform);
+                Jewel.SocketTooltip.AfterFill();
             }
             // Reached when nothing changed but the card was switched off, for example by another
             // caller. The card is shown and placed again without a refill.
@@ -173,6 +175,7 @@ namespace PriteVel
                 _root.gameObject.SetActive(true);
                 Place((RectTransform)tip.transform);
             }
+            Jewel.SocketTooltip.AfterTick();
         }
 
         private static void Hide()

@@ -13,7 +13,7 @@ namespace PriteVel
     // Optional Quick Stack Store support: its sweeps leave our rows, worn gear and locked cells alone, its actions are borrowed and its own buttons are hidden.
     internal static class Qss
     {
-        internal const string Guid = "examplemodder.quick_stack_store";
+        internal const string Guid = "goldenrevolver.quick_stack_store";
         private static bool? _on;
         private static Assembly _asm;
         internal static bool On

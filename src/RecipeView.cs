@@ -251,6 +251,7 @@ internal sealed class RecipeView
                 cy = 48f;
             }
             _content.sizeDelta = new Vector2(0f, cy + 6f);
+            CraftingText.AfterSections(_content);
             return;
         }
 
@@ -267,6 +268,7 @@ internal sealed class RecipeView
         else y = Section($"ALL RECIPES · {entries.Count}", Theme.C(_t.mute), entries, sel, g, y);
 
         _content.sizeDelta = new Vector2(0f, y + 10f);
+        CraftingText.AfterSections(_content);
     }
 
     // ─── Compact list, grouped by category ───────────────────────────────

@@ -28,17 +28,8 @@ internal static class Passwords
 
     internal static string PendingHost => _pending;
 
-    // Remembering needs the key, and the key needs the Steam account: until Steam is signed in
-    // there is nothing to store a password under, so the switches that offer it are greyed.
-    internal static bool Available
-    {
-        get
-        {
-            if (_key != null) return true;
-            try { return Key() != null; }
-            catch { return false; }
-        }
-    }
+    // We can always remember a password, so there is nothing to disable.
+    internal static bool Available => true;
     internal static bool Has(string host) { return Get(host) != null; }
 
     private static bool Ok(string host)
