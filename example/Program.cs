@@ -26,7 +26,7 @@ namespace PriteVel.Example
         }
 
         /// <summary>A fresh game folder, the boot scene, and the plugins loaded as BepInEx loads them.</summary>
-        static void Load(string[] mods, bool server)
+        public static void Load(bool server, params string[] mods)
         {
             Host.Reset();
             string root = Path.Combine(Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
@@ -42,10 +42,9 @@ namespace PriteVel.Example
             Chainloader.Start(assemblies.ToArray());
         }
 
-        /// <summary>The client path: title screen, a world, each window opened and closed, back out, quit.</summary>
-        public static List<string> Client(params string[] mods)
+        /// <summary>From the title screen into a world as a new character, with a chest beside the player.</summary>
+        public static Player EnterWorld(out Container chest)
         {
-            Load(mods, false);
             Host.FrameUntil(() => FejdStartup.instance != null);
             Host.Frame(30);
             GameHost.CreateCharacter("Tester");
@@ -62,9 +61,24 @@ namespace PriteVel.Example
             prefab.AddComponent<Piece>().m_name = "$piece_chestwood";
             prefab.AddComponent<Container>().m_name = "$piece_chestwood";
             WorldSession.AddPrefab(prefab);
-            var chest = WorldSession.Spawn("piece_chest_wood", player.transform.position + Vector3.forward * 2f).GetComponent<Container>();
+            chest = WorldSession.Spawn("piece_chest_wood", player.transform.position + Vector3.forward * 2f).GetComponent<Container>();
             Host.Frame(5);
+            return player;
+        }
 
+        /// <summary>Leaves the world, quits, and hands back the log.</summary>
+        public static List<string> Quit()
+        {
+            if (Player.m_localPlayer != null) { GameHost.LeaveWorld(); Host.Frame(30); }
+            Host.Quit();
+            lock (ManualLogSource.Lines) return new List<string>(ManualLogSource.Lines);
+        }
+
+        /// <summary>The client path: title screen, a world, each window opened and closed, back out, quit.</summary>
+        public static List<string> Client(params string[] mods)
+        {
+            Load(false, mods);
+            EnterWorld(out Container chest);
             GameHost.OpenInventory(); Host.Frame(30);
             GameHost.CloseInventory(); Host.Frame(10);
             GameHost.OpenContainer(chest); Host.Frame(30);
@@ -73,21 +87,16 @@ namespace PriteVel.Example
             GameHost.CloseMap(); Host.Frame(10);
             GameHost.OpenMenu(); Host.Frame(30);
             GameHost.CloseMenu(); Host.Frame(10);
-
-            GameHost.LeaveWorld();
-            Host.Frame(30);
-            Host.Quit();
-            lock (ManualLogSource.Lines) return new List<string>(ManualLogSource.Lines);
+            return Quit();
         }
 
         /// <summary>The dedicated server: no graphics device, a world with no local player, its ticks, quit.</summary>
         public static List<string> Server(params string[] mods)
         {
-            Load(mods, true);
+            Load(true, mods);
             GameHost.StartDedicated("Example");
             Host.Frame(120);
-            Host.Quit();
-            lock (ManualLogSource.Lines) return new List<string>(ManualLogSource.Lines);
+            return Quit();
         }
     }
 }

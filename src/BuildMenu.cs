@@ -198,6 +198,7 @@ internal static class BuildMenu
         win.raycastTarget = true;
         Knots.Corners(win, winRim, 14, Theme.C(t.accent));
         var x0 = Kit.At(win.rectTransform, X0, Y0, W, H);
+        Layout.Apply("build", x0, 1f);
         Collect(me);
         var title = Kit.Text(x0, "Title", "Build", Fonts.Norse, 22, Color.white);
         Kit.At(title.rectTransform, ColX, 16, 300, 30);

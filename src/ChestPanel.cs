@@ -708,6 +708,8 @@ namespace PriteVel
             // the switch is right-aligned and rides its own label's width,
             // so the group never fouls the weight bar
             Kit.At(_sw, w - Pad - 33 - _craftW - 2, h - 12 - 22, 33 + _craftW + 2, 22);
+            // The container block carries both the panel and the game's grid, so it is what moves.
+            PriteVel.Layout.Apply("chest", _frame, 1, holder: false, ownFade: false, mover: _g.m_container);
         }
 
         // Lays the grid's cells out shownCols wide, writing only real changes.

@@ -113,6 +113,9 @@ namespace PriteVel
         private static void Fill(Container c, Inventory inv, bool open)
         {
             ThemeData t = Plugin.Instance.ThemeData;
+            // A world chest you have not opened yet shows no contents, only "Unknown".
+            bool unknown = UnopenedChests.Hidden(c);
+            open &= !unknown;
             foreach (Transform tr in _root)
             {
                 UnityEngine.Object.Destroy(tr.gameObject);
@@ -157,7 +160,7 @@ namespace PriteVel
 
             // This counts occupied stacks, not items, against the number of cells.
             TMP_Text used = Kit.Text(card.rectTransform, "Used",
-                open ? inv.GetAllItems().Count + " / " + cells : "Private",
+                open ? inv.GetAllItems().Count + " / " + cells : unknown ? "Unknown" : "Private",
                 Fonts.Mono, 10.5f, Theme.C(open ? t.mute : t.ember));
             used.alignment = TextAlignmentOptions.Right;
             Kit.At(used.rectTransform, w - 64, 12, 52, 24);
@@ -194,7 +197,7 @@ namespace PriteVel
             // The height above counted at least one action row; this fallback row fills it.
             if (HoverCard.Actions.Count == 0)
             {
-                HoverCard.Actions.Add(new ValueTuple<string, string>("E", open ? "Open" : "Open (needs access)"));
+                HoverCard.Actions.Add(new ValueTuple<string, string>("E", open || unknown ? "Open" : "Open (needs access)"));
             }
             foreach (ValueTuple<string, string> a in HoverCard.Actions)
             {

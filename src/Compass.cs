@@ -81,6 +81,8 @@ namespace PriteVel
             else
                 Kit.At(notch.rectTransform, W / 2f - 4f, 37f, 8f, 8f);
             notch.rectTransform.localEulerAngles = new Vector3(0f, 0f, 45f);
+            // Moved as it is, so a rebuild in another look takes its place among the HUD's parts.
+            Layout.Apply("compass", _root, 1f, false);
         }
 
         private readonly PinView[] _pins = new PinView[12];

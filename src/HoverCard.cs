@@ -90,6 +90,8 @@ internal static class HoverCard
         // The card never catches clicks meant for the game.
         _cg.blocksRaycasts = false;
         _cg.alpha = 0f;
+        // Moved as it is; the card fades itself.
+        Layout.Apply("hover", _root, 1f, false, true);
     }
 
     private static void Fill()

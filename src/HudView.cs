@@ -339,6 +339,8 @@ internal sealed partial class HudView
 		SetHints(showHintsR && !storeOut && !placing);
 		if (_hintsPlace.gameObject.activeSelf != (showHintsR && placing))
 			_hintsPlace.gameObject.SetActive(showHintsR && placing);
+		// The HUD settings' own hint switches and food-timer place, over what was set above.
+		HudLayout.AfterHud(this);
 	}
 
 	// ---- status effects → buff strip -----------------------------------------

@@ -1867,7 +1867,8 @@ namespace PriteVel
             var p = Player.m_localPlayer;
             if (p == null) { return; }
             ChestPanel.Tick();
-            _eq?.Tick(p);
+            // The gear strip keeps the view off the character page, then follows the tick.
+            if (_eq != null) { GearRow.BeforeTick(_eq); _eq.Tick(p); GearRow.AfterTick(_eq, p); }
             if (_for != null && _t != null) { PaintTabs(_for, _t); }
             _trash?.Place(_for.m_playerGrid); _trash?.TickDelete();
             var inv = p.GetInventory();
@@ -2021,7 +2022,7 @@ namespace PriteVel
             if (_for == null || (!open && (_fade == null || _fade.alpha <= 0)) || Root.Canvas == null) { return; }
             // Scales are held at 1, because PlaceGrid and Place place by world corners and assume
             // unscaled panels.
-            foreach (var rt in new[] { _for.m_player, _for.m_crafting, _for.m_info, Pages.Host })
+            foreach (var rt in new[] { _for.m_player, _for.m_crafting, _for.m_info, _for.m_container, Pages.Host })
             { if (rt != null && rt.localScale.x != 1) { rt.localScale = Vector3.one; } }
             // The character window is forced open in layout mode and while other mods' slots are
             // shown, since those slots live in it.

@@ -87,6 +87,8 @@ namespace PriteVel
             Kit.At(_st.rectTransform, W - 12f - 90f, 58f, 90f, 14f);
 
             _root.gameObject.SetActive(false);
+            // Hidden until the player rides, but still pickable in Layout Mode.
+            Layout.Apply("mount", _root, 1f, true, false, null, true);
         }
 
         private static RectTransform Bar(RectTransform parent, float x, float y, float w, Color c)

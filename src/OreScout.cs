@@ -213,8 +213,10 @@ internal static class OreScout
                 {
                     continue;
                 }
-                // Uses the entrance's enter text for the name, or "Dungeon" when none is found.
-                Add(player, map, at, Localization.instance.Localize(place.GetComponentInChildren<Teleport>()?.m_enterText ?? "Dungeon"), 2);
+                // Uses the entrance's enter text for the name; DungeonPins names it from the
+                // [Map] DungeonNames entries when there is none, and says whether it is a cave.
+                var pin = DungeonPins.For(place, Localization.instance.Localize(place.GetComponentInChildren<Teleport>()?.m_enterText ?? DungeonPins.Fallback));
+                Add(player, map, at, pin.name, pin.kind);
             }
         }
         // Copied to a list first, since removing keys while enumerating the dictionary would

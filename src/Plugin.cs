@@ -131,6 +131,7 @@ public class Plugin : BaseUnityPlugin
         _theme = new Theme(Paths.ConfigPath);
         Fonts.Load(Paths.CachePath);
         Root.Create(_theme);
+        _theme.Changed += _ => RossPortalsSkin.Release(); // the portal window goes back before the new palette goes round
         // Teardown removes only this handler and then disposes the theme.
         _theme.Changed += Root.Restyle;
         _theme.Changed += d =>
@@ -152,6 +153,7 @@ public class Plugin : BaseUnityPlugin
         Patch(false);
         ExtraRows.Apply();
         StartLogo.Grab();
+        if (Dev.Build) DevShot.Init(Paths.CachePath);
         Log.Info($"PriteVel {Version} loaded (load #{Dev.Loads} this session{(Dev.Build ? ", dev build" : "")})");
     }
 
@@ -183,6 +185,9 @@ public class Plugin : BaseUnityPlugin
         Safe("epicloot", () => Epic.Hook(_harmony));
         Safe("quick-stack-store", () => Qss.Hook(_harmony));
         Safe("pov", () => Pov.Hook(_harmony));
+        Safe("jewelcrafting", () => Jewel.JewelSupport.Setup(_harmony));
+        Safe("mod-skins", () => ModSkins.Setup(_harmony));
+        Safe("ross-portals", () => RossPortalsSkin.Setup(_harmony));
         Safe("dead-mods", DeadMods.Start);
         if (Campfire.Module.Standalone)
             // One Campfire, its own plugin's: the bundled building would double every menu entry.
@@ -222,6 +227,7 @@ public class Plugin : BaseUnityPlugin
         if (InventoryGui.instance == null && _invStyled) { _invStyled = false; InventoryStyle.Restore(); CraftingStyle.Restore(); }
         Safe("inventory", InventoryStyle.Tick);
         Safe("crafting", CraftingStyle.Tick);
+        Safe("jewel", Jewel.JewelSupport.Tick); // after the crafting window it dresses
         Safe("dialogs", DialogStyle.Tick);
         Safe("pov-windows", PovWindows.Tick);
 
@@ -272,6 +278,7 @@ public class Plugin : BaseUnityPlugin
         Safe("taken-over", TakenOver.Tick); // after the deprecation pass
         Safe("config-page", () => ConfigPage.Open?.Tick()); // the hosted configs window, while open
         Safe("whats-new", WhatsNew.Tick);
+        Safe("dev-shot", DevShot.Tick);
     }
 
     /// <summary>Per-frame work that runs after the game's own updates.</summary>
@@ -281,6 +288,8 @@ public class Plugin : BaseUnityPlugin
         Safe("vanilla-hud", VanillaHud.Tick);
         Safe("minimap", () => VanillaMinimap.Tick(Root.MapHole));
         Safe("layout", InventoryStyle.Layout);
+        Safe("dvergr", DvergrAutomation.Tick); // after the inventory layout
+        Safe("ink", Ink.Tick);
         Safe("fatewoven-bar", FateWoven.HoldBar);
         Safe("azu-rule", Azu.Later);
         Safe("mod-layout", Look.TickLayout); // the mods' windows
@@ -291,6 +300,7 @@ public class Plugin : BaseUnityPlugin
         Safe("cursor", CursorSkin.Tick);
         Safe("hover-card", HoverCard.Tick);
         Safe("item-tip", ItemTip.Tick);
+        Safe("tooltip-pin", () => { TooltipPin.Tick(); TooltipPin.FollowLive(); }); // beside the live card just placed
         Safe("tooltip-top", TooltipLayer.Tick);
         Safe("epic-skin", EpicSkin.Tick);
         Safe("azu-hold", AzuHold.Tick); // last
@@ -337,6 +347,10 @@ public class Plugin : BaseUnityPlugin
         Safe("azu-hold", AzuHold.Remove);
         Safe("azu-panels", InventoryStyle.AzuRestore);
         Safe("epic-skin-restore", EpicSkin.Restore);
+        Safe("jewel-release", Jewel.JewelSupport.Release);
+        Safe("dvergr-release", DvergrAutomation.Release);
+        Safe("ross-portals-release", RossPortalsSkin.Release);
+        Safe("legacy-text", LegacyText.Release); // the labels the skins converted
         try { ModSlots.Remove(); } catch (System.Exception e) { Log.Error($"mod slots: {e}"); }
         ExtraRows.Unbind();            // before ExtraRows.Remove
         try { ExtraRows.Remove(); } catch (System.Exception e) { Log.Error($"extra rows: {e}"); }
@@ -362,8 +376,10 @@ public class Plugin : BaseUnityPlugin
         SettingsStyle.Restore();
         VanillaHud.Restore();
         VanillaMinimap.Restore();
+        Ink.Release();
         InventoryStyle.Restore(); // before Root.Destroy
         CraftingStyle.Restore();
+        FoodDots.Remove();
         Safe("texts-embed", Pages.CloseEmbedded);
         BuildMenu.Destroy();
         PlayersPage.Close();
@@ -379,6 +395,7 @@ public class Plugin : BaseUnityPlugin
         StoreWindow.Destroy();
         MapStyle.Restore();
         MenuStyle.Restore();
+        MenuDefaultButton.Restore();
         Windows.Restore();
         StartMenu.Restore();
         ConfigPage.Open?.Close();
@@ -391,6 +408,7 @@ public class Plugin : BaseUnityPlugin
         Fonts.Unload();
         Knots.Unload();
         Kit.Unload();
+        Art.Unload();
         // Instance is cleared last so the steps above can still reach it.
         Instance = null;
         Log.Info("PriteVel unloaded");

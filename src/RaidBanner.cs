@@ -80,6 +80,8 @@ internal sealed class RaidBanner
         sh.anchorMax = Vector2.one;
         sh.offsetMin = sh.offsetMax = Vector2.zero;
         _root.gameObject.SetActive(false);
+        // Hidden until a raid, but still pickable in Layout Mode.
+        PriteVel.Layout.Apply("raid", _root, 1f, true, false, null, true);
     }
 
     /// <summary>

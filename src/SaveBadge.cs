@@ -96,6 +96,8 @@ internal static class SaveBadge
         _text.alignment = TextAlignmentOptions.MidlineLeft;
         _alpha = 0f;
         _wasSaving = false;
+        // Moved as it is; the badge fades itself.
+        Layout.Apply("save", _root, 1f, false, true);
     }
 
     internal static void Destroy()

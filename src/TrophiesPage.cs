@@ -32,9 +32,10 @@ internal sealed class TrophiesPage
         }
         // Ordering by trophy position puts the grid in the game's own trophy layout; the name
         // tie-break keeps trophies with the same position in a stable order between rebuilds.
-        return list.OrderBy(d => d.m_itemData.m_shared.m_trophyPos.y)
+        // Trophies nothing in the world can give are left out when the setting asks.
+        return Unobtainable.Trophies(list.OrderBy(d => d.m_itemData.m_shared.m_trophyPos.y)
                    .ThenBy(d => d.m_itemData.m_shared.m_trophyPos.x)
-                   .ThenBy(d => d.name).ToList();
+                   .ThenBy(d => d.name).ToList());
     }
 
     internal TrophiesPage(RectTransform parent, ThemeData t)

@@ -97,7 +97,7 @@ namespace PriteVel.Deeds
             bool changed = false;
             foreach (var d in All)
             {
-                d.Criteria = Evaluate(d.A, p);
+                d.Criteria = Unobtainable.Filter(d.A, Evaluate(d.A, p));
                 // The game's own unlock flag wins. A deed with no criteria is never met by
                 // criteria alone, since All() on an empty list would be true.
                 d.Met = d.A.m_unlocked || (d.Criteria.Count > 0 && d.Criteria.All(c => c.Met));

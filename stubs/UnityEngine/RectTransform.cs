@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.RectTransform: a box placed by anchors, pivot, size and position within its parent's box (a root one within the screen).
+// Stands in for Unity's UnityEngine.RectTransform: a box placed by anchors, pivot, size and position within its parent's box (a root one has none: its anchoredPosition is its localPosition).
 using System;
 
 namespace UnityEngine

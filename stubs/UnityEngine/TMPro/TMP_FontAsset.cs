@@ -64,6 +64,7 @@ namespace TMPro
             try
             {
                 byte[] b = File.ReadAllBytes(path);
+                if (b.Length < 12) return null;
                 int U16(int o) => (b[o] << 8) | b[o + 1];
                 long U32(int o) => ((long)b[o] << 24) | ((long)b[o + 1] << 16) | ((long)b[o + 2] << 8) | b[o + 3];
                 int font = 0;

@@ -16,6 +16,9 @@ public class FejdStartup : MonoBehaviour
     internal static bool s_startAsServer = true;
     internal static ServerJoinData s_joinTarget = ServerJoinData.None;
 
+    /// <summary>The password the next join sends when the server asks for one, instead of asking the player (none: null).</summary>
+    public static string ServerPassword { get; set; }
+
     public GameObject m_mainMenu;
     public GameObject m_characterSelectScreen;
     public GameObject m_selectCharacterPanel;
@@ -218,9 +221,11 @@ public class FejdStartup : MonoBehaviour
         m_loading.AddComponent<LoadingIndicator>();
         m_loading.SetActive(false);
 
-        m_playerPrefab = new GameObject("PlayerPreviewPrefab");
-        m_playerPrefab.SetActive(false);
-        m_playerPrefab.transform.SetParent(t, false);
+        // The player prefab the preview is made from, under an inactive holder so that it never wakes itself.
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        prefabs.transform.SetParent(t, false);
+        m_playerPrefab = Player.CreatePrefab(prefabs.transform);
     }
 
     public void Start()
@@ -311,9 +316,13 @@ public class FejdStartup : MonoBehaviour
         if (m_playerInstance != null) Object.Destroy(m_playerInstance);
         m_playerInstance = null;
         if (profile == null) return;
-        m_playerInstance = new GameObject("CharacterPreview " + profile.GetName());
-        m_playerInstance.transform.SetParent(m_characterPreviewPoint, false);
-        m_playerInstance.transform.position = m_characterPreviewPoint.position;
+        // A body from the player prefab, outside any game (its view gets no ZDO), dressed from the profile.
+        ZNetView.m_forceDisableInit = true;
+        try { m_playerInstance = Object.Instantiate(m_playerPrefab, m_characterPreviewPoint.position, m_characterPreviewPoint.rotation); }
+        finally { ZNetView.m_forceDisableInit = false; }
+        m_playerInstance.transform.SetParent(m_characterPreviewPoint, true);
+        Object.Destroy(m_playerInstance.GetComponent<Rigidbody>());
+        profile.LoadPlayerData(m_playerInstance.GetComponent<Player>());
     }
 
     private void SelectCharacter(string filename, FileHelpers.FileSource fileSource)

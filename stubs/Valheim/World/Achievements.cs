@@ -10,6 +10,8 @@ public class Achievements : MonoBehaviour
 
     public List<AchievementList> m_achievementLists = new List<AchievementList>();
 
+    private float m_checkTimer;
+
     private void Awake() => m_instance = this;
 
     private void OnDestroy()
@@ -17,6 +19,30 @@ public class Achievements : MonoBehaviour
         if (m_instance == this) m_instance = null;
     }
 
+    private void Update()
+    {
+        m_checkTimer += Time.deltaTime;
+        if (m_checkTimer < 1f) return;
+        m_checkTimer = 0f;
+        CheckAchievements();
+    }
+
+    /// <summary>Unlocks each achievement whose requirements the local player's profile now meets, and shows its popup.</summary>
+    public void CheckAchievements()
+    {
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        if (profile == null || Player.m_localPlayer == null) return;
+        foreach (AchievementList list in m_achievementLists)
+        {
+            if (list == null) continue;
+            foreach (Achievement a in list.m_achievements)
+            {
+                if (a == null || a.m_unlocked || !a.IsMet(profile)) continue;
+                a.m_unlocked = true;
+                AchievementUnlockPopup.Show(a);
+            }
+        }
+    }
 
 }
 
@@ -79,5 +105,58 @@ public class Achievement : ScriptableObject
     public List<DictStatRequirement> m_piecePlacedTriggers = new List<DictStatRequirement>();
     public List<EnemyStatRequirement> m_enemyStatsTriggers = new List<EnemyStatRequirement>();
     public List<Achievement> m_otherAchievementTriggers = new List<Achievement>();
+
+    /// <summary>
+    /// Whether the profile's stats (its record for this achievement's difficulty) meet every requirement. A stat the
+    /// profile never recorded meets none; an achievement with no requirements is never met.
+    /// </summary>
+    internal bool IsMet(PlayerProfile profile)
+    {
+        PlayerStats[] records = profile.m_playerStats;
+        if (records == null || records.Length == 0) return false;
+        PlayerStats stats = records[Mathf.Clamp((int)m_difficultyRequirement, 0, records.Length - 1)];
+        int count = 0;
+        foreach (PlayerStatRequirement r in m_statTrigger)
+        {
+            count++;
+            if (stats[r.m_stat] < r.m_amountAboveEquals) return false;
+        }
+        foreach ((List<DictStatRequirement> reqs, Dictionary<string, float> have) in new[]
+        {
+            (m_knownWorldTriggers, stats.m_knownWorlds), (m_knownWorldKeysTriggers, stats.m_knownWorldKeys),
+            (m_knownCommandsTriggers, stats.m_knownCommands), (m_itemPickupTriggers, stats.m_itemPickupStats),
+            (m_itemCraftTriggers, stats.m_itemCraftStats), (m_pickableTriggers, stats.m_pickableStats),
+            (m_foodEatenTriggers, stats.m_foodEatenStats), (m_piecePlacedTriggers, stats.m_piecesPlacedStats),
+        })
+            foreach (DictStatRequirement r in reqs)
+            {
+                count++;
+                if (!Meets(have, r.m_stat, r.m_operator, r.m_amount)) return false;
+            }
+        foreach (EnemyStatRequirement r in m_enemyStatsTriggers)
+        {
+            count++;
+            if (!Meets(stats.m_enemyStats[(int)r.m_modifier], r.m_stat, r.m_operator, r.m_amount)) return false;
+        }
+        foreach (Achievement other in m_otherAchievementTriggers)
+        {
+            count++;
+            if (other != null && !other.m_unlocked) return false;
+        }
+        return count > 0;
+    }
+
+    private static bool Meets(Dictionary<string, float> have, string stat, RequirementOperator op, float amount)
+    {
+        if (have == null || !have.TryGetValue(stat, out float v)) return false;
+        switch (op)
+        {
+            case RequirementOperator.GreaterEquals: return v >= amount;
+            case RequirementOperator.LesserEquals: return v <= amount;
+            case RequirementOperator.Equals: return v == amount;
+            case RequirementOperator.NotEqual: return v != amount;
+            default: return false;
+        }
+    }
 
 }

@@ -31,10 +31,15 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     protected bool m_tamed;
     protected float m_staggerDamage;
     private float m_lastHit;
+    /// <summary>The way the character looks, turned about the up axis only.</summary>
+    protected Quaternion m_lookYaw = Quaternion.identity;
+    /// <summary>Seconds since the character was last in swimming depth; it counts as swimming just after.</summary>
+    protected float m_swimTimer = 999f;
 
     public virtual void Awake()
     {
         if (!s_characters.Contains(this)) s_characters.Add(this);
+        m_lookYaw = Quaternion.Euler(0f, transform.rotation.eulerAngles.y, 0f);
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
@@ -147,6 +152,19 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     {
         transform.position = pos;
         transform.rotation = rot;
+        m_lookYaw = Quaternion.Euler(0f, rot.eulerAngles.y, 0f);
+    }
+
+    /// <summary>Swimming: in swimming depth now, or out of it for less than half a second.</summary>
+    public bool IsSwimming() => m_swimTimer < 0.5f;
+
+    /// <summary>Counts the time since the character was last in swimming depth (the sea level above the ground by more than 1.5 m, and the body below it).</summary>
+    protected void UpdateSwimming(float dt)
+    {
+        ZoneSystem zs = ZoneSystem.instance;
+        Vector3 pos = transform.position;
+        bool deep = zs != null && zs.m_waterLevel - zs.GetGroundHeight(pos) > 1.5f && pos.y < zs.m_waterLevel - 1f;
+        m_swimTimer = deep ? 0f : m_swimTimer + dt;
     }
 
     public virtual bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport, bool ignoreUnsafe)
@@ -230,12 +248,14 @@ public class Humanoid : Character
         return list;
     }
 
-    /// <summary>Wears the item in the slot its type names, taking off what was there.</summary>
+    /// <summary>Wears the item in the slot its type names, taking off what was there; not while swimming.</summary>
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return false;
         if (IsItemEquiped(item)) return true;
         if (!m_inventory.ContainsItem(item)) return false;
+        // Nothing is put on while swimming.
+        if (IsSwimming()) return false;
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.Helmet:

@@ -21,6 +21,12 @@ public class Game : MonoBehaviour
     {
         instance = this;
         if (m_profile == null) m_profile = new PlayerProfile("Player");
+        // The scene's player prefab, kept with the other prefabs (inactive, so it never wakes itself).
+        if (m_playerPrefab == null)
+        {
+            m_playerPrefab = Player.CreatePrefab(WorldSession.PrefabRoot);
+            WorldSession.AddPrefab(m_playerPrefab);
+        }
     }
 
     private void OnDestroy()
@@ -50,7 +56,7 @@ public class Game : MonoBehaviour
         m_profile.Save();
     }
 
-    /// <summary>Makes the local player from the player prefab (or a bare Player) at the spawn point.</summary>
+    /// <summary>Makes the local player from the player prefab (or a player made from its parts, without one) at the spawn point.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         Player p;

@@ -8,13 +8,20 @@ using UnityEngine;
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
+    /// <summary>Whether a player walking near picks it up (one put down by DropItem is not).</summary>
+    public bool m_autoPickup = true;
+
+    /// <summary>The drops lying in the world, the ones a player near may pick up.</summary>
+    internal static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
 
     public virtual void Awake()
     {
+        s_instances.Add(this);
         // A copy made from a prefab shares the prefab's custom data table until it gets its own.
         if (m_itemData != null) m_itemData.m_customData = new Dictionary<string, string>(m_itemData.m_customData ?? new Dictionary<string, string>());
-        if (m_itemData != null && m_itemData.m_dropPrefab == null)
+        // The prefab it drops as: a copy's own object (the prefab's self reference, remapped by the copy) is no prefab.
+        if (m_itemData != null && (m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject))
         {
             GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
             m_itemData.m_dropPrefab = prefab != null ? prefab : gameObject;
@@ -23,7 +30,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
 
 
-    /// <summary>Puts a copy of the item into the world as its drop prefab (or a bare object).</summary>
+    public virtual void OnDestroy() => s_instances.Remove(this);
+
+    /// <summary>Puts a copy of the item into the world as its drop prefab (or a bare object); a walk past does not pick it up again.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         if (item == null) return null;
@@ -36,6 +45,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
         drop.m_itemData.m_equipped = false;
+        drop.m_autoPickup = false;
         if (amount > 0) drop.m_itemData.m_stack = amount;
         return drop;
     }

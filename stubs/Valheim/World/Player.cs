@@ -29,6 +29,8 @@ public class Player : Humanoid
     public float m_baseStamina = 50f;
     public float m_maxAdrenaline;
     public int m_maxFoods = 3;
+    /// <summary>Item drops in reach are picked up by walking near them.</summary>
+    public bool m_enableAutoPickup = true;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     private PieceTable m_buildPieces;
@@ -55,6 +57,8 @@ public class Player : Humanoid
     private GameObject m_hovering;
     private Character m_hoveringCreature;
     private IDoodadController m_doodadController;
+    /// <summary>The look's angle below the horizon, in degrees (negative looks up).</summary>
+    private float m_lookPitch;
     private HashSet<string> m_knownRecipes = new HashSet<string>();
     private Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private HashSet<string> m_knownMaterial = new HashSet<string>();
@@ -93,18 +97,51 @@ public class Player : Humanoid
     }
 
     /// <summary>
-    /// Makes a player object with its components, as the game's spawn does, and makes it the local player:
-    /// the host's way in, since the game's own spawn (Game.SpawnPlayer) needs the player prefab.
+    /// Makes a player object with the player prefab's parts and makes it the local player: the way in without a
+    /// Game (Game.SpawnPlayer makes the player from its own prefab).
     /// </summary>
     public static Player CreateLocal(string name, long playerID = 1)
     {
         var go = new GameObject("Player");
-        go.AddComponent<ZNetView>();
-        var p = go.GetComponent<Player>() ?? go.AddComponent<Player>();
+        AddParts(go);
+        var p = go.GetComponent<Player>();
         if (p.m_skills == null) p.Awake();
         p.SetPlayerID(playerID, name);
         m_localPlayer = p;
         return p;
+    }
+
+    /// <summary>
+    /// The player prefab, as the game's scenes hold it (Game.m_playerPrefab, FejdStartup.m_playerPrefab): a body with
+    /// its view, rigid body, equipment visuals and animated model, kept under the given parent, which is to be inactive.
+    /// </summary>
+    internal static GameObject CreatePrefab(Transform parent)
+    {
+        var go = new GameObject("Player");
+        go.transform.SetParent(parent, false);
+        AddParts(go);
+        return go;
+    }
+
+    /// <summary>A player body's parts, the Player last so that it finds the others when it wakes.</summary>
+    private static void AddParts(GameObject go)
+    {
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<VisEquipment>();
+        // The skills a player can learn, each with its own icon.
+        Skills skills = go.AddComponent<Skills>();
+        foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
+        {
+            if (type == Skills.SkillType.None || type == Skills.SkillType.All) continue;
+            var icon = Sprite.Create(new Texture2D(32, 32) { name = "skill_" + type.ToString().ToLowerInvariant() }, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+            icon.name = type.ToString();
+            skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_icon = icon });
+        }
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        visual.AddComponent<Animator>();
+        go.AddComponent<Player>();
     }
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -140,10 +177,22 @@ public class Player : Humanoid
             else if (ZInput.GetButton("Use")) Interact(m_hovering, true, alt);
             if (ZInput.GetButtonDown("GP")) StartGuardianPower();
         }
+        UpdateSwimming(dt);
+        AutoPickup();
         UpdateFood(dt, false);
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         UpdateEquipQueue(dt);
         m_seman?.Update(dt);
+    }
+
+    /// <summary>Picks up the item drops within reach, unless switched off; a drop put down by ItemDrop.DropItem stays.</summary>
+    private void AutoPickup()
+    {
+        if (!m_enableAutoPickup || IsDead() || m_autoPickupRange <= 0f) return;
+        Vector3 at = transform.position + Vector3.up;
+        foreach (ItemDrop drop in ItemDrop.s_instances.ToList())
+            if (drop != null && drop.m_autoPickup && drop.gameObject.activeInHierarchy && Vector3.Distance(drop.transform.position, at) <= m_autoPickupRange)
+                Pickup(drop.gameObject, true, true);
     }
 
     private void UpdateFood(float dt, bool forceUpdate)
@@ -417,6 +466,14 @@ public class Player : Humanoid
     public IDoodadController GetDoodadController() => m_doodadController;
 
     public void SetDoodadController(IDoodadController controller) => m_doodadController = controller;
+
+    /// <summary>Lets go of what the player steers (a ship, a saddle).</summary>
+    public void StopDoodadControl()
+    {
+        IDoodadController controller = m_doodadController;
+        m_doodadController = null;
+        if (controller != null && controller.IsValid()) controller.OnUseStop(this);
+    }
 
     // ---- crafting and building
 

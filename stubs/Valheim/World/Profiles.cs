@@ -113,7 +113,8 @@ public class PlayerProfile
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     public string m_filename = "";
     public bool m_usedCheats;
-    public PlayerStats[] m_playerStats = { new PlayerStats() };
+    /// <summary>The stats, one record for each achievement difficulty (the stand-in's worlds have no difficulty, so every record counts alike).</summary>
+    public PlayerStats[] m_playerStats = { new PlayerStats(), new PlayerStats(), new PlayerStats() };
 
     private string m_playerName = "";
     private long m_playerID;
@@ -201,6 +202,8 @@ public class PlayerProfile
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         if (File.Exists(path)) File.Copy(path, path + ".old", true);
         File.WriteAllBytes(path, pkg.GetArray());
+        // The save list is read again when next asked for, so that it holds a character saved for the first time.
+        SaveSystem.s_cache = null;
         return true;
     }
 
@@ -221,11 +224,11 @@ public class PlayerProfile
             m_haveLogoutPoint = pkg.ReadBool();
             m_logoutPoint = pkg.ReadVector3();
             int n = pkg.ReadInt();
-            m_playerStats = new PlayerStats[n];
-            for (int i = 0; i < n; i++)
+            m_playerStats = new PlayerStats[Math.Max(n, 3)];
+            for (int i = 0; i < m_playerStats.Length; i++)
             {
                 m_playerStats[i] = new PlayerStats();
-                m_playerStats[i].Load(pkg);
+                if (i < n) m_playerStats[i].Load(pkg);
             }
             m_playerData = pkg.ReadBool() ? pkg.ReadByteArray() : null;
             return true;

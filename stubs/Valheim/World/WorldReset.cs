@@ -13,6 +13,7 @@ internal static class WorldReset
         Player.s_players.Clear();
         Player.m_debugMode = false;
         Character.s_characters.Clear();
+        ItemDrop.s_instances.Clear();
         Piece.s_allPieces.Clear();
         CraftingStation.s_allStations.Clear();
         Container.s_containers.Clear();
@@ -24,6 +25,7 @@ internal static class WorldReset
         ZNet.m_isDedicated = false;
         ZNet.m_connectionStatus = ZNet.ConnectionStatus.None;
         ZNet.m_serverPassword = "";
+        FejdStartup.ServerPassword = null;
         ZNetView.m_forceDisableInit = false;
         ZNetScene.instance = null;
         ZDOMan.instance = null;

@@ -161,9 +161,14 @@ public class ZNet : MonoBehaviour
 
     public void SetServerPing(float seconds) => m_serverPing = seconds;
 
-    /// <summary>A client asked for a password: the pending connection waits for OnPasswordEntered.</summary>
+    /// <summary>A client asked for a password: the one set for the join is sent, else the pending connection waits for OnPasswordEntered.</summary>
     private void RPC_ClientHandshake(ZRpc rpc, bool needPassword, string serverPasswordSalt)
     {
+        if (needPassword && !string.IsNullOrEmpty(FejdStartup.ServerPassword))
+        {
+            SendPeerInfo(rpc, FejdStartup.ServerPassword);
+            return;
+        }
         if (needPassword)
         {
             m_tempPasswordRPC = rpc;

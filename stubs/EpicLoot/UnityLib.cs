@@ -1,0 +1,112 @@
+// Stands in for Epic Loot's window library (EpicLoot_UnityLib.EnchantingTableUI, SelectableTextColor): the enchanting table's window with its tabs, and the label colour that follows its button's state.
+using System.Collections.Generic;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace EpicLoot_UnityLib
+{
+    /// <summary>The enchanting table's window: a "Panel" with a column of "Tabs", one per feature, and the feature panels beside them.</summary>
+    public class EnchantingTableUI : MonoBehaviour
+    {
+        public static EnchantingTableUI instance { get; private set; }
+
+        public static readonly string[] Features = { "Sacrifice", "ConvertMaterials", "Enchant", "Augment", "Disenchant" };
+
+        public GameObject Panel;
+        public readonly List<Button> TabButtons = new List<Button>();
+        public readonly List<GameObject> FeaturePanels = new List<GameObject>();
+        public int ActiveTab { get; private set; }
+
+        private void Awake()
+        {
+            instance = this;
+            Panel = EpicLoot.Ui.Node(transform, "Panel").gameObject;
+            Image bkg = Panel.AddComponent<Image>();
+            bkg.color = new Color(0.2f, 0.15f, 0.1f, 1f);
+            RectTransform tabs = EpicLoot.Ui.Node(Panel.transform, "Tabs");
+            tabs.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 4f;
+            for (int i = 0; i < Features.Length; i++)
+            {
+                int at = i;
+                Button b = EpicLoot.Ui.Add<Button>(tabs, Features[i]);
+                b.targetGraphic = b.gameObject.AddComponent<Image>();
+                TextMeshProUGUI label = EpicLoot.Ui.Add<TextMeshProUGUI>(b.transform, "Text");
+                label.text = "$mod_epicloot_" + Features[i].ToLowerInvariant();
+                label.color = new Color(1f, 0.63f, 0.24f);
+                b.gameObject.AddComponent<SelectableTextColor>();
+                b.onClick.AddListener(() => SelectTab(at));
+                TabButtons.Add(b);
+                FeaturePanels.Add(EpicLoot.Ui.Node(Panel.transform, Features[i] + "Panel").gameObject);
+            }
+            SelectTab(0);
+            Panel.SetActive(false);
+        }
+
+        private void OnDestroy()
+        {
+            if (instance == this) instance = null;
+        }
+
+        /// <summary>Shows one feature: its tab goes non-interactable (the chosen look) and its panel comes up.</summary>
+        public void SelectTab(int index)
+        {
+            ActiveTab = index;
+            for (int i = 0; i < TabButtons.Count; i++)
+            {
+                TabButtons[i].interactable = i != index;
+                FeaturePanels[i].SetActive(i == index);
+            }
+        }
+
+        public static void Show()
+        {
+            if (instance == null) return;
+            instance.Panel.SetActive(true);
+            instance.SelectTab(instance.ActiveTab);
+        }
+
+        public static void Hide()
+        {
+            if (instance != null) instance.Panel.SetActive(false);
+        }
+
+        public static bool IsVisible() => instance != null && instance.Panel.activeInHierarchy;
+    }
+
+    /// <summary>Colours a button's label: its own colour while the button can be pressed, DisabledColor while it cannot.</summary>
+    public class SelectableTextColor : MonoBehaviour
+    {
+        public Color DisabledColor = new Color(0.5f, 0.5f, 0.5f, 1f);
+        private Color _defaultColor;
+        private Selectable _selectable;
+        private TMP_Text _text;
+
+        private void Awake()
+        {
+            _selectable = GetComponent<Selectable>();
+            _text = GetComponentInChildren<TMP_Text>(true);
+            if (_text != null) _defaultColor = _text.color;
+        }
+
+        private void Update()
+        {
+            if (_text == null || _selectable == null) return;
+            Color want = _selectable.IsInteractable() ? _defaultColor : DisabledColor;
+            if (_text.color != want) _text.color = want;
+        }
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Awake))]
+    static class AddEnchantingTable
+    {
+        // The window sits beside the inventory, on the same canvas.
+        static void Postfix(InventoryGui __instance)
+        {
+            Transform canvas = __instance.transform.parent != null ? __instance.transform.parent : __instance.transform;
+            if (canvas.GetComponentInChildren<EnchantingTableUI>(true) == null)
+                EpicLoot.Ui.Add<EnchantingTableUI>(canvas, "EnchantingTableUI");
+        }
+    }
+}
