@@ -38,8 +38,15 @@ namespace PriteVel.Example
             lock (ManualLogSource.Lines) ManualLogSource.Lines.Clear();
             GameHost.Boot();
             var assemblies = new List<Assembly> { typeof(Plugin).Assembly };
-            assemblies.AddRange(mods.Select(m => Assembly.Load(new AssemblyName(m))));
+            assemblies.AddRange(mods.Select(Mod));
             Chainloader.Start(assemblies.ToArray());
+        }
+
+        /// <summary>An installed mod: from plugins/ beside the host, or one the build already carries.</summary>
+        static Assembly Mod(string name)
+        {
+            string file = Path.Combine(Path.GetDirectoryName(typeof(Run).Assembly.Location), "plugins", name + ".dll");
+            return File.Exists(file) ? Assembly.LoadFrom(file) : Assembly.Load(new AssemblyName(name));
         }
 
         /// <summary>From the title screen into a world as a new character, with a chest beside the player.</summary>

@@ -406,9 +406,13 @@ namespace PriteVel
                 GridW(chest) = 0;
             }
             ChestPanel.Build(g, t, _l);
-            if (g.m_crafting != null && g.m_crafting.GetComponent<CanvasGroup>() == null)
+            if (g.m_crafting != null)
             {
-                _craftFade = _l.Added(g.m_crafting.gameObject.AddComponent<CanvasGroup>());
+                // The panel's own group, when the game gave it one, is reused and set back to shown
+                // on undo; one that is added goes into the ledger to be removed.
+                var own = g.m_crafting.GetComponent<CanvasGroup>();
+                _craftFade = own ?? _l.Added(g.m_crafting.gameObject.AddComponent<CanvasGroup>());
+                if (own != null) _l.Do(() => { }, () => { if (own) { own.alpha = 1; own.blocksRaycasts = true; own.interactable = true; } });
             }
             var root = g.m_inventoryRoot;
             // An existing CanvasGroup is reused; only one added here goes into the ledger to be

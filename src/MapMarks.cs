@@ -215,9 +215,10 @@ namespace PriteVel
             // run only once every sector has been visited.
             if (_sector < sectors.Length) return;
 
-            // Portals come from the portal list, wherever they are.
+            // Portals come from the portal list, wherever they are, unless Ross Portals keeps one
+            // off the map.
             foreach (ZDO z in ZDOMan.instance.GetPortalList())
-                if (z != null) Keep(mm, z, true, null, null);
+                if (z != null && RossPortals.ShowsOnMap(z)) Keep(mm, z, true, null, null);
 
             // Ids are gathered first, because Drop removes from the dictionary and it can't change
             // while being enumerated.

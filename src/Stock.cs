@@ -472,8 +472,9 @@ namespace PriteVel
 
         internal static int Count(Player p, string name)
         {
-            // This count ignores quality, while Remove takes by quality.
-            return p == null ? 0 : p.GetInventory().CountItems(name) + InChests(p, name);
+            // This count ignores quality, while Remove takes by quality. Dverger Automation's
+            // storage counts too, when installed.
+            return p == null ? 0 : p.GetInventory().CountItems(name) + InChests(p, name) + DvergrAutomation.InStorage(p, name);
         }
 
         /// <summary>

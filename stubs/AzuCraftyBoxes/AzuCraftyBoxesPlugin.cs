@@ -28,7 +28,7 @@ namespace AzuCraftyBoxes
         {
             modEnabled = Config.Bind("1 - General", "Enabled", Toggle.On, "Take crafting and building materials from nearby chests.");
             mRange = Config.Bind("1 - General", "ContainerRange", 20f, "How far from you chests are taken from.");
-            fillAllModKey = Config.Bind("2 - Keys", "FillAllModKey", new KeyboardShortcut(KeyCode.LeftShift), "Hold while using a station to fill it from nearby chests.");
+            fillAllModKey = Config.Bind("2 - Keys", "FillAllModKey", new KeyboardShortcut(KeyCode.LeftAlt), "Hold while using a station to fill it from nearby chests.");
             preventModKey = Config.Bind("2 - Keys", "PreventModKey", new KeyboardShortcut(KeyCode.LeftControl), "Hold to take nothing from chests.");
             pullExclusions = Config.Bind("3 - Rules", "PullExclusions", "", "Comma separated item prefabs never taken from chests; chestPrefab:itemPrefab limits a rule to one kind of chest.");
         }

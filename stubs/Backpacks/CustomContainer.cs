@@ -11,9 +11,6 @@ namespace Backpacks
             private static ItemDrop.ItemData _pack;
             private static readonly AccessTools.FieldRef<InventoryGui, ItemDrop.ItemData> DragItem = AccessTools.FieldRefAccess<InventoryGui, ItemDrop.ItemData>("m_dragItem");
 
-            /// <summary>The pack whose inventory the panel shows, if any.</summary>
-            public static ItemDrop.ItemData OpenPack => _pack;
-
             /// <summary>Shows a pack's inventory in the container panel. Returns false when it did (the window's own opening is then skipped), true when the item is no pack.</summary>
             public static bool Open(InventoryGui __instance, ItemDrop.ItemData item)
             {

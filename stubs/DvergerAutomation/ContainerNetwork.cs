@@ -16,8 +16,6 @@ namespace DvergerAutomation
             if (container != null && !linked.Contains(container)) linked.Add(container);
         }
 
-        public static void Unlink(Container container) => linked.Remove(container);
-
         public static bool IsLinked(Container container) => container != null && linked.Contains(container);
 
         /// <summary>The linked chests still standing within the network range of the player.</summary>

@@ -19,6 +19,17 @@ namespace QuickStackStore
             _harmony = new Harmony(GUID);
             _harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.Update)),
                 postfix: new HarmonyMethod(typeof(QuickStackStorePlugin), nameof(AfterInventoryUpdate)));
+            _harmony.Patch(AccessTools.Method(typeof(InventoryGui), "OnSelectedItem"),
+                prefix: new HarmonyMethod(typeof(QuickStackStorePlugin), nameof(FavouriteOnClick)));
+        }
+
+        /// <summary>In favouriting mode a click on a slot of the player's grid favourites or unfavourites it instead of picking the item up.</summary>
+        private static bool FavouriteOnClick(InventoryGui __instance, InventoryGrid grid, Vector2i pos)
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null || grid != __instance.m_playerGrid || !FavoritingMode.IsInFavoritingMode()) return true;
+            UserConfig.GetPlayerConfig(player.GetPlayerID()).ToggleSlotFavoriting(pos);
+            return false;
         }
 
         private static void AfterInventoryUpdate(InventoryGui __instance)

@@ -65,7 +65,5 @@ namespace VNEI.Logic
             isFavorite = favorite;
             FavouritesSave.Mark(internalName, favorite);
         }
-
-        public override string ToString() => internalName;
     }
 }

@@ -18,7 +18,6 @@ namespace VNEI.Logic
 
         public override bool Equals(object obj) => obj is Amount a && a.min == min && a.max == max && a.chance == chance;
         public override int GetHashCode() => (min * 397 ^ max) * 397 ^ chance.GetHashCode();
-        public override string ToString() => min == max ? min.ToString() : min + "-" + max;
     }
 
     public class Part

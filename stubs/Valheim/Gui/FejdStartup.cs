@@ -91,6 +91,7 @@ public class FejdStartup : MonoBehaviour
         m_cameraMarkerStartGame.position = new Vector3(2f, 2f, -6f);
         m_characterPreviewPoint = new GameObject("CharacterPreviewPoint").transform;
         m_characterPreviewPoint.SetParent(t, false);
+        m_characterPreviewPoint.position = Vector3.zero;   // the spot by the fire
         m_cameraTarget = m_cameraMarkerMain;
         m_mainCamera.transform.position = m_cameraMarkerMain.position;
 
@@ -374,7 +375,11 @@ public class FejdStartup : MonoBehaviour
         m_newCharacterPanel.SetActive(false);
         m_profiles = SaveSystem.GetAllPlayerProfiles();
         m_profileIndex = Mathf.Max(0, m_profiles.FindIndex(p => p.GetFilename() == filename));
-        ShowCharacterSelection();
+        // Back to the character list with the new one picked: the select panel comes straight back up.
+        m_characterSelectScreen.SetActive(true);
+        m_selectCharacterPanel.SetActive(true);
+        m_cameraTarget = m_cameraMarkerCharacter;
+        UpdateCharacterList();
     }
 
     public void OnNewCharacterCancel()

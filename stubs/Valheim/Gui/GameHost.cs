@@ -120,6 +120,10 @@ public static class GameHost
             World world = FejdStartup.s_startAsServer ? ZNet.World : null;
             Player player = WorldSession.Start(name, world, FejdStartup.s_startAsServer, false);
             if (player != null && player.GetComponent<PlayerController>() == null) player.gameObject.AddComponent<PlayerController>();
+            // The game's camera, which looks out from the local player.
+            var camera = new GameObject("Main Camera");
+            camera.AddComponent<Camera>();
+            camera.AddComponent<GameCamera>();
         }
         BuildIngameGui();
     }
@@ -146,6 +150,12 @@ public static class GameHost
         GuiKit.Go(t, "MessageHud").AddComponent<MessageHud>();
         GuiKit.Go(t, "Menu").AddComponent<Menu>();
         GuiKit.Go(t, "UnifiedPopup").AddComponent<UnifiedPopup>();
+        // ZNet's password dialog, hidden until a server asks for a password.
+        if (ZNet.instance != null)
+        {
+            ZNet.instance.m_passwordDialog = GuiKit.Node(t, "PasswordDialog");
+            ZNet.instance.m_passwordDialog.gameObject.SetActive(false);
+        }
         EnsureConsole();
     }
 

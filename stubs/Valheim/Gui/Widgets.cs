@@ -87,6 +87,8 @@ public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
         GameObject go = GuiKit.Root("InventoryTooltip");
         go.SetActive(false);
         go.AddComponent<Image>();
+        // A tip only shows: it never takes the pointer from the element it describes.
+        go.AddComponent<CanvasGroup>().blocksRaycasts = false;
         GuiKit.Image(go.transform, "Bkg");
         GuiKit.Text(go.transform, "Topic");
         GuiKit.Text(go.transform, "Text");

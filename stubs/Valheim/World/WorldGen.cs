@@ -236,6 +236,12 @@ public class GameCamera : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    // Follows the local player's eyes; where it looks is left to whoever turns it.
+    private void LateUpdate()
+    {
+        if (Player.m_localPlayer != null) transform.position = Player.m_localPlayer.GetEyePoint();
+    }
+
     private void OnDestroy()
     {
         if (instance == this) instance = null;

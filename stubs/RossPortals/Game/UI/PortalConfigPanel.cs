@@ -32,9 +32,6 @@ namespace RossPortals.Game.UI
         private TeleportWorld _portal;
         private string _selected;
 
-        public bool IsOpen => _panel != null && _panel.activeSelf;
-        public TeleportWorld Portal => _portal;
-
         /// <summary>Opens the window on a portal: its tag in the name box, its flag on the switch, the others listed.</summary>
         public void Open(TeleportWorld portal)
         {
@@ -146,8 +143,8 @@ namespace RossPortals.Game.UI
             foreach (SortBy sort in new[] { SortBy.Name, SortBy.Distance })
             {
                 GameObject header = Part("Sort" + sort, _panel.transform);
-                _sortLabels[sort] = header.AddComponent<Text>();
-                _sortLabels[sort].text = sort.ToString();
+                header.AddComponent<Button>().onClick.AddListener(() => SetSort(sort));
+                _sortLabels[sort] = Label(header.transform, "Text", sort.ToString(), Plain);
             }
 
             GameObject list = Part("List", _panel.transform);
