@@ -25,11 +25,14 @@ namespace PriteVel.Example
             return 0;
         }
 
-        /// <summary>A fresh game folder, the boot scene, and the plugins loaded as BepInEx loads them.</summary>
+        /// <summary>The game folder of the next load; a fresh one each time unless a caller keeps one.</summary>
+        public static string Root;
+
+        /// <summary>The game folder, the boot scene, and the plugins loaded as BepInEx loads them.</summary>
         public static void Load(bool server, params string[] mods)
         {
             Host.Reset();
-            string root = Path.Combine(Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
+            string root = Root ?? Path.Combine(Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
             Paths.SetRoot(root);
             SaveSystem.m_saveRoot = Path.Combine(root, "saves");
             Application.persistentDataPath = root;

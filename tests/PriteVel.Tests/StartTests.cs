@@ -22,6 +22,25 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void Settings_are_saved_to_the_cfg_and_read_back_on_the_next_start()
+        {
+            Run.Root = Path.Combine(Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
+            try
+            {
+                Run.Load(false);
+                Assert.True(Cfg.Tracker.Value);
+                Cfg.Tracker.Value = false;
+                Run.Quit();
+                Assert.Contains("AchievementTracker = false", File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "elrivia.ui.cfg")));
+
+                Run.Load(false);
+                Assert.False(Cfg.Tracker.Value);
+                Run.Quit();
+            }
+            finally { Run.Root = null; }
+        }
+
+        [Fact]
         public void The_dedicated_server_takes_the_headless_path()
         {
             // Plugin.Headless is read once per process, so the server starts in its own.
