@@ -25,6 +25,10 @@ namespace PriteVel.Example
             return 0;
         }
 
+        // As BepInEx does, a plugin's name resolves to the plugin already loaded.
+        static Run() => System.AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+            System.AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == new AssemblyName(e.Name).Name);
+
         /// <summary>The game folder of the next load; a fresh one each time unless a caller keeps one.</summary>
         public static string Root;
 
@@ -48,6 +52,9 @@ namespace PriteVel.Example
         /// <summary>An installed mod: from plugins/ beside the host, or one the build already carries.</summary>
         static Assembly Mod(string name)
         {
+            // A mod loaded by an earlier session in this process is the same assembly again.
+            Assembly loaded = System.AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
+            if (loaded != null) return loaded;
             string file = Path.Combine(Path.GetDirectoryName(typeof(Run).Assembly.Location), "plugins", name + ".dll");
             return File.Exists(file) ? Assembly.LoadFrom(file) : Assembly.Load(new AssemblyName(name));
         }

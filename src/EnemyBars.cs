@@ -122,9 +122,9 @@ namespace PriteVel
                 bool added = preexisting == null;
                 var cg = _cover;
                 // Nothing is applied here; the undo does the work. It destroys the group only if
-                // it was added above. A group that was already there is kept, with its alpha set
-                // back to 1.
-                _l.Do(delegate { }, delegate { if (cg != null) { if (added) UnityEngine.Object.Destroy(cg); else cg.alpha = 1; } });
+                // it was added above, and at once, so a re-apply in the same frame adds a live one.
+                // A group that was already there is kept, with its alpha set back to 1.
+                _l.Do(delegate { }, delegate { if (cg != null) { if (added) UnityEngine.Object.DestroyImmediate(cg); else cg.alpha = 1; } });
             }
 
             var t = Plugin.Instance.ThemeData;

@@ -135,6 +135,9 @@ namespace PriteVel
                         shadow.enabled = true;
             if (_copy != null)
                 Destroy(_copy.gameObject);
+            // Destroy waits for the end of the frame: switched off now, so this frame's LateUpdate
+            // does not hide the label again.
+            enabled = false;
             Destroy(this);
         }
 

@@ -157,8 +157,9 @@ internal static class InvActions
         for (var t = 0; t < items.Count; t++)
         {
             // The inner loop stops once the target is full or was emptied and set to null as a
-            // source.
-            for (var s = 0; s < items.Count && items[t] != null && items[t].m_stack < items[t].m_shared.m_maxStackSize; s++)
+            // source. Only later stacks are sources: an earlier one already took what it could,
+            // so pulling from it again would only swap the partial stack back and forth.
+            for (var s = t + 1; s < items.Count && items[t] != null && items[t].m_stack < items[t].m_shared.m_maxStackSize; s++)
             {
                 var target = items[t];
                 var source = items[s];

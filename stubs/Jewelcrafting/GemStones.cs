@@ -188,7 +188,8 @@ namespace Jewelcrafting
                 button.onClick.RemoveAllListeners();
                 button.interactable = true;
                 SetLabel(go, "SOCKET");
-                clearInteractable = () => { if (button != null) button.interactable = true; };
+                // One listener for the mod's life, whichever window the tab stands in.
+                clearInteractable ??= () => { Button b = tab != null ? tab.GetComponent<Button>() : null; if (b != null) b.interactable = true; };
                 button.onClick.AddListener(() =>
                 {
                     button.interactable = false;

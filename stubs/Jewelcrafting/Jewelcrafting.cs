@@ -56,7 +56,6 @@ namespace Jewelcrafting
         {
             GemStones.AddFakeSocketsContainer.Forget();
             GemStones.AddSocketAddingTab.tab = null;
-            GemStones.AddSocketAddingTab.clearInteractable = null;
             GemStones.AddSocketIcons.socketingButton = null;
             GemStones.AddSocketIcons.containerCloseContainer = null;
             Synergy.activeSynergyDisplay = null;

@@ -65,15 +65,15 @@ namespace UnityEngine
         // Real time passing outside a frame (loading, waiting).
         internal static void PassRealTime(float seconds) => realtimeSinceStartup += seconds;
 
+        // The clocks and the frame count run on, as they do for the life of a process: a plugin's
+        // statics that outlive a session never see time go back.
         internal static void Reset()
         {
-            time = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
+            unscaledDeltaTime = 0f;
             s_deltaTime = 0f;
-            fixedTime = 0f;
             s_inFixed = false;
-            frameCount = 0;
             s_timeScale = 1f;
-            s_levelLoadTime = 0f;
+            s_levelLoadTime = time;
             fixedDeltaTime = 0.02f;
             maximumDeltaTime = 0.3333333f;
             captureFramerate = 0;

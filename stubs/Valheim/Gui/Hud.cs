@@ -124,6 +124,9 @@ public class Hud : MonoBehaviour
         GameObject loading = GuiKit.Go(t, "LoadingBlack");
         m_loadingScreen = loading.AddComponent<CanvasGroup>();
         m_loadingImage = GuiKit.Image(loading.transform, "Bkg");
+        // The game's own loading picture.
+        var picture = new Texture2D(4, 4) { name = "loading_screen" };
+        m_loadingImage.sprite = Sprite.Create(picture, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
         m_loadingProgress = GuiKit.Go(loading.transform, "Loading");
         m_teleportingProgress = GuiKit.Go(loading.transform, "Teleporting");
         m_sleepingProgress = GuiKit.Go(loading.transform, "Sleeping");
