@@ -669,7 +669,8 @@ namespace PriteVel.Tests
             Assert.Equal(0f, alert.color.a);
             p.SetHealth(p.GetMaxHealth() * 0.1f);
             Host.Frame(2);
-            Assert.True(alert.color.a > 0.1f);
+            // At 10% health the pulse runs between 0.062 and 0.312, wherever the clock stands.
+            Assert.True(alert.color.a > 0.06f);
             GameHost.OpenInventory(); Host.Frame(2);
             Assert.Equal(0f, alert.color.a);
             GameHost.CloseInventory();
