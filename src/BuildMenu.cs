@@ -347,8 +347,9 @@ internal static class BuildMenu
         Kit.At(Kit.Img(x0, "FootLine", null, Theme.C(t.line2), true).rectTransform, 0, 576, W, 1);
         _detail = Kit.At(Kit.Node(x0, "Detail"), ColX, 576, W - 48, Foot);
         _cat = (int)table.GetSelectedCategory();
-        // If the vanilla category has no tab here, the first tab added (Favourites) is used.
-        if (!_catTabs.ContainsKey(_cat) && _catTabs.Count > 0) foreach (var k in _catTabs.Keys) { _cat = k; break; }
+        // If the vanilla category has no tab here, or [Building] RememberLastView is off, the first
+        // tab added (Favourites) is used.
+        if ((!_catTabs.ContainsKey(_cat) || !Extras.RememberBuildView.Value) && _catTabs.Count > 0) foreach (var k in _catTabs.Keys) { _cat = k; break; }
         _picked = table.GetSelectedPiece();
         _lastVc = (int)table.GetSelectedCategory();
         _avail = false;

@@ -32,8 +32,8 @@ namespace PriteVel
             Player p = Player.m_localPlayer;
             Container box = null;
             // The card stays hidden while the inventory, menu, map or build menu is up, so it
-            // never covers them.
-            if (p != null && Root.Canvas != null && !InventoryGui.IsVisible() && !Menu.IsVisible()
+            // never covers them, and with [Chests] ShowChestPeek off.
+            if (p != null && Root.Canvas != null && Extras.ShowChestPeek.Value && !InventoryGui.IsVisible() && !Menu.IsVisible()
                 && !Minimap.IsOpen() && !Hud.IsPieceSelectionVisible())
             {
                 GameObject h = p.GetHoverObject();

@@ -303,9 +303,10 @@ internal sealed partial class HudView
 		bool chestOut = invOnScreen && ChestPanel.Open != null;
 		DockStandIns();
 		HintRows.Tick();   // the inline glyphs of the visible texts
-		bool showHintsL = Layout.On("hints-left", "show");
-		bool showHintsR = Layout.On("hints-right", "show");
-		bool showKeys = Layout.On("key-bar", "show");
+		// [HUD] KeyHints off hides the hint corners and the key strips too.
+		bool showHintsL = HintRows.On && Layout.On("hints-left", "show");
+		bool showHintsR = HintRows.On && Layout.On("hints-right", "show");
+		bool showKeys = HintRows.On && Layout.On("key-bar", "show");
 		// With a chest open the chest's strip replaces the inventory's; the two are never on
 		// together.
 		if (_invKeys.gameObject.activeSelf != (showKeys && invOnScreen && !chestOut))
@@ -321,9 +322,12 @@ internal sealed partial class HudView
 
 		bool detail = storeOut && !LayoutMode.On;
 		// A strip is toggled only when its state differs from the wanted one: active while detail
-		// is false.
+		// is false, the compass only while [Compass] Show is on.
 		foreach (var r in new[] { _buffs, _debuffs, _compass.Root, _flags.Box })
-			if (r.gameObject.activeSelf == detail) r.gameObject.SetActive(!detail);
+		{
+			bool on = !detail && (r != _compass.Root || Extras.ShowCompass.Value);
+			if (r.gameObject.activeSelf != on) r.gameObject.SetActive(on);
+		}
 
 		// The dock hides only with the store open.
 		var  mp = _min.Root;
@@ -945,6 +949,8 @@ internal sealed partial class HudView
 		}
 
 		_abilities?.Restore();
+		// The game's own HUD, faded under Esc's menu or the settings page, shows again.
+		if (_paused && Hud.instance != null) Hud.instance.m_rootObject.GetComponent<CanvasGroup>().alpha = 1f;
 		if (_root != null) Object.Destroy(_root.gameObject);
 	}
 

@@ -254,21 +254,26 @@ namespace PriteVel
             // Reads the image of the button just added, so this must come straight after the
             // Character Action call.
             _charBtn = _acts[_acts.Count - 1].Cell.GetComponent<Image>();
-            x = Action(head, x, L("To chests"), "to-chest", t, "To chests\nPuts what nearby chests already hold into them.", () =>
-            {
-                var p = Player.m_localPlayer;
-                if (p && !Pov.QuickStack(p) && !Qss.QuickStack(p)) { InvActions.Say(string.Format("Put {0} stack(s) into nearby chests", InvActions.ToChests(p))); }
-            });
-            x = Action(head, x, L("Restock"), "from-chest", t, "Restock\nTops up your stacks from nearby chests.", () =>
-            {
-                var p = Player.m_localPlayer;
-                if (p && !Qss.Restock(p)) { InvActions.Say(string.Format("Took {0} stack(s) from nearby chests", InvActions.Restock(p))); }
-            });
-            x = Action(head, x, L("Merge"), "merge", t, "Merge\nJoins split stacks of the same item.", () =>
-            {
-                var p = Player.m_localPlayer;
-                if (p) { InvActions.Say(InvActions.Merge(p) ? "Merged stacks" : "Nothing to merge"); }
-            });
+            // [Chests] ToChestsButton off leaves To chests out; Dverger Automation's storage taking
+            // over leaves all three out.
+            if (Extras.ToChestsButton.Value && !DvergrAutomation.HidesStorageButtons)
+                x = Action(head, x, L("To chests"), "to-chest", t, "To chests\nPuts what nearby chests already hold into them.", () =>
+                {
+                    var p = Player.m_localPlayer;
+                    if (p && !Pov.QuickStack(p) && !Qss.QuickStack(p)) { InvActions.Say(string.Format("Put {0} stack(s) into nearby chests", InvActions.ToChests(p))); }
+                });
+            if (!DvergrAutomation.HidesStorageButtons)
+                x = Action(head, x, L("Restock"), "from-chest", t, "Restock\nTops up your stacks from nearby chests.", () =>
+                {
+                    var p = Player.m_localPlayer;
+                    if (p && !Qss.Restock(p)) { InvActions.Say(string.Format("Took {0} stack(s) from nearby chests", InvActions.Restock(p))); }
+                });
+            if (!DvergrAutomation.HidesStorageButtons)
+                x = Action(head, x, L("Merge"), "merge", t, "Merge\nJoins split stacks of the same item.", () =>
+                {
+                    var p = Player.m_localPlayer;
+                    if (p) { InvActions.Say(InvActions.Merge(p) ? "Merged stacks" : "Nothing to merge"); }
+                });
             _sortText = null;
             _sortTip = null;
             x = Action(head, x, L("Sort · " + InvActions.SortModes[InvActions.SortMode]), "sort", t, SortTip(), () =>

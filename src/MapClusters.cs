@@ -58,9 +58,9 @@ namespace PriteVel
             _grouped.Clear();
             // Large map with the styled look applied only.
             bool on = m.m_mode == Minimap.MapMode.Large && MapStyle.AppliedTo(m);
-            // Grouping needs the zoom above 1.2x the minimum zoom; at 1.2x or below every pin
-            // shows on its own even on the styled large map.
-            bool grouping = on && m.LargeZoom > m.m_minZoom * 1.2f; // only when zoomed out
+            // Grouping needs [Map] GroupPins and the zoom above 1.2x the minimum zoom; at 1.2x or
+            // below every pin shows on its own even on the styled large map.
+            bool grouping = on && Extras.GroupPins.Value && m.LargeZoom > m.m_minZoom * 1.2f; // only when zoomed out
 
             List<Minimap.PinData> all = Pins(m);
             if (grouping)

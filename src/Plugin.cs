@@ -32,6 +32,8 @@ public class Plugin : BaseUnityPlugin
     private bool _dumped;
     private bool _invStyled;
     private bool _buildStyled;
+    /// <summary>[General] Enabled is off: the game's own interface is up.</summary>
+    private bool _off;
     internal const bool Inert = false;
 
     internal Harmony Harmony => _harmony;
@@ -100,7 +102,8 @@ public class Plugin : BaseUnityPlugin
             if (_theme != null) Root.Restyle(_theme.D);
             if (_invStyled) { _invStyled = false; InventoryStyle.Restore(); CraftingStyle.Restore(); }
         };
-        Cfg.CharacterView.SettingChanged += (_, _) => { if (_invStyled) { _invStyled = false; InventoryStyle.Restore(); CraftingStyle.Restore(); } }; // rebuild on toggle
+        foreach (var e in new[] { Cfg.CharacterView, Extras.ToChestsButton })
+            e.SettingChanged += (_, _) => { if (_invStyled) { _invStyled = false; InventoryStyle.Restore(); CraftingStyle.Restore(); } }; // rebuild on toggle
         HotKeys.Bind(Config);
         SpecialRows.BindKeys(Config);
 
@@ -207,6 +210,10 @@ public class Plugin : BaseUnityPlugin
         Safe("server-link", ServerLink.Tick);
         Safe("server-auto", ServerAuto.Tick);
         if (Headless) return;                 // no UI on a dedicated server
+        // The key flips Enabled, so the choice is saved; off, only the game's rules run on.
+        if (Extras.ToggleKey.Value.IsDown()) Extras.Enabled.Value = !Extras.Enabled.Value;
+        if (_off == Extras.Enabled.Value) Switch();
+        if (_off) { Safe("smelters", Smelters.Tick); Safe("quick-keys", SpecialRows.TickKeys); Safe("mod-slot-lift", ModSlots.TickStaged); return; }
         _theme?.Tick();
         Safe("update-wizard", UpdateWizard.Tick);
         Safe("layout-mode", LayoutMode.Tick);
@@ -285,6 +292,7 @@ public class Plugin : BaseUnityPlugin
     private void LateUpdate()
     {
         if (Headless) return;
+        if (_off) { Safe("azu-rule", Azu.Later); return; }
         Safe("vanilla-hud", VanillaHud.Tick);
         Safe("minimap", () => VanillaMinimap.Tick(Root.MapHole));
         Safe("layout", InventoryStyle.Layout);
@@ -364,6 +372,32 @@ public class Plugin : BaseUnityPlugin
         Safe("campfire-unload", Campfire.Module.Unload);
         if (_theme != null) { _theme.Changed -= Root.Restyle; _theme.Dispose(); }
         Model.Earned -= OnEarned;
+        Restore();
+        Unload();
+    }
+
+    /// <summary>[General] Enabled: off puts back what Teardown does, short of unpatching and
+    /// unloading, and hides the canvas; on applies the interface again as a theme change does.</summary>
+    private void Switch()
+    {
+        _off = !_off;
+        Root.Canvas.gameObject.SetActive(!_off);
+        if (!_off) { RescaleTheme(); return; }
+        _invStyled = _buildStyled = false;
+        Root.Hud?.Destroy(); // the game's own bars back
+        Safe("azu-panels", InventoryStyle.AzuRestore);
+        Safe("epic-skin-restore", EpicSkin.Restore);
+        Safe("jewel-release", Jewel.JewelSupport.Release);
+        Safe("dvergr-release", DvergrAutomation.Release);
+        Safe("ross-portals-release", RossPortalsSkin.Release);
+        Safe("legacy-text", LegacyText.Release);
+        Safe("qss-unload", Qss.Unload);
+        Restore();
+    }
+
+    /// <summary>Every restyle of the game's windows put back and every part on the canvas let go.</summary>
+    private void Restore()
+    {
         Pov.Restore();
         Notices.Restore();
         DevTeardown();
@@ -400,6 +434,10 @@ public class Plugin : BaseUnityPlugin
         StartMenu.Restore();
         ConfigPage.Open?.Close();
         WhatsNew.Destroy();
+    }
+
+    private void Unload()
+    {
         // Root.Destroy comes after every part that builds on its canvas has been restored or
         // destroyed.
         Root.Destroy();

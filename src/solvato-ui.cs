@@ -98,17 +98,18 @@ internal static class HotKeys
         // Ping is skipped while the inventory is visible.
         if (Down(Ping) && !InventoryGui.IsVisible()) PingAhead();
         if (Down(CharacterWindow)) InventoryStyle.ToggleCharacter();
-        if (Down(QuickStack) && !Qss.OwnsKey(QuickStack.Value) && !Pov.QuickStack(p))
+        // [Chests] ToChestsButton off, or Dverger Automation's storage taking over, turns the keys off.
+        if (Down(QuickStack) && Extras.ToChestsButton.Value && !DvergrAutomation.HidesStorageButtons && !Qss.OwnsKey(QuickStack.Value) && !Pov.QuickStack(p))
         {
             int n = InvActions.ToChests(p);
             ActionToast.Show(n > 0 ? $"Stacked {n} into nearby chests" : "Nothing to stack nearby", n > 0);
         }
-        if (Down(Restock) && !Qss.OwnsKey(Restock.Value))
+        if (Down(Restock) && !DvergrAutomation.HidesStorageButtons && !Qss.OwnsKey(Restock.Value))
         {
             int n = InvActions.Restock(p);
             ActionToast.Show(n > 0 ? $"Restocked {n} from nearby chests" : "Nothing to restock nearby", n > 0);
         }
-        if (Down(Merge) && !Qss.OwnsKey(Merge.Value))
+        if (Down(Merge) && !DvergrAutomation.HidesStorageButtons && !Qss.OwnsKey(Merge.Value))
             ActionToast.Show(InvActions.Merge(p) ? "Merged your stacks" : "Nothing to merge", true);
         if (Down(Sort) && !Qss.OwnsKey(Sort.Value) && !Pov.Sort(p))
         {
