@@ -90,6 +90,7 @@ namespace UnityEngine
             Random.InitState(Environment.TickCount);
             FrameSeconds = 1f / 60f;
             HasQuit = false;
+            UnitySynchronizationContext.Install();
             Resetting?.Invoke();
         }
 

@@ -147,6 +147,7 @@ namespace UnityEngine
                 foreach (var b in Behaviours()) if (b.m_started && Runs(b)) Call(b, "Update");
                 RunInvokes();
                 Coroutines.Run(false);
+                UnitySynchronizationContext.ExecuteTasks();
                 StartPending();
                 foreach (var b in Behaviours()) if (b.m_started && Runs(b)) Call(b, "LateUpdate");
                 Canvas.ForceUpdateCanvases();

@@ -261,7 +261,7 @@ namespace PriteVel.Tests
         public void Campfire_password_prompt_covers_the_games_dialog_and_answers_it()
         {
             Title("Tester");
-            Player p = GameHost.JoinServer("tester", "127.0.0.1:2457");
+            GameHost.JoinServer("tester", "127.0.0.1:2457");
             Host.Frame(3);
             var znet = ZNet.instance;
             ZNet.SetConnectionStatus(ZNet.ConnectionStatus.Connecting);
@@ -385,11 +385,11 @@ namespace PriteVel.Tests
             Run.Quit();
         }
 
-        // The saves are read on a worker; the list is painted when it is done.
+        // The saves are read on a worker; the list is painted on a frame after it is done.
         static void WaitSaves()
         {
             // The backup count is the last text of a save's card.
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => { try { return Texts(Screen.Find("saves")).Any(t => t.EndsWith(" backups") || t.EndsWith(" backup")); } catch (Exception) { return false; } }, 5000));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { Host.Frame(); return Texts(Screen.Find("saves")).Any(t => t.EndsWith(" backups") || t.EndsWith(" backup")); }, 5000));
             Host.Frame(2);
         }
 

@@ -189,6 +189,7 @@ namespace Elrivia.Campfire
             // Alpha and raycasts are given back, so Valheim's panel works again after this view is
             // gone.
             if (cg != null) { cg.alpha = 1; cg.interactable = true; cg.blocksRaycasts = true; }
+            CharScreen.DropToast();
         }
 
         // ---- the view -----------------------------------------------------
@@ -265,6 +266,7 @@ namespace Elrivia.Campfire
         internal static void Tick()
         {
             if (!Visible) return;
+            CharScreen.ToastTick(_root);
             var pc = Pc;
             if (pc == null) return;
             CampfireUi.Set(_hair, pc.m_selectedHair.text);

@@ -650,10 +650,7 @@ internal static class CharScreen
         if (Fejd.F == null) { _root = null; return; }
 
         HideForeign();
-        ShowPendingToast();
-        // Checked after showing any new toast, which has just pushed _toastUntil three seconds on.
-        if (_toastBox.gameObject.activeSelf && Time.unscaledTime > _toastUntil)
-            _toastBox.gameObject.SetActive(false);
+        ToastTick(_root);
 
         // The whole middle is hidden while a dialog is up.
         var blocked = CampfireUi.Window.AnyOpen;
@@ -896,6 +893,23 @@ internal static class CharScreen
     // from Tick.
 
     private static volatile string? _pendingToast;
+
+    // The toast shows over whichever view is up: this screen, or the new-character view.
+    internal static void ToastTick(RectTransform over)
+    {
+        if (_toastBox.parent != over) _toastBox.SetParent(over, false);
+        ShowPendingToast();
+        // Checked after showing any new toast, which has just pushed _toastUntil three seconds on.
+        if (_toastBox.gameObject.activeSelf && Time.unscaledTime > _toastUntil)
+            _toastBox.gameObject.SetActive(false);
+    }
+
+    // A view that closes takes its message with it.
+    internal static void DropToast()
+    {
+        _pendingToast = null;
+        if (_toastBox != null) _toastBox.gameObject.SetActive(false);
+    }
 
     private static void ShowPendingToast()
     {

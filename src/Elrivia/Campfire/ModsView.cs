@@ -132,6 +132,7 @@ namespace Elrivia.Campfire
             // Sets the world again before saving, since the game saves whatever world Fejd holds.
             Fejd.World = _world;
             Fejd.F.OnServerOptionsDone();
+            CharScreen.Repaint();
             CharScreen.Toast("Modifiers saved for " + _world.m_name);
         }
 

@@ -309,6 +309,12 @@ public class FejdStartup : MonoBehaviour
         if (m_profiles == null) m_profiles = SaveSystem.GetAllPlayerProfiles();
         PlayerProfile p = m_profiles.Count > 0 ? m_profiles[Mathf.Clamp(m_profileIndex, 0, m_profiles.Count - 1)] : null;
         m_csName.text = p != null ? p.GetName() : "";
+        // The selected character is the one the game goes on with.
+        if (p != null)
+        {
+            PlayerPrefs.SetString("profile", p.GetFilename());
+            Game.SetProfile(p.GetFilename(), p.m_fileSource);
+        }
         SetupCharacterPreview(p);
     }
 

@@ -18,6 +18,7 @@ public static class GameHost
     private static bool s_dedicated;
     private static string s_dedicatedWorld = "Dedicated";
     private static string s_dedicatedSeed = "";
+    private static readonly Dictionary<string, (string password, string world)> s_servers = new Dictionary<string, (string, string)>();
 
     /// <summary>The root of the world scene's GUI (Hud, InventoryGui, Minimap, Menu, ...), null outside a world.</summary>
     public static GameObject IngameGui { get; private set; }
@@ -30,6 +31,7 @@ public static class GameHost
     {
         Hook();
         Host.Resetting += Hook;
+        Host.Resetting += s_servers.Clear;
     }
 
     private static void Hook()
@@ -117,8 +119,10 @@ public static class GameHost
         else
         {
             string name = GameProfileFile();
-            World world = FejdStartup.s_startAsServer ? ZNet.World : null;
-            Player player = WorldSession.Start(name, world, FejdStartup.s_startAsServer, false);
+            // A client reaches the server it joins: the world that runs there, and the password it asks for.
+            s_servers.TryGetValue(FejdStartup.s_joinTarget.ToString(), out var server);
+            World world = FejdStartup.s_startAsServer ? ZNet.World : new World(server.world ?? "World", "seed");
+            Player player = WorldSession.Start(name, world, FejdStartup.s_startAsServer, false, joinPassword: server.password);
             if (player != null && player.GetComponent<PlayerController>() == null) player.gameObject.AddComponent<PlayerController>();
             // The game's camera, which looks out from the local player.
             var camera = new GameObject("Main Camera");
@@ -214,8 +218,11 @@ public static class GameHost
         return Player.m_localPlayer;
     }
 
-    /// <summary>Joins a server ("host:port") from the title screen as its client. Returns the local player.</summary>
-    public static Player JoinServer(string character, string address)
+    /// <summary>Puts a server on the network at the address ("host:port"), running the named world and asking the password (empty: none); a join reaches it. An address never put up is an open server in a world named "World".</summary>
+    public static void AddServer(string address, string password, string worldName = "World") => s_servers[address] = (password ?? "", worldName);
+
+    /// <summary>Joins a server ("host:port") from the title screen as its client; the player enters once the server lets it in, frames later.</summary>
+    public static void JoinServer(string character, string address)
     {
         FejdStartup f = FejdStartup.instance ?? StartTitle();
         if (!PlayerProfile.HaveProfile(character.ToLowerInvariant())) CreateCharacter(character);
@@ -223,7 +230,6 @@ public static class GameHost
         f.OnServerListTab();
         f.SetServerToJoin(new ServerJoinData(new ServerJoinDataDedicated(address)));
         f.JoinServer();
-        return Player.m_localPlayer;
     }
 
     /// <summary>Clicks the world's row in the world list.</summary>
@@ -246,7 +252,8 @@ public static class GameHost
         else if (Game.instance != null) Game.instance.Logout();
         WorldSession.Stop(false);
         IngameGui = null;
-        return StartTitle();
+        // Logging out has brought the title screen back.
+        return FejdStartup.instance ?? StartTitle();
     }
 
     /// <summary>Starts a dedicated server in the named world (loaded when it exists, else made with the seed): no local player, ZNet as a dedicated server.</summary>

@@ -98,7 +98,8 @@ public class Game : MonoBehaviour
 
     private void Update()
     {
-        if (!m_requestRespawn) return;
+        // A client's first spawn waits for its server's world.
+        if (!m_requestRespawn || ZNet.World == null) return;
         m_respawnWait -= Time.deltaTime;
         if (m_respawnWait > 0f) return;
         m_requestRespawn = false;
@@ -117,6 +118,7 @@ public class Game : MonoBehaviour
         if (save) SavePlayerProfile(true);
         if (Player.m_localPlayer != null) Destroy(Player.m_localPlayer.gameObject);
         if (ZNet.instance != null) ZNet.instance.Shutdown(save);
+        if (changeToStartScene) UnityEngine.SceneManagement.SceneManager.LoadScene(GameHost.StartScene);
     }
 
     public bool IsShuttingDown() => m_shuttingDown;

@@ -25,6 +25,8 @@ internal static class WorldReset
         ZNet.m_isDedicated = false;
         ZNet.m_connectionStatus = ZNet.ConnectionStatus.None;
         ZNet.m_serverPassword = "";
+        ZNet.m_openServer = false;
+        ZNet.m_publicServer = false;
         FejdStartup.ServerPassword = null;
         ZNetView.m_forceDisableInit = false;
         ZNetScene.instance = null;

@@ -27,12 +27,13 @@ public static class WorldSession
     /// EnvMan, RandEventSystem, Game and WorldGenerator. Unless dedicated, also spawns the local player with the
     /// given name (the profile of that name is loaded when it exists on disk) and returns it. beforeSpawn runs once
     /// the tables exist and before the player loads, so that the item prefabs a saved inventory names are known.
+    /// A client joins a server running the world and asking joinPassword: its player comes once the server lets it in.
     /// </summary>
     public static Player Start(string playerName = "Player", World world = null, bool server = true, bool dedicated = false,
-        long sessionID = 1L, System.Action beforeSpawn = null)
+        long sessionID = 1L, System.Action beforeSpawn = null, string joinPassword = "")
     {
         world = world ?? new World("World", "seed");
-        ZNet.StartSession(server, dedicated, world, sessionID);
+        ZNet.StartSession(server, dedicated, world, sessionID, joinPassword);
         s_root = new GameObject("_GameMain");
         s_root.AddComponent<ZNetScene>();
         s_root.AddComponent<ObjectDB>();
@@ -50,6 +51,12 @@ public static class WorldSession
             var profile = new PlayerProfile(playerName);
             profile.SetName(playerName);
             Game.SetProfile(profile);
+        }
+        // A client enters once its server has let it in and sent the world.
+        if (!server)
+        {
+            game.RequestRespawn(0f);
+            return null;
         }
         game.FindSpawnPoint(out Vector3 point, out _, 0f);
         return game.SpawnPlayer(point);

@@ -28,6 +28,8 @@ public class ZNet : MonoBehaviour
     internal static bool m_isDedicated;
     internal static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
     internal static string m_serverPassword = "";
+    internal static bool m_openServer;
+    internal static bool m_publicServer;
 
     public static World World => m_world;
 
@@ -43,17 +45,31 @@ public class ZNet : MonoBehaviour
     private double m_netTime = 2040.0;
     private float m_serverPing;
     private long m_sessionID;
+    // A client's server, reached in this process: the world it runs, the password it asks for (empty: none), the connection.
+    private World m_joinWorld;
+    private string m_joinPassword = "";
+    private ZRpc m_joinRpc;
+    private bool m_joinAsked;
 
-    /// <summary>Makes the session before anything else looks for it: server or client, dedicated or not, in the given world.</summary>
-    public static ZNet StartSession(bool server, bool dedicated, World world, long sessionID = 1L)
+    /// <summary>
+    /// Makes the session before anything else looks for it: server or client, dedicated or not, in the given world. A client
+    /// connects to a server running that world and asking that password; the world is its own once the server lets it in.
+    /// </summary>
+    public static ZNet StartSession(bool server, bool dedicated, World world, long sessionID = 1L, string joinPassword = "")
     {
         m_isServer = server;
         m_isDedicated = dedicated;
-        m_world = world;
+        m_world = server ? world : null;
         m_connectionStatus = server ? ConnectionStatus.Connected : ConnectionStatus.Connecting;
         var go = new GameObject("_NetworkRoot");
         var net = go.AddComponent<ZNet>();
         net.Open(sessionID);
+        if (!server)
+        {
+            net.m_joinWorld = world;
+            net.m_joinPassword = joinPassword ?? "";
+            net.m_joinRpc = new ZRpc();
+        }
         return net;
     }
 
@@ -85,9 +101,24 @@ public class ZNet : MonoBehaviour
         UpdatePlayerList();
     }
 
+    // A client's server answers at the end of a frame, as the network brings it: first its handshake (asking for the
+    // password when it has one), then, once it has let the client in, its world.
+    private void LateUpdate()
+    {
+        if (m_joinRpc == null || !m_joinRpc.IsConnected()) return;
+        if (!m_joinAsked)
+        {
+            m_joinAsked = true;
+            RPC_ClientHandshake(m_joinRpc, m_joinPassword.Length > 0, "");
+        }
+        if (m_connectionStatus == ConnectionStatus.Connected && m_world == null) m_world = m_joinWorld;
+    }
+
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
         m_isServer = server;
+        m_openServer = openServer;
+        m_publicServer = publicServer;
         m_world = world;
         m_serverPassword = password ?? "";
     }
@@ -188,17 +219,27 @@ public class ZNet : MonoBehaviour
         m_tempPasswordRPC = null;
     }
 
+    /// <summary>The server checks the password it is sent: it lets the client in, or answers a wrong one with its error.</summary>
     private void SendPeerInfo(ZRpc rpc, string password)
     {
-        bool ok = string.IsNullOrEmpty(m_serverPassword) || password == m_serverPassword;
-        m_connectionStatus = ok ? ConnectionStatus.Connected : ConnectionStatus.ErrorPassword;
+        if (m_joinPassword.Length == 0 || password == m_joinPassword) m_connectionStatus = ConnectionStatus.Connected;
+        else RPC_Error(rpc, (int)ConnectionStatus.ErrorPassword);
+    }
+
+    /// <summary>The server's error: the connection closes and the client goes back to the title screen, which tells why.</summary>
+    private void RPC_Error(ZRpc rpc, int error)
+    {
+        m_connectionStatus = (ConnectionStatus)error;
+        rpc.Dispose();
+        Game.instance?.Logout(false, true);
     }
 
     public void Disconnect(ZNetPeer peer) => RemovePeer(peer);
 
     public void Shutdown(bool save = true)
     {
-        m_connectionStatus = ConnectionStatus.None;
+        // An error stays for the title screen to show.
+        if (m_connectionStatus <= ConnectionStatus.Connected) m_connectionStatus = ConnectionStatus.None;
         Destroy(gameObject);
     }
 }
