@@ -17,7 +17,7 @@ namespace PriteVel.Tests
     public class Jobs67Tests
     {
         // The title screen with the given characters made through the game's own new-character panel.
-        static FejdStartup Title(params string[] characters)
+        internal static FejdStartup Title(params string[] characters)
         {
             Run.Load(false);
             Host.FrameUntil(() => FejdStartup.instance != null);

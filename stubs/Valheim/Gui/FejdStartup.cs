@@ -191,7 +191,9 @@ public class FejdStartup : MonoBehaviour
         GuiKit.Image(scroll, "Sliding Area/Handle");
         TMP_InputField filter = GuiKit.Add<TMP_InputField>(join, "FilterField");
         filter.textComponent = GuiKit.Text(filter.transform, "Text Area/Text");
-        foreach (string b in new[] { "Refresh", "Friends", "Community", "Favorites", "Recent" }) GuiKit.Button(join, b, b);
+        filter.placeholder = GuiKit.Text(filter.transform, "Text Area/Placeholder", "$menu_filter");
+        GuiKit.Button(join, "Refresh", "Refresh");
+        foreach (string b in new[] { "Friends", "Community", "Favorites", "Recent" }) GuiKit.Button(join, "ServerListTab" + b, b);
         GuiKit.Button(join, "Add server", "$menu_addserver");
         GuiKit.Button(join, "Back", "$menu_back").onClick.AddListener(OnStartGameBack);
         GuiKit.Button(join, "Join", "$menu_join").onClick.AddListener(OnJoinStart);

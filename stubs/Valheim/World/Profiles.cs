@@ -1,4 +1,4 @@
-// Stands in for Valheim's PlayerProfile, PlayerStats, World and save system (SaveSystem, SaveFile, SaveWithBackups, FileHelpers): characters and worlds kept as files under one save folder.
+// Stands in for Valheim's PlayerProfile, PlayerStats, World and save system (SaveSystem, SaveFile, SaveWithBackups, FileHelpers): characters and worlds kept as files under one save folder, or in the cloud store.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -140,7 +140,8 @@ public class PlayerProfile
     public long GetPlayerID() => m_playerID;
     public void SetPlayerID(long id) => m_playerID = id;
 
-    public string GetPath() => Path.Combine(SaveSystem.GetSaveDirectory(SaveDataType.Character), m_filename + ".fch");
+    public string GetPath() => Path.Combine(m_fileSource == FileHelpers.FileSource.Cloud ? SaveSystem.GetCloudDirectory(SaveDataType.Character)
+        : SaveSystem.GetSaveDirectory(SaveDataType.Character), m_filename + ".fch");
 
     public static bool HaveProfile(string name)
         => File.Exists(Path.Combine(SaveSystem.GetSaveDirectory(SaveDataType.Character), name + ".fch"));
@@ -317,15 +318,39 @@ public static class FileHelpers
 {
     public enum FileSource { Auto, Local, Legacy, Cloud }
 
-    /// <summary>No cloud storage here: everything is local.</summary>
-    public static bool CloudStorageSupportedAndEnabled => false;
+    /// <summary>The cloud store, Steam's here: a folder under the game folder, there while Steam runs, holding up to 100 MB.</summary>
+    internal static string CloudRoot => Path.Combine(Application.persistentDataPath, "steamcloud");
 
-    public static ulong GetTotalCloudUsage() => 0UL;
-    public static ulong GetTotalCloudCapacity() => 0UL;
+    public static bool CloudStorageSupportedAndEnabled => Steamworks.SteamAPI.IsSteamRunning();
 
-    public static bool FileCopyOutFromCloud(string fromPath, string toPath, bool deleteOnSuccess) => false;
+    public static ulong GetTotalCloudUsage()
+        => Directory.Exists(CloudRoot) ? (ulong)Directory.GetFiles(CloudRoot, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length) : 0UL;
 
-    public static bool FileCopyOutFromCloud(List<string> fromPaths, List<string> toPaths, bool deleteOnSuccess) => false;
+    public static ulong GetTotalCloudCapacity() => 100UL << 20;
+
+    /// <summary>Copies a local file into the cloud store (a path in it, or a name under it).</summary>
+    public static bool FileCopyIntoCloud(string fromPath, string toPath)
+    {
+        if (!CloudStorageSupportedAndEnabled || !File.Exists(fromPath)) return false;
+        string to = Path.Combine(CloudRoot, toPath);
+        Directory.CreateDirectory(Path.GetDirectoryName(to));
+        File.Copy(fromPath, to, true);
+        return true;
+    }
+
+    /// <summary>Copies a file out of the cloud store to a local path, dropping the cloud's copy when asked.</summary>
+    public static bool FileCopyOutFromCloud(string fromPath, string toPath, bool deleteOnSuccess)
+    {
+        string from = Path.Combine(CloudRoot, fromPath);
+        if (!CloudStorageSupportedAndEnabled || !File.Exists(from)) return false;
+        Directory.CreateDirectory(Path.GetDirectoryName(toPath));
+        File.Copy(from, toPath, true);
+        if (deleteOnSuccess) File.Delete(from);
+        return true;
+    }
+
+    public static bool FileCopyOutFromCloud(List<string> fromPaths, List<string> toPaths, bool deleteOnSuccess)
+        => fromPaths.Select((f, i) => FileCopyOutFromCloud(f, toPaths[i], deleteOnSuccess)).ToList().All(ok => ok);
 }
 
 public static class FileSourceHelper
@@ -406,30 +431,31 @@ public static class SaveSystem
     public static string GetSaveDirectory(SaveDataType type)
         => Path.Combine(m_saveRoot, type == SaveDataType.World ? "worlds_local" : "characters_local");
 
+    internal static string GetCloudDirectory(SaveDataType type) => Path.Combine(FileHelpers.CloudRoot, type == SaveDataType.World ? "worlds" : "characters");
+
     private static string Ext(SaveDataType type) => type == SaveDataType.World ? ".fwl" : ".fch";
 
-    /// <summary>Reads the folder again: each main file is a save, files named "name_backup..." are its backups.</summary>
+    /// <summary>Reads the folders (local, then the cloud's) again: each main file is a save, files named "name_backup..." are its backups.</summary>
     public static void ForceRefreshCache()
     {
         var list = new List<SaveWithBackups>();
         foreach (SaveDataType type in new[] { SaveDataType.World, SaveDataType.Character })
         {
-            string dir = GetSaveDirectory(type);
-            if (!Directory.Exists(dir)) continue;
             var byName = new Dictionary<string, SaveWithBackups>(StringComparer.OrdinalIgnoreCase);
             SaveWithBackups For(string name)
             {
                 if (!byName.TryGetValue(name, out var s)) byName[name] = s = new SaveWithBackups(name, type);
                 return s;
             }
-            foreach (var path in Directory.GetFiles(dir).OrderBy(p => p))
+            foreach (var (source, dir) in new[] { (FileHelpers.FileSource.Local, GetSaveDirectory(type)), (FileHelpers.FileSource.Cloud, GetCloudDirectory(type)) })
+            foreach (var path in Directory.Exists(dir) ? Directory.GetFiles(dir).OrderBy(p => p).ToArray() : new string[0])
             {
                 string file = Path.GetFileName(path);
                 int b = file.IndexOf("_backup", StringComparison.Ordinal);
                 if (b > 0)
                 {
                     var save = For(file.Substring(0, b));
-                    save.BackupFilesList.Add(new SaveFile { PathPrimary = path, ParentSaveWithBackups = save });
+                    save.BackupFilesList.Add(new SaveFile { m_source = source, PathPrimary = path, ParentSaveWithBackups = save });
                 }
                 else if (file.EndsWith(Ext(type), StringComparison.OrdinalIgnoreCase))
                 {
@@ -437,6 +463,7 @@ public static class SaveSystem
                     string db = Path.ChangeExtension(path, ".db");
                     save.PrimaryFile = new SaveFile
                     {
+                        m_source = source,
                         PathPrimary = path,
                         PathsAssociated = File.Exists(db) ? new[] { db } : new string[0],
                         ParentSaveWithBackups = save,
@@ -483,7 +510,9 @@ public static class SaveSystem
         {
             if (s.IsDeleted) continue;
             World w = World.LoadWorld(s.PrimaryFile.PathPrimary);
-            if (w != null) list.Add(w);
+            if (w == null) continue;
+            w.m_fileSource = s.PrimaryFile.m_source;
+            list.Add(w);
         }
         s_worldCache = list;
         return list;
@@ -509,13 +538,26 @@ public static class SaveSystem
         return true;
     }
 
-    /// <summary>Moves a save between cloud and local storage; with no cloud here only a move to local succeeds.</summary>
+    /// <summary>Moves a save's files between the local folder and the cloud store (refused when the cloud lacks the room).</summary>
     public static bool MoveSource(SaveFile file, bool isBackup, FileHelpers.FileSource destination, out bool cloudQuotaExceeded)
     {
         cloudQuotaExceeded = false;
-        if (file == null) return false;
-        if (destination == FileHelpers.FileSource.Cloud && !FileHelpers.CloudStorageSupportedAndEnabled) return false;
-        file.m_source = destination;
+        if (file == null || file.m_source == destination) return false;
+        bool toCloud = destination == FileHelpers.FileSource.Cloud;
+        if (toCloud && FileHelpers.GetTotalCloudUsage() + file.Size > FileHelpers.GetTotalCloudCapacity())
+        {
+            cloudQuotaExceeded = true;
+            return false;
+        }
+        SaveDataType type = file.ParentSaveWithBackups.m_dataType;
+        string dir = toCloud ? GetCloudDirectory(type) : GetSaveDirectory(type);
+        foreach (string p in file.AllPaths.Where(File.Exists))
+        {
+            string to = Path.Combine(dir, Path.GetFileName(p));
+            if (toCloud ? !FileHelpers.FileCopyIntoCloud(p, to) : !FileHelpers.FileCopyOutFromCloud(p, to, true)) return false;
+            if (toCloud) File.Delete(p);
+        }
+        ForceRefreshCache();
         return true;
     }
 
