@@ -191,7 +191,9 @@ public class FejdStartup : MonoBehaviour
         GuiKit.Image(scroll, "Sliding Area/Handle");
         TMP_InputField filter = GuiKit.Add<TMP_InputField>(join, "FilterField");
         filter.textComponent = GuiKit.Text(filter.transform, "Text Area/Text");
-        foreach (string b in new[] { "Refresh", "Friends", "Community", "Favorites", "Recent" }) GuiKit.Button(join, b, b);
+        filter.placeholder = GuiKit.Text(filter.transform, "Text Area/Placeholder", "$menu_filter");
+        GuiKit.Button(join, "Refresh", "Refresh");
+        foreach (string b in new[] { "Friends", "Community", "Favorites", "Recent" }) GuiKit.Button(join, "ServerListTab" + b, b);
         GuiKit.Button(join, "Add server", "$menu_addserver");
         GuiKit.Button(join, "Back", "$menu_back").onClick.AddListener(OnStartGameBack);
         GuiKit.Button(join, "Join", "$menu_join").onClick.AddListener(OnJoinStart);
@@ -309,6 +311,12 @@ public class FejdStartup : MonoBehaviour
         if (m_profiles == null) m_profiles = SaveSystem.GetAllPlayerProfiles();
         PlayerProfile p = m_profiles.Count > 0 ? m_profiles[Mathf.Clamp(m_profileIndex, 0, m_profiles.Count - 1)] : null;
         m_csName.text = p != null ? p.GetName() : "";
+        // The selected character is the one the game goes on with.
+        if (p != null)
+        {
+            PlayerPrefs.SetString("profile", p.GetFilename());
+            Game.SetProfile(p.GetFilename(), p.m_fileSource);
+        }
         SetupCharacterPreview(p);
     }
 
