@@ -1,4 +1,4 @@
-// Stands in for Epic Loot's window library (EpicLoot_UnityLib.EnchantingTableUI, SelectableTextColor): the enchanting table's window with its tabs, and the label colour that follows its button's state.
+// Stands in for Epic Loot's window library (EpicLoot_UnityLib.EnchantingTableUI, SelectableTextColor, EnchantingTable): the enchanting table's window with its tabs, the label colour that follows its button's state, and the table that opens the window.
 using System.Collections.Generic;
 using HarmonyLib;
 using TMPro;
@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace EpicLoot_UnityLib
 {
-    /// <summary>The enchanting table's window: a "Panel" with a column of "Tabs", one per feature, and the feature panels beside them.</summary>
+    /// <summary>The enchanting table's window: a "Panel" with a column of "Tabs", one per feature, and the feature panels beside them, each with its button; drawn with the game's wooden panel, tab and button art.</summary>
     public class EnchantingTableUI : MonoBehaviour
     {
         public static EnchantingTableUI instance { get; private set; }
@@ -24,21 +24,29 @@ namespace EpicLoot_UnityLib
             instance = this;
             Panel = EpicLoot.Ui.Node(transform, "Panel").gameObject;
             Image bkg = Panel.AddComponent<Image>();
+            bkg.sprite = EpicLoot.Ui.Art("woodpanel_512x512");
             bkg.color = new Color(0.2f, 0.15f, 0.1f, 1f);
             RectTransform tabs = EpicLoot.Ui.Node(Panel.transform, "Tabs");
+            tabs.gameObject.AddComponent<Image>().sprite = EpicLoot.Ui.Art("woodpanel_crafting_240");
             tabs.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 4f;
             for (int i = 0; i < Features.Length; i++)
             {
                 int at = i;
                 Button b = EpicLoot.Ui.Add<Button>(tabs, Features[i]);
                 b.targetGraphic = b.gameObject.AddComponent<Image>();
+                ((Image)b.targetGraphic).sprite = EpicLoot.Ui.Art("TabBackground");
                 TextMeshProUGUI label = EpicLoot.Ui.Add<TextMeshProUGUI>(b.transform, "Text");
                 label.text = "$mod_epicloot_" + Features[i].ToLowerInvariant();
                 label.color = new Color(1f, 0.63f, 0.24f);
                 b.gameObject.AddComponent<SelectableTextColor>();
                 b.onClick.AddListener(() => SelectTab(at));
                 TabButtons.Add(b);
-                FeaturePanels.Add(EpicLoot.Ui.Node(Panel.transform, Features[i] + "Panel").gameObject);
+                RectTransform feature = EpicLoot.Ui.Node(Panel.transform, Features[i] + "Panel");
+                Button main = EpicLoot.Ui.Add<Button>(feature, "MainButton");
+                main.targetGraphic = main.gameObject.AddComponent<Image>();
+                ((Image)main.targetGraphic).sprite = EpicLoot.Ui.Art("button");
+                EpicLoot.Ui.Add<TextMeshProUGUI>(main.transform, "Text").text = label.text;
+                FeaturePanels.Add(feature.gameObject);
             }
             SelectTab(0);
             Panel.SetActive(false);
@@ -96,6 +104,19 @@ namespace EpicLoot_UnityLib
             Color want = _selectable.IsInteractable() ? _defaultColor : DisabledColor;
             if (_text.color != want) _text.color = want;
         }
+    }
+
+    /// <summary>The enchanting table piece: using it opens the table's window.</summary>
+    public class EnchantingTable : MonoBehaviour, Interactable
+    {
+        public bool Interact(Humanoid user, bool hold, bool alt)
+        {
+            if (hold) return false;
+            EnchantingTableUI.Show();
+            return true;
+        }
+
+        public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     }
 
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Awake))]
