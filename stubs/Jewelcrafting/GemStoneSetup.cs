@@ -46,7 +46,7 @@ namespace Jewelcrafting
 
         /// <summary>Every item prefab Jewelcrafting adds (gems, uncut gems, shards, merged gems, jewellery).</summary>
         internal static readonly List<GameObject> Items = new List<GameObject>();
-        /// <summary>Cutting recipes, made at the gemcutter once ObjectDB is there.</summary>
+        /// <summary>The gemcutter's recipes (gems of each tier, shards, necklaces and rings), made once ObjectDB is there.</summary>
         internal static readonly List<(string result, string from, int amount)> Cuts = new List<(string, string, int)>();
 
         private static Transform _holder;
@@ -75,8 +75,12 @@ namespace Jewelcrafting
                     // A simple gem is cut from an uncut one; each next tier from two of the tier below.
                     Cuts.Add(tier == 1 ? (prefab, "JC_Uncut_" + type, 1) : (prefab, "JC_Gem_" + type + "_" + (tier - 1), 2));
                 }
+                // Shards are broken from an uncut gem; necklaces and rings are set with a simple gem.
+                Cuts.Add(("JC_Shard_" + type, "JC_Uncut_" + type, 1));
                 MakeItem("JC_Necklace_" + type, type + " necklace", type, ItemDrop.ItemData.ItemType.Utility);
                 MakeItem("JC_Ring_" + type, type + " ring", type, ItemDrop.ItemData.ItemType.Utility);
+                Cuts.Add(("JC_Necklace_" + type, "JC_Gem_" + type + "_1", 1));
+                Cuts.Add(("JC_Ring_" + type, "JC_Gem_" + type + "_1", 1));
             }
             // Merged gems hold two colours at once.
             GemType[] all = (GemType[])Enum.GetValues(typeof(GemType));

@@ -1,4 +1,5 @@
-// Stands in for Jewelcrafting's GemStones: the socket tab and socket button of the crafting window, the fake container that shows an item's sockets or bag, and the socket rows of a tooltip.
+// Stands in for Jewelcrafting's GemStones: the socket tab and socket button of the crafting window, the socketing list behind the tab, the fake container that shows an item's sockets or bag, and the socket rows of a tooltip.
+using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using ItemDataManager;
@@ -195,9 +196,42 @@ namespace Jewelcrafting
                     button.interactable = false;
                     gui.m_tabCraft.interactable = true;
                     gui.m_tabUpgrade.interactable = true;
+                    AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel").Invoke(gui, new object[] { false });
                 });
                 foreach (Button other in gui.m_crafting.GetComponentsInChildren<Button>(true).Where(b => b != button))
                     other.onClick.AddListener(clearInteractable);
+            }
+        }
+
+        /// <summary>While the socket tab is open, the list holds the player's gear that can take a socket, each under its socketing recipe, instead of the station's recipes.</summary>
+        [HarmonyPatch(typeof(InventoryGui), "UpdateRecipeList")]
+        internal static class ListSocketables
+        {
+            private static readonly Dictionary<ItemDrop, Recipe> socketing = new Dictionary<ItemDrop, Recipe>();
+
+            private static bool Prefix(InventoryGui __instance, List<GameObject> ___m_recipeList, List<RecipeDataPair> ___m_availableRecipes)
+            {
+                // Neither of the game's tabs chosen: the socket tab is.
+                Player player = Player.m_localPlayer;
+                if (__instance.InCraftTab() || __instance.InUpradeTab() || player == null) return true;
+                foreach (GameObject row in ___m_recipeList) Object.Destroy(row);
+                ___m_recipeList.Clear();
+                ___m_availableRecipes.Clear();
+                foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                {
+                    ItemDrop drop = item.m_dropPrefab != null ? item.m_dropPrefab.GetComponent<ItemDrop>() : null;
+                    if (drop == null || !item.IsEquipable()) continue;
+                    if (!socketing.TryGetValue(drop, out Recipe recipe))
+                    {
+                        recipe = ScriptableObject.CreateInstance<Recipe>();
+                        recipe.name = "JC_Socket_" + drop.name;
+                        recipe.m_item = drop;
+                        socketing[drop] = recipe;
+                    }
+                    AccessTools.Method(typeof(InventoryGui), "AddRecipeToList").Invoke(__instance, new object[] { player, recipe, item, true });
+                }
+                __instance.m_recipeListRoot.sizeDelta = new Vector2(__instance.m_recipeListRoot.sizeDelta.x, ___m_availableRecipes.Count * __instance.m_recipeListSpace);
+                return false;
             }
         }
 

@@ -75,7 +75,7 @@ namespace Jewelcrafting
             Synergy.DisplaySynergyView.Tick(gui);
         }
 
-        /// <summary>Puts the items, the gemcutter and the cutting recipes into the game's tables once they are there.</summary>
+        /// <summary>Puts the items, the gemcutter and its recipes into the game's tables once they are there.</summary>
         private static void Stock()
         {
             ObjectDB db = ObjectDB.instance;

@@ -1,4 +1,5 @@
 using System.Linq;
+using Jewelcrafting;
 using PriteVel.Example;
 using UnityEngine;
 using UnityEngine.UI;
@@ -31,6 +32,43 @@ namespace PriteVel.Tests
             Image button = panel.Find("SacrificePanel/MainButton").GetComponent<Image>();
             Assert.Equal(Theme.C(t.raised), button.color);
             Assert.NotEqual("button", button.sprite.name);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Jewelcrafting_gemcutter_list_narrows_by_tier_chip_socket_tab_and_gems_chip()
+        {
+            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, "Jewelcrafting");
+            var cutter = WorldSession.Spawn("op_transmution_table", p.transform.position + Vector3.forward).GetComponent<CraftingStation>();
+            foreach (Recipe r in ObjectDB.instance.m_recipes.Where(r => r.m_craftingStation != null && r.m_craftingStation.m_name == cutter.m_name))
+                p.AddKnownRecipe(r);
+            Jobs01Tests.Give(p.GetInventory(), "SwordIron", 1, 0, 1, 1, type: ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            Jobs01Tests.Give(p.GetInventory(), "JC_Necklace_Red", 1, 1, 1, 1);
+            Assert.True(cutter.Interact(p, false, false));
+            GameHost.OpenInventory(); Host.Frame(10);
+            try
+            {
+                Jobs01Tests.Click(Jobs01Tests.Chip("Shards"));
+                Assert.Equal(7, Jobs01Tests.Listed().Count(n => n.EndsWith(" shard")));
+                Assert.Equal(7, Jobs01Tests.Listed().Length);
+                Jobs01Tests.Click(Jobs01Tests.Chip("Perfect"));
+                Assert.Equal(7, Jobs01Tests.Listed().Count(n => n.StartsWith("Perfect ")));
+                Assert.Equal(7, Jobs01Tests.Listed().Length);
+                // The socket tab lists the gear that can take a socket, and its chips narrow that.
+                Jobs01Tests.Click(GemStones.AddSocketAddingTab.tab);
+                Assert.Equal(new[] { "[item_swordiron]", "Red necklace" }, Jobs01Tests.Listed());
+                Jobs01Tests.Click(Jobs01Tests.Chip("Weapons"));
+                Assert.Equal(new[] { "[item_swordiron]" }, Jobs01Tests.Listed());
+                // Without the tier row, the Craft tab has the Gems chip, which leaves the jewellery out.
+                Extras.JewelGemTiers.Value = false;
+                Jobs01Tests.Click(InventoryGui.instance.m_tabCraft.transform);
+                Jobs01Tests.Click(Jobs01Tests.Chip("All"));
+                Assert.Contains("Red necklace", Jobs01Tests.Listed());
+                Jobs01Tests.Click(Jobs01Tests.Chip("Gems"));
+                Assert.DoesNotContain("Red necklace", Jobs01Tests.Listed());
+                Assert.Equal(7 * 4, Jobs01Tests.Listed().Length);
+            }
+            finally { CraftFilter.Cat = 0; CraftFilter.Sub = null; }
             Run.Quit();
         }
     }
