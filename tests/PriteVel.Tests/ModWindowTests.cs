@@ -71,5 +71,82 @@ namespace PriteVel.Tests
             finally { CraftFilter.Cat = 0; CraftFilter.Sub = null; }
             Run.Quit();
         }
+
+        // ModSkins hooks the mods once per game process, and the process here outlives a session:
+        // each session that installs one of them starts unhooked, as a fresh game does.
+        static Player EnterWith(string mod)
+        {
+            typeof(ModSkins).GetField("ready", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+            return Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, mod);
+        }
+
+        // A trader beside the player, with a club to sell; the store opens as the player uses the trader.
+        static Transform OpenStore(Player p, string trader, string window)
+        {
+            var t = new GameObject(trader).AddComponent<Trader>();
+            t.m_name = trader;
+            t.transform.position = p.transform.position + Vector3.forward;
+            var club = ZNetScene.instance.GetPrefab("Club") ?? WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            t.m_items.Add(new Trader.TradeItem { m_prefab = club.GetComponent<ItemDrop>(), m_price = 30 });
+            Assert.True(t.Interact(p, false, false));
+            Host.Frame(5);
+            return StoreGui.instance.transform.Find(window);
+        }
+
+        // The wood art on a carved card's fill, and the card's own line hidden.
+        static bool Wooden(Transform owner) =>
+            Art.Wears(owner.Find("ElriviaCard/Fill").GetComponent<Image>()) && owner.Find("ElriviaCard").GetComponent<Image>().color.a == 0f;
+
+        static float Gap(Transform left, Transform right)
+        {
+            var a = new Vector3[4]; var b = new Vector3[4];
+            ((RectTransform)left).GetWorldCorners(a);
+            ((RectTransform)right).GetWorldCorners(b);
+            return b[0].x - a[2].x;
+        }
+
+        [Fact]
+        public void BetterTraders_trader_window_opens_in_wood_and_plain_with_the_setting_off()
+        {
+            Player p = EnterWith("BetterTraders");
+            Transform window = OpenStore(p, "Haldor", "BetterTraders_Window");
+            Transform buy = window.Find("BuyPanel");
+            Assert.True(Wooden(buy));
+            Assert.True(Wooden(window.Find("SellPanel")));
+            Assert.True(Wooden(buy.Find("Row")));
+            Assert.True(Wooden(buy.Find("BuyButton")));
+            Assert.True(Wooden(window.Find("ItemTooltip")));
+            Assert.True(Art.Wears(window.Find("CloseButton").GetComponent<Image>()));
+            Assert.NotNull(window.Find("CloseButton/Text/elrivia-text"));
+            Assert.Equal(10f + Art.FrameSpread, Gap(buy, window.Find("SellPanel")), 3);
+            GameHost.CloseStore();
+            Extras.BetterTradersLook.Value = false;
+            window = OpenStore(p, "Haldor", "BetterTraders_Window");
+            Assert.False(Art.Wears(window.Find("BuyPanel/ElriviaCard/Fill").GetComponent<Image>()));
+            Assert.False(Art.Wears(window.Find("CloseButton").GetComponent<Image>()));
+            Assert.Equal(10f, Gap(window.Find("BuyPanel"), window.Find("SellPanel")), 3);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void TreasureMaps_hildir_map_window_opens_in_wood_and_plain_with_the_setting_off()
+        {
+            Player p = EnterWith("TreasureMaps");
+            Transform window = OpenStore(p, "$npc_hildir", "TreasureMaps_HildirMapPanel");
+            Assert.True(Wooden(window));
+            Assert.True(Wooden(window.Find("Row")));
+            Assert.True(Art.Wears(window.Find("Row/BuyButton").GetComponent<Image>()));
+            Assert.True(Wooden(window.Find("CloseButton")));
+            Assert.True(Wooden(window.Find("MapTooltip")));
+            Assert.NotNull(window.Find("Heading/elrivia-text"));
+            Assert.Equal(8f + Art.FrameSpread, Gap(StoreGui.instance.m_rootPanel.transform, window), 3);
+            GameHost.CloseStore();
+            Extras.TreasureMapsLook.Value = false;
+            window = OpenStore(p, "$npc_hildir", "TreasureMaps_HildirMapPanel");
+            Assert.False(Art.Wears(window.Find("ElriviaCard/Fill").GetComponent<Image>()));
+            Assert.False(Art.Wears(window.Find("Row/BuyButton").GetComponent<Image>()));
+            Assert.Equal(8f, Gap(StoreGui.instance.m_rootPanel.transform, window), 3);
+            Run.Quit();
+        }
     }
 }
