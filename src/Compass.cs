@@ -202,7 +202,7 @@ namespace PriteVel
                     string nm = Cfg.CompassNames.Value && !string.IsNullOrEmpty(pin.m_name)
                         ? Kit.Plain(Localization.instance.Localize(pin.m_name)) + " " : "";
                     var suffix = more > 0
-                        ? $" m <color=#{ColorUtility.ToHtmlStringRGB(new Color(1f, 1f, 1f, 0.6f))}>+{more}</color>"
+                        ? $" m <color=#{ColorUtility.ToHtmlStringRGBA(new Color(1f, 1f, 1f, 0.6f))}>+{more}</color>"
                         : " m";
                     v.Dist.text = nm + d5 + suffix;
                 }

@@ -48,9 +48,9 @@ internal static class DvergrAutomation
     /// </summary>
     internal static int InStorage(Player player, string name)
     {
-        // Only the local player's storage is counted. The cheap checks come first, so the
-        // reflection lookup only runs when counting is wanted.
-        if (!Extras.DvergrStorageCounts.Value || storageFailed
+        // Only the local player's storage is counted, and only with the mod installed. The cheap
+        // checks come first, so the reflection lookup only runs when counting is wanted.
+        if (!Installed || !Extras.DvergrStorageCounts.Value || storageFailed
             || player == null || player != Player.m_localPlayer
             || !LookUpStorage())
         {

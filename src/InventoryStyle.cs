@@ -133,6 +133,8 @@ namespace PriteVel
         private static float _lastSort = -9;
         private static readonly List<UnityEngine.RectTransform> _icons = new List<UnityEngine.RectTransform>();
         private static readonly List<(UnityEngine.RectTransform Cell, UnityEngine.UI.Image Bkg, UnityEngine.UI.Image Icon, Look.HeadButton Def)> _modBtns = new List<(UnityEngine.RectTransform, UnityEngine.UI.Image, UnityEngine.UI.Image, Look.HeadButton)>();
+        /// <summary>Where the mods' header buttons start: after the last action or AzuEPI icon.</summary>
+        private static float _modX;
         private static readonly UnityEngine.Vector3[] _c = new UnityEngine.Vector3[4];
         private static bool _bagShown = true;
         private static readonly List<CanvasGroup> _bagGroups = new List<CanvasGroup>();
@@ -287,13 +289,14 @@ namespace PriteVel
                 // SortTip always holds exactly one newline, so parts[1] exists.
                 if (_sortTip != null) { var parts = SortTip().Split('\n'); _sortTip.Set(parts[0], parts[1]); }
             });
+            _modX = x;
             if (Azu.Drives)
             {
                 var tip = grid.m_elementPrefab.GetComponent<UITooltip>()?.m_tooltipPrefab;
                 float ix = x + 8;
                 ix = IconAction(head, ix, "tab-eye", "Vanity", "Change how your gear looks without changing its stats (AzuEPI)", "AzuEPI_VanityToggleButton", tip, t);
                 ix = IconAction(head, ix, "shield-knot", "Loadouts", "Save sets of gear and put one on at once (AzuEPI)", "AzuEPI_LoadoutsToggleButton", tip, t);
-                IconAction(head, ix, "tab-book", "Stats", "Your full character sheet (AzuEPI)", "AzuEPI_StatsToggleButton", tip, t);
+                _modX = IconAction(head, ix, "tab-book", "Stats", "Your full character sheet (AzuEPI)", "AzuEPI_StatsToggleButton", tip, t);
             }
             _tipPrefab = grid.m_elementPrefab.GetComponent<UITooltip>()?.m_tooltipPrefab;
             BuildModButtons();
@@ -1677,11 +1680,16 @@ namespace PriteVel
             _modBtns.Clear();
             if (_head == null) { return; }
             var t = _t ?? Plugin.Instance.ThemeData;
+            // In the order Look keeps them, 36 apart like the icon actions, so a rebuild after a
+            // removal leaves no gap.
+            float x = _modX;
             foreach (var def in Look.Buttons)
             {
                 var (box, edge) = Kit.Box(_head, "elrivia-mod-" + def.Id, Theme.C(t.raised), Theme.C(t.glassLine), 8);
                 var rt = box.rectTransform;
                 rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0, 0.5f);
+                rt.anchoredPosition = new Vector2(x, 0);
+                x += 36;
                 rt.sizeDelta = new Vector2(30, 30);
                 var icon = Kit.Img(rt, "Icon", def.Icon, new Color(1, 1, 1, 0.8f), false);
                 icon.preserveAspect = true;

@@ -1131,6 +1131,7 @@ namespace PriteVel
                 Hint(held && Azu.Favouriting ? "Favourite" : "Lock", new[] { "Alt", "LMB" }, ref a);
                 if (held) Hint("Delete", new[] { "Del" }, ref a);
             }
+            if (TooltipPin.ShowsCompareHint) Hint(TooltipPin.CompareLabel, TooltipPin.CompareKeys(), ref a);
             for (int i = a.cap; i < _caps.Count; i++) _caps[i].Item1.gameObject.SetActive(false);
             for (int i = a.lab; i < _capLabels.Count; i++) _capLabels[i].gameObject.SetActive(false);
             // The last line's top plus the 17 px plate height.

@@ -49,9 +49,9 @@ namespace PriteVel
 
         internal static void Setup(Harmony harmony)
         {
-            // Setup acts at most once, and only with RossPortals loaded. _ready is set before the
-            // type lookup, so a missing panel type is not looked up again and its warning shows
-            // once.
+            // Setup acts once per load, and only with RossPortals loaded: Release clears _ready, so
+            // a reload patches the panel again. _ready is set before the type lookup, so a missing
+            // panel type is not looked up again in that load and its warning shows once.
             if (_ready || !Chainloader.PluginInfos.ContainsKey(Guid))
             {
                 return;
@@ -89,6 +89,8 @@ namespace PriteVel
             // on the next Release.
             _ledger.Undo();
             _ledger = new Ledger();
+            // Teardown calls this too and then unpatches, so the next load's Setup patches again.
+            _ready = false;
         }
 
         /// <summary>

@@ -7,8 +7,9 @@ namespace PriteVel
     internal static class SlotHost
     {
         /// <summary>
-        /// True when either host is driving the grid; every row change here then steps aside.
+        /// True when any host (AzuEPI, ExtraSlots or Path of Valheiman) is driving the grid; every
+        /// row change here then steps aside.
         /// </summary>
-        internal static bool Other => Azu.Drives || Es.Drives;
+        internal static bool Other => Azu.Drives || Es.Drives || Pov.Drives;
     }
 }
