@@ -5,6 +5,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using PriteVel.Jewel;
 
 namespace PriteVel
 {
@@ -318,6 +319,15 @@ namespace PriteVel
                     new EqSlot(_doll, "Ring", null, 180, 281 - lift, t, tooltipPrefab, 60f, 3, 0),
                     new EqSlot(_doll, "Ammo", Ammo, 70, 288 - lift, t, tooltipPrefab, 46f, -1)
                 }
+                // Jewelcrafting's necklace and ring take the places of the rings, each while its
+                // slot is on.
+                : JewelSlots.Necklace || JewelSlots.Ring
+                ? new[]
+                {
+                    JewelSlots.Necklace ? new EqSlot(_doll, JewelSlots.NecklaceName, null, JewelSlots.LeftColumn, JewelSlots.Row - lift, t, tooltipPrefab, 60f) : null,
+                    JewelSlots.Ring ? new EqSlot(_doll, JewelSlots.RingName, null, JewelSlots.RightColumn, JewelSlots.Row - lift, t, tooltipPrefab, 60f) : null,
+                    new EqSlot(_doll, "Ammo", Ammo, JewelSlots.AmmoX, 288 - lift, t, tooltipPrefab, 46f)
+                }.Where(s => s != null)
                 : Azu.Drives || Pov.Drives
                 ? new[] { new EqSlot(_doll, "Ammo", Ammo, 0, 288 - lift, t, tooltipPrefab, 46f) }
                 : new[] { new EqSlot(_doll, "Ammo", Ammo, 97, 288 - lift, t, tooltipPrefab, 46f) }).ToArray();
@@ -966,7 +976,8 @@ namespace PriteVel
             private int _durPct = -1;
 
             /// <summary>
-            /// When get is null, cx and cy address a ModSlots cell instead of a worn item field.
+            /// When get is null, cx and cy address a ModSlots cell instead of a worn item field, or
+            /// for a Jewelcrafting tile (JewelSlots.Owns) nothing: it shows the piece worn there.
             /// </summary>
             internal EqSlot(Transform parent, string name, AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> get, float x, float y, ThemeData t, GameObject tooltipPrefab, float size = 60f, int cx = -1, int cy = -1)
             {
@@ -991,6 +1002,9 @@ namespace PriteVel
                     var player = Player.m_localPlayer;
                     var gui = InventoryGui.instance;
                     if (player == null || gui == null || !InventoryGui.IsVisible()) return;
+                    // A jewel tile puts on a carried piece that fits and takes the worn one off;
+                    // WornJewelry refuses the rest.
+                    if (JewelSlots.Owns(_name)) { WornJewelry.Click(_name, WhyNot); return; }
                     var dragged = DragItem(gui);
                     if (dragged != null)
                     {
@@ -1058,7 +1072,7 @@ namespace PriteVel
                     : name == "Main hand" ? "sword"
                     : name == "Off hand" ? "shield"
                     : "arrow";
-                var ghost = Ghost(name);
+                var ghost = JewelSlots.Owns(name) ? JewelSlots.Ghost(name) : Ghost(name);
                 _hint = ghost != null
                     ? Kit.Img(rt, "Hint", ghost, new Color(0.55f, 0.55f, 0.6f, 0.3f), false)
                     : Kit.IconImg(rt, glyph, new Color(1, 1, 1, 0.22f), size > 50f ? 28f : 22f);
@@ -1123,7 +1137,7 @@ namespace PriteVel
                 if (_rt.gameObject.activeSelf == hidden) _rt.gameObject.SetActive(!hidden);
                 if (hidden) return;
 
-                var item = _get != null ? _get(p) : ModSlots.At(p, _cx, _cy);
+                var item = _get != null ? _get(p) : JewelSlots.Owns(_name) ? JewelSlots.WornIn(p, _name) : ModSlots.At(p, _cx, _cy);
                 // Icon, hint, rarity and tooltip change only with the item. Resetting _durPct
                 // forces the bar to redraw.
                 if (item != _item)

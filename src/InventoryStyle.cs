@@ -250,7 +250,8 @@ namespace PriteVel
             // −1 never matches a real weight, so the first Tick writes the weight text and bar.
             _wShown = _wMaxShown = -1;
             float x = 62;
-            x = Action(head, x, "", "host_helmet_icon", t, "Character\nShows the Character window with the inventory, or not. Your choice is kept.", ToggleCharacter);
+            // The button only toggles the character window, even in an inventory the key opened.
+            x = Action(head, x, "", "host_helmet_icon", t, "Character\nShows the Character window with the inventory, or not. Your choice is kept.", () => { _viaKey = false; ToggleCharacter(); });
             // Reads the image of the button just added, so this must come straight after the
             // Character Action call.
             _charBtn = _acts[_acts.Count - 1].Cell.GetComponent<Image>();
@@ -1767,15 +1768,19 @@ namespace PriteVel
             }
         }
 
+        /// <summary>
+        /// Restyles one cell. Each decoration and each change to the cell goes through the ledger,
+        /// so Restore leaves the game's cell as it was.
+        /// </summary>
         private static void StyleSlot(InventoryElement el, bool player)
         {
             var t = _t;
             var c = (RectTransform)el.transform;
-            var dimmer = Kit.Panel(c, "elrivia-dim", new Color(0, 0, 0, 0.38f), 10);
+            var dimmer = _l.Own(Kit.Panel(c, "elrivia-dim", new Color(0, 0, 0, 0.38f), 10));
             Kit.Fill(dimmer.rectTransform, 0);
             dimmer.enabled = false;
             dimmer.raycastTarget = false;
-            var lockIcon = Kit.Img(c, "elrivia-lock", Kit.Icon("lock"), Theme.C(t.dim), false);
+            var lockIcon = _l.Own(Kit.Img(c, "elrivia-lock", Kit.Icon("lock"), Theme.C(t.dim), false));
             var lockR = lockIcon.rectTransform;
             lockR.pivot = lockR.anchorMin = lockR.anchorMax = new Vector2(1, 1);
             lockR.anchoredPosition = new Vector2(-4, -4);
@@ -1789,33 +1794,33 @@ namespace PriteVel
                 // Pitch. Adding the gap between that and CellDesign moves each cell to its design
                 // spot. For bag rows the gap is always HotH − Pitch = 14, so rows 1 and up sit 14
                 // units lower than the hotbar spacing alone would put them.
-                c.anchoredPosition += new Vector2(at.x - el.Position.x * Pitch, -(at.y - el.Position.y * Pitch));
+                _l.Rect(c, r => { r.anchoredPosition += new Vector2(at.x - el.Position.x * Pitch, -(at.y - el.Position.y * Pitch)); });
                 if (SpecialRows.On)
                 {
                     // In special rows, the equipment row and cells past each band's width are
                     // hidden.
                     if (el.Position.y == SpecialRows.EqRow || el.Position.y >= SpecialRows.Start && el.Position.y < SpecialRows.EqRow && el.Position.x >= SpecialRows.RowWidth(el.Position.y - SpecialRows.Start))
                     {
-                        el.gameObject.SetActive(false);
+                        _l.Hide(el.gameObject);
                     }
                 }
             }
             bool belt = player && SpecialRows.On && el.Position.y >= SpecialRows.Start && el.Position.y < SpecialRows.EqRow;
-            c.sizeDelta = belt ? new Vector2(BeltSlot, BeltSlot) : new Vector2(Slot, Slot);
-            UnityEngine.UI.Image blocked = el.GetComponent<UnityEngine.UI.Image>();
-            blocked.sprite = Kit.Rounded(10); blocked.type = UnityEngine.UI.Image.Type.Sliced; blocked.color = Theme.C(t.glassLine);
-            var fill = Kit.Panel(c, "elrivia-fill", Theme.C(t.raised), 9);
+            _l.Rect(c, r => { r.sizeDelta = belt ? new Vector2(BeltSlot, BeltSlot) : new Vector2(Slot, Slot); });
+            _l.Img(el.GetComponent<UnityEngine.UI.Image>(), Kit.Rounded(10), Theme.C(t.glassLine));
+            var fill = _l.Own(Kit.Panel(c, "elrivia-fill", Theme.C(t.raised), 9));
             Kit.Fill(fill.rectTransform, 1); fill.transform.SetSiblingIndex(0);
-            if (el.m_dropFocus != null) { el.m_dropFocus.enabled = false; }
+            _l.Off(el.m_dropFocus);
             Round(el.m_equiped, new Color(0.13f, 0.84f, 0.49f, 0.12f));
             Round(el.m_queued, new Color(0.95f, 0.44f, 0.23f, 0.45f));
-            if (el.m_selected != null) { Round(el.m_selected.GetComponent<Image>(), Theme.C(t.accent)); Kit.Fill((RectTransform)el.m_selected.transform, -3); }
-            Kit.Fill((RectTransform)el.m_icon.transform, 12); el.m_icon.preserveAspect = true;
-            Label(el.m_amount, Fonts.Mono, 11, Theme.C(t.text), TextAlignmentOptions.BottomRight, new Vector2(1, 0), new Vector2(-7, 6), new Vector2(50, 16));
+            if (el.m_selected != null) { Round(el.m_selected.GetComponent<Image>(), Theme.C(t.accent)); _l.Rect((RectTransform)el.m_selected.transform, r => Kit.Fill(r, -3)); }
+            var icon = el.m_icon; bool aspect = icon.preserveAspect;
+            _l.Rect((RectTransform)icon.transform, r => Kit.Fill(r, 12)); _l.Do(() => { icon.preserveAspect = true; }, () => { if (icon) { icon.preserveAspect = aspect; } });
+            Keep(el.m_amount); Label(el.m_amount, Fonts.Mono, 11, Theme.C(t.text), TextAlignmentOptions.BottomRight, new Vector2(1, 0), new Vector2(-7, 6), new Vector2(50, 16));
             var numeral = c.Find("binding")?.GetComponent<TMP_Text>();
-            if (numeral != null) { Label(numeral, Fonts.Mono, 10, Theme.C(t.mute), TextAlignmentOptions.TopLeft, new Vector2(0, 1), new Vector2(7, -5), new Vector2(16, 14)); }
-            Label(el.m_quality, Fonts.Mono, 10, Theme.C(t.stamina), TextAlignmentOptions.TopRight, new Vector2(1, 1), new Vector2(-7, -5), new Vector2(16, 14));
-            var star = Kit.Img(c, "elrivia-star", Kit.Star(), Theme.C(t.stamina), false);
+            if (numeral != null) { Keep(numeral); Label(numeral, Fonts.Mono, 10, Theme.C(t.mute), TextAlignmentOptions.TopLeft, new Vector2(0, 1), new Vector2(7, -5), new Vector2(16, 14)); }
+            Keep(el.m_quality); Label(el.m_quality, Fonts.Mono, 10, Theme.C(t.stamina), TextAlignmentOptions.TopRight, new Vector2(1, 1), new Vector2(-7, -5), new Vector2(16, 14));
+            var star = _l.Own(Kit.Img(c, "elrivia-star", Kit.Star(), Theme.C(t.stamina), false));
             RectTransform starR = star.rectTransform;
             starR.pivot = new Vector2(1, 1);
             RectTransform starA = starR;
@@ -1824,23 +1829,31 @@ namespace PriteVel
             starR.sizeDelta = new Vector2(9, 9);
             star.enabled = false;
             // Scaled to zero rather than disabled.
-            if (el.m_food != null) { ((RectTransform)el.m_food.rectTransform).localScale = Vector3.zero; }
-            var wear = (RectTransform)el.m_durability.transform;
-            wear.anchorMin = new Vector2(0, 0); wear.anchorMax = new Vector2(1, 0); wear.pivot = new Vector2(0.5f, 0);
-            wear.offsetMin = new Vector2(6, 4); wear.offsetMax = new Vector2(-6, 7);
-            var wearBg = wear.GetComponent<Image>(); wearBg.sprite = Kit.Rounded(2); wearBg.type = UnityEngine.UI.Image.Type.Sliced; wearBg.color = new Color(1, 1, 1, 0.1f);
-            var wearFg = el.m_durability.m_bar.GetComponent<Image>(); wearFg.sprite = Kit.Rounded(2); wearFg.type = UnityEngine.UI.Image.Type.Sliced; wearFg.color = Theme.C(t.accent);
+            if (el.m_food != null) { _l.Rect(el.m_food.rectTransform, r => { r.localScale = Vector3.zero; }); }
+            var bar = el.m_durability;
+            var wear = (RectTransform)bar.transform;
+            // The rect is recorded before SetWidth too, which sizes it.
+            _l.Rect(wear, r => { r.anchorMin = new Vector2(0, 0); r.anchorMax = new Vector2(1, 0); r.pivot = new Vector2(0.5f, 0); r.offsetMin = new Vector2(6, 4); r.offsetMax = new Vector2(-6, 7); });
+            _l.Img(wear.GetComponent<Image>(), Kit.Rounded(2), new Color(1, 1, 1, 0.1f));
+            _l.Img(bar.m_bar.GetComponent<Image>(), Kit.Rounded(2), Theme.C(t.accent));
             // The durability bar's stored base colour is replaced too, not just the image colour.
-            BarColor(el.m_durability) = Theme.C(t.accent);
-            el.m_durability.SetWidth(Slot - 12);
+            var base0 = BarColor(bar);
+            _l.Do(() => { BarColor(bar) = Theme.C(t.accent); }, () => { if (bar) { BarColor(bar) = base0; } });
+            bar.SetWidth(Slot - 12);
         }
 
         private static void Round(Image i, Color c)
         {
-            if (i == null) { return; }
-            i.sprite = Kit.Rounded(10);
-            i.type = Image.Type.Sliced;
-            i.color = c;
+            _l.Img(i, Kit.Rounded(10), c);
+        }
+
+        /// <summary>What Label changes, recorded so Restore gives the game's label back.</summary>
+        private static void Keep(TMP_Text x)
+        {
+            if (x == null) { return; }
+            var font = x.font; var size = x.fontSize; var c = x.color; var align = x.alignment; var auto = x.enableAutoSizing;
+            _l.Do(() => { }, () => { if (x) { x.font = font; x.fontSize = size; x.color = c; x.alignment = align; x.enableAutoSizing = auto; } });
+            _l.Rect(x.rectTransform, r => { });
         }
 
         private static void Label(TMP_Text x, TMP_FontAsset font, float size, Color c, TextAlignmentOptions align, Vector2 corner, Vector2 offset, Vector2 box)
@@ -1980,7 +1993,16 @@ namespace PriteVel
             _stats?.Place(_charShown && _eq != null && _eq.OnStats, 41); _stats?.Tick(p, _eq != null ? _eq.Block : 0);
         }
 
-        internal static bool KeepOpen() { return false; }
+        /// <summary>
+        /// Tab while the bag is hidden (the inventory opened by the Character key) brings in the
+        /// bag and crafting instead of closing.
+        /// </summary>
+        internal static bool KeepOpen()
+        {
+            if (!TabDown || _bagShown) { return false; }
+            _bagShown = true;
+            return true;
+        }
         /// <summary>
         /// With the character window hidden, the grid, frame and tabs all slide left by BagX (296)
         /// so the bag takes the character window's place.
@@ -1990,14 +2012,16 @@ namespace PriteVel
         {
             var iu = InventoryGui.instance;
             if (iu == null) { return; }
-            // With the inventory closed, the button opens it with the character window forced on
-            // instead of toggling.
+            // With the inventory closed, the key opens it with the character window forced on and
+            // the bag hidden; pressed again, it closes what it opened.
             if (!InventoryGui.IsVisible())
             {
                 Cfg.CharacterWindow.Value = true;
                 iu.Show(null, 1);
+                _viaKey = true;
                 return;
             }
+            if (_viaKey) { iu.Hide(); return; }
             Cfg.CharacterWindow.Value = !Cfg.CharacterWindow.Value;
             _charShown = Cfg.CharacterWindow.Value;
         }
@@ -2015,8 +2039,10 @@ namespace PriteVel
         {
             bool open = InventoryGui.IsVisible();
             // On the frame the inventory opens, the character window follows the saved choice, the
-            // bag is shown, and the fade starts from zero so the screen fades in.
-            if (open && !_wasOpen) { _charShown = Cfg.CharacterWindow.Value; _bagShown = true; _viaKey = false; if (_fade != null) { _fade.alpha = 0; } }
+            // bag is shown unless the Character key opened it, and the fade starts from zero so the
+            // screen fades in. Closed, the next opening is no longer the key's.
+            if (open && !_wasOpen) { _charShown = Cfg.CharacterWindow.Value; _bagShown = !_viaKey; if (_fade != null) { _fade.alpha = 0; } }
+            if (!open) { _viaKey = false; }
             _wasOpen = open;
             // Steps alpha by frame time over 0.12, so a full fade in or out takes 0.12 seconds of
             // unscaled time.
@@ -2208,6 +2234,8 @@ namespace PriteVel
             if (_for != null)
             {
                 if (_for.m_playerGrid != null) { _for.m_playerGrid.m_elementSpace = _spaceWas; GridW(_for.m_playerGrid) = 0; }
+                // The key captions the grid patch puts on special-row cells go as well.
+                if (_for.m_playerGrid != null) { foreach (Transform cell in _for.m_playerGrid.m_gridRoot) { var kc = cell.Find("elrivia-kc"); if (kc != null) { Object.DestroyImmediate(kc.gameObject); } } }
                 var c = ContainerGrid(_for);
                 // A stored spacing of zero means no chest grid was seen at Apply, so the chest
                 // grid is left as it is.

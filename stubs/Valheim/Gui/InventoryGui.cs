@@ -230,6 +230,8 @@ public class InventoryGui : MonoBehaviour
         m_dragItemPrefab = GuiKit.Go(t, "DragItem");
         GuiKit.Image(m_dragItemPrefab.transform, "icon");
         GuiKit.Text(m_dragItemPrefab.transform, "amount");
+        // The carried item follows the pointer and lets clicks through to what lies under it.
+        m_dragItemPrefab.AddComponent<CanvasGroup>().blocksRaycasts = false;
         m_dragItemPrefab.SetActive(false);
 
         m_splitDialog = GuiKit.Node(root, "SplitDialog");

@@ -1,0 +1,110 @@
+using System.Linq;
+using PriteVel;
+using PriteVel.Example;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace PriteVel.Tests
+{
+    /// <summary>The inventory screen: the Character key, Jewelcrafting's tiles on the doll, and the game's grid after unload.</summary>
+    public class InventoryTests
+    {
+        // Shown: active, and no fade on the way up to the canvas hides it.
+        static bool Seen(Transform t)
+        {
+            if (t == null || !t.gameObject.activeInHierarchy) return false;
+            for (; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g != null && g.alpha <= 0f) return false;
+            }
+            return true;
+        }
+
+        static Transform Part(string name) => InventoryGui.instance.m_player.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+
+        static Transform Cell(Vector2i at)
+        {
+            var grid = InventoryGui.instance.m_playerGrid;
+            return grid.GetElement(at.x, at.y, grid.GetWidth()).transform;
+        }
+
+        [Fact]
+        public void Character_key_shows_the_character_window_alone_and_tab_adds_the_bag_and_crafting()
+        {
+            Jobs01Tests.Enter(out _);
+            var crafting = InventoryGui.instance.m_crafting;
+            Input.Tap(KeyCode.K); Host.Frame(10);
+            Assert.True(InventoryGui.IsVisible());
+            Assert.True(Seen(Part("elrivia-character-window")));
+            Assert.False(Seen(Part("elrivia-bag")));
+            Assert.False(Seen(crafting));
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            Assert.True(InventoryGui.IsVisible());
+            Assert.True(Seen(Part("elrivia-bag")));
+            Assert.True(Seen(crafting));
+            Input.Tap(KeyCode.K); Host.Frame(10);
+            Assert.False(InventoryGui.IsVisible());
+            // Opened by the key again, Tab brings the bag in and then closes.
+            Input.Tap(KeyCode.K); Host.Frame(10);
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            Assert.True(Seen(Part("elrivia-bag")));
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            Assert.False(InventoryGui.IsVisible());
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Jewelcrafting_necklace_is_worn_from_its_tile_and_taken_off_into_the_bag()
+        {
+            Player p = Jobs01Tests.Enter(out _, "Jewelcrafting");
+            var inv = p.GetInventory();
+            var neck = inv.AddItem("JC_Necklace_Red", 1, 1, 0, 0L, "");
+            Input.Tap(KeyCode.K); Host.Frame(5);
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            var doll = Part("elrivia-equipment").Find("Doll");
+            Assert.NotNull(doll.Find("Ring"));
+            var tile = doll.Find("Necklace");
+            Jobs01Tests.Click(Cell(neck.m_gridPos));
+            Jobs01Tests.Click(tile);
+            Assert.False(inv.ContainsItem(neck));
+            var icon = tile.Find("Icon").GetComponent<Image>();
+            Assert.True(icon.enabled);
+            Assert.Equal(neck.GetIcon(), icon.sprite);
+            // Taken off, it is back in the bag and on the cursor; put on again, then with the bag full it stays on.
+            Jobs01Tests.Click(tile);
+            Assert.True(inv.ContainsItem(neck));
+            Assert.False(icon.enabled);
+            Jobs01Tests.Click(tile);
+            Assert.False(inv.ContainsItem(neck));
+            for (var at = inv.FindEmptySlot(false); inv.HaveEmptySlot(); at = inv.FindEmptySlot(false)) Jobs01Tests.Give(inv, "Stone", 1, at.x, at.y, max: 1);
+            Jobs01Tests.Click(tile);
+            Assert.False(inv.ContainsItem(neck));
+            Assert.Equal(neck.GetIcon(), icon.sprite);
+            Assert.Equal(Localization.instance.Localize("$inventory_full"), Jobs01Tests.Centre());
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Unloading_gives_the_games_grid_its_own_cells_back()
+        {
+            Jobs01Tests.Enter(out _);
+            GameHost.OpenInventory(); Host.Frame(10);
+            GameHost.CloseInventory(); Host.Frame(10);
+            var grid = InventoryGui.instance.m_playerGrid;
+            var cells = grid.m_gridRoot.Cast<Transform>().ToList();
+            Assert.Contains(cells, c => c.Find("elrivia-fill") != null);
+            Object.DestroyImmediate(Plugin.Instance);
+            Assert.DoesNotContain(grid.GetComponentsInChildren<Transform>(true), t => t.name.StartsWith("elrivia-"));
+            var own = grid.m_elementPrefab.GetComponent<Image>();
+            foreach (var c in cells)
+            {
+                var img = c.GetComponent<Image>();
+                Assert.Equal((own.sprite, own.color), (img.sprite, img.color));
+                Assert.Equal(((RectTransform)own.transform).sizeDelta, ((RectTransform)c).sizeDelta);
+            }
+            Run.Quit();
+        }
+    }
+}
