@@ -524,6 +524,8 @@ namespace PriteVel.Tests
             p.EquipItem(helmet);
             Input.Tap(KeyCode.K);
             Host.Frame(5);
+            Input.Tap(KeyCode.Tab); // the bag beside the character window
+            Host.Frame(5);
             Transform head = InventoryGui.instance.GetComponentsInChildren<Transform>(true).First(t => t.name == "Head" && t.parent.name == "Doll");
             Inventory inv = p.GetInventory();
             int tx = 5, ty = 2;
