@@ -49,6 +49,7 @@ public class Hud : MonoBehaviour
     public GameObject m_statusEffectTemplate;
 
     private static bool m_userHidden;
+    private float m_saveIconTimer = 1f;
     private bool m_pieceSelectionVisible;
     private float m_hidePieceSelectionTimer = 10f;
     private readonly List<RectTransform> m_statusEffects = new List<RectTransform>();
@@ -77,8 +78,9 @@ public class Hud : MonoBehaviour
         m_staminaBar2Root = GuiKit.Node(root, "staminapanel");
         m_staminaBar2Fast = GuiBar.Make(m_staminaBar2Root, "Stamina/stamina_fast");
         m_staminaBar2Slow = GuiBar.Make(m_staminaBar2Root, "Stamina/stamina_slow");
-        m_adrenalineBarFast = GuiBar.Make(m_staminaBar2Root, "Stamina/adrenaline_fast");
-        GuiKit.Text(m_staminaBar2Root, "Stamina/adrenalineText");
+        RectTransform adrenaline = GuiKit.Node(root, "adrenalinepanel");
+        m_adrenalineBarFast = GuiBar.Make(adrenaline, "Stamina/adrenaline_fast");
+        GuiKit.Text(adrenaline, "Stamina/adrenalineText");
         m_eitrBarRoot = GuiKit.Node(root, "eitrpanel");
         m_eitrBarFast = GuiBar.Make(m_eitrBarRoot, "Eitr/eitr_fast");
         m_gpRoot = GuiKit.Node(root, "GuardianPower");
@@ -173,6 +175,7 @@ public class Hud : MonoBehaviour
         }
         m_rootObject.SetActive(player != null && !m_userHidden);
         UpdateBlackScreen(player, dt);
+        UpdateSaveIcons(dt);
         if (player == null) return;
         m_hidePieceSelectionTimer += dt;
         UpdateHealth(player);
@@ -201,6 +204,14 @@ public class Hud : MonoBehaviour
             m_loadingScreen.alpha = Mathf.MoveTowards(m_loadingScreen.alpha, 0f, dt / 1f);
             if (m_loadingScreen.alpha <= 0f) m_loadingScreen.gameObject.SetActive(false);
         }
+    }
+
+    /// <summary>The save icon while the world is written and a second after; the bad-connection icon while the server answers slowly.</summary>
+    private void UpdateSaveIcons(float dt)
+    {
+        m_saveIconTimer = ZNet.instance != null && ZNet.instance.IsSaving() ? 0f : m_saveIconTimer + dt;
+        m_saveIcon.SetActive(m_saveIconTimer < 1f);
+        m_badConnectionIcon.SetActive(ZNet.instance != null && ZNet.instance.HasBadConnection());
     }
 
     private void UpdateHealth(Player player)

@@ -151,6 +151,7 @@ public class Menu : MonoBehaviour
     public void OnManualSave()
     {
         if (Game.instance != null) Game.instance.SavePlayerProfile(false);
+        if (ZNet.instance != null) ZNet.instance.Save(false);
     }
 
     public void OnQuit()

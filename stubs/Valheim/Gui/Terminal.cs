@@ -158,6 +158,8 @@ public class Console : Terminal
             return;
         }
         if (!m_chatWindow.gameObject.activeSelf) return;
+        // The open console keeps its input for the next command.
+        if (!m_input.isFocused) m_input.ActivateInputField();
         if (ZInput.GetKeyDown(KeyCode.Escape)) m_chatWindow.gameObject.SetActive(false);
         else if (ZInput.GetKeyDown(KeyCode.Return)) SendInput();
     }
@@ -171,6 +173,16 @@ public class Console : Terminal
         {
             m_cheat = !m_cheat;
             AddString("Dev commands: " + m_cheat);
+        }
+        // The cheats, once dev commands are on.
+        Player p = Player.m_localPlayer;
+        if (!m_cheat || p == null) return;
+        switch (text)
+        {
+            case "god": p.SetGodMode(!p.InGodMode()); AddString("God mode: " + p.InGodMode()); break;
+            case "ghost": p.SetGhostMode(!p.InGhostMode()); AddString("Ghost mode: " + p.InGhostMode()); break;
+            case "fly": p.ToggleDebugFly(); AddString("Fly: " + p.IsDebugFlying()); break;
+            case "nocost": p.ToggleNoPlacementCost(); AddString("No placement cost: " + p.NoCostCheat()); break;
         }
     }
 }

@@ -124,13 +124,14 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public float GetTimeSinceLastHit() => Time.time - m_lastHit;
 
-    /// <summary>Takes the hit's total damage off the health.</summary>
+    /// <summary>Takes the hit's total damage off the health, and shows it where the hit landed.</summary>
     public virtual void Damage(HitData hit)
     {
         if (hit == null || m_dead) return;
         m_lastHit = Time.time;
         float dmg = hit.GetTotalDamage();
         m_staggerDamage += hit.m_damage.GetTotalStaggerDamage() * hit.m_staggerMultiplier;
+        if (DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.Normal, hit.m_point, dmg, IsPlayer());
         SetHealth(GetHealth() - dmg);
     }
 
@@ -375,6 +376,7 @@ public class Humanoid : Character
         if (item.m_dropPrefab == null) item.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(go));
         item.m_pickedUp = true;
         if (!m_inventory.AddItem(item)) return false;
+        if (this is Player player) player.AddKnownItem(item);
         ShowPickupMessage(item, stack);
         UnityEngine.Object.Destroy(go);
         return true;

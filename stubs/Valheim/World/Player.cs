@@ -178,6 +178,7 @@ public class Player : Humanoid
             if (ZInput.GetButtonDown("GP")) StartGuardianPower();
         }
         UpdateSwimming(dt);
+        UpdateBiome();
         AutoPickup();
         UpdateFood(dt, false);
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
@@ -193,6 +194,14 @@ public class Player : Humanoid
         foreach (ItemDrop drop in ItemDrop.s_instances.ToList())
             if (drop != null && drop.m_autoPickup && drop.gameObject.activeInHierarchy && Vector3.Distance(drop.transform.position, at) <= m_autoPickupRange)
                 Pickup(drop.gameObject, true, true);
+    }
+
+    /// <summary>A biome entered for the first time is announced.</summary>
+    private void UpdateBiome()
+    {
+        Heightmap.Biome biome = GetCurrentBiome();
+        if (m_knownBiome.Add(biome) && MessageHud.instance != null)
+            MessageHud.instance.ShowBiomeFoundMsg("$biome_" + biome.ToString().ToLowerInvariant(), true);
     }
 
     private void UpdateFood(float dt, bool forceUpdate)
@@ -286,9 +295,11 @@ public class Player : Humanoid
     public override bool InGodMode() => m_godMode;
     public void SetGodMode(bool godMode) => m_godMode = godMode;
     public override bool InGhostMode() => m_ghostMode;
+    public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
     public override bool IsDebugFlying() => m_debugFly;
     public void ToggleDebugFly() => m_debugFly = !m_debugFly;
     public bool NoCostCheat() => m_noPlacementCost;
+    public void ToggleNoPlacementCost() => m_noPlacementCost = !m_noPlacementCost;
 
     /// <summary>Building is free: the no-cost cheat, or a world with the no-build-cost key.</summary>
     public bool PlacementCostDisabled
@@ -438,7 +449,12 @@ public class Player : Humanoid
 
     public bool StartGuardianPower()
     {
-        if (m_guardianSE == null || m_guardianPowerCooldown > 0f) return false;
+        if (m_guardianSE == null) return false;
+        if (m_guardianPowerCooldown > 0f)
+        {
+            Message(MessageHud.MessageType.Center, "$hud_powernotready");
+            return false;
+        }
         m_seman?.AddStatusEffect(m_guardianSE, true);
         m_guardianPowerCooldown = m_guardianSE.m_cooldown;
         return true;
@@ -595,14 +611,14 @@ public class Player : Humanoid
     {
         if (recipe == null || recipe.m_item == null) return;
         if (m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name))
-            Message(MessageHud.MessageType.TopLeft, "$msg_newrecipe " + recipe.m_item.m_itemData.m_shared.m_name, 0, recipe.m_item.m_itemData.GetIcon());
+            UnlockMsg(recipe.m_item.m_itemData.GetIcon(), "$msg_newrecipe", recipe.m_item.m_itemData.m_shared.m_name);
     }
 
     public void AddKnownPiece(Piece piece)
     {
         if (piece == null) return;
         if (m_knownRecipes.Add(piece.m_name))
-            Message(MessageHud.MessageType.TopLeft, "$msg_newpiece " + piece.m_name, 0, piece.m_icon);
+            UnlockMsg(piece.m_icon, "$msg_newpiece", piece.m_name);
     }
 
     public void AddKnownItem(ItemDrop.ItemData item)
@@ -612,7 +628,7 @@ public class Player : Humanoid
             m_trophies.Add(item.m_dropPrefab.name);
         if (m_knownMaterial.Add(item.m_shared.m_name))
         {
-            Message(MessageHud.MessageType.TopLeft, "$msg_newitem " + item.m_shared.m_name, 0, item.GetIcon());
+            UnlockMsg(item.GetIcon(), "$msg_newitem", item.m_shared.m_name);
             UpdateKnownRecipesList();
         }
     }
@@ -624,6 +640,12 @@ public class Player : Humanoid
         if (m_knownStations.TryGetValue(station.m_name, out int l) && l >= level) return;
         m_knownStations[station.m_name] = level;
         UpdateKnownRecipesList();
+    }
+
+    /// <summary>What the local player learns goes into the unlock list.</summary>
+    private void UnlockMsg(Sprite icon, string topic, string description)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.QueueUnlockMsg(icon, topic, description);
     }
 
     public List<KeyValuePair<string, string>> GetKnownTexts() => m_knownTexts.ToList();
@@ -693,7 +715,7 @@ public class Player : Humanoid
         UpdateKnownRecipesList();
     }
 
-    /// <summary>Puts everything not kept on death into a grave at the player's feet.</summary>
+    /// <summary>Puts everything not kept on death into a grave at the player's feet, as big as the player's inventory.</summary>
     private void CreateTombStone()
     {
         if (m_inventory.NrOfItems() == 0) return;
@@ -702,7 +724,10 @@ public class Player : Humanoid
         GameObject go = prefab != null ? UnityEngine.Object.Instantiate(prefab, GetCenterPoint(), transform.rotation) : new GameObject("Player_tombstone");
         go.transform.position = GetCenterPoint();
         if (go.GetComponent<ZNetView>() == null) go.AddComponent<ZNetView>();
+        if (go.GetComponent<Collider>() == null) go.AddComponent<BoxCollider>();
         Container box = go.GetComponent<Container>() ?? go.AddComponent<Container>();
+        box.GetInventory().SetWidth(m_inventory.GetWidth());
+        box.GetInventory().SetHeight(m_inventory.GetHeight());
         box.GetInventory().MoveAll(m_inventory);
         TombStone stone = go.GetComponent<TombStone>() ?? go.AddComponent<TombStone>();
         stone.Setup(m_playerName, GetPlayerID());
@@ -718,6 +743,7 @@ public class Player : Humanoid
             Game.instance.GetPlayerProfile().SetDeathPoint(transform.position);
             Game.instance.GetPlayerProfile().IncrementStat(PlayerStatType.Deaths);
         }
+        if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(10f, true);
     }
 
     private const int SaveVersion = 29;
@@ -820,7 +846,8 @@ public class Player : Humanoid
         m_maxEitr = pkg.ReadSingle();
         m_eitr = pkg.ReadSingle();
         SetMaxHealth(maxHealth);
-        SetHealth(health);
+        // A character saved dead comes back alive, at full health.
+        SetHealth(health > 0f ? health : maxHealth);
         EquipInventoryItems();
         m_isLoading = false;
     }

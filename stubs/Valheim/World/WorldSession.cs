@@ -8,7 +8,10 @@ public static class WorldSession
     internal static GameObject s_root;
     internal static GameObject s_prefabs;
 
-    /// <summary>The parent of registered prefabs; inactive, so prefabs never wake up (copies made from them do).</summary>
+    /// <summary>
+    /// The parent of registered prefabs; inactive, so prefabs never wake up (copies made from them do). Like the game's
+    /// assets, they stay for the process, through scene loads.
+    /// </summary>
     public static Transform PrefabRoot
     {
         get
@@ -17,6 +20,7 @@ public static class WorldSession
             {
                 s_prefabs = new GameObject("_Prefabs");
                 s_prefabs.SetActive(false);
+                Object.DontDestroyOnLoad(s_prefabs);
             }
             return s_prefabs.transform;
         }
@@ -35,7 +39,10 @@ public static class WorldSession
         ZNet.StartSession(server, dedicated, world, sessionID);
         s_root = new GameObject("_GameMain");
         s_root.AddComponent<ZNetScene>();
-        s_root.AddComponent<ObjectDB>();
+        ObjectDB db = s_root.AddComponent<ObjectDB>();
+        // The item table holds every item prefab of the process, as the game's holds all of its items.
+        foreach (ItemDrop drop in PrefabRoot.GetComponentsInChildren<ItemDrop>(true)) db.m_items.Add(drop.gameObject);
+        db.UpdateRegisters();
         s_root.AddComponent<ZoneSystem>();
         s_root.AddComponent<EnvMan>();
         s_root.AddComponent<RandEventSystem>();

@@ -43,6 +43,7 @@ public class ZNet : MonoBehaviour
     private double m_netTime = 2040.0;
     private float m_serverPing;
     private long m_sessionID;
+    private bool m_saving;
 
     /// <summary>Makes the session before anything else looks for it: server or client, dedicated or not, in the given world.</summary>
     public static ZNet StartSession(bool server, bool dedicated, World world, long sessionID = 1L)
@@ -160,6 +161,25 @@ public class ZNet : MonoBehaviour
     private float GetServerPing() => m_serverPing;
 
     public void SetServerPing(float seconds) => m_serverPing = seconds;
+
+    /// <summary>A client whose server takes over a second to answer.</summary>
+    public bool HasBadConnection() => !m_isServer && GetServerPing() > 1f;
+
+    /// <summary>The host saves the world; the write runs at the end of the frame, beside the game's own work.</summary>
+    public void Save(bool sync)
+    {
+        if (m_isServer) m_saving = true;
+    }
+
+    public bool IsSaving() => m_saving;
+
+    private void LateUpdate()
+    {
+        if (!m_saving) return;
+        m_world?.SaveWorldMetaData();
+        m_saving = false;
+        if (MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "$msg_worldsaved");
+    }
 
     /// <summary>A client asked for a password: the one set for the join is sent, else the pending connection waits for OnPasswordEntered.</summary>
     private void RPC_ClientHandshake(ZRpc rpc, bool needPassword, string serverPasswordSalt)

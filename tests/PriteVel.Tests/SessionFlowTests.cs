@@ -1,0 +1,181 @@
+using System.Linq;
+using PriteVel;
+using PriteVel.Example;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using static PriteVel.Tests.Jobs01Tests;
+
+namespace PriteVel.Tests
+{
+    /// <summary>The jobs that start from the game's own flows: its notices, the HUD's gauges, console cheats, relogs and graves.</summary>
+    public class SessionFlowTests
+    {
+        static string Badge()
+        {
+            var b = GameObject.Find("elrivia-save");
+            return b != null && b.GetComponent<CanvasGroup>().alpha > 0f ? b.transform.Find("T").GetComponent<TMP_Text>().text : null;
+        }
+
+        // ----------------------------------------------------------------- notices ---
+
+        [Fact]
+        public void Picking_up_a_new_item_shows_its_card_and_the_recipe_it_opens()
+        {
+            Player p = Enter(out _);
+            WorldSession.AddItemPrefab("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 50, 0.3f);
+            var torch = WorldSession.AddItemPrefab("Torch", "$item_torch", ItemDrop.ItemData.ItemType.Torch).GetComponent<ItemDrop>();
+            var r = ScriptableObject.CreateInstance<Recipe>();
+            r.m_item = torch;
+            r.m_resources = new[] { new Piece.Requirement { m_resItem = ZNetScene.instance.GetPrefab("Resin").GetComponent<ItemDrop>() } };
+            ObjectDB.instance.m_recipes.Add(r);
+            Localization.instance.AddWord("item_resin", "Resin");
+            Localization.instance.AddWord("item_torch", "Torch");
+            WorldSession.Spawn("Resin", p.transform.position);
+            Host.FrameFor(1.5f);
+            var cards = Root.Canvas.transform.Cast<Transform>().Where(t => t.name == "elrivia-unlock").SelectMany(Jobs67Tests.Texts).ToList();
+            Assert.Contains("Resin", cards);
+            Assert.Contains("Torch", cards);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Entering_a_new_biome_shows_its_banner()
+        {
+            Player p = Enter(out _);
+            Vector3 far = Enumerable.Range(1, 100).Select(i => new Vector3(i * 200f, 0f, 0f))
+                .First(v => WorldGenerator.instance.GetBiome(v) != Heightmap.Biome.Meadows);
+            string name = Localization.instance.Localize("$biome_" + WorldGenerator.instance.GetBiome(far).ToString().ToLowerInvariant()).ToUpperInvariant();
+            p.TeleportTo(far, Quaternion.identity, true);
+            Assert.True(Host.FrameUntil(() => GameObject.Find("elrivia-biome")?.transform.Find("Name").GetComponent<TMP_Text>().text == name));
+            Run.Quit();
+        }
+
+        [Fact]
+        public void A_hit_taken_shows_a_red_number()
+        {
+            Player p = Enter(out _);
+            var hit = new HitData { m_point = p.GetCenterPoint() };
+            hit.m_damage.m_slash = 7f;
+            p.Damage(hit);
+            var label = DamageText.instance.GetComponentsInChildren<TMP_Text>().First(t => t.text == "7");
+            Assert.Same(Fonts.Norse, label.font);
+            Color health = Theme.C(Plugin.Instance.ThemeData.health);
+            Assert.Equal(new Vector3(health.r, health.g, health.b), new Vector3(label.color.r, label.color.g, label.color.b));
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Saving_from_the_menu_shows_the_badge_while_writing_then_world_saved()
+        {
+            Enter(out _);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Menu.instance.m_saveButton.onClick.Invoke();   // the Save entry, as the other menu tests press theirs
+            Host.Frame(3);
+            Assert.Equal("Saving world…", Badge());
+            Host.FrameFor(1.2f);
+            Assert.Equal("World saved", Badge());
+            Run.Quit();
+        }
+
+        [Fact]
+        public void A_slow_server_shows_a_connection_problem()
+        {
+            Run.Load(false);
+            Host.FrameUntil(() => FejdStartup.instance != null);
+            GameHost.JoinServer("tester", "127.0.0.1:2457");
+            Host.Frame(30);
+            ZNet.instance.SetServerPing(2f);
+            Host.Frame(20);
+            Assert.Equal("Connection problem", Badge());
+            Run.Quit();
+        }
+
+        [Fact]
+        public void The_guardian_power_key_again_on_cooldown_says_it_is_recharging()
+        {
+            Player p = Enter(out _);
+            var power = ScriptableObject.CreateInstance<StatusEffect>();
+            power.name = "GP_Eikthyr";
+            power.m_name = "$se_eikthyr";
+            power.m_cooldown = 300f;
+            ObjectDB.instance.m_StatusEffects.Add(power);
+            Localization.instance.AddWord("se_eikthyr", "Eikthyr");
+            p.SetGuardianPower("GP_Eikthyr");
+            Input.Tap(KeyCode.F); Host.Frame(2);
+            Assert.Equal("Eikthyr activated", Toast());
+            Input.Tap(KeyCode.F); Host.Frame(2);
+            Assert.Equal("Eikthyr is recharging", Toast());
+            Run.Quit();
+        }
+
+        // ------------------------------------------------------------------ gauges ---
+
+        [Fact]
+        public void The_dock_shows_the_adrenaline_gauge_only_with_a_trinket_worn()
+        {
+            Player p = Enter(out _);
+            int Gauges() => Root.Canvas.GetComponentsInChildren<RectTransform>().Count(t => t.name == "Gauge");
+            Host.Frame(5);
+            Assert.Equal(0, Gauges());
+            var trinket = Give(p.GetInventory(), "TrinketBronze", 1, 3, 1, 1, 1f, ItemDrop.ItemData.ItemType.Trinket);
+            p.UseItem(p.GetInventory(), trinket, true);
+            Host.Frame(5);
+            Assert.Equal(1, Gauges());
+            Run.Quit();
+        }
+
+        // ------------------------------------------------------------------ cheats ---
+
+        [Fact]
+        public void Cheats_typed_in_the_console_raise_their_flags()
+        {
+            Enter(out _);
+            Input.Tap(KeyCode.F5); Host.Frame(2);
+            foreach (string command in new[] { "devcommands", "god", "ghost", "fly", "nocost" })
+            {
+                Input.Type(command); Host.Frame(1);
+                Input.Tap(KeyCode.Return); Host.Frame(1);
+            }
+            Host.FrameFor(0.3f);
+            var strip = Object.FindObjectsByType<RectTransform>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(t => t.name == "Flag-God").parent;
+            foreach (string flag in new[] { "God", "Ghost", "Fly", "No cost", "Devcommands" })
+                Assert.True(strip.Find("Flag-" + flag).gameObject.activeInHierarchy);
+            Run.Quit();
+        }
+
+        // ---------------------------------------------------------------- sessions ---
+
+        [Fact]
+        public void What_a_character_carries_comes_back_in_a_later_world()
+        {
+            Enter(out _);
+            GameHost.LeaveWorld(); Host.Frame(30);
+            Player p = GameHost.EnterWorld("Tester", "Other"); Host.Frame(30);
+            Assert.Equal(20, Count(p.GetInventory(), "Wood"));
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Walking_into_the_grave_after_respawning_takes_it_all_back_and_rewears_the_gear()
+        {
+            Player p = Enter(out _);
+            Cfg.GraveTouch.Value = true;
+            var helmet = Give(p.GetInventory(), "HelmetLeather", 1, 0, 1, 1, 1f, ItemDrop.ItemData.ItemType.Helmet);
+            p.UseItem(p.GetInventory(), helmet, true);
+            for (int x = 1; x < 8; x++) Give(p.GetInventory(), "Stone", 5, x, 2);
+            var hit = new HitData { m_point = p.GetCenterPoint() };
+            hit.m_damage.m_blunt = 1000f;
+            p.Damage(hit);
+            Assert.Equal(0, p.GetInventory().NrOfItems());   // all of it in the grave
+            // The game brings the character back where it started, by its grave.
+            Assert.True(Host.FrameUntil(() => Player.m_localPlayer != null && Player.m_localPlayer != p, 900));
+            p = Player.m_localPlayer;
+            Host.FrameFor(1f);
+            Assert.Equal(20, Count(p.GetInventory(), "Wood"));
+            Assert.Equal(35, Count(p.GetInventory(), "Stone"));
+            Assert.True(p.IsItemEquiped(p.GetInventory().GetItem("$item_helmetleather")));
+            Run.Quit();
+        }
+    }
+}
