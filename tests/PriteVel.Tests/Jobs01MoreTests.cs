@@ -379,10 +379,10 @@ namespace PriteVel.Tests
             p.SetGuardianPower("GP_Eikthyr");
             Input.Tap(KeyCode.F); Host.Frame(2);
             Assert.Equal("Eikthyr activated", Toast());
-            // on cooldown nothing starts and nothing is said
+            // on cooldown nothing starts, and the game says so
             ActionToast.Destroy();
             Input.Tap(KeyCode.F); Host.Frame(2);
-            Assert.Null(Toast());
+            Assert.Equal("Eikthyr is recharging", Toast());
             Run.Quit();
         }
     

@@ -229,26 +229,6 @@ namespace PriteVel.Tests
             Run.Quit();
         }
 
-        [Fact]
-        public void The_save_badge_says_saving_then_saved_and_names_a_bad_connection()
-        {
-            Enter(out _);
-            Transform badge = Root.Canvas.transform.Find("elrivia-save");
-            Hud.instance.m_saveIcon.SetActive(true);
-            Host.Frame(2);
-            Assert.Contains("Saving world…", Texts(badge));
-            Hud.instance.m_saveIcon.SetActive(false);
-            MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "$msg_worldsaved");
-            Host.Frame(2);
-            Assert.Contains("World saved", Texts(badge));
-            Assert.False(Shows(Localization.instance.Localize("$msg_worldsaved")));   // the stock line is swallowed
-            Host.FrameFor(3f);
-            Hud.instance.m_badConnectionIcon.SetActive(true);
-            Host.Frame(2);
-            Assert.Contains("Connection problem", Texts(badge));
-            Run.Quit();
-        }
-
         // ---- unlock toasts (UnlockCards)
 
         [Fact]

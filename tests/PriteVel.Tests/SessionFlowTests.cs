@@ -75,6 +75,8 @@ namespace PriteVel.Tests
             Assert.Equal("Saving world…", Badge());
             Host.FrameFor(1.2f);
             Assert.Equal("World saved", Badge());
+            // the game's own line is swallowed
+            Assert.DoesNotContain(Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None), t => t.gameObject.activeInHierarchy && t.text.Contains(Localization.instance.Localize("$msg_worldsaved")));
             Run.Quit();
         }
 
@@ -88,24 +90,6 @@ namespace PriteVel.Tests
             ZNet.instance.SetServerPing(2f);
             Host.Frame(20);
             Assert.Equal("Connection problem", Badge());
-            Run.Quit();
-        }
-
-        [Fact]
-        public void The_guardian_power_key_again_on_cooldown_says_it_is_recharging()
-        {
-            Player p = Enter(out _);
-            var power = ScriptableObject.CreateInstance<StatusEffect>();
-            power.name = "GP_Eikthyr";
-            power.m_name = "$se_eikthyr";
-            power.m_cooldown = 300f;
-            ObjectDB.instance.m_StatusEffects.Add(power);
-            Localization.instance.AddWord("se_eikthyr", "Eikthyr");
-            p.SetGuardianPower("GP_Eikthyr");
-            Input.Tap(KeyCode.F); Host.Frame(2);
-            Assert.Equal("Eikthyr activated", Toast());
-            Input.Tap(KeyCode.F); Host.Frame(2);
-            Assert.Equal("Eikthyr is recharging", Toast());
             Run.Quit();
         }
 

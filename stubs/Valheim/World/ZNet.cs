@@ -165,7 +165,7 @@ public class ZNet : MonoBehaviour
     /// <summary>A client whose server takes over a second to answer.</summary>
     public bool HasBadConnection() => !m_isServer && GetServerPing() > 1f;
 
-    /// <summary>The host saves the world; the write runs at the end of the frame, beside the game's own work.</summary>
+    /// <summary>The host saves the world, written at the end of the frame, so the save icon shows while it is under way.</summary>
     public void Save(bool sync)
     {
         if (m_isServer) m_saving = true;
