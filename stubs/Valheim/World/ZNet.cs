@@ -50,6 +50,7 @@ public class ZNet : MonoBehaviour
     private string m_joinPassword = "";
     private ZRpc m_joinRpc;
     private bool m_joinAsked;
+    private bool m_saving;
 
     /// <summary>
     /// Makes the session before anything else looks for it: server or client, dedicated or not, in the given world. A client
@@ -101,10 +102,16 @@ public class ZNet : MonoBehaviour
         UpdatePlayerList();
     }
 
-    // A client's server answers at the end of a frame, as the network brings it: first its handshake (asking for the
-    // password when it has one), then, once it has let the client in, its world.
+    // A save asked for is written at the end of the frame. A client's server answers then too, as the network brings
+    // it: first its handshake (asking for the password when it has one), then, once it has let the client in, its world.
     private void LateUpdate()
     {
+        if (m_saving)
+        {
+            m_world?.SaveWorldMetaData();
+            m_saving = false;
+            if (MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "$msg_worldsaved");
+        }
         if (m_joinRpc == null || !m_joinRpc.IsConnected()) return;
         if (!m_joinAsked)
         {
@@ -191,6 +198,17 @@ public class ZNet : MonoBehaviour
     private float GetServerPing() => m_serverPing;
 
     public void SetServerPing(float seconds) => m_serverPing = seconds;
+
+    /// <summary>A client whose server takes over a second to answer.</summary>
+    public bool HasBadConnection() => !m_isServer && GetServerPing() > 1f;
+
+    /// <summary>The host saves the world, written at the end of the frame, so the save icon shows while it is under way.</summary>
+    public void Save(bool sync)
+    {
+        if (m_isServer) m_saving = true;
+    }
+
+    public bool IsSaving() => m_saving;
 
     /// <summary>A client asked for a password: the one set for the join is sent, else the pending connection waits for OnPasswordEntered.</summary>
     private void RPC_ClientHandshake(ZRpc rpc, bool needPassword, string serverPasswordSalt)
