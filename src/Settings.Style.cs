@@ -275,7 +275,11 @@ namespace PriteVel
 
             // _rows and _used are per page. Build relies on them starting empty for each page.
             _rows.Clear(); _used.Clear();
+            // The key rows' buttons leave their rows here, so each KeySetting is pointed at its
+            // button's new row once they are built.
+            var keys = KeyBinds.Before(page);
             foreach (Transform c in controls) { if (!Skip(c)) Walk(c, content, t); }
+            KeyBinds.After(page, keys);
 
             // a page with no collected rows keeps the game's layout
             if (_rows.Count == 0)

@@ -57,7 +57,8 @@ public class Settings : MonoBehaviour
 
     public void Update()
     {
-        if (ZInput.GetKeyDown(KeyCode.Escape)) OnBack();
+        // While a key waits for its binding, Esc is the binding's: it cancels only the bind.
+        if (ZInput.GetKeyDown(KeyCode.Escape) && !ZInput.instance.IsBinding()) OnBack();
     }
 
     public void OnOk()

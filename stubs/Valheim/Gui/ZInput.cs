@@ -91,6 +91,13 @@ public class ZInput
         else Add(name, key);
     }
 
+    /// <summary>The name of the key bound to the button ("Space", "J", "1"); empty or the button's own name when it has none.</summary>
+    public string GetBoundKeyString(string name, bool emptyStringOnMissing = false)
+    {
+        if (!m_buttons.TryGetValue(name, out ButtonDef def) || def.m_gamepad || def.m_key == KeyCode.None) return emptyStringOnMissing ? "" : name;
+        return def.m_key >= KeyCode.Alpha0 && def.m_key <= KeyCode.Alpha9 ? (def.m_key - KeyCode.Alpha0).ToString() : def.m_key.ToString();
+    }
+
     /// <summary>Waits for the next key press to become the button's key (the settings page's rebinding).</summary>
     public void StartBindKey(string name) => m_bindingButton = name;
 

@@ -56,10 +56,7 @@ public class Localization
         return sb.ToString();
     }
 
-    /// <summary>The key bound to a button, as the key word "$KEY_name" translates (the name itself when none is set).</summary>
+    /// <summary>The key ZInput binds to a button, by its name ("Space", "J").</summary>
     public string GetBoundKeyString(string bindingName, bool emptyStringOnMissing = false)
-    {
-        if (m_translations.TryGetValue("KEY_" + bindingName, out var key)) return key;
-        return emptyStringOnMissing ? "" : bindingName;
-    }
+        => ZInput.instance.GetBoundKeyString(bindingName, emptyStringOnMissing);
 }

@@ -1,0 +1,61 @@
+using System.Linq;
+using PriteVel.Example;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace PriteVel.Tests
+{
+    // The settings screens and windows: key rows, hover lift, Esc in key capture, grid switches, players page, server lock, trader tooltips.
+    public class SettingsScreensTests
+    {
+        static Transform Click(Transform t) { Jobs01Tests.Click(t); return t; }
+
+        // The game's settings window from the pause menu, on its Controls tab.
+        static Transform Controls()
+        {
+            Jobs01Tests.Enter(out _);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Jobs01Tests.MenuEntry("Settings").GetComponent<Button>().onClick.Invoke();
+            Host.Frame(3);
+            Click(Settings.instance.transform.Find("Panel/TabButtons/Controls"));
+            return Settings.instance.transform.Find("Panel/TabContent/Controls");
+        }
+
+        // The key button of the row whose label names the key.
+        static Button KeyOf(Transform page, string key) => page.GetComponentsInChildren<Transform>(true)
+            .First(r => r.name == "Row Button" && r.Find("Label").GetComponent<TMP_Text>().text.Contains(key)).GetComponentInChildren<Button>(true);
+
+        static string Shown(Button b) => b.GetComponentInChildren<TMP_Text>(true).text;
+
+        [Fact]
+        public void Key_rows_show_their_keys_and_grey_the_others_while_a_bind_waits()
+        {
+            Transform page = Controls();
+            Button jump = KeyOf(page, "jump"), run = KeyOf(page, "run");
+            Assert.Equal("Space", Shown(jump));
+            Assert.Equal("LeftShift", Shown(run));
+            Click(jump.transform);
+            Assert.False(run.interactable);
+            Input.Tap(KeyCode.J); Host.Frame(2);
+            Assert.Equal("J", Shown(jump));
+            Assert.True(run.interactable);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Esc_during_a_key_bind_cancels_the_bind_and_the_window_stays()
+        {
+            Transform page = Controls();
+            Button jump = KeyOf(page, "jump");
+            Click(jump.transform);
+            Input.Tap(KeyCode.Escape); Host.Frame(2);
+            Assert.NotNull(Settings.instance);
+            Assert.Equal("Space", Shown(jump));
+            Assert.True(KeyOf(page, "run").interactable);
+            Run.Quit();
+        }
+    }
+}
