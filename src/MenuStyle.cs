@@ -377,6 +377,8 @@ namespace PriteVel
         private float _k;
         private Color _rest;
         private Graphic _restOf;
+        private Vector2 _home;
+        private RectTransform _homeOf;
 
         public void OnPointerEnter(PointerEventData _) => _over = true;
         public void OnPointerExit(PointerEventData _)  => _over = false;
@@ -399,7 +401,10 @@ namespace PriteVel
             // Smoothstep: 3k² − 2k³ starts and ends flat; at k 0.5 the ease is 0.5, so the label
             // is 3 right and scaled 1.02.
             float ease = _k * _k * (3 - 2 * _k);
-            Label.anchoredPosition = new Vector2(6 * ease, 0);
+            // The label's own place is taken the first time it is seen, while still at rest, and
+            // the lift is measured from there.
+            if (_homeOf != Label) { _homeOf = Label; _home = Label.anchoredPosition; }
+            Label.anchoredPosition = _home + new Vector2(6 * ease, 0);
             Label.localScale = Vector3.one * (1 + 0.04f * ease);
             if (Tint == null) return;
             // The tint's own colour is taken the first time it is seen, while still at rest.

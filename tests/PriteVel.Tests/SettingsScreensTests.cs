@@ -57,5 +57,24 @@ namespace PriteVel.Tests
             Assert.True(KeyOf(page, "run").interactable);
             Run.Quit();
         }
+
+        [Fact]
+        public void A_hovered_mod_tab_lifts_from_its_own_place_and_a_click_there_opens_that_mod()
+        {
+            Jobs01Tests.Enter(out _, "Jewelcrafting");
+            GameHost.OpenMenu(); Host.Frame(5);
+            Jobs01Tests.MenuEntry("elrivia-Mods").GetComponent<Button>().onClick.Invoke();
+            Host.Frame(2);
+            Transform page = GameObject.Find("ModsPage").transform;
+            var tab = (RectTransform)page.Find("NavView/Nav/PriteVel");
+            Vector2 rest = tab.anchoredPosition, at = Jobs01Tests.At(tab);
+            EventSystem.PointAt(at); Host.FrameFor(0.3f);
+            Assert.Equal(rest + new Vector2(6, 0), tab.anchoredPosition);
+            EventSystem.PointAt(Vector2.zero); Host.FrameFor(0.3f);
+            Assert.Equal(rest, tab.anchoredPosition);
+            EventSystem.Click(at); Host.Frame(2);
+            Assert.Contains("Automation", Jobs67Tests.Texts(page.Find("View/Content")));
+            Run.Quit();
+        }
     }
 }
