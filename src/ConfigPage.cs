@@ -745,8 +745,9 @@ namespace PriteVel
                 // The first key in KeyCode order that went down this frame is taken.
                 foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
                 {
-                    // Mouse buttons are never bound.
-                    if (k == KeyCode.None || k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6) continue;
+                    // Mouse buttons are never bound, and Esc is never taken: it cancels the
+                    // capture through Escape (from the game menu's Esc check in a world).
+                    if (k == KeyCode.None || k == KeyCode.Escape || k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6) continue;
                     // The modifiers (RightShift through LeftAlt) never become the main key, so
                     // pressing Ctrl first waits for the real key, and Ctrl then S records S with
                     // Ctrl.

@@ -76,5 +76,25 @@ namespace PriteVel.Tests
             Assert.Contains("Automation", Jobs67Tests.Texts(page.Find("View/Content")));
             Run.Quit();
         }
+
+        [Fact]
+        public void Esc_while_a_config_row_waits_for_a_key_cancels_and_keeps_the_key_and_the_search()
+        {
+            Jobs01Tests.Enter(out _);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Jobs01Tests.MenuEntry("elrivia-PriteVel").GetComponent<Button>().onClick.Invoke();
+            Host.Frame(2);
+            Transform page = GameObject.Find("ElriviaPage").transform;
+            var search = page.GetComponentsInChildren<TMP_InputField>(true).First();
+            search.text = "pinkey"; Host.Frame(2);
+            Transform key = Click(page.Find("View/Content/Key"));
+            Assert.Equal("Press a key…", key.GetComponentInChildren<TMP_Text>().text);
+            Input.Tap(KeyCode.Escape); Host.Frame(2);
+            Assert.NotNull(ConfigPage.Open);
+            Assert.Equal("pinkey", search.text);
+            Assert.Equal(KeyCode.F, Extras.PinKey.Value.MainKey);
+            Assert.Equal("F", page.Find("View/Content/Key").GetComponentInChildren<TMP_Text>().text);
+            Run.Quit();
+        }
     }
 }
