@@ -96,5 +96,38 @@ namespace PriteVel.Tests
             Assert.Equal("F", page.Find("View/Content/Key").GetComponentInChildren<TMP_Text>().text);
             Run.Quit();
         }
+
+        // The unified settings window, as the config page's "All other settings" opens it from the pause menu.
+        static Transform Unified()
+        {
+            GameHost.OpenMenu(); Host.Frame(5);
+            Jobs01Tests.MenuEntry("elrivia-PriteVel").GetComponent<Button>().onClick.Invoke();
+            Host.Frame(2);
+            Transform nav = GameObject.Find("ElriviaPage").transform.Find("NavView");
+            EventSystem.Scroll(Jobs01Tests.At(nav), new Vector2(0, -1)); Host.Frame(2);   // down to the end of the tabs
+            Click(nav.Find("Nav/LayoutMode"));
+            return GameObject.Find("elrivia-layout-options").transform;
+        }
+
+        // The control drawn just before the row label that reads so.
+        static Transform Before(Transform content, string label) =>
+            content.GetChild(content.Cast<Transform>().First(t => t.GetComponent<TMP_Text>()?.text == label).GetSiblingIndex() - 1);
+
+        [Fact]
+        public void The_grid_switch_and_size_of_the_unified_window_are_stored_without_layout_mode()
+        {
+            Jobs01Tests.Enter(out _);
+            Transform content = Unified().Find("View/Content");
+            EventSystem.Scroll(Jobs01Tests.At(content.parent), new Vector2(0, -0.05f)); Host.Frame(2);   // the grid rows into view
+            bool grid = LayoutStore.Data.grid;
+            Click(Before(content, "Show the grid"));
+            Assert.Equal(!grid, LayoutStore.Data.grid);
+            var track = (RectTransform)content.Find("Grid sizeSlider");
+            var c = new Vector3[4];
+            track.GetWorldCorners(c);
+            EventSystem.Click(new Vector2(c[2].x - 1, (c[0].y + c[2].y) / 2)); Host.Frame(2);   // the size slider's right end
+            Assert.Equal(64, LayoutStore.Data.gridSize);
+            Run.Quit();
+        }
     }
 }
