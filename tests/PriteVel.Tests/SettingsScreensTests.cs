@@ -129,5 +129,24 @@ namespace PriteVel.Tests
             Assert.Equal(64, LayoutStore.Data.gridSize);
             Run.Quit();
         }
+
+        [Fact]
+        public void Back_or_Esc_on_the_players_page_returns_to_the_pause_menu_entries()
+        {
+            Jobs01Tests.Enter(out _);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Button players = Jobs01Tests.MenuEntry("CurrentPlayers").GetComponent<Button>();
+            players.onClick.Invoke(); Host.FrameFor(0.6f);
+            Click(Root.Canvas.transform.Find("elrivia-players/List/Back"));
+            Assert.True(Menu.instance.m_menuDialog.gameObject.activeInHierarchy);
+            Assert.True(Menu.instance.m_root.GetComponent<CanvasGroup>().interactable);
+            players.onClick.Invoke(); Host.FrameFor(0.6f);
+            Assert.True(PlayersPage.Open);
+            Input.Tap(KeyCode.Escape); Host.Frame(2);
+            Assert.False(PlayersPage.Open);
+            Assert.True(Menu.instance.m_menuDialog.gameObject.activeInHierarchy);
+            Assert.True(Menu.instance.m_root.GetComponent<CanvasGroup>().interactable);
+            Run.Quit();
+        }
     }
 }

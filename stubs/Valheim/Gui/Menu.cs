@@ -90,11 +90,13 @@ public class Menu : MonoBehaviour
         if (m_visible)
         {
             if (m_settingsInstance != null) return;
+            // The players panel hidden from outside counts as closed: the entries come back.
+            if (m_currentPlayersInstance != null && !m_currentPlayersInstance.activeSelf) OnCloseCurrentPlayers();
             if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyMenu") || ZInput.GetButtonDown("JoyButtonB"))
             {
                 if (m_quitDialog.gameObject.activeSelf) OnQuitNo();
                 else if (m_logoutDialog.gameObject.activeSelf) OnLogoutNo();
-                else if (m_currentPlayersInstance != null) { Object.Destroy(m_currentPlayersInstance); m_currentPlayersInstance = null; m_menuDialog.gameObject.SetActive(true); }
+                else if (m_currentPlayersInstance != null) OnCloseCurrentPlayers();
                 else Hide();
             }
             return;
