@@ -521,7 +521,21 @@ namespace PriteVel
                 if (Array.IndexOf(ClassicOnly, name) >= 0) { hidden++; continue; }
                 var t = entry.SettingType;
                 var label = Words(entry.Definition.Key);
-                if (t == typeof(bool))
+                // The host's copy is what every player gets while on their server: shown, not
+                // edited, as the config page shows it.
+                var managed = Sync.ReadOnly(entry);
+                if (managed)
+                {
+                    if (!classic) { y = Head("Settings", y + (y > 10 ? 8 : 0)); classic = true; }
+                    var l = Kit.Text(_content, "Label", label, Fonts.Medium, 13, Theme.C(_t.dim));
+                    Kit.At(l.rectTransform, 14, y, 200, 30);
+                    l.alignment = TextAlignmentOptions.MidlineLeft;
+                    var sv = Kit.Text(_content, "Server", entry.BoxedValue is bool on ? (on ? "On" : "Off") : entry.BoxedValue?.ToString() ?? "", Fonts.Mono, 12, Theme.C(_t.dim));
+                    Kit.At(sv.rectTransform, 220, y, 200, 30);
+                    sv.alignment = TextAlignmentOptions.MidlineLeft;
+                    y += 34;
+                }
+                else if (t == typeof(bool))
                 {
                     // The heading is drawn once, by the first setting that is shown. If there is
                     // content above it (y past its start of 6), an 8 gap comes first.
@@ -571,6 +585,8 @@ namespace PriteVel
                 }
                 else continue;
                 var about = entry.Description?.Description;
+                if (managed) about = "<color=#" + ColorUtility.ToHtmlStringRGB(Theme.C(_t.stamina)) + ">Set by the server while you're on it. Your own value comes back when you leave.</color>"
+                    + (string.IsNullOrEmpty(about) ? "" : "\n" + about);
                 if (!string.IsNullOrEmpty(about))
                 {
                     var ah = Kit.Text(_content, "About", about, Fonts.Medium, 11.5f, Theme.C(_t.mute));

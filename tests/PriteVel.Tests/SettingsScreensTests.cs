@@ -148,5 +148,36 @@ namespace PriteVel.Tests
             Assert.True(Menu.instance.m_root.GetComponent<CanvasGroup>().interactable);
             Run.Quit();
         }
+
+        [Fact]
+        public void On_a_locked_server_the_unified_window_shows_the_shared_settings_as_the_servers()
+        {
+            Jobs01Tests.Fresh();
+            Run.Load(false);
+            Host.FrameUntil(() => FejdStartup.instance != null); Host.Frame(30);
+            GameHost.CreateCharacter("Tester"); Host.Frame(10);
+            GameHost.JoinServer("tester", "127.0.0.1:2457");
+            // The server answers the joined player's request with its locked settings.
+            ZRoutedRpc client = ZRoutedRpc.instance, server = new ZRoutedRpc(true, 99L);
+            ZRoutedRpc.instance = client;
+            server.Register<ZPackage>("elrivia.ui ConfigSync", (from, ask) =>
+            {
+                var state = new ZPackage();
+                state.Write((byte)2); state.Write("0.5.1"); state.Write(""); state.Write(true); state.Write(0);
+                server.InvokeRoutedRPC(from, "elrivia.ui ConfigSync", state);
+            });
+            Host.Frame(60);
+            UpdateWizard.Choose(UpdateWizard.Path.Minimal);
+            WhatsNew.Dismiss();
+            Host.Frame(20);
+            Transform window = Unified();
+            Click(window.Cast<Transform>().First(k => k.name == "Kind" && Jobs67Tests.Texts(k).Contains("Other")));
+            Transform content = window.Find("View/Content");
+            Transform label = content.Cast<Transform>().First(t => t.GetComponent<TMP_Text>()?.text == "Smelters");
+            Assert.Equal("Server", content.GetChild(label.GetSiblingIndex() + 1).name);
+            Assert.Contains("Set by the server while you're on it", string.Join("|", Jobs67Tests.Texts(content)));
+            server.Close();
+            Run.Quit();
+        }
     }
 }
