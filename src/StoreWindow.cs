@@ -253,6 +253,20 @@ namespace PriteVel
                 cost.alignment = TextAlignmentOptions.Bottom;
                 Kit.At(cost.rectTransform, 8f, 106f, Tile - 16f, 18f);
 
+                // With trader tooltips on, the tile carries the game's tooltip as its shop row
+                // does, fed a copy of the ware as TraderTooltips feeds the rows.
+                if (Extras.TraderTooltips.Value && it.m_prefab != null)
+                {
+                    var tip = tile.gameObject.AddComponent<UITooltip>();
+                    var src = g.m_listElement != null ? g.m_listElement.GetComponent<UITooltip>() : null;
+                    if (src != null) tip.m_tooltipPrefab = src.m_tooltipPrefab;
+                    var ware = it.m_prefab.m_itemData.Clone();
+                    ware.m_dropPrefab = it.m_prefab.gameObject;
+                    ware.m_stack = Mathf.Max(1, it.m_stack);
+                    tip.Set(ware.m_shared.m_name, ware.GetTooltip());
+                    ItemTip.For(tip, () => ware);
+                }
+
                 tile.gameObject.AddComponent<Button>().onClick.AddListener(() =>
                 {
                     // Selection goes through vanilla's SelectItem so its own m_selectedItem stays
