@@ -1,0 +1,208 @@
+using System.Linq;
+using PriteVel.Example;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace PriteVel.Tests
+{
+    // The settings screens and windows: key rows, hover lift, Esc in key capture, grid switches, players page, server lock, trader tooltips.
+    public class SettingsScreensTests
+    {
+        static Transform Click(Transform t) { Jobs01Tests.Click(t); return t; }
+
+        // The game's settings window from the pause menu, on its Controls tab.
+        static Transform Controls()
+        {
+            Jobs01Tests.Enter(out _);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Jobs01Tests.MenuEntry("Settings").GetComponent<Button>().onClick.Invoke();
+            Host.Frame(3);
+            Click(Settings.instance.transform.Find("Panel/TabButtons/Controls"));
+            return Settings.instance.transform.Find("Panel/TabContent/Controls");
+        }
+
+        // The key button of the row whose label names the key.
+        static Button KeyOf(Transform page, string key) => page.GetComponentsInChildren<Transform>(true)
+            .First(r => r.name == "Row Button" && r.Find("Label").GetComponent<TMP_Text>().text.Contains(key)).GetComponentInChildren<Button>(true);
+
+        static string Shown(Button b) => b.GetComponentInChildren<TMP_Text>(true).text;
+
+        [Fact]
+        public void Key_rows_show_their_keys_and_grey_the_others_while_a_bind_waits()
+        {
+            Transform page = Controls();
+            Button jump = KeyOf(page, "jump"), run = KeyOf(page, "run");
+            Assert.Equal("Space", Shown(jump));
+            Assert.Equal("LeftShift", Shown(run));
+            Click(jump.transform);
+            Assert.False(run.interactable);
+            Input.Tap(KeyCode.J); Host.Frame(2);
+            Assert.Equal("J", Shown(jump));
+            Assert.True(run.interactable);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Esc_during_a_key_bind_cancels_the_bind_and_the_window_stays()
+        {
+            Transform page = Controls();
+            Button jump = KeyOf(page, "jump");
+            Click(jump.transform);
+            Input.Tap(KeyCode.Escape); Host.Frame(2);
+            Assert.NotNull(Settings.instance);
+            Assert.Equal("Space", Shown(jump));
+            Assert.True(KeyOf(page, "run").interactable);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void A_hovered_mod_tab_lifts_from_its_own_place_and_a_click_there_opens_that_mod()
+        {
+            Jobs01Tests.Enter(out _, "Jewelcrafting");
+            GameHost.OpenMenu(); Host.Frame(5);
+            Jobs01Tests.MenuEntry("elrivia-Mods").GetComponent<Button>().onClick.Invoke();
+            Host.Frame(2);
+            Transform page = GameObject.Find("ModsPage").transform;
+            var tab = (RectTransform)page.Find("NavView/Nav/PriteVel");
+            Vector2 rest = tab.anchoredPosition, at = Jobs01Tests.At(tab);
+            EventSystem.PointAt(at); Host.FrameFor(0.3f);
+            Assert.Equal(rest + new Vector2(6, 0), tab.anchoredPosition);
+            EventSystem.PointAt(Vector2.zero); Host.FrameFor(0.3f);
+            Assert.Equal(rest, tab.anchoredPosition);
+            EventSystem.Click(at); Host.Frame(2);
+            Assert.Contains("Automation", Jobs67Tests.Texts(page.Find("View/Content")));
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Esc_while_a_config_row_waits_for_a_key_cancels_and_keeps_the_key_and_the_search()
+        {
+            Jobs01Tests.Enter(out _);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Jobs01Tests.MenuEntry("elrivia-PriteVel").GetComponent<Button>().onClick.Invoke();
+            Host.Frame(2);
+            Transform page = GameObject.Find("ElriviaPage").transform;
+            var search = page.GetComponentsInChildren<TMP_InputField>(true).First();
+            search.text = "pinkey"; Host.Frame(2);
+            Transform key = Click(page.Find("View/Content/Key"));
+            Assert.Equal("Press a key…", key.GetComponentInChildren<TMP_Text>().text);
+            Input.Tap(KeyCode.Escape); Host.Frame(2);
+            Assert.NotNull(ConfigPage.Open);
+            Assert.Equal("pinkey", search.text);
+            Assert.Equal(KeyCode.F, Extras.PinKey.Value.MainKey);
+            Assert.Equal("F", page.Find("View/Content/Key").GetComponentInChildren<TMP_Text>().text);
+            Run.Quit();
+        }
+
+        // The unified settings window, as the config page's "All other settings" opens it from the pause menu.
+        static Transform Unified()
+        {
+            GameHost.OpenMenu(); Host.Frame(5);
+            Jobs01Tests.MenuEntry("elrivia-PriteVel").GetComponent<Button>().onClick.Invoke();
+            Host.Frame(2);
+            Transform nav = GameObject.Find("ElriviaPage").transform.Find("NavView");
+            EventSystem.Scroll(Jobs01Tests.At(nav), new Vector2(0, -1)); Host.Frame(2);   // down to the end of the tabs
+            Click(nav.Find("Nav/LayoutMode"));
+            return GameObject.Find("elrivia-layout-options").transform;
+        }
+
+        // The control drawn just before the row label that reads so.
+        static Transform Before(Transform content, string label) =>
+            content.GetChild(content.Cast<Transform>().First(t => t.GetComponent<TMP_Text>()?.text == label).GetSiblingIndex() - 1);
+
+        [Fact]
+        public void The_grid_switch_and_size_of_the_unified_window_are_stored_without_layout_mode()
+        {
+            Jobs01Tests.Enter(out _);
+            Transform content = Unified().Find("View/Content");
+            EventSystem.Scroll(Jobs01Tests.At(content.parent), new Vector2(0, -0.05f)); Host.Frame(2);   // the grid rows into view
+            bool grid = LayoutStore.Data.grid;
+            Click(Before(content, "Show the grid"));
+            Assert.Equal(!grid, LayoutStore.Data.grid);
+            var track = (RectTransform)content.Find("Grid sizeSlider");
+            var c = new Vector3[4];
+            track.GetWorldCorners(c);
+            EventSystem.Click(new Vector2(c[2].x - 1, (c[0].y + c[2].y) / 2)); Host.Frame(2);   // the size slider's right end
+            Assert.Equal(64, LayoutStore.Data.gridSize);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Back_or_Esc_on_the_players_page_returns_to_the_pause_menu_entries()
+        {
+            Jobs01Tests.Enter(out _);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Button players = Jobs01Tests.MenuEntry("CurrentPlayers").GetComponent<Button>();
+            players.onClick.Invoke(); Host.FrameFor(0.6f);
+            Click(Root.Canvas.transform.Find("elrivia-players/List/Back"));
+            Assert.True(Menu.instance.m_menuDialog.gameObject.activeInHierarchy);
+            Assert.True(Menu.instance.m_root.GetComponent<CanvasGroup>().interactable);
+            players.onClick.Invoke(); Host.FrameFor(0.6f);
+            Assert.True(PlayersPage.Open);
+            Input.Tap(KeyCode.Escape); Host.Frame(2);
+            Assert.False(PlayersPage.Open);
+            Assert.True(Menu.instance.m_menuDialog.gameObject.activeInHierarchy);
+            Assert.True(Menu.instance.m_root.GetComponent<CanvasGroup>().interactable);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void On_a_locked_server_the_unified_window_shows_the_shared_settings_as_the_servers()
+        {
+            Jobs01Tests.Fresh();
+            Run.Load(false);
+            Host.FrameUntil(() => FejdStartup.instance != null); Host.Frame(30);
+            GameHost.CreateCharacter("Tester"); Host.Frame(10);
+            GameHost.JoinServer("tester", "127.0.0.1:2457");
+            // The server answers the joined player's request with its locked settings.
+            ZRoutedRpc client = ZRoutedRpc.instance, server = new ZRoutedRpc(true, 99L);
+            ZRoutedRpc.instance = client;
+            server.Register<ZPackage>("elrivia.ui ConfigSync", (from, ask) =>
+            {
+                var state = new ZPackage();
+                state.Write((byte)2); state.Write("0.5.1"); state.Write(""); state.Write(true); state.Write(0);
+                server.InvokeRoutedRPC(from, "elrivia.ui ConfigSync", state);
+            });
+            Host.Frame(60);
+            UpdateWizard.Choose(UpdateWizard.Path.Minimal);
+            WhatsNew.Dismiss();
+            Host.Frame(20);
+            Transform window = Unified();
+            Click(window.Cast<Transform>().First(k => k.name == "Kind" && Jobs67Tests.Texts(k).Contains("Other")));
+            Transform content = window.Find("View/Content");
+            Transform label = content.Cast<Transform>().First(t => t.GetComponent<TMP_Text>()?.text == "Smelters");
+            Assert.Equal("Server", content.GetChild(label.GetSiblingIndex() + 1).name);
+            Assert.Contains("Set by the server while you're on it", string.Join("|", Jobs67Tests.Texts(content)));
+            server.Close();
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Pointing_at_a_ware_in_the_trader_window_shows_its_item_card_compared_with_the_weapon_in_hand()
+        {
+            Player p = Jobs01Tests.Enter(out _);
+            StoreGui.instance.m_coinPrefab = WorldSession.AddItemPrefab("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999).GetComponent<ItemDrop>();
+            var club = WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon).GetComponent<ItemDrop>();
+            var sword = WorldSession.AddItemPrefab("SwordBronze", "$item_swordbronze", ItemDrop.ItemData.ItemType.OneHandedWeapon).GetComponent<ItemDrop>();
+            club.m_itemData.m_shared.m_damages.m_blunt = 12;
+            sword.m_itemData.m_shared.m_damages.m_slash = 35;
+            p.EquipItem(p.GetInventory().AddItem("Club", 1, 1, 0, 0L, ""));
+            var pf = new GameObject("Haldor");
+            pf.transform.SetParent(WorldSession.PrefabRoot, false);
+            pf.AddComponent<ZNetView>();
+            pf.AddComponent<Trader>().m_items.Add(new Trader.TradeItem { m_prefab = sword, m_price = 30 });
+            WorldSession.AddPrefab(pf);
+            GameHost.OpenStore(WorldSession.Spawn("Haldor", p.transform.position + Vector3.forward * 3f).GetComponent<Trader>());
+            Host.Frame(5);
+            Transform tile = Root.Canvas.transform.Find("elrivia-store").GetComponentsInChildren<Transform>().First(t => t.name == "Tile");
+            EventSystem.PointAt(Jobs01Tests.At(tile)); Host.Frame(10);
+            string card = string.Join("|", Jobs67Tests.Texts(GameObject.Find("elrivia-itemtip").transform));
+            Assert.Contains("[item_swordbronze]", card);
+            Assert.Contains("Compared with your [item_club]", card);
+            Run.Quit();
+        }
+    }
+}
