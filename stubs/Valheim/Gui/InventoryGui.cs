@@ -783,6 +783,9 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null || m_selectedRecipe.Recipe == null) return;
+        // A craft the player cannot pay for does not start.
+        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+        if (!player.HaveRequirements(m_selectedRecipe.Recipe, false, quality, Mathf.Max(1, m_multiCraftAmount)) && !player.NoCostCheat()) return;
         m_craftRecipe = m_selectedRecipe.Recipe;
         m_craftUpgradeItem = m_selectedRecipe.ItemData;
         m_craftVariant = m_selectedVariant;

@@ -177,6 +177,7 @@ public class Player : Humanoid
             else if (ZInput.GetButton("Use")) Interact(m_hovering, true, alt);
             if (ZInput.GetButtonDown("GP")) StartGuardianPower();
         }
+        UpdatePlacement(!IsDead() && PlayerController.TakeInput(), dt);
         UpdateSwimming(dt);
         AutoPickup();
         UpdateFood(dt, false);
@@ -522,7 +523,21 @@ public class Player : Humanoid
         }
     }
 
-    public void UpdatePlacement(bool takeInput, float dt) { }
+    /// <summary>With a building tool out, the attack button places the selected piece where the player looks, if it can be paid for.</summary>
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+        Piece piece = GetSelectedPiece();
+        if (!takeInput || piece == null || !ZInput.GetButtonDown("Attack")) return;
+        if (!HaveRequirements(piece, RequirementMode.CanBuild))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        // The ground two metres ahead, where the placement ghost stands.
+        GameObject go = UnityEngine.Object.Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
+        go.name = piece.gameObject.name;
+        if (!PlacementCostDisabled) ConsumeResources(piece.m_resources, 0);
+    }
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
