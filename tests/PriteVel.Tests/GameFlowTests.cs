@@ -53,5 +53,26 @@ namespace PriteVel.Tests
             Assert.Equal(0, p.GetInventory().CountItems("$item_raft"));
             Run.Quit();
         }
+
+        [Fact]
+        public void The_star_beside_the_moved_Style_button_and_Cancel_during_a_craft_take_their_clicks()
+        {
+            Player p = Enter(UpdateWizard.Path.Keep, out _);
+            var shield = Recipe(p, "ShieldWood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, "Wood", 5);
+            shield.m_item.m_itemData.m_shared.m_variants = 3;
+            GameHost.OpenInventory(); Host.Frame(10);
+            var gui = InventoryGui.instance;
+            Assert.True(gui.m_variantButton.gameObject.activeInHierarchy);
+            Click(CraftingText.ShownCard.Find("Fav"));
+            Assert.True(RecipeView.IsFav(shield));
+
+            Click(gui.m_craftButton.transform);
+            Assert.True(gui.m_craftProgressPanel.gameObject.activeInHierarchy);
+            Click(gui.m_craftCancelButton.transform);
+            Host.FrameFor(gui.m_craftDuration + 0.3f);
+            Assert.False(gui.m_craftProgressPanel.gameObject.activeInHierarchy);
+            Assert.Equal(0, p.GetInventory().CountItems("$item_shieldwood"));
+            Run.Quit();
+        }
     }
 }

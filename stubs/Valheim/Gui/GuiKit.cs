@@ -45,7 +45,12 @@ internal static class GuiKit
     {
         var b = Add<Button>(parent, path);
         if (b.GetComponent<Image>() == null) b.gameObject.AddComponent<Image>();
-        if (label != null) Text(b.transform, "Text", label);
+        if (label == null) return b;
+        // The label fills its button, no more.
+        RectTransform text = Text(b.transform, "Text", label).rectTransform;
+        text.anchorMin = Vector2.zero;
+        text.anchorMax = Vector2.one;
+        text.offsetMin = text.offsetMax = Vector2.zero;
         return b;
     }
 

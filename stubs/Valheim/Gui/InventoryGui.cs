@@ -202,9 +202,10 @@ public class InventoryGui : MonoBehaviour
             res.AddComponent<UITooltip>().m_tooltipPrefab = UITooltip.DefaultPrefab();
             m_recipeRequirementList[i] = res;
         }
+        // The progress panel covers the Craft button during a craft; Cancel lies on top of both.
         m_craftButton = GuiKit.Button(desc, "craft_button_panel/CraftButton", "$inventory_craftbutton");
-        m_craftCancelButton = GuiKit.Button(desc, "craft_button_panel/CancelButton", "$inventory_craftcancel");
         m_craftProgressPanel = GuiKit.Node(desc, "craft_button_panel/Progress");
+        m_craftCancelButton = GuiKit.Button(desc, "craft_button_panel/CancelButton", "$inventory_craftcancel");
         GuiKit.Text(m_craftProgressPanel, "Text");
         m_craftProgressBar = GuiBar.Make(m_craftProgressPanel, "progressbar");
         GuiKit.Image(m_craftProgressBar.transform, "bkg");
