@@ -2,6 +2,7 @@ using System.Linq;
 using PriteVel.Example;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using static PriteVel.Tests.Jobs01Tests;
 
@@ -72,6 +73,32 @@ namespace PriteVel.Tests
             Host.FrameFor(gui.m_craftDuration + 0.3f);
             Assert.False(gui.m_craftProgressPanel.gameObject.activeInHierarchy);
             Assert.Equal(0, p.GetInventory().CountItems("$item_shieldwood"));
+            Run.Quit();
+        }
+
+        // --------------------------------------------------------------- map ---
+
+        [Fact]
+        public void A_double_click_on_the_map_adds_a_kinded_pin_through_the_card_and_a_click_crosses_it_off()
+        {
+            Enter(out _);
+            Input.Tap(KeyCode.M); Host.Frame(3);
+            var map = Minimap.instance;
+            Vector2 at = At(map.m_mapImageLarge.transform) + new Vector2(60f, 40f);
+            EventSystem.Click(at); EventSystem.Click(at); Host.Frame(2);
+            var card = map.m_largeRoot.transform.Find("elrivia-addpin");
+            Assert.True(card.gameObject.activeSelf);
+            Input.Type("Copper"); Host.Frame(2);
+            Click(card.Find("Type 5"));   // Ore
+            Click(card.Find("Add pin"));
+            Assert.False(card.gameObject.activeSelf);
+            var pin = Jobs23Tests.MapPins().Single(x => x.m_name == "Copper");
+            Assert.Equal(1, PinKinds.Of(pin));
+            Assert.Equal(PinKinds.Icon(1), pin.m_iconElement.sprite);
+
+            Host.FrameFor(0.5f);
+            EventSystem.Click(At(pin.m_uiElement)); Host.Frame(2);
+            Assert.True(pin.m_checkedElement.activeSelf);
             Run.Quit();
         }
     }

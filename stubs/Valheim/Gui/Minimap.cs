@@ -137,7 +137,10 @@ public class Minimap : MonoBehaviour
         m_biomeNameSmall = GuiKit.Text(m_smallRoot.transform, "biome");
 
         m_largeRoot = GuiKit.Go(t, "large");
+        // The click catcher around the map lies under it; the map takes the mouse.
+        GuiKit.Image(m_largeRoot.transform, "OutsideMapClick");
         m_mapImageLarge = GuiKit.Add<RawImage>(m_largeRoot.transform, "map");
+        m_mapImageLarge.gameObject.AddComponent<UIInputHandler>().m_onLeftClick = OnMapLeftClick;
         m_pinRootLarge = GuiKit.Node(m_largeRoot.transform, "map/pin_root");
         m_pinNameRootLarge = GuiKit.Node(m_largeRoot.transform, "map/pin_name_root");
         m_largeMarker = GuiKit.Node(m_largeRoot.transform, "map/player_marker");
@@ -155,13 +158,14 @@ public class Minimap : MonoBehaviour
             Button b = GuiKit.Button(icons, type.ToString());
             b.onClick.AddListener(() => SelectIcon(pick));
             GuiKit.Image(b.transform, "Selected");
-            m_icons.Add(new SpriteData { m_name = type, m_icon = null });
+            m_icons.Add(new SpriteData { m_name = type, m_icon = PinSprite(type) });
         }
         foreach (PinType type in new[] { PinType.Death, PinType.Bed, PinType.Shout, PinType.Boss, PinType.Player, PinType.RandomEvent, PinType.Ping, PinType.EventArea, PinType.Hildir1, PinType.Hildir2, PinType.Hildir3 })
-            m_icons.Add(new SpriteData { m_name = type, m_icon = null });
+            m_icons.Add(new SpriteData { m_name = type, m_icon = PinSprite(type) });
         m_nameInput = GuiKit.Add<TMP_InputField>(m_largeRoot.transform, "NameField");
         m_nameInput.textComponent = GuiKit.Text(m_nameInput.transform, "Text Area/Text");
-        m_nameInput.onEndEdit.AddListener(OnPinTextEntered);
+        // Enter names the pin; the field stays open while the pointer picks a pin type.
+        m_nameInput.onSubmit.AddListener(OnPinTextEntered);
         m_nameInput.gameObject.SetActive(false);
 
         m_pinPrefab = GuiKit.Go(t, "PinTemplate");
@@ -171,6 +175,14 @@ public class Minimap : MonoBehaviour
         m_pinNamePrefab = GuiKit.Go(t, "PinNameTemplate");
         GuiKit.Text(m_pinNamePrefab.transform, "Text");
         m_pinNamePrefab.SetActive(false);
+    }
+
+    /// <summary>A pin type's picture.</summary>
+    private static Sprite PinSprite(PinType type)
+    {
+        var icon = Sprite.Create(new Texture2D(32, 32) { name = "mapicon_" + type.ToString().ToLowerInvariant() }, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+        icon.name = icon.texture.name;
+        return icon;
     }
 
     public void Start()
@@ -542,6 +554,23 @@ public class Minimap : MonoBehaviour
             Transform sel = b.Find("Selected");
             if (sel != null) sel.gameObject.SetActive(b.name == type.ToString());
         }
+    }
+
+    private float m_leftClickTime = -1f;
+
+    /// <summary>A click on the large map crosses off (or back on) the pin under it; a second click soon after asks for a new pin there.</summary>
+    private void OnMapLeftClick(UIInputHandler handler)
+    {
+        Vector3 pos = ScreenToWorldPoint(ZInput.mousePosition);
+        if (Time.time - m_leftClickTime < 0.3f)
+        {
+            m_leftClickTime = -1f;
+            ShowPinNameInput(pos);
+            return;
+        }
+        m_leftClickTime = Time.time;
+        PinData pin = GetClosestPin(pos, m_removeRadius * (m_largeZoom * 2f));
+        if (pin != null) pin.m_checked = !pin.m_checked;
     }
 
     private void ToggleIconFilter(PinType type)
