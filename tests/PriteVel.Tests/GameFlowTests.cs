@@ -101,5 +101,37 @@ namespace PriteVel.Tests
             Assert.True(pin.m_checkedElement.activeSelf);
             Run.Quit();
         }
+
+        [Fact]
+        public void Reading_the_cartography_table_brings_its_pins_back_with_their_kinds_icons()
+        {
+            Player p = Enter(out _);
+            var pf = new GameObject("piece_cartographytable");
+            pf.transform.SetParent(WorldSession.PrefabRoot, false);
+            pf.AddComponent<ZNetView>();
+            var table = pf.AddComponent<MapTable>();
+            table.m_readSwitch = new GameObject("ReadMap").AddComponent<Switch>();
+            table.m_readSwitch.transform.SetParent(pf.transform, false);
+            table.m_writeSwitch = new GameObject("WriteMap").AddComponent<Switch>();
+            table.m_writeSwitch.transform.SetParent(pf.transform, false);
+            WorldSession.AddPrefab(pf);
+            table = WorldSession.Spawn("piece_cartographytable", p.transform.position + Vector3.right * 2f).GetComponent<MapTable>();
+            PinKinds.Set(Minimap.instance.AddPin(p.transform.position + new Vector3(40f, 0f, 30f), Minimap.PinType.Icon3, "Crypt", true, false), 5);
+            void Use(Switch sw) { p.SetHover(sw.gameObject); Input.Tap(KeyCode.E); Host.Frame(2); }
+            Use(table.m_writeSwitch);
+
+            // Right-clicked off the map, the pin and its kind are gone; the table brings both back.
+            Input.Tap(KeyCode.M); Host.Frame(3);
+            var gone = Jobs23Tests.MapPins().Single(x => x.m_name == "Crypt");
+            EventSystem.PointAt(At(gone.m_uiElement));
+            Input.Tap(KeyCode.Mouse1); Host.Frame(2);
+            Assert.DoesNotContain(Jobs23Tests.MapPins(), x => x.m_name == "Crypt");
+            Input.Tap(KeyCode.M); Host.Frame(3);
+            Use(table.m_readSwitch);
+            Input.Tap(KeyCode.M); Host.Frame(3);
+            var back = Jobs23Tests.MapPins().Single(x => x.m_name == "Crypt");
+            Assert.Equal(PinKinds.Icon(5), back.m_iconElement.sprite);
+            Run.Quit();
+        }
     }
 }

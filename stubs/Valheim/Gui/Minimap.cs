@@ -601,6 +601,43 @@ public class Minimap : MonoBehaviour
         m_nameInput.gameObject.SetActive(false);
     }
 
+    /// <summary>A map table's data after this player writes to it: the pins it held, and the player's own saved pins it lacked.</summary>
+    public byte[] GetSharedMapData(byte[] oldMapData)
+    {
+        List<PinData> pins = oldMapData != null ? ReadSharedPins(oldMapData) : new List<PinData>();
+        long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+        foreach (PinData p in m_pins)
+            if (p.m_save && p.m_ownerID == 0L && !pins.Exists(o => o.m_pos == p.m_pos))
+                pins.Add(new PinData { m_name = p.m_name, m_pos = p.m_pos, m_type = p.m_type, m_checked = p.m_checked, m_ownerID = me });
+        var pkg = new ZPackage();
+        pkg.Write(pins.Count);
+        foreach (PinData p in pins)
+        {
+            pkg.Write(p.m_name);
+            pkg.Write(p.m_pos);
+            pkg.Write((int)p.m_type);
+            pkg.Write(p.m_checked);
+            pkg.Write(p.m_ownerID);
+        }
+        return pkg.GetArray();
+    }
+
+    private static List<PinData> ReadSharedPins(byte[] data)
+    {
+        var pkg = new ZPackage(data);
+        var pins = new List<PinData>();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+            pins.Add(new PinData { m_name = pkg.ReadString(), m_pos = pkg.ReadVector3(), m_type = (PinType)pkg.ReadInt(), m_checked = pkg.ReadBool(), m_ownerID = pkg.ReadLong() });
+        return pins;
+    }
+
+    /// <summary>Takes a map table's pins that the map lacks, as pins shared by their owners.</summary>
+    public void AddSharedMapData(byte[] dataArray)
+    {
+        foreach (PinData p in ReadSharedPins(dataArray))
+            if (!m_pins.Exists(o => o.m_pos == p.m_pos)) AddPin(p.m_pos, p.m_type, p.m_name, true, p.m_checked, p.m_ownerID);
+    }
+
     public void OnToggleSharedMapData()
     {
         m_showSharedMapData = !m_showSharedMapData;

@@ -473,24 +473,24 @@ public class MapTable : MonoBehaviour
 
     private bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item) => OnRead(caller, user, item, true);
 
-    /// <summary>Takes the table's shared map data into the player's map.</summary>
+    /// <summary>Takes the table's shared pins into the player's map.</summary>
     private bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage)
     {
         if (item != null || m_nview == null || !m_nview.IsValid()) return false;
         byte[] data = m_nview.GetZDO().GetByteArray(ZDOVars.s_data, null);
         if (data == null) return false;
+        Minimap.instance?.AddSharedMapData(data);
         if (showMessage) user.Message(MessageHud.MessageType.Center, "$msg_mapsynced");
         return true;
     }
 
-    /// <summary>Puts the player's explored map into the table.</summary>
+    /// <summary>Puts the player's pins into the table.</summary>
     private bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item)
     {
         if (item != null || m_nview == null || !m_nview.IsValid()) return false;
+        if (Minimap.instance == null) return false;
         m_nview.ClaimOwnership();
-        var pkg = new ZPackage();
-        pkg.Write(ZNet.instance != null ? ZNet.instance.GetUID() : 0L);
-        m_nview.GetZDO().Set(ZDOVars.s_data, pkg.GetArray());
+        m_nview.GetZDO().Set(ZDOVars.s_data, Minimap.instance.GetSharedMapData(m_nview.GetZDO().GetByteArray(ZDOVars.s_data, null)));
         user.Message(MessageHud.MessageType.Center, "$piece_cartographytable_added");
         return true;
     }
