@@ -133,5 +133,28 @@ namespace PriteVel.Tests
             Assert.Equal(PinKinds.Icon(5), back.m_iconElement.sprite);
             Run.Quit();
         }
+
+        // ----------------------------------------------------------- vehicles ---
+
+        [Fact]
+        public void A_ships_map_mark_follows_the_ship_as_it_sails()
+        {
+            Player p = Enter(out _);
+            var prefab = new GameObject("Karve");
+            prefab.transform.SetParent(WorldSession.PrefabRoot, false);
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Piece>().m_name = "$ship_karve";
+            prefab.AddComponent<Ship>();
+            prefab.AddComponent<ZSyncTransform>();
+            WorldSession.AddPrefab(prefab);
+            var ship = WorldSession.Spawn("Karve", p.transform.position + new Vector3(12f, 0f, 0f));
+            Host.FrameUntil(() => Jobs23Tests.MapPins().Any(x => x.m_type == MapMarks.Vehicle), 1500);
+
+            ship.transform.position += new Vector3(30f, 0f, 20f);
+            Host.Frame(2);
+            var mark = Jobs23Tests.MapPins().Single(x => x.m_type == MapMarks.Vehicle);
+            Assert.Equal(ship.transform.position, mark.m_pos);
+            Run.Quit();
+        }
     }
 }

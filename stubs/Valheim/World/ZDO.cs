@@ -82,6 +82,17 @@ public class ZDO : IEquatable<ZDO>
 
     public Vector3 GetPosition() => m_position;
 
+    /// <summary>Moves the ZDO; one that crosses into another zone is filed under its new sector.</summary>
+    public void SetPosition(Vector3 pos)
+    {
+        m_position = pos;
+        Vector2i sector = ZoneSystem.GetZone(pos);
+        if (sector == m_sector) return;
+        Vector2i from = m_sector;
+        m_sector = sector;
+        ZDOMan.instance?.ZDOSectorInvalidated(this, from);
+    }
+
     public Vector2i GetSector() => m_sector;
     public void SetRotation(Quaternion rot) { m_rotation = rot; IncreaseDataRevision(); }
 
@@ -304,6 +315,14 @@ public class ZDOMan
         else if (!m_objectsByOutsideSector.TryGetValue(sector, out list))
             m_objectsByOutsideSector[sector] = list = new List<ZDO>();
         list.Add(zdo);
+    }
+
+    /// <summary>A known ZDO moved out of a sector into the one it now reports.</summary>
+    internal void ZDOSectorInvalidated(ZDO zdo, Vector2i from)
+    {
+        if (GetZDO(zdo.m_uid) != zdo) return;
+        RemoveFromSector(zdo, from);
+        AddToSector(zdo, zdo.GetSector());
     }
 
     private void RemoveFromSector(ZDO zdo, Vector2i sector)
