@@ -156,5 +156,49 @@ namespace PriteVel.Tests
             Assert.Equal(ship.transform.position, mark.m_pos);
             Run.Quit();
         }
+
+        // ------------------------------------------------------------- server ---
+
+        [Fact]
+        public void On_a_dedicated_server_a_station_near_the_centre_with_nobody_about_smelts_from_its_owners_chests()
+        {
+            Fresh();
+            typeof(ServerAuto).GetField("_scanAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -999f);
+            Run.Load(false);
+            GameHost.StartDedicated("Centre");
+            var coal = WorldSession.AddItemPrefab("Coal", "$item_coal", ItemDrop.ItemData.ItemType.Material, 50).GetComponent<ItemDrop>();
+            var ore = WorldSession.AddItemPrefab("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, 50).GetComponent<ItemDrop>();
+            var copper = WorldSession.AddItemPrefab("Copper", "$item_copper", ItemDrop.ItemData.ItemType.Material, 50).GetComponent<ItemDrop>();
+            var sm = new GameObject("smelter");
+            sm.transform.SetParent(WorldSession.PrefabRoot, false);
+            sm.AddComponent<ZNetView>();
+            var smelter = sm.AddComponent<Smelter>();
+            smelter.m_fuelItem = coal;
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore, m_to = copper });
+            WorldSession.AddPrefab(sm);
+            var box = new GameObject("piece_chest_wood");
+            box.transform.SetParent(WorldSession.PrefabRoot, false);
+            box.AddComponent<ZNetView>();
+            box.AddComponent<Container>();
+            WorldSession.AddPrefab(box);
+
+            // The owner's base by the world's centre as the server starts, its smelter on Auto as the owner's client
+            // left it on logging off.
+            ZDO station = WorldSession.Spawn("smelter", new Vector3(8f, 0f, 8f)).GetComponent<ZNetView>().GetZDO();
+            station.Set(ServerAuto.SrvKey, "42|Coal,CopperOre");
+            Container chest = WorldSession.Spawn("piece_chest_wood", new Vector3(10f, 0f, 8f)).GetComponent<Container>();
+            chest.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 42L);
+            chest.GetInventory().AddItem("Coal", 20, 1, 0, 0L, "");
+            chest.GetInventory().AddItem("CopperOre", 5, 1, 0, 0L, "");
+            Host.FrameFor(11f);
+
+            // Filled from the chest on the first sweep; ten seconds on, the next sweep has made a bar.
+            Assert.Equal(1, ServerAuto.Held(station)["CopperOre"]);
+            var left = new Inventory("left", null, 3, 2);
+            left.Load(new ZPackage(chest.GetComponent<ZNetView>().GetZDO().GetByteArray(ZDOVars.s_items)));
+            Assert.Equal(10, left.CountItems("$item_coal"));
+            Assert.Equal(0, left.CountItems("$item_copperore"));
+            Run.Quit();
+        }
     }
 }

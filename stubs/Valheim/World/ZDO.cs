@@ -371,13 +371,20 @@ public class ZDOMan
             if (z.Distant) objects.Add(z);
     }
 
-    /// <summary>Whether a point lies in the loaded zones around the given peer (the local one, or a connected peer).</summary>
+    /// <summary>
+    /// Whether a point lies in the loaded zones around the given peer (the local one, or a connected peer). A dedicated
+    /// server has no place of its own: only its connected peers load zones.
+    /// </summary>
     private bool IsInPeerActiveArea(Vector3 point, long uid)
     {
         Vector2i zone = ZoneSystem.GetZone(point);
         int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
         Vector3 refPos;
-        if (uid == s_sessionID) refPos = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
+        if (uid == s_sessionID)
+        {
+            if (ZNet.m_isDedicated) return false;
+            refPos = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
+        }
         else
         {
             ZNetPeer peer = ZNet.instance != null ? ZNet.instance.GetPeer(uid) : null;
