@@ -49,6 +49,7 @@ public static class GameHost
     /// <summary>The game's first scene: the SceneLoader with its loading indicator; after a few frames it loads the title scene.</summary>
     public static SceneLoader Boot()
     {
+        s_dedicated = false;
         SceneManager.LoadScene(BootScene);
         var go = new GameObject("SceneLoader", typeof(RectTransform));
         go.AddComponent<Canvas>();
