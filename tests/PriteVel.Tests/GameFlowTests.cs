@@ -1,6 +1,5 @@
 using System.Linq;
 using PriteVel.Example;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
@@ -163,7 +162,10 @@ namespace PriteVel.Tests
         public void On_a_dedicated_server_a_station_near_the_centre_with_nobody_about_smelts_from_its_owners_chests()
         {
             Fresh();
-            typeof(ServerAuto).GetField("_scanAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -999f);
+            // The sweep's clocks as a fresh server process has them.
+            var statics = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            typeof(ServerAuto).GetField("_at", statics).SetValue(null, 0f);
+            typeof(ServerAuto).GetField("_scanAt", statics).SetValue(null, -999f);
             Run.Load(false);
             GameHost.StartDedicated("Centre");
             var coal = WorldSession.AddItemPrefab("Coal", "$item_coal", ItemDrop.ItemData.ItemType.Material, 50).GetComponent<ItemDrop>();

@@ -487,8 +487,7 @@ public class MapTable : MonoBehaviour
     /// <summary>Puts the player's pins into the table.</summary>
     private bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item)
     {
-        if (item != null || m_nview == null || !m_nview.IsValid()) return false;
-        if (Minimap.instance == null) return false;
+        if (item != null || m_nview == null || !m_nview.IsValid() || Minimap.instance == null) return false;
         m_nview.ClaimOwnership();
         m_nview.GetZDO().Set(ZDOVars.s_data, Minimap.instance.GetSharedMapData(m_nview.GetZDO().GetByteArray(ZDOVars.s_data, null)));
         user.Message(MessageHud.MessageType.Center, "$piece_cartographytable_added");
