@@ -137,7 +137,10 @@ public class Minimap : MonoBehaviour
         m_biomeNameSmall = GuiKit.Text(m_smallRoot.transform, "biome");
 
         m_largeRoot = GuiKit.Go(t, "large");
+        // The click catcher around the map lies under it; the map takes the mouse.
+        GuiKit.Image(m_largeRoot.transform, "OutsideMapClick");
         m_mapImageLarge = GuiKit.Add<RawImage>(m_largeRoot.transform, "map");
+        m_mapImageLarge.gameObject.AddComponent<UIInputHandler>().m_onLeftClick = OnMapLeftClick;
         m_pinRootLarge = GuiKit.Node(m_largeRoot.transform, "map/pin_root");
         m_pinNameRootLarge = GuiKit.Node(m_largeRoot.transform, "map/pin_name_root");
         m_largeMarker = GuiKit.Node(m_largeRoot.transform, "map/player_marker");
@@ -155,13 +158,14 @@ public class Minimap : MonoBehaviour
             Button b = GuiKit.Button(icons, type.ToString());
             b.onClick.AddListener(() => SelectIcon(pick));
             GuiKit.Image(b.transform, "Selected");
-            m_icons.Add(new SpriteData { m_name = type, m_icon = null });
+            m_icons.Add(new SpriteData { m_name = type, m_icon = PinSprite(type) });
         }
         foreach (PinType type in new[] { PinType.Death, PinType.Bed, PinType.Shout, PinType.Boss, PinType.Player, PinType.RandomEvent, PinType.Ping, PinType.EventArea, PinType.Hildir1, PinType.Hildir2, PinType.Hildir3 })
-            m_icons.Add(new SpriteData { m_name = type, m_icon = null });
+            m_icons.Add(new SpriteData { m_name = type, m_icon = PinSprite(type) });
         m_nameInput = GuiKit.Add<TMP_InputField>(m_largeRoot.transform, "NameField");
         m_nameInput.textComponent = GuiKit.Text(m_nameInput.transform, "Text Area/Text");
-        m_nameInput.onEndEdit.AddListener(OnPinTextEntered);
+        // Enter names the pin; the field stays open while the pointer picks a pin type.
+        m_nameInput.onSubmit.AddListener(OnPinTextEntered);
         m_nameInput.gameObject.SetActive(false);
 
         m_pinPrefab = GuiKit.Go(t, "PinTemplate");
@@ -171,6 +175,14 @@ public class Minimap : MonoBehaviour
         m_pinNamePrefab = GuiKit.Go(t, "PinNameTemplate");
         GuiKit.Text(m_pinNamePrefab.transform, "Text");
         m_pinNamePrefab.SetActive(false);
+    }
+
+    /// <summary>A pin type's picture.</summary>
+    private static Sprite PinSprite(PinType type)
+    {
+        var icon = Sprite.Create(new Texture2D(32, 32) { name = "mapicon_" + type.ToString().ToLowerInvariant() }, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+        icon.name = icon.texture.name;
+        return icon;
     }
 
     public void Start()
@@ -544,6 +556,23 @@ public class Minimap : MonoBehaviour
         }
     }
 
+    private float m_leftClickTime = -1f;
+
+    /// <summary>A click on the large map crosses off (or back on) the pin under it; a second click soon after asks for a new pin there.</summary>
+    private void OnMapLeftClick(UIInputHandler handler)
+    {
+        Vector3 pos = ScreenToWorldPoint(ZInput.mousePosition);
+        if (Time.time - m_leftClickTime < 0.3f)
+        {
+            m_leftClickTime = -1f;
+            ShowPinNameInput(pos);
+            return;
+        }
+        m_leftClickTime = Time.time;
+        PinData pin = GetClosestPin(pos, m_removeRadius * (m_largeZoom * 2f));
+        if (pin != null) pin.m_checked = !pin.m_checked;
+    }
+
     private void ToggleIconFilter(PinType type)
     {
         m_visibleIconTypes[(int)type] = !m_visibleIconTypes[(int)type];
@@ -570,6 +599,43 @@ public class Minimap : MonoBehaviour
         m_namePin = null;
         m_nameInput.text = "";
         m_nameInput.gameObject.SetActive(false);
+    }
+
+    /// <summary>A map table's data after this player writes to it: the pins it held, and the player's own saved pins it lacked.</summary>
+    public byte[] GetSharedMapData(byte[] oldMapData)
+    {
+        List<PinData> pins = oldMapData != null ? ReadSharedPins(oldMapData) : new List<PinData>();
+        long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+        foreach (PinData p in m_pins)
+            if (p.m_save && p.m_ownerID == 0L && !pins.Exists(o => o.m_pos == p.m_pos))
+                pins.Add(new PinData { m_name = p.m_name, m_pos = p.m_pos, m_type = p.m_type, m_checked = p.m_checked, m_ownerID = me });
+        var pkg = new ZPackage();
+        pkg.Write(pins.Count);
+        foreach (PinData p in pins)
+        {
+            pkg.Write(p.m_name);
+            pkg.Write(p.m_pos);
+            pkg.Write((int)p.m_type);
+            pkg.Write(p.m_checked);
+            pkg.Write(p.m_ownerID);
+        }
+        return pkg.GetArray();
+    }
+
+    private static List<PinData> ReadSharedPins(byte[] data)
+    {
+        var pkg = new ZPackage(data);
+        var pins = new List<PinData>();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+            pins.Add(new PinData { m_name = pkg.ReadString(), m_pos = pkg.ReadVector3(), m_type = (PinType)pkg.ReadInt(), m_checked = pkg.ReadBool(), m_ownerID = pkg.ReadLong() });
+        return pins;
+    }
+
+    /// <summary>Takes a map table's pins that the map lacks, as pins shared by their owners.</summary>
+    public void AddSharedMapData(byte[] dataArray)
+    {
+        foreach (PinData p in ReadSharedPins(dataArray))
+            if (!m_pins.Exists(o => o.m_pos == p.m_pos)) AddPin(p.m_pos, p.m_type, p.m_name, true, p.m_checked, p.m_ownerID);
     }
 
     public void OnToggleSharedMapData()

@@ -82,6 +82,17 @@ public class ZDO : IEquatable<ZDO>
 
     public Vector3 GetPosition() => m_position;
 
+    /// <summary>Moves the ZDO; one that crosses into another zone is filed under its new sector.</summary>
+    public void SetPosition(Vector3 pos)
+    {
+        m_position = pos;
+        Vector2i sector = ZoneSystem.GetZone(pos);
+        if (sector == m_sector) return;
+        Vector2i from = m_sector;
+        m_sector = sector;
+        ZDOMan.instance?.ZDOSectorInvalidated(this, from);
+    }
+
     public Vector2i GetSector() => m_sector;
     public void SetRotation(Quaternion rot) { m_rotation = rot; IncreaseDataRevision(); }
 
@@ -306,6 +317,14 @@ public class ZDOMan
         list.Add(zdo);
     }
 
+    /// <summary>A known ZDO moved out of a sector into the one it now reports.</summary>
+    internal void ZDOSectorInvalidated(ZDO zdo, Vector2i from)
+    {
+        if (GetZDO(zdo.m_uid) != zdo) return;
+        RemoveFromSector(zdo, from);
+        AddToSector(zdo, zdo.GetSector());
+    }
+
     private void RemoveFromSector(ZDO zdo, Vector2i sector)
     {
         int i = SectorToIndex(sector);
@@ -352,13 +371,20 @@ public class ZDOMan
             if (z.Distant) objects.Add(z);
     }
 
-    /// <summary>Whether a point lies in the loaded zones around the given peer (the local one, or a connected peer).</summary>
+    /// <summary>
+    /// Whether a point lies in the loaded zones around the given peer (the local one, or a connected peer). A dedicated
+    /// server has no place of its own: only its connected peers load zones.
+    /// </summary>
     private bool IsInPeerActiveArea(Vector3 point, long uid)
     {
         Vector2i zone = ZoneSystem.GetZone(point);
         int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
         Vector3 refPos;
-        if (uid == s_sessionID) refPos = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
+        if (uid == s_sessionID)
+        {
+            if (ZNet.m_isDedicated) return false;
+            refPos = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
+        }
         else
         {
             ZNetPeer peer = ZNet.instance != null ? ZNet.instance.GetPeer(uid) : null;
