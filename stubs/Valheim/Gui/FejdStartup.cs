@@ -54,7 +54,7 @@ public class FejdStartup : MonoBehaviour
     private int m_profileIndex;
     private World m_world;
     private List<World> m_worlds;
-    private GameObject m_playerInstance;
+    internal GameObject m_playerInstance;
     private string m_tempRemoveCharacterName = "";
     private FileHelpers.FileSource m_tempRemoveCharacterSource;
     private int m_tempRemoveCharacterIndex = -1;
@@ -324,14 +324,13 @@ public class FejdStartup : MonoBehaviour
     {
         if (m_playerInstance != null) Object.Destroy(m_playerInstance);
         m_playerInstance = null;
-        if (profile == null) return;
-        // A body from the player prefab, outside any game (its view gets no ZDO), dressed from the profile.
+        // A body from the player prefab, outside any game (its view gets no ZDO), dressed from the profile (a new character's by the new-character panel).
         ZNetView.m_forceDisableInit = true;
         try { m_playerInstance = Object.Instantiate(m_playerPrefab, m_characterPreviewPoint.position, m_characterPreviewPoint.rotation); }
         finally { ZNetView.m_forceDisableInit = false; }
         m_playerInstance.transform.SetParent(m_characterPreviewPoint, true);
         Object.Destroy(m_playerInstance.GetComponent<Rigidbody>());
-        profile.LoadPlayerData(m_playerInstance.GetComponent<Player>());
+        profile?.LoadPlayerData(m_playerInstance.GetComponent<Player>());
     }
 
     private void SelectCharacter(string filename, FileHelpers.FileSource fileSource)
@@ -379,6 +378,7 @@ public class FejdStartup : MonoBehaviour
         m_newCharacterError.SetActive(false);
         var profile = new PlayerProfile(filename, FileHelpers.FileSource.Local);
         profile.SetName(name);
+        profile.SavePlayerData(m_playerInstance.GetComponent<Player>());
         profile.Save();
         m_newCharacterPanel.SetActive(false);
         m_profiles = SaveSystem.GetAllPlayerProfiles();
@@ -423,7 +423,7 @@ public class FejdStartup : MonoBehaviour
         m_characterSelectScreen.SetActive(false);
         m_mainMenu.SetActive(true);
         m_cameraTarget = m_cameraMarkerMain;
-        SetupCharacterPreview(null);
+        Object.Destroy(m_playerInstance);
     }
 
     public void OnCharacterStart()
@@ -650,6 +650,19 @@ public class PlayerCustomizaton : MonoBehaviour
         m_hairTone = GuiKit.Add<Slider>(transform, "HairTone");
         m_hairLevel = GuiKit.Add<Slider>(transform, "HairLevel");
         m_hair = 1;
+    }
+
+    /// <summary>The new character's body wears what the panel shows.</summary>
+    public void Update()
+    {
+        GameObject body = FejdStartup.instance != null ? FejdStartup.instance.m_playerInstance : null;
+        if (body == null) return;
+        VisEquipment vis = body.GetComponent<VisEquipment>();
+        vis.SetModel(m_model);
+        vis.m_hairItem = m_hair == 0 ? "" : "Hair" + m_hair;
+        vis.m_beardItem = m_model == 0 && m_beard > 0 ? "Beard" + m_beard : "";
+        vis.SetSkinColor(Vector3.Lerp(new Vector3(1f, 0.85f, 0.7f), new Vector3(0.45f, 0.3f, 0.2f), m_skinHue.value));
+        vis.SetHairColor(Vector3.Lerp(new Vector3(0.9f, 0.7f, 0.4f), new Vector3(0.3f, 0.15f, 0.05f), m_hairTone.value) * Mathf.Lerp(0.3f, 1f, m_hairLevel.value));
     }
 
     public void SetPlayerModel(int index)

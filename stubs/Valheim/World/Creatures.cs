@@ -188,8 +188,8 @@ public class VisEquipment : MonoBehaviour
     private string m_shoulderItem = "";
     private string m_utilityItem = "";
     private string m_trinketItem = "";
-    private string m_beardItem = "";
-    private string m_hairItem = "";
+    internal string m_beardItem = "";
+    internal string m_hairItem = "";
     private int m_leftItemVariant;
     private int m_shoulderItemVariant;
     private int m_chestItemVariant;

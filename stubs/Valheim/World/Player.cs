@@ -794,6 +794,11 @@ public class Player : Humanoid
         pkg.Write(m_stamina);
         pkg.Write(m_maxEitr);
         pkg.Write(m_eitr);
+        pkg.Write(m_visEquipment.m_modelIndex);
+        pkg.Write(m_visEquipment.m_hairItem);
+        pkg.Write(m_visEquipment.m_beardItem);
+        pkg.Write(m_visEquipment.m_skinColor);
+        pkg.Write(m_visEquipment.m_hairColor);
     }
 
     public void Load(ZPackage pkg)
@@ -845,6 +850,11 @@ public class Player : Humanoid
         m_stamina = pkg.ReadSingle();
         m_maxEitr = pkg.ReadSingle();
         m_eitr = pkg.ReadSingle();
+        m_visEquipment.SetModel(pkg.ReadInt());
+        m_visEquipment.m_hairItem = pkg.ReadString();
+        m_visEquipment.m_beardItem = pkg.ReadString();
+        m_visEquipment.SetSkinColor(pkg.ReadVector3());
+        m_visEquipment.SetHairColor(pkg.ReadVector3());
         SetMaxHealth(maxHealth);
         // A character saved dead comes back alive, at full health.
         SetHealth(health > 0f ? health : maxHealth);
