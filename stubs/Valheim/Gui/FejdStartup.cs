@@ -324,7 +324,7 @@ public class FejdStartup : MonoBehaviour
     {
         if (m_playerInstance != null) Object.Destroy(m_playerInstance);
         m_playerInstance = null;
-        // A body from the player prefab, outside any game (its view gets no ZDO), dressed from the profile (a new character's by the new-character panel).
+        // A body from the player prefab, outside any game (its view gets no ZDO), dressed from the profile (a new one by the new-character panel).
         ZNetView.m_forceDisableInit = true;
         try { m_playerInstance = Object.Instantiate(m_playerPrefab, m_characterPreviewPoint.position, m_characterPreviewPoint.rotation); }
         finally { ZNetView.m_forceDisableInit = false; }
