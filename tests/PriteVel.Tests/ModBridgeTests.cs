@@ -86,12 +86,13 @@ namespace PriteVel.Tests
         [Fact]
         public void Dverger_storage_counts_in_recipes_only_with_the_mod_and_no_warning_without_it()
         {
+            // Whether the mod is there is read once a process; a new game reads it afresh.
+            var installed = typeof(DvergrAutomation).GetField("installed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             Player p = Jobs01Tests.Enter(out _);
             Assert.Contains("20/30", Wood(p));
             Assert.DoesNotContain(ManualLogSource.Lines, l => l.Contains("Dverger Automation"));
             Run.Quit();
-            // Whether the mod is there is read once a process; a new game reads it afresh.
-            typeof(DvergrAutomation).GetField("installed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            installed.SetValue(null, null);
             p = Jobs01Tests.Enter(out Container chest, "DvergerAutomation");
             // A chest linked into its network, out of PriteVel's own chest range, holds 15 more.
             chest.transform.position = p.transform.position + Vector3.forward * 30f;
@@ -100,6 +101,7 @@ namespace PriteVel.Tests
                 .GetMethod("Link").Invoke(null, new object[] { chest });
             Assert.Contains("35/30", Wood(p));
             Run.Quit();
+            installed.SetValue(null, null);
         }
     }
 }
