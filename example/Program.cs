@@ -1,7 +1,8 @@
 // The host's part, as BepInEx and the game do it: loads PriteVel (and any mod stand-ins named on the
 // command line) through the Chainloader, runs frames on the title screen, enters a world with a local
 // player, opens and closes the inventory, a chest, the map and the pause menu, leaves and quits.
-// With --server it starts as a dedicated server (no graphics device) instead.
+// With --server it starts as a dedicated server (no graphics device) instead; with --script it loads
+// PriteVel as BepInEx's script engine loads a plugin (a development build), then plays the same session.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -19,6 +20,7 @@ namespace PriteVel.Example
         public static int Main(string[] args)
         {
             bool server = args.Contains("--server");
+            Script = args.Contains("--script");
             var mods = args.Where(a => !a.StartsWith("--")).ToArray();
             List<string> log = server ? Server(mods) : Client(mods);
             System.Console.WriteLine($"{log.Count} log lines");
@@ -32,6 +34,9 @@ namespace PriteVel.Example
         /// <summary>The game folder of the next load; a fresh one each time unless a caller keeps one.</summary>
         public static string Root;
 
+        /// <summary>PriteVel loaded as BepInEx's script engine loads a plugin: read into memory, from no file.</summary>
+        public static bool Script;
+
         /// <summary>The game folder, the boot scene, and the plugins loaded as BepInEx loads them.</summary>
         public static void Load(bool server, params string[] mods)
         {
@@ -44,7 +49,7 @@ namespace PriteVel.Example
             SystemInfo.graphicsDeviceType = server ? GraphicsDeviceType.Null : GraphicsDeviceType.Direct3D11;
             lock (ManualLogSource.Lines) ManualLogSource.Lines.Clear();
             GameHost.Boot();
-            var assemblies = new List<Assembly> { typeof(Plugin).Assembly };
+            var assemblies = new List<Assembly> { Script ? Assembly.Load(File.ReadAllBytes(typeof(Plugin).Assembly.Location)) : typeof(Plugin).Assembly };
             assemblies.AddRange(mods.Select(Mod));
             Chainloader.Start(assemblies.ToArray());
         }
