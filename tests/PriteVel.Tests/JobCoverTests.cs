@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Logging;
 using PriteVel.Example;
 using TMPro;
 using UnityEngine;
@@ -23,14 +22,12 @@ namespace PriteVel.Tests
             Host.FrameFor(1f);
         }
 
-        static string LastLog(string start) { lock (ManualLogSource.Lines) return ManualLogSource.Lines.LastOrDefault(l => l.Contains(start)); }
-
         [Fact]
         public void A_script_engine_start_runs_the_dev_tools()
         {
             Run.Script = true;
             try { Run.Load(false); } finally { Run.Script = false; }
-            Assert.NotNull(LastLog("this session, dev build)"));
+            Assert.True(Jobs23Tests.Logged("this session, dev build)"));
             Host.FrameUntil(() => FejdStartup.instance != null);
             Host.Frame(30);
             GameHost.CreateCharacter("Tester"); Host.Frame(10);
@@ -43,9 +40,9 @@ namespace PriteVel.Tests
 
             WorldSession.AddItemPrefab("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.1f);
             Request("t:coins");
-            Assert.NotNull(LastLog("test coins: 100 weigh"));
+            Assert.True(Jobs23Tests.Logged("test coins: 100 weigh"));
             Request("t:juggle");
-            Assert.NotNull(LastLog("test: unknown command juggle"));
+            Assert.True(Jobs23Tests.Logged("test: unknown command juggle"));
 
             // Far out, where the plains would be, the flat world is still meadow at the same height.
             Request("tp-at:3000,0");
