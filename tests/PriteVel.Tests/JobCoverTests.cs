@@ -51,5 +51,51 @@ namespace PriteVel.Tests
             Assert.Equal(31f, WorldGenerator.instance.GetHeight(3000f, 0f));
             Run.Quit();
         }
+
+        // -------------------------------------------------------------- nameplates ---
+
+        /// <summary>A creature of the game's kind (its network view, body and AI) standing at a point.</summary>
+        static Character Creature(string name, bool boss, Vector3 at)
+        {
+            if (ZNetScene.instance.GetPrefab(name) == null)
+            {
+                var prefab = new GameObject(name);
+                prefab.transform.SetParent(WorldSession.PrefabRoot, false);
+                prefab.AddComponent<ZNetView>();
+                var c = prefab.AddComponent<Character>();
+                c.m_name = "$enemy_" + name.ToLowerInvariant();
+                c.m_health = 40f;
+                c.m_boss = boss;
+                prefab.AddComponent<MonsterAI>();
+                WorldSession.AddPrefab(prefab);
+            }
+            return WorldSession.Spawn(name, at).GetComponent<Character>();
+        }
+
+        /// <summary>The HP line on the creature's plate.</summary>
+        static string Hp(Character c) => EnemyHud.instance.m_hudRoot.GetComponentsInChildren<PlateFx>()
+            .First(f => f.transform.Find("Name").GetComponent<TMP_Text>().text == c.GetHoverName())
+            .GetComponentsInChildren<TMP_Text>().First(t => t.name == "elrivia-hp").text;
+
+        [Fact]
+        public void Nameplates_show_hp_while_a_boss_alerted_or_hovered()
+        {
+            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _);
+            // Health as numbers, switched on as the Options window does.
+            Layout.SetOpt("nameplates", "numbers", 1f);
+            Character wolf = Creature("Greyling", false, p.transform.position + Vector3.forward * 4f);
+            Character boss = Creature("Eikthyr", true, p.transform.position + Vector3.forward * 40f);
+            Host.Frame(5);
+            Assert.Equal("", Hp(wolf));
+            Assert.Equal("40 / 40", Hp(boss));
+            wolf.SetHealth(25f);
+            wolf.GetBaseAI().SetAlerted(true); Host.Frame(2);
+            Assert.Equal("25 / 40", Hp(wolf));
+            wolf.GetBaseAI().SetAlerted(false); Host.Frame(2);
+            Assert.Equal("", Hp(wolf));
+            p.SetHover(wolf.gameObject); Host.Frame(2);
+            Assert.Equal("25 / 40", Hp(wolf));
+            Run.Quit();
+        }
     }
 }
