@@ -97,5 +97,37 @@ namespace PriteVel.Tests
             Assert.Equal("25 / 40", Hp(wolf));
             Run.Quit();
         }
+
+        // ------------------------------------------------------------ rarity tint ---
+
+        /// <summary>Makes an item magic of a rarity, as Epic Loot does when it rolls one.</summary>
+        static void Magic(ItemDrop.ItemData item, string rarity)
+        {
+            var magic = System.Activator.CreateInstance(System.Type.GetType("EpicLoot.MagicItem, EpicLoot"));
+            var field = magic.GetType().GetField("Rarity");
+            field.SetValue(magic, System.Enum.Parse(field.FieldType, rarity));
+            System.Type.GetType("EpicLoot.ItemDataExtensions, EpicLoot").GetMethod("SetMagicItem").Invoke(null, new[] { item, magic });
+        }
+
+        [Fact]
+        public void With_EpicLoot_a_worn_magic_item_tints_its_slot_in_its_rarity_colour()
+        {
+            try
+            {
+                Player p = Jobs01Tests.Enter(out _, "EpicLoot");
+                var mail = Jobs01Tests.Give(p.GetInventory(), "ArmorIronChest", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.Chest);
+                var hood = Jobs01Tests.Give(p.GetInventory(), "HelmetLeather", 1, 4, 1, 1, 2f, ItemDrop.ItemData.ItemType.Helmet);
+                Magic(mail, "Epic");
+                p.EquipItem(mail); p.EquipItem(hood);
+                GameHost.OpenInventory(); Host.Frame(5);
+                UnityEngine.UI.Image Tint(string slot) => InventoryGui.instance.m_player.Find("elrivia-frame/elrivia-char-group/elrivia-equipment/Doll/" + slot + "/RarityClip/Rarity").GetComponent<UnityEngine.UI.Image>();
+                Assert.True(Tint("Chest").enabled);
+                Assert.Equal("D078FF", ColorUtility.ToHtmlStringRGB(Tint("Chest").color));
+                Assert.False(Tint("Head").enabled);
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
     }
 }
