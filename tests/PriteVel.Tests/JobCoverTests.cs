@@ -129,5 +129,34 @@ namespace PriteVel.Tests
             // the next session looks for its own mods again
             finally { Jobs01Tests.Fresh(); }
         }
+
+        // ------------------------------------------------------------ station chip ---
+
+        [Fact]
+        public void The_station_chip_says_the_level_asked_and_had_on_craft_and_upgrade()
+        {
+            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _);
+            var bench = new GameObject("piece_workbench");
+            bench.transform.SetParent(WorldSession.PrefabRoot, false);
+            bench.AddComponent<ZNetView>();
+            bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            WorldSession.AddPrefab(bench);
+            var at = WorldSession.Spawn("piece_workbench", p.transform.position + Vector3.forward).GetComponent<CraftingStation>();
+            Recipe club = Jobs01Tests.Recipe(p, "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, "Wood", 2);
+            club.m_craftingStation = bench.GetComponent<CraftingStation>();
+            club.m_item.m_itemData.m_shared.m_maxQuality = 3;
+            Assert.True(at.Interact(p, false, false));
+            GameHost.OpenInventory(); Host.Frame(10);
+            Transform Chip() => InventoryGui.instance.m_crafting.GetComponentsInChildren<RectTransform>().First(t => t.name == "Elrivia_Station");
+            Assert.Equal("[piece_workbench]", Chip().Find("N").GetComponent<TMP_Text>().text);
+            Assert.Equal("level 1 / have 1", Chip().Find("H").GetComponent<TMP_Text>().text);
+            Assert.True(Chip().Find("Icon-check").gameObject.activeSelf);
+
+            p.GetInventory().AddItem("Club", 1, 1, 0, 0L, "");
+            Jobs01Tests.Click(InventoryGui.instance.m_tabUpgrade.transform); Host.Frame(5);
+            Assert.Equal("level 2 / have 1", Chip().Find("H").GetComponent<TMP_Text>().text);
+            Assert.False(Chip().Find("Icon-check").gameObject.activeSelf);
+            Run.Quit();
+        }
     }
 }
