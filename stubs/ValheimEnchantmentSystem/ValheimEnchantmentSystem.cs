@@ -1,4 +1,4 @@
-// Stands in for the Valheim Enchantment System mod's plugin: its GUID, its enchant scrolls as items, its texts, and its windows on the inventory.
+// Stands in for the Valheim Enchantment System mod's plugin: its GUID, its enchant scrolls as items, its texts (the tooltip line naming an item's scrolls), and its windows on the inventory.
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -86,6 +86,19 @@ namespace kg.ValheimEnchantmentSystem
         {
             if (player == null || string.IsNullOrEmpty(prefab)) return 0;
             return player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+        }
+    }
+
+    /// <summary>An item that can be enchanted names its scrolls, normal and blessed, at the foot of its tooltip.</summary>
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip), typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool))]
+    static class ScrollLine
+    {
+        static void Postfix(ItemDrop.ItemData item, ref string __result)
+        {
+            Configs.SyncedData.EnchantmentReqs reqs = Configs.SyncedData.GetReqs(item?.m_dropPrefab != null ? item.m_dropPrefab.name : null);
+            if (reqs == null) return;
+            string Name(Configs.SyncedData.SingleReq r) => ObjectDB.instance.GetItemPrefab(r.prefab)?.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            __result += "\n$enchantment_canbeenchantedwith <color=orange>" + Name(reqs.enchant_prefab) + "</color>, <color=orange>" + Name(reqs.blessed_enchant_prefab) + "</color>";
         }
     }
 }

@@ -158,5 +158,34 @@ namespace PriteVel.Tests
             Assert.False(Chip().Find("Icon-check").gameObject.activeSelf);
             Run.Quit();
         }
+
+        // ------------------------------------------------------------- VES scrolls ---
+
+        /// <summary>The pointer rests on the item's bag slot, and the item card comes up.</summary>
+        static GameObject PointAtBag(Player p, ItemDrop.ItemData item)
+        {
+            var el = InventoryGui.instance.m_playerGrid.GetElement(item.m_gridPos.x, item.m_gridPos.y, p.GetInventory().GetWidth());
+            UnityEngine.EventSystems.EventSystem.PointAt(Jobs01Tests.At(el.transform));
+            Host.Frame(40);
+            return GameObject.Find("elrivia-itemtip");
+        }
+
+        [Fact]
+        public void With_VES_the_item_card_shows_the_scrolls_that_enchant_the_item_and_how_many_are_carried()
+        {
+            try
+            {
+                Player p = Jobs01Tests.Enter(out _, "ValheimEnchantmentSystem");
+                var sword = Jobs01Tests.Give(p.GetInventory(), "SwordIron", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                p.GetInventory().AddItem("kg_EnchantScroll_Weapon", 2, 1, 0, 0L, "");
+                GameHost.OpenInventory(); Host.Frame(5);
+                var tiles = PointAtBag(p, sword).GetComponentsInChildren<RectTransform>().Where(t => t.name == "Scroll").ToArray();
+                Assert.Equal(new[] { "Weapon enchant scroll", "have 2" }, Jobs67Tests.Texts(tiles[0]));
+                Assert.Equal(new[] { "Blessed weapon enchant scroll", "have 0" }, Jobs67Tests.Texts(tiles[1]));
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
     }
 }
