@@ -187,5 +187,28 @@ namespace PriteVel.Tests
             // the next session looks for its own mods again
             finally { Jobs01Tests.Fresh(); }
         }
+
+        // -------------------------------------------------------------------- VNEI ---
+
+        [Fact]
+        public void With_VNEI_its_catalogue_fills_the_compendium_and_its_own_tab_stays_hidden()
+        {
+            try
+            {
+                Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, "VNEI");
+                p.AddKnownItem(p.GetInventory().GetItem("$item_wood"));
+                GameHost.OpenInventory(); Host.Frame(5);
+                Assert.False(InventoryGui.instance.m_crafting.Find("VNEI").gameObject.activeSelf);
+                Jobs01Tests.Click(InventoryGui.instance.m_info.Find("Index-tab"));
+                var page = Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).First(t => t.name == "Compendium");
+                // VNEI's catalogue holds the wood, which the game gives no icon here
+                Assert.Contains("Discovered 1 of 1", Jobs67Tests.Texts(page));
+                Jobs01Tests.Click(page.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.name == "Name" && t.text == "[item_wood]").transform.parent);
+                Assert.Contains("Where else it comes from", Jobs67Tests.Texts(page));
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
     }
 }
