@@ -210,5 +210,32 @@ namespace PriteVel.Tests
             // the next session looks for its own mods again
             finally { Jobs01Tests.Fresh(); }
         }
+
+        // -------------------------------------------------------------------- bags ---
+
+        [Fact]
+        public void With_a_bag_mod_a_worn_bag_gets_a_tab_that_opens_and_closes_it()
+        {
+            // the bag mods are looked up once per process, as the game loads its plugins once
+            var bound = typeof(Bags).GetField("_bound", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            bound.SetValue(null, false);
+            try
+            {
+                Player p = Jobs01Tests.Enter(out _, "RustyBags");
+                var bag = Jobs01Tests.Give(p.GetInventory(), "RustyBag", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.Utility);
+                p.EquipItem(bag);
+                GameHost.OpenInventory(); Host.FrameFor(0.5f);
+                var tab = InventoryGui.instance.GetComponentsInChildren<RectTransform>().Single(t => t.name == "elrivia-bag-tab");
+                Jobs01Tests.Click(tab.Find("Clip/Tab")); Host.Frame(2);
+                Assert.True(InventoryGui.instance.m_container.gameObject.activeSelf);
+                Assert.Equal("[item_rustybag]", InventoryGui.instance.m_containerName.text);
+                Host.FrameFor(0.5f);
+                Jobs01Tests.Click(tab.Find("Clip/Tab")); Host.Frame(2);
+                Assert.False(InventoryGui.instance.m_container.gameObject.activeSelf);
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { bound.SetValue(null, false); Jobs01Tests.Fresh(); }
+        }
     }
 }
