@@ -237,5 +237,38 @@ namespace PriteVel.Tests
             // the next session looks for its own mods again
             finally { bound.SetValue(null, false); Jobs01Tests.Fresh(); }
         }
+
+        // ---------------------------------------------------------------- wood art ---
+
+        [Fact]
+        public void The_wood_style_frames_a_mod_window_in_drawn_art_glass_takes_it_off_and_teardown_unloads_it()
+        {
+            // the portal window's skin is set up once per process, as the game loads its plugins once
+            var ready = typeof(RossPortalsSkin).GetField("_ready", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            ready.SetValue(null, false);
+            try
+            {
+                Player p = Jobs01Tests.Enter(out _, "RossPortals");
+                var prefab = new GameObject("portal_wood");
+                prefab.transform.SetParent(WorldSession.PrefabRoot, false);
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<TeleportWorld>();
+                WorldSession.AddPrefab(prefab);
+                var portal = WorldSession.Spawn("portal_wood", p.transform.position + Vector3.forward).GetComponent<TeleportWorld>();
+                Sprite[] Art()
+                {
+                    portal.Interact(p, false, false); Host.Frame(3);
+                    return GameObject.Find("PortalConfigPanel").GetComponentsInChildren<UnityEngine.UI.Image>()
+                        .Where(i => i.sprite != null && i.sprite.name.StartsWith("elrivia-art-")).Select(i => i.sprite).ToArray();
+                }
+                Sprite[] wood = Art();
+                Assert.NotEmpty(wood);
+                Extras.Style.Value = PriteVel.Art.Look.Glass; Host.Frame(3);
+                Assert.Empty(Art());
+                Run.Quit();
+                Assert.All(wood, s => Assert.True(s == null));
+            }
+            finally { ready.SetValue(null, false); Jobs01Tests.Fresh(); }
+        }
     }
 }
