@@ -270,5 +270,33 @@ namespace PriteVel.Tests
             }
             finally { ready.SetValue(null, false); Jobs01Tests.Fresh(); }
         }
+
+        // ---------------------------------------------------------- EpicLoot abilities ---
+
+        [Fact]
+        public void With_EpicLoot_its_abilities_show_in_circles_with_their_keys_and_cooldowns()
+        {
+            // the ability bar's type is looked up once per process, as the game loads its plugins once
+            var looked = typeof(EpicAbilities).GetField("_barLooked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            looked.SetValue(null, false);
+            try
+            {
+                Jobs01Tests.Enter(out _, "EpicLoot");
+                // the gear grants an ability, and Epic Loot puts it in its bar's first slot
+                var bar = Hud.instance.GetComponentInChildren(System.Type.GetType("EpicLoot.Abilities.AbilityBar, EpicLoot"), true);
+                var icon = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
+                bar.GetType().GetMethod("SetAbility").Invoke(bar, new object[] { 0, icon, 10f });
+                Host.Frame(3);
+                Transform circle = Root.Canvas.GetComponentsInChildren<RectTransform>().Single(t => t.name == "Ability0");
+                Assert.DoesNotContain(Root.Canvas.GetComponentsInChildren<RectTransform>(), t => t.name == "Ability1");
+                Assert.Same(icon, circle.Find("Icon").GetComponent<UnityEngine.UI.Image>().sprite);
+                Assert.Equal("G", circle.Find("Key/K").GetComponent<TMP_Text>().text);
+                Input.Tap(KeyCode.G); Host.FrameFor(2.5f);
+                Assert.Equal("8", circle.Find("Secs").GetComponent<TMP_Text>().text);
+                Assert.InRange(circle.Find("Cooldown").GetComponent<UnityEngine.UI.Image>().fillAmount, 0.7f, 0.8f);
+                Run.Quit();
+            }
+            finally { looked.SetValue(null, false); Jobs01Tests.Fresh(); }
+        }
     }
 }
