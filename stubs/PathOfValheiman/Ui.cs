@@ -97,8 +97,10 @@ namespace PassiveTree.UI
         public static LootFilterWindow Create(Transform parent)
         {
             var w = Ui.Add<LootFilterWindow>(parent, "PT_LootFilterWindow");
-            Ui.Add<Image>(w.transform, "Bg");
-            RectTransform list = Ui.Node(w.transform, "List/Viewport/Content");
+            Ui.Add<Image>(w.transform, "Window");
+            Ui.Add<TextMeshProUGUI>(w.transform, "Title").text = "Loot filter";
+            ScrollRect scroll = Ui.Add<ScrollRect>(w.transform, "List");
+            RectTransform list = scroll.content = Ui.Node(scroll.transform, "Viewport/Content");
             foreach (ItemDrop.ItemData.ItemType type in System.Enum.GetValues(typeof(ItemDrop.ItemData.ItemType)))
             {
                 var t = type;

@@ -298,5 +298,30 @@ namespace PriteVel.Tests
             }
             finally { looked.SetValue(null, false); Jobs01Tests.Fresh(); }
         }
+
+        // ------------------------------------------------------- Path of Valheiman ---
+
+        [Fact]
+        public void With_Path_of_Valheiman_its_loot_filter_window_is_restyled_when_opened()
+        {
+            try
+            {
+                Jobs01Tests.Enter(out _, "PathOfValheiman");
+                GameHost.OpenInventory(); Host.Frame(5);
+                // its own button's click (the restyled frame lies over the stand-in's unplaced button)
+                InventoryGui.instance.m_info.Find("PT_LootFilter").GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); Host.Frame(5);
+                var window = InventoryGui.instance.transform.Find("PT_LootFilterWindow");
+                Assert.True(window.gameObject.activeSelf);
+                Assert.True(window.Find("Window").GetComponent<UnityEngine.UI.Image>().color.a >= 0.97f);
+                Assert.Same(Fonts.Bold, window.Find("Title").GetComponent<TMP_Text>().font);
+                var row = window.Find("List/Viewport/Content/Material/Text").GetComponent<TMP_Text>();
+                Assert.Same(Fonts.Medium, row.font);
+                Assert.Equal(Color.white, row.color);
+                Assert.Equal(1500f, window.Find("List").GetComponent<UnityEngine.UI.ScrollRect>().scrollSensitivity);
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
     }
 }
