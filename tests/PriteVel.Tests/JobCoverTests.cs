@@ -1,0 +1,329 @@
+using System.IO;
+using System.Linq;
+using BepInEx;
+using PriteVel.Example;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace PriteVel.Tests
+{
+    /// <summary>The jobs that had no test yet, and the dev tools as a development build runs them.</summary>
+    public class JobCoverTests
+    {
+        // ---------------------------------------------------------------- dev tools ---
+
+        /// <summary>A request as the developer leaves it for the running game, and the frames it takes to be read.</summary>
+        static void Request(string what)
+        {
+            string dir = Path.Combine(Paths.CachePath, "elrivia.ui");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "shot.request"), what);
+            Host.FrameFor(1f);
+        }
+
+        // Passes run alone; in a full run the second, in-memory copy of PriteVel it loads leaves
+        // state behind (some of its patches outlive its teardown) that breaks later sessions.
+        [Fact(Skip = "loads a second copy of PriteVel into the test process; run it alone")]
+        public void A_script_engine_start_runs_the_dev_tools()
+        {
+            Run.Script = true;
+            try { Run.Load(false); } finally { Run.Script = false; }
+            Assert.True(Jobs23Tests.Logged("this session, dev build)"));
+            Host.FrameUntil(() => FejdStartup.instance != null);
+            Host.Frame(30);
+            GameHost.CreateCharacter("Tester"); Host.Frame(10);
+            Player p = GameHost.EnterWorld("Tester", "Elrivia Flat");
+            Host.Frame(60);
+            Assert.Equal(31f, p.transform.position.y);
+
+            Request("asis");
+            Assert.True(File.Exists(Path.Combine(Paths.CachePath, "elrivia.ui", "shots", "shot-1.png")));
+
+            WorldSession.AddItemPrefab("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.1f);
+            Request("t:coins");
+            Assert.True(Jobs23Tests.Logged("test coins: 100 weigh"));
+            Request("t:juggle");
+            Assert.True(Jobs23Tests.Logged("test: unknown command juggle"));
+
+            // Far out, where the plains would be, the flat world is still meadow at the same height.
+            Request("tp-at:3000,0");
+            GameHost.OpenMap(); Host.Frame(5);
+            Assert.Contains("meadows", Minimap.instance.m_biomeNameLarge.text);
+            Assert.Equal(31f, WorldGenerator.instance.GetHeight(3000f, 0f));
+            Run.Quit();
+        }
+
+        // -------------------------------------------------------------- nameplates ---
+
+        /// <summary>A creature of the game's kind (its network view, body and AI) standing at a point.</summary>
+        static Character Creature(string name, bool boss, Vector3 at)
+        {
+            if (ZNetScene.instance.GetPrefab(name) == null)
+            {
+                var prefab = new GameObject(name);
+                prefab.transform.SetParent(WorldSession.PrefabRoot, false);
+                prefab.AddComponent<ZNetView>();
+                var c = prefab.AddComponent<Character>();
+                c.m_name = "$enemy_" + name.ToLowerInvariant();
+                c.m_health = 40f;
+                c.m_boss = boss;
+                prefab.AddComponent<MonsterAI>();
+                WorldSession.AddPrefab(prefab);
+            }
+            return WorldSession.Spawn(name, at).GetComponent<Character>();
+        }
+
+        /// <summary>The HP line on the creature's plate.</summary>
+        static string Hp(Character c) => EnemyHud.instance.m_hudRoot.GetComponentsInChildren<PlateFx>()
+            .First(f => f.transform.Find("Name").GetComponent<TMP_Text>().text == c.GetHoverName())
+            .GetComponentsInChildren<TMP_Text>().First(t => t.name == "elrivia-hp").text;
+
+        [Fact]
+        public void Nameplates_show_hp_while_a_boss_alerted_or_hovered()
+        {
+            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _);
+            // Health as numbers, switched on as the Options window does.
+            Layout.SetOpt("nameplates", "numbers", 1f);
+            Character wolf = Creature("Greyling", false, p.transform.position + Vector3.forward * 4f);
+            Character boss = Creature("Eikthyr", true, p.transform.position + Vector3.forward * 40f);
+            Host.Frame(5);
+            Assert.Equal("", Hp(wolf));
+            Assert.Equal("40 / 40", Hp(boss));
+            wolf.SetHealth(25f);
+            wolf.GetBaseAI().SetAlerted(true); Host.Frame(2);
+            Assert.Equal("25 / 40", Hp(wolf));
+            wolf.GetBaseAI().SetAlerted(false); Host.Frame(2);
+            Assert.Equal("", Hp(wolf));
+            p.SetHover(wolf.gameObject); Host.Frame(2);
+            Assert.Equal("25 / 40", Hp(wolf));
+            Run.Quit();
+        }
+
+        // ------------------------------------------------------------ rarity tint ---
+
+        /// <summary>Makes an item magic of a rarity, as Epic Loot does when it rolls one.</summary>
+        static void Magic(ItemDrop.ItemData item, string rarity)
+        {
+            var magic = System.Activator.CreateInstance(System.Type.GetType("EpicLoot.MagicItem, EpicLoot"));
+            var field = magic.GetType().GetField("Rarity");
+            field.SetValue(magic, System.Enum.Parse(field.FieldType, rarity));
+            System.Type.GetType("EpicLoot.ItemDataExtensions, EpicLoot").GetMethod("SetMagicItem").Invoke(null, new[] { item, magic });
+        }
+
+        [Fact]
+        public void With_EpicLoot_a_worn_magic_item_tints_its_slot_in_its_rarity_colour()
+        {
+            try
+            {
+                Player p = Jobs01Tests.Enter(out _, "EpicLoot");
+                var mail = Jobs01Tests.Give(p.GetInventory(), "ArmorIronChest", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.Chest);
+                var hood = Jobs01Tests.Give(p.GetInventory(), "HelmetLeather", 1, 4, 1, 1, 2f, ItemDrop.ItemData.ItemType.Helmet);
+                Magic(mail, "Epic");
+                p.EquipItem(mail); p.EquipItem(hood);
+                GameHost.OpenInventory(); Host.Frame(5);
+                UnityEngine.UI.Image Tint(string slot) => InventoryGui.instance.m_player.Find("elrivia-frame/elrivia-char-group/elrivia-equipment/Doll/" + slot + "/RarityClip/Rarity").GetComponent<UnityEngine.UI.Image>();
+                Assert.True(Tint("Chest").enabled);
+                Assert.Equal("D078FF", ColorUtility.ToHtmlStringRGB(Tint("Chest").color));
+                Assert.False(Tint("Head").enabled);
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
+
+        // ------------------------------------------------------------ station chip ---
+
+        [Fact]
+        public void The_station_chip_says_the_level_asked_and_had_on_craft_and_upgrade()
+        {
+            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _);
+            var bench = new GameObject("piece_workbench");
+            bench.transform.SetParent(WorldSession.PrefabRoot, false);
+            bench.AddComponent<ZNetView>();
+            bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            WorldSession.AddPrefab(bench);
+            var at = WorldSession.Spawn("piece_workbench", p.transform.position + Vector3.forward).GetComponent<CraftingStation>();
+            Recipe club = Jobs01Tests.Recipe(p, "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, "Wood", 2);
+            club.m_craftingStation = bench.GetComponent<CraftingStation>();
+            club.m_item.m_itemData.m_shared.m_maxQuality = 3;
+            Assert.True(at.Interact(p, false, false));
+            GameHost.OpenInventory(); Host.Frame(10);
+            Transform Chip() => InventoryGui.instance.m_crafting.GetComponentsInChildren<RectTransform>().First(t => t.name == "Elrivia_Station");
+            Assert.Equal("[piece_workbench]", Chip().Find("N").GetComponent<TMP_Text>().text);
+            Assert.Equal("level 1 / have 1", Chip().Find("H").GetComponent<TMP_Text>().text);
+            Assert.True(Chip().Find("Icon-check").gameObject.activeSelf);
+
+            p.GetInventory().AddItem("Club", 1, 1, 0, 0L, "");
+            Jobs01Tests.Click(InventoryGui.instance.m_tabUpgrade.transform); Host.Frame(5);
+            Assert.Equal("level 2 / have 1", Chip().Find("H").GetComponent<TMP_Text>().text);
+            Assert.False(Chip().Find("Icon-check").gameObject.activeSelf);
+            Run.Quit();
+        }
+
+        // ------------------------------------------------------------- VES scrolls ---
+
+        /// <summary>The pointer rests on the item's bag slot, and the item card comes up.</summary>
+        static GameObject PointAtBag(Player p, ItemDrop.ItemData item)
+        {
+            var el = InventoryGui.instance.m_playerGrid.GetElement(item.m_gridPos.x, item.m_gridPos.y, p.GetInventory().GetWidth());
+            UnityEngine.EventSystems.EventSystem.PointAt(Jobs01Tests.At(el.transform));
+            Host.Frame(40);
+            return GameObject.Find("elrivia-itemtip");
+        }
+
+        [Fact]
+        public void With_VES_the_item_card_shows_the_scrolls_that_enchant_the_item_and_how_many_are_carried()
+        {
+            try
+            {
+                Player p = Jobs01Tests.Enter(out _, "ValheimEnchantmentSystem");
+                var sword = Jobs01Tests.Give(p.GetInventory(), "SwordIron", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                p.GetInventory().AddItem("kg_EnchantScroll_Weapon", 2, 1, 0, 0L, "");
+                GameHost.OpenInventory(); Host.Frame(5);
+                var tiles = PointAtBag(p, sword).GetComponentsInChildren<RectTransform>().Where(t => t.name == "Scroll").ToArray();
+                Assert.Equal(new[] { "Weapon enchant scroll", "have 2" }, Jobs67Tests.Texts(tiles[0]));
+                Assert.Equal(new[] { "Blessed weapon enchant scroll", "have 0" }, Jobs67Tests.Texts(tiles[1]));
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
+
+        // -------------------------------------------------------------------- VNEI ---
+
+        [Fact]
+        public void With_VNEI_its_catalogue_fills_the_compendium_and_its_own_tab_stays_hidden()
+        {
+            try
+            {
+                Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, "VNEI");
+                p.AddKnownItem(p.GetInventory().GetItem("$item_wood"));
+                GameHost.OpenInventory(); Host.Frame(5);
+                Assert.False(InventoryGui.instance.m_crafting.Find("VNEI").gameObject.activeSelf);
+                Jobs01Tests.Click(InventoryGui.instance.m_info.Find("Index-tab"));
+                var page = Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).First(t => t.name == "Compendium");
+                // VNEI's catalogue holds the wood, which the game gives no icon here
+                Assert.Contains("Discovered 1 of 1", Jobs67Tests.Texts(page));
+                Jobs01Tests.Click(page.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.name == "Name" && t.text == "[item_wood]").transform.parent);
+                Assert.Contains("Where else it comes from", Jobs67Tests.Texts(page));
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
+
+        // -------------------------------------------------------------------- bags ---
+
+        [Fact]
+        public void With_a_bag_mod_a_worn_bag_gets_a_tab_that_opens_and_closes_it()
+        {
+            // the bag mods are looked up once per process, as the game loads its plugins once
+            var bound = typeof(Bags).GetField("_bound", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            bound.SetValue(null, false);
+            try
+            {
+                Player p = Jobs01Tests.Enter(out _, "RustyBags");
+                var bag = Jobs01Tests.Give(p.GetInventory(), "RustyBag", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.Utility);
+                p.EquipItem(bag);
+                GameHost.OpenInventory(); Host.FrameFor(0.5f);
+                var tab = InventoryGui.instance.GetComponentsInChildren<RectTransform>().Single(t => t.name == "elrivia-bag-tab");
+                Jobs01Tests.Click(tab.Find("Clip/Tab")); Host.Frame(2);
+                Assert.True(InventoryGui.instance.m_container.gameObject.activeSelf);
+                Assert.Equal("[item_rustybag]", InventoryGui.instance.m_containerName.text);
+                Host.FrameFor(0.5f);
+                Jobs01Tests.Click(tab.Find("Clip/Tab")); Host.Frame(2);
+                Assert.False(InventoryGui.instance.m_container.gameObject.activeSelf);
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { bound.SetValue(null, false); Jobs01Tests.Fresh(); }
+        }
+
+        // ---------------------------------------------------------------- wood art ---
+
+        [Fact]
+        public void The_wood_style_frames_a_mod_window_in_drawn_art_glass_takes_it_off_and_teardown_unloads_it()
+        {
+            // the portal window's skin is set up once per process, as the game loads its plugins once
+            var ready = typeof(RossPortalsSkin).GetField("_ready", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            ready.SetValue(null, false);
+            try
+            {
+                Player p = Jobs01Tests.Enter(out _, "RossPortals");
+                var prefab = new GameObject("portal_wood");
+                prefab.transform.SetParent(WorldSession.PrefabRoot, false);
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<TeleportWorld>();
+                WorldSession.AddPrefab(prefab);
+                var portal = WorldSession.Spawn("portal_wood", p.transform.position + Vector3.forward).GetComponent<TeleportWorld>();
+                Sprite[] Art()
+                {
+                    portal.Interact(p, false, false); Host.Frame(3);
+                    return GameObject.Find("PortalConfigPanel").GetComponentsInChildren<UnityEngine.UI.Image>()
+                        .Where(i => i.sprite != null && i.sprite.name.StartsWith("elrivia-art-")).Select(i => i.sprite).ToArray();
+                }
+                Sprite[] wood = Art();
+                Assert.NotEmpty(wood);
+                Extras.Style.Value = PriteVel.Art.Look.Glass; Host.Frame(3);
+                Assert.Empty(Art());
+                Run.Quit();
+                Assert.All(wood, s => Assert.True(s == null));
+            }
+            finally { ready.SetValue(null, false); Jobs01Tests.Fresh(); }
+        }
+
+        // ---------------------------------------------------------- EpicLoot abilities ---
+
+        [Fact]
+        public void With_EpicLoot_its_abilities_show_in_circles_with_their_keys_and_cooldowns()
+        {
+            // the ability bar's type is looked up once per process, as the game loads its plugins once
+            var looked = typeof(EpicAbilities).GetField("_barLooked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            looked.SetValue(null, false);
+            try
+            {
+                Jobs01Tests.Enter(out _, "EpicLoot");
+                // the gear grants an ability, and Epic Loot puts it in its bar's first slot
+                var bar = Hud.instance.GetComponentInChildren(System.Type.GetType("EpicLoot.Abilities.AbilityBar, EpicLoot"), true);
+                var icon = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
+                bar.GetType().GetMethod("SetAbility").Invoke(bar, new object[] { 0, icon, 10f });
+                Host.Frame(3);
+                Transform circle = Root.Canvas.GetComponentsInChildren<RectTransform>().Single(t => t.name == "Ability0");
+                Assert.DoesNotContain(Root.Canvas.GetComponentsInChildren<RectTransform>(), t => t.name == "Ability1");
+                Assert.Same(icon, circle.Find("Icon").GetComponent<UnityEngine.UI.Image>().sprite);
+                Assert.Equal("G", circle.Find("Key/K").GetComponent<TMP_Text>().text);
+                Input.Tap(KeyCode.G); Host.FrameFor(2.5f);
+                Assert.Equal("8", circle.Find("Secs").GetComponent<TMP_Text>().text);
+                Assert.InRange(circle.Find("Cooldown").GetComponent<UnityEngine.UI.Image>().fillAmount, 0.7f, 0.8f);
+                Run.Quit();
+            }
+            finally { looked.SetValue(null, false); Jobs01Tests.Fresh(); }
+        }
+
+        // ------------------------------------------------------- Path of Valheiman ---
+
+        [Fact]
+        public void With_Path_of_Valheiman_its_loot_filter_window_is_restyled_when_opened()
+        {
+            try
+            {
+                Jobs01Tests.Enter(out _, "PathOfValheiman");
+                GameHost.OpenInventory(); Host.Frame(5);
+                // its own button's click (the restyled frame lies over the stand-in's unplaced button)
+                InventoryGui.instance.m_info.Find("PT_LootFilter").GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); Host.Frame(5);
+                var window = InventoryGui.instance.transform.Find("PT_LootFilterWindow");
+                Assert.True(window.gameObject.activeSelf);
+                Assert.True(window.Find("Window").GetComponent<UnityEngine.UI.Image>().color.a >= 0.97f);
+                Assert.Same(Fonts.Bold, window.Find("Title").GetComponent<TMP_Text>().font);
+                var row = window.Find("List/Viewport/Content/Material/Text").GetComponent<TMP_Text>();
+                Assert.Same(Fonts.Medium, row.font);
+                Assert.Equal(Color.white, row.color);
+                Assert.Equal(1500f, window.Find("List").GetComponent<UnityEngine.UI.ScrollRect>().scrollSensitivity);
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
+    }
+}
