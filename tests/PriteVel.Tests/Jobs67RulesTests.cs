@@ -141,13 +141,11 @@ namespace PriteVel.Tests
             ClickLabel(CharScreen.Root, "+ Add");
             CharScreen.Root.Find("dialog/Panel/Body").GetComponentInChildren<TMP_InputField>().text = "127.0.0.1:2458";
             ClickLabel(CharScreen.Root.Find("dialog/Panel/Foot"), "Add");
-            // The join, the server's question and the answer come before the next frame, as the
-            // character only enters once the server lets him in.
+            GameHost.AddServer("127.0.0.1:2458", "letmein");
+            // The join, then the server's question; the character only enters once the server lets him in.
             UnityEngine.EventSystems.EventSystem.Click(Jobs67Tests.Mid(Jobs67Tests.Control(CharScreen.Root, "Join server")));
             Assert.Equal("127.0.0.1:2458", Passwords.PendingHost);
-            ZNet.SetConnectionStatus(ZNet.ConnectionStatus.Connecting);
-            typeof(ZNet).GetMethod("RPC_ClientHandshake", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(ZNet.instance, new object[] { new ZRpc(), true, "" });
+            Host.Frame(3);
             var field = GameObject.Find("CampfirePasswordCanvas").GetComponentInChildren<TMP_InputField>();
             field.text = "letmein";
             field.onSubmit.Invoke(field.text);

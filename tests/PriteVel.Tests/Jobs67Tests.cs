@@ -261,13 +261,10 @@ namespace PriteVel.Tests
         public void Campfire_password_prompt_covers_the_games_dialog_and_answers_it()
         {
             Title("Tester");
+            GameHost.AddServer("127.0.0.1:2457", "secret1");
             GameHost.JoinServer("tester", "127.0.0.1:2457");
-            Host.Frame(3);
+            Host.Frame(3);   // the server's handshake asks for its password
             var znet = ZNet.instance;
-            ZNet.SetConnectionStatus(ZNet.ConnectionStatus.Connecting);
-            var rpc = new ZRpc();
-            typeof(ZNet).GetMethod("RPC_ClientHandshake", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(znet, new object[] { rpc, true, "" });
-            Host.Frame(2);
             Assert.Equal(0f, znet.m_passwordDialog.GetComponent<CanvasGroup>().alpha);
             var prompt = GameObject.Find("CampfirePasswordCanvas").transform;
             Assert.Contains("Enter password", Texts(prompt));
