@@ -1,4 +1,4 @@
-// Stands in for Jewelcrafting's GemStones: the socket tab and socket button of the crafting window, the socketing list behind the tab, the fake container that shows an item's sockets or bag, and the socket rows of a tooltip.
+// Stands in for Jewelcrafting's GemStones: the socket tab and socket button of the crafting window, the socketing list behind the tab and its warning of the chance a socket breaks the item, the fake container that shows an item's sockets or bag, and the socket rows of a tooltip.
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
@@ -232,6 +232,18 @@ namespace Jewelcrafting
                 }
                 __instance.m_recipeListRoot.sizeDelta = new Vector2(__instance.m_recipeListRoot.sizeDelta.x, ___m_availableRecipes.Count * __instance.m_recipeListSpace);
                 return false;
+            }
+        }
+
+        /// <summary>On the socket tab, the selected item's description ends with the chance that adding a socket breaks it: 10% for each socket it has.</summary>
+        [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.UpdateRecipe))]
+        internal static class SocketBreakWarning
+        {
+            private static void Postfix(InventoryGui __instance, RecipeDataPair ___m_selectedRecipe)
+            {
+                if (!AddSocketAddingTab.TabOpen() || ___m_selectedRecipe.ItemData == null) return;
+                int sockets = ___m_selectedRecipe.ItemData.Data().Get<Socketable>()?.socketedGems.Count ?? 0;
+                __instance.m_recipeDecription.text += $"\n\nAdding a socket has a {Mathf.Min(100, 10 * sockets)}% chance to destroy the item.";
             }
         }
 

@@ -325,5 +325,33 @@ namespace PriteVel.Tests
             // the next session looks for its own mods again
             finally { Jobs01Tests.Fresh(); }
         }
+
+        // ------------------------------------------------------------- socket hover ---
+
+        [Fact]
+        public void With_Jewelcrafting_a_filled_socket_under_the_socket_tabs_chance_shows_its_gems_card()
+        {
+            try
+            {
+                Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, "Jewelcrafting");
+                var ring = p.GetInventory().AddItem("JC_Ring_Green", 1, 1, 0, 0L, "");
+                var sockets = ItemDataManager.ItemExtensions.Data(ring).Add<Jewelcrafting.Sockets>();
+                sockets.SetCount(2);
+                sockets.socketedGems[0] = new Jewelcrafting.SocketItem("JC_Gem_Red_1");
+                sockets.Save();
+                WorldSession.Spawn("op_transmution_table", p.transform.position + Vector3.forward).GetComponent<CraftingStation>().Interact(p, false, false);
+                GameHost.OpenInventory(); Host.Frame(10);
+                Jobs01Tests.Click(Jewelcrafting.GemStones.AddSocketAddingTab.tab); Host.Frame(5);
+                // the ring, the only gear, is selected: its sockets stand in a row under the chance to add one
+                var row = InventoryGui.instance.GetComponentsInChildren<RectTransform>().Single(t => t.name == "JC_Sockets");
+                UnityEngine.EventSystems.EventSystem.PointAt(Jobs01Tests.At(row.Find("Socket 0"))); Host.Frame(40);
+                Assert.Contains("Simple red gem", Jobs67Tests.Texts(GameObject.Find("elrivia-itemtip").transform));
+                UnityEngine.EventSystems.EventSystem.PointAt(Jobs01Tests.At(row.Find("Socket 1"))); Host.Frame(40);
+                Assert.Null(GameObject.Find("elrivia-itemtip"));
+                Run.Quit();
+            }
+            // the next session looks for its own mods again
+            finally { Jobs01Tests.Fresh(); }
+        }
     }
 }

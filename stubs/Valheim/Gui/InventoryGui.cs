@@ -184,6 +184,10 @@ public class InventoryGui : MonoBehaviour
         m_recipeListScroll = GuiKit.Add<Scrollbar>(m_crafting, "RecipeList/Recipes/Scrollbar");
         RectTransform desc = GuiKit.Node(m_crafting, "Decription");
         GuiKit.Image(m_crafting, "Decription");
+        // The recipe list hangs from the panel's top left corner, the description from its top right.
+        RectTransform list = (RectTransform)m_crafting.Find("RecipeList");
+        list.anchorMin = list.anchorMax = list.pivot = new Vector2(0f, 1f);
+        desc.anchorMin = desc.anchorMax = desc.pivot = new Vector2(1f, 1f);
         m_recipeIcon = GuiKit.Image(desc, "Icon");
         m_recipeName = GuiKit.Text(desc, "name");
         m_recipeDecription = GuiKit.Text(desc, "Text");
