@@ -353,5 +353,56 @@ namespace PriteVel.Tests
             // the next session looks for its own mods again
             finally { Jobs01Tests.Fresh(); }
         }
+
+        // ---------------------------------------------------------------- AzuEPI hold ---
+
+        [Fact]
+        public void With_AzuEPI_a_known_characters_slot_tags_go_its_slot_items_move_into_the_bag_and_what_does_not_fit_waits_in_the_hold()
+        {
+            Run.Root = Path.Combine(Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
+            try
+            {
+                // Without AzuEPI: the bag's own rows full but one cell, a stone in PriteVel's first
+                // extra row (saved in that cell, tagged with its own) and a wishbone worn in its
+                // equipment row.
+                Player p = Jobs01Tests.Enter(out _);
+                Inventory bag = p.GetInventory();
+                for (int y = 0; y < 4; y++)
+                    for (int x = 0; x < 8; x++)
+                        if (bag.GetItemAt(x, y) == null && (x, y) != (1, 1)) Jobs01Tests.Give(bag, "Club", 1, x, y, 1, 2f, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                Jobs01Tests.Give(bag, "Stone", 5, 0, 4);
+                p.EquipItem(Jobs01Tests.Give(bag, "Wishbone", 1, 1, 4, 1, 0.1f, ItemDrop.ItemData.ItemType.Utility));
+                Run.Quit();
+
+                // The game again, now with AzuEPI, its items made as each start makes them, and the same character.
+                Jobs01Tests.Fresh();
+                Run.Load(false, "AzuExtendedPlayerInventory");
+                WorldSession.AddItemPrefab("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f);
+                WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f);
+                WorldSession.AddItemPrefab("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50);
+                WorldSession.AddItemPrefab("Wishbone", "$item_wishbone", ItemDrop.ItemData.ItemType.Utility, 1, 0.1f);
+                Host.FrameUntil(() => FejdStartup.instance != null); Host.Frame(30);
+                p = GameHost.EnterWorld("Tester", "Example"); Host.Frame(60);
+                bag = p.GetInventory();
+                Assert.DoesNotContain(bag.GetAllItems(), i => i.m_customData.ContainsKey("elrivia.slot"));
+                Assert.Equal("$item_stone", bag.GetItemAt(1, 1).m_shared.m_name);
+                // the wishbone, still worn, takes the last club's cell, and the club goes to the hold
+                Assert.Equal("$item_wishbone", bag.GetItemAt(7, 3).m_shared.m_name);
+                Assert.True(p.IsItemEquiped(bag.GetItemAt(7, 3)));
+                Assert.Equal(29, Jobs01Tests.Count(bag, "Club"));
+
+                // The hold is saved with the character and gives the club back once the bag has room.
+                GameHost.LeaveWorld(); Host.Frame(10);
+                p = GameHost.EnterWorld("Tester", "Example"); Host.Frame(10);
+                bag = p.GetInventory();
+                p.DropItem(bag, bag.GetItemAt(1, 1), 5);
+                // the hold looks every two seconds by the process's clock, which this game started again
+                typeof(AzuHold).GetField("_next", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, 0f);
+                Host.FrameFor(2.5f);
+                Assert.Equal("$item_club", bag.GetItemAt(1, 1).m_shared.m_name);
+                Run.Quit();
+            }
+            finally { Run.Root = null; Jobs01Tests.Fresh(); }
+        }
     }
 }

@@ -218,7 +218,6 @@ public class Inventory
         {
             ItemDrop.ItemData copy = item.Clone();
             copy.m_stack = amount;
-            copy.m_equipped = false;
             copy.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(copy);
             ok = true;
