@@ -7,6 +7,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -49,9 +52,23 @@ namespace PriteVel.Example
             SystemInfo.graphicsDeviceType = server ? GraphicsDeviceType.Null : GraphicsDeviceType.Direct3D11;
             lock (ManualLogSource.Lines) ManualLogSource.Lines.Clear();
             GameHost.Boot();
-            var assemblies = new List<Assembly> { Script ? Assembly.Load(File.ReadAllBytes(typeof(Plugin).Assembly.Location)) : typeof(Plugin).Assembly };
+            var assemblies = new List<Assembly> { Script ? ScriptCopy() : typeof(Plugin).Assembly };
             assemblies.AddRange(mods.Select(Mod));
             Chainloader.Start(assemblies.ToArray());
+        }
+
+        /// <summary>PriteVel's file read into memory and loaded from there, with a module id of its own: this host
+        /// already holds the file's copy (the game would not), and Harmony tells patch methods apart by module id.</summary>
+        static Assembly ScriptCopy()
+        {
+            byte[] bytes = File.ReadAllBytes(typeof(Plugin).Assembly.Location);
+            using (var pe = new PEReader(new MemoryStream(bytes)))
+            {
+                MetadataReader md = pe.GetMetadataReader();
+                int at = pe.PEHeaders.MetadataStartOffset + md.GetHeapMetadataOffset(HeapIndex.Guid) + (MetadataTokens.GetHeapOffset(md.GetModuleDefinition().Mvid) - 1) * 16;
+                System.Guid.NewGuid().ToByteArray().CopyTo(bytes, at);
+            }
+            return Assembly.Load(bytes);
         }
 
         /// <summary>An installed mod: from plugins/ beside the host, or one the build already carries.</summary>

@@ -22,9 +22,7 @@ namespace PriteVel.Tests
             Host.FrameFor(1f);
         }
 
-        // Passes run alone; in a full run the second, in-memory copy of PriteVel it loads leaves
-        // state behind (some of its patches outlive its teardown) that breaks later sessions.
-        [Fact(Skip = "loads a second copy of PriteVel into the test process; run it alone")]
+        [Fact]
         public void A_script_engine_start_runs_the_dev_tools()
         {
             Run.Script = true;
