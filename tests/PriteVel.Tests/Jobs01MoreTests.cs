@@ -264,7 +264,7 @@ namespace PriteVel.Tests
             Enter(out _);
             string was = Plugin.Instance.ThemeData.accent;
             GameHost.OpenMenu(); Host.Frame(5);
-            MenuEntry("elrivia-PriteVel").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Click(MenuEntry("elrivia-PriteVel"));
             Host.Frame(2);
             var page = GameObject.Find("ElriviaPage").transform;
             Click(page.Find("NavView/Nav/Colours"));
@@ -402,7 +402,7 @@ namespace PriteVel.Tests
                 Cfg.UtilityTogether.Value = false; Host.Frame(2);
                 Assert.Equal("On", one.BoxedValue.ToString());
                 GameHost.OpenMenu(); Host.Frame(5);
-                MenuEntry("elrivia-PriteVel").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Click(MenuEntry("elrivia-PriteVel"));
                 Host.Frame(2);
                 var page = GameObject.Find("ElriviaPage").transform;
                 page.GetComponentsInChildren<TMP_InputField>(true).First().text = "extrarows";
@@ -581,7 +581,7 @@ namespace PriteVel.Tests
         {
             Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            MenuEntry("elrivia-PriteVel").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Click(MenuEntry("elrivia-PriteVel"));
             Host.Frame(2);
             var page = GameObject.Find("ElriviaPage").transform;
             page.GetComponentsInChildren<TMP_InputField>(true).First().text = "area pickup";

@@ -464,8 +464,7 @@ namespace PriteVel.Tests
         {
             Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            // the stand-in menu's entries are a few pixels high, their labels overlap: the entry's own button
-            MenuEntry("elrivia-PriteVel").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Click(MenuEntry("elrivia-PriteVel"));
             Host.Frame(2);
             Assert.NotNull(ConfigPage.Open);
             var page = GameObject.Find("ElriviaPage").transform;

@@ -225,9 +225,6 @@ namespace PriteVel.Tests
             Run.Quit();
         }
 
-        static UnityEngine.UI.Button Button(GameObject root, string name) =>
-            root.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == name);
-
         [Fact]
         public void The_pause_menu_gets_Mods_and_PriteVel_entries_and_a_world_card()
         {
@@ -242,7 +239,7 @@ namespace PriteVel.Tests
             Host.FrameUntil(() => card.transform.Find("Name").GetComponent<TMP_Text>().text.Length > 0);
             Assert.Equal("Example", card.transform.Find("Name").GetComponent<TMP_Text>().text);
 
-            Button(entries.gameObject, "elrivia-PriteVel").onClick.Invoke();
+            Jobs01Tests.Click(entries.Find("elrivia-PriteVel"));
             Host.Frame(5);
             Assert.NotNull(ConfigPage.Open);
             Run.Quit();
@@ -709,7 +706,7 @@ namespace PriteVel.Tests
         {
             Play(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Button(Menu.instance.m_root.gameObject, "elrivia-PriteVel").onClick.Invoke();
+            Jobs01Tests.Click(Jobs01Tests.MenuEntry("elrivia-PriteVel"));
             Host.Frame(5);
             Application.OpenedUrls.Clear();
             var root = GameObject.Find("PriteVel").transform;

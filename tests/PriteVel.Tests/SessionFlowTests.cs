@@ -70,7 +70,7 @@ namespace PriteVel.Tests
         {
             Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Menu.instance.m_saveButton.onClick.Invoke();   // the Save entry, as the other menu tests press theirs
+            Click(Menu.instance.m_saveButton.transform);
             Host.Frame(3);
             Assert.Equal("Saving world…", Badge());
             Host.FrameFor(1.2f);

@@ -18,7 +18,7 @@ namespace PriteVel.Tests
         {
             Jobs01Tests.Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Jobs01Tests.MenuEntry("Settings").GetComponent<Button>().onClick.Invoke();
+            Click(Jobs01Tests.MenuEntry("Settings"));
             Host.Frame(3);
             Click(Settings.instance.transform.Find("Panel/TabButtons/Controls"));
             return Settings.instance.transform.Find("Panel/TabContent/Controls");
@@ -63,7 +63,7 @@ namespace PriteVel.Tests
         {
             Jobs01Tests.Enter(out _, "Jewelcrafting");
             GameHost.OpenMenu(); Host.Frame(5);
-            Jobs01Tests.MenuEntry("elrivia-Mods").GetComponent<Button>().onClick.Invoke();
+            Click(Jobs01Tests.MenuEntry("elrivia-Mods"));
             Host.Frame(2);
             Transform page = GameObject.Find("ModsPage").transform;
             var tab = (RectTransform)page.Find("NavView/Nav/PriteVel");
@@ -82,7 +82,7 @@ namespace PriteVel.Tests
         {
             Jobs01Tests.Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Jobs01Tests.MenuEntry("elrivia-PriteVel").GetComponent<Button>().onClick.Invoke();
+            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel"));
             Host.Frame(2);
             Transform page = GameObject.Find("ElriviaPage").transform;
             var search = page.GetComponentsInChildren<TMP_InputField>(true).First();
@@ -101,7 +101,7 @@ namespace PriteVel.Tests
         static Transform Unified()
         {
             GameHost.OpenMenu(); Host.Frame(5);
-            Jobs01Tests.MenuEntry("elrivia-PriteVel").GetComponent<Button>().onClick.Invoke();
+            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel"));
             Host.Frame(2);
             Transform nav = GameObject.Find("ElriviaPage").transform.Find("NavView");
             EventSystem.Scroll(Jobs01Tests.At(nav), new Vector2(0, -1)); Host.Frame(2);   // down to the end of the tabs
@@ -135,12 +135,12 @@ namespace PriteVel.Tests
         {
             Jobs01Tests.Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Button players = Jobs01Tests.MenuEntry("CurrentPlayers").GetComponent<Button>();
-            players.onClick.Invoke(); Host.FrameFor(0.6f);
+            Transform players = Jobs01Tests.MenuEntry("CurrentPlayers");
+            Click(players); Host.FrameFor(0.6f);
             Click(Root.Canvas.transform.Find("elrivia-players/List/Back"));
             Assert.True(Menu.instance.m_menuDialog.gameObject.activeInHierarchy);
             Assert.True(Menu.instance.m_root.GetComponent<CanvasGroup>().interactable);
-            players.onClick.Invoke(); Host.FrameFor(0.6f);
+            Click(players); Host.FrameFor(0.6f);
             Assert.True(PlayersPage.Open);
             Input.Tap(KeyCode.Escape); Host.Frame(2);
             Assert.False(PlayersPage.Open);

@@ -38,6 +38,10 @@ public class Menu : MonoBehaviour
         GuiKit.Button(entries, "CurrentPlayers", "$menu_players").onClick.AddListener(OnCurrentPlayers);
         GuiKit.Button(entries, "Logout", "$menu_logout").onClick.AddListener(OnLogout);
         GuiKit.Button(entries, "Exit", "$menu_exit").onClick.AddListener(OnQuit);
+        // Each entry is as big as its label lays it out, and the list as big as its entries.
+        foreach (Transform entry in entries) entry.gameObject.AddComponent<HorizontalLayoutGroup>();
+        var fit = entries.gameObject.AddComponent<ContentSizeFitter>();
+        fit.horizontalFit = fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
         m_quitDialog = Confirm("ExitConfirm", "Quit", OnQuitYes, OnQuitNo);
         m_logoutDialog = Confirm("LogoutConfirm", "Exit", OnLogoutYes, OnLogoutNo);
         m_settingsPrefab = Settings.MakePrefab();
