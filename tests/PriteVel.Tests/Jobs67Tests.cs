@@ -185,7 +185,7 @@ namespace PriteVel.Tests
         }
 
         [Fact]
-        public void Campfire_a_public_server_with_a_short_password_is_refused_with_a_toast()
+        public void Campfire_a_public_server_with_a_short_password_is_refused_with_a_toast_and_a_long_one_starts_it_public()
         {
             Title("Tester");
             ClickLabel(Screen, "+ New world");
@@ -196,6 +196,12 @@ namespace PriteVel.Tests
             Assert.Null(Player.m_localPlayer);
             Assert.True(CharScreen.Visible);
             Assert.StartsWith("A public server needs a password of 5+", Screen.Find("toast").GetComponentInChildren<TMP_Text>().text);
+            // A long enough one starts the world as an open, public server.
+            Screen.Find("left/opts/Field").GetComponentInChildren<TMP_InputField>().text = "abcde";
+            ClickLabel(Screen, "Enter world");
+            Host.FrameUntil(() => Player.m_localPlayer != null);
+            bool Flag(string name) => (bool)typeof(ZNet).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Assert.True(Flag("m_openServer") && Flag("m_publicServer"));
             Run.Quit();
         }
 
