@@ -423,23 +423,26 @@ namespace PriteVel
                     + "wide crafting window with its filters.", y, w);
 
                 y = Head("Grid and snapping", y + 4);
-                // Both grid controls are stored as the snap switch is, and reach an open layout
-                // panel too.
+                // The grid controls and the snap switch are saved with the character, and reach an
+                // open layout panel too.
                 y = Check("Show the grid", y, cfg.grid, v =>
                 {
                     LayoutStore.Data.grid = v;
                     LayoutPanel.Current?.SetGrid(v, LayoutStore.Data.gridSize);
+                    LayoutStore.Save();
                 });
                 // Grid size snaps to multiples of 8, so 29 gives 32.
                 y = Slide("Grid size", y, 8, 64, cfg.gridSize, v =>
                 {
                     LayoutStore.Data.gridSize = Mathf.RoundToInt(v / 8) * 8;
                     LayoutPanel.Current?.SetGrid(LayoutStore.Data.grid, LayoutStore.Data.gridSize);
+                    LayoutStore.Save();
                 }, v => (Mathf.RoundToInt(v / 8) * 8).ToString());
                 y = Check("Snap to other pieces and the screen's centre", y, cfg.snapPieces, v =>
                 {
                     LayoutStore.Data.snapPieces = v;
                     LayoutPanel.Current?.Tick();
+                    LayoutStore.Save();
                 });
 
                 y = Head("Where things are kept", y + 8);

@@ -28,7 +28,7 @@ namespace PriteVel
             _sync = new ConfigSync("elrivia.ui") { DisplayName = "PriteVel", CurrentVersion = "0.5.1" };
             // AddConfigEntry<T> is generic and internal, so go around it once by reflection.
             MethodInfo add = AccessTools.Method(typeof(ConfigSync), "AddConfigEntry");
-            foreach ((string s, string k) in Synced)
+            foreach ((string s, string k) in Synced.Concat(Extras.Synced))
             {
                 ConfigDefinition d = new(s, k);
                 // An entry not yet bound in this file is skipped, so only settings bound before

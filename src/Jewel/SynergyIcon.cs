@@ -136,12 +136,13 @@ internal static class SynergyIcon
     // Taken every frame: buttons can be hidden.
     private static float AfterSort(RectTransform header)
     {
-        // For one visible action button at x 105 and 90 wide: max(105, 105 + 90 + 6) = 201. The
+        // For one visible action button at x 105 and 90 wide: max(105, 105 + 90 + 6) = 201. AzuEPI's
+        // icons and the other mods' buttons ("elrivia-azu-*", "elrivia-mod-*") count too. The
         // button skips itself so it cannot push itself along.
         var x = FirstButtonX;
         foreach (Transform c in header)
         {
-            if (c == button || c.name != "elrivia-act")
+            if (c == button || !c.name.StartsWith("elrivia-"))
             {
                 continue;
             }

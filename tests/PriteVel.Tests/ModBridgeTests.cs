@@ -75,6 +75,38 @@ namespace PriteVel.Tests
             Run.Quit();
         }
 
+        [Fact]
+        public void With_Jewelcrafting_the_Synergies_button_takes_its_own_place_after_the_mods_buttons_and_AzuEPIs_icons()
+        {
+            foreach (string[] mods in new[] { new[] { "Jewelcrafting" }, new[] { "Jewelcrafting", "AzuExtendedPlayerInventory" } })
+            {
+                try
+                {
+                    Jobs01Tests.Enter(out _, mods);
+                    int maps = 0, notes = 0;
+                    Look.AddHeaderButton("maps", Icon(), "Maps", "Opens the maps", () => maps++, 1, null);
+                    Look.AddHeaderButton("notes", Icon(), "Notes", "Opens the notes", () => notes++, 2, null);
+                    GameHost.OpenInventory(); Host.Frame(10);
+                    // One row, left to right, none covering the next.
+                    RectTransform[] row = Header("JJP_Synergies").parent.Cast<RectTransform>()
+                        .Where(t => t.name.StartsWith("elrivia-") || t.name == "JJP_Synergies").OrderBy(t => t.anchoredPosition.x).ToArray();
+                    for (int i = 1; i < row.Length; i++)
+                        Assert.True(row[i].anchoredPosition.x >= row[i - 1].anchoredPosition.x + row[i - 1].sizeDelta.x, row[i - 1].name + " covers " + row[i].name);
+                    Jobs01Tests.Click(Header("elrivia-mod-notes"));
+                    Jobs01Tests.Click(Header("elrivia-mod-maps"));
+                    Assert.Equal((1, 1), (maps, notes));
+                    Jobs01Tests.Click(Header("JJP_Synergies"));
+                    Assert.True(((Jewelcrafting.Synergy.DisplaySynergyView)Jewelcrafting.Synergy.activeSynergyDisplay).synergyView.activeSelf);
+                    Assert.Equal((1, 1), (maps, notes));
+                    Look.RemoveHeaderButton("maps");
+                    Look.RemoveHeaderButton("notes");
+                    Run.Quit();
+                }
+                // the next session looks for its own mods again
+                finally { Jobs01Tests.Fresh(); }
+            }
+        }
+
         // What the crafting panel counts of the 30 wood a club takes.
         static string[] Wood(Player p)
         {

@@ -114,19 +114,29 @@ namespace PriteVel.Tests
             content.GetChild(content.Cast<Transform>().First(t => t.GetComponent<TMP_Text>()?.text == label).GetSiblingIndex() - 1);
 
         [Fact]
-        public void The_grid_switch_and_size_of_the_unified_window_are_stored_without_layout_mode()
+        public void The_grid_and_snapping_chosen_in_the_unified_window_come_back_with_the_character_in_layout_mode_too()
         {
             Jobs01Tests.Enter(out _);
-            Transform content = Unified().Find("View/Content");
+            Transform window = Unified(), content = window.Find("View/Content");
             EventSystem.Scroll(Jobs01Tests.At(content.parent), new Vector2(0, -0.05f)); Host.Frame(2);   // the grid rows into view
             bool grid = LayoutStore.Data.grid;
             Click(Before(content, "Show the grid"));
-            Assert.Equal(!grid, LayoutStore.Data.grid);
             var track = (RectTransform)content.Find("Grid sizeSlider");
             var c = new Vector3[4];
             track.GetWorldCorners(c);
-            EventSystem.Click(new Vector2(c[2].x - 1, (c[0].y + c[2].y) / 2)); Host.Frame(2);   // the size slider's right end
-            Assert.Equal(64, LayoutStore.Data.gridSize);
+            EventSystem.Click(new Vector2(c[0].x + (c[2].x - c[0].x) * 24 / 56, (c[0].y + c[2].y) / 2)); Host.Frame(2);   // 32 on the 8 to 64 slider
+            Click(Before(content, "Snap to other pieces and the screen's centre"));
+            Click(window.Find("Close"));
+
+            // Logged out and in again, the window's choices are the character's, and Layout mode shows them.
+            GameHost.LeaveWorld(); Host.Frame(30);
+            GameHost.EnterWorld("Tester", "Example"); Host.Frame(60);
+            Assert.Equal((!grid, 32, false), (LayoutStore.Data.grid, LayoutStore.Data.gridSize, LayoutStore.Data.snapPieces));
+            Click(Unified().Find("LayoutMode")); Host.Frame(3);
+            string[] bar = Jobs67Tests.Texts(GameObject.Find("elrivia-layout-bar").transform);
+            Assert.Contains(!grid ? "Grid: on" : "Grid: off", bar);
+            Assert.Contains("32", bar);
+            Assert.Contains("No snapping", bar);
             Run.Quit();
         }
 
@@ -177,6 +187,66 @@ namespace PriteVel.Tests
             Assert.Equal("Server", content.GetChild(label.GetSiblingIndex() + 1).name);
             Assert.Contains("Set by the server while you're on it", string.Join("|", Jobs67Tests.Texts(content)));
             server.Close();
+            Run.Quit();
+        }
+
+        [Fact]
+        public void A_hosts_shared_chest_and_map_settings_hold_for_a_player_who_joins_until_they_leave()
+        {
+            // The host's .cfg turns To chests and shared pin icons off; LockConfiguration stays on.
+            Jobs01Tests.Fresh();
+            Run.Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Run.Root, "BepInEx", "config"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Run.Root, "BepInEx", "config", "elrivia.ui.cfg"),
+                "[Chests]\nToChestsButton = false\n[Map]\nSharePinIcons = false\n");
+            ZPackage state = null;
+            try
+            {
+                Run.Load(false);
+                Run.EnterWorld(out _);
+                // A player joins the hosted world and asks for its settings.
+                ZRoutedRpc host = ZRoutedRpc.instance, joined = new ZRoutedRpc(false, 777L);
+                ZRoutedRpc.instance = host;
+                joined.Register<ZPackage>("elrivia.ui ConfigSync", (_, pkg) => state = pkg);
+                var ask = new ZPackage();
+                ask.Write((byte)1); ask.Write("0.5.1");
+                joined.InvokeRoutedRPC(host.GetUID(), "elrivia.ui ConfigSync", ask);
+                joined.Close();
+                Run.Quit();
+            }
+            finally { Run.Root = null; }
+
+            // The joining player's own game, with its own defaults, on a server that answers as that host did.
+            Jobs01Tests.Fresh();
+            Run.Load(false);
+            Host.FrameUntil(() => FejdStartup.instance != null); Host.Frame(30);
+            GameHost.CreateCharacter("Tester"); Host.Frame(10);
+            GameHost.JoinServer("tester", "127.0.0.1:2457");
+            ZRoutedRpc client = ZRoutedRpc.instance, server = new ZRoutedRpc(true, 99L);
+            ZRoutedRpc.instance = client;
+            server.Register<ZPackage>("elrivia.ui ConfigSync", (from, _) => server.InvokeRoutedRPC(from, "elrivia.ui ConfigSync", state));
+            Host.Frame(60);
+            UpdateWizard.Choose(UpdateWizard.Path.Minimal);
+            WhatsNew.Dismiss();
+            Host.Frame(20);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
+            Transform page = GameObject.Find("ElriviaPage").transform;
+            foreach (string key in new[] { "tochestsbutton", "sharepinicons" })
+            {
+                page.GetComponentsInChildren<TMP_InputField>(true).First().text = key; Host.Frame(2);
+                Transform content = page.Find("View/Content");
+                Assert.Contains(Jobs67Tests.Texts(content), t => t.Contains("Set by the server while you're on it"));
+                Assert.Equal("Off", content.Find("Server").GetComponent<TMP_Text>().text);
+                Assert.Null(content.Find("Switch"));
+            }
+            Assert.False(Extras.ToChestsButton.Value || Extras.SharePinIcons.Value);
+
+            // Back in a world of their own, the player's own values.
+            server.Close();
+            GameHost.LeaveWorld(); Host.Frame(30);
+            GameHost.EnterWorld("Tester", "Example"); Host.Frame(60);
+            Assert.True(Extras.ToChestsButton.Value && Extras.SharePinIcons.Value);
             Run.Quit();
         }
 
