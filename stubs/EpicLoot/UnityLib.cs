@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace EpicLoot_UnityLib
 {
-    /// <summary>The enchanting table's window: a "Panel" with a column of "Tabs", one per feature, and the feature panels beside them, each with its button; drawn with the game's wooden panel, tab and button art.</summary>
+    /// <summary>The enchanting table's window: a "Panel" with a column of "Tabs", one per feature, and the feature panels beside them, each with its button inside it; drawn with the game's wooden panel, tab and button art.</summary>
     public class EnchantingTableUI : MonoBehaviour
     {
         public static EnchantingTableUI instance { get; private set; }
@@ -22,30 +22,43 @@ namespace EpicLoot_UnityLib
         private void Awake()
         {
             instance = this;
-            Panel = EpicLoot.Ui.Node(transform, "Panel").gameObject;
+            // The window fills its canvas; the panel is a fixed box in its middle, the tabs a column down its left side.
+            EpicLoot.Ui.Place((RectTransform)transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+            RectTransform box = EpicLoot.Ui.Node(transform, "Panel");
+            box.sizeDelta = new Vector2(760f, 520f);
+            Panel = box.gameObject;
             Image bkg = Panel.AddComponent<Image>();
             bkg.sprite = EpicLoot.Ui.Art("woodpanel_512x512");
             bkg.color = new Color(0.2f, 0.15f, 0.1f, 1f);
-            RectTransform tabs = EpicLoot.Ui.Node(Panel.transform, "Tabs");
+            RectTransform tabs = EpicLoot.Ui.Place(EpicLoot.Ui.Node(Panel.transform, "Tabs"), Vector2.zero, Vector2.up, Vector2.zero, new Vector2(200f, 0f));
             tabs.gameObject.AddComponent<Image>().sprite = EpicLoot.Ui.Art("woodpanel_crafting_240");
-            tabs.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 4f;
+            VerticalLayoutGroup column = tabs.gameObject.AddComponent<VerticalLayoutGroup>();
+            column.spacing = 4f;
+            column.padding = new RectOffset(10, 10, 10, 10);
+            column.childControlHeight = column.childForceExpandHeight = false;
             for (int i = 0; i < Features.Length; i++)
             {
                 int at = i;
                 Button b = EpicLoot.Ui.Add<Button>(tabs, Features[i]);
                 b.targetGraphic = b.gameObject.AddComponent<Image>();
                 ((Image)b.targetGraphic).sprite = EpicLoot.Ui.Art("TabBackground");
+                ((RectTransform)b.transform).sizeDelta = new Vector2(0f, 40f);
                 TextMeshProUGUI label = EpicLoot.Ui.Add<TextMeshProUGUI>(b.transform, "Text");
+                EpicLoot.Ui.Place(label.rectTransform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
                 label.text = "$mod_epicloot_" + Features[i].ToLowerInvariant();
                 label.color = new Color(1f, 0.63f, 0.24f);
                 b.gameObject.AddComponent<SelectableTextColor>();
                 b.onClick.AddListener(() => SelectTab(at));
                 TabButtons.Add(b);
-                RectTransform feature = EpicLoot.Ui.Node(Panel.transform, Features[i] + "Panel");
+                // Each feature's panel fills the room right of the tabs, its button at the foot of it.
+                RectTransform feature = EpicLoot.Ui.Place(EpicLoot.Ui.Node(Panel.transform, Features[i] + "Panel"), Vector2.zero, Vector2.one, new Vector2(210f, 10f), new Vector2(-10f, -10f));
                 Button main = EpicLoot.Ui.Add<Button>(feature, "MainButton");
+                EpicLoot.Ui.Place((RectTransform)main.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-100f, 16f), new Vector2(100f, 60f));
                 main.targetGraphic = main.gameObject.AddComponent<Image>();
                 ((Image)main.targetGraphic).sprite = EpicLoot.Ui.Art("button");
-                EpicLoot.Ui.Add<TextMeshProUGUI>(main.transform, "Text").text = label.text;
+                TextMeshProUGUI caption = EpicLoot.Ui.Add<TextMeshProUGUI>(main.transform, "Text");
+                caption.text = label.text;
+                EpicLoot.Ui.Place(caption.rectTransform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
                 FeaturePanels.Add(feature.gameObject);
             }
             SelectTab(0);

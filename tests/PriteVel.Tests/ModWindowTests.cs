@@ -11,7 +11,7 @@ namespace PriteVel.Tests
     public class ModWindowTests
     {
         [Fact]
-        public void EpicLoot_enchanting_table_opens_with_panel_tabs_and_buttons_restyled_and_the_tabs_centred()
+        public void EpicLoot_enchanting_table_opens_with_panel_tabs_and_buttons_restyled_and_the_tabs_centred_and_each_tab_clicked_shows_its_panel()
         {
             Player p = Jobs01Tests.Enter(out _, "EpicLoot");
             var table = (Interactable)new GameObject("piece_enchanting_table")
@@ -32,6 +32,12 @@ namespace PriteVel.Tests
             Image button = panel.Find("SacrificePanel/MainButton").GetComponent<Image>();
             Assert.Equal(Theme.C(t.raised), button.color);
             Assert.NotEqual("button", button.sprite.name);
+            // A click on each tab, last to first, shows that tab's panel alone.
+            foreach (Transform tab in tabs.transform.Cast<Transform>().Reverse())
+            {
+                Jobs01Tests.Click(tab);
+                Assert.Equal(tab.name + "Panel", panel.Cast<Transform>().Single(c => c.name.EndsWith("Panel") && c.gameObject.activeSelf).name);
+            }
             Run.Quit();
         }
 
