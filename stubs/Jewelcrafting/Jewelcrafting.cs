@@ -1,4 +1,4 @@
-// Stands in for the Jewelcrafting mod's plugin: its GUID, its slot settings, its items and the parts it adds to the game each frame.
+// Stands in for the Jewelcrafting mod's plugin: its GUID, its slot settings, its items (put into the game's tables as the item table wakes) and the parts it adds to the game each frame.
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
@@ -22,7 +22,6 @@ namespace Jewelcrafting
         public static ConfigEntry<Toggle> ringSlot;
 
         private static Harmony _harmony;
-        private static ObjectDB _stocked;
         private static GameObject _prefabs;
 
         private void Awake()
@@ -60,12 +59,10 @@ namespace Jewelcrafting
             GemStones.AddSocketIcons.containerCloseContainer = null;
             Synergy.activeSynergyDisplay = null;
             Visual.visuals.Clear();
-            _stocked = null;
         }
 
         private void Update()
         {
-            Stock();
             Visual.Tick();
             GemStones.AddFakeSocketsContainer.Tick();
             InventoryGui gui = InventoryGui.instance;
@@ -75,12 +72,15 @@ namespace Jewelcrafting
             Synergy.DisplaySynergyView.Tick(gui);
         }
 
-        /// <summary>Puts the items, the gemcutter and its recipes into the game's tables once they are there.</summary>
-        private static void Stock()
+        [HarmonyPatch(typeof(ObjectDB), "Awake")]
+        private static class StockOnWake
         {
-            ObjectDB db = ObjectDB.instance;
-            if (db == null || db == _stocked) return;
-            _stocked = db;
+            private static void Postfix(ObjectDB __instance) => Stock(__instance);
+        }
+
+        /// <summary>Puts the items, the gemcutter and its recipes into the game's tables as the item table wakes, before any player loads.</summary>
+        private static void Stock(ObjectDB db)
+        {
             foreach (GameObject item in GemStoneSetup.Items.Where(i => !db.m_items.Contains(i))) db.m_items.Add(item);
             db.UpdateRegisters();
             CraftingStation cutter = Gemcutter();

@@ -87,6 +87,39 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void Jewelcrafting_worn_necklace_and_ring_and_gems_in_the_bag_come_back_after_a_relog_here_and_in_another_world()
+        {
+            Player p = Jobs01Tests.Enter(out _, "Jewelcrafting");
+            var inv = p.GetInventory();
+            string[] gems = { "JC_Gem_Blue_2", "JC_Gem_Green_3", "JC_Gem_Red_1" };
+            var worn = new[] { ("JC_Necklace_Red", "Necklace"), ("JC_Ring_Blue", "Ring") };
+            foreach (string gem in gems) inv.AddItem(gem, 1, 1, 0, 0L, "");
+            Input.Tap(KeyCode.K); Host.Frame(5);
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            // Each piece is clicked in the bag and then on its tile, and worn there.
+            foreach (var (prefab, tile) in worn)
+            {
+                Jobs01Tests.Click(Cell(inv.AddItem(prefab, 1, 1, 0, 0L, "").m_gridPos));
+                Jobs01Tests.Click(Part("Doll").Find(tile));
+            }
+            // Logged out and in again, here and in another world: the gems are in the bag, each piece on its tile.
+            foreach (string world in new[] { "Example", "Other" })
+            {
+                GameHost.LeaveWorld(); Host.Frame(10);
+                inv = GameHost.EnterWorld("Tester", world).GetInventory(); Host.Frame(10);
+                Input.Tap(KeyCode.K); Host.Frame(5);
+                Assert.Equal(gems, inv.GetAllItems().Select(i => i.m_dropPrefab.name).Where(n => n.StartsWith("JC_Gem")).OrderBy(n => n));
+                foreach (var (prefab, tile) in worn)
+                {
+                    var icon = Part("Doll").Find(tile).Find("Icon").GetComponent<Image>();
+                    Assert.True(icon.enabled);
+                    Assert.Equal(inv.GetEquippedItems().Single(i => i.m_dropPrefab.name == prefab).GetIcon(), icon.sprite);
+                }
+            }
+            Run.Quit();
+        }
+
+        [Fact]
         public void Unloading_gives_the_games_grid_its_own_cells_back()
         {
             Jobs01Tests.Enter(out _);
