@@ -156,6 +156,29 @@ namespace PriteVel.Tests
             Run.Quit();
         }
 
+        // ------------------------------------------------------------- fights ---
+
+        [Fact]
+        public void Fire_on_a_creature_weak_to_it_shows_a_doubled_weak_number_and_blunt_on_a_resistant_one_a_halved_blue_one()
+        {
+            Player p = Enter(out _);
+            Character neck = JobCoverTests.Creature("Neck", false, p.transform.position + Vector3.forward * 4f);
+            neck.m_damageModifiers.m_fire = HitData.DamageModifier.Weak;
+            Character skeleton = JobCoverTests.Creature("Skeleton", false, p.transform.position + Vector3.right * 4f);
+            skeleton.m_damageModifiers.m_blunt = HitData.DamageModifier.Resistant;
+            var fire = new HitData { m_point = neck.GetCenterPoint() };
+            fire.m_damage.m_fire = 6f;
+            neck.Damage(fire);
+            var blunt = new HitData { m_point = skeleton.GetCenterPoint() };
+            blunt.m_damage.m_blunt = 10f;
+            skeleton.Damage(blunt);
+            Vector3 Rgb(Color c) => new Vector3(c.r, c.g, c.b);
+            Color Number(string text) => DamageText.instance.GetComponentsInChildren<TMPro.TMP_Text>().Single(t => t.text == text).color;
+            Assert.Equal(Rgb(Theme.C(Plugin.Instance.ThemeData.stamina)), Rgb(Number("12")));
+            Assert.Equal(Rgb(new Color32(159, 182, 200, 255)), Rgb(Number("5")));
+            Run.Quit();
+        }
+
         // ------------------------------------------------------------- server ---
 
         [Fact]

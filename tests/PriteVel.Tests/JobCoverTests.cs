@@ -55,7 +55,7 @@ namespace PriteVel.Tests
         // -------------------------------------------------------------- nameplates ---
 
         /// <summary>A creature of the game's kind (its network view, body and AI) standing at a point.</summary>
-        static Character Creature(string name, bool boss, Vector3 at)
+        internal static Character Creature(string name, bool boss, Vector3 at)
         {
             if (ZNetScene.instance.GetPrefab(name) == null)
             {

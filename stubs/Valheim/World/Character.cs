@@ -90,7 +90,12 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public float GetHealthPercentage() => GetMaxHealth() <= 0f ? 0f : GetHealth() / GetMaxHealth();
 
-    public void Heal(float hp, bool showText = true) => SetHealth(GetHealth() + hp);
+    public void Heal(float hp, bool showText = true)
+    {
+        if (hp <= 0f || m_dead) return;
+        SetHealth(GetHealth() + hp);
+        if (showText && DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.Heal, GetCenterPoint(), hp, IsPlayer());
+    }
 
     public virtual float GetStamina() => 0f;
     public virtual float GetMaxStamina() => 0f;
@@ -124,14 +129,25 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public float GetTimeSinceLastHit() => Time.time - m_lastHit;
 
-    /// <summary>Takes the hit's total damage off the health, and shows it where the hit landed.</summary>
+    /// <summary>Takes the hit's damage off the health after the character's modifiers and armour, and shows it where the hit landed,
+    /// as weak, resistant or immune by the modifier on the hit's largest part.</summary>
     public virtual void Damage(HitData hit)
     {
         if (hit == null || m_dead) return;
         m_lastHit = Time.time;
-        float dmg = hit.GetTotalDamage();
         m_staggerDamage += hit.m_damage.GetTotalStaggerDamage() * hit.m_staggerMultiplier;
-        if (DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.Normal, hit.m_point, dmg, IsPlayer());
+        HitData.DamageModifier mod = hit.ApplyResistance(GetDamageModifiers());
+        float dmg = hit.GetTotalDamage();
+        float armor = GetBodyArmor();
+        if (armor > 0f && dmg > 0f) dmg *= dmg / (dmg + armor);
+        DamageText.TextType type = mod switch
+        {
+            HitData.DamageModifier.Weak or HitData.DamageModifier.VeryWeak or HitData.DamageModifier.SlightlyWeak => DamageText.TextType.Weak,
+            HitData.DamageModifier.Resistant or HitData.DamageModifier.VeryResistant or HitData.DamageModifier.SlightlyResistant => DamageText.TextType.Resistant,
+            HitData.DamageModifier.Immune or HitData.DamageModifier.Ignore => DamageText.TextType.Immune,
+            _ => DamageText.TextType.Normal,
+        };
+        if (DamageText.instance != null) DamageText.instance.ShowText(type, hit.m_point, dmg, IsPlayer());
         SetHealth(GetHealth() - dmg);
     }
 

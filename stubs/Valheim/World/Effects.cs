@@ -403,5 +403,39 @@ public class HitData
     private Character m_attacker;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
+
+    /// <summary>Scales each part of the damage by the target's modifier for its type (immune and ignore take it all);
+    /// returns the modifier on the largest part.</summary>
+    public DamageModifier ApplyResistance(DamageModifiers mods)
+    {
+        DamageModifier significant = DamageModifier.Normal;
+        float largest = 0f;
+        float Scale(float v, DamageType type)
+        {
+            DamageModifier m = mods.GetModifier(type);
+            if (v > largest) { largest = v; significant = m; }
+            switch (m)
+            {
+                case DamageModifier.Immune: case DamageModifier.Ignore: return 0f;
+                case DamageModifier.VeryResistant: return v * 0.25f;
+                case DamageModifier.Resistant: return v * 0.5f;
+                case DamageModifier.SlightlyResistant: return v * 0.75f;
+                case DamageModifier.SlightlyWeak: return v * 1.5f;
+                case DamageModifier.Weak: return v * 2f;
+                case DamageModifier.VeryWeak: return v * 3f;
+                default: return v;
+            }
+        }
+        m_damage.m_blunt = Scale(m_damage.m_blunt, DamageType.Blunt);
+        m_damage.m_slash = Scale(m_damage.m_slash, DamageType.Slash);
+        m_damage.m_pierce = Scale(m_damage.m_pierce, DamageType.Pierce);
+        m_damage.m_fire = Scale(m_damage.m_fire, DamageType.Fire);
+        m_damage.m_frost = Scale(m_damage.m_frost, DamageType.Frost);
+        m_damage.m_lightning = Scale(m_damage.m_lightning, DamageType.Lightning);
+        m_damage.m_poison = Scale(m_damage.m_poison, DamageType.Poison);
+        m_damage.m_spirit = Scale(m_damage.m_spirit, DamageType.Spirit);
+        return significant;
+    }
+
     public void SetAttacker(Character attacker) => m_attacker = attacker;
 }
