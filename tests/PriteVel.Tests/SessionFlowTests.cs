@@ -1,8 +1,10 @@
 using System.Linq;
+using Elrivia.Campfire;
 using PriteVel;
 using PriteVel.Example;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using static PriteVel.Tests.Jobs01Tests;
 
@@ -90,6 +92,48 @@ namespace PriteVel.Tests
             ZNet.instance.SetServerPing(2f);
             Host.Frame(20);
             Assert.Equal("Connection problem", Badge());
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Two_servers_each_show_their_own_map_from_the_cache()
+        {
+            Run.Load(false);
+            Host.FrameUntil(() => FejdStartup.instance != null);
+            GameHost.AddServer("127.0.0.1:2457", "");
+            GameHost.AddServer("127.0.0.1:2458", "");
+            Color32[] Join(string address)
+            {
+                if (Player.m_localPlayer != null) { GameHost.LeaveWorld(); Host.Frame(30); }
+                GameHost.JoinServer("tester", address);
+                Host.Frame(30);
+                return Minimap.instance.m_mapTexture.GetPixels32();
+            }
+            Color32[] a = Join("127.0.0.1:2457");
+            Assert.NotEqual(a, Join("127.0.0.1:2458"));
+            Assert.Equal(a, Join("127.0.0.1:2457"));
+            Assert.True(Jobs23Tests.Logged("minimap loaded from cache"));
+            Run.Quit();
+        }
+
+        [Fact]
+        public void The_server_browsers_tabs_light_under_the_pointer_its_search_takes_typing_and_back_returns_to_the_title()
+        {
+            FejdStartup f = Jobs67Tests.Title("Tester");
+            Jobs67Tests.Click(CharScreen.Root.Find("left/tabs/Seg").GetChild(2).gameObject);
+            Jobs67Tests.Click(Jobs67Tests.Control(CharScreen.Root, "Find servers"));
+            Host.Frame(10);
+            Transform join = f.m_serverListPanel.transform;
+            EventSystem.PointAt(Jobs67Tests.Mid(join.Find("ServerListTabCommunity").gameObject));
+            Host.Frame(2);
+            Assert.Equal(CampfireUi.C("raised") * 1.25f, join.Find("ServerListTabCommunity").GetComponent<UnityEngine.UI.Image>().color);
+            Assert.Equal(CampfireUi.C("raised"), join.Find("ServerListTabFriends").GetComponent<UnityEngine.UI.Image>().color);
+            Jobs67Tests.Click(join.Find("FilterField").gameObject);
+            Input.Type("valhalla"); Host.Frame(2);
+            Assert.Equal("valhalla", join.Find("FilterField").GetComponent<TMP_InputField>().text);
+            Jobs67Tests.Click(join.Find("Back").gameObject);
+            Assert.False(join.gameObject.activeInHierarchy);
+            Assert.True(CharScreen.Visible);
             Run.Quit();
         }
 

@@ -97,6 +97,8 @@ public class FejdStartup : MonoBehaviour
 
         Transform gui = GuiKit.Node(t, "GuiRoot");
         gui.gameObject.AddComponent<Canvas>();
+        // The title's canvas takes the pointer for its panels.
+        gui.gameObject.AddComponent<GraphicRaycaster>();
 
         m_mainMenu = GuiKit.Go(gui, "Menu");
         Transform menu = m_mainMenu.transform;
@@ -190,6 +192,7 @@ public class FejdStartup : MonoBehaviour
         scroll.gameObject.AddComponent<Scrollbar>();
         GuiKit.Image(scroll, "Sliding Area/Handle");
         TMP_InputField filter = GuiKit.Add<TMP_InputField>(join, "FilterField");
+        GuiKit.Image(join, "FilterField");
         filter.textComponent = GuiKit.Text(filter.transform, "Text Area/Text");
         filter.placeholder = GuiKit.Text(filter.transform, "Text Area/Placeholder", "$menu_filter");
         GuiKit.Button(join, "Refresh", "Refresh");
@@ -198,6 +201,23 @@ public class FejdStartup : MonoBehaviour
         GuiKit.Button(join, "Back", "$menu_back").onClick.AddListener(OnStartGameBack);
         GuiKit.Button(join, "Join", "$menu_join").onClick.AddListener(OnJoinStart);
         GuiKit.Button(join, "Server help", "?");
+        // Each part of the panel has a place of its own: the title over the tabs, the search, the list, and the buttons below.
+        ((RectTransform)join).sizeDelta = new Vector2(800f, 560f);
+        foreach ((string part, float x, float y, float w, float h) in new[]
+        {
+            ("topic", 0f, 250f, 400f, 40f), ("serverCount", 360f, 250f, 60f, 30f),
+            ("ServerListTabFriends", -285f, 200f, 180f, 36f), ("ServerListTabCommunity", -95f, 200f, 180f, 36f),
+            ("ServerListTabFavorites", 95f, 200f, 180f, 36f), ("ServerListTabRecent", 285f, 200f, 180f, 36f),
+            ("FilterField", -30f, 150f, 700f, 36f), ("Refresh", 360f, 150f, 40f, 36f),
+            ("ServerList", -10f, -20f, 760f, 280f), ("ServerListScroll", 385f, -20f, 12f, 280f),
+            ("Back", -300f, -240f, 160f, 44f), ("Add server", -110f, -240f, 160f, 44f),
+            ("Server help", 90f, -240f, 44f, 44f), ("Join", 290f, -240f, 200f, 44f),
+        })
+        {
+            var rt = (RectTransform)join.Find(part);
+            rt.anchoredPosition = new Vector2(x, y);
+            rt.sizeDelta = new Vector2(w, h);
+        }
         join.gameObject.AddComponent<ServerListGui>();
         m_serverListPanel.SetActive(false);
 

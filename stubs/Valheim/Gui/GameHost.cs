@@ -18,7 +18,7 @@ public static class GameHost
     private static bool s_dedicated;
     private static string s_dedicatedWorld = "Dedicated";
     private static string s_dedicatedSeed = "";
-    private static readonly Dictionary<string, (string password, string world)> s_servers = new Dictionary<string, (string, string)>();
+    private static readonly Dictionary<string, (string password, string world, string seed)> s_servers = new Dictionary<string, (string, string, string)>();
 
     /// <summary>The root of the world scene's GUI (Hud, InventoryGui, Minimap, Menu, ...), null outside a world.</summary>
     public static GameObject IngameGui { get; private set; }
@@ -120,9 +120,10 @@ public static class GameHost
         else
         {
             string name = GameProfileFile();
-            // A client reaches the server it joins: the world that runs there, and the password it asks for.
-            s_servers.TryGetValue(FejdStartup.s_joinTarget.ToString(), out var server);
-            World world = FejdStartup.s_startAsServer ? ZNet.World : new World(server.world ?? "World", "seed");
+            // A client reaches the server it joins: the world that runs there, with its seed, and the password it asks for.
+            string address = FejdStartup.s_joinTarget.ToString();
+            s_servers.TryGetValue(address, out var server);
+            World world = FejdStartup.s_startAsServer ? ZNet.World : new World(server.world ?? "World", server.seed ?? address);
             Player player = WorldSession.Start(name, world, FejdStartup.s_startAsServer, false, joinPassword: server.password);
             if (player != null && player.GetComponent<PlayerController>() == null) player.gameObject.AddComponent<PlayerController>();
             // The game's camera, which looks out from the local player.
@@ -219,8 +220,8 @@ public static class GameHost
         return Player.m_localPlayer;
     }
 
-    /// <summary>Puts a server on the network at the address ("host:port"), running the named world and asking the password (empty: none); a join reaches it. An address never put up is an open server in a world named "World".</summary>
-    public static void AddServer(string address, string password, string worldName = "World") => s_servers[address] = (password ?? "", worldName);
+    /// <summary>Puts a server on the network at the address ("host:port"), running the named world (with a seed of its own) and asking the password (empty: none); a join reaches it. An address never put up is an open server in a world named "World", seeded by its address.</summary>
+    public static void AddServer(string address, string password, string worldName = "World") => s_servers[address] = (password ?? "", worldName, World.GenerateSeed());
 
     /// <summary>Joins a server ("host:port") from the title screen as its client; the player enters once the server lets it in, frames later.</summary>
     public static void JoinServer(string character, string address)
