@@ -162,16 +162,21 @@ namespace PriteVel.Tests
         public void Fire_on_a_creature_weak_to_it_shows_a_doubled_weak_number_and_blunt_on_a_resistant_one_a_halved_blue_one()
         {
             Player p = Enter(out _);
-            Character neck = JobCoverTests.Creature("Neck", false, p.transform.position + Vector3.forward * 4f);
-            neck.m_damageModifiers.m_fire = HitData.DamageModifier.Weak;
-            Character skeleton = JobCoverTests.Creature("Skeleton", false, p.transform.position + Vector3.right * 4f);
-            skeleton.m_damageModifiers.m_blunt = HitData.DamageModifier.Resistant;
-            var fire = new HitData { m_point = neck.GetCenterPoint() };
-            fire.m_damage.m_fire = 6f;
-            neck.Damage(fire);
-            var blunt = new HitData { m_point = skeleton.GetCenterPoint() };
-            blunt.m_damage.m_blunt = 10f;
-            skeleton.Damage(blunt);
+            // Each swing lands on the creature within reach: a neck weak to fire, then a skeleton resistant to blunt.
+            Character Swing(string creature, HitData.DamageModifier mod, HitData.DamageTypes damage)
+            {
+                Character c = JobCoverTests.Creature(creature, false, p.transform.position + Vector3.forward * 2f);
+                c.m_damageModifiers.m_fire = c.m_damageModifiers.m_blunt = mod;
+                ItemDrop.ItemData weapon = Give(p.GetInventory(), creature + "Bane", 1, 0, 3, 1, 1f, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                weapon.m_shared.m_damages = damage;
+                weapon.m_shared.m_attack = new Attack { m_attackAnimation = "swing", m_attackStamina = 1f };
+                p.EquipItem(weapon);
+                Input.Tap(KeyCode.Mouse0); Host.Frame(2);
+                c.transform.position += Vector3.back * 20f;
+                return c;
+            }
+            Swing("Neck", HitData.DamageModifier.Weak, new HitData.DamageTypes { m_fire = 6f });
+            Swing("Skeleton", HitData.DamageModifier.Resistant, new HitData.DamageTypes { m_blunt = 10f });
             Vector3 Rgb(Color c) => new Vector3(c.r, c.g, c.b);
             Color Number(string text) => DamageText.instance.GetComponentsInChildren<TMPro.TMP_Text>().Single(t => t.text == text).color;
             Assert.Equal(Rgb(Theme.C(Plugin.Instance.ThemeData.stamina)), Rgb(Number("12")));

@@ -254,6 +254,13 @@ public class Player : Humanoid
         if (!HaveStamina(atk.m_attackStamina)) return false;
         UseStamina(atk.m_attackStamina);
         weapon.m_lastAttackTime = Time.time;
+        // The swing lands on the nearest other living character within reach.
+        Character hit = Character.GetAllCharacters().Where(c => c != this && !c.IsDead() && Vector3.Distance(c.transform.position, transform.position) <= 3f)
+            .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        if (hit == null) return true;
+        var data = new HitData { m_damage = weapon.GetDamage(), m_point = hit.GetCenterPoint() };
+        data.SetAttacker(this);
+        hit.Damage(data);
         return true;
     }
 
