@@ -98,13 +98,11 @@ namespace PriteVel.Tests
         {
             Player p = Enter(out _);
             var coins = WorldSession.AddItemPrefab("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999);
-            StoreGui.instance.m_coinPrefab = coins.GetComponent<ItemDrop>();
             var club = WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon);
             p.GetInventory().AddItem("Coins", 100, 1, 0, 0L, "");
             Trader haldor = Spawn<Trader>("Haldor", p.transform.position + Vector3.forward * 3f);
             haldor.m_items.Add(new Trader.TradeItem { m_prefab = club.GetComponent<ItemDrop>(), m_price = 30 });
-            GameHost.OpenStore(haldor);
-            Host.Frame(5);
+            Jobs01Tests.Use(p, haldor.gameObject, false);
             Transform store = Root.Canvas.transform.Find("elrivia-store");
             Assert.NotNull(store);
             Transform tile = store.GetComponentsInChildren<Transform>().First(t => t.name == "Tile");
@@ -125,6 +123,41 @@ namespace PriteVel.Tests
             GameHost.CloseStore();
             Host.Frame(3);
             Assert.Null(Root.Canvas.transform.Find("elrivia-store"));
+            Assert.False(Jobs23Tests.Logged("failed (reported once)"));
+            Run.Quit();
+        }
+
+        [Fact]
+        public void E_at_a_trader_shows_both_wares_and_the_coins_a_buy_takes_its_price_and_E_or_Esc_closes_it()
+        {
+            Player p = Enter(out _);
+            WorldSession.AddItemPrefab("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999);
+            var club = WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            var axe = WorldSession.AddItemPrefab("AxeBronze", "$item_axebronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            p.GetInventory().AddItem("Coins", 100, 1, 0, 0L, "");
+            Trader haldor = Spawn<Trader>("Haldor", p.transform.position + Vector3.forward * 3f);
+            haldor.m_items.Add(new Trader.TradeItem { m_prefab = club.GetComponent<ItemDrop>(), m_price = 30 });
+            haldor.m_items.Add(new Trader.TradeItem { m_prefab = axe.GetComponent<ItemDrop>(), m_price = 45 });
+            Jobs01Tests.Use(p, haldor.gameObject, false);
+            Transform store = Root.Canvas.transform.Find("elrivia-store");
+            Transform[] tiles = store.GetComponentsInChildren<Transform>().Where(t => t.name == "Tile" && t.parent.name == "Content").ToArray();
+            Assert.Equal(new[] { "[item_club]", "[item_axebronze]" }, tiles.Select(t => t.Find("N").GetComponent<TMP_Text>().text));
+            Assert.Equal("100", store.GetComponentsInChildren<Transform>().First(t => t.name == "Coins").Find("N").GetComponent<TMP_Text>().text);
+            Click(tiles[1]);
+            Host.Frame(3);
+            Click(store.GetComponentsInChildren<Transform>().First(t => t.name == "Detail").Find("Buy"));
+            Host.Frame(3);
+            Assert.Equal(1, p.GetInventory().CountItems("$item_axebronze"));
+            Assert.Equal(55, p.GetInventory().CountItems("$item_coins"));
+            Input.Tap(KeyCode.E);
+            Host.Frame(3);
+            Assert.Null(Root.Canvas.transform.Find("elrivia-store"));
+            Jobs01Tests.Use(p, haldor.gameObject, false);
+            Assert.NotNull(Root.Canvas.transform.Find("elrivia-store"));
+            Input.Tap(KeyCode.Escape);
+            Host.Frame(3);
+            Assert.Null(Root.Canvas.transform.Find("elrivia-store"));
+            Assert.False(Jobs23Tests.Logged("failed (reported once)"));
             Run.Quit();
         }
     

@@ -88,8 +88,9 @@ namespace PriteVel.Tests
             t.transform.position = p.transform.position + Vector3.forward;
             var club = ZNetScene.instance.GetPrefab("Club") ?? WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon);
             t.m_items.Add(new Trader.TradeItem { m_prefab = club.GetComponent<ItemDrop>(), m_price = 30 });
-            Assert.True(t.Interact(p, false, false));
-            Host.Frame(5);
+            Host.Frame(2);
+            Jobs01Tests.Use(p, t.gameObject, false);
+            Assert.False(Jobs23Tests.Logged("failed (reported once)"));
             return StoreGui.instance.transform.Find(window);
         }
 

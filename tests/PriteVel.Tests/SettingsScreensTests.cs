@@ -184,7 +184,6 @@ namespace PriteVel.Tests
         public void Pointing_at_a_ware_in_the_trader_window_shows_its_item_card_compared_with_the_weapon_in_hand()
         {
             Player p = Jobs01Tests.Enter(out _);
-            StoreGui.instance.m_coinPrefab = WorldSession.AddItemPrefab("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999).GetComponent<ItemDrop>();
             var club = WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon).GetComponent<ItemDrop>();
             var sword = WorldSession.AddItemPrefab("SwordBronze", "$item_swordbronze", ItemDrop.ItemData.ItemType.OneHandedWeapon).GetComponent<ItemDrop>();
             club.m_itemData.m_shared.m_damages.m_blunt = 12;
@@ -195,13 +194,13 @@ namespace PriteVel.Tests
             pf.AddComponent<ZNetView>();
             pf.AddComponent<Trader>().m_items.Add(new Trader.TradeItem { m_prefab = sword, m_price = 30 });
             WorldSession.AddPrefab(pf);
-            GameHost.OpenStore(WorldSession.Spawn("Haldor", p.transform.position + Vector3.forward * 3f).GetComponent<Trader>());
-            Host.Frame(5);
+            Jobs01Tests.Use(p, WorldSession.Spawn("Haldor", p.transform.position + Vector3.forward * 3f), false);
             Transform tile = Root.Canvas.transform.Find("elrivia-store").GetComponentsInChildren<Transform>().First(t => t.name == "Tile");
             EventSystem.PointAt(Jobs01Tests.At(tile)); Host.Frame(10);
             string card = string.Join("|", Jobs67Tests.Texts(GameObject.Find("elrivia-itemtip").transform));
             Assert.Contains("[item_swordbronze]", card);
             Assert.Contains("Compared with your [item_club]", card);
+            Assert.False(Jobs23Tests.Logged("failed (reported once)"));
             Run.Quit();
         }
     }

@@ -25,6 +25,7 @@ public class StoreGui : MonoBehaviour
     private Trader.TradeItem m_selectedItem;
     private Trader m_trader;
     private int m_hiddenFrames;
+    private int m_shownFrame = -1;
 
     public void Awake()
     {
@@ -53,14 +54,16 @@ public class StoreGui : MonoBehaviour
         m_rootPanel.SetActive(false);
     }
 
-    public void Start() => FindCoinPrefab();
-
-    /// <summary>The coin item the store trades in (the item table's "Coins").</summary>
+    /// <summary>
+    /// The coin item the store trades in, found as it opens: the item table's "Coins", or the game's coin item, made
+    /// there and then where nothing registered one.
+    /// </summary>
     private void FindCoinPrefab()
     {
         if (m_coinPrefab != null || ObjectDB.instance == null) return;
-        GameObject coins = ObjectDB.instance.GetItemPrefab("Coins");
-        if (coins != null) m_coinPrefab = coins.GetComponent<ItemDrop>();
+        GameObject coins = ObjectDB.instance.GetItemPrefab("Coins")
+            ?? WorldSession.AddItemPrefab("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.1f);
+        m_coinPrefab = coins.GetComponent<ItemDrop>();
     }
 
     public void OnDestroy()
@@ -75,6 +78,7 @@ public class StoreGui : MonoBehaviour
         if (m_trader == trader && IsVisible() && m_rootPanel.activeSelf) return;
         m_trader = trader;
         FindCoinPrefab();
+        m_shownFrame = Time.frameCount;
         m_rootPanel.SetActive(true);
         FillList();
     }
@@ -106,7 +110,8 @@ public class StoreGui : MonoBehaviour
             Hide();
             return;
         }
-        if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB") || ZInput.GetButtonDown("Use"))
+        // The Use press that opened the store this frame does not close it.
+        if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB") || (ZInput.GetButtonDown("Use") && m_shownFrame != Time.frameCount))
         {
             Hide();
             return;
