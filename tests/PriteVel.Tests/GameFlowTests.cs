@@ -40,6 +40,25 @@ namespace PriteVel.Tests
         // ---------------------------------------------------------- crafting ---
 
         [Fact]
+        public void E_at_a_workbench_opens_the_crafting_window_on_its_recipes_with_the_station_chip()
+        {
+            Player p = Enter(UpdateWizard.Path.Keep, out _);
+            var bench = new GameObject("piece_workbench");
+            bench.transform.SetParent(WorldSession.PrefabRoot, false);
+            bench.AddComponent<ZNetView>();
+            bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            WorldSession.AddPrefab(bench);
+            Recipe(p, "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, "Wood", 2).m_craftingStation = bench.GetComponent<CraftingStation>();
+            Recipe(p, "Torch", ItemDrop.ItemData.ItemType.Torch, Skills.SkillType.None, "Wood", 1);
+            Use(p, WorldSession.Spawn("piece_workbench", p.transform.position + Vector3.forward), false);
+            Assert.True(InventoryGui.IsVisible());
+            Assert.Equal(new[] { "[item_club]" }, Listed());
+            Transform chip = InventoryGui.instance.m_crafting.GetComponentsInChildren<RectTransform>().First(t => t.name == "elrivia-station");
+            Assert.Equal("level 1", chip.Find("Level").GetComponent<TMPro.TMP_Text>().text);
+            Run.Quit();
+        }
+
+        [Fact]
         public void A_queued_craft_the_player_cannot_pay_for_is_refused()
         {
             Player p = Enter(UpdateWizard.Path.Keep, out _);

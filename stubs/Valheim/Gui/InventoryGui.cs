@@ -98,6 +98,7 @@ public class InventoryGui : MonoBehaviour
     private bool m_visible;
     private int m_activeGroup;
     private float m_hideFrame = -1f;
+    private int m_showFrame = -1;
 
     public void Awake()
     {
@@ -287,6 +288,7 @@ public class InventoryGui : MonoBehaviour
         m_pvp.isOn = player.IsPVPEnabled();
         m_pvp.interactable = player.CanSwitchPVP();
         m_hideFrame = -1f;
+        m_showFrame = Time.frameCount;
         UpdateInventory(player);
         UpdateContainer(player);
         UpdateCraftingPanel(true);
@@ -325,7 +327,9 @@ public class InventoryGui : MonoBehaviour
         }
         if (m_visible)
         {
-            bool close = ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonB") || ZInput.GetButtonDown("JoyButtonY") || ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Use");
+            // The Use press that opened the screen this frame (at a chest or a station) does not shut it.
+            bool close = ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonB") || ZInput.GetButtonDown("JoyButtonY") || ZInput.GetKeyDown(KeyCode.Escape)
+                || (ZInput.GetButtonDown("Use") && m_showFrame != Time.frameCount);
             if (close && !m_splitDialog.gameObject.activeSelf && !m_textsDialog.gameObject.activeSelf && !m_trophiesPanel.activeSelf)
             {
                 Hide();

@@ -336,6 +336,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         if (repeat || !(user is Player p)) return false;
         if (!InUseDistance(p) || !CheckUsable(p, true)) return false;
         p.SetCraftingStation(this);
+        InventoryGui.instance?.Show(null);
         return true;
     }
 
