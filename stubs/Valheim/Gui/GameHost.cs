@@ -282,9 +282,6 @@ public static class GameHost
 
     public static void CloseMap() => Minimap.instance.SetMapMode(Minimap.MapMode.Small);
 
-    /// <summary>Opens a trader's store the way the player does, by talking to the trader.</summary>
-    public static void OpenStore(Trader trader) => trader.Interact(Player.m_localPlayer, false, false);
-
     public static void CloseStore() => StoreGui.instance.Hide();
 
     public static void OpenMenu() => Menu.instance.Show();
