@@ -159,27 +159,34 @@ namespace PriteVel.Tests
             Run.Quit();
         }
 
-        [Fact]
-        public void On_a_locked_server_the_unified_window_shows_the_shared_settings_as_the_servers()
+        // A new player joins a server from the title screen; the server answers the player's request for its settings with the state given.
+        static ZRoutedRpc Join(System.Func<ZPackage> state)
         {
             Jobs01Tests.Fresh();
             Run.Load(false);
             Host.FrameUntil(() => FejdStartup.instance != null); Host.Frame(30);
             GameHost.CreateCharacter("Tester"); Host.Frame(10);
             GameHost.JoinServer("tester", "127.0.0.1:2457");
-            // The server answers the joined player's request with its locked settings.
             ZRoutedRpc client = ZRoutedRpc.instance, server = new ZRoutedRpc(true, 99L);
             ZRoutedRpc.instance = client;
-            server.Register<ZPackage>("elrivia.ui ConfigSync", (from, ask) =>
-            {
-                var state = new ZPackage();
-                state.Write((byte)2); state.Write("0.5.1"); state.Write(""); state.Write(true); state.Write(0);
-                server.InvokeRoutedRPC(from, "elrivia.ui ConfigSync", state);
-            });
+            server.Register<ZPackage>("elrivia.ui ConfigSync", (from, _) => server.InvokeRoutedRPC(from, "elrivia.ui ConfigSync", state()));
             Host.Frame(60);
             UpdateWizard.Choose(UpdateWizard.Path.Minimal);
             WhatsNew.Dismiss();
             Host.Frame(20);
+            return server;
+        }
+
+        [Fact]
+        public void On_a_locked_server_the_unified_window_shows_the_shared_settings_as_the_servers()
+        {
+            // The server's settings, locked.
+            ZRoutedRpc server = Join(() =>
+            {
+                var state = new ZPackage();
+                state.Write((byte)2); state.Write("0.5.1"); state.Write(""); state.Write(true); state.Write(0);
+                return state;
+            });
             Transform window = Unified();
             Click(window.Cast<Transform>().First(k => k.name == "Kind" && Jobs67Tests.Texts(k).Contains("Other")));
             Transform content = window.Find("View/Content");
@@ -217,18 +224,7 @@ namespace PriteVel.Tests
             finally { Run.Root = null; }
 
             // The joining player's own game, with its own defaults, on a server that answers as that host did.
-            Jobs01Tests.Fresh();
-            Run.Load(false);
-            Host.FrameUntil(() => FejdStartup.instance != null); Host.Frame(30);
-            GameHost.CreateCharacter("Tester"); Host.Frame(10);
-            GameHost.JoinServer("tester", "127.0.0.1:2457");
-            ZRoutedRpc client = ZRoutedRpc.instance, server = new ZRoutedRpc(true, 99L);
-            ZRoutedRpc.instance = client;
-            server.Register<ZPackage>("elrivia.ui ConfigSync", (from, _) => server.InvokeRoutedRPC(from, "elrivia.ui ConfigSync", state));
-            Host.Frame(60);
-            UpdateWizard.Choose(UpdateWizard.Path.Minimal);
-            WhatsNew.Dismiss();
-            Host.Frame(20);
+            ZRoutedRpc server = Join(() => state);
             GameHost.OpenMenu(); Host.Frame(5);
             Click(Jobs01Tests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
             Transform page = GameObject.Find("ElriviaPage").transform;
