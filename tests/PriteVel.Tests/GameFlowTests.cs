@@ -190,7 +190,8 @@ namespace PriteVel.Tests
                 weapon.m_shared.m_damages = damage;
                 weapon.m_shared.m_attack = new Attack { m_attackAnimation = "swing", m_attackStamina = 1f };
                 p.EquipItem(weapon);
-                Input.Tap(KeyCode.Mouse0); Host.Frame(2);
+                // The controls are read at the physics steps, which not every frame has: a click that fell between them is clicked again.
+                for (int i = 0; i < 3 && weapon.m_lastAttackTime == 0f; i++) { Input.Tap(KeyCode.Mouse0); Host.Frame(1); }
                 c.transform.position += Vector3.back * 20f;
                 return c;
             }
