@@ -82,11 +82,11 @@ internal static class JewelSlots
     }
 
     /// <summary>
-    /// Any of the other switches turns all of this slot handling off.
+    /// The setting, or any of the other switches, turns all of this slot handling off.
     /// </summary>
-    internal static bool Managing => ready && JewelSupport.Ready && !ModSlots.RingsOn && !Azu.Drives;
+    internal static bool Managing => ready && JewelSupport.Ready && Extras.JewelNecklaceAndRingSlots.Value && !ModSlots.RingsOn && !Azu.Drives;
 
-    private static bool Adds(FieldInfo setting) => Managing && Extras.JewelNecklaceAndRingSlots.Value && SlotOn(setting);
+    private static bool Adds(FieldInfo setting) => Managing && SlotOn(setting);
 
     internal static bool Necklace => Adds(necklaceSlot);
 

@@ -234,5 +234,40 @@ namespace PriteVel.Tests
             Assert.Contains(necklace, p.GetInventory().GetAllItems());
             Run.Quit();
         }
+
+        [Fact]
+        public void Jewel_with_the_necklace_and_ring_slots_off_a_worn_necklace_and_ring_stay_in_the_bag_worn_after_a_relog()
+        {
+            Run.Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Run.Root, "BepInEx", "config"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Run.Root, "BepInEx", "config", "elrivia.ui.cfg"),
+                "[Jewelcrafting]\nNecklaceAndRingSlots = false\n");
+            try
+            {
+                var p = Enter();
+                var jewels = new[] { Give(p, "JC_Necklace_Red"), Give(p, "JC_Ring_Blue") };
+                // Heavy enough for the weight shown to tell them apart.
+                foreach (var jewel in jewels) jewel.m_shared.m_weight = 2f;
+                var worn = jewels.Select(j => j.m_gridPos).ToArray();
+                GameHost.OpenInventory(); Host.Frame(10);
+                // Each is put on with a right click on its cell in the bag.
+                foreach (var at in worn)
+                    UnityEngine.EventSystems.EventSystem.Click(Jobs01Tests.At(Jobs01Tests.BagCell(at.x, at.y)), UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+                Host.Frame(5);
+                // Logged out and in again, both are in their cells, shown worn, and the weight shown counts what is seen.
+                GameHost.LeaveWorld(); Host.Frame(10);
+                p = GameHost.EnterWorld("Tester", "Example"); Host.Frame(10);
+                GameHost.OpenInventory(); Host.Frame(10);
+                foreach (var at in worn)
+                {
+                    var cell = Jobs01Tests.BagCell(at.x, at.y).GetComponent<InventoryElement>();
+                    Assert.True(cell.m_icon.enabled && cell.m_equiped.enabled);
+                }
+                float seen = p.GetInventory().GetAllItems().Sum(i => i.GetWeight());
+                Assert.Contains(Mathf.RoundToInt(seen) + "/" + Mathf.RoundToInt(p.GetMaxCarryWeight()), Jobs67Tests.Texts(InventoryGui.instance.m_player));
+                Run.Quit();
+            }
+            finally { Run.Root = null; }
+        }
     }
 }
