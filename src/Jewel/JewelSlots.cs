@@ -86,7 +86,7 @@ internal static class JewelSlots
     /// </summary>
     internal static bool Managing => ready && JewelSupport.Ready && Extras.JewelNecklaceAndRingSlots.Value && !ModSlots.RingsOn && !Azu.Drives;
 
-    private static bool Adds(FieldInfo setting) => Managing && SlotOn(setting);
+    private static bool Adds(FieldInfo setting) => Managing && Extras.JewelNecklaceAndRingSlots.Value && SlotOn(setting);
 
     internal static bool Necklace => Adds(necklaceSlot);
 
