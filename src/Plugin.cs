@@ -83,6 +83,7 @@ public class Plugin : BaseUnityPlugin
         {
             // The dedicated process: config binds and the sync; no graphics.
             Cfg.Bind(Config);
+            Extras.Bind(Config);
             Smelters.Bind(Config);
             AreaPickup.Bind(Config);
             CoinWeight.Bind(Config);

@@ -247,6 +247,60 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void A_dedicated_servers_locked_chest_and_map_settings_hold_for_a_player_who_joins_until_they_leave()
+        {
+            // The server's .cfg turns To chests and shared pin icons off and locks them.
+            Run.Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Run.Root, "BepInEx", "config"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Run.Root, "BepInEx", "config", "elrivia.ui.cfg"),
+                "[Chests]\nToChestsButton = false\n[Map]\nSharePinIcons = false\n[Server]\nLockConfiguration = true\n");
+            ZPackage state = null;
+            // Plugin.Headless is read once per process: the server's PriteVel is a copy of its own, loaded from memory.
+            Run.Script = true;
+            try
+            {
+                Run.Load(true);
+                GameHost.StartDedicated("Example"); Host.Frame(10);
+                // A player joins and asks for its settings.
+                ZRoutedRpc dedicated = ZRoutedRpc.instance, joined = new ZRoutedRpc(false, 777L);
+                ZRoutedRpc.instance = dedicated;
+                joined.Register<ZPackage>("elrivia.ui ConfigSync", (_, pkg) => state = pkg);
+                var ask = new ZPackage();
+                ask.Write((byte)1); ask.Write("0.5.1");
+                joined.InvokeRoutedRPC(dedicated.GetUID(), "elrivia.ui ConfigSync", ask);
+                joined.Close();
+                Run.Quit();
+            }
+            finally { Run.Root = null; Run.Script = false; }
+
+            // The player's own game, both on in its .cfg, on a server that answers as that one did.
+            bool ToChests() => InventoryGui.instance.m_player.GetComponentsInChildren<RectTransform>(true).Any(r => r.name == "Icon-to-chest");
+            ZRoutedRpc server = Join(() => state);
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            Assert.False(ToChests());
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            GameHost.OpenMenu(); Host.Frame(5);
+            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
+            Transform page = GameObject.Find("ElriviaPage").transform;
+            foreach (string key in new[] { "tochestsbutton", "sharepinicons" })
+            {
+                page.GetComponentsInChildren<TMP_InputField>(true).First().text = key; Host.Frame(2);
+                Transform content = page.Find("View/Content");
+                Assert.Contains(Jobs67Tests.Texts(content), t => t.Contains("Set by the server while you're on it"));
+                Assert.Equal("Off", content.Find("Server").GetComponent<TMP_Text>().text);
+                Assert.Null(content.Find("Switch"));
+            }
+
+            // Back in a world of their own, the player's own values.
+            server.Close();
+            GameHost.LeaveWorld(); Host.Frame(30);
+            GameHost.EnterWorld("Tester", "Example"); Host.Frame(60);
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            Assert.True(ToChests() && Extras.SharePinIcons.Value);
+            Run.Quit();
+        }
+
+        [Fact]
         public void Pointing_at_a_ware_in_the_trader_window_shows_its_item_card_compared_with_the_weapon_in_hand()
         {
             Player p = Jobs01Tests.Enter(out _);
