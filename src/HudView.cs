@@ -949,8 +949,10 @@ internal sealed partial class HudView
 		}
 
 		_abilities?.Restore();
-		// The game's own HUD, faded under Esc's menu or the settings page, shows again.
-		if (_paused && Hud.instance != null) Hud.instance.m_rootObject.GetComponent<CanvasGroup>().alpha = 1f;
+		// The game's own HUD, faded under Esc's menu or the settings page, shows again. The flag
+		// can outlast a logout, and the next world's HUD has no CanvasGroup until Paused adds one.
+		var hcg = _paused && Hud.instance != null ? Hud.instance.m_rootObject.GetComponent<CanvasGroup>() : null;
+		if (hcg != null) hcg.alpha = 1f;
 		if (_root != null) Object.Destroy(_root.gameObject);
 	}
 

@@ -185,6 +185,41 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void Each_character_logging_in_after_a_logout_from_the_menu_gets_the_HUD_and_Esc_still_hides_it()
+        {
+            Enter(out _);
+            // The first character's grid size is changed in the unified window.
+            Transform window = SettingsScreensTests.Unified(), content = window.Find("View/Content");
+            EventSystem.Scroll(At(content.parent), new Vector2(0, -0.05f)); Host.Frame(2);   // the grid rows into view
+            var c = new Vector3[4];
+            ((RectTransform)content.Find("Grid sizeSlider")).GetWorldCorners(c);
+            EventSystem.Click(new Vector2(c[0].x + (c[2].x - c[0].x) * 24 / 56, (c[0].y + c[2].y) / 2)); Host.Frame(2);   // 32 on the 8 to 64 slider
+            Click(window.Find("Close"));
+            Transform hud = Root.Canvas.transform.Find("Hud");
+            // Esc > Logout > Yes, then a second character (a new one, through the wizard), then the first again.
+            foreach (string character in new[] { "Second", "Tester" })
+            {
+                Input.Tap(KeyCode.Escape); Host.Frame(5);
+                Click(MenuEntry("Logout"));
+                Click(MenuEntry("LogoutConfirm").Find("dialog/Button_yes"));
+                Host.Frame(30);
+                GameHost.EnterWorld(character, "Example"); Host.Frame(60);
+                if (UpdateWizard.Visible) Click(GameObject.Find("elrivia-update-wizard").transform.Find("Card/Btn-min"));
+                Host.Frame(10);
+                Assert.False(Jobs23Tests.Logged("failed"));
+                Assert.NotSame(hud, hud = Root.Canvas.transform.Find("Hud"));   // built again for this character
+                Assert.True(hud.gameObject.activeSelf);
+                Input.Tap(KeyCode.Escape); Host.Frame(5);
+                Assert.False(hud.gameObject.activeSelf);
+                Assert.Equal(0f, Hud.instance.m_rootObject.GetComponent<CanvasGroup>().alpha);
+                Input.Tap(KeyCode.Escape); Host.Frame(5);
+                Assert.True(hud.gameObject.activeSelf);
+                Assert.Equal(1f, Hud.instance.m_rootObject.GetComponent<CanvasGroup>().alpha);
+            }
+            Run.Quit();
+        }
+
+        [Fact]
         public void Walking_into_the_grave_after_respawning_takes_it_all_back_and_rewears_the_gear()
         {
             Player p = Enter(out _);

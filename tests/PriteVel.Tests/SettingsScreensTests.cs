@@ -98,7 +98,7 @@ namespace PriteVel.Tests
         }
 
         // The unified settings window, as the config page's "All other settings" opens it from the pause menu.
-        static Transform Unified()
+        internal static Transform Unified()
         {
             GameHost.OpenMenu(); Host.Frame(5);
             Click(Jobs01Tests.MenuEntry("elrivia-PriteVel"));
