@@ -8,7 +8,8 @@ using Xunit;
 
 namespace PriteVel.Tests
 {
-    // The look picked on the Campfire new-character view, on the character who enters the world.
+    // The look picked on the Campfire new-character view, on the character who enters the world; the popups on the title
+    // after a join the server turned down.
     public class CampfireLookTests
     {
         static Transform Screen => CharScreen.Root;
@@ -37,6 +38,34 @@ namespace PriteVel.Tests
             Assert.Equal("Sigrid", player.GetPlayerName());
             Assert.Equal(1, player.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_modelIndex));
             Assert.Equal("Hair2", Traverse.Create(player.GetComponent<VisEquipment>()).Field("m_hairItem").GetValue<string>());
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Popups_pushed_on_a_failed_join_are_styled_and_closed_with_Ok_one_by_one()
+        {
+            Jobs67Tests.Title("Tester");
+            GameHost.AddServer("127.0.0.1:2457", "secret1");
+            GameHost.JoinServer("tester", "127.0.0.1:2457");
+            Host.Frame(3);   // the server asks for its password
+            var field = GameObject.Find("CampfirePasswordCanvas").GetComponentInChildren<TMP_InputField>();
+            field.text = "wrong";
+            field.onSubmit.Invoke(field.text);   // the server turns it down: back to the title, which tells why
+            Host.FrameUntil(() => FejdStartup.instance != null);
+            Host.Frame(3);
+            var popup = GameObject.Find("UnifiedPopup").transform.Find("PopupBlockingBackground/Popup");
+            var ok = popup.Find("ButtonOk").gameObject;
+            Color accent = Theme.C(Plugin.Instance.ThemeData.accent);
+            Assert.Equal(Localization.instance.Localize("$menu_connectionfailed"), Jobs67Tests.Texts(popup)[0]);
+            Assert.Equal(accent, ok.GetComponent<UnityEngine.UI.Image>().color);
+            UnifiedPopup.Push("Mod update", "A newer version is out.");   // a mod's popup after the game's
+            Assert.Equal(new[] { "Mod update", "A newer version is out.", "Ok" }, Jobs67Tests.Texts(popup));
+            Assert.Equal(accent, ok.GetComponent<UnityEngine.UI.Image>().color);
+            Assert.NotNull(popup.Find("elrivia-line"));
+            Assert.Equal(ok, Jobs67Tests.Click(ok));
+            Assert.Equal(Localization.instance.Localize("$menu_connectionfailed"), Jobs67Tests.Texts(popup)[0]);
+            Assert.Equal(ok, Jobs67Tests.Click(ok));
+            Assert.False(popup.gameObject.activeInHierarchy);
             Run.Quit();
         }
     }
