@@ -204,6 +204,39 @@ namespace PriteVel.Tests
             Run.Quit();
         }
 
+        [Fact]
+        public void A_hurt_player_who_ate_heals_at_each_tick_with_an_accent_number_then_the_games_own_and_none_at_full_health()
+        {
+            Player p = Enter(out _);
+            var hit = new HitData { m_point = p.GetCenterPoint() };
+            hit.m_damage.m_slash = 20f;
+            p.Damage(hit);
+            foreach (var (food, x) in new[] { ("CookedMeat", 4), ("Raspberry", 5) })
+            {
+                var item = Give(p.GetInventory(), food, 2, x, 1, 10, 0.1f, ItemDrop.ItemData.ItemType.Consumable);
+                item.m_shared.m_food = 10f; item.m_shared.m_foodRegen = 10f; item.m_shared.m_foodBurnTime = 600f;
+            }
+            GameHost.OpenInventory(); Host.Frame(5);
+            EventSystem.Click(At(BagCell(4, 1)), PointerEventData.InputButton.Right); Host.Frame(2);
+            EventSystem.Click(At(BagCell(5, 1)), PointerEventData.InputButton.Right); Host.Frame(2);
+            TMPro.TMP_Text Heal() => DamageText.instance.GetComponentsInChildren<TMPro.TMP_Text>().FirstOrDefault(t => t.text == "+20");
+            Vector3 Rgb(Color c) => new Vector3(c.r, c.g, c.b);
+
+            Assert.True(Host.FrameUntil(() => Heal() != null, 700));
+            Assert.Equal(25f, p.GetHealth());
+            Assert.Equal(Rgb(Theme.C(Plugin.Instance.ThemeData.accent)), Rgb(Heal().color));
+            Host.FrameFor(1f);
+            Assert.Null(Heal());
+
+            DamageNumbers.On.Value = false;
+            Assert.True(Host.FrameUntil(() => Heal() != null, 700));
+            Assert.Equal(45f, p.GetHealth());
+            Assert.Equal(Rgb(new Color(0.5f, 1f, 0.5f)), Rgb(Heal().color));
+            Host.FrameFor(2f);
+            Assert.False(Host.FrameUntil(() => Heal() != null, 700));
+            Run.Quit();
+        }
+
         // ------------------------------------------------------------- server ---
 
         [Fact]

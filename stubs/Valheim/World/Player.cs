@@ -52,6 +52,7 @@ public class Player : Humanoid
     private string m_guardianPower = "";
     private int m_guardianPowerHash;
     private List<Food> m_foods = new List<Food>();
+    private float m_foodRegenTimer;
     private Skills m_skills;
     private CraftingStation m_currentStation;
     private GameObject m_hovering;
@@ -224,6 +225,12 @@ public class Player : Humanoid
         m_maxEitr = ei;
         m_stamina = Mathf.Min(m_stamina, m_maxStamina);
         m_eitr = Mathf.Min(m_eitr, m_maxEitr);
+        // Every ten seconds a hurt player heals by the regen of the foods eaten.
+        m_foodRegenTimer += dt;
+        if (m_foodRegenTimer < 10f) return;
+        m_foodRegenTimer = 0f;
+        float regen = m_foods.Sum(f => f.m_item.m_shared.m_foodRegen);
+        if (regen > 0f && GetHealth() < GetMaxHealth()) Heal(regen);
     }
 
     /// <summary>Gear that takes time to put on or off: the first queued action completes after its duration.</summary>
