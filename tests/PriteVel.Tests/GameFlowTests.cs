@@ -228,7 +228,14 @@ namespace PriteVel.Tests
             Host.FrameFor(1f);
             Assert.Null(Heal());
 
-            DamageNumbers.On.Value = false;
+            // Damage numbers off on the settings page.
+            GameHost.OpenMenu(); Host.Frame(5);
+            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
+            var page = GameObject.Find("ElriviaPage").transform;
+            page.GetComponentsInChildren<TMPro.TMP_InputField>(true).First().text = "damagenumbers"; Host.Frame(2);
+            Click(page.Find("View/Content/Switch"));
+            Input.Tap(KeyCode.Escape); Host.Frame(2); Input.Tap(KeyCode.Escape); Host.Frame(2); Input.Tap(KeyCode.Escape); Host.Frame(2);
+            Assert.False(Menu.IsVisible());
             Assert.True(Host.FrameUntil(() => Heal() != null, 700));
             Assert.Equal(45f, p.GetHealth());
             Assert.Equal(Rgb(new Color(0.5f, 1f, 0.5f)), Rgb(Heal().color));
