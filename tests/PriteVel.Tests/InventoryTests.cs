@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PriteVel.Tests
 {
-    /// <summary>The inventory screen: the Character key, Jewelcrafting's tiles on the doll, and the game's grid after unload.</summary>
+    /// <summary>The inventory screen: the Character key, E at a workbench and a chest after a respawn, Jewelcrafting's tiles on the doll, and the game's grid after unload.</summary>
     public class InventoryTests
     {
         // Shown: active, and no fade on the way up to the canvas hides it.
@@ -52,6 +52,34 @@ namespace PriteVel.Tests
             Assert.True(Seen(Part("elrivia-bag")));
             Input.Tap(KeyCode.Tab); Host.Frame(10);
             Assert.False(InventoryGui.IsVisible());
+            Run.Quit();
+        }
+
+        [Fact]
+        public void After_a_respawn_E_shuts_the_crafting_window_at_a_workbench_and_the_chest_and_they_stay_shut()
+        {
+            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out Container chest);
+            var bench = new GameObject("piece_workbench");
+            bench.transform.SetParent(WorldSession.PrefabRoot, false);
+            bench.AddComponent<ZNetView>();
+            bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            WorldSession.AddPrefab(bench);
+            var hit = new HitData { m_point = p.GetCenterPoint() };
+            hit.m_damage.m_blunt = 1000f;
+            p.Damage(hit);
+            Assert.True(Host.FrameUntil(() => Player.m_localPlayer != null && Player.m_localPlayer != p, 900));
+            p = Player.m_localPlayer;
+            Host.Frame(10);
+            foreach (var at in new[] { WorldSession.Spawn("piece_workbench", p.transform.position + Vector3.forward), chest.gameObject })
+            {
+                Jobs01Tests.Use(p, at, false);
+                Assert.True(InventoryGui.IsVisible());
+                Assert.Equal(at == chest.gameObject, Seen(InventoryGui.instance.m_container));
+                Assert.Equal(at != chest.gameObject, Seen(InventoryGui.instance.m_crafting.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "elrivia-station")));
+                Jobs01Tests.Use(p, at, false);
+                Host.Frame(10);
+                Assert.False(InventoryGui.IsVisible());
+            }
             Run.Quit();
         }
 

@@ -14,7 +14,7 @@ public class PlayerController : MonoBehaviour
     {
         return !InventoryGui.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() && !Minimap.InTextInput()
             && !Console.IsVisible() && (Chat.instance == null || !Chat.instance.HasFocus()) && !StoreGui.IsVisible()
-            && !Hud.IsPieceSelectionVisible();
+            && !Hud.IsPieceSelectionVisible() && (InventoryGui.instance == null || !InventoryGui.instance.WasHiddenThisFrame());
     }
 
     public void FixedUpdate()
