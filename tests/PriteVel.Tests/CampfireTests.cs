@@ -201,6 +201,53 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void Campfire_server_browser_rows_lie_as_strips_light_pick_filter_and_join_the_picked_server()
+        {
+            var f = Title("Tester");
+            GameHost.AddServer("127.0.0.1:2457", "secret1", "Ashlands");
+            AddFavourite("127.0.0.1:2457");
+            AddFavourite("127.0.0.1:2458");
+            ClickLabel(Screen, "Find servers");
+            Host.Frame(10);
+            var join = f.m_serverListPanel.transform;
+            Transform[] Rows() => join.GetComponent<ServerListGui>().m_serverListRoot.Cast<Transform>().Where(r => r.gameObject.activeSelf).ToArray();
+            string[] Names() => Rows().Select(r => r.Find("name").GetComponent<TMP_Text>().text).ToArray();
+            Assert.Equal(new[] { "127.0.0.1:2457", "127.0.0.1:2458" }, Names());
+            var rows = Rows();
+            var list = new Vector3[4]; var a = new Vector3[4]; var b = new Vector3[4];
+            ((RectTransform)join.Find("ServerList")).GetWorldCorners(list);
+            ((RectTransform)rows[0]).GetWorldCorners(a); ((RectTransform)rows[1]).GetWorldCorners(b);
+            Assert.Equal((list[0].x, list[2].x, list[2].y), (a[0].x, a[2].x, a[2].y));   // across the list, from its top
+            Assert.Equal(a[0].y, b[2].y);   // the next one under it
+            var name = rows[0].Find("name").gameObject;
+            Assert.Equal(name, EventSystem.RaycastAt(Jobs67Tests.Mid(name))[0].gameObject);   // drawn over its row
+            Assert.Equal(CampfireUi.C("mute"), join.Find("Join/Text").GetComponent<TMP_Text>().color);   // greyed: no row picked
+
+            Jobs67Tests.Click(join.Find("FilterField").gameObject);
+            Input.Type("2457"); Host.Frame(10);
+            Assert.Equal(new[] { "127.0.0.1:2457" }, Names());
+            Input.Type("x"); Host.Frame(2);
+            Assert.Empty(Names());
+            Input.Type("\b"); Host.Frame(10);
+            var row = Rows().Single();
+            EventSystem.PointAt(Jobs67Tests.Mid(row.gameObject)); Host.Frame(2);
+            Assert.Equal(CampfireUi.C("raised"), row.Find("bkg").GetComponent<UnityEngine.UI.Image>().canvasRenderer.GetColor());
+            Jobs67Tests.Click(row.gameObject); Host.Frame(10);
+            Assert.True(row.Find("selected").gameObject.activeSelf);
+            Assert.Equal(CampfireUi.Ink, join.Find("Join/Text").GetComponent<TMP_Text>().color);
+            Jobs67Tests.Click(join.Find("Join").gameObject);
+            Host.FrameUntil(() => GameObject.Find("CampfirePasswordCanvas") != null, 10);
+            var prompt = GameObject.Find("CampfirePasswordCanvas").transform;
+            Assert.Contains("The server asks for a password.", Texts(prompt));
+            var field = prompt.GetComponentInChildren<TMP_InputField>();
+            field.text = "secret1";
+            field.onSubmit.Invoke(field.text);   // Enter in the field
+            Host.FrameUntil(() => Player.m_localPlayer != null, 20);
+            Assert.Equal("Ashlands", ZNet.World.m_name);
+            Run.Quit();
+        }
+
+        [Fact]
         public void Campfire_bundled_stays_off_when_the_standalone_mod_is_installed()
         {
             Run.Load(false, "Campfire");

@@ -195,6 +195,14 @@ public class FejdStartup : MonoBehaviour
         GuiKit.Image(join, "FilterField");
         filter.textComponent = GuiKit.Text(filter.transform, "Text Area/Text");
         filter.placeholder = GuiKit.Text(filter.transform, "Text Area/Placeholder", "$menu_filter");
+        // The search's texts fill its box, no more, so they lie over none of the list's rows.
+        foreach (string part in new[] { "Text Area", "Text Area/Text", "Text Area/Placeholder" })
+        {
+            var rt = (RectTransform)filter.transform.Find(part);
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            rt.offsetMin = rt.offsetMax = Vector2.zero;
+        }
         GuiKit.Button(join, "Refresh", "Refresh");
         foreach (string b in new[] { "Friends", "Community", "Favorites", "Recent" }) GuiKit.Button(join, "ServerListTab" + b, b);
         GuiKit.Button(join, "Add server", "$menu_addserver");

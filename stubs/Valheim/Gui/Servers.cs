@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class ServerJoinDataDedicated
 {
@@ -152,44 +153,80 @@ public class ServerListGui : MonoBehaviour
     public RectTransform m_serverListRoot;
     public GameObject m_serverListElement;
     public float m_serverListElementStep = 32f;
+    public Button m_joinGameButton;
+    public TMPro.TMP_InputField m_filterInputField;
     private readonly List<GameObject> m_serverListElements = new List<GameObject>();
+    private ServerJoinData m_selectedServer = ServerJoinData.None;
 
     public void Awake()
     {
         m_serverListRoot = GuiKit.Node(transform, "ServerList/ListRoot");
+        Fill(m_serverListRoot, 0f, 1f);
         m_serverListElement = GuiKit.Go(transform, "ServerElement");
-        foreach (string n in new[] { "name", "modifiers", "version", "players", "status" }) GuiKit.Text(m_serverListElement.transform, n);
-        GuiKit.Image(m_serverListElement.transform, "bkg");
-        GuiKit.Image(m_serverListElement.transform, "selected");
+        // A row is a strip across the list, hung from its top: its background and picked marker under its texts, side by side.
+        var row = (RectTransform)m_serverListElement.transform;
+        row.anchorMin = new Vector2(0f, 1f);
+        row.anchorMax = Vector2.one;
+        row.pivot = new Vector2(0.5f, 1f);
+        row.sizeDelta = new Vector2(0f, m_serverListElementStep);
+        Image bkg = GuiKit.Image(row, "bkg");
+        Fill(bkg.rectTransform, 0f, 1f);
+        Fill(GuiKit.Image(row, "selected").rectTransform, 0f, 1f);
+        string[] texts = { "name", "modifiers", "version", "players", "status" };
+        float[] at = { 0f, 0.45f, 0.65f, 0.78f, 0.9f, 1f };
+        for (int i = 0; i < texts.Length; i++) Fill(GuiKit.Text(row, texts[i]).rectTransform, at[i], at[i + 1]);
+        m_serverListElement.AddComponent<Button>().targetGraphic = bkg;
         m_serverListElement.SetActive(false);
+        m_joinGameButton = transform.Find("Join").GetComponent<Button>();
+        m_filterInputField = transform.Find("FilterField").GetComponent<TMPro.TMP_InputField>();
+        m_filterInputField.onValueChanged.AddListener(_ => UpdateServerList());
+    }
+
+    // Spans the parent's height and its width from one fraction to another.
+    private static void Fill(RectTransform rt, float from, float to)
+    {
+        rt.anchorMin = new Vector2(from, 0f);
+        rt.anchorMax = new Vector2(to, 1f);
+        rt.offsetMin = rt.offsetMax = Vector2.zero;
     }
 
     public void OnEnable() => UpdateServerList();
 
-    /// <summary>One row per favourite and recent server.</summary>
+    /// <summary>One row per favourite and recent server whose name holds the search text; a click on a row picks its server, and Join is ready while a picked row shows.</summary>
     public void UpdateServerList()
     {
         foreach (GameObject go in m_serverListElements) Destroy(go);
         m_serverListElements.Clear();
         var seen = new HashSet<string>();
+        string filter = m_filterInputField.text;
         foreach (string kind in new[] { "favorite", "recent" })
         {
             var list = new LocalServerList(kind, GetServerListLocations(kind));
             for (int i = 0; i < list.Count; i++)
             {
                 ServerJoinData s = list[i];
-                if (!seen.Add(s.ToString())) continue;
+                if (!seen.Add(s.ToString()) || s.ToString().IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
                 GameObject row = Instantiate(m_serverListElement, m_serverListRoot);
                 row.SetActive(true);
                 ((RectTransform)row.transform).anchoredPosition = new Vector2(0f, -m_serverListElements.Count * m_serverListElementStep);
                 row.transform.Find("name").GetComponent<TMPro.TMP_Text>().text = s.ToString();
-                row.transform.Find("selected").gameObject.SetActive(false);
+                row.transform.Find("selected").gameObject.SetActive(s == m_selectedServer);
+                row.GetComponent<Button>().onClick.AddListener(() => OnSelectServer(row, s));
                 m_serverListElements.Add(row);
             }
             list.Dispose();
         }
+        m_joinGameButton.interactable = m_serverListElements.Any(r => r.transform.Find("selected").gameObject.activeSelf);
         Transform count = transform.Find("serverCount");
         if (count != null) count.GetComponent<TMPro.TMP_Text>().text = m_serverListElements.Count.ToString();
+    }
+
+    private void OnSelectServer(GameObject row, ServerJoinData server)
+    {
+        m_selectedServer = server;
+        foreach (GameObject r in m_serverListElements) r.transform.Find("selected").gameObject.SetActive(r == row);
+        m_joinGameButton.interactable = true;
+        FejdStartup.instance.SetServerToJoin(server);
     }
 
     public static string[] GetServerListLocations(string name)
