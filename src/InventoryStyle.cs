@@ -2102,8 +2102,12 @@ namespace PriteVel
             {
                 bool showPages = Pages.Open != null && _bagShown && !side;
                 if (pages.gameObject.activeSelf != showPages) { pages.gameObject.SetActive(showPages); }
+                // The pages sit inside the crafting panel faded out above, so their own group leaves
+                // that fade out and takes the inventory's fade and the piece's alpha instead.
+                var own = pages.GetComponent<CanvasGroup>() ?? pages.gameObject.AddComponent<CanvasGroup>();
+                own.ignoreParentGroups = true; own.alpha = (_fade != null ? _fade.alpha : 1) * PriteVel.Layout.Alpha("pages"); own.blocksRaycasts = own.alpha > 0;
                 Place(pages, 1036, 88);
-                PriteVel.Layout.Apply("pages", pages, 1, holder: false, ownFade: false, mover: null, always: true);
+                PriteVel.Layout.Apply("pages", pages, 1, holder: false, ownFade: true, mover: null, always: true);
             }
             PlaceBy(_for.m_info, _for.m_info.Find("elrivia-panel") as RectTransform, 625, 8);
             PriteVel.Layout.Apply("tabs", _for.m_info.Find("elrivia-panel") as RectTransform, 1, holder: false, ownFade: false, mover: _for.m_info);

@@ -7,6 +7,7 @@ using PriteVel.Deeds;
 using PriteVel.Example;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace PriteVel.Tests
@@ -114,6 +115,45 @@ namespace PriteVel.Tests
             Assert.DoesNotContain("Grind sail", Texts(tracker));
             Cfg.Tracker.Value = false; Host.Frame(1);
             Assert.False(tracker.gameObject.activeSelf);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void Deeds_page_in_the_Minimal_look_shows_over_the_hidden_crafting_list_and_takes_clicks()
+        {
+            Jobs01Tests.Fresh();
+            var p = Enter(() => Enumerable.Range(1, 14).Select(i => Deed("kill_" + i, PlayerStatType.EnemyKills, 5)).ToArray());
+            UpdateWizard.Choose(UpdateWizard.Path.Minimal);
+            Jobs01MoreTests.Smelter();
+            WorldSession.Spawn("smelter", p.transform.position + Vector3.back * 4);
+            Input.Tap(KeyCode.Tab); Host.Frame(10);
+            var info = InventoryGui.instance.m_info;
+            // What the player sees of a part: its first graphic's strength after the fades above it.
+            float Seen(Transform t) => t.GetComponentInChildren<UnityEngine.UI.Graphic>().canvasRenderer.GetInheritedAlpha();
+            var crafting = InventoryGui.instance.m_crafting;
+            Transform Part(string name) => crafting.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+            var list = crafting.Find("elrivia-recipes");
+            Jobs01Tests.Click(info.Find("Achievements"));
+            var ach = Part("Achievements");
+            Assert.Equal(1f, Seen(ach));
+            Assert.Equal(0f, Seen(list));
+            // A category entry, then the wheel over the list.
+            Jobs01Tests.Click(ach.Find("Nav").Cast<Transform>().First(t => Texts(t).Contains("Creatures")));
+            var content = ach.Find("Scroll/Content");
+            EventSystem.Scroll(Jobs01Tests.At(content.parent), new Vector2(0, -1)); Host.Frame(2);
+            Assert.True(((RectTransform)content).anchoredPosition.y > 0);
+            // The last row, scrolled into view, pins its deed.
+            Jobs01Tests.Click(content.Cast<Transform>().Last(t => t.name == "Row").Find("Track"));
+            Assert.Equal(new[] { "kill_14" }, Model.Tracked);
+            Jobs01Tests.Click(info.Find("Auto-tab"));
+            Host.FrameFor(1.1f);
+            Assert.Equal(1f, Seen(Part("Automation")));
+            Jobs01Tests.Click(Part("Kind").Find("Sw"));
+            Assert.False(Automation.CatPaused("[piece_smelter]"));
+            Jobs01Tests.Click(info.Find("Crafting-tab"));
+            Assert.Equal(1f, Seen(list));
+            Input.Tap(KeyCode.Tab); Host.Frame(5);
+            Assert.Contains(Model.All.Last().Name, Texts(Find("Tracker")));
             Run.Quit();
         }
 
