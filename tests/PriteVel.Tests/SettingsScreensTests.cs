@@ -197,21 +197,21 @@ namespace PriteVel.Tests
             Run.Quit();
         }
 
-        [Fact]
-        public void A_hosts_shared_chest_and_map_settings_hold_for_a_player_who_joins_until_they_leave()
+        // What a world whose .cfg holds these lines answers a player who joins and asks for its settings: hosted by a player, or
+        // on a dedicated server (Plugin.Headless is read once per process, so that PriteVel is a copy of its own, loaded from memory).
+        static ZPackage Answer(string cfg, bool dedicated)
         {
-            // The host's .cfg turns To chests and shared pin icons off; LockConfiguration stays on.
             Jobs01Tests.Fresh();
             Run.Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Run.Root, "BepInEx", "config"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(Run.Root, "BepInEx", "config", "elrivia.ui.cfg"),
-                "[Chests]\nToChestsButton = false\n[Map]\nSharePinIcons = false\n");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Run.Root, "BepInEx", "config", "elrivia.ui.cfg"), cfg);
             ZPackage state = null;
+            Run.Script = dedicated;
             try
             {
-                Run.Load(false);
-                Run.EnterWorld(out _);
-                // A player joins the hosted world and asks for its settings.
+                Run.Load(dedicated);
+                if (dedicated) { GameHost.StartDedicated("Example"); Host.Frame(10); }
+                else Run.EnterWorld(out _);
                 ZRoutedRpc host = ZRoutedRpc.instance, joined = new ZRoutedRpc(false, 777L);
                 ZRoutedRpc.instance = host;
                 joined.Register<ZPackage>("elrivia.ui ConfigSync", (_, pkg) => state = pkg);
@@ -221,10 +221,13 @@ namespace PriteVel.Tests
                 joined.Close();
                 Run.Quit();
             }
-            finally { Run.Root = null; }
+            finally { Run.Root = null; Run.Script = false; }
+            return state;
+        }
 
-            // The joining player's own game, with its own defaults, on a server that answers as that host did.
-            ZRoutedRpc server = Join(() => state);
+        // The PriteVel page's To chests and pin icon rows read "Set by the server", Off, with no switch.
+        static void ServerHoldsBothOff()
+        {
             GameHost.OpenMenu(); Host.Frame(5);
             Click(Jobs01Tests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
             Transform page = GameObject.Find("ElriviaPage").transform;
@@ -236,6 +239,17 @@ namespace PriteVel.Tests
                 Assert.Equal("Off", content.Find("Server").GetComponent<TMP_Text>().text);
                 Assert.Null(content.Find("Switch"));
             }
+        }
+
+        [Fact]
+        public void A_hosts_shared_chest_and_map_settings_hold_for_a_player_who_joins_until_they_leave()
+        {
+            // The host's .cfg turns To chests and shared pin icons off; LockConfiguration stays on.
+            ZPackage state = Answer("[Chests]\nToChestsButton = false\n[Map]\nSharePinIcons = false\n", false);
+
+            // The joining player's own game, with its own defaults, on a server that answers as that host did.
+            ZRoutedRpc server = Join(() => state);
+            ServerHoldsBothOff();
             Assert.False(Extras.ToChestsButton.Value || Extras.SharePinIcons.Value);
 
             // Back in a world of their own, the player's own values.
@@ -250,28 +264,7 @@ namespace PriteVel.Tests
         public void A_dedicated_servers_locked_chest_and_map_settings_hold_for_a_player_who_joins_until_they_leave()
         {
             // The server's .cfg turns To chests and shared pin icons off and locks them.
-            Run.Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Run.Root, "BepInEx", "config"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(Run.Root, "BepInEx", "config", "elrivia.ui.cfg"),
-                "[Chests]\nToChestsButton = false\n[Map]\nSharePinIcons = false\n[Server]\nLockConfiguration = true\n");
-            ZPackage state = null;
-            // Plugin.Headless is read once per process: the server's PriteVel is a copy of its own, loaded from memory.
-            Run.Script = true;
-            try
-            {
-                Run.Load(true);
-                GameHost.StartDedicated("Example"); Host.Frame(10);
-                // A player joins and asks for its settings.
-                ZRoutedRpc dedicated = ZRoutedRpc.instance, joined = new ZRoutedRpc(false, 777L);
-                ZRoutedRpc.instance = dedicated;
-                joined.Register<ZPackage>("elrivia.ui ConfigSync", (_, pkg) => state = pkg);
-                var ask = new ZPackage();
-                ask.Write((byte)1); ask.Write("0.5.1");
-                joined.InvokeRoutedRPC(dedicated.GetUID(), "elrivia.ui ConfigSync", ask);
-                joined.Close();
-                Run.Quit();
-            }
-            finally { Run.Root = null; Run.Script = false; }
+            ZPackage state = Answer("[Chests]\nToChestsButton = false\n[Map]\nSharePinIcons = false\n[Server]\nLockConfiguration = true\n", true);
 
             // The player's own game, both on in its .cfg, on a server that answers as that one did.
             bool ToChests() => InventoryGui.instance.m_player.GetComponentsInChildren<RectTransform>(true).Any(r => r.name == "Icon-to-chest");
@@ -279,17 +272,7 @@ namespace PriteVel.Tests
             Input.Tap(KeyCode.Tab); Host.Frame(10);
             Assert.False(ToChests());
             Input.Tap(KeyCode.Tab); Host.Frame(10);
-            GameHost.OpenMenu(); Host.Frame(5);
-            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
-            Transform page = GameObject.Find("ElriviaPage").transform;
-            foreach (string key in new[] { "tochestsbutton", "sharepinicons" })
-            {
-                page.GetComponentsInChildren<TMP_InputField>(true).First().text = key; Host.Frame(2);
-                Transform content = page.Find("View/Content");
-                Assert.Contains(Jobs67Tests.Texts(content), t => t.Contains("Set by the server while you're on it"));
-                Assert.Equal("Off", content.Find("Server").GetComponent<TMP_Text>().text);
-                Assert.Null(content.Find("Switch"));
-            }
+            ServerHoldsBothOff();
 
             // Back in a world of their own, the player's own values.
             server.Close();
