@@ -197,12 +197,7 @@ public class FejdStartup : MonoBehaviour
         filter.placeholder = GuiKit.Text(filter.transform, "Text Area/Placeholder", "$menu_filter");
         // The search's texts fill its box, no more, so they lie over none of the list's rows.
         foreach (string part in new[] { "Text Area", "Text Area/Text", "Text Area/Placeholder" })
-        {
-            var rt = (RectTransform)filter.transform.Find(part);
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = rt.offsetMax = Vector2.zero;
-        }
+            GuiKit.Place((RectTransform)filter.transform.Find(part), 0f, 0f, 1f, 1f);
         GuiKit.Button(join, "Refresh", "Refresh");
         foreach (string b in new[] { "Friends", "Community", "Favorites", "Recent" }) GuiKit.Button(join, "ServerListTab" + b, b);
         GuiKit.Button(join, "Add server", "$menu_addserver");

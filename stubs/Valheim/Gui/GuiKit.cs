@@ -47,11 +47,17 @@ internal static class GuiKit
         if (b.GetComponent<Image>() == null) b.gameObject.AddComponent<Image>();
         if (label == null) return b;
         // The label fills its button, no more.
-        RectTransform text = Text(b.transform, "Text", label).rectTransform;
-        text.anchorMin = Vector2.zero;
-        text.anchorMax = Vector2.one;
-        text.offsetMin = text.offsetMax = Vector2.zero;
+        Place(Text(b.transform, "Text", label).rectTransform, 0f, 0f, 1f, 1f);
         return b;
+    }
+
+    /// <summary>Anchors a part between two points of its parent (fractions of its size), inset by the offsets.</summary>
+    internal static void Place(RectTransform r, float minX, float minY, float maxX, float maxY, Vector2 offsetMin = default, Vector2 offsetMax = default)
+    {
+        r.anchorMin = new Vector2(minX, minY);
+        r.anchorMax = new Vector2(maxX, maxY);
+        r.offsetMin = offsetMin;
+        r.offsetMax = offsetMax;
     }
 
     internal static Toggle Toggle(Transform parent, string path)

@@ -153,41 +153,32 @@ public class ServerListGui : MonoBehaviour
     public RectTransform m_serverListRoot;
     public GameObject m_serverListElement;
     public float m_serverListElementStep = 32f;
-    public Button m_joinGameButton;
-    public TMPro.TMP_InputField m_filterInputField;
+    private Button m_joinGameButton;
+    private TMPro.TMP_InputField m_filterInputField;
     private readonly List<GameObject> m_serverListElements = new List<GameObject>();
     private ServerJoinData m_selectedServer = ServerJoinData.None;
 
     public void Awake()
     {
         m_serverListRoot = GuiKit.Node(transform, "ServerList/ListRoot");
-        Fill(m_serverListRoot, 0f, 1f);
+        GuiKit.Place(m_serverListRoot, 0f, 0f, 1f, 1f);
         m_serverListElement = GuiKit.Go(transform, "ServerElement");
         // A row is a strip across the list, hung from its top: its background and picked marker under its texts, side by side.
         var row = (RectTransform)m_serverListElement.transform;
-        row.anchorMin = new Vector2(0f, 1f);
-        row.anchorMax = Vector2.one;
+        GuiKit.Place(row, 0f, 1f, 1f, 1f);
         row.pivot = new Vector2(0.5f, 1f);
         row.sizeDelta = new Vector2(0f, m_serverListElementStep);
         Image bkg = GuiKit.Image(row, "bkg");
-        Fill(bkg.rectTransform, 0f, 1f);
-        Fill(GuiKit.Image(row, "selected").rectTransform, 0f, 1f);
+        GuiKit.Place(bkg.rectTransform, 0f, 0f, 1f, 1f);
+        GuiKit.Place(GuiKit.Image(row, "selected").rectTransform, 0f, 0f, 1f, 1f);
         string[] texts = { "name", "modifiers", "version", "players", "status" };
         float[] at = { 0f, 0.45f, 0.65f, 0.78f, 0.9f, 1f };
-        for (int i = 0; i < texts.Length; i++) Fill(GuiKit.Text(row, texts[i]).rectTransform, at[i], at[i + 1]);
+        for (int i = 0; i < texts.Length; i++) GuiKit.Place(GuiKit.Text(row, texts[i]).rectTransform, at[i], 0f, at[i + 1], 1f);
         m_serverListElement.AddComponent<Button>().targetGraphic = bkg;
         m_serverListElement.SetActive(false);
         m_joinGameButton = transform.Find("Join").GetComponent<Button>();
         m_filterInputField = transform.Find("FilterField").GetComponent<TMPro.TMP_InputField>();
         m_filterInputField.onValueChanged.AddListener(_ => UpdateServerList());
-    }
-
-    // Spans the parent's height and its width from one fraction to another.
-    private static void Fill(RectTransform rt, float from, float to)
-    {
-        rt.anchorMin = new Vector2(from, 0f);
-        rt.anchorMax = new Vector2(to, 1f);
-        rt.offsetMin = rt.offsetMax = Vector2.zero;
     }
 
     public void OnEnable() => UpdateServerList();

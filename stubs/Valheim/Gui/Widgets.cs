@@ -331,32 +331,24 @@ public class UnifiedPopup : MonoBehaviour
         RectTransform popup = GuiKit.Node(transform, "PopupBlockingBackground/Popup");
         m_popupRoot = transform.Find("PopupBlockingBackground").gameObject;
         popup.sizeDelta = new Vector2(720f, 280f);
-        Place(GuiKit.Image(popup, "bkg").rectTransform, 0f, 0f, 1f, 1f, Vector2.zero, Vector2.zero);
+        GuiKit.Place(GuiKit.Image(popup, "bkg").rectTransform, 0f, 0f, 1f, 1f);
         m_headerText = GuiKit.Text(popup, "HeaderText");
         m_bodyText = GuiKit.Text(popup, "BodyText");
         // Each part has a place of its own: the header across the top, the text under it, the input field below that, the buttons in a row at the foot.
         m_headerText.rectTransform.pivot = new Vector2(0.5f, 1f);
-        Place(m_headerText.rectTransform, 0f, 1f, 1f, 1f, new Vector2(20f, -54f), new Vector2(-20f, -14f));
-        Place(m_bodyText.rectTransform, 0f, 0f, 1f, 1f, new Vector2(20f, 130f), new Vector2(-20f, -60f));
+        GuiKit.Place(m_headerText.rectTransform, 0f, 1f, 1f, 1f, new Vector2(20f, -54f), new Vector2(-20f, -14f));
+        GuiKit.Place(m_bodyText.rectTransform, 0f, 0f, 1f, 1f, new Vector2(20f, 130f), new Vector2(-20f, -60f));
         string[] buttons = { "ButtonYes", "ButtonNo", "ButtonOk", "ButtonConfirm" };
         for (int i = 0; i < buttons.Length; i++)
         {
             Button b = GuiKit.Button(popup, buttons[i], buttons[i].Substring(6));
             b.onClick.AddListener(Pop);
-            Place((RectTransform)b.transform, 0.5f, 0f, 0.5f, 0f, new Vector2(-338f + 172f * i, 20f), new Vector2(-178f + 172f * i, 64f));
+            GuiKit.Place((RectTransform)b.transform, 0.5f, 0f, 0.5f, 0f, new Vector2(-338f + 172f * i, 20f), new Vector2(-178f + 172f * i, 64f));
         }
         GuiKit.Text(popup, "GUIInputField/Text Area/Text");
         GuiKit.Text(popup, "GUIInputField/Text Area/Placeholder");
-        Place(GuiKit.Node(popup, "GUIInputField"), 0f, 0f, 1f, 0f, new Vector2(20f, 80f), new Vector2(-20f, 120f));
+        GuiKit.Place(GuiKit.Node(popup, "GUIInputField"), 0f, 0f, 1f, 0f, new Vector2(20f, 80f), new Vector2(-20f, 120f));
         m_popupRoot.SetActive(false);
-    }
-
-    private static void Place(RectTransform r, float minX, float minY, float maxX, float maxY, Vector2 offsetMin, Vector2 offsetMax)
-    {
-        r.anchorMin = new Vector2(minX, minY);
-        r.anchorMax = new Vector2(maxX, maxY);
-        r.offsetMin = offsetMin;
-        r.offsetMax = offsetMax;
     }
 
     public void OnDestroy()
