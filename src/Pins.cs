@@ -92,7 +92,7 @@ internal static class PinKinds
 
     internal static void Paint(Minimap.PinData pin)
     {
-        Sprite icon = Icon(Of(pin));
+        Sprite icon = Icon(Of(pin)) ?? Stock(pin);
         if (icon == null)
         {
             return;
@@ -106,6 +106,12 @@ internal static class PinKinds
         {
             pin.m_iconElement.sprite = icon;
         }
+    }
+
+    /// <summary>The game's own sprite for the pin's type, used when it has no kind.</summary>
+    private static Sprite Stock(Minimap.PinData pin)
+    {
+        return Minimap.instance == null ? null : (Sprite)AccessTools.Method(typeof(Minimap), "GetSprite").Invoke(Minimap.instance, new object[] { pin.m_type });
     }
 
     /// <summary>Reloads the kinds whenever the local player changes.</summary>
