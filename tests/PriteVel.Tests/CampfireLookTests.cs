@@ -14,18 +14,18 @@ namespace PriteVel.Tests
     {
         static Transform Screen => CharScreen.Root;
 
-        static void ClickLabel(Transform root, string label) => Jobs67Tests.Click(Jobs67Tests.Control(root, label));
+        static void ClickLabel(Transform root, string label) => CampfireScreenTests.Click(CampfireScreenTests.Control(root, label));
 
         [Fact]
         public void Campfire_new_character_enters_the_world_with_the_body_and_hair_picked()
         {
-            Jobs67Tests.Title("Tester");
+            CampfireScreenTests.Title("Tester");
             ClickLabel(Screen, "+ New character");
             var view = Screen.parent.Find("NewCharacter");
             ClickLabel(view, "Female");
-            var hairRow = Jobs67Tests.Control(view, "HAIR").transform;
-            Jobs67Tests.Click(hairRow.Cast<Transform>().Last(t => t.name == "Secondary").gameObject);   // the right arrow
-            Assert.Contains(Localization.instance.Localize("$hair_long1"), Jobs67Tests.Texts(hairRow));
+            var hairRow = CampfireScreenTests.Control(view, "HAIR").transform;
+            CampfireScreenTests.Click(hairRow.Cast<Transform>().Last(t => t.name == "Secondary").gameObject);   // the right arrow
+            Assert.Contains(Localization.instance.Localize("$hair_long1"), CampfireScreenTests.Texts(hairRow));
             view.Find("name").GetComponentInChildren<TMP_InputField>().text = "Sigrid";
             ClickLabel(view, "Create");
             ClickLabel(Screen, "+ New world");
@@ -44,7 +44,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Popups_pushed_on_a_failed_join_are_styled_and_closed_with_Ok_one_by_one()
         {
-            Jobs67Tests.Title("Tester");
+            CampfireScreenTests.Title("Tester");
             GameHost.AddServer("127.0.0.1:2457", "secret1");
             GameHost.JoinServer("tester", "127.0.0.1:2457");
             Host.Frame(3);   // the server asks for its password
@@ -56,15 +56,15 @@ namespace PriteVel.Tests
             var popup = GameObject.Find("UnifiedPopup").transform.Find("PopupBlockingBackground/Popup");
             var ok = popup.Find("ButtonOk").gameObject;
             Color accent = Theme.C(Plugin.Instance.ThemeData.accent);
-            Assert.Equal(Localization.instance.Localize("$menu_connectionfailed"), Jobs67Tests.Texts(popup)[0]);
+            Assert.Equal(Localization.instance.Localize("$menu_connectionfailed"), CampfireScreenTests.Texts(popup)[0]);
             Assert.Equal(accent, ok.GetComponent<UnityEngine.UI.Image>().color);
             UnifiedPopup.Push("Mod update", "A newer version is out.");   // a mod's popup after the game's
-            Assert.Equal(new[] { "Mod update", "A newer version is out.", "Ok" }, Jobs67Tests.Texts(popup));
+            Assert.Equal(new[] { "Mod update", "A newer version is out.", "Ok" }, CampfireScreenTests.Texts(popup));
             Assert.Equal(accent, ok.GetComponent<UnityEngine.UI.Image>().color);
             Assert.NotNull(popup.Find("elrivia-line"));
-            Assert.Equal(ok, Jobs67Tests.Click(ok));
-            Assert.Equal(Localization.instance.Localize("$menu_connectionfailed"), Jobs67Tests.Texts(popup)[0]);
-            Assert.Equal(ok, Jobs67Tests.Click(ok));
+            Assert.Equal(ok, CampfireScreenTests.Click(ok));
+            Assert.Equal(Localization.instance.Localize("$menu_connectionfailed"), CampfireScreenTests.Texts(popup)[0]);
+            Assert.Equal(ok, CampfireScreenTests.Click(ok));
             Assert.False(popup.gameObject.activeInHierarchy);
             Run.Quit();
         }

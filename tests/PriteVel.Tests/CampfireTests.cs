@@ -15,11 +15,11 @@ namespace PriteVel.Tests
     {
         static Transform Screen => CharScreen.Root;
 
-        static FejdStartup Title(params string[] characters) => Jobs67Tests.Title(characters);
+        static FejdStartup Title(params string[] characters) => CampfireScreenTests.Title(characters);
 
-        static void ClickLabel(Transform root, string label) => Jobs67Tests.Click(Jobs67Tests.Control(root, label));
+        static void ClickLabel(Transform root, string label) => CampfireScreenTests.Click(CampfireScreenTests.Control(root, label));
 
-        static string[] Texts(Transform t) => Jobs67Tests.Texts(t);
+        static string[] Texts(Transform t) => CampfireScreenTests.Texts(t);
 
         // Fills the open dialog's fields in order and presses its button.
         static void FillAndPress(string button, params string[] fields)
@@ -37,7 +37,7 @@ namespace PriteVel.Tests
 
         static void AddFavourite(string address)
         {
-            Jobs67Tests.Click(Screen.Find("left/tabs/Seg").GetChild(2).gameObject);
+            CampfireScreenTests.Click(Screen.Find("left/tabs/Seg").GetChild(2).gameObject);
             ClickLabel(Screen, "+ Add");
             FillAndPress("Add", address);
         }
@@ -91,7 +91,7 @@ namespace PriteVel.Tests
             NewWorld("Midgard");
             ClickLabel(Screen, "Modifiers");
             var win = Screen.Find("mods");
-            Jobs67Tests.Click(win.GetComponentsInChildren<Transform>().First(t => t.name == "pHard").gameObject);
+            CampfireScreenTests.Click(win.GetComponentsInChildren<Transform>().First(t => t.name == "pHard").gameObject);
             ClickLabel(win, "Save");
             Assert.Contains(Texts(Screen.Find("left/list")), t => t.StartsWith("Custom · "));
             Run.Quit();
@@ -114,7 +114,7 @@ namespace PriteVel.Tests
             Assert.DoesNotContain(log, l => l.Contains("Collection was modified"));
         }
 
-        static GameObject Click(GameObject g) => Jobs67Tests.Click(g);
+        static GameObject Click(GameObject g) => CampfireScreenTests.Click(g);
 
         // Tester's card in the saves window (painted anew after each change).
         static Transform Card(Transform list) => list.GetComponentsInChildren<Transform>().First(t => t.name == "tester");
@@ -122,7 +122,7 @@ namespace PriteVel.Tests
         // Opens the card by its head, unless it stays open from before.
         static void Open(Transform list)
         {
-            if (!Texts(Card(list)).Contains("Open folder")) Jobs67Tests.Click(Card(list).Find("head").gameObject);
+            if (!Texts(Card(list)).Contains("Open folder")) CampfireScreenTests.Click(Card(list).Find("head").gameObject);
         }
 
         [Fact]
@@ -131,7 +131,7 @@ namespace PriteVel.Tests
             Title("Tester");
             GameHost.AddServer("127.0.0.1:2457", "secret1", "Ashlands");
             AddFavourite("127.0.0.1:2457");
-            EventSystem.Click(Jobs67Tests.Mid(Jobs67Tests.Control(Screen, "Join server")));
+            EventSystem.Click(CampfireScreenTests.Mid(CampfireScreenTests.Control(Screen, "Join server")));
             var seen = new List<string>();
             for (int i = 0; i < 3; i++) { Host.Frame(); seen.Add(Stage()); }
             var prompt = GameObject.Find("CampfirePasswordCanvas").transform;
@@ -190,7 +190,7 @@ namespace PriteVel.Tests
         public void Campfire_server_browser_restyles_the_games_tabs_and_search_field()
         {
             var f = Title("Tester");
-            Jobs67Tests.Click(Screen.Find("left/tabs/Seg").GetChild(2).gameObject);
+            CampfireScreenTests.Click(Screen.Find("left/tabs/Seg").GetChild(2).gameObject);
             ClickLabel(Screen, "Find servers");
             Host.Frame(10);
             var join = f.m_serverListPanel.transform;
@@ -220,22 +220,22 @@ namespace PriteVel.Tests
             Assert.Equal((list[0].x, list[2].x, list[2].y), (a[0].x, a[2].x, a[2].y));   // across the list, from its top
             Assert.Equal(a[0].y, b[2].y);   // the next one under it
             var name = rows[0].Find("name").gameObject;
-            Assert.Equal(name, EventSystem.RaycastAt(Jobs67Tests.Mid(name))[0].gameObject);   // drawn over its row
+            Assert.Equal(name, EventSystem.RaycastAt(CampfireScreenTests.Mid(name))[0].gameObject);   // drawn over its row
             Assert.Equal(CampfireUi.C("mute"), join.Find("Join/Text").GetComponent<TMP_Text>().color);   // greyed: no row picked
 
-            Jobs67Tests.Click(join.Find("FilterField").gameObject);
+            CampfireScreenTests.Click(join.Find("FilterField").gameObject);
             Input.Type("2457"); Host.Frame(10);
             Assert.Equal(new[] { "127.0.0.1:2457" }, Names());
             Input.Type("x"); Host.Frame(2);
             Assert.Empty(Names());
             Input.Type("\b"); Host.Frame(10);
             var row = Rows().Single();
-            EventSystem.PointAt(Jobs67Tests.Mid(row.gameObject)); Host.Frame(2);
+            EventSystem.PointAt(CampfireScreenTests.Mid(row.gameObject)); Host.Frame(2);
             Assert.Equal(CampfireUi.C("raised"), row.Find("bkg").GetComponent<UnityEngine.UI.Image>().canvasRenderer.GetColor());
-            Jobs67Tests.Click(row.gameObject); Host.Frame(10);
+            CampfireScreenTests.Click(row.gameObject); Host.Frame(10);
             Assert.True(row.Find("selected").gameObject.activeSelf);
             Assert.Equal(CampfireUi.Ink, join.Find("Join/Text").GetComponent<TMP_Text>().color);
-            Jobs67Tests.Click(join.Find("Join").gameObject);
+            CampfireScreenTests.Click(join.Find("Join").gameObject);
             Host.FrameUntil(() => GameObject.Find("CampfirePasswordCanvas") != null, 10);
             var prompt = GameObject.Find("CampfirePasswordCanvas").transform;
             Assert.Contains("The server asks for a password.", Texts(prompt));

@@ -3,7 +3,7 @@ using PriteVel.Example;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
-using static PriteVel.Tests.Jobs01Tests;
+using static PriteVel.Tests.AchievementsToEquipmentTests;
 
 namespace PriteVel.Tests
 {
@@ -110,7 +110,7 @@ namespace PriteVel.Tests
             Click(card.Find("Type 5"));   // Ore
             Click(card.Find("Add pin"));
             Assert.False(card.gameObject.activeSelf);
-            var pin = Jobs23Tests.MapPins().Single(x => x.m_name == "Copper");
+            var pin = EsToPinsTests.MapPins().Single(x => x.m_name == "Copper");
             Assert.Equal(1, PinKinds.Of(pin));
             Assert.Equal(PinKinds.Icon(1), pin.m_iconElement.sprite);
 
@@ -140,14 +140,14 @@ namespace PriteVel.Tests
 
             // Right-clicked off the map, the pin and its kind are gone; the table brings both back.
             Input.Tap(KeyCode.M); Host.Frame(3);
-            var gone = Jobs23Tests.MapPins().Single(x => x.m_name == "Crypt");
+            var gone = EsToPinsTests.MapPins().Single(x => x.m_name == "Crypt");
             EventSystem.PointAt(At(gone.m_uiElement));
             Input.Tap(KeyCode.Mouse1); Host.Frame(2);
-            Assert.DoesNotContain(Jobs23Tests.MapPins(), x => x.m_name == "Crypt");
+            Assert.DoesNotContain(EsToPinsTests.MapPins(), x => x.m_name == "Crypt");
             Input.Tap(KeyCode.M); Host.Frame(3);
             Use(table.m_readSwitch);
             Input.Tap(KeyCode.M); Host.Frame(3);
-            var back = Jobs23Tests.MapPins().Single(x => x.m_name == "Crypt");
+            var back = EsToPinsTests.MapPins().Single(x => x.m_name == "Crypt");
             Assert.Equal(PinKinds.Icon(5), back.m_iconElement.sprite);
             Run.Quit();
         }
@@ -166,11 +166,11 @@ namespace PriteVel.Tests
             prefab.AddComponent<ZSyncTransform>();
             WorldSession.AddPrefab(prefab);
             var ship = WorldSession.Spawn("Karve", p.transform.position + new Vector3(12f, 0f, 0f));
-            Host.FrameUntil(() => Jobs23Tests.MapPins().Any(x => x.m_type == MapMarks.Vehicle), 1500);
+            Host.FrameUntil(() => EsToPinsTests.MapPins().Any(x => x.m_type == MapMarks.Vehicle), 1500);
 
             ship.transform.position += new Vector3(30f, 0f, 20f);
             Host.Frame(2);
-            var mark = Jobs23Tests.MapPins().Single(x => x.m_type == MapMarks.Vehicle);
+            var mark = EsToPinsTests.MapPins().Single(x => x.m_type == MapMarks.Vehicle);
             Assert.Equal(ship.transform.position, mark.m_pos);
             Run.Quit();
         }
@@ -230,7 +230,7 @@ namespace PriteVel.Tests
 
             // Damage numbers off on the settings page.
             GameHost.OpenMenu(); Host.Frame(5);
-            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
+            Click(AchievementsToEquipmentTests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
             var page = GameObject.Find("ElriviaPage").transform;
             page.GetComponentsInChildren<TMPro.TMP_InputField>(true).First().text = "damagenumbers"; Host.Frame(2);
             Click(page.Find("View/Content/Switch"));

@@ -17,14 +17,14 @@ namespace PriteVel.Tests
             var wood = p.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$item_wood");
             var cell = InventoryGui.instance.m_playerGrid.GetElement(wood.m_gridPos.x, wood.m_gridPos.y, p.GetInventory().GetWidth());
             EventSystem.PointAt(new Vector2(5, 5)); Host.Frame(2);
-            EventSystem.PointAt(Jobs01Tests.At(cell.transform)); Host.Frame(40);
-            return Jobs67Tests.Texts(GameObject.Find("elrivia-itemtip").GetComponentsInChildren<Transform>().First(t => t.name == "Keys"));
+            EventSystem.PointAt(AchievementsToEquipmentTests.At(cell.transform)); Host.Frame(40);
+            return CampfireScreenTests.Texts(GameObject.Find("elrivia-itemtip").GetComponentsInChildren<Transform>().First(t => t.name == "Keys"));
         }
 
         [Fact]
         public void The_item_card_names_the_pin_key_for_Compare_while_pinning_is_on()
         {
-            Player p = Jobs01Tests.Enter(out _);
+            Player p = AchievementsToEquipmentTests.Enter(out _);
             GameHost.OpenInventory(); Host.Frame(5);
             var keys = KeyRow(p);
             Assert.Equal("Compare", keys.Last());
@@ -41,25 +41,25 @@ namespace PriteVel.Tests
         [Fact]
         public void The_Ross_Portals_window_is_dressed_again_after_the_plugin_loads_a_second_time()
         {
-            Jobs01Tests.Enter(out _, "RossPortals");
-            Player p = Jobs01Tests.Enter(out _, "RossPortals");   // the plugin torn down and loaded again
+            AchievementsToEquipmentTests.Enter(out _, "RossPortals");
+            Player p = AchievementsToEquipmentTests.Enter(out _, "RossPortals");   // the plugin torn down and loaded again
             var prefab = new GameObject("portal_wood");
             prefab.transform.SetParent(WorldSession.PrefabRoot, false);
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<TeleportWorld>();
             WorldSession.AddPrefab(prefab);
             var portal = WorldSession.Spawn("portal_wood", p.transform.position + Vector3.right * 2f);
-            Jobs01Tests.Use(p, portal, false);
+            AchievementsToEquipmentTests.Use(p, portal, false);
             var panel = GameObject.Find("PortalConfigPanel").transform;
             Assert.NotNull(panel.Find("elrivia-panel"));
-            Assert.Contains("Show on map", Jobs67Tests.Texts(panel));
+            Assert.Contains("Show on map", CampfireScreenTests.Texts(panel));
             Run.Quit();
         }
 
         [Fact]
         public void The_compass_dims_the_count_of_pins_merged_into_one()
         {
-            Player p = Jobs01Tests.Enter(out _);
+            Player p = AchievementsToEquipmentTests.Enter(out _);
             foreach (var s in Minimap.instance.m_icons) s.m_icon = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
             Minimap.instance.AddPin(p.transform.position + new Vector3(0, 0, 123), Minimap.PinType.Icon0, "Camp", true, false);
             Minimap.instance.AddPin(p.transform.position + new Vector3(3, 0, 150), Minimap.PinType.Icon1, "Ore", true, false);

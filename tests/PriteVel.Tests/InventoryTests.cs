@@ -33,7 +33,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Character_key_shows_the_character_window_alone_and_tab_adds_the_bag_and_crafting()
         {
-            Jobs01Tests.Enter(out _);
+            AchievementsToEquipmentTests.Enter(out _);
             var crafting = InventoryGui.instance.m_crafting;
             Input.Tap(KeyCode.K); Host.Frame(10);
             Assert.True(InventoryGui.IsVisible());
@@ -58,7 +58,7 @@ namespace PriteVel.Tests
         [Fact]
         public void After_a_respawn_E_shuts_the_crafting_window_at_a_workbench_and_the_chest_and_they_stay_shut()
         {
-            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out Container chest);
+            Player p = AchievementsToEquipmentTests.Enter(UpdateWizard.Path.Keep, out Container chest);
             var bench = new GameObject("piece_workbench");
             bench.transform.SetParent(WorldSession.PrefabRoot, false);
             bench.AddComponent<ZNetView>();
@@ -72,11 +72,11 @@ namespace PriteVel.Tests
             Host.Frame(10);
             foreach (var at in new[] { WorldSession.Spawn("piece_workbench", p.transform.position + Vector3.forward), chest.gameObject })
             {
-                Jobs01Tests.Use(p, at, false);
+                AchievementsToEquipmentTests.Use(p, at, false);
                 Assert.True(InventoryGui.IsVisible());
                 Assert.Equal(at == chest.gameObject, Seen(InventoryGui.instance.m_container));
                 Assert.Equal(at != chest.gameObject, Seen(InventoryGui.instance.m_crafting.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "elrivia-station")));
-                Jobs01Tests.Use(p, at, false);
+                AchievementsToEquipmentTests.Use(p, at, false);
                 Host.Frame(10);
                 Assert.False(InventoryGui.IsVisible());
             }
@@ -86,7 +86,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Jewelcrafting_necklace_is_worn_from_its_tile_and_taken_off_into_the_bag()
         {
-            Player p = Jobs01Tests.Enter(out _, "Jewelcrafting");
+            Player p = AchievementsToEquipmentTests.Enter(out _, "Jewelcrafting");
             var inv = p.GetInventory();
             var neck = inv.AddItem("JC_Necklace_Red", 1, 1, 0, 0L, "");
             Input.Tap(KeyCode.K); Host.Frame(5);
@@ -94,30 +94,30 @@ namespace PriteVel.Tests
             var doll = Part("elrivia-equipment").Find("Doll");
             Assert.NotNull(doll.Find("Ring"));
             var tile = doll.Find("Necklace");
-            Jobs01Tests.Click(Cell(neck.m_gridPos));
-            Jobs01Tests.Click(tile);
+            AchievementsToEquipmentTests.Click(Cell(neck.m_gridPos));
+            AchievementsToEquipmentTests.Click(tile);
             Assert.False(inv.ContainsItem(neck));
             var icon = tile.Find("Icon").GetComponent<Image>();
             Assert.True(icon.enabled);
             Assert.Equal(neck.GetIcon(), icon.sprite);
             // Taken off, it is back in the bag and on the cursor; put on again, then with the bag full it stays on.
-            Jobs01Tests.Click(tile);
+            AchievementsToEquipmentTests.Click(tile);
             Assert.True(inv.ContainsItem(neck));
             Assert.False(icon.enabled);
-            Jobs01Tests.Click(tile);
+            AchievementsToEquipmentTests.Click(tile);
             Assert.False(inv.ContainsItem(neck));
-            for (var at = inv.FindEmptySlot(false); inv.HaveEmptySlot(); at = inv.FindEmptySlot(false)) Jobs01Tests.Give(inv, "Stone", 1, at.x, at.y, max: 1);
-            Jobs01Tests.Click(tile);
+            for (var at = inv.FindEmptySlot(false); inv.HaveEmptySlot(); at = inv.FindEmptySlot(false)) AchievementsToEquipmentTests.Give(inv, "Stone", 1, at.x, at.y, max: 1);
+            AchievementsToEquipmentTests.Click(tile);
             Assert.False(inv.ContainsItem(neck));
             Assert.Equal(neck.GetIcon(), icon.sprite);
-            Assert.Equal(Localization.instance.Localize("$inventory_full"), Jobs01Tests.Centre());
+            Assert.Equal(Localization.instance.Localize("$inventory_full"), AchievementsToEquipmentTests.Centre());
             Run.Quit();
         }
 
         [Fact]
         public void Jewelcrafting_worn_necklace_and_ring_and_gems_in_the_bag_come_back_after_a_relog_here_and_in_another_world()
         {
-            Player p = Jobs01Tests.Enter(out _, "Jewelcrafting");
+            Player p = AchievementsToEquipmentTests.Enter(out _, "Jewelcrafting");
             var inv = p.GetInventory();
             string[] gems = { "JC_Gem_Blue_2", "JC_Gem_Green_3", "JC_Gem_Red_1" };
             var worn = new[] { ("JC_Necklace_Red", "Necklace"), ("JC_Ring_Blue", "Ring") };
@@ -127,8 +127,8 @@ namespace PriteVel.Tests
             // Each piece is clicked in the bag and then on its tile, and worn there.
             foreach (var (prefab, tile) in worn)
             {
-                Jobs01Tests.Click(Cell(inv.AddItem(prefab, 1, 1, 0, 0L, "").m_gridPos));
-                Jobs01Tests.Click(Part("Doll").Find(tile));
+                AchievementsToEquipmentTests.Click(Cell(inv.AddItem(prefab, 1, 1, 0, 0L, "").m_gridPos));
+                AchievementsToEquipmentTests.Click(Part("Doll").Find(tile));
             }
             // Logged out and in again, here and in another world: the gems are in the bag, each piece on its tile.
             foreach (string world in new[] { "Example", "Other" })
@@ -150,7 +150,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Unloading_gives_the_games_grid_its_own_cells_back()
         {
-            Jobs01Tests.Enter(out _);
+            AchievementsToEquipmentTests.Enter(out _);
             GameHost.OpenInventory(); Host.Frame(10);
             GameHost.CloseInventory(); Host.Frame(10);
             var grid = InventoryGui.instance.m_playerGrid;

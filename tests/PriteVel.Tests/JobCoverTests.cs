@@ -27,7 +27,7 @@ namespace PriteVel.Tests
         {
             Run.Script = true;
             try { Run.Load(false); } finally { Run.Script = false; }
-            Assert.True(Jobs23Tests.Logged("this session, dev build)"));
+            Assert.True(EsToPinsTests.Logged("this session, dev build)"));
             Host.FrameUntil(() => FejdStartup.instance != null);
             Host.Frame(30);
             GameHost.CreateCharacter("Tester"); Host.Frame(10);
@@ -40,9 +40,9 @@ namespace PriteVel.Tests
 
             WorldSession.AddItemPrefab("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.1f);
             Request("t:coins");
-            Assert.True(Jobs23Tests.Logged("test coins: 100 weigh"));
+            Assert.True(EsToPinsTests.Logged("test coins: 100 weigh"));
             Request("t:juggle");
-            Assert.True(Jobs23Tests.Logged("test: unknown command juggle"));
+            Assert.True(EsToPinsTests.Logged("test: unknown command juggle"));
 
             // Far out, where the plains would be, the flat world is still meadow at the same height.
             Request("tp-at:3000,0");
@@ -80,7 +80,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Nameplates_show_hp_while_a_boss_alerted_or_hovered()
         {
-            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _);
+            Player p = AchievementsToEquipmentTests.Enter(UpdateWizard.Path.Keep, out _);
             // Health as numbers, switched on as the Options window does.
             Layout.SetOpt("nameplates", "numbers", 1f);
             Character wolf = Creature("Greyling", false, p.transform.position + Vector3.forward * 4f);
@@ -114,9 +114,9 @@ namespace PriteVel.Tests
         {
             try
             {
-                Player p = Jobs01Tests.Enter(out _, "EpicLoot");
-                var mail = Jobs01Tests.Give(p.GetInventory(), "ArmorIronChest", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.Chest);
-                var hood = Jobs01Tests.Give(p.GetInventory(), "HelmetLeather", 1, 4, 1, 1, 2f, ItemDrop.ItemData.ItemType.Helmet);
+                Player p = AchievementsToEquipmentTests.Enter(out _, "EpicLoot");
+                var mail = AchievementsToEquipmentTests.Give(p.GetInventory(), "ArmorIronChest", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.Chest);
+                var hood = AchievementsToEquipmentTests.Give(p.GetInventory(), "HelmetLeather", 1, 4, 1, 1, 2f, ItemDrop.ItemData.ItemType.Helmet);
                 Magic(mail, "Epic");
                 p.EquipItem(mail); p.EquipItem(hood);
                 GameHost.OpenInventory(); Host.Frame(5);
@@ -127,7 +127,7 @@ namespace PriteVel.Tests
                 Run.Quit();
             }
             // the next session looks for its own mods again
-            finally { Jobs01Tests.Fresh(); }
+            finally { AchievementsToEquipmentTests.Fresh(); }
         }
 
         // ------------------------------------------------------------ station chip ---
@@ -135,14 +135,14 @@ namespace PriteVel.Tests
         [Fact]
         public void The_station_chip_says_the_level_asked_and_had_on_craft_and_upgrade()
         {
-            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _);
+            Player p = AchievementsToEquipmentTests.Enter(UpdateWizard.Path.Keep, out _);
             var bench = new GameObject("piece_workbench");
             bench.transform.SetParent(WorldSession.PrefabRoot, false);
             bench.AddComponent<ZNetView>();
             bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
             WorldSession.AddPrefab(bench);
             var at = WorldSession.Spawn("piece_workbench", p.transform.position + Vector3.forward).GetComponent<CraftingStation>();
-            Recipe club = Jobs01Tests.Recipe(p, "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, "Wood", 2);
+            Recipe club = AchievementsToEquipmentTests.Recipe(p, "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, "Wood", 2);
             club.m_craftingStation = bench.GetComponent<CraftingStation>();
             club.m_item.m_itemData.m_shared.m_maxQuality = 3;
             Assert.True(at.Interact(p, false, false));
@@ -153,7 +153,7 @@ namespace PriteVel.Tests
             Assert.True(Chip().Find("Icon-check").gameObject.activeSelf);
 
             p.GetInventory().AddItem("Club", 1, 1, 0, 0L, "");
-            Jobs01Tests.Click(InventoryGui.instance.m_tabUpgrade.transform); Host.Frame(5);
+            AchievementsToEquipmentTests.Click(InventoryGui.instance.m_tabUpgrade.transform); Host.Frame(5);
             Assert.Equal("level 2 / have 1", Chip().Find("H").GetComponent<TMP_Text>().text);
             Assert.False(Chip().Find("Icon-check").gameObject.activeSelf);
             Run.Quit();
@@ -165,7 +165,7 @@ namespace PriteVel.Tests
         static GameObject PointAtBag(Player p, ItemDrop.ItemData item)
         {
             var el = InventoryGui.instance.m_playerGrid.GetElement(item.m_gridPos.x, item.m_gridPos.y, p.GetInventory().GetWidth());
-            UnityEngine.EventSystems.EventSystem.PointAt(Jobs01Tests.At(el.transform));
+            UnityEngine.EventSystems.EventSystem.PointAt(AchievementsToEquipmentTests.At(el.transform));
             Host.Frame(40);
             return GameObject.Find("elrivia-itemtip");
         }
@@ -175,17 +175,17 @@ namespace PriteVel.Tests
         {
             try
             {
-                Player p = Jobs01Tests.Enter(out _, "ValheimEnchantmentSystem");
-                var sword = Jobs01Tests.Give(p.GetInventory(), "SwordIron", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                Player p = AchievementsToEquipmentTests.Enter(out _, "ValheimEnchantmentSystem");
+                var sword = AchievementsToEquipmentTests.Give(p.GetInventory(), "SwordIron", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.OneHandedWeapon);
                 p.GetInventory().AddItem("kg_EnchantScroll_Weapon", 2, 1, 0, 0L, "");
                 GameHost.OpenInventory(); Host.Frame(5);
                 var tiles = PointAtBag(p, sword).GetComponentsInChildren<RectTransform>().Where(t => t.name == "Scroll").ToArray();
-                Assert.Equal(new[] { "Weapon enchant scroll", "have 2" }, Jobs67Tests.Texts(tiles[0]));
-                Assert.Equal(new[] { "Blessed weapon enchant scroll", "have 0" }, Jobs67Tests.Texts(tiles[1]));
+                Assert.Equal(new[] { "Weapon enchant scroll", "have 2" }, CampfireScreenTests.Texts(tiles[0]));
+                Assert.Equal(new[] { "Blessed weapon enchant scroll", "have 0" }, CampfireScreenTests.Texts(tiles[1]));
                 Run.Quit();
             }
             // the next session looks for its own mods again
-            finally { Jobs01Tests.Fresh(); }
+            finally { AchievementsToEquipmentTests.Fresh(); }
         }
 
         // -------------------------------------------------------------------- VNEI ---
@@ -195,20 +195,20 @@ namespace PriteVel.Tests
         {
             try
             {
-                Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, "VNEI");
+                Player p = AchievementsToEquipmentTests.Enter(UpdateWizard.Path.Keep, out _, "VNEI");
                 p.AddKnownItem(p.GetInventory().GetItem("$item_wood"));
                 GameHost.OpenInventory(); Host.Frame(5);
                 Assert.False(InventoryGui.instance.m_crafting.Find("VNEI").gameObject.activeSelf);
-                Jobs01Tests.Click(InventoryGui.instance.m_info.Find("Index-tab"));
+                AchievementsToEquipmentTests.Click(InventoryGui.instance.m_info.Find("Index-tab"));
                 var page = Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).First(t => t.name == "Compendium");
                 // VNEI's catalogue holds the wood, which the game gives no icon here
-                Assert.Contains("Discovered 1 of 1", Jobs67Tests.Texts(page));
-                Jobs01Tests.Click(page.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.name == "Name" && t.text == "[item_wood]").transform.parent);
-                Assert.Contains("Where else it comes from", Jobs67Tests.Texts(page));
+                Assert.Contains("Discovered 1 of 1", CampfireScreenTests.Texts(page));
+                AchievementsToEquipmentTests.Click(page.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.name == "Name" && t.text == "[item_wood]").transform.parent);
+                Assert.Contains("Where else it comes from", CampfireScreenTests.Texts(page));
                 Run.Quit();
             }
             // the next session looks for its own mods again
-            finally { Jobs01Tests.Fresh(); }
+            finally { AchievementsToEquipmentTests.Fresh(); }
         }
 
         // -------------------------------------------------------------------- bags ---
@@ -221,21 +221,21 @@ namespace PriteVel.Tests
             bound.SetValue(null, false);
             try
             {
-                Player p = Jobs01Tests.Enter(out _, "RustyBags");
-                var bag = Jobs01Tests.Give(p.GetInventory(), "RustyBag", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.Utility);
+                Player p = AchievementsToEquipmentTests.Enter(out _, "RustyBags");
+                var bag = AchievementsToEquipmentTests.Give(p.GetInventory(), "RustyBag", 1, 3, 1, 1, 2f, ItemDrop.ItemData.ItemType.Utility);
                 p.EquipItem(bag);
                 GameHost.OpenInventory(); Host.FrameFor(0.5f);
                 var tab = InventoryGui.instance.GetComponentsInChildren<RectTransform>().Single(t => t.name == "elrivia-bag-tab");
-                Jobs01Tests.Click(tab.Find("Clip/Tab")); Host.Frame(2);
+                AchievementsToEquipmentTests.Click(tab.Find("Clip/Tab")); Host.Frame(2);
                 Assert.True(InventoryGui.instance.m_container.gameObject.activeSelf);
                 Assert.Equal("[item_rustybag]", InventoryGui.instance.m_containerName.text);
                 Host.FrameFor(0.5f);
-                Jobs01Tests.Click(tab.Find("Clip/Tab")); Host.Frame(2);
+                AchievementsToEquipmentTests.Click(tab.Find("Clip/Tab")); Host.Frame(2);
                 Assert.False(InventoryGui.instance.m_container.gameObject.activeSelf);
                 Run.Quit();
             }
             // the next session looks for its own mods again
-            finally { bound.SetValue(null, false); Jobs01Tests.Fresh(); }
+            finally { bound.SetValue(null, false); AchievementsToEquipmentTests.Fresh(); }
         }
 
         // ---------------------------------------------------------------- wood art ---
@@ -248,7 +248,7 @@ namespace PriteVel.Tests
             ready.SetValue(null, false);
             try
             {
-                Player p = Jobs01Tests.Enter(out _, "RossPortals");
+                Player p = AchievementsToEquipmentTests.Enter(out _, "RossPortals");
                 var prefab = new GameObject("portal_wood");
                 prefab.transform.SetParent(WorldSession.PrefabRoot, false);
                 prefab.AddComponent<ZNetView>();
@@ -268,7 +268,7 @@ namespace PriteVel.Tests
                 Run.Quit();
                 Assert.All(wood, s => Assert.True(s == null));
             }
-            finally { ready.SetValue(null, false); Jobs01Tests.Fresh(); }
+            finally { ready.SetValue(null, false); AchievementsToEquipmentTests.Fresh(); }
         }
 
         // ---------------------------------------------------------- EpicLoot abilities ---
@@ -281,7 +281,7 @@ namespace PriteVel.Tests
             looked.SetValue(null, false);
             try
             {
-                Jobs01Tests.Enter(out _, "EpicLoot");
+                AchievementsToEquipmentTests.Enter(out _, "EpicLoot");
                 // the gear grants an ability, and Epic Loot puts it in its bar's first slot
                 var bar = Hud.instance.GetComponentInChildren(System.Type.GetType("EpicLoot.Abilities.AbilityBar, EpicLoot"), true);
                 var icon = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
@@ -296,7 +296,7 @@ namespace PriteVel.Tests
                 Assert.InRange(circle.Find("Cooldown").GetComponent<UnityEngine.UI.Image>().fillAmount, 0.7f, 0.8f);
                 Run.Quit();
             }
-            finally { looked.SetValue(null, false); Jobs01Tests.Fresh(); }
+            finally { looked.SetValue(null, false); AchievementsToEquipmentTests.Fresh(); }
         }
 
         // ------------------------------------------------------- Path of Valheiman ---
@@ -306,7 +306,7 @@ namespace PriteVel.Tests
         {
             try
             {
-                Jobs01Tests.Enter(out _, "PathOfValheiman");
+                AchievementsToEquipmentTests.Enter(out _, "PathOfValheiman");
                 GameHost.OpenInventory(); Host.Frame(5);
                 // its own button's click (the restyled frame lies over the stand-in's unplaced button)
                 InventoryGui.instance.m_info.Find("PT_LootFilter").GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); Host.Frame(5);
@@ -321,7 +321,7 @@ namespace PriteVel.Tests
                 Run.Quit();
             }
             // the next session looks for its own mods again
-            finally { Jobs01Tests.Fresh(); }
+            finally { AchievementsToEquipmentTests.Fresh(); }
         }
 
         // ------------------------------------------------------------- socket hover ---
@@ -331,7 +331,7 @@ namespace PriteVel.Tests
         {
             try
             {
-                Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, "Jewelcrafting");
+                Player p = AchievementsToEquipmentTests.Enter(UpdateWizard.Path.Keep, out _, "Jewelcrafting");
                 var ring = p.GetInventory().AddItem("JC_Ring_Green", 1, 1, 0, 0L, "");
                 var sockets = ItemDataManager.ItemExtensions.Data(ring).Add<Jewelcrafting.Sockets>();
                 sockets.SetCount(2);
@@ -339,17 +339,17 @@ namespace PriteVel.Tests
                 sockets.Save();
                 WorldSession.Spawn("op_transmution_table", p.transform.position + Vector3.forward).GetComponent<CraftingStation>().Interact(p, false, false);
                 GameHost.OpenInventory(); Host.Frame(10);
-                Jobs01Tests.Click(Jewelcrafting.GemStones.AddSocketAddingTab.tab); Host.Frame(5);
+                AchievementsToEquipmentTests.Click(Jewelcrafting.GemStones.AddSocketAddingTab.tab); Host.Frame(5);
                 // the ring, the only gear, is selected: its sockets stand in a row under the chance to add one
                 var row = InventoryGui.instance.GetComponentsInChildren<RectTransform>().Single(t => t.name == "JC_Sockets");
-                UnityEngine.EventSystems.EventSystem.PointAt(Jobs01Tests.At(row.Find("Socket 0"))); Host.Frame(40);
-                Assert.Contains("Simple red gem", Jobs67Tests.Texts(GameObject.Find("elrivia-itemtip").transform));
-                UnityEngine.EventSystems.EventSystem.PointAt(Jobs01Tests.At(row.Find("Socket 1"))); Host.Frame(40);
+                UnityEngine.EventSystems.EventSystem.PointAt(AchievementsToEquipmentTests.At(row.Find("Socket 0"))); Host.Frame(40);
+                Assert.Contains("Simple red gem", CampfireScreenTests.Texts(GameObject.Find("elrivia-itemtip").transform));
+                UnityEngine.EventSystems.EventSystem.PointAt(AchievementsToEquipmentTests.At(row.Find("Socket 1"))); Host.Frame(40);
                 Assert.Null(GameObject.Find("elrivia-itemtip"));
                 Run.Quit();
             }
             // the next session looks for its own mods again
-            finally { Jobs01Tests.Fresh(); }
+            finally { AchievementsToEquipmentTests.Fresh(); }
         }
 
         // ---------------------------------------------------------------- AzuEPI hold ---
@@ -363,17 +363,17 @@ namespace PriteVel.Tests
                 // Without AzuEPI: the bag's own rows full but one cell, a stone in PriteVel's first
                 // extra row (saved in that cell, tagged with its own) and a wishbone worn in its
                 // equipment row.
-                Player p = Jobs01Tests.Enter(out _);
+                Player p = AchievementsToEquipmentTests.Enter(out _);
                 Inventory bag = p.GetInventory();
                 for (int y = 0; y < 4; y++)
                     for (int x = 0; x < 8; x++)
-                        if (bag.GetItemAt(x, y) == null && (x, y) != (1, 1)) Jobs01Tests.Give(bag, "Club", 1, x, y, 1, 2f, ItemDrop.ItemData.ItemType.OneHandedWeapon);
-                Jobs01Tests.Give(bag, "Stone", 5, 0, 4);
-                p.EquipItem(Jobs01Tests.Give(bag, "Wishbone", 1, 1, 4, 1, 0.1f, ItemDrop.ItemData.ItemType.Utility));
+                        if (bag.GetItemAt(x, y) == null && (x, y) != (1, 1)) AchievementsToEquipmentTests.Give(bag, "Club", 1, x, y, 1, 2f, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                AchievementsToEquipmentTests.Give(bag, "Stone", 5, 0, 4);
+                p.EquipItem(AchievementsToEquipmentTests.Give(bag, "Wishbone", 1, 1, 4, 1, 0.1f, ItemDrop.ItemData.ItemType.Utility));
                 Run.Quit();
 
                 // The game again, now with AzuEPI, its items made as each start makes them, and the same character.
-                Jobs01Tests.Fresh();
+                AchievementsToEquipmentTests.Fresh();
                 Run.Load(false, "AzuExtendedPlayerInventory");
                 WorldSession.AddItemPrefab("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f);
                 WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f);
@@ -387,7 +387,7 @@ namespace PriteVel.Tests
                 // the wishbone, still worn, takes the last club's cell, and the club goes to the hold
                 Assert.Equal("$item_wishbone", bag.GetItemAt(7, 3).m_shared.m_name);
                 Assert.True(p.IsItemEquiped(bag.GetItemAt(7, 3)));
-                Assert.Equal(29, Jobs01Tests.Count(bag, "Club"));
+                Assert.Equal(29, AchievementsToEquipmentTests.Count(bag, "Club"));
 
                 // The hold is saved with the character and gives the club back once the bag has room.
                 GameHost.LeaveWorld(); Host.Frame(10);
@@ -400,7 +400,7 @@ namespace PriteVel.Tests
                 Assert.Equal("$item_club", bag.GetItemAt(1, 1).m_shared.m_name);
                 Run.Quit();
             }
-            finally { Run.Root = null; Jobs01Tests.Fresh(); }
+            finally { Run.Root = null; AchievementsToEquipmentTests.Fresh(); }
         }
     }
 }

@@ -32,7 +32,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Path_of_Valheimans_cells_keep_their_items_and_the_dock_shows_them()
         {
-            Player p = Jobs01Tests.Enter(out _, "PathOfValheiman");
+            Player p = AchievementsToEquipmentTests.Enter(out _, "PathOfValheiman");
             var honey = Slot(p, "Honey", ItemDrop.ItemData.ItemType.Consumable, "Food0");
             var hammer = Slot(p, "Hammer", ItemDrop.ItemData.ItemType.Tool, "Tool0");
             var mead = Slot(p, "MeadHealthMinor", ItemDrop.ItemData.ItemType.Consumable, "Potion0");
@@ -53,7 +53,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Mods_header_buttons_sit_side_by_side_after_Sort_and_each_runs_its_own_callback()
         {
-            Jobs01Tests.Enter(out _);
+            AchievementsToEquipmentTests.Enter(out _);
             int maps = 0, notes = 0;
             Look.AddHeaderButton("maps", Icon(), "Maps", "Opens the maps", () => maps++, 1, null);
             Look.AddHeaderButton("notes", Icon(), "Notes", "Opens the notes", () => notes++, 2, null);
@@ -62,9 +62,9 @@ namespace PriteVel.Tests
             float sort = Header("elrivia-act").parent.Cast<RectTransform>().Last(t => t.name == "elrivia-act").anchoredPosition.x;
             Assert.Equal(sort + 36, Header("elrivia-mod-maps").anchoredPosition.x);
             Assert.Equal(sort + 72, Header("elrivia-mod-notes").anchoredPosition.x);
-            Jobs01Tests.Click(Header("elrivia-mod-notes"));
+            AchievementsToEquipmentTests.Click(Header("elrivia-mod-notes"));
             Assert.Equal((0, 1), (maps, notes));
-            Jobs01Tests.Click(Header("elrivia-mod-maps"));
+            AchievementsToEquipmentTests.Click(Header("elrivia-mod-maps"));
             Assert.Equal((1, 1), (maps, notes));
             // Taken away, the first one leaves no gap.
             Look.RemoveHeaderButton("maps");
@@ -82,7 +82,7 @@ namespace PriteVel.Tests
             {
                 try
                 {
-                    Jobs01Tests.Enter(out _, mods);
+                    AchievementsToEquipmentTests.Enter(out _, mods);
                     int maps = 0, notes = 0;
                     Look.AddHeaderButton("maps", Icon(), "Maps", "Opens the maps", () => maps++, 1, null);
                     Look.AddHeaderButton("notes", Icon(), "Notes", "Opens the notes", () => notes++, 2, null);
@@ -92,10 +92,10 @@ namespace PriteVel.Tests
                         .Where(t => t.name.StartsWith("elrivia-") || t.name == "JJP_Synergies").OrderBy(t => t.anchoredPosition.x).ToArray();
                     for (int i = 1; i < row.Length; i++)
                         Assert.True(row[i].anchoredPosition.x >= row[i - 1].anchoredPosition.x + row[i - 1].sizeDelta.x, row[i - 1].name + " covers " + row[i].name);
-                    Jobs01Tests.Click(Header("elrivia-mod-notes"));
-                    Jobs01Tests.Click(Header("elrivia-mod-maps"));
+                    AchievementsToEquipmentTests.Click(Header("elrivia-mod-notes"));
+                    AchievementsToEquipmentTests.Click(Header("elrivia-mod-maps"));
                     Assert.Equal((1, 1), (maps, notes));
-                    Jobs01Tests.Click(Header("JJP_Synergies"));
+                    AchievementsToEquipmentTests.Click(Header("JJP_Synergies"));
                     Assert.True(((Jewelcrafting.Synergy.DisplaySynergyView)Jewelcrafting.Synergy.activeSynergyDisplay).synergyView.activeSelf);
                     Assert.Equal((1, 1), (maps, notes));
                     Look.RemoveHeaderButton("maps");
@@ -103,14 +103,14 @@ namespace PriteVel.Tests
                     Run.Quit();
                 }
                 // the next session looks for its own mods again
-                finally { Jobs01Tests.Fresh(); }
+                finally { AchievementsToEquipmentTests.Fresh(); }
             }
         }
 
         // What the crafting panel counts of the 30 wood a club takes.
         static string[] Wood(Player p)
         {
-            Jobs01Tests.Recipe(p, "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, "Wood", 30);
+            AchievementsToEquipmentTests.Recipe(p, "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, "Wood", 30);
             GameHost.OpenInventory(); Host.Frame(10);
             return InventoryGui.instance.m_crafting.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => t.EndsWith("/30")).ToArray();
         }
@@ -120,12 +120,12 @@ namespace PriteVel.Tests
         {
             // Whether the mod is there is read once a process; a new game reads it afresh.
             var installed = typeof(DvergrAutomation).GetField("installed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            Player p = Jobs01Tests.Enter(out _);
+            Player p = AchievementsToEquipmentTests.Enter(out _);
             Assert.Contains("20/30", Wood(p));
             Assert.DoesNotContain(ManualLogSource.Lines, l => l.Contains("Dverger Automation"));
             Run.Quit();
             installed.SetValue(null, null);
-            p = Jobs01Tests.Enter(out Container chest, "DvergerAutomation");
+            p = AchievementsToEquipmentTests.Enter(out Container chest, "DvergerAutomation");
             // A chest linked into its network, out of PriteVel's own chest range, holds 15 more.
             chest.transform.position = p.transform.position + Vector3.forward * 30f;
             chest.GetInventory().AddItem("Wood", 15, 1, 0, 0L, "");

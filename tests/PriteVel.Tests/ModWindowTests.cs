@@ -13,7 +13,7 @@ namespace PriteVel.Tests
         [Fact]
         public void EpicLoot_enchanting_table_opens_with_panel_tabs_and_buttons_restyled_and_the_tabs_centred_and_each_tab_clicked_shows_its_panel()
         {
-            Player p = Jobs01Tests.Enter(out _, "EpicLoot");
+            Player p = AchievementsToEquipmentTests.Enter(out _, "EpicLoot");
             var table = (Interactable)new GameObject("piece_enchanting_table")
                 .AddComponent(System.Type.GetType("EpicLoot_UnityLib.EnchantingTable, EpicLoot"));
             Assert.True(table.Interact(p, false, false));
@@ -35,7 +35,7 @@ namespace PriteVel.Tests
             // A click on each tab, last to first, shows that tab's panel alone.
             foreach (Transform tab in tabs.transform.Cast<Transform>().Reverse())
             {
-                Jobs01Tests.Click(tab);
+                AchievementsToEquipmentTests.Click(tab);
                 Assert.Equal(tab.name + "Panel", panel.Cast<Transform>().Single(c => c.name.EndsWith("Panel") && c.gameObject.activeSelf).name);
             }
             Run.Quit();
@@ -44,35 +44,35 @@ namespace PriteVel.Tests
         [Fact]
         public void Jewelcrafting_gemcutter_list_narrows_by_tier_chip_socket_tab_and_gems_chip()
         {
-            Player p = Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, "Jewelcrafting");
+            Player p = AchievementsToEquipmentTests.Enter(UpdateWizard.Path.Keep, out _, "Jewelcrafting");
             var cutter = WorldSession.Spawn("op_transmution_table", p.transform.position + Vector3.forward).GetComponent<CraftingStation>();
             foreach (Recipe r in ObjectDB.instance.m_recipes.Where(r => r.m_craftingStation != null && r.m_craftingStation.m_name == cutter.m_name))
                 p.AddKnownRecipe(r);
-            Jobs01Tests.Give(p.GetInventory(), "SwordIron", 1, 0, 1, 1, type: ItemDrop.ItemData.ItemType.OneHandedWeapon);
-            Jobs01Tests.Give(p.GetInventory(), "JC_Necklace_Red", 1, 1, 1, 1);
+            AchievementsToEquipmentTests.Give(p.GetInventory(), "SwordIron", 1, 0, 1, 1, type: ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            AchievementsToEquipmentTests.Give(p.GetInventory(), "JC_Necklace_Red", 1, 1, 1, 1);
             Assert.True(cutter.Interact(p, false, false));
             GameHost.OpenInventory(); Host.Frame(10);
             try
             {
-                Jobs01Tests.Click(Jobs01Tests.Chip("Shards"));
-                Assert.Equal(7, Jobs01Tests.Listed().Count(n => n.EndsWith(" shard")));
-                Assert.Equal(7, Jobs01Tests.Listed().Length);
-                Jobs01Tests.Click(Jobs01Tests.Chip("Perfect"));
-                Assert.Equal(7, Jobs01Tests.Listed().Count(n => n.StartsWith("Perfect ")));
-                Assert.Equal(7, Jobs01Tests.Listed().Length);
+                AchievementsToEquipmentTests.Click(AchievementsToEquipmentTests.Chip("Shards"));
+                Assert.Equal(7, AchievementsToEquipmentTests.Listed().Count(n => n.EndsWith(" shard")));
+                Assert.Equal(7, AchievementsToEquipmentTests.Listed().Length);
+                AchievementsToEquipmentTests.Click(AchievementsToEquipmentTests.Chip("Perfect"));
+                Assert.Equal(7, AchievementsToEquipmentTests.Listed().Count(n => n.StartsWith("Perfect ")));
+                Assert.Equal(7, AchievementsToEquipmentTests.Listed().Length);
                 // The socket tab lists the gear that can take a socket, and its chips narrow that.
-                Jobs01Tests.Click(GemStones.AddSocketAddingTab.tab);
-                Assert.Equal(new[] { "[item_swordiron]", "Red necklace" }, Jobs01Tests.Listed());
-                Jobs01Tests.Click(Jobs01Tests.Chip("Weapons"));
-                Assert.Equal(new[] { "[item_swordiron]" }, Jobs01Tests.Listed());
+                AchievementsToEquipmentTests.Click(GemStones.AddSocketAddingTab.tab);
+                Assert.Equal(new[] { "[item_swordiron]", "Red necklace" }, AchievementsToEquipmentTests.Listed());
+                AchievementsToEquipmentTests.Click(AchievementsToEquipmentTests.Chip("Weapons"));
+                Assert.Equal(new[] { "[item_swordiron]" }, AchievementsToEquipmentTests.Listed());
                 // Without the tier row, the Craft tab has the Gems chip, which leaves the jewellery out.
                 Extras.JewelGemTiers.Value = false;
-                Jobs01Tests.Click(InventoryGui.instance.m_tabCraft.transform);
-                Jobs01Tests.Click(Jobs01Tests.Chip("All"));
-                Assert.Contains("Red necklace", Jobs01Tests.Listed());
-                Jobs01Tests.Click(Jobs01Tests.Chip("Gems"));
-                Assert.DoesNotContain("Red necklace", Jobs01Tests.Listed());
-                Assert.Equal(7 * 4, Jobs01Tests.Listed().Length);
+                AchievementsToEquipmentTests.Click(InventoryGui.instance.m_tabCraft.transform);
+                AchievementsToEquipmentTests.Click(AchievementsToEquipmentTests.Chip("All"));
+                Assert.Contains("Red necklace", AchievementsToEquipmentTests.Listed());
+                AchievementsToEquipmentTests.Click(AchievementsToEquipmentTests.Chip("Gems"));
+                Assert.DoesNotContain("Red necklace", AchievementsToEquipmentTests.Listed());
+                Assert.Equal(7 * 4, AchievementsToEquipmentTests.Listed().Length);
             }
             finally { CraftFilter.Cat = 0; CraftFilter.Sub = null; }
             Run.Quit();
@@ -83,7 +83,7 @@ namespace PriteVel.Tests
         static Player EnterWith(string mod)
         {
             typeof(ModSkins).GetField("ready", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
-            return Jobs01Tests.Enter(UpdateWizard.Path.Keep, out _, mod);
+            return AchievementsToEquipmentTests.Enter(UpdateWizard.Path.Keep, out _, mod);
         }
 
         // A trader beside the player, with a club to sell; the store opens as the player uses the trader.
@@ -95,8 +95,8 @@ namespace PriteVel.Tests
             var club = ZNetScene.instance.GetPrefab("Club") ?? WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon);
             t.m_items.Add(new Trader.TradeItem { m_prefab = club.GetComponent<ItemDrop>(), m_price = 30 });
             Host.Frame(2);
-            Jobs01Tests.Use(p, t.gameObject, false);
-            Assert.False(Jobs23Tests.Logged("failed (reported once)"));
+            AchievementsToEquipmentTests.Use(p, t.gameObject, false);
+            Assert.False(EsToPinsTests.Logged("failed (reported once)"));
             return StoreGui.instance.transform.Find(window);
         }
 

@@ -6,7 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
-using static PriteVel.Tests.Jobs01Tests;
+using static PriteVel.Tests.AchievementsToEquipmentTests;
 
 namespace PriteVel.Tests
 {
@@ -35,7 +35,7 @@ namespace PriteVel.Tests
             Localization.instance.AddWord("item_torch", "Torch");
             WorldSession.Spawn("Resin", p.transform.position);
             Host.FrameFor(1.5f);
-            var cards = Root.Canvas.transform.Cast<Transform>().Where(t => t.name == "elrivia-unlock").SelectMany(Jobs67Tests.Texts).ToList();
+            var cards = Root.Canvas.transform.Cast<Transform>().Where(t => t.name == "elrivia-unlock").SelectMany(CampfireScreenTests.Texts).ToList();
             Assert.Contains("Resin", cards);
             Assert.Contains("Torch", cards);
             Run.Quit();
@@ -112,26 +112,26 @@ namespace PriteVel.Tests
             Color32[] a = Join("127.0.0.1:2457");
             Assert.NotEqual(a, Join("127.0.0.1:2458"));
             Assert.Equal(a, Join("127.0.0.1:2457"));
-            Assert.True(Jobs23Tests.Logged("minimap loaded from cache"));
+            Assert.True(EsToPinsTests.Logged("minimap loaded from cache"));
             Run.Quit();
         }
 
         [Fact]
         public void The_server_browsers_tabs_light_under_the_pointer_its_search_takes_typing_and_back_returns_to_the_title()
         {
-            FejdStartup f = Jobs67Tests.Title("Tester");
-            Jobs67Tests.Click(CharScreen.Root.Find("left/tabs/Seg").GetChild(2).gameObject);
-            Jobs67Tests.Click(Jobs67Tests.Control(CharScreen.Root, "Find servers"));
+            FejdStartup f = CampfireScreenTests.Title("Tester");
+            CampfireScreenTests.Click(CharScreen.Root.Find("left/tabs/Seg").GetChild(2).gameObject);
+            CampfireScreenTests.Click(CampfireScreenTests.Control(CharScreen.Root, "Find servers"));
             Host.Frame(10);
             Transform join = f.m_serverListPanel.transform;
-            EventSystem.PointAt(Jobs67Tests.Mid(join.Find("ServerListTabCommunity").gameObject));
+            EventSystem.PointAt(CampfireScreenTests.Mid(join.Find("ServerListTabCommunity").gameObject));
             Host.Frame(2);
             Assert.Equal(CampfireUi.C("raised") * 1.25f, join.Find("ServerListTabCommunity").GetComponent<UnityEngine.UI.Image>().color);
             Assert.Equal(CampfireUi.C("raised"), join.Find("ServerListTabFriends").GetComponent<UnityEngine.UI.Image>().color);
-            Jobs67Tests.Click(join.Find("FilterField").gameObject);
+            CampfireScreenTests.Click(join.Find("FilterField").gameObject);
             Input.Type("valhalla"); Host.Frame(2);
             Assert.Equal("valhalla", join.Find("FilterField").GetComponent<TMP_InputField>().text);
-            Jobs67Tests.Click(join.Find("Back").gameObject);
+            CampfireScreenTests.Click(join.Find("Back").gameObject);
             Assert.False(join.gameObject.activeInHierarchy);
             Assert.True(CharScreen.Visible);
             Run.Quit();
@@ -206,7 +206,7 @@ namespace PriteVel.Tests
                 GameHost.EnterWorld(character, "Example"); Host.Frame(60);
                 if (UpdateWizard.Visible) Click(GameObject.Find("elrivia-update-wizard").transform.Find("Card/Btn-min"));
                 Host.Frame(10);
-                Assert.False(Jobs23Tests.Logged("failed"));
+                Assert.False(EsToPinsTests.Logged("failed"));
                 Assert.NotSame(hud, hud = Root.Canvas.transform.Find("Hud"));   // built again for this character
                 Assert.True(hud.gameObject.activeSelf);
                 Input.Tap(KeyCode.Escape); Host.Frame(5);

@@ -11,14 +11,14 @@ namespace PriteVel.Tests
     // The settings screens and windows: key rows, hover lift, Esc in key capture, grid switches, players page, server lock, trader tooltips.
     public class SettingsScreensTests
     {
-        static Transform Click(Transform t) { Jobs01Tests.Click(t); return t; }
+        static Transform Click(Transform t) { AchievementsToEquipmentTests.Click(t); return t; }
 
         // The game's settings window from the pause menu, on its Controls tab.
         static Transform Controls()
         {
-            Jobs01Tests.Enter(out _);
+            AchievementsToEquipmentTests.Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Click(Jobs01Tests.MenuEntry("Settings"));
+            Click(AchievementsToEquipmentTests.MenuEntry("Settings"));
             Host.Frame(3);
             Click(Settings.instance.transform.Find("Panel/TabButtons/Controls"));
             return Settings.instance.transform.Find("Panel/TabContent/Controls");
@@ -61,28 +61,28 @@ namespace PriteVel.Tests
         [Fact]
         public void A_hovered_mod_tab_lifts_from_its_own_place_and_a_click_there_opens_that_mod()
         {
-            Jobs01Tests.Enter(out _, "Jewelcrafting");
+            AchievementsToEquipmentTests.Enter(out _, "Jewelcrafting");
             GameHost.OpenMenu(); Host.Frame(5);
-            Click(Jobs01Tests.MenuEntry("elrivia-Mods"));
+            Click(AchievementsToEquipmentTests.MenuEntry("elrivia-Mods"));
             Host.Frame(2);
             Transform page = GameObject.Find("ModsPage").transform;
             var tab = (RectTransform)page.Find("NavView/Nav/PriteVel");
-            Vector2 rest = tab.anchoredPosition, at = Jobs01Tests.At(tab);
+            Vector2 rest = tab.anchoredPosition, at = AchievementsToEquipmentTests.At(tab);
             EventSystem.PointAt(at); Host.FrameFor(0.3f);
             Assert.Equal(rest + new Vector2(6, 0), tab.anchoredPosition);
             EventSystem.PointAt(Vector2.zero); Host.FrameFor(0.3f);
             Assert.Equal(rest, tab.anchoredPosition);
             EventSystem.Click(at); Host.Frame(2);
-            Assert.Contains("Automation", Jobs67Tests.Texts(page.Find("View/Content")));
+            Assert.Contains("Automation", CampfireScreenTests.Texts(page.Find("View/Content")));
             Run.Quit();
         }
 
         [Fact]
         public void Esc_while_a_config_row_waits_for_a_key_cancels_and_keeps_the_key_and_the_search()
         {
-            Jobs01Tests.Enter(out _);
+            AchievementsToEquipmentTests.Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel"));
+            Click(AchievementsToEquipmentTests.MenuEntry("elrivia-PriteVel"));
             Host.Frame(2);
             Transform page = GameObject.Find("ElriviaPage").transform;
             var search = page.GetComponentsInChildren<TMP_InputField>(true).First();
@@ -101,10 +101,10 @@ namespace PriteVel.Tests
         internal static Transform Unified()
         {
             GameHost.OpenMenu(); Host.Frame(5);
-            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel"));
+            Click(AchievementsToEquipmentTests.MenuEntry("elrivia-PriteVel"));
             Host.Frame(2);
             Transform nav = GameObject.Find("ElriviaPage").transform.Find("NavView");
-            EventSystem.Scroll(Jobs01Tests.At(nav), new Vector2(0, -1)); Host.Frame(2);   // down to the end of the tabs
+            EventSystem.Scroll(AchievementsToEquipmentTests.At(nav), new Vector2(0, -1)); Host.Frame(2);   // down to the end of the tabs
             Click(nav.Find("Nav/LayoutMode"));
             return GameObject.Find("elrivia-layout-options").transform;
         }
@@ -116,9 +116,9 @@ namespace PriteVel.Tests
         [Fact]
         public void The_grid_and_snapping_chosen_in_the_unified_window_come_back_with_the_character_in_layout_mode_too()
         {
-            Jobs01Tests.Enter(out _);
+            AchievementsToEquipmentTests.Enter(out _);
             Transform window = Unified(), content = window.Find("View/Content");
-            EventSystem.Scroll(Jobs01Tests.At(content.parent), new Vector2(0, -0.05f)); Host.Frame(2);   // the grid rows into view
+            EventSystem.Scroll(AchievementsToEquipmentTests.At(content.parent), new Vector2(0, -0.05f)); Host.Frame(2);   // the grid rows into view
             bool grid = LayoutStore.Data.grid;
             Click(Before(content, "Show the grid"));
             var track = (RectTransform)content.Find("Grid sizeSlider");
@@ -133,7 +133,7 @@ namespace PriteVel.Tests
             GameHost.EnterWorld("Tester", "Example"); Host.Frame(60);
             Assert.Equal((!grid, 32, false), (LayoutStore.Data.grid, LayoutStore.Data.gridSize, LayoutStore.Data.snapPieces));
             Click(Unified().Find("LayoutMode")); Host.Frame(3);
-            string[] bar = Jobs67Tests.Texts(GameObject.Find("elrivia-layout-bar").transform);
+            string[] bar = CampfireScreenTests.Texts(GameObject.Find("elrivia-layout-bar").transform);
             Assert.Contains(!grid ? "Grid: on" : "Grid: off", bar);
             Assert.Contains("32", bar);
             Assert.Contains("No snapping", bar);
@@ -143,9 +143,9 @@ namespace PriteVel.Tests
         [Fact]
         public void Back_or_Esc_on_the_players_page_returns_to_the_pause_menu_entries()
         {
-            Jobs01Tests.Enter(out _);
+            AchievementsToEquipmentTests.Enter(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Transform players = Jobs01Tests.MenuEntry("CurrentPlayers");
+            Transform players = AchievementsToEquipmentTests.MenuEntry("CurrentPlayers");
             Click(players); Host.FrameFor(0.6f);
             Click(Root.Canvas.transform.Find("elrivia-players/List/Back"));
             Assert.True(Menu.instance.m_menuDialog.gameObject.activeInHierarchy);
@@ -162,7 +162,7 @@ namespace PriteVel.Tests
         // A new player joins a server from the title screen; the server answers the player's request for its settings with the state given.
         static ZRoutedRpc Join(System.Func<ZPackage> state)
         {
-            Jobs01Tests.Fresh();
+            AchievementsToEquipmentTests.Fresh();
             Run.Load(false);
             Host.FrameUntil(() => FejdStartup.instance != null); Host.Frame(30);
             GameHost.CreateCharacter("Tester"); Host.Frame(10);
@@ -188,11 +188,11 @@ namespace PriteVel.Tests
                 return state;
             });
             Transform window = Unified();
-            Click(window.Cast<Transform>().First(k => k.name == "Kind" && Jobs67Tests.Texts(k).Contains("Other")));
+            Click(window.Cast<Transform>().First(k => k.name == "Kind" && CampfireScreenTests.Texts(k).Contains("Other")));
             Transform content = window.Find("View/Content");
             Transform label = content.Cast<Transform>().First(t => t.GetComponent<TMP_Text>()?.text == "Smelters");
             Assert.Equal("Server", content.GetChild(label.GetSiblingIndex() + 1).name);
-            Assert.Contains("Set by the server while you're on it", string.Join("|", Jobs67Tests.Texts(content)));
+            Assert.Contains("Set by the server while you're on it", string.Join("|", CampfireScreenTests.Texts(content)));
             server.Close();
             Run.Quit();
         }
@@ -201,7 +201,7 @@ namespace PriteVel.Tests
         // on a dedicated server (Plugin.Headless is read once per process, so that PriteVel is a copy of its own, loaded from memory).
         static ZPackage Answer(string cfg, bool dedicated)
         {
-            Jobs01Tests.Fresh();
+            AchievementsToEquipmentTests.Fresh();
             Run.Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pritevel-" + System.Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Run.Root, "BepInEx", "config"));
             System.IO.File.WriteAllText(System.IO.Path.Combine(Run.Root, "BepInEx", "config", "elrivia.ui.cfg"), cfg);
@@ -229,13 +229,13 @@ namespace PriteVel.Tests
         static void ServerHoldsBothOff()
         {
             GameHost.OpenMenu(); Host.Frame(5);
-            Click(Jobs01Tests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
+            Click(AchievementsToEquipmentTests.MenuEntry("elrivia-PriteVel")); Host.Frame(2);
             Transform page = GameObject.Find("ElriviaPage").transform;
             foreach (string key in new[] { "tochestsbutton", "sharepinicons" })
             {
                 page.GetComponentsInChildren<TMP_InputField>(true).First().text = key; Host.Frame(2);
                 Transform content = page.Find("View/Content");
-                Assert.Contains(Jobs67Tests.Texts(content), t => t.Contains("Set by the server while you're on it"));
+                Assert.Contains(CampfireScreenTests.Texts(content), t => t.Contains("Set by the server while you're on it"));
                 Assert.Equal("Off", content.Find("Server").GetComponent<TMP_Text>().text);
                 Assert.Null(content.Find("Switch"));
             }
@@ -286,7 +286,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Pointing_at_a_ware_in_the_trader_window_shows_its_item_card_compared_with_the_weapon_in_hand()
         {
-            Player p = Jobs01Tests.Enter(out _);
+            Player p = AchievementsToEquipmentTests.Enter(out _);
             var club = WorldSession.AddItemPrefab("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon).GetComponent<ItemDrop>();
             var sword = WorldSession.AddItemPrefab("SwordBronze", "$item_swordbronze", ItemDrop.ItemData.ItemType.OneHandedWeapon).GetComponent<ItemDrop>();
             club.m_itemData.m_shared.m_damages.m_blunt = 12;
@@ -297,13 +297,13 @@ namespace PriteVel.Tests
             pf.AddComponent<ZNetView>();
             pf.AddComponent<Trader>().m_items.Add(new Trader.TradeItem { m_prefab = sword, m_price = 30 });
             WorldSession.AddPrefab(pf);
-            Jobs01Tests.Use(p, WorldSession.Spawn("Haldor", p.transform.position + Vector3.forward * 3f), false);
+            AchievementsToEquipmentTests.Use(p, WorldSession.Spawn("Haldor", p.transform.position + Vector3.forward * 3f), false);
             Transform tile = Root.Canvas.transform.Find("elrivia-store").GetComponentsInChildren<Transform>().First(t => t.name == "Tile");
-            EventSystem.PointAt(Jobs01Tests.At(tile)); Host.Frame(10);
-            string card = string.Join("|", Jobs67Tests.Texts(GameObject.Find("elrivia-itemtip").transform));
+            EventSystem.PointAt(AchievementsToEquipmentTests.At(tile)); Host.Frame(10);
+            string card = string.Join("|", CampfireScreenTests.Texts(GameObject.Find("elrivia-itemtip").transform));
             Assert.Contains("[item_swordbronze]", card);
             Assert.Contains("Compared with your [item_club]", card);
-            Assert.False(Jobs23Tests.Logged("failed (reported once)"));
+            Assert.False(EsToPinsTests.Logged("failed (reported once)"));
             Run.Quit();
         }
     }

@@ -4,7 +4,7 @@ using PriteVel.Example;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using static PriteVel.Tests.Jobs01Tests;
+using static PriteVel.Tests.AchievementsToEquipmentTests;
 
 namespace PriteVel.Tests
 {
@@ -45,7 +45,7 @@ namespace PriteVel.Tests
         public void Compass_show_off_keeps_the_compass_hidden()
         {
             Enter(out _);
-            var compass = Jobs23Tests.Named(Hud(), "Compass");
+            var compass = EsToPinsTests.Named(Hud(), "Compass");
             Assert.True(compass.gameObject.activeSelf);
             Extras.ShowCompass.Value = false;
             Host.Frame(3);

@@ -10,8 +10,8 @@ using Xunit;
 
 namespace PriteVel.Tests
 {
-    // The rest of the jobs of PlaceCard .. solvato-ui (helpers in Jobs45Tests.cs).
-    public partial class Jobs45Tests
+    // The rest of the jobs of PlaceCard .. solvato-ui (helpers in PlaceCardToSolvatoTests.cs).
+    public partial class PlaceCardToSolvatoTests
     {
         // ---- settings screen (SettingsStyle)
 

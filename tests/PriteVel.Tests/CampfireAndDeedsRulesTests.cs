@@ -11,7 +11,7 @@ using Xunit;
 namespace PriteVel.Tests
 {
     // The rules, branches and error paths under the Campfire screen and the Deeds.
-    public class Jobs67RulesTests
+    public class CampfireAndDeedsRulesTests
     {
         static FejdStartup Title(params string[] characters)
         {
@@ -19,13 +19,13 @@ namespace PriteVel.Tests
             Host.FrameUntil(() => FejdStartup.instance != null);
             Host.Frame(30);
             foreach (var c in characters) { GameHost.CreateCharacter(c); Host.Frame(5); }
-            if (CharScreen.Visible) Jobs67Tests.Click(CharScreen.Root.Find("left/tabs/Seg").GetChild(1).gameObject);
+            if (CharScreen.Visible) CampfireScreenTests.Click(CharScreen.Root.Find("left/tabs/Seg").GetChild(1).gameObject);
             return FejdStartup.instance;
         }
 
         static string Toast => CharScreen.Root.Find("toast").GetComponentInChildren<TMP_Text>().text;
 
-        static void ClickLabel(Transform root, string label) => Jobs67Tests.Click(Jobs67Tests.Control(root, label));
+        static void ClickLabel(Transform root, string label) => CampfireScreenTests.Click(CampfireScreenTests.Control(root, label));
 
         // ---------------------------------------------------------------- Campfire
 
@@ -137,13 +137,13 @@ namespace PriteVel.Tests
             Title("Tester");
             Steamworks.SteamAPI.Init();
             Module.RememberPasswords.Value = remember;
-            Jobs67Tests.Click(CharScreen.Root.Find("left/tabs/Seg").GetChild(2).gameObject);
+            CampfireScreenTests.Click(CharScreen.Root.Find("left/tabs/Seg").GetChild(2).gameObject);
             ClickLabel(CharScreen.Root, "+ Add");
             CharScreen.Root.Find("dialog/Panel/Body").GetComponentInChildren<TMP_InputField>().text = "127.0.0.1:2458";
             ClickLabel(CharScreen.Root.Find("dialog/Panel/Foot"), "Add");
             GameHost.AddServer("127.0.0.1:2458", "letmein");
             // The join, then the server's question; the character only enters once the server lets him in.
-            UnityEngine.EventSystems.EventSystem.Click(Jobs67Tests.Mid(Jobs67Tests.Control(CharScreen.Root, "Join server")));
+            UnityEngine.EventSystems.EventSystem.Click(CampfireScreenTests.Mid(CampfireScreenTests.Control(CharScreen.Root, "Join server")));
             Assert.Equal("127.0.0.1:2458", Passwords.PendingHost);
             Host.Frame(3);
             var field = GameObject.Find("CampfirePasswordCanvas").GetComponentInChildren<TMP_InputField>();
@@ -188,7 +188,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Deed_categories_come_from_known_ids_then_from_words_in_the_id()
         {
-            Jobs67DeedsTests.Enter(() => new[] { "GrindSailHelm", "BossDeath", "KillTrolls", "CraftSword", "FindBiome", "Xyzzy", "BuildHall" }
+            DeedsTests.Enter(() => new[] { "GrindSailHelm", "BossDeath", "KillTrolls", "CraftSword", "FindBiome", "Xyzzy", "BuildHall" }
                 .Select(Ach).ToArray());
             Assert.Equal(new[] { "Exploration", "Bosses", "Creatures", "Crafting & food", "Exploration", "Milestones", "Building" },
                 Model.All.Select(d => d.Category).ToArray());
@@ -201,7 +201,7 @@ namespace PriteVel.Tests
         {
             Assert.Equal("Grind sail helm", Model.Words("GrindSail_helm"));
             Assert.Equal("", Model.Words("_"));
-            Jobs67DeedsTests.Enter();
+            DeedsTests.Enter();
             Assert.Equal("Kill all creatures", Model.Loc("$KillAllCreatures"));
             Assert.Equal("", Model.Loc(null));
             Run.Quit();
@@ -210,7 +210,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Deed_criteria_need_the_stat_to_exist_and_an_empty_deed_is_never_met()
         {
-            Jobs67DeedsTests.Enter(() =>
+            DeedsTests.Enter(() =>
             {
                 var few = Ach("FewDeaths");
                 few.m_itemCraftTriggers.Add(new Achievement.DictStatRequirement { m_stat = "Sword", m_amount = 5, m_operator = RequirementOperator.LesserEquals });
@@ -238,7 +238,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Tracker_leaves_out_earned_and_unknown_deeds_and_hides_when_none_is_left()
         {
-            Jobs67DeedsTests.Enter(() => new[] { Jobs67DeedsTests.Deed("Open", PlayerStatType.Jumps, 50), Jobs67DeedsTests.Deed("Done", PlayerStatType.Jumps, 1) });
+            DeedsTests.Enter(() => new[] { DeedsTests.Deed("Open", PlayerStatType.Jumps, 50), DeedsTests.Deed("Done", PlayerStatType.Jumps, 1) });
             Model.Tracked.AddRange(new[] { "Gone", "Done", "Open" });
             Game.instance.GetPlayerProfile().m_playerStats[0][PlayerStatType.Jumps] = 1;
             Model.Refresh(true);
@@ -256,7 +256,7 @@ namespace PriteVel.Tests
         [Fact]
         public void Older_banners_shrink_and_no_more_than_four_stay()
         {
-            Jobs67DeedsTests.Enter(() => Enumerable.Range(1, 6).Select(i => Jobs67DeedsTests.Deed("Won" + i, PlayerStatType.Builds, 1)).ToArray());
+            DeedsTests.Enter(() => Enumerable.Range(1, 6).Select(i => DeedsTests.Deed("Won" + i, PlayerStatType.Builds, 1)).ToArray());
             Game.instance.GetPlayerProfile().m_playerStats[0][PlayerStatType.Builds] = 1;
             Host.FrameFor(3.1f);
             var banners = Root.Canvas.transform.GetComponentsInChildren<Transform>(true).First(t => t.name == "Banners");

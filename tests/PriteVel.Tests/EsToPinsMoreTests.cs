@@ -3,12 +3,12 @@ using PriteVel.Example;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using static PriteVel.Tests.Jobs23Tests;
+using static PriteVel.Tests.EsToPinsTests;
 
 namespace PriteVel.Tests
 {
     /// <summary>More of the jobs of Es .. Pins: the HUD strips, map groups, grid counts and hint rows.</summary>
-    public class Jobs23MoreTests
+    public class EsToPinsMoreTests
     {
         static StatusEffect Effect(string name, float ttl)
         {

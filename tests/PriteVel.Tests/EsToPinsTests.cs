@@ -8,7 +8,7 @@ using Xunit;
 namespace PriteVel.Tests
 {
     /// <summary>The jobs of Es .. Pins, one each, driven as a user reaches them in the client.</summary>
-    public class Jobs23Tests
+    public class EsToPinsTests
     {
         /// <summary>Something in the world that says what it is when looked at.</summary>
         class Sign : MonoBehaviour, Hoverable
@@ -239,7 +239,7 @@ namespace PriteVel.Tests
             Host.FrameUntil(() => card.transform.Find("Name").GetComponent<TMP_Text>().text.Length > 0);
             Assert.Equal("Example", card.transform.Find("Name").GetComponent<TMP_Text>().text);
 
-            Jobs01Tests.Click(entries.Find("elrivia-PriteVel"));
+            AchievementsToEquipmentTests.Click(entries.Find("elrivia-PriteVel"));
             Host.Frame(5);
             Assert.NotNull(ConfigPage.Open);
             Run.Quit();
@@ -706,7 +706,7 @@ namespace PriteVel.Tests
         {
             Play(out _);
             GameHost.OpenMenu(); Host.Frame(5);
-            Jobs01Tests.Click(Jobs01Tests.MenuEntry("elrivia-PriteVel"));
+            AchievementsToEquipmentTests.Click(AchievementsToEquipmentTests.MenuEntry("elrivia-PriteVel"));
             Host.Frame(5);
             Application.OpenedUrls.Clear();
             var root = GameObject.Find("PriteVel").transform;

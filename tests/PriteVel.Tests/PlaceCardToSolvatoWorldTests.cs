@@ -10,8 +10,8 @@ using Xunit;
 
 namespace PriteVel.Tests
 {
-    // More jobs of PlaceCard .. solvato-ui: banners, notices, mods beside PriteVel, stations, pages (helpers in Jobs45Tests.cs).
-    public partial class Jobs45Tests
+    // More jobs of PlaceCard .. solvato-ui: banners, notices, mods beside PriteVel, stations, pages (helpers in PlaceCardToSolvatoTests.cs).
+    public partial class PlaceCardToSolvatoTests
     {
         // ---- raid banner (RaidBanner)
 
@@ -102,7 +102,7 @@ namespace PriteVel.Tests
             p.GetInventory().AddItem("Coins", 100, 1, 0, 0L, "");
             Trader haldor = Spawn<Trader>("Haldor", p.transform.position + Vector3.forward * 3f);
             haldor.m_items.Add(new Trader.TradeItem { m_prefab = club.GetComponent<ItemDrop>(), m_price = 30 });
-            Jobs01Tests.Use(p, haldor.gameObject, false);
+            AchievementsToEquipmentTests.Use(p, haldor.gameObject, false);
             Transform store = Root.Canvas.transform.Find("elrivia-store");
             Assert.NotNull(store);
             Transform tile = store.GetComponentsInChildren<Transform>().First(t => t.name == "Tile");
@@ -123,7 +123,7 @@ namespace PriteVel.Tests
             GameHost.CloseStore();
             Host.Frame(3);
             Assert.Null(Root.Canvas.transform.Find("elrivia-store"));
-            Assert.False(Jobs23Tests.Logged("failed (reported once)"));
+            Assert.False(EsToPinsTests.Logged("failed (reported once)"));
             Run.Quit();
         }
 
@@ -138,7 +138,7 @@ namespace PriteVel.Tests
             Trader haldor = Spawn<Trader>("Haldor", p.transform.position + Vector3.forward * 3f);
             haldor.m_items.Add(new Trader.TradeItem { m_prefab = club.GetComponent<ItemDrop>(), m_price = 30 });
             haldor.m_items.Add(new Trader.TradeItem { m_prefab = axe.GetComponent<ItemDrop>(), m_price = 45 });
-            Jobs01Tests.Use(p, haldor.gameObject, false);
+            AchievementsToEquipmentTests.Use(p, haldor.gameObject, false);
             Transform store = Root.Canvas.transform.Find("elrivia-store");
             Transform[] tiles = store.GetComponentsInChildren<Transform>().Where(t => t.name == "Tile" && t.parent.name == "Content").ToArray();
             Assert.Equal(new[] { "[item_club]", "[item_axebronze]" }, tiles.Select(t => t.Find("N").GetComponent<TMP_Text>().text));
@@ -152,12 +152,12 @@ namespace PriteVel.Tests
             Input.Tap(KeyCode.E);
             Host.Frame(3);
             Assert.Null(Root.Canvas.transform.Find("elrivia-store"));
-            Jobs01Tests.Use(p, haldor.gameObject, false);
+            AchievementsToEquipmentTests.Use(p, haldor.gameObject, false);
             Assert.NotNull(Root.Canvas.transform.Find("elrivia-store"));
             Input.Tap(KeyCode.Escape);
             Host.Frame(3);
             Assert.Null(Root.Canvas.transform.Find("elrivia-store"));
-            Assert.False(Jobs23Tests.Logged("failed (reported once)"));
+            Assert.False(EsToPinsTests.Logged("failed (reported once)"));
             Run.Quit();
         }
     

@@ -8,7 +8,7 @@ using Xunit;
 namespace PriteVel.Tests
 {
     /// <summary>The rules under the jobs of Es .. Pins: formats, limits, branches and error paths.</summary>
-    public class Jobs23RulesTests
+    public class EsToPinsRulesTests
     {
         // ───── the layout text format ─────
 

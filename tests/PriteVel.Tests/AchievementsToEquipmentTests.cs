@@ -8,8 +8,8 @@ using Xunit;
 
 namespace PriteVel.Tests
 {
-    /// <summary>Jobs of the first survey parts (AchievementsPage .. Equipment), driven as a user drives them.</summary>
-    public class Jobs01Tests
+    /// <summary>The jobs of AchievementsPage .. Equipment, driven as a user drives them.</summary>
+    public class AchievementsToEquipmentTests
     {
         // ---------------------------------------------------------------- session ---
 

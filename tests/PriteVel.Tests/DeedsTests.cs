@@ -13,7 +13,7 @@ using Xunit;
 namespace PriteVel.Tests
 {
     // Deeds: the achievement book, pinned goals on the HUD, the "earned" banners.
-    public class Jobs67DeedsTests
+    public class DeedsTests
     {
         internal static Achievement Deed(string id, PlayerStatType stat, float need, int extraSteps = 0)
         {
@@ -49,7 +49,7 @@ namespace PriteVel.Tests
         static string Record => File.ReadAllText(Path.Combine(Paths.ConfigPath, "elrivia.deeds", "tester.txt"));
         static Transform Hud => Root.Canvas.transform;
         static Transform Find(string name) => Hud.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-        static string[] Texts(Transform t) => Jobs67Tests.Texts(t);
+        static string[] Texts(Transform t) => CampfireScreenTests.Texts(t);
 
         // ---------------------------------------------------------------- one per job
 
@@ -121,10 +121,10 @@ namespace PriteVel.Tests
         [Fact]
         public void Deeds_page_in_the_Minimal_look_shows_over_the_hidden_crafting_list_and_takes_clicks()
         {
-            Jobs01Tests.Fresh();
+            AchievementsToEquipmentTests.Fresh();
             var p = Enter(() => Enumerable.Range(1, 14).Select(i => Deed("kill_" + i, PlayerStatType.EnemyKills, 5)).ToArray());
             UpdateWizard.Choose(UpdateWizard.Path.Minimal);
-            Jobs01MoreTests.Smelter();
+            AchievementsToEquipmentMoreTests.Smelter();
             WorldSession.Spawn("smelter", p.transform.position + Vector3.back * 4);
             Input.Tap(KeyCode.Tab); Host.Frame(10);
             var info = InventoryGui.instance.m_info;
@@ -133,24 +133,24 @@ namespace PriteVel.Tests
             var crafting = InventoryGui.instance.m_crafting;
             Transform Part(string name) => crafting.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
             var list = crafting.Find("elrivia-recipes");
-            Jobs01Tests.Click(info.Find("Achievements"));
+            AchievementsToEquipmentTests.Click(info.Find("Achievements"));
             var ach = Part("Achievements");
             Assert.Equal(1f, Seen(ach));
             Assert.Equal(0f, Seen(list));
             // A category entry, then the wheel over the list.
-            Jobs01Tests.Click(ach.Find("Nav").Cast<Transform>().First(t => Texts(t).Contains("Creatures")));
+            AchievementsToEquipmentTests.Click(ach.Find("Nav").Cast<Transform>().First(t => Texts(t).Contains("Creatures")));
             var content = ach.Find("Scroll/Content");
-            EventSystem.Scroll(Jobs01Tests.At(content.parent), new Vector2(0, -1)); Host.Frame(2);
+            EventSystem.Scroll(AchievementsToEquipmentTests.At(content.parent), new Vector2(0, -1)); Host.Frame(2);
             Assert.True(((RectTransform)content).anchoredPosition.y > 0);
             // The last row, scrolled into view, pins its deed.
-            Jobs01Tests.Click(content.Cast<Transform>().Last(t => t.name == "Row").Find("Track"));
+            AchievementsToEquipmentTests.Click(content.Cast<Transform>().Last(t => t.name == "Row").Find("Track"));
             Assert.Equal(new[] { "kill_14" }, Model.Tracked);
-            Jobs01Tests.Click(info.Find("Auto-tab"));
+            AchievementsToEquipmentTests.Click(info.Find("Auto-tab"));
             Host.FrameFor(1.1f);
             Assert.Equal(1f, Seen(Part("Automation")));
-            Jobs01Tests.Click(Part("Kind").Find("Sw"));
+            AchievementsToEquipmentTests.Click(Part("Kind").Find("Sw"));
             Assert.False(Automation.CatPaused("[piece_smelter]"));
-            Jobs01Tests.Click(info.Find("Crafting-tab"));
+            AchievementsToEquipmentTests.Click(info.Find("Crafting-tab"));
             Assert.Equal(1f, Seen(list));
             Input.Tap(KeyCode.Tab); Host.Frame(5);
             Assert.Contains(Model.All.Last().Name, Texts(Find("Tracker")));

@@ -14,7 +14,7 @@ using Xunit;
 namespace PriteVel.Tests
 {
     // The Campfire start screen (characters, worlds, servers, saves, passwords, loading bar).
-    public class Jobs67Tests
+    public class CampfireScreenTests
     {
         // The title screen with the given characters made through the game's own new-character panel.
         internal static FejdStartup Title(params string[] characters)

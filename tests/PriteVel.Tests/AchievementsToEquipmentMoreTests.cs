@@ -5,12 +5,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
-using static PriteVel.Tests.Jobs01Tests;
+using static PriteVel.Tests.AchievementsToEquipmentTests;
 
 namespace PriteVel.Tests
 {
-    /// <summary>More jobs of the first survey parts: crafting queue, slots, the character column, pages and the HUD's pieces.</summary>
-    public class Jobs01MoreTests
+    /// <summary>More jobs of AchievementsPage .. Equipment: crafting queue, slots, the character column, pages and the HUD's pieces.</summary>
+    public class AchievementsToEquipmentMoreTests
     {
         // ------------------------------------------------------------- craft queue ---
 

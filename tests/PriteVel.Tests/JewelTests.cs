@@ -11,7 +11,7 @@ using Xunit;
 namespace PriteVel.Tests
 {
     // Jewel: PriteVel's support for the Jewelcrafting mod (its stand-in loaded beside it).
-    public class Jobs67JewelTests
+    public class JewelTests
     {
         static Player Enter()
         {
@@ -198,12 +198,12 @@ namespace PriteVel.Tests
             GameHost.OpenInventory(); Host.Frame(5);
             var grid = InventoryGui.instance.m_playerGrid;
             var slot = grid.GetComponentsInChildren<InventoryElement>(true).First(e => e.Position == ring.m_gridPos).gameObject;
-            UnityEngine.EventSystems.EventSystem.PointAt(Jobs67Tests.Mid(slot));
+            UnityEngine.EventSystems.EventSystem.PointAt(CampfireScreenTests.Mid(slot));
             Host.Frame(10);
             var section = Root.Canvas.transform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "JCT_Sockets");
             Assert.NotNull(section);
             Assert.True(section.gameObject.activeInHierarchy);
-            var texts = Jobs67Tests.Texts(section);
+            var texts = CampfireScreenTests.Texts(section);
             Assert.Contains("Simple red gem", texts);
             Assert.Contains("Empty socket", texts);
             Run.Quit();
@@ -252,7 +252,7 @@ namespace PriteVel.Tests
                 GameHost.OpenInventory(); Host.Frame(10);
                 // Each is put on with a right click on its cell in the bag.
                 foreach (var at in worn)
-                    UnityEngine.EventSystems.EventSystem.Click(Jobs01Tests.At(Jobs01Tests.BagCell(at.x, at.y)), UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+                    UnityEngine.EventSystems.EventSystem.Click(AchievementsToEquipmentTests.At(AchievementsToEquipmentTests.BagCell(at.x, at.y)), UnityEngine.EventSystems.PointerEventData.InputButton.Right);
                 Host.Frame(5);
                 // Logged out and in again, both are in their cells, shown worn, and the weight shown counts what is seen.
                 GameHost.LeaveWorld(); Host.Frame(10);
@@ -260,11 +260,11 @@ namespace PriteVel.Tests
                 GameHost.OpenInventory(); Host.Frame(10);
                 foreach (var at in worn)
                 {
-                    var cell = Jobs01Tests.BagCell(at.x, at.y).GetComponent<InventoryElement>();
+                    var cell = AchievementsToEquipmentTests.BagCell(at.x, at.y).GetComponent<InventoryElement>();
                     Assert.True(cell.m_icon.enabled && cell.m_equiped.enabled);
                 }
                 float seen = p.GetInventory().GetAllItems().Sum(i => i.GetWeight());
-                Assert.Contains(Mathf.RoundToInt(seen) + "/" + Mathf.RoundToInt(p.GetMaxCarryWeight()), Jobs67Tests.Texts(InventoryGui.instance.m_player));
+                Assert.Contains(Mathf.RoundToInt(seen) + "/" + Mathf.RoundToInt(p.GetMaxCarryWeight()), CampfireScreenTests.Texts(InventoryGui.instance.m_player));
                 Run.Quit();
             }
             finally { Run.Root = null; }

@@ -11,7 +11,7 @@ using Xunit;
 namespace PriteVel.Tests
 {
     // The jobs of PlaceCard .. solvato-ui: one test a job as a player reaches it, then the rules beneath.
-    public partial class Jobs45Tests
+    public partial class PlaceCardToSolvatoTests
     {
         static string Texts(Transform t) => string.Join("\n", t.GetComponentsInChildren<TMP_Text>(true).Select(x => x.text));
 
