@@ -174,8 +174,7 @@ namespace TMPro
         private TextLayout Measure(string s, float width, float size)
         {
             float inner = width > 0f ? Mathf.Max(0.0001f, width - margin.x - margin.z) : 0f;
-            var l = TextLayout.Make(s, richText, size, characterSpacing, lineSpacing, inner, wraps);
-            return l;
+            return TextLayout.Make(s, richText, size, characterSpacing, lineSpacing, inner, wraps);
         }
 
         private float Pad(float v, int axis) => v <= 0f ? 0f : v + (axis == 0 ? margin.x + margin.z : margin.y + margin.w);

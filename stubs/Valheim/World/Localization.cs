@@ -44,8 +44,7 @@ public class Localization
     /// <summary>Localizes the text, then puts each localized word in place of $1, $2, ...</summary>
     public string Localize(string text, params string[] words)
     {
-        string result = Localize(InsertWords(text, words));
-        return result;
+        return Localize(InsertWords(text, words));
     }
 
     public static string InsertWords(string text, string[] words)
