@@ -96,7 +96,6 @@ namespace UnityEngine
 
         static void DestroyAll()
         {
-            bool was = Lifecycle.s_building;
             foreach (var go in Object.LiveObjects().OfType<GameObject>().Where(g => g.transform != null && g.transform.parent == null).ToList())
                 if (Object.IsAlive(go)) go.DestroyNow();
             foreach (var o in Object.LiveObjects().ToList()) o.DestroyNow();

@@ -26,7 +26,6 @@ public class ServerOptionsGUI : MonoBehaviour
             GameObject go = GuiKit.Go(presets, p.ToString());
             KeyButton b = go.AddComponent<KeyButton>();
             b.m_preset = p;
-            WorldPresets pick = p;
             GuiKit.Button(go.transform, "Button", p.ToString()).onClick.AddListener(() => OnPresetButton(b));
         }
         Transform mods = GuiKit.Node(transform, "Modifiers");

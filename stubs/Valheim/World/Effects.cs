@@ -81,7 +81,6 @@ public class Skills : MonoBehaviour
     {
         Skill s = GetSkill(skillType);
         if (s == null) return;
-        float before = s.m_level;
         if (s.Raise(factor) && Player.m_localPlayer != null && GetComponent<Player>() == Player.m_localPlayer)
             Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft,
                 "$msg_skillup $skill_" + skillType.ToString().ToLower() + ": " + (int)s.m_level, 0, s.m_info.m_icon);
