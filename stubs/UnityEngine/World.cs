@@ -42,7 +42,7 @@ namespace UnityEngine
         }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         readonly HashSet<Material> m_owned = new HashSet<Material>();
-        // The world box this renderer covers: its local box moved by the transform.
+        // The box this renderer covers in its own space; bounds is this box moved by the transform.
         public virtual Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
         public Bounds bounds
         {
