@@ -654,7 +654,7 @@ namespace PriteVel {
     private static void Lead(InventoryGui g) {
       // True while the game's crafting panel is inactive. Each button below is pressed only when
       // this disagrees with WantAppearance, so a switch clicks once.
-      bool wasCrafting = !g.m_crafting.gameObject.activeSelf;
+      bool offCrafting = !g.m_crafting.gameObject.activeSelf;
       var chrome = _sheet.Find("Character layer");                                  // the figure column, off
       if (chrome != null) {
         var cg = chrome.GetComponent<CanvasGroup>() ?? chrome.gameObject.AddComponent<CanvasGroup>();
@@ -725,10 +725,10 @@ namespace PriteVel {
       }
       // Closing the inventory drops the request, so the next open starts on the crafting page.
       if (!InventoryGui.IsVisible()) WantAppearance = false;
-      if (WantAppearance && !wasCrafting) {                                     // the appearance page is on its Character page
+      if (WantAppearance && !offCrafting) {                                     // the appearance page is on its Character page
         character?.onClick.Invoke();
         Press(chrome, "Tab Appearance");
-      } else if (!WantAppearance && wasCrafting) {
+      } else if (!WantAppearance && offCrafting) {
         crafting?.onClick.Invoke();
       }
     }
@@ -762,9 +762,9 @@ namespace PriteVel {
       if (ui == null) return;
       Lead(ui);
       // off the crafting page its pages get a backing where Elrivia's crafting panel was
-      bool crafting = !ui.m_crafting.gameObject.activeSelf && _craftSeen && _sheet.gameObject.activeInHierarchy;
+      bool offCrafting = !ui.m_crafting.gameObject.activeSelf && _craftSeen && _sheet.gameObject.activeInHierarchy;
       // The backing needs corners from a crafting panel that has been seen active.
-      if (crafting && _pageBack == null) {
+      if (offCrafting && _pageBack == null) {
         // Any earlier backing left under the same name is removed, so only one exists.
         foreach (Transform t in _sheet.parent) if (t.name == "elrivia-pov-pages") UnityEngine.Object.Destroy(t.gameObject);
         var th = Plugin.Instance.ThemeData;
@@ -773,16 +773,16 @@ namespace PriteVel {
         back.raycastTarget = true;
       }
       if (_pageBack != null) {
-        if (_pageBack.gameObject.activeSelf != crafting) _pageBack.gameObject.SetActive(crafting);
-        if (crafting) {                                 // just behind the sheet
+        if (_pageBack.gameObject.activeSelf != offCrafting) _pageBack.gameObject.SetActive(offCrafting);
+        if (offCrafting) {                              // just behind the sheet
           int ix = _sheet.GetSiblingIndex();
           // Moved only when it sits above the sheet. Example: sheet at 5 and backing at 9 puts the
           // backing at 5 and the sheet at 6, behind it.
           if (_pageBack.GetSiblingIndex() != ix - 1 && _pageBack.GetSiblingIndex() > ix)
             _pageBack.SetSiblingIndex(ix);
-          var Kparent = (RectTransform)_pageBack.parent;
-          var lo = (Vector2)Kparent.InverseTransformPoint(_craftAt[0]);
-          var hi = (Vector2)Kparent.InverseTransformPoint(_craftAt[2]);
+          var parent = (RectTransform)_pageBack.parent;
+          var lo = (Vector2)parent.InverseTransformPoint(_craftAt[0]);
+          var hi = (Vector2)parent.InverseTransformPoint(_craftAt[2]);
           _pageBack.anchorMin = _pageBack.anchorMax = new Vector2(0.5f, 0.5f);
           _pageBack.pivot = new Vector2(0.5f, 0.5f);
           // Centre pivot and anchors, so the midpoint and size of the crafting panel's corners
@@ -791,7 +791,7 @@ namespace PriteVel {
           _pageBack.sizeDelta = new Vector2(Mathf.Abs(hi.x - lo.x), Mathf.Abs(hi.y - lo.y));
         }
       }
-      if (crafting) {
+      if (offCrafting) {
         // the appearance grid's top-left goes to the crafting panel's
         System.Array.Copy(_craftIn, _a, 4);
         foreach (var appear in new[] {"Appearance grid"}) {
@@ -861,8 +861,8 @@ namespace PriteVel {
         }
         if (toggle.GetComponent<Button>() == null) continue;
         if (toggle.name.StartsWith("Reset HUD")) {           // Elrivia has its own HUD reset
-          var chh = toggle.GetComponent<CanvasGroup>() ?? toggle.gameObject.AddComponent<CanvasGroup>();
-          if (chh.alpha != 0f) { chh.alpha = 0f; chh.blocksRaycasts = false; }
+          var cg = toggle.GetComponent<CanvasGroup>() ?? toggle.gameObject.AddComponent<CanvasGroup>();
+          if (cg.alpha != 0f) { cg.alpha = 0f; cg.blocksRaycasts = false; }
           continue;
         }
         var tx = toggle.GetComponentInChildren<TMP_Text>();
@@ -875,7 +875,7 @@ namespace PriteVel {
         // A text never seen with a prefix counts as off.
         bool on = _optOn.TryGetValue(tx, out var v) && v;
         if (Fonts.Medium != null && tx.font != Fonts.Medium) tx.font = Fonts.Medium;
-        var rows = on ? Color.white : Theme.C(t.dim); if (tx.color != rows) tx.color = rows;
+        var ink = on ? Color.white : Theme.C(t.dim); if (tx.color != ink) tx.color = ink;
         if (!tx.enableAutoSizing) {
           // Shrinks to fit down to 75% of its size, on one line.
           tx.enableAutoSizing = true; tx.fontSizeMax = tx.fontSize; tx.fontSizeMin = tx.fontSize * 0.75f;
@@ -993,7 +993,7 @@ namespace PriteVel {
       if (child.gameObject.activeSelf != on) child.gameObject.SetActive(on);
     }
 
-    private static float _a2w(RectTransform cell) { cell.GetWorldCorners(_a); return _a[2].x - _a[0].x; }
+    private static float WorldWidth(RectTransform cell) { cell.GetWorldCorners(_a); return _a[2].x - _a[0].x; }
     private static void Label(RectTransform cell, bool show) {
       // Only a "Label" sibling right after the cell is handled, and only while it is active.
       int i = cell.GetSiblingIndex() + 1;
@@ -1009,7 +1009,7 @@ namespace PriteVel {
         lt.fontSizeMax = Mathf.Min(lt.fontSize, 9f); lt.fontSizeMin = 4f;
         lt.enableAutoSizing = true; lt.textWrappingMode = TextWrappingModes.NoWrap;
       }
-      float w = _a2w(cell) / Mathf.Max(0.0001f, lab.lossyScale.x);    // in the label's own space
+      float w = WorldWidth(cell) / Mathf.Max(0.0001f, lab.lossyScale.x);    // in the label's own space
       if (Mathf.Abs(lab.sizeDelta.x - w) > 0.5f) lab.sizeDelta = new Vector2(w, lab.sizeDelta.y);
       var cg = cell.GetComponent<CanvasGroup>();                      // a greyed cell greys its label with it
       float seen = cg != null ? cg.alpha : 1f;
