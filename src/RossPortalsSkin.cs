@@ -223,15 +223,15 @@ namespace PriteVel
                 });
             }
 
-            var (frame, edge) = Kit.Box(panel.transform, FrameName, Theme.C(t.glass), Theme.C(t.line2), WindowRadius);
+            var (frame, fill) = Kit.Box(panel.transform, FrameName, Theme.C(t.glass), Theme.C(t.line2), WindowRadius);
 
             _ledger.Own(frame);
             Kit.Fill(frame.rectTransform);
             // As first sibling the frame draws behind every other child of the panel.
             frame.rectTransform.SetAsFirstSibling();
-            Art.Window(frame, edge);
+            Art.Window(frame, fill);
 
-            Knots.Corners(frame, edge, WindowRadius, Theme.C(t.accent));
+            Knots.Corners(frame, fill, WindowRadius, Theme.C(t.accent));
 
             foreach (var input in panel.GetComponentsInChildren<InputField>(true))
             {

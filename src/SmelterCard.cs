@@ -121,7 +121,7 @@ internal static class SmelterCard
         foreach (var (label, value) in new[] { ("Type · " + (typeOut ? "on" : "off"), 0), ("On", 1), ("Off", 2) })
         {
             bool on = mode == value;
-            var (btn, txt) = Kit.Box(_root, "Mode", on ? Theme.C(t.accentSoft) : Theme.C(t.raised), on ? Theme.C(t.accent) : Theme.C(t.line2), 7f);
+            var (btn, fill) = Kit.Box(_root, "Mode", on ? Theme.C(t.accentSoft) : Theme.C(t.raised), on ? Theme.C(t.accent) : Theme.C(t.line2), 7f);
             Kit.At(btn.rectTransform, bx, 72, 62, 28);
             btn.raycastTarget = true;
             // Copying the loop value gives each listener its own mode number.

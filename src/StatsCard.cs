@@ -173,7 +173,7 @@ namespace PriteVel
                     // are left out.
                     if (tx + tw > 240f) { UnityEngine.Object.Destroy(tl.gameObject); break; }
                     // Every tab reads as one: a RAISED chip at rest and an accent-tinted face once picked.
-                    var (img, brd) = Kit.Box(_povTabs, name, on ? Color.Lerp(Theme.C(_t.raised2), Theme.C(_t.accent), 0.45f) : Theme.C(_t.raised2),
+                    var (img, fill) = Kit.Box(_povTabs, name, on ? Color.Lerp(Theme.C(_t.raised2), Theme.C(_t.accent), 0.45f) : Theme.C(_t.raised2),
                         Theme.C(_t.line2), 7f);
                     Kit.At(img.rectTransform, tx, 0f, tw, 22f);
                     img.raycastTarget = true;
@@ -182,7 +182,7 @@ namespace PriteVel
                     var a = act;
                     // Zeroing _next makes the next Tick redraw at once rather than up to half a
                     // second later.
-                    Kit.Lit(img.gameObject.AddComponent<Button>(), brd).onClick.AddListener(() => { a(); _next = 0f; });
+                    Kit.Lit(img.gameObject.AddComponent<Button>(), fill).onClick.AddListener(() => { a(); _next = 0f; });
                     tx += tw + 5f;
                 }
             }
@@ -252,7 +252,7 @@ namespace PriteVel
             {
                 var se = ordered[i];
                 bool debuff = HudView.IsDebuff(se);
-                var (img, brd) = Kit.Box(_fx, se.name, Theme.C(_t.glass), Theme.C(debuff ? _t.health : _t.line2), 7f);
+                var (img, fill) = Kit.Box(_fx, se.name, Theme.C(_t.glass), Theme.C(debuff ? _t.health : _t.line2), 7f);
                 // Seven per row at a 34 stride, with rows 36 apart. Example: the ninth effect (i =
                 // 8) sits at 34, 36.
                 Kit.At(img.rectTransform, i % 7 * 34, i / 7 * 36, 30f, 30f);

@@ -99,7 +99,7 @@ internal sealed class TextsPage
         {
             string label = kv.Key;
             bool chosen = label == _sel;
-            var (b, ol) = Kit.Box(_list, "Text", chosen ? Theme.C(_t.accentSoft) : new Color(0,0,0,0),
+            var (b, fill) = Kit.Box(_list, "Text", chosen ? Theme.C(_t.accentSoft) : new Color(0,0,0,0),
                                   chosen ? Theme.C(_t.accent) : new Color(0,0,0,0), 8f);
             Kit.At(b.rectTransform, 0, y, 212, 38f);
             var ic = Kit.Img(b.rectTransform, "I", Kit.Icon("texts_icon"), Color.white, false);

@@ -87,7 +87,7 @@ internal sealed class TrophiesPage
         {
             var d = all[i];
             bool owned = have.Contains(d.name), chosen = d.name == _sel;
-            var (b, ol) = Kit.Box(_grid, d.name, Theme.C(_t.raised), Theme.C(chosen ? _t.accent : _t.glassLine), 9f);
+            var (b, fill) = Kit.Box(_grid, d.name, Theme.C(_t.raised), Theme.C(chosen ? _t.accent : _t.glassLine), 9f);
             // Nine cells per row on a 68 pixel pitch: cell 10 (i = 10) sits at column 1, row 1, so
             // x = 68 and y = 68.
             Kit.At(b.rectTransform, (i % 9) * 68f, (i / 9) * 68f, 62f, 62f);

@@ -305,7 +305,7 @@ internal sealed class UnlocksPage
         var keyMax = Mathf.Min(40f, Mathf.Max(18f, NameHeight(name)));
         var baseH = Mathf.Max(54f, 16f + keyMax + 20f) + (open ? 44f : 0f);
         var h = baseH - (open ? 44f : 0f);
-        var (btn, line) = Kit.Box(_list, "Row",
+        var (btn, fill) = Kit.Box(_list, "Row",
             open ? Theme.C(_t.accentSoft) : Theme.C(_t.raised),
             open ? Theme.C(_t.accent) : Theme.C(_t.glassLine));
         // nested rows sit indented under their group
@@ -413,7 +413,7 @@ internal sealed class UnlocksPage
 
         btn.raycastTarget = true;
         var b = btn.gameObject.AddComponent<Button>();
-        b.targetGraphic = line;
+        b.targetGraphic = fill;
         b.onClick.AddListener(() => { _open = _open == i ? -1 : i; _key = null; });
         return y + baseH + 6f;
     }

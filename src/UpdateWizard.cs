@@ -148,13 +148,13 @@ namespace PriteVel
         static void Button(RectTransform parent, string name, string label, bool accent,
                            float x, float w, ThemeData t, System.Action click)
         {
-            var (back, ring) = Kit.Box(parent, name,
+            var (back, fill) = Kit.Box(parent, name,
                 accent ? Theme.C(t.accent) : new Color(1f, 1f, 1f, 0.06f),
                 accent ? Theme.C(t.accent) : Theme.C(t.line2), 9);
             Kit.At(back.rectTransform, x, 186, w, 44);
             back.raycastTarget = true;
             var b = back.gameObject.AddComponent<Button>();
-            b.targetGraphic = ring;
+            b.targetGraphic = fill;
             b.onClick.AddListener(() => click());
             var txt = Kit.Text(back.rectTransform, "T", label, Fonts.Bold, 14,
                 accent ? new Color(0.024f, 0.082f, 0.051f) : Theme.C(t.text));
