@@ -139,10 +139,10 @@ namespace PriteVel
                 if (c.name.StartsWith("Btn") || c.name == "Note") Object.Destroy(c.gameObject);
             // Buttons start at 38, 256 and 474. The last ends at 682, leaving 38 on the right of
             // the 720-wide card.
-            const float w = 208, y = 38;
-            Button(card, "Btn-keep", "Keep my UI", false, y, w, t, () => Choose(Path.Keep));
-            Button(card, "Btn-min", "Switch to Minimal", true, y + w + 10, w, t, () => Choose(Path.Minimal));
-            Button(card, "Btn-own", "Set up my own", false, y + 2 * (w + 10), w, t, () => Choose(Path.Own));
+            const float w = 208, x = 38;
+            Button(card, "Btn-keep", "Keep my UI", false, x, w, t, () => Choose(Path.Keep));
+            Button(card, "Btn-min", "Switch to Minimal", true, x + w + 10, w, t, () => Choose(Path.Minimal));
+            Button(card, "Btn-own", "Set up my own", false, x + 2 * (w + 10), w, t, () => Choose(Path.Own));
         }
 
         static void Button(RectTransform parent, string name, string label, bool accent,
