@@ -132,13 +132,13 @@ internal sealed class TextsPage
         Kit.At(tt.rectTransform, 0, 0, 392, 26f);
         // Stored texts hold literal backslash-n sequences; they are turned into real line breaks
         // before display and measurement.
-        string title = Localization.instance.Localize(selected.Value).Replace("\\n", "\n");
-        var body = Kit.Text(_body, "Body", title, Fonts.Lore, 15f, Theme.C(_t.dim));
+        string text = Localization.instance.Localize(selected.Value).Replace("\\n", "\n");
+        var body = Kit.Text(_body, "Body", text, Fonts.Lore, 15f, Theme.C(_t.dim));
         body.fontStyle = FontStyles.Italic; body.textWrappingMode = TextWrappingModes.Normal;
         body.lineSpacing = 12f; body.paragraphSpacing = 12f;
         // Before the text has a width its preferred height is unreliable, so a fixed 400 is used
         // as a fallback.
-        float bh = Kit.W(body) > 0 ? body.GetPreferredValues(title, 392, 0).y : 400f;
+        float bh = Kit.W(body) > 0 ? body.GetPreferredValues(text, 392, 0).y : 400f;
         Kit.At(body.rectTransform, 0, 38, 392, bh + 10);
         // Content height is the 38 pixel title offset, the body height and 20 pixels of padding.
         _body.sizeDelta = new Vector2(0f, 38 + bh + 20);
