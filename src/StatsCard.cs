@@ -247,7 +247,7 @@ namespace PriteVel
             _fxKey = key;
             foreach (Transform c in _fx) UnityEngine.Object.Destroy(c.gameObject);
             // One real tooltip, borrowed from the inventory grid's slots.
-            var grid = InventoryGui.instance != null ? InventoryGui.instance.m_playerGrid.m_elementPrefab.GetComponent<UITooltip>()?.m_tooltipPrefab : null;
+            var tipPrefab = InventoryGui.instance != null ? InventoryGui.instance.m_playerGrid.m_elementPrefab.GetComponent<UITooltip>()?.m_tooltipPrefab : null;
             for (int i = 0; i < ordered.Count; i++)
             {
                 var se = ordered[i];
@@ -261,10 +261,10 @@ namespace PriteVel
                 // Without this every icon is stretched to a perfect square.
                 ico.preserveAspect = true;
                 img.raycastTarget = true;
-                if (grid != null)
+                if (tipPrefab != null)
                 {
                     var tt = img.gameObject.AddComponent<UITooltip>();
-                    tt.m_tooltipPrefab = grid;
+                    tt.m_tooltipPrefab = tipPrefab;
                     var desc = se.GetTooltipString();
                     tt.Set(Localization.instance.Localize(se.m_name),
                         Localization.instance.Localize(string.IsNullOrEmpty(desc) ? "" : desc), null, default);
