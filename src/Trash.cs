@@ -72,9 +72,9 @@ namespace PriteVel {
             _tick = Kit.IconImg(tickBox.rectTransform, "check", Theme.C(t.accent), 14f);
             Kit.At(_tick.rectTransform, 2f, 2f, 14f, 14f);
             _tick.enabled = false;
-            TextMeshProUGUI drop = Kit.Text(_body, "DontAskLabel", "Don't ask again", Fonts.Medium, 13f, Theme.C(t.dim));
-            Kit.At(drop.rectTransform, 48f, 80f, 300f, 22f);
-            drop.alignment = TextAlignmentOptions.Left;
+            TextMeshProUGUI label = Kit.Text(_body, "DontAskLabel", "Don't ask again", Fonts.Medium, 13f, Theme.C(t.dim));
+            Kit.At(label.rectTransform, 48f, 80f, 300f, 22f);
+            label.alignment = TextAlignmentOptions.Left;
             Image ticking = Kit.Img(_body, "DontAskHit", null, new Color(0, 0, 0, 0), true);
             Kit.At(ticking.rectTransform, 18f, 78f, 180f, 26f);
             ticking.raycastTarget = true;
