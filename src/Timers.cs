@@ -124,7 +124,7 @@ internal static class Timers
         // allows overcooking, the soonest cooked slot is the next to burn
         string lines = "";
         var d = nv.GetZDO();
-        double next = double.MaxValue, all = double.MaxValue;
+        double next = double.MaxValue, burn = double.MaxValue;
         for (int i = 0; i < __instance.m_slots.Length; i++)
         {
             var name = d.GetString("slot" + i, "");
@@ -138,12 +138,12 @@ internal static class Timers
                 // burns at twice the cook time only on stations that overcook. Cook time 25 with
                 // 30 s on the slot burns in 20 s.
                 case 0: next = Math.Min(next, c.m_cookTime - at); break;
-                case 1 when __instance.m_canOvercookItems: all = Math.Min(all, c.m_cookTime * 2f - at); break;
+                case 1 when __instance.m_canOvercookItems: burn = Math.Min(burn, c.m_cookTime * 2f - at); break;
             }
         }
         // MaxValue means no slot qualified, so that line is left out.
         if (next < double.MaxValue) lines += "\nReady in " + Span(next);
-        if (all < double.MaxValue) lines += "\nBurns in " + Span(all);
+        if (burn < double.MaxValue) lines += "\nBurns in " + Span(burn);
         return lines;
     }
 
