@@ -44,7 +44,7 @@ namespace PriteVel
             var missing = new List<string>();
             // Patches one slot check with a postfix of ours; a missing type or method is recorded
             // instead of stopping the other patches.
-            void bfp(Type t, string m, string mine)
+            void guard(Type t, string m, string mine)
             {
                 var mi = t != null ? AccessTools.Method(t, m) : null;
                 if (mi == null) { missing.Add(m); return; }
@@ -52,9 +52,9 @@ namespace PriteVel
             }
             // Their slot checks also answer true for our rows, worn gear and locked cells.
             var c = T("CompatibilitySupport");
-            bfp(c, "IsEquipOrQuickSlot", nameof(GuardPost));
-            bfp(c, "IsEquipSlot", nameof(FixedPost));
-            bfp(T("UserConfig"), "IsSlotFavorited", nameof(TrashGuardPost));
+            guard(c, "IsEquipOrQuickSlot", nameof(GuardPost));
+            guard(c, "IsEquipSlot", nameof(FixedPost));
+            guard(T("UserConfig"), "IsSlotFavorited", nameof(TrashGuardPost));
             // The favourite check only counts our slots while their QuickTrash runs
             var qt = AccessTools.Method(T("TrashModule"), "QuickTrash");
             if (qt != null)
@@ -62,15 +62,15 @@ namespace PriteVel
                     finalizer: new HarmonyMethod(typeof(Qss), nameof(QuickTrashFin)));
             else missing.Add("QuickTrash");
 
-            void vp(Type t, string m)
+            void hideAfter(Type t, string m)
             {
                 var mi = t != null ? AccessTools.Method(t, m) : null;
                 if (mi == null) { missing.Add(m); return; }
                 h.Patch(mi, postfix: new HarmonyMethod(typeof(Qss), nameof(HideUi)));
             }
             // Hide their buttons again after each of their own updates
-            vp(T("ButtonRenderer+MainButtonUpdate"), "UpdateInventoryGuiButtons");
-            vp(T("TrashModule+TrashItemsPatches"), "UpdateTrashCanUI");
+            hideAfter(T("ButtonRenderer+MainButtonUpdate"), "UpdateInventoryGuiButtons");
+            hideAfter(T("TrashModule+TrashItemsPatches"), "UpdateTrashCanUI");
 
             // Each of these may come back null; Call then returns false, so the matching action
             // stays ours.
