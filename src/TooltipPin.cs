@@ -171,7 +171,7 @@ internal static class TooltipPin
         {
             area.GetWorldCorners(screen);
             // screen[0] is the root canvas's bottom-left corner.
-            if (left < screen[0].x) left = live[TopRight].x + gapStep;  //  No room left, to the right.
+            if (left < screen[BottomLeft].x) left = live[TopRight].x + gapStep;  //  No room left, to the right.
         }
 
         // Moves by the difference in left edge and in top, so the tops stay level.
