@@ -90,16 +90,16 @@ internal static class TooltipPin
         pinned = Object.Instantiate(root.gameObject, root.parent);
         pinned.name = PinnedName;  //  Not the tip's own, kept out of tip finds.
         pinned.SetActive(true);
-        var glow = pinned.GetComponent<CanvasGroup>() ?? pinned.AddComponent<CanvasGroup>();
-        glow.alpha = 1f;  //  Not the copy of the tooltip's own delay fade.
-        glow.blocksRaycasts = false;
-        glow.interactable = false;
+        var fade = pinned.GetComponent<CanvasGroup>() ?? pinned.AddComponent<CanvasGroup>();
+        fade.alpha = 1f;  //  Not the copy of the tooltip's own delay fade.
+        fade.blocksRaycasts = false;
+        fade.interactable = false;
         foreach (var group in pinned.GetComponentsInChildren<CanvasGroup>(true))
         {
             group.blocksRaycasts = false;
             // Only active parts are raised to full. Inactive ones keep their alpha for when they
             // show.
-            if (group != glow
+            if (group != fade
                 && group.alpha < 1f && group.gameObject.activeSelf) group.alpha = 1f;
         }
 
