@@ -83,7 +83,7 @@ internal static class Smelters
         ZNetView view = Smelters.ViewOf(s);
         if (!((UnityEngine.Object)view != (UnityEngine.Object)null) || !view.IsValid())
         {
-            return 0;
+            return Follow;
         }
         return view.GetZDO().GetInt("elrivia.auto");
     }
@@ -93,9 +93,9 @@ internal static class Smelters
         int mode = Smelters.Mode(s);
         // Mode 1 is always auto. Mode 0 follows the type's pause state. Mode 2 and unknown values
         // are off.
-        if (mode != 1)
+        if (mode != ForcedOn)
         {
-            if (mode == 0)
+            if (mode == Follow)
             {
                 return !Automation.Paused(s);
             }
@@ -117,9 +117,9 @@ internal static class Smelters
         // while the type is not paused, for an unstamped station or one stamped by this player.
         // Mode 2 and any other value never feed. This keeps two clients from both pulling from
         // chests for one station.
-        if (mode != 1)
+        if (mode != ForcedOn)
         {
-            if (mode == 0 && !Automation.Paused(s))
+            if (mode == Follow && !Automation.Paused(s))
             {
                 // A follow-mode station normally has autoby 0, because SetMode clears it for mode
                 // 0, so any nearby player may feed it.
@@ -150,7 +150,7 @@ internal static class Smelters
 
     internal static void SetAuto(Component s, bool on)
     {
-        Smelters.SetMode(s, on ? 1 : 0);
+        Smelters.SetMode(s, on ? ForcedOn : Follow);
     }
 
     internal static void SetMode(Component s, int mode)
@@ -170,8 +170,8 @@ internal static class Smelters
         view.GetZDO().Set("elrivia.auto", mode);
         // The owner stamp is cleared for follow mode, so any client may feed the station. Forced
         // modes record the setter, which Feeds compares against.
-        view.GetZDO().Set("elrivia.autoby", (mode == 0) ? 0L : player.GetPlayerID());
-        Automation.Track(s, mode == 1);
+        view.GetZDO().Set("elrivia.autoby", (mode == Follow) ? 0L : player.GetPlayerID());
+        Automation.Track(s, mode == ForcedOn);
     }
 
     internal static bool ForcedIn(Component s, string prefab)
@@ -257,7 +257,7 @@ internal static class Smelters
         Player player = Player.m_localPlayer;
         if (z != null && !((UnityEngine.Object)player == (UnityEngine.Object)null) && !((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null) && ZNet.instance.IsServer())
         {
-            z.Set("elrivia.auto", on ? 1 : 0);
+            z.Set("elrivia.auto", on ? ForcedOn : Follow);
             z.Set("elrivia.autoby", on ? player.GetPlayerID() : 0L);
             if (!on)
             {
@@ -456,7 +456,7 @@ internal static class Smelters
                     // A station counts as this player's only when it is forced on (mode 1) and
                     // stamped with this player's ID. Follow-mode stations are never tracked here,
                     // even if this client feeds them.
-                    bool mine = view.GetZDO().GetInt("elrivia.auto") == 1 && view.GetZDO().GetLong("elrivia.autoby") == me;
+                    bool mine = view.GetZDO().GetInt("elrivia.auto") == ForcedOn && view.GetZDO().GetLong("elrivia.autoby") == me;
                     if (mine != tracked.Contains(view.GetZDO().m_uid))
                     {
                         Automation.Track(station, mine);
@@ -720,8 +720,8 @@ internal static class Smelters
         long by = view.GetZDO().GetLong("elrivia.autoby");
         string value = mode switch
         {
-            2 => "Auto: off (set here)", 
-            1 => (!(by != 0L) || !(by != player.GetPlayerID())) ? "Auto: on (set here)" : "Auto: on (another player's)", 
+            ForcedOff => "Auto: off (set here)", 
+            ForcedOn => (!(by != 0L) || !(by != player.GetPlayerID())) ? "Auto: on (set here)" : "Auto: on (another player's)", 
             _ => Automation.Paused(st) ? "Auto: off (its type is off)" : "Auto: on (by its type)", 
         };
         BepInEx.Configuration.KeyboardShortcut effective = Smelters.Effective;
