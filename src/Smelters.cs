@@ -324,16 +324,14 @@ internal static class Smelters
             // accepted.
             if (boxed is BepInEx.Configuration.KeyboardShortcut)
             {
-                BepInEx.Configuration.KeyboardShortcut shortcut = (BepInEx.Configuration.KeyboardShortcut)boxed;
-                keyCode = shortcut.MainKey;
+                keyCode = ((BepInEx.Configuration.KeyboardShortcut)boxed).MainKey;
             }
             else
             {
                 boxed = entry?.BoxedValue;
                 if (boxed is KeyCode)
                 {
-                    KeyCode plainKey = (KeyCode)boxed;
-                    keyCode = plainKey;
+                    keyCode = (KeyCode)boxed;
                 }
             }
         }
