@@ -27,7 +27,7 @@ namespace PriteVel
         internal const int ShortWidth = 3;
         private static ConfigEntry<KeyboardShortcut>[,] ClassicKeys;
         private static ConfigEntry<KeyboardShortcut>[,] MinimalKeys;
-        internal static int EqRow { get { return Start + 3; } }
+        internal static int EqRow { get { return Start + Count; } }
         /// <summary>
         /// Only the tools row (band 1) is six wide.
         /// </summary>
