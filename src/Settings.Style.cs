@@ -182,7 +182,7 @@ namespace PriteVel
                     // A tab's page is found by matching its button transform in the TabHandler. If
                     // several match, the last one wins.
                     if (th != null) foreach (var tb in th.m_tabs)
-                        if (tb.m_button != null && tb.m_button.transform == (Transform)tab) pg = tb.m_page;
+                        if (tb.m_button != null && tb.m_button.transform == tab) pg = tb.m_page;
                     var lz = tx.GetComponent<Localize>();
                     // Localize is turned off so it cannot overwrite the count appended to the tab
                     // text. The tab name is localized once and stored.
