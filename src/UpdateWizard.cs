@@ -139,22 +139,22 @@ namespace PriteVel
                 if (c.name.StartsWith("Btn") || c.name == "Note") Object.Destroy(c.gameObject);
             // Buttons start at 38, 256 and 474. The last ends at 682, leaving 38 on the right of
             // the 720-wide card.
-            const float w = 208, y = 38;
-            Button(card, "Btn-keep", "Keep my UI", false, y, w, t, () => Choose(Path.Keep));
-            Button(card, "Btn-min", "Switch to Minimal", true, y + w + 10, w, t, () => Choose(Path.Minimal));
-            Button(card, "Btn-own", "Set up my own", false, y + 2 * (w + 10), w, t, () => Choose(Path.Own));
+            const float w = 208, x = 38;
+            Button(card, "Btn-keep", "Keep my UI", false, x, w, t, () => Choose(Path.Keep));
+            Button(card, "Btn-min", "Switch to Minimal", true, x + w + 10, w, t, () => Choose(Path.Minimal));
+            Button(card, "Btn-own", "Set up my own", false, x + 2 * (w + 10), w, t, () => Choose(Path.Own));
         }
 
         static void Button(RectTransform parent, string name, string label, bool accent,
                            float x, float w, ThemeData t, System.Action click)
         {
-            var (back, ring) = Kit.Box(parent, name,
+            var (back, fill) = Kit.Box(parent, name,
                 accent ? Theme.C(t.accent) : new Color(1f, 1f, 1f, 0.06f),
                 accent ? Theme.C(t.accent) : Theme.C(t.line2), 9);
             Kit.At(back.rectTransform, x, 186, w, 44);
             back.raycastTarget = true;
             var b = back.gameObject.AddComponent<Button>();
-            b.targetGraphic = ring;
+            b.targetGraphic = fill;
             b.onClick.AddListener(() => click());
             var txt = Kit.Text(back.rectTransform, "T", label, Fonts.Bold, 14,
                 accent ? new Color(0.024f, 0.082f, 0.051f) : Theme.C(t.text));
