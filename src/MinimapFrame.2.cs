@@ -162,10 +162,10 @@ namespace PriteVel
             // Let the state sit right of the name, capped so a long name doesn't push it out of the frame.
             float nw = Mathf.Min(Mathf.Ceil(Kit.W(_name)), 120f);
             Kit.At(_state.rectTransform, _name.rectTransform.anchoredPosition.x + nw + 8f, 11f, H, 20f);
-            var rt = EnemyBars.Trophy(c);                             // none for some tames, so the letter stands in
-            _pic.sprite = rt;
-            _pic.enabled = rt != null;
-            _letter.text = rt == null && nm.Length > 0 ? nm.Substring(0, 1) : "";
+            var trophy = EnemyBars.Trophy(c);                         // none for some tames, so the letter stands in
+            _pic.sprite = trophy;
+            _pic.enabled = trophy != null;
+            _letter.text = trophy == null && nm.Length > 0 ? nm.Substring(0, 1) : "";
             // Levels 1..3 become 0..2 stars, and anything outside that range is clamped.
             int lvl = Mathf.Clamp(c.GetLevel() - 1, 0, 2);          // vanilla levels run 1..3; only ★★/★★★ are worth showing
             _badge.gameObject.SetActive(lvl > 0);
