@@ -284,15 +284,15 @@ internal sealed class PieceCard
 
     private Button Btn(string label, float x, float y, float w, Action on)
     {
-        (Image panel, Image frame) = Kit.Box(_root, label, Theme.C(_t.raised), Theme.C(_t.line2), 8f);
+        (Image panel, Image fill) = Kit.Box(_root, label, Theme.C(_t.raised), Theme.C(_t.line2), 8f);
         Kit.At(panel.rectTransform, x, y, w, 30f);
         panel.raycastTarget = true;
         TMP_Text t = Kit.Text(panel.rectTransform, "T", label, Fonts.Medium, 12.5f, Theme.C(_t.text));
         t.alignment = TextAlignmentOptions.Center;
         Kit.Fill(t.rectTransform);
         Button b = panel.gameObject.AddComponent<Button>();
-        // The frame, not the panel, takes the button's press tint.
-        b.targetGraphic = frame;
+        // The fill, not the panel, takes the button's press tint.
+        b.targetGraphic = fill;
         b.onClick.AddListener(() => on());
         return b;
     }
