@@ -198,7 +198,7 @@ namespace PriteVel.Jewel
                     + (moved < items.Count ? " · " + (items.Count - moved) + " did not fit" : "");
             }
 
-            var togo = 0;
+            var topped = 0;
 
             foreach (var item in items)
             {
@@ -237,11 +237,11 @@ namespace PriteVel.Jewel
                         break;
                     }
 
-                    togo += amount;
+                    topped += amount;
                 }
             }
 
-            return togo <= 0 ? "Nothing to top up" : "Topped up " + togo + (togo == 1 ? " item" : " items");
+            return topped <= 0 ? "Nothing to top up" : "Topped up " + topped + (topped == 1 ? " item" : " items");
         }
     }
 }
