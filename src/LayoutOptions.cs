@@ -679,7 +679,7 @@ namespace PriteVel
         {
             var minimal = Cfg.MinimalSlots;
             // The slot keys are shown from the section that is in use.
-            var rings = "Keys" + (minimal ? " (Minimal)" : "");
+            var slotSection = "Keys" + (minimal ? " (Minimal)" : "");
             foreach (var section in new[] { "Keys", "Keys (Minimal)" })
             {
                 var any = false;
@@ -690,7 +690,7 @@ namespace PriteVel
                     // Keys other than slot keys are read only from Keys, so Keys (Minimal)
                     // supplies slot keys alone.
                     if (k.StartsWith("FoodSlot") || k.StartsWith("ToolSlot") || k.StartsWith("MeadSlot")
-                        ? section != rings : section != "Keys") continue;
+                        ? section != slotSection : section != "Keys") continue;
                     // The Slot keys heading appears only with Minimal slots on. Otherwise slot
                     // keys are listed under Keys.
                     if (!any) { y = Head(section == "Keys" ? "Keys" : "Slot keys", y + (y > 10 ? 8 : 0)); any = true; }
