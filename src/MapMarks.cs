@@ -152,9 +152,9 @@ namespace PriteVel
             // ticks have passed, whatever the frame rate.
             if ((_typeWait += Time.unscaledDeltaTime) < 3f) return false;
 
-            int purpose = Base;
+            int slot = Base;
             bool[] v = Visible(mm);
-            if (v != null && v.Length > purpose) purpose = v.Length;
+            if (v != null && v.Length > slot) slot = v.Length;
             if (Epic.On)
             {
                 // Wait for their types to register, then sit above both.
@@ -164,13 +164,13 @@ namespace PriteVel
                 if (bounty < Base && loot < Base && _typeWait < 10f) return false;
                 // Sits one above the higher of the two. For example, if the visible array has 22
                 // slots and the types are 22 and 23, vehicles get 24.
-                purpose = Math.Max(purpose, Math.Max(bounty, loot) + 1);
+                slot = Math.Max(slot, Math.Max(bounty, loot) + 1);
                 // Only a value at or past Base is stored, so an unregistered type stays at -1.
                 if (bounty >= Base) BountyTypes[0] = (Minimap.PinType)bounty;
                 if (loot >= Base) TreasureTypes[0] = (Minimap.PinType)loot;
             }
 
-            VehicleTypes[0] = (Minimap.PinType)purpose;
+            VehicleTypes[0] = (Minimap.PinType)slot;
             _typed = true;
             return true;
         }
