@@ -265,7 +265,7 @@ namespace PriteVel
             // Pins are added unsaved (m_save false), so they never go into the player's saved pins
             // and the sweep in Scan can tell them apart.
             Minimap.PinData pin = mm.AddPin(pos,
-                portal ? Minimap.PinType.Icon4 : (Minimap.PinType)Vehicle,
+                portal ? Minimap.PinType.Icon4 : Vehicle,
                 // A portal's name is filled in from its tag as it ticks.
                 portal ? "" : name, false, false, 0L, default);
             if (pin == null) return;
