@@ -176,7 +176,7 @@ internal static class MapStyle {
      foreach (var tex in Resources.FindObjectsOfTypeAll<Texture2D>())
       if (tex.name == "fog_layer") { fog0 = tex; break; }
     }
-    var dark = Darken((Texture)fog0, new Color(0.27f, 0.30f, 0.40f)); // blue teal, not parchment
+    var dark = Darken(fog0, new Color(0.27f, 0.30f, 0.40f)); // blue teal, not parchment
     _l.Do(() => mat.SetTexture("_FogLayerTex", dark),
           () => { if (mat != null) mat.SetTexture("_FogLayerTex", fog0);
                   if (dark != null) UnityEngine.Object.Destroy(dark); });
