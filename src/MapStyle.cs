@@ -1023,10 +1023,10 @@ internal static class MapStyle {
    }
    _groupCard.sizeDelta = new Vector2(280, 30 + y + 8);
 
-   var react = (RectTransform)_groupCard.parent;
+   var parent = (RectTransform)_groupCard.parent;
    var at = RectTransformUtility.WorldToScreenPoint(null, g.Badge.position);
-   RectTransformUtility.ScreenPointToLocalPointInRectangle(react, at, null, out var local);
-   var area = react.rect; var size = _groupCard.sizeDelta;
+   RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, at, null, out var local);
+   var area = parent.rect; var size = _groupCard.sizeDelta;
    var card = new Vector2(local.x - area.xMin - size.x / 2,
     local.y - area.yMax + size.y + 26);
    if (-card.y < 8) card.y = local.y - area.yMax - 26; // flip when it would leave the top edge
@@ -1071,9 +1071,9 @@ internal static class MapStyle {
     _portalTip.sizeDelta = new Vector2(Mathf.Max(Kit.W(_tipName), Kit.W(_tipTo)) + 24, 52);
    }
    if (!_portalTip.gameObject.activeSelf) _portalTip.gameObject.SetActive(true);
-   var react = (RectTransform)_portalTip.parent;
-   RectTransformUtility.ScreenPointToLocalPointInRectangle(react, ptr, null, out var local);
-   var area = react.rect; var size = _portalTip.sizeDelta;
+   var parent = (RectTransform)_portalTip.parent;
+   RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, ptr, null, out var local);
+   var area = parent.rect; var size = _portalTip.sizeDelta;
    var pos = new Vector2(local.x - area.xMin - size.x / 2, local.y - area.yMax + size.y + 14);
    // Above the cursor when there is room, below it, clear of the cursor, when not.
    if (-pos.y < 8) pos.y = local.y - area.yMax - (Cfg.ElriviaCursor.Value ? Cfg.CursorSize.Value : 32f) - 6f;
