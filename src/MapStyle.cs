@@ -640,8 +640,8 @@ internal static class MapStyle {
   static void UndoRemove() {
    if (Removed.Count == 0 || _for == null) return;
    var p = Removed[Removed.Count - 1]; Removed.RemoveAt(Removed.Count - 1);
-   var nm = _for.AddPin(p.Item1, p.Item2, p.Item3, true, p.Item4, p.Item5, p.Item6);
-   if (p.Item7 > 0) PinKinds.Set(nm, p.Item7);
+   var pin = _for.AddPin(p.Item1, p.Item2, p.Item3, true, p.Item4, p.Item5, p.Item6);
+   if (p.Item7 > 0) PinKinds.Set(pin, p.Item7);
    _listKey = null;
   }
 
