@@ -183,16 +183,16 @@ internal static class MapStyle {
    }
 
    var (win, inner) = Kit.Box(large, "elrivia-window", C(t.glass), C(t.glassLine), 14);
-   _l.Own(win); _window = Kit.At(win.rectTransform, 40, 30, 1840, 1000);
+   _l.Own(win); _window = Kit.At(win.rectTransform, WX, WY, WW, WH);
    win.transform.SetSiblingIndex(2); win.raycastTarget = true;
 
    // The map art and its name tags sit right of the sidebar, above the hint strip.
    var artFrame = (RectTransform)m.m_mapImageLarge.transform;
-   _l.Rect(artFrame, r => Kit.At(r, 360, 30, 1520, 956));
-   _l.Rect(m.m_pinNameRootLarge, r => Kit.At(r, 360, 30, 1520, 956));
+   _l.Rect(artFrame, r => Kit.At(r, MX, MY, MW, MH));
+   _l.Rect(m.m_pinNameRootLarge, r => Kit.At(r, MX, MY, MW, MH));
    // The sidebar pane and divider, the hint strip, and the window's corner knotwork.
-   Kit.At(Kit.Img(_window, "Sep", null, C(t.line2), true).rectTransform, 320, 0, 1, 1000);
-   Kit.At(Kit.Img(_window, "BarLine", null, C(t.line2), true).rectTransform, 320, 956, 1520, 1);
+   Kit.At(Kit.Img(_window, "Sep", null, C(t.line2), true).rectTransform, Side, 0, 1, WH);
+   Kit.At(Kit.Img(_window, "BarLine", null, C(t.line2), true).rectTransform, Side, MH, MW, 1);
    Sidebar(_window, t);
    Overlay(large, t);
    HintBar(_window, t);
@@ -232,7 +232,7 @@ internal static class MapStyle {
 
    // Search above the list filters the pins by name.
    Pages.T = Pages.T ?? t;
-   _search = Pages.Search(Kit.At(Kit.Node(w, "elrivia-search"), 0, 0, 320f, 90f),
+   _search = Pages.Search(Kit.At(Kit.Node(w, "elrivia-search"), 0, 0, Side, 90f),
     "Search pins", 15, 46, 290f, q => { _q = (q ?? "").Trim().ToLowerInvariant(); _listKey = null; });
 
    var show = Kit.Text(w, "Show", "SHOW", Fonts.Mono, 10, C(t.mute));
@@ -300,7 +300,7 @@ internal static class MapStyle {
    }
    float y = 112 + ((shown + 1) / 2) * 35 + 8;
    Kit.At(_pinsLabel, 15, y, 290f, 16);
-   Kit.At(_pinsView, 0, y + 22, 320f, 1000f - y - 30);
+   Kit.At(_pinsView, 0, y + 22, Side, WH - y - 30);
   }
 
   // Whether a chip's pins are shown.
@@ -617,7 +617,7 @@ internal static class MapStyle {
 
   // Hints on the left, the undo button after them, Close on the right, in a strip of their own.
   static void HintBar(RectTransform w, ThemeData t) {
-   var bar = Kit.At(Kit.Node(w, "Hints"), 320, 956, 1520, 44);
+   var bar = Kit.At(Kit.Node(w, "Hints"), Side, MH, MW, Bar);
    var left = Kit.Fill(Kit.Node(bar, "Keys")); HintRows.Register(left.gameObject);
    float x0 = 16;
    var pairs = new (string, string)[] {
