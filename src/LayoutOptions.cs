@@ -210,7 +210,7 @@ namespace PriteVel
             var scroll = view.gameObject.AddComponent<ScrollRect>();
             scroll.content = _content;
             scroll.horizontal = false;
-            scroll.scrollSensitivity = 1500;
+            scroll.scrollSensitivity = Kit.ScrollSpeed;
             scroll.movementType = ScrollRect.MovementType.Clamped;
             var bar = Kit.Node(view, "Bar");
             bar.anchorMin = new Vector2(1, 0);

@@ -158,7 +158,7 @@ namespace PriteVel
             var viewImg = view.gameObject.AddComponent<Image>();
             viewImg.color = Color.clear;
             var scroll = view.gameObject.AddComponent<ScrollRect>();
-            scroll.content = _content; scroll.horizontal = false; scroll.scrollSensitivity = 1500f; scroll.movementType = ScrollRect.MovementType.Clamped;
+            scroll.content = _content; scroll.horizontal = false; scroll.scrollSensitivity = Kit.ScrollSpeed; scroll.movementType = ScrollRect.MovementType.Clamped;
             // Tall enough for every part there is, capped to what is on the
             // screen, and below that it scrolls.
             float h = Mathf.Min(screen.y - 400f, 38f + 30f * Layout.Pieces.Count + 10f);

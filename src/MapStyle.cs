@@ -279,7 +279,7 @@ internal static class MapStyle {
    _list.anchorMin = new Vector2(0, 1); _list.anchorMax = Vector2.one;
    _list.pivot = new Vector2(.5f, 1); _list.anchoredPosition = Vector2.zero;
    var scroll = view.gameObject.AddComponent<ScrollRect>();
-   scroll.content = _list; scroll.horizontal = false; scroll.scrollSensitivity = 1500f;
+   scroll.content = _list; scroll.horizontal = false; scroll.scrollSensitivity = Kit.ScrollSpeed;
    scroll.movementType = ScrollRect.MovementType.Clamped;
 
    LayoutChips(new bool[Kinds.Count]); // sizes the list; rebuilt as pins appear

@@ -245,7 +245,7 @@ namespace PriteVel
             var sr = holder.gameObject.AddComponent<ScrollRect>();
             // Clamped movement stops overscroll; the high sensitivity makes each wheel step move
             // far.
-            sr.content = content; sr.horizontal = false; sr.scrollSensitivity = 1500; sr.movementType = ScrollRect.MovementType.Clamped;
+            sr.content = content; sr.horizontal = false; sr.scrollSensitivity = Kit.ScrollSpeed; sr.movementType = ScrollRect.MovementType.Clamped;
             return content;
         }
         /// <summary>
