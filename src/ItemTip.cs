@@ -96,11 +96,11 @@ namespace PriteVel
         /// changes.</summary>
         internal static void Tick()
         {
-            GameObject du = Tip.Invoke();
+            GameObject stock = Tip.Invoke();
             UITooltip tip = Cur.Invoke();
             // The card can only follow a stock tooltip that is live and has an owner. Otherwise it
             // hides, which also clears the cached state so the next show refills.
-            if (du == null || !du.activeSelf || tip == null || Root.Canvas == null)
+            if (stock == null || !stock.activeSelf || tip == null || Root.Canvas == null)
             {
                 Hide();
                 Jewel.SocketTooltip.AfterTick();
@@ -127,11 +127,11 @@ namespace PriteVel
             if (_root == null) Build();
             // A new stock tooltip object gets its own hiding group. Clearing the inner list makes
             // the next step rescan the new object's children at once.
-            if (_hidden != du)
+            if (_hidden != stock)
             {
                 // The stock tooltip stays alive for the game; only its drawing and raycasts go.
-                _hidden = du;
-                CanvasGroup hide = du.GetComponent<CanvasGroup>() ?? du.AddComponent<CanvasGroup>();
+                _hidden = stock;
+                CanvasGroup hide = stock.GetComponent<CanvasGroup>() ?? stock.AddComponent<CanvasGroup>();
                 hide.alpha = 0f;
                 hide.blocksRaycasts = false;
                 _inner = null;
@@ -142,14 +142,14 @@ namespace PriteVel
             if (_inner == null || _innerAt != Time.frameCount / 30)
             {
                 _innerAt = Time.frameCount / 30;
-                _inner = du.GetComponentsInChildren<CanvasGroup>(true);
+                _inner = stock.GetComponentsInChildren<CanvasGroup>(true);
             }
             for (int i = 0; i < _inner.Length; i++)
             {
                 // Nested canvas groups multiply their alpha with their parents', but the game may
                 // set its own back to visible. They are forced to zero on every tick so the stock
                 // content never shows through the card.
-                if (_inner[i] != null && _inner[i].gameObject != du && _inner[i].alpha != 0f)
+                if (_inner[i] != null && _inner[i].gameObject != stock && _inner[i].alpha != 0f)
                     _inner[i].alpha = 0f;
             }
             int dur = Mathf.RoundToInt(item.m_durability);
