@@ -238,8 +238,8 @@ internal static class WornJewelry
         // On a full inventory the item is dropped one unit in front and one above the player
         // rather than lost.
         if (inventory.HaveEmptySlot() && inventory.AddItem(item)) return;
-        var forward = player.transform;
-        ItemDrop.DropItem(item, item.m_stack, forward.position + forward.forward * DropDistance + Vector3.up * DropHeight, forward.rotation);
+        var body = player.transform;
+        ItemDrop.DropItem(item, item.m_stack, body.position + body.forward * DropDistance + Vector3.up * DropHeight, body.rotation);
         player.Message(MessageHud.MessageType.TopLeft, InventoryFull);
     }
 
