@@ -151,8 +151,7 @@ namespace PriteVel
 
 			float y = 0;
 			int named = 0;
-			var gg = Theme.C(t.mute);
-			var gh = ColorUtility.ToHtmlStringRGB(gg);
+			var muteHex = ColorUtility.ToHtmlStringRGB(Theme.C(t.mute));
 			foreach (var e in entries)
 			{
 				if (e == null) continue;
@@ -196,7 +195,7 @@ namespace PriteVel
 						: "position hidden";
 				// Own ping only for a client; a server has no server ping to show.
 				var ping = you && !ZNet.instance.IsServer() ? $" · {Ping():0} ms" : "";
-				var line = Kit.Text(row, "Sub", string.Join("  ·  ", tags) + $"  <color=#{gh}>·  " + sub + ping + "</color>",
+				var line = Kit.Text(row, "Sub", string.Join("  ·  ", tags) + $"  <color=#{muteHex}>·  " + sub + ping + "</color>",
 					Fonts.Medium, 12.5f, Theme.C(t.dim));
 				Kit.At(line.rectTransform, 54, 32, 420, 18);
 				line.overflowMode = TextOverflowModes.Ellipsis;
