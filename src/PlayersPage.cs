@@ -206,17 +206,17 @@ namespace PriteVel
 				void button(bool has, string label, System.Action a)
 				{
 					if (!has) return;
-					var w = Kit.Text(row, "T", label, Fonts.Medium, 12.5f, Color.white);
-					w.alignment = TextAlignmentOptions.Center;
-					var bw = Kit.W(w) + 22;
+					var txt = Kit.Text(row, "T", label, Fonts.Medium, 12.5f, Color.white);
+					txt.alignment = TextAlignmentOptions.Center;
+					var bw = Kit.W(txt) + 22;
 					// Each button is placed left of the previous one with a 6 unit gap, so order
 					// of calls sets right-to-left order.
 					bx -= bw + 6;
 					var bg = Kit.Box(row, label, Theme.C(t.raised), Theme.C(t.line2), 7).Item1;
 					Kit.At(bg.rectTransform, bx, (rowH - 28) / 2, bw, 28);
 					bg.raycastTarget = true;
-					w.transform.SetParent(bg.transform, false);
-					Kit.Fill(w.rectTransform, 0);
+					txt.transform.SetParent(bg.transform, false);
+					Kit.Fill(txt.rectTransform, 0);
 					// Clearing the key and the timer makes the next Tick rebuild, so Block turns
 					// into Unblock right after the click.
 					bg.gameObject.AddComponent<Button>().onClick.AddListener(() => { a(); _key = null; _next = 0; });
