@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace PriteVel;
 
-/// <summary>Hotbar / Quickslots / Potionslots, a held-item badge beside the hotbar, and the guardian power - plus the action bars mods add (§18).</summary>
+/// <summary>Hotbar / Quickslots / Potionslots, a held-item badge beside the hotbar, and the guardian power - plus the action bars mods add.</summary>
 internal sealed class MinimalDock
 {
   private const float Top = 820f;
@@ -41,7 +41,7 @@ internal sealed class MinimalDock
   internal readonly RectTransform Abilities;
   private readonly Image _powerIcon, _powerCd;
   private readonly float _pipK;
-  private const float VitW = 400, VitH = 62;   // the grouped vitals backplate (§10)
+  private const float VitW = 400, VitH = 62;   // the grouped vitals backplate
   private const float VitDown = 102;            // its lowest resting y, with the ring below (the default layout)
   private const float VitUp = 46;               // steped clear for the tool bar
   private const float MiniW = 46, MiniGap = 6, MiniY = 180;
@@ -58,7 +58,7 @@ internal sealed class MinimalDock
   private readonly RectTransform _heldRoot;
   private readonly TextMeshProUGUI _held;
 
-  /// Whether the vitals stand stepped up for the tool bar (§10).
+  /// Whether the vitals stand stepped up for the tool bar.
   private bool _up;
 
   /// Set from outside to show the Alt-only tool bar as if Alt were held.
@@ -93,16 +93,16 @@ internal sealed class MinimalDock
   {
     _t = t;
     Root = Kit.Node(root, "Bottom");
-    // One island-wide node - the grouped vitals ride the mount-centred axis (§10).
+    // One island-wide node - the grouped vitals ride the mount-centred axis.
     Root.anchorMin = Root.anchorMax = Root.pivot = new Vector2(0.5f, 0);
     Root.anchoredPosition = Vector2.zero;
 
     Root.sizeDelta = new Vector2(1920f, 260f);
 
     // HP / Stam / Adrenalin + shield / IL / guard - one rounded platform on the mount-centred axis, stepping
-    // up for the tool bar (§10).
+    // up for the tool bar.
     _vit = new Vitals(Root, t, HotX, VitDown);
-    // And the Food pips - its own group, on the same axis (§10/§12).
+    // And the Food pips - its own group, on the same axis.
     Layout.Options("food-pips",
       PieceOption.Slide("size", "Icon size", 24, 16, 48),
       PieceOption.Switch("time", "Time left as a number", false));
@@ -122,7 +122,7 @@ internal sealed class MinimalDock
 
     _power = Kit.Node(Root, "Power");
     Layout.Options("power", PieceOption.Switch("panel", "Round panel", false));
-    if (Layout.On("power", "panel"))                      // round glass panel behind the medallion (§§2/10)
+    if (Layout.On("power", "panel"))                      // round glass panel behind the medallion
     {
       Kit.At(Kit.Img(_power, "Line", Kit.Circle(), Theme.C(t.glassLine)).rectTransform, 14, -5, 44, 44);
       Kit.At(Kit.Img(_power, "Fill", Kit.Circle(), Theme.C(t.glass)).rectTransform, 15, -4, 42, 42);
@@ -138,7 +138,7 @@ internal sealed class MinimalDock
     pk.alignment = TextAlignmentOptions.Center;
     Kit.At(pk.rectTransform, 19, 38, 34, 12);
 
-    Abilities = Kit.Node(Root, "Abilities");   // ability slots, placed beside the guardian power (§12)
+    Abilities = Kit.Node(Root, "Abilities");   // ability slots, placed beside the guardian power
 
     Layout.SampleFor("food-pips", on => _sampleFood = on);
     Layout.Apply("food-pips", _pipsRoot);
@@ -170,7 +170,7 @@ internal sealed class MinimalDock
       // Placeholder pieces hold a weapon's icon without it being in your hands - they never count for the name.
       var weapon = p.GetCurrentWeapon();
       if (weapon != null && weapon.m_dropPrefab == null) weapon = null;     // a placeholder that drops nothing
-      // The name is rebuilt only when the held item or its level changes (§18).
+      // The name is rebuilt only when the held item or its level changes.
       if (weapon != _heldItem || (weapon?.m_quality ?? 0) != _heldQ || _heldFirst)
       {
         _heldItem = weapon; _heldQ = weapon?.m_quality ?? 0; _heldFirst = false;
@@ -222,7 +222,7 @@ internal sealed class MinimalDock
                      bool hideEmpty, bool heldOnly, Func<Bar, Vector2> home)
   {
     _bars.TryGetValue(id, out var b);
-    // A replayed skin can destroy our pieces when its root is rebuilt; a gone bar is simply made again (§18).
+    // A replayed skin can destroy our pieces when its root is rebuilt; a gone bar is simply made again.
     if (b != null && b.Count == n && b.Root != null) return b;
     b?.Destroy();
     _bars.Remove(id);
@@ -345,7 +345,7 @@ internal sealed class MinimalDock
     }
     else
     {
-      // Quickslots / Potionslots turn into special rows the moment one is on (§18) - their floor row joins
+      // Quickslots / Potionslots turn into special rows the moment one is on - their floor row joins
       // the bar, so it follows the row's occupants.
       var special = SpecialRows.On && inv.GetHeight() >= SpecialRows.Start + 3;
       var startRow = SpecialRows.Start;
@@ -402,7 +402,7 @@ internal sealed class MinimalDock
       if (Epic.On) Layout.Apply("abilities", Abilities);
     }
 
-    // While the tool bar shows, the vitals step up above it, for as long as it is shown (§10).
+    // While the tool bar shows, the vitals step up above it, for as long as it is shown.
     var up = !Pov.Drives && tools != null && tools.Visible && (alt || invOpen || !Layout.On("tools", "heldonly"))
           && !LayoutStore.Placed("tools") && !LayoutStore.Placed("vitals");   // a placed piece is never stepped
     // One shift for the bar AND the name with it (the name hangs just beneath, so the groups stay one lockup).
@@ -424,7 +424,7 @@ internal sealed class MinimalDock
     for (var i = 0; i < bar.Count; i++)
     {
       var s = _es[kind][i];
-      bar.Avail(i, s.HasValue);                                     // defined in your container, not equipped (§18)
+      bar.Avail(i, s.HasValue);                                     // defined in your container, not equipped
       bar.Fill(i, (s.HasValue ? inv.GetItemAt(s.Value.Cell.x, s.Value.Cell.y) : null) ?? Sample(samples, i),
                s.HasValue ? s.Value.Key.Replace(" + ", " ").Replace("+", " ") : "", invOpen);
       var g = bar.Proxy(i);
@@ -435,7 +435,7 @@ internal sealed class MinimalDock
   }
 
   // BarApi: an action bar added as data - built once per definition; a replayed skin that destroys its pieces
-  // gets the same bar back (§18).
+  // gets the same bar back.
   internal bool HasModBar(string id) => _bars.ContainsKey(id);
 
   /// <summary>
@@ -444,7 +444,7 @@ internal sealed class MinimalDock
   /// </summary>
   private void ModBars(bool invOpen)
   {
-    // Drop what the API stopped naming; the bars that remain STACK UPWARD in creation order (§12/§18).
+    // Drop what the API stopped naming; the bars that remain STACK UPWARD in creation order.
     for (var i = _modIds.Count - 1; i >= 0; i--)
       if (!Look.ActionBars.Exists(b => b.Id == _modIds[i]))
       {
@@ -453,7 +453,7 @@ internal sealed class MinimalDock
         _modIds.RemoveAt(i);
       }
 
-    var y = HotY - 150;                                 // the first bar one row above the vitals platform (§12)
+    var y = HotY - 150;                                 // the first bar one row above the vitals platform
     foreach (var def in Look.ActionBars)
     {
       // A new record object under an id already built counts as a redefinition, even with the same
@@ -482,13 +482,13 @@ internal sealed class MinimalDock
           bar.Fill(i, null, "", invOpen);
         }
         var g = bar.Proxy(i);
-        g.Y = -1;                                       // a bar is not a stock row (§18)
+        g.Y = -1;                                       // a bar is not a stock row
         if (g.Use == null && def.Use != null)
         {
           // The for loop shares one `i` across iterations, so the lambda captures copies.
           // Otherwise every slot would fire with the final index. Use is set only once per proxy,
           // while it is still null.
-          var slot = i; var bd = def;                   // the row you click is the row that fires (§18)
+          var slot = i; var bd = def;                   // the row you click is the row that fires
           g.Use = () => { try { bd.Use(slot); } catch (Exception e) { Log.Warn($"bar \"{bd.Id}\": use failed ({e.Message})"); } };
         }
       }
@@ -561,7 +561,7 @@ internal sealed class MinimalDock
   }
 
   private ItemDrop.ItemData _heldItem; private int _heldQ;
-  private bool _heldFirst = true;   // first tick must register even for a bare-handed hold (0, null) (§18)
+  private bool _heldFirst = true;   // first tick must register even for a bare-handed hold (0, null)
 
   // Sample foods for previewing the pips while none are eaten.
   private bool _sampleFood;
