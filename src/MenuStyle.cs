@@ -53,7 +53,7 @@ namespace PriteVel
 
             var entries = root.Find("MenuEntries") as RectTransform;
             if (entries == null) return;
-            // Entries are stacked DOWN from the top-left like the mockup.
+            // Entries are stacked DOWN from the top-left.
             _l.Rect(entries, r => {
                 r.pivot = new Vector2(0,1); r.anchorMin = r.anchorMax = new Vector2(0,1);
                 r.anchoredPosition = Vector2.zero; });
