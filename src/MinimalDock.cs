@@ -274,13 +274,13 @@ internal sealed class MinimalDock
         // 0 and 2 give a bar of 3.
         n[k] = Mathf.Max(n[k], c.Index + 1);
       }
-      tools = Ensure("tools", "Tools", n[1], false, false, 46, true, false, b => new Vector2(left - 16 - b.Size.x, HotY));
+      tools = Ensure("tools", "Tools", n[1], false, false, MiniW, true, false, b => new Vector2(left - 16 - b.Size.x, HotY));
       // Each bar's width plus a 10 gap pushes the next one outward from the hotbar edge.
       var toolW = (tools != null ? tools.Size.x + 10 : 0);
-      var arrow = Ensure("pov-arrows", "Arrows (Path of Valheiman)", n[0], false, false, 46, true, false, b => new Vector2(left - 16 - toolW - b.Size.x, HotY));
-      var food = Ensure("food", "Food slots", n[2], false, false, 46, true, false, b => new Vector2(right + 16, HotY));
+      var arrow = Ensure("pov-arrows", "Arrows (Path of Valheiman)", n[0], false, false, MiniW, true, false, b => new Vector2(left - 16 - toolW - b.Size.x, HotY));
+      var food = Ensure("food", "Food slots", n[2], false, false, MiniW, true, false, b => new Vector2(right + 16, HotY));
       var foodW = (food != null ? food.Size.x + 10 : 0);
-      var pot = Ensure("meads", "Meads", n[3], false, false, 46, true, false, b => new Vector2(right + 16 + foodW, HotY));
+      var pot = Ensure("meads", "Meads", n[3], false, false, MiniW, true, false, b => new Vector2(right + 16 + foodW, HotY));
       PovFill(arrow, 0, ArrowSamples, invOpen);
       PovFill(tools, 1, ToolSamples, invOpen);
       PovFill(food, 2, FoodSamples, invOpen);
@@ -320,14 +320,14 @@ internal sealed class MinimalDock
         _es[kind][i] = s;
         counts[kind] = Mathf.Max(counts[kind], i + 1);
       }
-      tools = Ensure("tools", "Tools", counts[0], false, true, 46, true, false, b => new Vector2(left - 16 - b.Size.x, HotY));
+      tools = Ensure("tools", "Tools", counts[0], false, true, MiniW, true, false, b => new Vector2(left - 16 - b.Size.x, HotY));
       var toolW = (tools != null ? tools.Size.x + 10 : 0);
-      var quiver = Ensure("quiver", "Quiver", counts[2], false, false, 46, true, false, b => new Vector2(left - 16 - toolW - b.Size.x, HotY));
-      var food = Ensure("food", "Food slots", counts[1], false, false, 46, false, false, b => new Vector2(right + 16, HotY));
+      var quiver = Ensure("quiver", "Quiver", counts[2], false, false, MiniW, true, false, b => new Vector2(left - 16 - toolW - b.Size.x, HotY));
+      var food = Ensure("food", "Food slots", counts[1], false, false, MiniW, false, false, b => new Vector2(right + 16, HotY));
       var foodW = (food != null ? food.Size.x + 10 : 0);
       // Other mods' own bags, the next one along (ExtraSlots stores them; a vanilla inventory has none).
       var bag = ModSlots.For(p);
-      var potions = Ensure("meads", "Meads", bag != null ? 3 : 0, false, false, 46, false, false, b => new Vector2(right + 16 + foodW, HotY));
+      var potions = Ensure("meads", "Meads", bag != null ? 3 : 0, false, false, MiniW, false, false, b => new Vector2(right + 16 + foodW, HotY));
       EsFill(tools, 0, ToolSamples, inv, invOpen);
       EsFill(food, 1, FoodSamples, inv, invOpen);
       EsFill(quiver, 2, ArrowSamples, inv, invOpen);
@@ -352,9 +352,9 @@ internal sealed class MinimalDock
       // The alchemy bag's quick slots are used only when special rows are off.
       var azu = !special && Azu.Drives;
       var potionN = special ? RowCount(inv, 2) : azu ? AzuQuickCount(inv) : 0;
-      tools = Ensure("tools", "Tools (Alt)", special ? RowCount(inv, 1) : 0, true, true, 46, false, true, b => new Vector2(HotX, 122));
-      var food = Ensure("food", "Food slots", special ? RowCount(inv, 0) : 0, false, false, 46, false, false, b => new Vector2(left - 16 - b.Size.x, HotY));
-      var potions = Ensure("meads", "Meads", potionN, false, false, 46, false, false, b => new Vector2(right + 16, HotY));
+      tools = Ensure("tools", "Tools (Alt)", special ? RowCount(inv, 1) : 0, true, true, MiniW, false, true, b => new Vector2(HotX, 122));
+      var food = Ensure("food", "Food slots", special ? RowCount(inv, 0) : 0, false, false, MiniW, false, false, b => new Vector2(left - 16 - b.Size.x, HotY));
+      var potions = Ensure("meads", "Meads", potionN, false, false, MiniW, false, false, b => new Vector2(right + 16, HotY));
       if (tools != null)
       {
         for (var i = 0; i < tools.Count; i++)
