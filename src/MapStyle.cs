@@ -176,23 +176,23 @@ internal static class MapStyle {
      foreach (var tex in Resources.FindObjectsOfTypeAll<Texture2D>())
       if (tex.name == "fog_layer") { fog0 = tex; break; }
     }
-    var dark = Darken((Texture)fog0, new Color(0.27f, 0.30f, 0.40f)); // blue teal, not parchment
+    var dark = Darken(fog0, new Color(0.27f, 0.30f, 0.40f)); // blue teal, not parchment
     _l.Do(() => mat.SetTexture("_FogLayerTex", dark),
           () => { if (mat != null) mat.SetTexture("_FogLayerTex", fog0);
                   if (dark != null) UnityEngine.Object.Destroy(dark); });
    }
 
    var (win, inner) = Kit.Box(large, "elrivia-window", C(t.glass), C(t.glassLine), 14);
-   _l.Own(win); _window = Kit.At(win.rectTransform, 40, 30, 1840, 1000);
+   _l.Own(win); _window = Kit.At(win.rectTransform, WX, WY, WW, WH);
    win.transform.SetSiblingIndex(2); win.raycastTarget = true;
 
    // The map art and its name tags sit right of the sidebar, above the hint strip.
    var artFrame = (RectTransform)m.m_mapImageLarge.transform;
-   _l.Rect(artFrame, r => Kit.At(r, 360, 30, 1520, 956));
-   _l.Rect(m.m_pinNameRootLarge, r => Kit.At(r, 360, 30, 1520, 956));
+   _l.Rect(artFrame, r => Kit.At(r, MX, MY, MW, MH));
+   _l.Rect(m.m_pinNameRootLarge, r => Kit.At(r, MX, MY, MW, MH));
    // The sidebar pane and divider, the hint strip, and the window's corner knotwork.
-   Kit.At(Kit.Img(_window, "Sep", null, C(t.line2), true).rectTransform, 320, 0, 1, 1000);
-   Kit.At(Kit.Img(_window, "BarLine", null, C(t.line2), true).rectTransform, 320, 956, 1520, 1);
+   Kit.At(Kit.Img(_window, "Sep", null, C(t.line2), true).rectTransform, Side, 0, 1, WH);
+   Kit.At(Kit.Img(_window, "BarLine", null, C(t.line2), true).rectTransform, Side, MH, MW, 1);
    Sidebar(_window, t);
    Overlay(large, t);
    HintBar(_window, t);
@@ -232,7 +232,7 @@ internal static class MapStyle {
 
    // Search above the list filters the pins by name.
    Pages.T = Pages.T ?? t;
-   _search = Pages.Search(Kit.At(Kit.Node(w, "elrivia-search"), 0, 0, 320f, 90f),
+   _search = Pages.Search(Kit.At(Kit.Node(w, "elrivia-search"), 0, 0, Side, 90f),
     "Search pins", 15, 46, 290f, q => { _q = (q ?? "").Trim().ToLowerInvariant(); _listKey = null; });
 
    var show = Kit.Text(w, "Show", "SHOW", Fonts.Mono, 10, C(t.mute));
@@ -279,7 +279,7 @@ internal static class MapStyle {
    _list.anchorMin = new Vector2(0, 1); _list.anchorMax = Vector2.one;
    _list.pivot = new Vector2(.5f, 1); _list.anchoredPosition = Vector2.zero;
    var scroll = view.gameObject.AddComponent<ScrollRect>();
-   scroll.content = _list; scroll.horizontal = false; scroll.scrollSensitivity = 1500f;
+   scroll.content = _list; scroll.horizontal = false; scroll.scrollSensitivity = Kit.ScrollSpeed;
    scroll.movementType = ScrollRect.MovementType.Clamped;
 
    LayoutChips(new bool[Kinds.Count]); // sizes the list; rebuilt as pins appear
@@ -300,7 +300,7 @@ internal static class MapStyle {
    }
    float y = 112 + ((shown + 1) / 2) * 35 + 8;
    Kit.At(_pinsLabel, 15, y, 290f, 16);
-   Kit.At(_pinsView, 0, y + 22, 320f, 1000f - y - 30);
+   Kit.At(_pinsView, 0, y + 22, Side, WH - y - 30);
   }
 
   // Whether a chip's pins are shown.
@@ -617,7 +617,7 @@ internal static class MapStyle {
 
   // Hints on the left, the undo button after them, Close on the right, in a strip of their own.
   static void HintBar(RectTransform w, ThemeData t) {
-   var bar = Kit.At(Kit.Node(w, "Hints"), 320, 956, 1520, 44);
+   var bar = Kit.At(Kit.Node(w, "Hints"), Side, MH, MW, Bar);
    var left = Kit.Fill(Kit.Node(bar, "Keys")); HintRows.Register(left.gameObject);
    float x0 = 16;
    var pairs = new (string, string)[] {
@@ -640,8 +640,8 @@ internal static class MapStyle {
   static void UndoRemove() {
    if (Removed.Count == 0 || _for == null) return;
    var p = Removed[Removed.Count - 1]; Removed.RemoveAt(Removed.Count - 1);
-   var nm = _for.AddPin(p.Item1, p.Item2, p.Item3, true, p.Item4, p.Item5, p.Item6);
-   if (p.Item7 > 0) PinKinds.Set(nm, p.Item7);
+   var pin = _for.AddPin(p.Item1, p.Item2, p.Item3, true, p.Item4, p.Item5, p.Item6);
+   if (p.Item7 > 0) PinKinds.Set(pin, p.Item7);
    _listKey = null;
   }
 
@@ -1023,10 +1023,10 @@ internal static class MapStyle {
    }
    _groupCard.sizeDelta = new Vector2(280, 30 + y + 8);
 
-   var react = (RectTransform)_groupCard.parent;
+   var parent = (RectTransform)_groupCard.parent;
    var at = RectTransformUtility.WorldToScreenPoint(null, g.Badge.position);
-   RectTransformUtility.ScreenPointToLocalPointInRectangle(react, at, null, out var local);
-   var area = react.rect; var size = _groupCard.sizeDelta;
+   RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, at, null, out var local);
+   var area = parent.rect; var size = _groupCard.sizeDelta;
    var card = new Vector2(local.x - area.xMin - size.x / 2,
     local.y - area.yMax + size.y + 26);
    if (-card.y < 8) card.y = local.y - area.yMax - 26; // flip when it would leave the top edge
@@ -1071,9 +1071,9 @@ internal static class MapStyle {
     _portalTip.sizeDelta = new Vector2(Mathf.Max(Kit.W(_tipName), Kit.W(_tipTo)) + 24, 52);
    }
    if (!_portalTip.gameObject.activeSelf) _portalTip.gameObject.SetActive(true);
-   var react = (RectTransform)_portalTip.parent;
-   RectTransformUtility.ScreenPointToLocalPointInRectangle(react, ptr, null, out var local);
-   var area = react.rect; var size = _portalTip.sizeDelta;
+   var parent = (RectTransform)_portalTip.parent;
+   RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, ptr, null, out var local);
+   var area = parent.rect; var size = _portalTip.sizeDelta;
    var pos = new Vector2(local.x - area.xMin - size.x / 2, local.y - area.yMax + size.y + 14);
    // Above the cursor when there is room, below it, clear of the cursor, when not.
    if (-pos.y < 8) pos.y = local.y - area.yMax - (Cfg.ElriviaCursor.Value ? Cfg.CursorSize.Value : 32f) - 6f;
