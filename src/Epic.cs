@@ -164,7 +164,7 @@ namespace PriteVel {
     internal static int PinType(string which) {
       if (!On || _main == null) return -1;
       Traverse t = Traverse.Create(_main);
-      object v = t.Property(which).PropertyExists() ? (object)t.Property(which).GetValue() : (t.Field(which).FieldExists() ? (object)t.Field(which).GetValue() : null);
+      object v = t.Property(which).PropertyExists() ? t.Property(which).GetValue() : (t.Field(which).FieldExists() ? t.Field(which).GetValue() : null);
       // Any numeric or enum value is converted to int.
       return v != null ? Convert.ToInt32(v) : -1;
     }
