@@ -235,10 +235,10 @@ namespace PriteVel
             }
             var name = Txt("Name", "The Elder", Fonts.Norse, 30f, new Color32(0xf4, 0xef, 0xe6, 0xff), 20f, TextAlignmentOptions.Center);
             name.characterSpacing = 5f;
-            var track = (RectTransform)Kit.Panel(holder, "Track", new Color(0f, 0f, 0f, 0.42f), 3).rectTransform;
+            var track = Kit.Panel(holder, "Track", new Color(0f, 0f, 0f, 0.42f), 3).rectTransform;
             track.anchorMin = track.anchorMax = new Vector2(0.5f, 0.5f); track.sizeDelta = new Vector2(600, 6);
             track.anchoredPosition = new Vector2(0f, -6f);
-            var fill = (RectTransform)Kit.Panel(track, "Fill", new Color32(0xd9, 0x44, 0x3f, 255), 3).rectTransform;
+            var fill = Kit.Panel(track, "Fill", new Color32(0xd9, 0x44, 0x3f, 255), 3).rectTransform;
             // The fill covers 70% of the track, matching the "1750 / 2500" text below it.
             fill.anchorMin = Vector2.zero; fill.anchorMax = new Vector2(0.7f, 1f);
             fill.offsetMin = fill.offsetMax = Vector2.zero;
