@@ -1836,8 +1836,7 @@ namespace PriteVel
             var star = _l.Own(Kit.Img(c, "elrivia-star", Kit.Star(), Theme.C(t.stamina), false));
             RectTransform starR = star.rectTransform;
             starR.pivot = new Vector2(1, 1);
-            RectTransform starA = starR;
-            starA.anchorMax = starA.anchorMin = new Vector2(1, 1);
+            starR.anchorMax = starR.anchorMin = new Vector2(1, 1);
             starR.anchoredPosition = new Vector2(-18, -7);
             starR.sizeDelta = new Vector2(9, 9);
             star.enabled = false;
