@@ -202,12 +202,12 @@ namespace PriteVel
             // First among siblings, so the frame draws behind the game's own player panel content.
             _frame.SetAsFirstSibling();
             _ours.Add(_frame.gameObject);
-            var (panel, line) = Kit.Box(_frame, "elrivia-panel", Theme.C(t.glass), Theme.C(t.line2), 14);
+            var (panel, panelFill) = Kit.Box(_frame, "elrivia-panel", Theme.C(t.glass), Theme.C(t.line2), 14);
             Kit.Fill(panel.rectTransform, 0);
             panel.raycastTarget = true;
             _panel = panel.rectTransform;
             _acts.Clear();
-            Knots.Corners(panel, line, 14, Theme.C(t.accent), null);
+            Knots.Corners(panel, panelFill, 14, Theme.C(t.accent), null);
             panel.gameObject.SetActive(false);
             _bagPanel = Board("elrivia-bag", t);
             _charPanel = Board("elrivia-character-window", t);
@@ -438,9 +438,9 @@ namespace PriteVel
 
         private static RectTransform Board(string name, ThemeData t)
         {
-            var (box, edge) = Kit.Box(_frame, name, Theme.C(t.glass), Theme.C(t.line2), 14);
+            var (box, fill) = Kit.Box(_frame, name, Theme.C(t.glass), Theme.C(t.line2), 14);
             box.raycastTarget = true;
-            Knots.Corners(box, edge, 14, Theme.C(t.accent), null);
+            Knots.Corners(box, fill, 14, Theme.C(t.accent), null);
             // First in the frame, so each board draws behind everything else built into it.
             box.rectTransform.SetAsFirstSibling();
             return box.rectTransform;
@@ -540,7 +540,7 @@ namespace PriteVel
             {
                 var tab = info.Find(tabName) as RectTransform;
                 if (tab == null) { continue; }
-                var (tile, edge) = Kit.Box(tab, "elrivia-tile", Theme.C(t.raised), Theme.C(t.glassLine), 10);
+                var (tile, fill) = Kit.Box(tab, "elrivia-tile", Theme.C(t.raised), Theme.C(t.glassLine), 10);
                 _l.Own(tile);
                 tile.rectTransform.SetAsFirstSibling();
                 Kit.Fill(tile.rectTransform, 0);
@@ -556,7 +556,7 @@ namespace PriteVel
                         button.colors = trophies.colors;
                         iconG.color = Color.white;
                     }
-                    else { button.targetGraphic = edge; }
+                    else { button.targetGraphic = fill; }
                 }
                 var tip = tab.GetComponent<UITooltip>();
                 // The game's tooltip on the tab is turned off, and only through the ledger, so
@@ -565,7 +565,7 @@ namespace PriteVel
                 {
                     _l.Do(() => { tip.enabled = false; }, () => { if (tip != null) { tip.enabled = true; } });
                 }
-                _tabs.Add((tabName, tile, edge));
+                _tabs.Add((tabName, tile, fill));
                 _l.Off(tab.Find("Background")?.GetComponent<Graphic>());
                 foreach (var part in new[] { "Icon", "Checked", "Image" })
                 {
@@ -594,7 +594,7 @@ namespace PriteVel
                 }
             }
             MinimalTabs(info, panel.rectTransform, laid, t);
-            var (gear, gearEdge) = Kit.Box(info, "elrivia-gear", Theme.C(t.raised), Theme.C(t.glassLine), 8);
+            var (gear, gearFill) = Kit.Box(info, "elrivia-gear", Theme.C(t.raised), Theme.C(t.glassLine), 8);
             _l.Own(gear);
             var gr = gear.rectTransform;
             gr.pivot = gr.anchorMin = gr.anchorMax = new Vector2(0.5f, 0.5f);
@@ -604,14 +604,14 @@ namespace PriteVel
             Kit.At(cog.rectTransform, 7, 7, 18, 18);
             gear.raycastTarget = true;
             var settings = gear.gameObject.AddComponent<Button>();
-            settings.targetGraphic = gearEdge;
+            settings.targetGraphic = gearFill;
             settings.onClick.AddListener(() =>
             {
                 InventoryGui.instance?.Hide();
                 ConfigPage.Show(Root.Canvas.transform, t, false);
             });
             gear.enabled = false;
-            gearEdge.enabled = false;
+            gearFill.enabled = false;
             cog.enabled = false;
             var word = Kit.Text(gr, "T", "Settings", Fonts.Medium, 13, Color.white);
             word.alignment = TextAlignmentOptions.Center;
@@ -978,7 +978,7 @@ namespace PriteVel
             // The 64-wide tab box sits in a 52-wide clipping mask offset by 12 units: at −12 for
             // right-edge tabs, at 0 for left ones. One rounded end is cut off, leaving a flat side
             // against the panel. The down variant does the same vertically.
-            var (tab, edge) = Kit.Box(clip, "Tab", Theme.C(t.glass), Theme.C(t.line2), 10);
+            var (tab, fill) = Kit.Box(clip, "Tab", Theme.C(t.glass), Theme.C(t.line2), 10);
             tab.raycastTarget = true;
             if (down) { Kit.At(tab.rectTransform, 0, -12, UbSlot, StripPitch); }
             else { Kit.At(tab.rectTransform, left ? 0 : -12, 0, StripPitch, UbSlot); }
@@ -987,7 +987,7 @@ namespace PriteVel
             if (down) { Kit.At(img.rectTransform, 18, 26, 24, 24); }
             else { Kit.At(img.rectTransform, left ? 14 : 26, 18, 24, 24); }
             var button = tab.gameObject.AddComponent<Button>();
-            button.targetGraphic = edge;
+            button.targetGraphic = fill;
             var colors = button.colors;
             colors.highlightedColor = new Color(1.3f, 1.3f, 1.35f);
             button.colors = colors;
@@ -1595,7 +1595,7 @@ namespace PriteVel
 
         private static float Action(RectTransform head, float x, string label, string icon, ThemeData t, string tip, System.Action on)
         {
-            var (box, edge) = Kit.Box(head, "elrivia-act", Theme.C(t.raised), Theme.C(t.glassLine), 8);
+            var (box, fill) = Kit.Box(head, "elrivia-act", Theme.C(t.raised), Theme.C(t.glassLine), 8);
             var text = Kit.Text(box.rectTransform, "T", label, Fonts.Medium, 12.5f, Theme.C(t.dim));
             text.alignment = TextAlignmentOptions.MidlineLeft;
             // Icon-only buttons are a 30-unit square; labelled ones are the text width plus 35.
@@ -1612,7 +1612,7 @@ namespace PriteVel
             Kit.At(text.rectTransform, 28, 0, w - 28, 30);
             box.raycastTarget = true;
             var button = box.gameObject.AddComponent<Button>();
-            button.targetGraphic = edge;
+            button.targetGraphic = fill;
             var colors = button.colors;
             colors.highlightedColor = new Color(1.3f, 1.3f, 1.35f);
             button.colors = colors;
@@ -1635,7 +1635,7 @@ namespace PriteVel
 
         private static float IconAction(RectTransform head, float x, string icon, string title, string text, string azuButton, GameObject tipPrefab, ThemeData t)
         {
-            var (box, edge) = Kit.Box(head, "elrivia-azu-" + title, Theme.C(t.raised), Theme.C(t.glassLine), 8);
+            var (box, fill) = Kit.Box(head, "elrivia-azu-" + title, Theme.C(t.raised), Theme.C(t.glassLine), 8);
             var rt = box.rectTransform;
             rt.pivot = rt.anchorMin = rt.anchorMax = new Vector2(0, 0.5f);
             rt.anchoredPosition = new Vector2(x, 0);
@@ -1643,7 +1643,7 @@ namespace PriteVel
             Kit.At(Kit.IconImg(box.rectTransform, icon, Theme.C(t.dim), 16).rectTransform, 7, 7, 16, 16);
             box.raycastTarget = true;
             var button = box.gameObject.AddComponent<Button>();
-            button.targetGraphic = edge;
+            button.targetGraphic = fill;
             var colors = button.colors;
             colors.highlightedColor = new Color(1.3f, 1.3f, 1.35f);
             button.colors = colors;
@@ -1691,7 +1691,7 @@ namespace PriteVel
             float x = _modX;
             foreach (var def in Look.Buttons)
             {
-                var (box, edge) = Kit.Box(_head, "elrivia-mod-" + def.Id, Theme.C(t.raised), Theme.C(t.glassLine), 8);
+                var (box, fill) = Kit.Box(_head, "elrivia-mod-" + def.Id, Theme.C(t.raised), Theme.C(t.glassLine), 8);
                 var rt = box.rectTransform;
                 rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0, 0.5f);
                 rt.anchoredPosition = new Vector2(x, 0);
@@ -1704,7 +1704,7 @@ namespace PriteVel
                 if (def.Icon == null) { icon.enabled = false; }
                 box.raycastTarget = true;
                 var button = box.gameObject.AddComponent<Button>();
-                button.targetGraphic = edge;
+                button.targetGraphic = fill;
                 var colors = button.colors;
                 colors.highlightedColor = new Color(1.3f, 1.3f, 1.35f);
                 button.colors = colors;
