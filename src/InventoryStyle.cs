@@ -1998,9 +1998,9 @@ namespace PriteVel
                 // Fill is carried weight over maximum, clamped to 0..1, and 0 when the maximum is
                 // 0. 255/300 gives 0.85 and stays stamina-coloured (the test is above 0.85);
                 // 270/300 gives 0.9, ember; anything at or over the maximum turns health-coloured.
-                var dur = wm > 0 ? Mathf.Clamp01((float)w / wm) : 0;
-                _weightFill.rectTransform.anchorMax = new Vector2(dur, 1);
-                _weightFill.color = Theme.C(dur > 0.999f ? _t.health : dur > 0.85f ? _t.ember : _t.stamina);
+                var k = wm > 0 ? Mathf.Clamp01((float)w / wm) : 0;
+                _weightFill.rectTransform.anchorMax = new Vector2(k, 1);
+                _weightFill.color = Theme.C(k > 0.999f ? _t.health : k > 0.85f ? _t.ember : _t.stamina);
             }
             _stats?.Place(_charShown && _eq != null && _eq.OnStats, 41); _stats?.Tick(p, _eq != null ? _eq.Block : 0);
         }
