@@ -1158,7 +1158,7 @@ namespace PriteVel
             }
             _esPlace.Clear();
             _esMods.Clear();
-            var _a = new EsCursor { row = 1, col = 0 };
+            var cursor = new EsCursor { row = 1, col = 0 };
             var inv = Player.m_localPlayer?.GetInventory();
             var slots = Es.Slots;
             foreach (var sl in slots)
@@ -1187,7 +1187,7 @@ namespace PriteVel
                 }
             }
             Equipment.ModsCount = _esMods.Count;
-            { var last = _a.col > 0 ? _a.row : _a.row - 1; EsBelow = last >= 1 ? last * 61 + 12 : 0; }
+            { var last = cursor.col > 0 ? cursor.row : cursor.row - 1; EsBelow = last >= 1 ? last * 61 + 12 : 0; }
         }
 
         private static void EsCell(Transform c, InventoryElement el, Inventory inv, Vector2 origin)
