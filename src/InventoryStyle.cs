@@ -1599,7 +1599,7 @@ namespace PriteVel
             var text = Kit.Text(box.rectTransform, "T", label, Fonts.Medium, 12.5f, Theme.C(t.dim));
             text.alignment = TextAlignmentOptions.MidlineLeft;
             // Icon-only buttons are a 30-unit square; labelled ones are the text width plus 35.
-            // The return adds a 6-unit gap, so a 50-wide label gives w 99 and moves x on by 105.
+            // The return adds a 6-unit gap, so a 50-wide label gives w 85 and moves x on by 91.
             float w = label.Length == 0 ? 30 : Kit.W(text) + 14 + 21;
             var rt = box.rectTransform;
             rt.pivot = rt.anchorMin = rt.anchorMax = new Vector2(0, 0.5f);
