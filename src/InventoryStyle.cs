@@ -322,7 +322,7 @@ namespace PriteVel
             _beltLine = beltLine.rectTransform;
             Knots.Divider(beltLine, true, Theme.C(t.accent));
             _beltLabels.Clear();
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SpecialRows.Count; i++)
             {
                 var beltLabel = Kit.Text(_frame, "elrivia-beltlabel", SpecialRows.Names[i], Fonts.Mono, 11, Theme.C(t.mute));
                 beltLabel.characterSpacing = 8;
@@ -1924,7 +1924,7 @@ namespace PriteVel
                 var dim = c.Find("elrivia-lock")?.GetComponent<Image>();
                 // The three special rows show a cell only when slot rows are turned on and that
                 // seat is open; the rest are hidden and skipped.
-                if (el != null && !esGrid && el.Position.y >= SpecialRows.Start && el.Position.y < SpecialRows.Start + 3)
+                if (el != null && !esGrid && el.Position.y >= SpecialRows.Start && el.Position.y < SpecialRows.Start + SpecialRows.Count)
                 {
                     bool lent = Cfg.SlotRows.Value && SpecialRows.Open(el.Position.y - SpecialRows.Start, el.Position.x);
                     if (c.gameObject.activeSelf != lent) { c.gameObject.SetActive(lent); }
