@@ -127,7 +127,7 @@ sealed partial class HudView
         _barPanels[2].Item1.rectTransform.GetWorldCorners(_c);
         // Corner 2 is top-right and corner 1 is top-left, so these hold the bar's right edge x and
         // top y in world space.
-        float stackTop = _c[2].x, panelBottom = _c[1].y;
+        float barRight = _c[2].x, barTop = _c[1].y;
         h.GetWorldCorners(_c);
         // Hints grow leftward from the right edge — only ones clear of the
         // bar's right edge stay at the bottom.
@@ -137,8 +137,8 @@ sealed partial class HudView
         float csr = Mathf.Max(1e-4f, h.lossyScale.y);
         // A hint whose left edge is within 8 px of the side bar's right edge is raised to sit 10
         // px above the bar's top. Otherwise it returns to its default y of 36.
-        float want = hintLeft < stackTop + 8 * csr
-            ? h.anchoredPosition.y + (panelBottom + 10 * csr - hintBottom) / csr
+        float want = hintLeft < barRight + 8 * csr
+            ? h.anchoredPosition.y + (barTop + 10 * csr - hintBottom) / csr
             : 36;
         // The half-pixel tolerance avoids rewriting the position, and re-laying out, every time
         // this runs.
