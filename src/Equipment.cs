@@ -625,7 +625,7 @@ namespace PriteVel
                 {
                     // No cell is created while hidden or without c00.
                     if (!show || c00 == null) continue;
-                    slot = _meadSlots[i] = new EqSlot(c00.parent, "Mead", null, 0, 0, _t, _tipPrefab, size, i, 4);
+                    slot = _meadSlots[i] = new EqSlot(c00.parent, "Mead", null, 0, 0, _t, _tipPrefab, size, i, ModSlots.MeadRow);
                     var r = slot.Rect;
                     // Copying c00's anchors and pivot lets the same origin-based position hold for
                     // both.

@@ -77,7 +77,7 @@ sealed partial class HudView
         var ivi = ModSlots.For(Player.m_localPlayer);
         int esAmmoShown = 0;
         for (int i = 0; i < _meads.Length; i++)
-            _meads[i].Set(ivi?.GetItemAt(i, 4));
+            _meads[i].Set(ivi?.GetItemAt(i, ModSlots.MeadRow));
         for (int i = 0; i < _ammo.Length; i++)
             _ammo[i].Set(null);
         foreach (var bind in Es.Slots)
