@@ -144,7 +144,7 @@ namespace PriteVel
             // past the equipment row: meads in the first three tiles of the mead row, keys above it.
             if (y == MeadRow) return x < Meads && Es.Drives && SpecialRows.Accepts(2, it);
             // Rows one to three take keys; any other row, or a negative one, takes nothing.
-            return y >= 1 && y < MeadRow && IsKey(it);
+            return y >= KeyRow && y < MeadRow && IsKey(it);
         }
 
         private static HashSet<string> _keys;
@@ -280,7 +280,7 @@ namespace PriteVel
             int n = 0;
             if (inv != null)
                 foreach (var it in inv.GetAllItems())
-                    if (it.m_gridPos.y >= 1 && it.m_gridPos.y < MeadRow) n++;
+                    if (it.m_gridPos.y >= KeyRow && it.m_gridPos.y < MeadRow) n++;
             return n;
         }
 
