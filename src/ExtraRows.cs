@@ -144,7 +144,7 @@ namespace PriteVel
                 bool inGrid = it.m_gridPos.x < w && it.m_gridPos.y < h && it.m_gridPos.x >= 0 && it.m_gridPos.y >= 0;
                 // An item in a special row is misplaced if the row refuses it or it sits past the
                 // row's width.
-                bool specialRow = inGrid && ours >= 0 && ours < 3
+                bool specialRow = inGrid && ours >= 0 && ours < SpecialRows.Count
                     && (!SpecialRows.Accepts(ours, it) || it.m_gridPos.x >= SpecialRows.RowWidth(ours));
                 if (inGrid && !specialRow) continue;
                 var to = new Vector2i(-1, -1);
@@ -157,7 +157,7 @@ namespace PriteVel
                         if (inv.GetItemAt(x, y) == null && !InvActions.Locked(x, y)) to = new Vector2i(x, y);
                 }
                 // A special row that accepts the item next.
-                for (int i = 0; i < 3 && to.x < 0; i++)
+                for (int i = 0; i < SpecialRows.Count && to.x < 0; i++)
                     for (int x = 0; x < SpecialRows.RowWidth(i) && to.x < 0; x++)
                         if (inv.GetItemAt(x, SpecialRows.Start + i) == null && SpecialRows.Accepts(i, it))
                             to = new Vector2i(x, SpecialRows.Start + i);
