@@ -46,8 +46,8 @@ namespace PriteVel
             var newTop = Base + Extra.Value;
             // Four rows sit below the extra rows; e.g. base 4 with 2 extra makes top 6 and total
             // 10.
-            var oldTotal = oldTop + 4;
-            var newTotal = newTop + 4;
+            var oldTotal = oldTop + SpecialRows.Rows;
+            var newTotal = newTop + SpecialRows.Rows;
             var moves = new List<(ItemDrop.ItemData item, Vector2i to)>();
             var stranded = new List<ItemDrop.ItemData>();
             foreach (var it in Items(inv))
@@ -118,9 +118,9 @@ namespace PriteVel
         {
             var inv = p.GetInventory();
             _applied = Extra.Value;
-            inv.SetHeight(Base + Extra.Value + 4);
+            inv.SetHeight(Base + Extra.Value + SpecialRows.Rows);
             // A grid already open keeps its old height otherwise.
-            InventoryGui.instance?.SetInventorySize(Base + Extra.Value + 4);
+            InventoryGui.instance?.SetInventorySize(Base + Extra.Value + SpecialRows.Rows);
             // Items parked by a save go back to their own cells before rescue, so rescue only sees
             // what is still misplaced.
             int parked = Unpack(inv);
@@ -267,7 +267,7 @@ namespace PriteVel
             // The vanilla row count is taken up either way, so the special rows start below it.
             ExtraRows.Base = rows;
             // A grid already big enough is left as is, so a returning character keeps its layout.
-            if (__instance.GetInventory().GetHeight() >= rows + ExtraRows.Extra.Value + 4) return;
+            if (__instance.GetInventory().GetHeight() >= rows + ExtraRows.Extra.Value + SpecialRows.Rows) return;
             __instance.AddUniqueKeyValue("invrows", rows.ToString());
             ExtraRows.Apply();
             Log.Info($"extra rows: a new character's inventory grown to {__instance.GetInventory().GetHeight()} rows");
@@ -289,8 +289,8 @@ namespace PriteVel
             if (SlotHost.Other) return true;
             __instance.AddUniqueKeyValue("invrows", rows.ToString());
             var inv = __instance.GetInventory();
-            inv.SetHeight(rows + ExtraRows.Extra.Value + 4);
-            InventoryGui.instance?.SetInventorySize(rows + ExtraRows.Extra.Value + 4);
+            inv.SetHeight(rows + ExtraRows.Extra.Value + SpecialRows.Rows);
+            InventoryGui.instance?.SetInventorySize(rows + ExtraRows.Extra.Value + SpecialRows.Rows);
             // Items left outside the new height are dropped by the game before parked items are
             // restored.
             __instance.DropInvalidItems();
