@@ -31,7 +31,7 @@ namespace PriteVel
                     int col = el.Position.x;
                     // Only a block of three rows from SpecialRows.Start and six columns gets
                     // captions, and this keeps row and col inside it before Keys is indexed.
-                    if (SpecialRows.On && row >= 0 && row < 3 && col < 6)
+                    if (SpecialRows.On && row >= 0 && row < SpecialRows.Count && col < SpecialRows.Width)
                     {
                         HudView.CapOn((RectTransform)el.transform, HudView.Short(SpecialRows.Keys[row, col].Value), theme);
                         var kc = el.transform.Find("elrivia-kc") as RectTransform;
