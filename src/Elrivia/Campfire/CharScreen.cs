@@ -237,34 +237,34 @@ internal static class CharScreen
     private static void BuildLeft()
     {
         var box = _left = CampfireUi.Glass(_root, "left").rectTransform;
-        CampfireUi.Place(box, 24f, 24f, 320f, LH);
+        CampfireUi.Place(box, 24f, 24f, LW, LH);
 
-        _tabs = CampfireUi.Place(CampfireUi.Node(box, "tabs"), 12f, Pad, 296f, 30f);
+        _tabs = CampfireUi.Place(CampfireUi.Node(box, "tabs"), Pad, Pad, LI, 30f);
 
-        _worldSearch = CampfireUi.Field(box, "Search", Pad, 54f, 296f, 36f, "search", _ => PaintLeftList());
+        _worldSearch = CampfireUi.Field(box, "Search", Pad, 54f, LI, 36f, "search", _ => PaintLeftList());
         // The list gets whatever height the column has left above the options. For example, 974 -
         // 12 - 152 - 10 - 100 gives 700.
-        _worlds = ElriviaLook.Scroll(box, "list", Pad, ListTop, 296f, (LH - Pad) - WorldOpts - 10f - ListTop);
+        _worlds = ElriviaLook.Scroll(box, "list", Pad, ListTop, LI, (LH - Pad) - WorldOpts - 10f - ListTop);
 
-        _worldsOpts = CampfireUi.Place(CampfireUi.Node(box, "opts"), Pad, LH - WorldOpts - Pad, 296f, WorldOpts);
-        CampfireUi.Rule(_worldsOpts, 0, 0, 296f);
+        _worldsOpts = CampfireUi.Place(CampfireUi.Node(box, "opts"), Pad, LH - WorldOpts - Pad, LI, WorldOpts);
+        CampfireUi.Rule(_worldsOpts, 0, 0, LI);
         _host      = CampfireUi.SwitchRow(_worldsOpts, "Host server",      0f, 10f, Module.HostServer.Value, on => { Module.HostServer.Value = on; Repaint(); }, 160f);
         _cross     = CampfireUi.SwitchRow(_worldsOpts, "Crossplay",        152f, 10f, Module.Crossplay.Value,  on => Module.Crossplay.Value = on, 160f);
         _community = CampfireUi.SwitchRow(_worldsOpts, "Community",        0f, 40f, Module.Community.Value,  on => Module.Community.Value = on, 160f);
-        _password  = CampfireUi.Field(_worldsOpts, "Server password", 0f, 72f, 296f, 36f, "lock", null, null, true);
+        _password  = CampfireUi.Field(_worldsOpts, "Server password", 0f, 72f, LI, 36f, "lock", null, null, true);
 
-        CampfireUi.Acts(_worldsOpts, 118f, 296f, true, new (string, Action, bool)[] {
+        CampfireUi.Acts(_worldsOpts, 118f, LI, true, new (string, Action, bool)[] {
             ("+ New world", NewWorldDialog, true), ("Modifiers", () => ModsView.Open(_world!), true), ("Saves", () => SavesView.Open(true), true), ("Delete", DeleteWorldDialog, true) });
 
-        _serversOpts = CampfireUi.Place(CampfireUi.Node(box, "sopts"), Pad, LH - ServerOpts - Pad, 296f, ServerOpts);
-        CampfireUi.Rule(_serversOpts, 0, 0, 296f);
+        _serversOpts = CampfireUi.Place(CampfireUi.Node(box, "sopts"), Pad, LH - ServerOpts - Pad, LI, ServerOpts);
+        CampfireUi.Rule(_serversOpts, 0, 0, LI);
         CampfireUi.Para(_serversOpts, "Your favourite servers. Find servers searches community ones. Joining an online server puts your character at risk.",
-            kind: "medium", size: 12.5f, CampfireUi.C("mute"), 0f, 10f, 296f, 36f);
+            kind: "medium", size: 12.5f, CampfireUi.C("mute"), 0f, 10f, LI, 36f);
         _remember = CampfireUi.SwitchRow(_serversOpts, "Remember passwords", 0f, 56f, Module.RememberPasswords.Value,
             on => Module.RememberPasswords.Value = on, 220f);
         // Greyed out when the password store is not available.
         _remember.SetEnabled(Passwords.Available);
-        CampfireUi.Acts(_serversOpts, 88f, 296f, true, new (string, Action, bool)[] {
+        CampfireUi.Acts(_serversOpts, 88f, LI, true, new (string, Action, bool)[] {
             ("Find servers", Fejd.ServerBrowser, true), ("+ Add", AddServerDialog, true),
             ("Refresh", () => { _servers = Fejd.FavoriteServers(); Repaint(); Toast(_servers.Count + " favourite servers"); }, true),
             ("Remove", RemoveServerDialog, true) });
@@ -280,13 +280,13 @@ internal static class CharScreen
         var box = _right = CampfireUi.Glass(_root, "right").rectTransform;
         CampfireUi.At(box, 1f, 1f, -24f, -24f, RW, RH);
 
-        _charSearch = CampfireUi.Field(box, "Search characters", Pad, Pad, 296f, 36f, "search", _ => PaintChars());
+        _charSearch = CampfireUi.Field(box, "Search characters", Pad, Pad, RI, 36f, "search", _ => PaintChars());
         // For example, 974 - 60 - 10 - 34 - 12 gives 858 for the character list. Fit uses the same
         // sum.
-        _chars = ElriviaLook.Scroll(box, "list", Pad, 60f, 296f, RH - 60f - 10f - 34f - Pad);
+        _chars = ElriviaLook.Scroll(box, "list", Pad, 60f, RI, RH - 60f - 10f - 34f - Pad);
 
-        _rightActs = CampfireUi.Place(CampfireUi.Node(box, "actions"), 12f, RH - 46f, 296f, 34f);
-        CampfireUi.Acts(_rightActs, 0f, 296f, true, new (string, Action, bool)[] {
+        _rightActs = CampfireUi.Place(CampfireUi.Node(box, "actions"), Pad, RH - 46f, RI, 34f);
+        CampfireUi.Acts(_rightActs, 0f, RI, true, new (string, Action, bool)[] {
             ("+ New character", Fejd.NewCharacter, true), ("Saves", () => SavesView.Open(false), true), ("Delete", DeleteCharacterDialog, true) });
     }
 
@@ -355,7 +355,7 @@ internal static class CharScreen
 
         // Worlds / Servers
         CampfireUi.Clear(_tabs);
-        CampfireUi.Seg(_tabs, 0f, 0f, 296f, new[] { "Worlds", "Servers" }, _serversTab ? 1 : 0, i => { _serversTab = i == 1; _worldSearch.text = ""; Repaint(); }, 13.5f);
+        CampfireUi.Seg(_tabs, 0f, 0f, LI, new[] { "Worlds", "Servers" }, _serversTab ? 1 : 0, i => { _serversTab = i == 1; _worldSearch.text = ""; Repaint(); }, 13.5f);
         _worldsOpts.gameObject.SetActive(!_serversTab);
         _serversOpts.gameObject.SetActive(_serversTab);
         _host.Set(Module.HostServer.Value); _cross.Set(Module.Crossplay.Value); _community.Set(Module.Community.Value);
@@ -419,7 +419,7 @@ internal static class CharScreen
         // The list is at least one row tall, even when empty, so the empty-message paragraph has
         // room. It is at most the viewport, and beyond that it scrolls.
         var h = Mathf.Min(Mathf.Max(_worlds.sizeDelta.y, RowH), viewport);
-        ((RectTransform)_worlds.parent).sizeDelta = new Vector2(296f, h);
+        ((RectTransform)_worlds.parent).sizeDelta = new Vector2(LI, h);
         _worldsOpts.anchoredPosition = new Vector2(Pad, -(ListTop + h + 10f));
         _serversOpts.anchoredPosition = _worldsOpts.anchoredPosition;
         // The column shrinks to end just under the options instead of keeping its full LH.
@@ -427,7 +427,7 @@ internal static class CharScreen
 
         var viewportR = RH - 60f - 10f - 34f - Pad;
         h = Mathf.Min(Mathf.Max(_chars.sizeDelta.y, RowH), viewportR);
-        ((RectTransform)_chars.parent).sizeDelta = new Vector2(296f, h);
+        ((RectTransform)_chars.parent).sizeDelta = new Vector2(RI, h);
         _rightActs.anchoredPosition = new Vector2(Pad, -(60f + h + 10f));
         _right.sizeDelta = new Vector2(RW, 60f + h + 10f + 34f + Pad);
     }
@@ -448,7 +448,7 @@ internal static class CharScreen
             // filters out the rows under them.
             if (at == 0 || at == 4)    // the four at the fire, then the rest
             {
-                CampfireUi.Label(_chars, at == 0 ? "At the fire" : "Others", 2f, y + 6f, 296f);
+                CampfireUi.Label(_chars, at == 0 ? "At the fire" : "Others", 2f, y + 6f, RI);
                 y += 28f;
             }
             var p = all[at];
@@ -456,7 +456,7 @@ internal static class CharScreen
             // its true place in the full order.
             if (q.Length > 0 && !p.GetName().ToLowerInvariant().Contains(q)) continue;
             var index = at;
-            var row = Row(_chars, p.GetFilename(), y, 296f, RowH, p == _sel, () => { _sel = p; Repaint(); });
+            var row = Row(_chars, p.GetFilename(), y, RI, RowH, p == _sel, () => { _sel = p; Repaint(); });
             var h = RowText(row.transform, p.GetName(), Describe(p), 266f, p == _sel);
             var moves = CampfireUi.Place(CampfireUi.Node(row.transform, "moves"), 266f, 3f, 22f, RowH - 6f);
             // Moving the fifth character (index 4) up brings it into the four at the fire. Moving
@@ -545,12 +545,12 @@ internal static class CharScreen
             foreach (var w in Fejd.Worlds.Where(w => q.Length == 0 || w.m_name.ToLowerInvariant().Contains(q)))
             {
                 var on = _world != null && w.m_worldName == _world.m_worldName;
-                var b = Row(_worlds, "w" + w.m_worldName, h, 296f, RowH, on, () => { _world = w; Repaint(); });
+                var b = Row(_worlds, "w" + w.m_worldName, h, LI, RowH, on, () => { _world = w; Repaint(); });
                 // A world with starting keys set reads as custom.
                 var sub = (w.m_startingGlobalKeys != null && w.m_startingGlobalKeys.Count > 0 ? "Custom · " : "")
                         + (w.m_worldName != w.m_name ? w.m_worldName + " · " : "")
                         + w.m_seedName + " · " + (w.m_fileSource == FileHelpers.FileSource.Cloud ? "cloud" : "local");
-                var used = RowText(b.transform, w.m_name, sub, 296f, on);   // row grows to fit a long world too
+                var used = RowText(b.transform, w.m_name, sub, LI, on);   // row grows to fit a long world too
                 h += used + 1f;
             }
             // h stays 0 only if no row was added. That tells an empty world list apart from a
@@ -564,9 +564,9 @@ internal static class CharScreen
             {
                 var on = s.Equals(_server);
                 var saved = Passwords.Has(s.ToString());
-                var row = Row(_worlds, "s" + s.ToString(), h, 296f, RowH, on, () => { _server = s; Repaint(); });
+                var row = Row(_worlds, "s" + s.ToString(), h, LI, RowH, on, () => { _server = s; Repaint(); });
                 // The same label the server is shown by under the bench.
-                var used = RowText(row.transform, Fejd.Shown(Fejd.Name(s)), saved ? "Favourite · password saved" : "Favourite", on & saved ? 216f : 296f, on);
+                var used = RowText(row.transform, Fejd.Shown(Fejd.Name(s)), saved ? "Favourite · password saved" : "Favourite", on & saved ? 216f : LI, on);
                 if (on && saved) CampfireUi.Tip(CampfireUi.Secondary(row.transform, "Forget", 222f, 8f, 64f, 28f, () => { Passwords.Forget(s.ToString()); Repaint(); Toast("Password forgotten"); }, true, 12f, null, 0f), "Forget this server's saved password");
                 h += used + 1f;
             }
