@@ -758,11 +758,11 @@ namespace Elrivia.Campfire
             var fillArea = Node(bar, "FillArea");
             At(fillArea, 0f, .5f, 0, 0, 0, 6f);
             fillArea.anchorMax = new Vector2(1f, .5f);
-            var rim = Box(fillArea, "Fill", C("accent"), NoColor, 3);
-            rim.raycastTarget = false;
+            var fill = Box(fillArea, "Fill", C("accent"), NoColor, 3);
+            fill.raycastTarget = false;
             // A zero sizeDelta makes the fill exactly match the anchors the Slider moves, from the
             // left end to the value.
-            rim.rectTransform.sizeDelta = Vector2.zero;
+            fill.rectTransform.sizeDelta = Vector2.zero;
             var handleArea = Fill(Node(bar, "HandleArea"));
             // 8px of room at each end, so the knob isn't clipped at the extremes.
             handleArea.offsetMin = new Vector2(8f, 0);
@@ -772,7 +772,7 @@ namespace Elrivia.Campfire
             // wide. The Slider drives its horizontal anchors.
             knob.rectTransform.sizeDelta = new Vector2(16f, -4f);
             var s = bar.gameObject.AddComponent<Slider>();
-            s.fillRect = rim.rectTransform;
+            s.fillRect = fill.rectTransform;
             s.handleRect = knob.rectTransform;
             s.targetGraphic = knob;
             s.direction = Slider.Direction.LeftToRight;
