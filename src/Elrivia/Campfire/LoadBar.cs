@@ -107,8 +107,8 @@ namespace Elrivia.Campfire
             _root.gameObject.SetActive(true);
             HideMenuLoadingText();
             _root.SetAsLastSibling();               // por cima do preto e do mapa
-            var who = _stage == Stage.Password ? "Waiting for the password" : Stages[(int)_stage].Name + (_stage == Stage.Done ? "" : "…");
-            Paint(_title ?? "", string.IsNullOrEmpty(_who) ? who : _who + " · " + who);
+            var what = _stage == Stage.Password ? "Waiting for the password" : Stages[(int)_stage].Name + (_stage == Stage.Done ? "" : "…");
+            Paint(_title ?? "", string.IsNullOrEmpty(_who) ? what : _who + " · " + what);
 
             // Holds at 100% for half a second before hiding so the full bar is visible.
             if (_stage == Stage.Done)
