@@ -190,7 +190,7 @@ namespace PriteVel
         // Paint every claimed button each frame: an interactable one keeps its recorded colour, a
         // non-interactable tab gets the raised tone tinted toward the accent, any other disabled
         // one is dimmed.
-        private static readonly System.Collections.Generic.List<(Selectable b, Image g, Color inactive)> _tabs = new System.Collections.Generic.List<(Selectable, Image, Color)>();
+        private static readonly System.Collections.Generic.List<(Selectable b, Image g, Color recorded)> _tabs = new System.Collections.Generic.List<(Selectable, Image, Color)>();
 
         private static void PaintTabs()
         {
@@ -199,14 +199,14 @@ namespace PriteVel
             // Walks backwards so RemoveAt does not skip the next entry.
             for (int i = _tabs.Count - 1; i >= 0; i--)
             {
-                var (b, g, inactive) = _tabs[i];
+                var (b, g, recorded) = _tabs[i];
                 // Destroyed Unity objects compare equal to null, so entries for destroyed buttons
                 // are dropped here.
                 if (b == null || g == null) { _tabs.RemoveAt(i); continue; }
                 if (!b.isActiveAndEnabled) continue;
-                // "inactive" is the graphic's colour captured at claim time, which is after the
+                // "recorded" is the graphic's colour captured at claim time, which is after the
                 // theme colour was applied.
-                Color want = b.IsInteractable() ? inactive : Tab(b.transform) ? act : new Color(inactive.r, inactive.g, inactive.b, inactive.a * 0.4f);
+                Color want = b.IsInteractable() ? recorded : Tab(b.transform) ? act : new Color(recorded.r, recorded.g, recorded.b, recorded.a * 0.4f);
                 if (g.color != want) g.color = want;
                 if (g.overrideSprite != g.sprite) g.overrideSprite = null; // no override sprite over our fill
             }
