@@ -324,12 +324,12 @@ namespace PriteVel
             m.Mat = i.material == i.defaultMaterial ? null : i.material;
             m.Type = i.type;
             m.Color = i.color;
-            ButtonImageColor big = i.GetComponent<ButtonImageColor>();
-            if (big != null && big.m_image == i)
+            ButtonImageColor bic = i.GetComponent<ButtonImageColor>();
+            if (bic != null && bic.m_image == i)
             {
-                m.Bic = true; m.BicDefault = BicDefault(big); m.BicDisabled = big.m_disabledColor;
+                m.Bic = true; m.BicDefault = BicDefault(bic); m.BicDisabled = bic.m_disabledColor;
             }
-            Apply(i, want.Value, big != null && big.m_image == i ? big : null, t);
+            Apply(i, want.Value, bic != null && bic.m_image == i ? bic : null, t);
         }
 
         // The original sprite came back: look again as the original and reapply.
@@ -526,8 +526,8 @@ namespace PriteVel
                     i.material = m.Mat;
                     i.type = m.Type;
                     i.color = m.Color;
-                    ButtonImageColor big = i.GetComponent<ButtonImageColor>();
-                    if (m.Bic && big != null) { BicDefault(big) = m.BicDefault; big.m_disabledColor = m.BicDisabled; }
+                    ButtonImageColor bic = i.GetComponent<ButtonImageColor>();
+                    if (m.Bic && bic != null) { BicDefault(bic) = m.BicDefault; bic.m_disabledColor = m.BicDisabled; }
                 }
                 VerticalLayoutGroup g = m.GetComponent<VerticalLayoutGroup>();
                 if (g != null && m.Lay) { g.padding = m.Pad; g.childAlignment = m.Align; g.spacing = m.Spacing; }
