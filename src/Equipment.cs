@@ -218,9 +218,9 @@ namespace PriteVel
             _pvpSwLine.color = Theme.C(on ? _t.ember : _t.line2);
             _pvpKnob.color = on ? Theme.C(_t.ember) : Theme.C(_t.dim);
             Kit.At(_pvpKnob.rectTransform, on ? 14 : 2, 2, 8, 8);
-            var icon = _pvpIcon.transform.parent.GetComponent<CanvasGroup>()
+            var cg = _pvpIcon.transform.parent.GetComponent<CanvasGroup>()
                        ?? _pvpIcon.transform.parent.gameObject.AddComponent<CanvasGroup>();
-            icon.alpha = g.m_pvp.interactable ? 1f : 0.45f;
+            cg.alpha = g.m_pvp.interactable ? 1f : 0.45f;
         }
 
         private System.ValueTuple<UnityEngine.UI.Image, TMPro.TextMeshProUGUI, UnityEngine.UI.Image> Tab(string label, string icon, float x, float w, System.Action on, ThemeData t)
