@@ -222,7 +222,7 @@ namespace Elrivia.Campfire
             // swaps the tab's sprite.
             _l.Img(img, _pill = ElriviaLook.Rounded(8), CampfireUi.White, Image.Type.Sliced);
             // TabHover drives the colour itself, so the button's own transition is off.
-            var flat = b.transition;
+            var tr0 = b.transition;
             var shown = b.targetGraphic;
             // CrossFadeColor to white at zero duration clears any tint the old transition left on
             // the image, so TabHover's colour is the only one shown.
@@ -230,7 +230,7 @@ namespace Elrivia.Campfire
             {
                 // The target graphic is saved and put back too, since the transition state alone
                 // would not cover it.
-                if (b != null) { b.transition = flat; b.targetGraphic = shown; }
+                if (b != null) { b.transition = tr0; b.targetGraphic = shown; }
             });
             var hv = c.gameObject.AddComponent<TabHover>();
             hv.B = b;
