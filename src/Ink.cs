@@ -179,8 +179,8 @@ namespace PriteVel
                 // The regex guarantees six hex digits, so Parse cannot fail. The 255 alpha is
                 // unused because only RGB is written back.
                 int rgb = int.Parse(match.Groups[1].Value, System.Globalization.NumberStyles.HexNumber);
-                Color32 dark = new Color32((byte)(rgb >> RedShift), (byte)(rgb >> GreenShift), (byte)rgb, 255);
-                return "<color=#" + ColorUtility.ToHtmlStringRGB(Of(dark)) + match.Groups[2].Value + ">";
+                Color32 source = new Color32((byte)(rgb >> RedShift), (byte)(rgb >> GreenShift), (byte)rgb, 255);
+                return "<color=#" + ColorUtility.ToHtmlStringRGB(Of(source)) + match.Groups[2].Value + ">";
             });
         }
 
