@@ -190,7 +190,7 @@ namespace PriteVel
         // Paint every claimed button each frame: an interactable one keeps its recorded colour, a
         // non-interactable tab gets the raised tone tinted toward the accent, any other disabled
         // one is dimmed.
-        private static readonly System.Collections.Generic.List<(Selectable b, Image g, Color inactive)> _tabs = new System.Collections.Generic.List<(Selectable, Image, Color)>();
+        private static readonly System.Collections.Generic.List<(Selectable b, Image g, Color recorded)> _tabs = new System.Collections.Generic.List<(Selectable, Image, Color)>();
 
         private static void PaintTabs()
         {
@@ -199,14 +199,14 @@ namespace PriteVel
             // Walks backwards so RemoveAt does not skip the next entry.
             for (int i = _tabs.Count - 1; i >= 0; i--)
             {
-                var (b, g, inactive) = _tabs[i];
+                var (b, g, recorded) = _tabs[i];
                 // Destroyed Unity objects compare equal to null, so entries for destroyed buttons
                 // are dropped here.
                 if (b == null || g == null) { _tabs.RemoveAt(i); continue; }
                 if (!b.isActiveAndEnabled) continue;
-                // "inactive" is the graphic's colour captured at claim time, which is after the
+                // "recorded" is the graphic's colour captured at claim time, which is after the
                 // theme colour was applied.
-                Color want = b.IsInteractable() ? inactive : Tab(b.transform) ? act : new Color(inactive.r, inactive.g, inactive.b, inactive.a * 0.4f);
+                Color want = b.IsInteractable() ? recorded : Tab(b.transform) ? act : new Color(recorded.r, recorded.g, recorded.b, recorded.a * 0.4f);
                 if (g.color != want) g.color = want;
                 if (g.overrideSprite != g.sprite) g.overrideSprite = null; // no override sprite over our fill
             }
@@ -324,12 +324,12 @@ namespace PriteVel
             m.Mat = i.material == i.defaultMaterial ? null : i.material;
             m.Type = i.type;
             m.Color = i.color;
-            ButtonImageColor big = i.GetComponent<ButtonImageColor>();
-            if (big != null && big.m_image == i)
+            ButtonImageColor bic = i.GetComponent<ButtonImageColor>();
+            if (bic != null && bic.m_image == i)
             {
-                m.Bic = true; m.BicDefault = BicDefault(big); m.BicDisabled = big.m_disabledColor;
+                m.Bic = true; m.BicDefault = BicDefault(bic); m.BicDisabled = bic.m_disabledColor;
             }
-            Apply(i, want.Value, big != null && big.m_image == i ? big : null, t);
+            Apply(i, want.Value, bic != null && bic.m_image == i ? bic : null, t);
         }
 
         // The original sprite came back: look again as the original and reapply.
@@ -526,8 +526,8 @@ namespace PriteVel
                     i.material = m.Mat;
                     i.type = m.Type;
                     i.color = m.Color;
-                    ButtonImageColor big = i.GetComponent<ButtonImageColor>();
-                    if (m.Bic && big != null) { BicDefault(big) = m.BicDefault; big.m_disabledColor = m.BicDisabled; }
+                    ButtonImageColor bic = i.GetComponent<ButtonImageColor>();
+                    if (m.Bic && bic != null) { BicDefault(bic) = m.BicDefault; bic.m_disabledColor = m.BicDisabled; }
                 }
                 VerticalLayoutGroup g = m.GetComponent<VerticalLayoutGroup>();
                 if (g != null && m.Lay) { g.padding = m.Pad; g.childAlignment = m.Align; g.spacing = m.Spacing; }

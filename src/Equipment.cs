@@ -218,9 +218,9 @@ namespace PriteVel
             _pvpSwLine.color = Theme.C(on ? _t.ember : _t.line2);
             _pvpKnob.color = on ? Theme.C(_t.ember) : Theme.C(_t.dim);
             Kit.At(_pvpKnob.rectTransform, on ? 14 : 2, 2, 8, 8);
-            var icon = _pvpIcon.transform.parent.GetComponent<CanvasGroup>()
+            var cg = _pvpIcon.transform.parent.GetComponent<CanvasGroup>()
                        ?? _pvpIcon.transform.parent.gameObject.AddComponent<CanvasGroup>();
-            icon.alpha = g.m_pvp.interactable ? 1f : 0.45f;
+            cg.alpha = g.m_pvp.interactable ? 1f : 0.45f;
         }
 
         private System.ValueTuple<UnityEngine.UI.Image, TMPro.TextMeshProUGUI, UnityEngine.UI.Image> Tab(string label, string icon, float x, float w, System.Action on, ThemeData t)
@@ -625,7 +625,7 @@ namespace PriteVel
                 {
                     // No cell is created while hidden or without c00.
                     if (!show || c00 == null) continue;
-                    slot = _meadSlots[i] = new EqSlot(c00.parent, "Mead", null, 0, 0, _t, _tipPrefab, size, i, 4);
+                    slot = _meadSlots[i] = new EqSlot(c00.parent, "Mead", null, 0, 0, _t, _tipPrefab, size, i, ModSlots.MeadRow);
                     var r = slot.Rect;
                     // Copying c00's anchors and pivot lets the same origin-based position hold for
                     // both.
