@@ -21,7 +21,7 @@ namespace PriteVel
         /// <summary>
         /// Every card uses the theme's glass fill and glass line edge.
         /// </summary>
-        internal static (Image fill, Image edge) Box(Transform parent, string name, ThemeData t)
+        internal static (Image edge, Image fill) Box(Transform parent, string name, ThemeData t)
             => Kit.Box(parent, name, Theme.C(t.glass), Theme.C(t.glassLine), R);
     }
 }
