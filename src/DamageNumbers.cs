@@ -45,7 +45,7 @@ namespace PriteVel
       var label = _field?.GetValue(entry) as TMP_Text;
         if (label == null) return;
 
-        var fontTheme = Plugin.Instance.ThemeData;
+        var theme = Plugin.Instance.ThemeData;
 
       // size first: at least 12, graded by what the hit is
       float size = Mathf.Max(label.fontSize, 12f);
@@ -57,17 +57,17 @@ namespace PriteVel
       // Incoming styling covers only the types ordered at or before Immune in the enum. A text of
       // exactly "0" takes the mute tone, and every other incoming number takes the health tone.
       if (mySelf && type <= DamageText.TextType.Immune) // incoming: red, 0 = blocked
-        colour = text == "0" ? Theme.C(fontTheme.mute) : Theme.C(fontTheme.health);
+        colour = text == "0" ? Theme.C(theme.mute) : Theme.C(theme.health);
       else
         switch (type)
         {
-          case DamageText.TextType.Weak: colour = Theme.C(fontTheme.stamina); grade = 40f / 16f; break;
+          case DamageText.TextType.Weak: colour = Theme.C(theme.stamina); grade = 40f / 16f; break;
           case DamageText.TextType.Resistant:
           case DamageText.TextType.Immune: colour = new Color32(159, 182, 200, 255); grade = 22f / 16f; break;
-          case DamageText.TextType.Heal: colour = Theme.C(fontTheme.accent); break;
+          case DamageText.TextType.Heal: colour = Theme.C(theme.accent); break;
           case DamageText.TextType.TooHard:
-          case DamageText.TextType.Blocked: colour = Theme.C(fontTheme.dim); grade = 24f / 16f; break;
-          case DamageText.TextType.Bonus: colour = Theme.C(fontTheme.ember); grade = 30f / 16f; break;
+          case DamageText.TextType.Blocked: colour = Theme.C(theme.dim); grade = 24f / 16f; break;
+          case DamageText.TextType.Bonus: colour = Theme.C(theme.ember); grade = 30f / 16f; break;
           default: break; // normal damage: white
         }
 
@@ -85,10 +85,10 @@ namespace PriteVel
       // Without the duration handle the number keeps vanilla's lifetime; the null-conditional call
       // skips the write.
       if (type != DamageText.TextType.Bonus) // bonus numbers keep vanilla's duration
-        _duration?.SetValue(entry, FontDuration);
+        _duration?.SetValue(entry, Linger);
     }
 
-    const float FontDuration = 0.8f;
+    const float Linger = 0.8f;
 
     /// <summary>Destroys every damage number still drifting and empties vanilla's list.</summary>
     internal static void Clear()
