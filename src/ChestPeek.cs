@@ -14,8 +14,8 @@ namespace PriteVel
     internal static class ChestPeek
     {
         /// <summary>
-        /// Fill spaces cells 46 units apart and writes 46 and 4 out as numbers, so a change here
-        /// must be matched there.
+        /// Fill spaces cells 46 units apart (Cell + Gap) and writes 46 out as a number, so a change
+        /// here must be matched there.
         /// </summary>
         private const float Cell = 42f;
         private const float Gap = 4f;
@@ -127,7 +127,7 @@ namespace PriteVel
             int rows = (cells + wide - 1) / wide;
             // With 8 columns the grid is 8 × 46 − 4 = 364 wide and the card 388. Narrow grids keep
             // the 240 minimum.
-            float bw = wide * 46 - 4f;
+            float bw = wide * 46 - Gap;
             float w = Mathf.Max(240f, bw + 24f);
 
             HoverCard.Parse(Hud.instance != null && Hud.instance.m_hoverName != null
@@ -135,7 +135,7 @@ namespace PriteVel
             int rows2 = Mathf.Max(1, HoverCard.Actions.Count) + (open && !Stock.Other ? 1 : 0);
             // An open chest with 3 rows, 2 actions and the craft row: 44 + 138 − 4 + 10 + 3 × 24 +
             // 8 = 268.
-            float h = (open ? 44f + rows * 46f - 4f + 10f : 44f) + rows2 * 24 + 8f;
+            float h = (open ? 44f + rows * 46f - Gap + 10f : 44f) + rows2 * 24 + 8f;
             _root.sizeDelta = new Vector2(w, h);
             float half = ((RectTransform)Root.Canvas.transform).rect.height / 2f;
             // Moves the card down when it would pass the top of the canvas, keeping it 16 units
@@ -191,7 +191,7 @@ namespace PriteVel
                         }
                     }
                 }
-                y += rows * 46f - 4f + 10f;
+                y += rows * 46f - Gap + 10f;
             }
 
             // The height above counted at least one action row; this fallback row fills it.
