@@ -72,8 +72,8 @@ namespace PriteVel
             foreach (var it in bag.GetAllItems())
                 if (it.m_customData.Remove("elrivia.slot")) tags++;
             // Only a save AzuEPI has not written to yet is migrated.
-            bool chests = !p.m_customData.Keys.Any(k => k.StartsWith("AzuEPI"));
-            if (chests)
+            bool fresh = !p.m_customData.Keys.Any(k => k.StartsWith("AzuEPI"));
+            if (fresh)
             {
                 // Items past the normal rows, equipped ones first, move into free
                 // bag cells; what does not fit goes to the hold.
