@@ -101,8 +101,7 @@ namespace PriteVel
                 bool on = (mask & (1 << i)) != 0;
                 _flags[i].gameObject.SetActive(on);
                 if (!on) continue;
-                // y = 4 matches PadTop.
-                Kit.At(_flags[i], x, 4, _w[i], FlagH);
+                Kit.At(_flags[i], x, PadTop, _w[i], FlagH);
                 _dividers[i].enabled = !first; // the first visible flag carries NO divider
                 first = false;
                 x += _w[i]; // adjacent, NO gap: the divider line IS what separates them
