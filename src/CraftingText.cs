@@ -208,8 +208,8 @@ internal static class CraftingText
         // An existing line under the same parent is reused, so each card holds at most one.
         var existing = parent.Find(UpgradeLineName)?.GetComponent<TMP_Text>();
 
-        var crafting = InventoryGui.instance != null && InventoryGui.instance.InUpradeTab();
-        var show = crafting && vanilla.gameObject.activeSelf && !string.IsNullOrEmpty(vanilla.text);
+        var upgrading = InventoryGui.instance != null && InventoryGui.instance.InUpradeTab();
+        var show = upgrading && vanilla.gameObject.activeSelf && !string.IsNullOrEmpty(vanilla.text);
 
         // No line is created until there is something to show.
         if (existing == null && !show) return;
