@@ -103,7 +103,7 @@ internal sealed class AutomationPage
 
 		Root = Kit.Fill(Kit.Node(parent, "Automation"), 0);
 
-		TMP_Text title = (TMP_Text)Kit.Text(Root, "Title", "Automation", Fonts.Norse, 24f, Theme.C(t.text));
+		TMP_Text title = Kit.Text(Root, "Title", "Automation", Fonts.Norse, 24f, Theme.C(t.text));
 
 		title.alignment = TextAlignmentOptions.Center; Kit.At(title.rectTransform, 0, 0, 642, 38); Kit.Heading(title, 6, Theme.C(t.accent));
 
@@ -117,7 +117,7 @@ internal sealed class AutomationPage
 
 		_list = Pages.Scroll(Root, 18, 84, 606, 640);
 
-		TMP_Text hint = (TMP_Text)Kit.Text(Root, "Hint", $"Everything is off until you switch it on: a type, then what it may take. A station's own" +
+		TMP_Text hint = Kit.Text(Root, "Hint", $"Everything is off until you switch it on: a type, then what it may take. A station's own" +
 
 			$" settings (hold {Smelters.Effective} and use it) win over these. Stations on Auto top themselves up from nearby chests" +
 
@@ -336,7 +336,7 @@ internal sealed class AutomationPage
 
 			if (!open) continue;
 
-			foreach ((string tid, Sprite ticon, string tname, Sprite toType, bool mode) in Automation.Inputs(prefab))
+			foreach ((string tid, Sprite ticon, string tname, Sprite toType, bool fuel) in Automation.Inputs(prefab))
 
 			{
 
@@ -352,7 +352,7 @@ internal sealed class AutomationPage
 
 				{
 
-					TMP_Text arrow = (TMP_Text)Kit.Text(item.rectTransform, "A", "→", Fonts.Medium, 13f, Theme.C(t.mute));
+					TMP_Text arrow = Kit.Text(item.rectTransform, "A", "→", Fonts.Medium, 13f, Theme.C(t.mute));
 
 					arrow.alignment = TextAlignmentOptions.Center; Kit.At(arrow.rectTransform, 40, 0, 18, 40);
 
@@ -362,7 +362,7 @@ internal sealed class AutomationPage
 
 				}
 
-				TMP_Text name = (TMP_Text)Kit.Text(item.rectTransform, "N", tname + (mode ? "  <size=80%><color=#" + ColorUtility.ToHtmlStringRGB(Theme.C(t.mute)) + ">fuel</color></size>" : ""),
+				TMP_Text name = Kit.Text(item.rectTransform, "N", tname + (fuel ? "  <size=80%><color=#" + ColorUtility.ToHtmlStringRGB(Theme.C(t.mute)) + ">fuel</color></size>" : ""),
 
 					Fonts.Medium, 13f, Color.white);
 
