@@ -264,10 +264,10 @@ namespace PriteVel.Deeds
                 string count = single
                     ? $"{Mathf.Min(d.Criteria[0].Have, d.Criteria[0].Need):0}/{d.Criteria[0].Need:0}"
                     : $"{d.Done}/{d.Criteria.Count}";
-                var pts = Kit.Text(Root, "Progress", count, Fonts.Mono, 11,
+                var progress = Kit.Text(Root, "Progress", count, Fonts.Mono, 11,
                     Theme.C(t.accent));
-                Kit.At(pts.rectTransform, 220, 8, 70, 22);
-                pts.alignment = TextAlignmentOptions.MidlineRight;
+                Kit.At(progress.rectTransform, 220, 8, 70, 22);
+                progress.alignment = TextAlignmentOptions.MidlineRight;
                 float frac = single
                     ? Mathf.Clamp01(d.Criteria[0].Have / Mathf.Max(1f, d.Criteria[0].Need))
                     : (d.Criteria.Count > 0 ? (float)d.Done / d.Criteria.Count : 0f);
