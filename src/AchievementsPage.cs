@@ -34,7 +34,7 @@ sealed class AchievementsPage {
         Root = Kit.Fill(Kit.Node(parent, "Achievements"), 0f);
 
         // Header: title on a width that never touches the points.
-        var tm = (TextMeshProUGUI)Kit.Text(Root, "Title", "Achievements", Fonts.Norse, 24f, Theme.C(t.text));
+        var tm = Kit.Text(Root, "Title", "Achievements", Fonts.Norse, 24f, Theme.C(t.text));
         tm.alignment = TextAlignmentOptions.Center;
         Kit.At(tm.rectTransform, 0f, 0f, 642f, 38f);
         Kit.Heading(tm, -120f, Theme.C(t.accent));
@@ -129,7 +129,7 @@ sealed class AchievementsPage {
                 on ? Theme.C(_t.accentSoft) : new Color(0, 0, 0, 0),
                 on ? Theme.C(_t.accent) : new Color(0, 0, 0, 0), 8);
             Kit.At(box.rectTransform, 0, y, 160, 38);
-            var label = (TextMeshProUGUI)Kit.Text(box.rectTransform, "T", cat, Fonts.Medium, 13f,
+            var label = Kit.Text(box.rectTransform, "T", cat, Fonts.Medium, 13f,
                 on ? Color.white : Theme.C(_t.dim));
             Kit.At(label.rectTransform, 10, 0, 110, 38);
             label.alignment = TextAlignmentOptions.MidlineLeft;
@@ -137,7 +137,7 @@ sealed class AchievementsPage {
             if (cat != "Summary" && cat != "Statistics")
             {
                 var group = all.Where(d => d.Category == cat).ToList();
-                var done = (TextMeshProUGUI)Kit.Text(box.rectTransform, "N",
+                var done = Kit.Text(box.rectTransform, "N",
                     $"{group.Count(d => d.IsEarned)}/{group.Count}", Fonts.Mono, 11f, Theme.C(_t.mute));
                 done.alignment = TextAlignmentOptions.MidlineRight; ;
                 Kit.At(done.rectTransform, 100, 0, 52, 38);
@@ -175,12 +175,12 @@ sealed class AchievementsPage {
 
     float Label(string text, string note, float y)
     {
-        var l = (TextMeshProUGUI)Kit.Text(_list, "Label", text, Fonts.Mono, 11f, Theme.C(_t.mute));
+        var l = Kit.Text(_list, "Label", text, Fonts.Mono, 11f, Theme.C(_t.mute));
         l.characterSpacing = 8;
         Kit.At(l.rectTransform, 0, y + 10, ListW, 14);
         if (note != null)
         {
-            var n = (TextMeshProUGUI)Kit.Text(_list, "Note", note, Fonts.Mono, 11f, Theme.C(_t.mute));
+            var n = Kit.Text(_list, "Note", note, Fonts.Mono, 11f, Theme.C(_t.mute));
             n.alignment = TextAlignmentOptions.TopRight;
             Kit.At(n.rectTransform, 0, y + 10, ListW, 14);
         }
@@ -194,16 +194,16 @@ sealed class AchievementsPage {
         // along you are, so it leads with the count.
         var (total, _) = Kit.Box(_list, "Total", Theme.C(_t.raised), Theme.C(_t.glassLine), 12);
         Kit.At(total.rectTransform, 0, 0, ListW, 70);
-        var tl = (TextMeshProUGUI)Kit.Text(total.rectTransform, "L", "ACHIEVEMENT POINTS", Fonts.Mono, 11f, Theme.C(_t.mute));
+        var tl = Kit.Text(total.rectTransform, "L", "ACHIEVEMENT POINTS", Fonts.Mono, 11f, Theme.C(_t.mute));
         tl.characterSpacing = 8;
         Kit.At(tl.rectTransform, 16, 14, 200, 14);
-        var tv = (TextMeshProUGUI)Kit.Text(total.rectTransform, "V", $"{earned * 10} <size=13><color=#{ColorUtility.ToHtmlStringRGB(Theme.C(_t.mute))}>/ {all.Count * 10}</color></size>",
+        var tv = Kit.Text(total.rectTransform, "V", $"{earned * 10} <size=13><color=#{ColorUtility.ToHtmlStringRGB(Theme.C(_t.mute))}>/ {all.Count * 10}</color></size>",
             Fonts.Bold, 24f, Color.white);
         tv.richText = true;
         Kit.At(tv.rectTransform, 16, 30, 200, 30);
         // The empty-list guard keeps the bar at 0 instead of dividing by zero.
         Bar(total.rectTransform, 210, 24, 236, 10, all.Count > 0 ? (float)earned / all.Count : 0);
-        var te = (TextMeshProUGUI)Kit.Text(total.rectTransform, "E", $"{earned} of {all.Count} earned",
+        var te = Kit.Text(total.rectTransform, "E", $"{earned} of {all.Count} earned",
             Fonts.Mono, 11.5f, Theme.C(_t.dim));
         te.alignment = TextAlignmentOptions.TopRight;
         Kit.At(te.rectTransform, 210, 40, 236, 16);
@@ -223,10 +223,10 @@ sealed class AchievementsPage {
             float cx = i % 2 * (228 + GridGap), cy = y + i / 2 * GridRow, w = 228;
             var (tile, _) = Kit.Box(_list, "Cat", Theme.C(_t.raised), Theme.C(_t.glassLine), 10);
             Kit.At(tile.rectTransform, cx, cy, w, 58);
-            var nm = (TextMeshProUGUI)Kit.Text(tile.rectTransform, "N", cat, Fonts.Medium, 13f, Color.white);
+            var nm = Kit.Text(tile.rectTransform, "N", cat, Fonts.Medium, 13f, Color.white);
             Kit.At(nm.rectTransform, 12, 10, w - 70, 18);
             nm.overflowMode = TextOverflowModes.Ellipsis;
-            var cnt = (TextMeshProUGUI)Kit.Text(tile.rectTransform, "C", $"{got} / {group.Count}", Fonts.Mono, 11f, Theme.C(_t.mute));
+            var cnt = Kit.Text(tile.rectTransform, "C", $"{got} / {group.Count}", Fonts.Mono, 11f, Theme.C(_t.mute));
             cnt.alignment = TextAlignmentOptions.TopRight;
             Kit.At(cnt.rectTransform, w - 70, 12, 58, 16);
             Bar(tile.rectTransform, 12, 38, w - 24, 6, group.Count > 0 ? (float)got / group.Count : 0);
@@ -325,10 +325,10 @@ sealed class AchievementsPage {
             float x = i % 3 * (cw + GridGap), cy = y + i / 3 * 70f;
             var (box, _) = Kit.Box(_list, "Card", Theme.C(_t.raised), Theme.C(_t.glassLine), 10);
             Kit.At(box.rectTransform, x, cy, cw, 64);
-            var val = (TextMeshProUGUI)Kit.Text(box.rectTransform, "V", StatValue(key, v),
+            var val = Kit.Text(box.rectTransform, "V", StatValue(key, v),
                 Fonts.Bold, 20f, Color.white);
             Kit.At(val.rectTransform, 12, 10, cw - 24, 26);
-            var nm = (TextMeshProUGUI)Kit.Text(box.rectTransform, "N", StatName(key),
+            var nm = Kit.Text(box.rectTransform, "N", StatName(key),
                 Fonts.Medium, 11.5f, Theme.C(_t.mute));
             Kit.At(nm.rectTransform, 12, 38, cw - 24, 16);
             nm.overflowMode = TextOverflowModes.Ellipsis;
@@ -347,10 +347,10 @@ sealed class AchievementsPage {
             if (!stats.TryGetValue(key, out var v) || v <= 0) continue;
             if (Array.IndexOf(Pinned, key) >= 0) continue;
             float x = n * (w + GridGap);
-            var nm = (TextMeshProUGUI)Kit.Text(_list, "N", StatName(key), Fonts.Medium, 12.5f, Theme.C(_t.dim));
+            var nm = Kit.Text(_list, "N", StatName(key), Fonts.Medium, 12.5f, Theme.C(_t.dim));
             Kit.At(nm.rectTransform, x, y, w - 90, 22);
             nm.overflowMode = TextOverflowModes.Ellipsis;
-            var val = (TextMeshProUGUI)Kit.Text(_list, "V", StatValue(key, v), Fonts.Mono, 12f, Color.white);
+            var val = Kit.Text(_list, "V", StatValue(key, v), Fonts.Mono, 12f, Color.white);
             val.alignment = TextAlignmentOptions.MidlineRight;
             Kit.At(val.rectTransform, x + w - 90, y, 86, 22);
             // n toggles 0 then 1: from 0 the decrement goes negative and n becomes 1 for the
@@ -401,11 +401,11 @@ sealed class AchievementsPage {
             ic.preserveAspect = true;
         }
 
-        var name = (TextMeshProUGUI)Kit.Text(box.rectTransform, "Name",
+        var name = Kit.Text(box.rectTransform, "Name",
             hidden ? "Hidden achievement" : d.Name, Fonts.Bold, 14f, Color.white);
         Kit.At(name.rectTransform, 64, 11, 180, 20);
         name.overflowMode = TextOverflowModes.Ellipsis;
-        var desc = (TextMeshProUGUI)Kit.Text(box.rectTransform, "Desc",
+        var desc = Kit.Text(box.rectTransform, "Desc",
             hidden ? "Keep playing to find out." : d.Desc, Fonts.Medium, 12f, Theme.C(_t.mute));
         Kit.At(desc.rectTransform, 64, 31, 180, 18);
         desc.overflowMode = TextOverflowModes.Ellipsis;
@@ -414,7 +414,7 @@ sealed class AchievementsPage {
         var (ptsOuter, _) = Kit.Box(box.rectTransform, "Pts", new Color(0, 0, 0, 0),
             Theme.C(earned ? _t.accent : _t.line2), 15);
         Kit.At(ptsOuter.rectTransform, 254, 15, 30, 30);
-        var ptsTxt = (TextMeshProUGUI)Kit.Text(ptsOuter.rectTransform, "T", d.Points.ToString(),
+        var ptsTxt = Kit.Text(ptsOuter.rectTransform, "T", d.Points.ToString(),
             Fonts.Mono, 12f, Theme.C(earned ? _t.accent : _t.mute));
         ptsTxt.alignment = TextAlignmentOptions.Center;
         Kit.Fill(ptsTxt.rectTransform, 0);
@@ -425,7 +425,7 @@ sealed class AchievementsPage {
             string started = string.IsNullOrEmpty(d.Earned) || d.Earned == "earlier"
                 ? "Earned"
                 : string.Join(".", d.Earned.Split('-').Reverse());
-            var when = (TextMeshProUGUI)Kit.Text(box.rectTransform, "When",
+            var when = Kit.Text(box.rectTransform, "When",
                 "✓ " + started, Fonts.Mono, 11.5f, Theme.C(_t.accent));
             when.alignment = TextAlignmentOptions.MidlineRight;
             Kit.At(when.rectTransform, 294, 0, 118, 60);
@@ -433,7 +433,7 @@ sealed class AchievementsPage {
         else
         {
             Bar(box.rectTransform, 294, 22, 118, 6, Pct(d));
-            var prog = (TextMeshProUGUI)Kit.Text(box.rectTransform, "Prog", Prog(d),
+            var prog = Kit.Text(box.rectTransform, "Prog", Prog(d),
                 Fonts.Mono, 11.5f, Theme.C(_t.dim));
             prog.alignment = TextAlignmentOptions.TopRight;
             Kit.At(prog.rectTransform, 294, 32, 118, 16);
@@ -473,7 +473,7 @@ sealed class AchievementsPage {
                     var tic = Kit.IconImg(sq.rectTransform, "check", Theme.C(_t.accent), 10);
                     Kit.At(tic.rectTransform, 2, 2, 10, 10);
                 }
-                var l = (TextMeshProUGUI)Kit.Text(box.rectTransform, "Crit", k.Label,
+                var l = Kit.Text(box.rectTransform, "Crit", k.Label,
                     Fonts.Medium, 12f, k.Met ? Color.white : Theme.C(_t.dim));
                 Kit.At(l.rectTransform, cx + 22, cy, 120, 18);
                 l.overflowMode = TextOverflowModes.Ellipsis;
@@ -481,7 +481,7 @@ sealed class AchievementsPage {
                 // the check.
                 if (k.Need > 1)
                 {
-                    var pr = (TextMeshProUGUI)Kit.Text(box.rectTransform, "N",
+                    var pr = Kit.Text(box.rectTransform, "N",
                         Num(Mathf.Min(k.Have, k.Need)) + "/" + Num(k.Need), Fonts.Mono, 10.5f, Theme.C(_t.mute));
                     pr.alignment = TextAlignmentOptions.TopRight;
                     Kit.At(pr.rectTransform, cx + 120, cy + 2, 66, 16);
