@@ -377,7 +377,7 @@ sealed class AchievementsPage {
         // A 60px base, plus a 12px gap and 20px per criteria line when expanded; 3 lines give 132.
         float rowH = 60 + (rows > 0 ? 12 + rows * 20 : 0);
 
-        var (box, border) = Kit.Box(_list, "Row",
+        var (box, fill) = Kit.Box(_list, "Row",
             Theme.C(_t.raised), Theme.C(open ? _t.line2 : _t.glassLine), 10);
         Kit.At(box.rectTransform, 0, y, ListW, rowH);
         if (earned)
@@ -494,10 +494,10 @@ sealed class AchievementsPage {
 
         box.raycastTarget = true;
         var b = box.gameObject.AddComponent<Button>();
-        b.targetGraphic = border;
+        b.targetGraphic = fill;
         var id = d.A.m_id;
         var cols = b.colors;
-        // Values above 1 tint the border brighter on hover, since the button colour multiplies the
+        // Values above 1 tint the fill brighter on hover, since the button colour multiplies the
         // graphic.
         cols.highlightedColor = new Color(1.15f, 1.15f, 1.2f);
         b.colors = cols;
