@@ -403,7 +403,7 @@ internal sealed class ColourPicker
 
     void Button(RectTransform p, string text, float x, float y, float w, bool primary, Action on)
     {
-        var (b, border) = Kit.Box(p, text,
+        var (b, fill) = Kit.Box(p, text,
             primary ? Theme.C(_t.accent) : Theme.C(_t.raised),
             primary ? Theme.C(_t.accent) : Theme.C(_t.line2), 8f);
         Kit.At(b.rectTransform, x, y, w, 32);
@@ -413,7 +413,7 @@ internal sealed class ColourPicker
         Kit.Fill(label.rectTransform);
         b.raycastTarget = true;
         var btn = b.gameObject.AddComponent<Button>();
-        Kit.Lit(btn, border);
+        Kit.Lit(btn, fill);
         btn.onClick.AddListener(() => on());
     }
 
