@@ -43,7 +43,7 @@ internal static class BuildMenu
     private static int _lastVc = int.MinValue;
     private static bool _flat;                // ... by Valheim's order rather than grouped by type
     private static int _paintFrom;                        // ... cursor for the sliced tile repaint
-    private static readonly Dictionary<Piece, (Image plate, Image border, CanvasGroup grp, RectTransform room)> _tiles = new();
+    private static readonly Dictionary<Piece, (Image plate, Image border, CanvasGroup grp, RectTransform lk)> _tiles = new();
     private static Transform _vanillaWindow, _vanillaInfo; // ... the vanilla HUD windows, hidden while ours is up
     private static float _vanillaWindowA = 1f, _vanillaInfoA = 1f; // ... what to give them back
     private static readonly Dictionary<int, (Image tab, TextMeshProUGUI label)> _catTabs = new(); // ... one tab per category
@@ -194,9 +194,9 @@ internal static class BuildMenu
         _root = Kit.Fill(Kit.Node(Root.Canvas.transform, "elrivia-build"));
         Notices.OnTop(_root);
         _root.gameObject.AddComponent<GraphicRaycaster>();
-        var (win, winRim) = Kit.Box(_root, "Window", Theme.C(t.glass), Theme.C(t.line2), 14);
+        var (win, winFill) = Kit.Box(_root, "Window", Theme.C(t.glass), Theme.C(t.line2), 14);
         win.raycastTarget = true;
-        Knots.Corners(win, winRim, 14, Theme.C(t.accent));
+        Knots.Corners(win, winFill, 14, Theme.C(t.accent));
         var x0 = Kit.At(win.rectTransform, X0, Y0, W, H);
         Layout.Apply("build", x0, 1f);
         Collect(me);
@@ -572,49 +572,49 @@ internal static class BuildMenu
                 y += y > 0 ? 18 + 12 : 18 + 6;
             }
             var inset = col * (Tile + Gap);
-            var (plate, border) = Kit.Box(_grid, "Tile", Theme.C(t.raised), Theme.C(t.line2), 9);
-            Kit.At(plate.rectTransform, inset, y, Tile, Tile);
-            plate.raycastTarget = true;
-            var grp = plate.gameObject.AddComponent<CanvasGroup>();
+            var (outline, plate) = Kit.Box(_grid, "Tile", Theme.C(t.raised), Theme.C(t.line2), 9);
+            Kit.At(outline.rectTransform, inset, y, Tile, Tile);
+            outline.raycastTarget = true;
+            var grp = outline.gameObject.AddComponent<CanvasGroup>();
 
-            var icon = Kit.Img(plate.rectTransform, "I", p.Piece.m_icon, Color.white);
+            var icon = Kit.Img(outline.rectTransform, "I", p.Piece.m_icon, Color.white);
             Kit.At(icon.rectTransform, 9, 9, Tile - 18, Tile - 18);
             icon.preserveAspect = true;
-            Kit.At(Kit.Img(plate.rectTransform, "Region", Kit.Circle(), Regions[p.Region].Item2).rectTransform, Tile - 12, Tile - 12, 6, 6);
+            Kit.At(Kit.Img(outline.rectTransform, "Region", Kit.Circle(), Regions[p.Region].Item2).rectTransform, Tile - 12, Tile - 12, 6, 6);
             if (p.Piece.m_comfort > 0)
             {
-                var cf = Kit.Text(plate.rectTransform, "Comfort", p.Piece.m_comfort.ToString(), Fonts.Mono, 9.5f, Theme.C(t.dim));
+                var cf = Kit.Text(outline.rectTransform, "Comfort", p.Piece.m_comfort.ToString(), Fonts.Mono, 9.5f, Theme.C(t.dim));
                 Kit.At(cf.rectTransform, 5, 3, 20, 13);
             }
             RectTransform lk = null;
             if (p.Piece.m_craftingStation)
             {
-                lk = Kit.IconImg(plate.rectTransform, "lock", Theme.C(t.ember), 12).rectTransform;
+                lk = Kit.IconImg(outline.rectTransform, "lock", Theme.C(t.ember), 12).rectTransform;
                 Kit.At(lk, Tile - 16, 4, 12, 12);
             }
             var piece = p.Piece;
             var fav = IsFav(piece);
-            var star = Kit.Img(plate.rectTransform, "Fav", Kit.Star(), fav ? Theme.C(t.stamina) : new Color(1, 1, 1, 0.55f));
+            var star = Kit.Img(outline.rectTransform, "Fav", Kit.Star(), fav ? Theme.C(t.stamina) : new Color(1, 1, 1, 0.55f));
             Kit.At(star.rectTransform, 4, Tile - 18, 14, 14);
             star.raycastTarget = true;
             star.gameObject.AddComponent<Button>().onClick.AddListener(() => ToggleFav(piece));
             star.gameObject.SetActive(fav);
-            var hov = plate.gameObject.AddComponent<TileHover>();
+            var hov = outline.gameObject.AddComponent<TileHover>();
             hov.Piece = piece;
             // A star for a piece that is already favourited stays visible. For the rest, TileHover
             // is given the star to show on hover.
             hov.Star = fav ? null : star.gameObject;
-            plate.gameObject.AddComponent<RightPick>().Piece = piece;
-            plate.gameObject.AddComponent<Button>().onClick.AddListener(() => Pick(piece));
+            outline.gameObject.AddComponent<RightPick>().Piece = piece;
+            outline.gameObject.AddComponent<Button>().onClick.AddListener(() => Pick(piece));
             if (_tipPrefab)
             {
-                var tip = plate.gameObject.AddComponent<UITooltip>();
+                var tip = outline.gameObject.AddComponent<UITooltip>();
                 tip.m_tooltipPrefab = _tipPrefab;
                 tip.Set(p.Name, "");
             }
-            // The tuple is stored in (border, plate) order, but Paint unpacks it as (plate,
-            // border).
-            _tiles[p.Piece] = (border, plate, grp, lk);
+            // Stored in the order Paint unpacks it: the plate (the fill), then its border (the
+            // outline).
+            _tiles[p.Piece] = (plate, outline, grp, lk);
 
             if (++col == cols) { col = 0; y += Tile + Gap; }
         }
@@ -641,15 +641,15 @@ internal static class BuildMenu
         var accent = Theme.C(t.accent);
         var line2 = Theme.C(t.line2);
         var soft = Theme.C(t.accentSoft);
-        var rim = Theme.C(t.raised);
+        var raised = Theme.C(t.raised);
         foreach (var kv in _tiles)
         {
-            var (plate, border, grp, room) = kv.Value;
+            var (plate, border, grp, lk) = kv.Value;
             if (plate == null) { n++; continue; }
             var is_picked = kv.Key == _picked;
             var c = is_picked ? accent : line2;
             if (border.color != c) border.color = c;
-            var pc = is_picked ? soft : rim;
+            var pc = is_picked ? soft : raised;
             if (plate.color != pc) plate.color = pc;
             // Border and plate colours for the picked tile are updated on every call. The
             // affordability fade and the lock only change for tiles inside the current slice's
@@ -658,10 +658,10 @@ internal static class BuildMenu
             {
                 var enough = CanPlace(me, kv.Key);
                 if (grp.alpha != (enough ? 1f : 0.45f)) grp.alpha = enough ? 1f : 0.45f;
-                if (room)
+                if (lk)
                 {
                     var on = !StationOk(kv.Key);
-                    if (room.gameObject.activeSelf != on) room.gameObject.SetActive(on);
+                    if (lk.gameObject.activeSelf != on) lk.gameObject.SetActive(on);
                 }
             }
             n++;
