@@ -274,13 +274,13 @@ namespace PriteVel
             _frame = Kit.Node(root, "elrivia-chest");
             l.Own(_frame);
             _frame.SetAsFirstSibling();
-            var (panel, panelLine) = Kit.Box(_frame, "Panel", Theme.C(t.glass),
+            var (panel, panelFill) = Kit.Box(_frame, "Panel", Theme.C(t.glass),
                 Theme.C(t.line2), 14);
             Kit.Fill(panel.rectTransform);
             // Locks, search and tooltip state are cleared so the first Tick after a rebuild reads
             // everything fresh.
             panel.raycastTarget = true;    // swallows clicks so they never reach the world
-            Knots.Corners(panel, panelLine, 14, Theme.C(t.accent));
+            Knots.Corners(panel, panelFill, 14, Theme.C(t.accent));
 
             // header: a 34px icon tile and a two-line title stack
             var (tile, _) = Kit.Box(_frame, "IconTile", new Color(0.173f, 0.173f, 0.196f, 0.85f), default, 8);
@@ -439,14 +439,14 @@ namespace PriteVel
         private static float Icon(string icon, string title, string what,
             Func<string> keys, Action on, float x)
         {
-            var (box, ring) = Kit.Box(_tools, title,
+            var (box, fill) = Kit.Box(_tools, title,
                 new Color(0.173f, 0.173f, 0.196f, 0.85f), new Color(1, 1, 1, 0.1f), 8);
             Kit.At(box.rectTransform, x, 0, 32, 32);
             var glyph = Kit.IconImg(box.rectTransform, icon, new Color(0.91f, 0.91f, 0.925f), 17);
             Kit.At(glyph.rectTransform, 7.5f, 7.5f, 17, 17);
             box.raycastTarget = true;
             var button = box.gameObject.AddComponent<Button>();
-            button.targetGraphic = ring;
+            button.targetGraphic = fill;
             button.onClick.AddListener(() => on());
             var c = button.colors;
             c.highlightedColor = new Color(1.3f, 1.3f, 1.35f);
