@@ -441,7 +441,7 @@ namespace PriteVel
         {
             var (box, fill) = Kit.Box(_tools, title,
                 new Color(0.173f, 0.173f, 0.196f, 0.85f), new Color(1, 1, 1, 0.1f), 8);
-            Kit.At(box.rectTransform, x, 0, 32, 32);
+            Kit.At(box.rectTransform, x, 0, Btn, Btn);
             var glyph = Kit.IconImg(box.rectTransform, icon, new Color(0.91f, 0.91f, 0.925f), 17);
             Kit.At(glyph.rectTransform, 7.5f, 7.5f, 17, 17);
             box.raycastTarget = true;
@@ -453,7 +453,7 @@ namespace PriteVel
             button.colors = c;
             // the icon changes colour with the tile on hover
             Hover(box, what == null ? null : title, what, keys, box, glyph);
-            return x + 32 + 4;
+            return x + Btn + 4;
         }
 
         // The tooltip ends in the button's shortcut, drawn as key caps.
@@ -637,15 +637,15 @@ namespace PriteVel
             // The panel never gets narrower than MinW, so the header tools still fit when the grid
             // is small; 28px is left for the grid's margins.
             float w = Mathf.Max(MinW, gridW + 28);
-            float gridTop = 98;
-            float h = gridTop + gridH + 46;
+            float gridTop = GridTop;
+            float h = gridTop + gridH + Foot;
             // beside the inventory, pulled in so the panel stays on screen
             float left = Mathf.Min(InventoryStyle.RightLeft, canvas.rect.width - 16 - w);
             // too tall to fit: it ends at the screen's bottom margin instead
-            bool up = 32 + h <= canvas.rect.height - 16;
+            bool up = Top + h <= canvas.rect.height - 16;
             if (!up)
             {
-                h = canvas.rect.height - 16 - 32;
+                h = canvas.rect.height - 16 - Top;
             }
             // while the whole grid fits, its own scroll and mask are off;
             // otherwise they are back on
@@ -692,7 +692,7 @@ namespace PriteVel
                 _frame.localScale = new Vector3(fs, fs, 1);
             }
             _frame.position = canvas.TransformPoint(new Vector3(left - canvas.rect.width / 2,
-                canvas.rect.height / 2 - 32, 0));
+                canvas.rect.height / 2 - Top, 0));
 
             // Only real containers get tools; the header width drops by Rename's slot when Rename
             // is hidden.
@@ -702,7 +702,7 @@ namespace PriteVel
             Kit.At(_sub.rectTransform, 58, 33, w - 58 - tcl - Pad - 12, 16);
 
             float swW = 190;
-            Kit.At(_searchBox, Pad, gridTop - 42, w - Pad * 2 - swW - 8, 32);
+            Kit.At(_searchBox, Pad, gridTop - 42, w - Pad * 2 - swW - 8, Search);
             Kit.At(_onlyTile, w - Pad - swW, gridTop - 41, swW, 30);
             Kit.At(_wbar, Pad, h - 12 - 22, 280, 22);
             // the switch is right-aligned and rides its own label's width,
