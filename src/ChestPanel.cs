@@ -246,12 +246,12 @@ namespace PriteVel
                 // ledger so they come back on undo.
                 l.Off(root.Find(name)?.GetComponent<Graphic>());
             }
-            foreach (var name in new RectTransform[] { (RectTransform)g.m_containerName?.transform,
+            foreach (var rect in new RectTransform[] { (RectTransform)g.m_containerName?.transform,
                 root.Find("Weight") as RectTransform, (RectTransform)g.m_stackAllButton?.transform, (RectTransform)g.m_takeAllButton?.transform })
             {
                 // These are hidden by zero scale rather than being deactivated, so the game's own
                 // code that uses them keeps working.
-                l.Rect(name, r => r.localScale = Vector3.zero);
+                l.Rect(rect, r => r.localScale = Vector3.zero);
             }
             // Layout() turns the grid's scroll and mask off while the panel is
             // up; they are switched back on when the ledger undoes.
