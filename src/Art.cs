@@ -539,7 +539,7 @@ namespace PriteVel
             new Piece("bar_fill", BarCap, 0, 1f, Flush);
 
         // The disabled pass's own tint - a dimmed material.
-        internal static readonly Color Faded = new Color(0.45f, 0.45f, 0.45f, 0.9f);
+        internal static readonly Color Faded = new Color(FadedShade, FadedShade, FadedShade, FadedAlpha);
 
         /// <summary>
         /// Keyed by file name. Pieces that share a file share one entry.
