@@ -515,12 +515,12 @@ namespace PriteVel
 
         // The slider's track and thumb: end caps only.
         private static readonly Piece TrackPiece =
-            new Piece("scroll_track", 0, TrackCap, 1f, Flush);
+            new Piece("scroll_track", NoBorder, TrackCap, 1f, Flush);
         /// <summary>
         /// With zero sides only the ends are sliced, and the width stretches freely.
         /// </summary>
         private static readonly Piece ThumbPiece =
-            new Piece("scroll_thumb", 0, ThumbCap, 1f, Flush);
+            new Piece("scroll_thumb", NoBorder, ThumbCap, 1f, Flush);
         private static readonly Piece SmallButtonPiece =
             new Piece("button", ButtonSides, ButtonEnds, SmallButtonThinness, Flush);
         private static readonly Piece SmallPrimaryPiece =
@@ -536,7 +536,7 @@ namespace PriteVel
         /// Only the side caps are kept whole, and the height stretches.
         /// </summary>
         private static readonly Piece FillPiece =
-            new Piece("bar_fill", BarCap, 0, 1f, Flush);
+            new Piece("bar_fill", BarCap, NoBorder, 1f, Flush);
 
         // The disabled pass's own tint - a dimmed material.
         internal static readonly Color Faded = new Color(FadedShade, FadedShade, FadedShade, FadedAlpha);
