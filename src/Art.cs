@@ -424,11 +424,11 @@ namespace PriteVel
             // A graphic with no canvas yet gets a factor of 1.
             var root = graphic.canvas != null ? graphic.canvas.rootCanvas : null;
             if (root == null) return 1f;
-            float child = root.transform.lossyScale.x;
-            float parent = graphic.transform.lossyScale.x;
+            float rootScale = root.transform.lossyScale.x;
+            float ownScale = graphic.transform.lossyScale.x;
             // A zero or mirrored scale falls back to 1 rather than dividing by it.
-            if (child <= 0f || parent <= 0f) return 1f;
-            return parent / child;
+            if (rootScale <= 0f || ownScale <= 0f) return 1f;
+            return ownScale / rootScale;
         }
 
         private static Sprite Get(Piece piece)
