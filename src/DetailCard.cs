@@ -552,7 +552,7 @@ namespace PriteVel
             // strip height by row count; the title and the detail view sit above it
             float ch = M ? (i > 2 ? 60f : 28f) : (i > 2 ? 96f : 45f), rqy = M ? 78f : 100f;
             _reqs.sizeDelta = new Vector2(M ? 280f : 358f, ch);
-            (_reqLabel as TMPro.TextMeshProUGUI).rectTransform.anchoredPosition = new Vector2(P, rqy + ch + (M ? 4f : 6f));
+            _reqLabel.rectTransform.anchoredPosition = new Vector2(P, rqy + ch + (M ? 4f : 6f));
             _view.offsetMin = new Vector2(0f, rqy + ch + (M ? 20f : 26f));
             CraftingText.AfterRequirements(this);
         }
