@@ -445,14 +445,14 @@ namespace PriteVel
                 // 18 and 201 at width 175.
                 for (int si = 0; si < scrolls.Count && si < 2; si++)
                 {
-                    var sname = scrolls[si].GetComponent<ItemDrop>().m_itemData;
+                    var scroll = scrolls[si].GetComponent<ItemDrop>().m_itemData;
                     int have = Ves.Count(scrolls[si]);
                     var chip = Kit.Box(_root, "Scroll", Theme.C(_t.raised), Theme.C(_t.glassLine), 9f).outline;
                     if (M)
                     {
                         Kit.At(chip.rectTransform, 12 + si * 142, y, 138f, 28f);
-                        var cic = Kit.Img(chip.rectTransform, "I", sname.GetIcon(), Color.white, false); Kit.At(cic.rectTransform, 5, 4, 20, 20); cic.preserveAspect = true;
-                        var ctx = Kit.Text(chip.rectTransform, "N", Localization.instance.Localize(sname.m_shared.m_name), Fonts.Medium, 11.5f, Theme.C(_t.text));
+                        var cic = Kit.Img(chip.rectTransform, "I", scroll.GetIcon(), Color.white, false); Kit.At(cic.rectTransform, 5, 4, 20, 20); cic.preserveAspect = true;
+                        var ctx = Kit.Text(chip.rectTransform, "N", Localization.instance.Localize(scroll.m_shared.m_name), Fonts.Medium, 11.5f, Theme.C(_t.text));
                         Kit.At(ctx.rectTransform, 29f, 0f, 80f, 28f); ctx.alignment = TMPro.TextAlignmentOptions.MidlineLeft; ctx.overflowMode = TMPro.TextOverflowModes.Ellipsis;
                         ctx.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
                         var cho = Kit.Text(chip.rectTransform, "H", have.ToString(), Fonts.Mono, 10.5f, have > 0 ? Theme.C(_t.accent) : Theme.SoftEmber(_t));
@@ -461,8 +461,8 @@ namespace PriteVel
                     else
                     {
                         Kit.At(chip.rectTransform, 18 + si * 183, y, 175, 45);
-                        var cic = Kit.Img(chip.rectTransform, "I", sname.GetIcon(), Color.white, false); Kit.At(cic.rectTransform, 8, 9.5f, 26, 26); cic.preserveAspect = true;
-                        var ctx = Kit.Text(chip.rectTransform, "N", Localization.instance.Localize(sname.m_shared.m_name), Fonts.Medium, 15f, Theme.C(_t.text));
+                        var cic = Kit.Img(chip.rectTransform, "I", scroll.GetIcon(), Color.white, false); Kit.At(cic.rectTransform, 8, 9.5f, 26, 26); cic.preserveAspect = true;
+                        var ctx = Kit.Text(chip.rectTransform, "N", Localization.instance.Localize(scroll.m_shared.m_name), Fonts.Medium, 15f, Theme.C(_t.text));
                         Kit.At(ctx.rectTransform, 42, 4, 127, 20); ctx.overflowMode = TMPro.TextOverflowModes.Ellipsis;
                         Kit.At(Kit.Text(chip.rectTransform, "H", $"have {have}", Fonts.Mono, 13, have > 0 ? Theme.C(_t.mute) : Theme.SoftEmber(_t)).rectTransform, 42, 24, 127, 18);
                     }
