@@ -533,7 +533,7 @@ internal static class DevShot {
       return; }
     if (what == "dump-quit" && Menu.instance != null) { DevDump.Tree("quit", Menu.instance.m_quitDialog, Path.GetDirectoryName(_dir)); return; }
     if (what == "dump-mini" && Minimap.instance != null) { DevDump.Tree("mini", Minimap.instance.m_smallMarker.parent, Path.GetDirectoryName(_dir)); return; }
-    // A dropdown panel needs frames to open, so the wait is set directly and the request returns.
+    // The text input panel's tree is dumped, and the request returns without a capture.
     if (what == "dump-textinput" && TextInput.instance != null) { DevDump.Tree("textinput", TextInput.instance.m_panel.transform, Path.GetDirectoryName(_dir)); return; }
     if (what == "chest-marks") { Log.Info("chest-marks: " + ChestAssign.Debug()); return; }
     if (what.StartsWith("chest-only:") && Player.m_localPlayer != null) {
