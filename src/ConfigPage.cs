@@ -323,8 +323,8 @@ namespace PriteVel
             {
                 var d = Kit.Text(_content, "Desc", desc, Fonts.Medium, 12.5f, Theme.C(_t.dim));
                 d.textWrappingMode = TextWrappingModes.Normal;
-                var shark = Fonts.Edged(d.font);
-                if (shark != null) d.fontSharedMaterial = shark;
+                var edged = Fonts.Edged(d.font);
+                if (edged != null) d.fontSharedMaterial = edged;
                 // The height is measured at the 440 width and rounded up. A description 34 high
                 // gives a row of 28 + 34 + 12 = 74, and the control then sits at y + 21.
                 float h = Mathf.Ceil(d.GetPreferredValues(desc, 440, 0).y);
@@ -566,7 +566,7 @@ namespace PriteVel
                 return;
             }
 
-            float value = 800;
+            float x = 800;
             string cur = e.BoxedValue.ToString();
 
             // Laid out right to left, so the last option ends at 800 and the first lands leftmost.
@@ -582,13 +582,13 @@ namespace PriteVel
                     on ? new Color(0.06f, 0.06f, 0.07f) : Theme.C(_t.dim));
                 b.alignment = TextAlignmentOptions.Center;
                 float w = Kit.W(b) + 20;
-                value -= w + 2;
+                x -= w + 2;
                 var bg = Kit.Panel(_content, "OptBg", on ? Color.white : Theme.C(_t.raised), 8f);
-                Kit.At(bg.rectTransform, value, y + 2, w, 30);
+                Kit.At(bg.rectTransform, x, y + 2, w, 30);
                 // The plate is created after its label and would cover it. Taking the label's
                 // sibling index puts the plate just beneath it.
                 bg.transform.SetSiblingIndex(b.transform.GetSiblingIndex());
-                Kit.At(b.rectTransform, value, y + 2, w, 30);
+                Kit.At(b.rectTransform, x, y + 2, w, 30);
 
                 bg.raycastTarget = true;
                 string val = s;
