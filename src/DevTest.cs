@@ -524,12 +524,12 @@ internal static class DevTest
         // layout.
         ExtraRows.Unpack(inv);
         // A second inventory with the vanilla height stands for a game without the mod.
-        var big = new Inventory("no-mod test", null, inv.GetWidth(), ExtraRows.Base);
-        big.Load(new ZPackage(backup.GetArray()));
-        int loaded = big.GetAllItems().Count;
+        var vanilla = new Inventory("no-mod test", null, inv.GetWidth(), ExtraRows.Base);
+        vanilla.Load(new ZPackage(backup.GetArray()));
+        int loaded = vanilla.GetAllItems().Count;
         // Items loaded at or past ExtraRows.Base would drop in a game without the mod; PASS needs
         // none.
-        int lostAt = big.GetAllItems().Count(i => i.m_gridPos.y >= ExtraRows.Base);
+        int lostAt = vanilla.GetAllItems().Count(i => i.m_gridPos.y >= ExtraRows.Base);
         bool back = before2.All(b => b.i.m_gridPos == b.Item2);
         Log.Info($"XR no-mod: {was} items, without the mod {loaded} load and {lostAt} sit outside the vanilla rows (would drop), {extra} could not be packed; after unpack every item in its slot: {back}. " + (loaded == was && lostAt == 0 && back ? "PASS" : "FAIL"));
         return true;
