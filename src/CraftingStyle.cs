@@ -184,13 +184,13 @@ namespace PriteVel
                 }
             if (Cfg.Compact && gui.m_tabCraft != null)
             {
-                bool stock = pillN == 2;
+                bool both = pillN == 2;
                 RectTransform ct = (RectTransform)gui.m_tabCraft.transform;
                 // Both pills visible in compact: the craft and upgrade tabs shrink and move left
                 // to make room, and still abut (244 + 46 = 290). Otherwise the Apply layout is
                 // used (262 + 57 = 319).
-                float cx = stock ? 244f : 262f, cw = stock ? 46f : 57f;
-                float ux = stock ? 290f : 319f, uw = stock ? 64f : 76f;
+                float cx = both ? 244f : 262f, cw = both ? 46f : 57f;
+                float ux = both ? 290f : 319f, uw = both ? 64f : 76f;
                 if (ct.anchoredPosition.x != cx || ct.sizeDelta.x != cw) { ct.anchoredPosition = new Vector2(cx, ct.anchoredPosition.y); ct.sizeDelta = new Vector2(cw, ct.sizeDelta.y); }
                 if (crt.anchoredPosition.x != ux || crt.sizeDelta.x != uw) { crt.anchoredPosition = new Vector2(ux, crt.anchoredPosition.y); crt.sizeDelta = new Vector2(uw, crt.sizeDelta.y); }
                 // x and top must follow the tab that was just moved.
@@ -766,9 +766,9 @@ namespace PriteVel
                     // drops this row's stale entry before its new one is added.
                     UnityEngine.Object.DestroyImmediate(mark.gameObject);
                 }
-                GameObject tab = Kit.Node(rowT, "elrivia").gameObject;
+                GameObject marker = Kit.Node(rowT, "elrivia").gameObject;
                 // The mark is only a marker and is never shown.
-                tab.SetActive(false);
+                marker.SetActive(false);
                 Image rbg = Find<Image>(rowT, "bkg");
                 if (rbg != null) { rbg.color = new Color(1f, 1f, 1f, 0.03f); }
                 Image rsel = Find<Image>(rowT, "selected");
@@ -789,7 +789,7 @@ namespace PriteVel
                     // Drops entries whose row or mark no longer exists, so the list stays bounded
                     // while the game rebuilds rows.
                     _rows.RemoveAll(r => r.mark == null);
-                    _rows.Add((trn, pro, trn.fontSize, tab));
+                    _rows.Add((trn, pro, trn.fontSize, marker));
                     trn.font = Fonts.Medium;
                     trn.fontSize = 13.5f;
                     trn.enableAutoSizing = false;
