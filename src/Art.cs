@@ -424,11 +424,11 @@ namespace PriteVel
             // A graphic with no canvas yet gets a factor of 1.
             var root = graphic.canvas != null ? graphic.canvas.rootCanvas : null;
             if (root == null) return 1f;
-            float child = root.transform.lossyScale.x;
-            float parent = graphic.transform.lossyScale.x;
+            float rootScale = root.transform.lossyScale.x;
+            float ownScale = graphic.transform.lossyScale.x;
             // A zero or mirrored scale falls back to 1 rather than dividing by it.
-            if (child <= 0f || parent <= 0f) return 1f;
-            return parent / child;
+            if (rootScale <= 0f || ownScale <= 0f) return 1f;
+            return ownScale / rootScale;
         }
 
         private static Sprite Get(Piece piece)
@@ -515,12 +515,12 @@ namespace PriteVel
 
         // The slider's track and thumb: end caps only.
         private static readonly Piece TrackPiece =
-            new Piece("scroll_track", 0, TrackCap, 1f, Flush);
+            new Piece("scroll_track", NoBorder, TrackCap, 1f, Flush);
         /// <summary>
         /// With zero sides only the ends are sliced, and the width stretches freely.
         /// </summary>
         private static readonly Piece ThumbPiece =
-            new Piece("scroll_thumb", 0, ThumbCap, 1f, Flush);
+            new Piece("scroll_thumb", NoBorder, ThumbCap, 1f, Flush);
         private static readonly Piece SmallButtonPiece =
             new Piece("button", ButtonSides, ButtonEnds, SmallButtonThinness, Flush);
         private static readonly Piece SmallPrimaryPiece =
@@ -536,10 +536,10 @@ namespace PriteVel
         /// Only the side caps are kept whole, and the height stretches.
         /// </summary>
         private static readonly Piece FillPiece =
-            new Piece("bar_fill", BarCap, 0, 1f, Flush);
+            new Piece("bar_fill", BarCap, NoBorder, 1f, Flush);
 
         // The disabled pass's own tint - a dimmed material.
-        internal static readonly Color Faded = new Color(0.45f, 0.45f, 0.45f, 0.9f);
+        internal static readonly Color Faded = new Color(FadedShade, FadedShade, FadedShade, FadedAlpha);
 
         /// <summary>
         /// Keyed by file name. Pieces that share a file share one entry.
