@@ -83,7 +83,7 @@ namespace PriteVel
             // A hive's honey counts as picking.
             var target = go.GetComponentInParent<Interactable>();
             if (target is not Pickable && target is not Beehive) return;
-            Collect(target);
+            Collect((Component)target);
             // The one aimed at goes through the game's own Interact after this;
             // the rest are taken one at a time here.
             foreach (var it in _found) it.Interact(__instance, false, alt);
