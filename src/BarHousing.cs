@@ -83,7 +83,7 @@ namespace PriteVel
             // out 19 and the right edge 24.
             _housing.anchoredPosition = _bar.anchoredPosition + new Vector2(
                 pivot.x * (left + right) - left,
-                pivot.y * (up + down) - up);
+                pivot.y * (up + down) - down);
         }
     }
 }
