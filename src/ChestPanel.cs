@@ -1108,7 +1108,7 @@ namespace PriteVel
                 var cell = toPlayer ? BagCell(to) : new Vector2i(-1, -1);
                 // An item is removed from the source only after AddItem succeeds, so a stack that
                 // does not fit stays where it was.
-                if (cell.x >= 0 ? to.AddItem(it, cell) : to.AddItem(it))
+                if (cell.x >= 0 ? to.AddItem(it, cell) : !toPlayer && to.AddItem(it))
                 {
                     from.RemoveItem(it);
                     moved++;

@@ -122,6 +122,23 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void Take_all_leaves_a_stack_in_the_chest_when_the_main_rows_are_full()
+        {
+            Player p = Enter(out Container chest);
+            var bag = p.GetInventory();
+            for (int y = 1; y < SpecialRows.Start; y++)
+                for (int x = 0; x < bag.GetWidth(); x++)
+                    if (bag.GetItemAt(x, y) == null) Give(bag, "Stone", 50, x, y);
+            var honey = Give(chest.GetInventory(), "Honey", 5, 0, 0, 50, 0.1f, ItemDrop.ItemData.ItemType.Consumable);
+            GameHost.OpenContainer(chest); Host.Frame(10);
+            Click(Tool("Take all"));
+            Assert.True(chest.GetInventory().ContainsItem(honey));
+            Assert.Empty(bag.GetAllItems().Where(i => i.m_gridPos.y == 0));
+            Assert.Equal("Inventory is full", Toast());
+            Run.Quit();
+        }
+
+        [Fact]
         public void Top_up_fills_carried_stacks_and_leaves_the_rest_in_the_chest()
         {
             Player p = Enter(out Container chest);
