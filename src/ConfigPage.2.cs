@@ -318,7 +318,7 @@ internal sealed class ConfigPage
     {
         var t = e.SettingType; var range = e.Description?.AcceptableValues;
         if (t == typeof(bool)) { Switch(e, y); return; }
-        if (t.IsEnum) { Options(e, Enum.GetNames(t), y); return; }
+        if (t.IsEnum && t != typeof(KeyCode)) { Options(e, Enum.GetNames(t), y); return; }
         // List checks come before the slider, so an int with a fixed list of values gets a picker,
         // not a slider.
         if (range is AcceptableValueList<string> list) { Options(e, list.AcceptableValues, y); return; }
@@ -421,7 +421,7 @@ internal sealed class ConfigPage
         {
             num.text = isInt ? ((int)v).ToString() : v.ToString("0.##");
             // wholeNumbers already snaps v for int settings, so the cast only changes its type.
-            e.BoxedValue = isInt ? (int)v : v;
+            e.BoxedValue = isInt ? (object)(int)v : v;
         });
     }
 

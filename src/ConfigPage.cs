@@ -523,9 +523,9 @@ namespace PriteVel
             var type = e.SettingType;
             var range = e.Description?.AcceptableValues;
             // Order matters here. Bool and enum are tested before any value list, so an enum
-            // always shows its own names.
+            // always shows its own names. KeyCode is an enum too, and goes to the key capture.
             if (type == typeof(bool)) { Switch(e, y); return; }
-            if (type.IsEnum) { Options(e, Enum.GetNames(type), y); return; }
+            if (type.IsEnum && type != typeof(KeyCode)) { Options(e, Enum.GetNames(type), y); return; }
             if (range is AcceptableValueList<string> list) { Options(e, list.AcceptableValues, y); return; }
             // This catches an AcceptableValueList of any other element type. A range has no
             // AcceptableValues property, so it falls through to the slider check.
