@@ -131,7 +131,7 @@ internal static class CharScreen
         {
             // The index is set only while the character is still listed. A deleted one leaves
             // vanilla's index as it was.
-            if (_sel != null && Fejd.Profiles.Contains(_sel)) Fejd.ProfileIndex = Fejd.Profiles.IndexOf(_sel);
+            if (_sel != null && Fejd.Profiles.Contains(_sel)) Fejd.ProfileIndex = Fejd.FullIndex(_sel);
         }
         catch (NullReferenceException) { }    // FejdStartup has been destroyed — nothing to park
     }

@@ -116,7 +116,7 @@ internal static class Fejd
 
     if ( Module.TitleParty.Value )
     {
-      Party.Show( Party.Chosen( all, all.ElementAtOrDefault( ProfileIndex ) ) );
+      Party.Show( Party.Chosen( all, Picked( all ) ) );
 
       Party.Select( null );
 
@@ -130,7 +130,7 @@ internal static class Fejd
       {
         Party.Clear();
 
-        ShowVanillaPreview( all.ElementAtOrDefault( ProfileIndex ) );
+        ShowVanillaPreview( Picked( all ) );
       }
     }
   }
@@ -148,7 +148,7 @@ internal static class Fejd
     {
       // Both the index and the preview call are needed; the index alone would not rebuild the
       // shown character.
-      ProfileIndex = Profiles.IndexOf( picked );
+      ProfileIndex = FullIndex( picked );
 
       T.Method( "SetupCharacterPreview", new Type[] { typeof( PlayerProfile ) } ).GetValue( new object[] { picked } );
     }
@@ -164,9 +164,24 @@ internal static class Fejd
   private static void Select( PlayerProfile p )
   {
     // The game reads the index as well as the filename, so both are set before selecting.
-    ProfileIndex = Profiles.IndexOf( p );
+    ProfileIndex = FullIndex( p );
 
     T.Method( "SelectCharacter", new Type[] { typeof( string ), typeof( FileHelpers.FileSource ) } ).GetValue( new object[] { p.GetFilename(), p.m_fileSource } );
+  }
+
+  internal static int FullIndex( PlayerProfile p )
+  {
+    _ = Profiles;
+
+    return T.Field( "m_profiles" ).GetValue<List<PlayerProfile>>().IndexOf( p );
+  }
+
+  // The game's index counts its full list, so its pick is read there; null when the filter hides it.
+  private static PlayerProfile Picked( List<PlayerProfile> shown )
+  {
+    PlayerProfile p = T.Field( "m_profiles" ).GetValue<List<PlayerProfile>>().ElementAtOrDefault( ProfileIndex );
+
+    return shown.Contains( p ) ? p : null;
   }
 
   internal static string StartWorld( PlayerProfile p, World w, bool host, bool community, bool crossplay, string password )
@@ -268,7 +283,7 @@ internal static class Fejd
 
     T.Field( "m_tempRemoveCharacterSource" ).SetValue( p.m_fileSource );
 
-    T.Field( "m_tempRemoveCharacterIndex" ).SetValue( Profiles.IndexOf( p ) );
+    T.Field( "m_tempRemoveCharacterIndex" ).SetValue( FullIndex( p ) );
 
     // Reset first so a refusal from this delete alone is what gets seen.
     GuardDelete.Refused = false;
