@@ -372,7 +372,7 @@ namespace PriteVel
             if (inv == null || inv.NrOfItems() == 0) return;
             // With this global key on, the slots are left as they are and nothing is moved into
             // the bag.
-            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll)) return;
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathKeepEquip)) return;
             var bag = p.GetInventory();
             foreach (var it in inv.GetAllItems().ToArray())
             {

@@ -67,6 +67,21 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void On_a_world_that_keeps_equipment_on_death_a_slot_item_stays_in_its_slot()
+        {
+            Player p = Enter(out _);
+            var bone = Give(p.GetInventory(), "Wishbone", 1, 5, 1, 1, 0.5f, ItemDrop.ItemData.ItemType.Utility);
+            p.EquipItem(bone); Host.Frame(2);
+            ZoneSystem.instance.SetGlobalKey(GlobalKeys.DeathKeepEquip);
+            var hit = new HitData { m_point = p.GetCenterPoint() };
+            hit.m_damage.m_blunt = 1000f;
+            p.Damage(hit);
+            Assert.Equal("$item_wishbone", ModSlots.At(p, 0, 0)?.m_shared.m_name);
+            Assert.False(p.GetInventory().ContainsItem(bone));
+            Run.Quit();
+        }
+
+        [Fact]
         public void Only_the_last_utility_put_on_acts_unless_utilities_are_worn_together()
         {
             Player p = Enter(out _);
