@@ -430,6 +430,9 @@ internal sealed class Equipment
     {
         _render?.Destroy();
         if (_root != null) UnityEngine.Object.Destroy(_root.gameObject);
+        // The pouch cell, its popup and the PvP toggle may have been moved out from under _root.
+        _pouch?.Destroy();
+        if (_pvp != null) UnityEngine.Object.Destroy(_pvp.gameObject);
         // Mead cells live under an outside parent (c00.parent), not under _root, so they need
         // their own destroy.
         foreach (EqSlot e in _meadSlots) if (e?.Rect != null) UnityEngine.Object.Destroy(e.Rect.gameObject);
@@ -567,6 +570,12 @@ internal sealed class Equipment
                 _cells[k] = new EqSlot(_pop, "Key", null, 12 + k % 4 * 47, 36 + k / 4 * 47, t, tooltipPrefab, 42, k % 4, 1 + k / 4);
             Kit.At(Kit.Text(_pop, "Note", "Keys don't use backpack space.", Fonts.Medium, 11, Theme.C(t.mute)).rectTransform, 12, 178, 190, 16);
             _pop.gameObject.SetActive(false);
+        }
+
+        internal void Destroy()
+        {
+            if (_slot != null) UnityEngine.Object.Destroy(_slot.gameObject);
+            if (_pop != null) UnityEngine.Object.Destroy(_pop.gameObject);
         }
 
         internal void Move(RectTransform tab, Transform popParent, float popX, float popY)
