@@ -342,7 +342,7 @@ namespace PriteVel
             // Stats goes where character was; skills keeps its distance from stats.
             float centre = OriginalX(character);
             MoveTab(stats, centre);
-            MoveTab(skills, centre + OriginalX(stats) - OriginalX(skills));
+            MoveTab(skills, centre + OriginalX(skills) - OriginalX(stats));
         }
 
         private static void Hide(GameObject tab)
