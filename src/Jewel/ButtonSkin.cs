@@ -232,7 +232,12 @@ namespace PriteVel.Jewel
 
 			if (Target != null)
 			{
-				if (faceLine != null) UnityEngine.Object.Destroy(faceLine.gameObject);
+				if (faceLine != null)
+				{
+					// Taken out of the button first, as destruction waits for the end of the frame.
+					faceLine.transform.SetParent(null, false);
+					UnityEngine.Object.Destroy(faceLine.gameObject);
+				}
 				if (originalText != null) originalText.transform.localScale = Vector3.one;
 				if (textColour != null) textColour.enabled = true;
 				if (buttonImage != null) buttonImage.color = buttonColour;
