@@ -260,9 +260,10 @@ internal static class SocketTooltip
             var copy = UnityEngine.Object.Instantiate(prefab, scratchHolder.transform, false);
             scratchRoot = Utils.FindChild(copy.transform, "Bkg (1)");
             scratchHoles = scratchRoot != null ? Utils.FindChild(scratchRoot, "TrannyHoles") : null;
+            // A clone without the background or its holes is of no use and is not kept.
+            if (scratchHoles == null) { UnityEngine.Object.Destroy(copy); scratchRoot = null; return null; }
             // Forces a fill on first use.
             scratchItem = null;
-            if (scratchHoles == null) return null;
         }
 
         // Filled when the item changes and again when the refresh is due.
