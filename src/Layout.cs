@@ -193,13 +193,13 @@ namespace PriteVel
             {
                 var holder = p.Holder;
                 // Reset first, so Design below measures the piece at its unmoved default.
-                holder.localScale = Vector3.one; holder.anchoredPosition = Vector2.zero;
+                holder.localScale = new Vector3(p.BaseScale, p.BaseScale, 1); holder.anchoredPosition = Vector2.zero;
                 // Holder pieces recapture their default on every Place, owner or not.
                 p.Default = Design(piece);
                 if (s == null) { Fade(p, holder, null); return; }
                 // The holder pivots at its centre, so scaling shifts the piece. Move measures
                 // after scaling and corrects for that.
-                holder.localScale = new Vector3(s.scale, s.scale, 1);
+                holder.localScale = new Vector3(p.BaseScale * s.scale, p.BaseScale * s.scale, 1);
                 // Target gets the scaled size, so the clamp keeps the scaled box on screen.
                 if (s.Placed) Move(holder, piece, Target(s, Design(piece).size));
                 else Move(holder, piece, p.Default.position);
@@ -221,7 +221,7 @@ namespace PriteVel
             // The stored scale multiplies the base: base 0.8 and stored 1.5 make 1.2.
             Scale(mover, p.BaseScale * s.scale);
             if (s.Placed) Move(mover, piece, Target(s, Design(piece).size));
-            else if (!owner) Move(mover, piece, p.Default.position);
+            else Move(mover, piece, p.Default.position);
             Fade(p, mover, s);
         }
 
