@@ -125,7 +125,7 @@ internal sealed class Lore
                 if (name.StartsWith("$")) continue;
                 Add(new Entry { Id = pgo.name, Token = pce.m_name, Name = name, Mod = "Valheim", Kind = "Piece", Chapter = Building,
                     Icon = pce.m_icon, Desc = Localization.instance.Localize(pce.m_description), Prefab = pgo });
-                builds.Add((pgo, pce, owner));
+                if (ById.ContainsKey(pgo.name)) builds.Add((pgo, pce, owner));
             }
         }
 

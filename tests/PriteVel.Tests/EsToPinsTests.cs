@@ -746,6 +746,30 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void A_build_piece_named_only_in_markup_is_left_out_and_the_codex_still_loads()
+        {
+            Play(out _);
+            var icon = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            WorldSession.AddItemPrefab("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 50, 0.3f, icon);
+            var hammer = WorldSession.AddItemPrefab("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, icon);
+            var table = hammer.AddComponent<PieceTable>();
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+            AchievementsToEquipmentTests.Buildable(table, "blank_sign", Piece.PieceCategory.Misc, "Resin", 1);
+            AchievementsToEquipmentTests.Buildable(table, "resin_torch", Piece.PieceCategory.Misc, "Resin", 2);
+            Localization.instance.AddWord("item_resin", "Resin");
+            Localization.instance.AddWord("item_hammer", "Hammer");
+            Localization.instance.AddWord("piece_blank_sign", "<b></b>");
+            Localization.instance.AddWord("piece_resin_torch", "Resin torch");
+
+            var lore = Lore.Make();
+            Assert.NotNull(lore);
+            Assert.False(lore.ById.ContainsKey("blank_sign"));
+            Assert.Equal("Built with the Hammer", Lore.HintOf(lore.ById["resin_torch"], false));
+            Assert.Single(lore.ById["Resin"].Used);
+            Run.Quit();
+        }
+
+        [Fact]
         public void The_gear_row_setting_moves_the_equipment_slots_under_the_bag()
         {
             Play(out _);
