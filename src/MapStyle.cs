@@ -366,7 +366,7 @@ internal static class MapStyle {
    var at = me != null ? me.transform.position : Vector3.zero;
    string key = pins.Count + "|" + _q + "|" + Mathf.RoundToInt(at.x / 20) + "," + Mathf.RoundToInt(at.z / 20)
     + "|" + string.Join("", Array.ConvertAll(vis, v => v ? "1" : "0"));
-   foreach (var p in pins) if (p.m_checked) key += "c"; // crossing off changes the rows
+   foreach (var p in pins) { if (p.m_checked) key += "c"; key += "/" + p.m_name; } // crossing off or naming changes the rows
    // The selection and the hidden kinds are part of the key too.
    key += "|" + (_sel != null ? _sel.GetHashCode() : 0) + "|" + string.Join(",", PinKinds.Hidden);
    if (key == _listKey) return;
