@@ -31,6 +31,11 @@ internal static class OreScout
     private static float _settleUntil;
     private static Player _seenPlayer;
     private static Vector3 _lastPos;
+    /// <summary>
+    /// OreDetect as it was at the last tick, so rocks already loaded are picked up when it is
+    /// switched on.
+    /// </summary>
+    private static bool _wasOn;
 
     /// <summary>
     /// Every rock seen while OreDetect was on; destroyed ones read as null and are pruned each
@@ -161,6 +166,27 @@ internal static class OreScout
         {
             _lastPos = player.transform.position;
         }
+        // Rocks loaded before OreDetect was switched on never ran the hooks, so they are gathered
+        // here once.
+        if (On.Value && !_wasOn)
+        {
+            foreach (MineRock5 rock5 in UnityEngine.Object.FindObjectsOfType<MineRock5>())
+            {
+                _rocks.Add(rock5);
+            }
+            foreach (MineRock mineRock in UnityEngine.Object.FindObjectsOfType<MineRock>())
+            {
+                _rocks.Add(mineRock);
+            }
+            foreach (Destructible destructible in UnityEngine.Object.FindObjectsOfType<Destructible>())
+            {
+                if (OreName(destructible) != null)
+                {
+                    _rocks.Add(destructible);
+                }
+            }
+        }
+        _wasOn = On.Value;
         // With both options off the caches are emptied so no dead references stay held.
         if (!On.Value && !Dungeons.Value)
         {

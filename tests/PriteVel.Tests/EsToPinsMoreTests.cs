@@ -291,6 +291,36 @@ namespace PriteVel.Tests
         }
 
         [Fact]
+        public void A_saved_ore_pin_whose_rock_was_loaded_before_ore_detect_was_switched_on_stays_unchecked()
+        {
+            Player p = Play(out _);
+            var ore = WorldSession.AddItemPrefab("TinOre", "$item_tinore", ItemDrop.ItemData.ItemType.Material, 50, 10f);
+            var rock = new GameObject("rock_tin");
+            rock.transform.position = p.transform.position + new Vector3(8f, 0f, 0f);
+            rock.AddComponent<MineRock5>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore });
+            // The pin found on an earlier trip, kept on the character.
+            var pin = Minimap.instance.AddPin(rock.transform.position, Minimap.PinType.Icon3, "$item_tinore", true, false);
+            string at = $"{Mathf.RoundToInt(rock.transform.position.x)}:{Mathf.RoundToInt(rock.transform.position.z)}";
+            p.m_customData["elrivia.ores"] = at;
+
+            // Ore Detect switched on from the settings page, with the rock already loaded.
+            GameHost.OpenMenu(); Host.Frame(5);
+            AchievementsToEquipmentTests.Click(AchievementsToEquipmentTests.MenuEntry("elrivia-PriteVel"));
+            var page = GameObject.Find("ElriviaPage").transform;
+            page.GetComponentsInChildren<TMP_InputField>(true).First().text = "oredetect";
+            Host.Frame(2);
+            AchievementsToEquipmentTests.Click(page.Find("View/Content/Switch"));
+            Assert.True(OreScout.On.Value);
+            GameHost.CloseMenu(); Host.Frame(2);
+
+            Host.FrameFor(10f); // several scans, past the settle time after spawning
+            Assert.False(pin.m_checked);
+            Assert.Equal(at, p.m_customData["elrivia.ores"]);
+            OreScout.On.Value = false;
+            Run.Quit();
+        }
+
+        [Fact]
         public void Eaten_food_shows_as_a_pip_by_the_dock()
         {
             Player p = Play(out _);
