@@ -61,7 +61,7 @@ namespace PriteVel
 			{
 				int y = topFirst ? k : n - 1 - k;
 				for (int x = 0; x < __instance.GetWidth(); x++)
-					if (__instance.GetItemAt(x, y) == null)
+					if (__instance.GetItemAt(x, y) == null && !InvActions.Locked(x, y))
 					{ __result = new Vector2i(x, y); return; }
 			}
 		}
