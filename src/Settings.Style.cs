@@ -291,7 +291,7 @@ namespace PriteVel
             }
 
             // the originals, emptied of their controls, are hidden
-            foreach (Transform c in controls) { if (!Skip(c)) c.gameObject.SetActive(false); }
+            foreach (Transform c in controls) { if (!Skip(c) && !_used.Contains(c)) c.gameObject.SetActive(false); }
 
             var pg = new P { Col = content };
             // Sections are collected without duplicates and then ordered by the book. Rows with

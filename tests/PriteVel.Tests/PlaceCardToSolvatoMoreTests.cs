@@ -6,6 +6,7 @@ using PriteVel.Example;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 namespace PriteVel.Tests
@@ -38,6 +39,28 @@ namespace PriteVel.Tests
             search.text = "";
             Host.Frame(2);
             Assert.DoesNotContain("<size", tabs.Find("Controls/Text").GetComponent<TMP_Text>().text);
+            Run.Quit();
+        }
+
+        [Fact]
+        public void A_switch_placed_straight_on_a_settings_page_shows_in_its_row()
+        {
+            Enter(out _);
+            GameHost.OpenMenu();
+            Host.Frame(2);
+            // test data: a labelled switch directly under the Gameplay page, in no group
+            Transform gameplay = Menu.instance.m_settingsPrefab.transform.Find("Panel/TabContent/Gameplay");
+            var sw = new GameObject("Tutorials", typeof(RectTransform), typeof(Toggle));
+            sw.transform.SetParent(gameplay, false);
+            var label = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI));
+            label.transform.SetParent(sw.transform, false);
+            label.GetComponent<TMP_Text>().text = "Show tutorials";
+            Menu.instance.OnSettings();
+            Host.Frame(3);
+            Transform row = Settings.instance.GetComponentsInChildren<Toggle>(true).First(t => t.name == "Tutorials").transform.parent;
+            Assert.Equal("Row Tutorials", row.name);
+            Assert.True(row.Find("Tutorials").gameObject.activeInHierarchy);
+            Assert.True(row.Find("Label").gameObject.activeInHierarchy);
             Run.Quit();
         }
 
