@@ -300,8 +300,10 @@ namespace PriteVel
                 _povRows.gameObject.SetActive(pov);
                 if (!pov) _povView.gameObject.SetActive(false);
                 if (!pov) _povTabs.gameObject.SetActive(false);
+                if (!pov) _povKey = null;
             }
             // Effects sit under the lens block, or at 214 under the resistances.
+            if (!pov) _povH = 0f;
             float povTop = pov ? 36f + _povH + 14f : 214f;
             Kit.At(_fxLabel.rectTransform, 0f, povTop, 240f, 14f);
             Kit.At(_fx, 0f, povTop + 20f, 240f, 120f);
