@@ -545,8 +545,8 @@ namespace PriteVel
                     foreach (var nv in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).ToList())
                     {
                         // Matches are limited to 150 m, and an empty name removes every object in
-                        // range.
-                        if (nv != null && nv.IsValid() && nv.name.ToLowerInvariant().Contains(A(1)) && Vector3.Distance(nv.transform.position, p.transform.position) < 150f)
+                        // range but the player.
+                        if (nv != null && nv.IsValid() && nv.gameObject != p.gameObject && nv.name.ToLowerInvariant().Contains(A(1)) && Vector3.Distance(nv.transform.position, p.transform.position) < 150f)
                         {
                             // The object is claimed before destroying it, since the destroy is
                             // made through the view itself.
