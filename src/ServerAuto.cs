@@ -197,8 +197,8 @@ internal static class ServerAuto
         if (sm.m_maxFuel > 0 && sm.m_fuelItem != null && takes.Contains(sm.m_fuelItem.gameObject.name))
         {
             string name = sm.m_fuelItem.gameObject.name;
-            // Only whole units are added and never past maxFuel; e.g. maxFuel 20 with 19.5 stored
-            // takes one more, giving 20.5.
+            // Only whole units are added and never past maxFuel; e.g. maxFuel 20 with 18.5 stored
+            // takes one more, giving 19.5, and with 19.5 stored takes none.
             while (z.GetFloat(ZDOVars.s_fuel, 0f) <= sm.m_maxFuel - 1 && Take(z, by, name))
                 z.Set(ZDOVars.s_fuel, z.GetFloat(ZDOVars.s_fuel, 0f) + 1f);
         }

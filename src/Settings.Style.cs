@@ -173,7 +173,7 @@ namespace PriteVel
                     Kit.At((RectTransform)tab, 0, y, 260, 44);
                     Style(tx, Fonts.Bold, 26f, Color.white, TextAlignmentOptions.Left);
                     Kit.Fill(tx.rectTransform); tx.textWrappingMode = TextWrappingModes.NoWrap;
-                    // the current tab gets an emerald diamond at its leading edge
+                    // the current tab gets an accent diamond at its leading edge
                     var mark = Kit.Img(tab, "elrivia-mark", null, Theme.C(t.accent), true);
                     Kit.At(mark.rectTransform, -16, 19, 7, 7);
                     mark.rectTransform.localEulerAngles = new Vector3(0, 0, 45);

@@ -161,8 +161,8 @@ namespace PriteVel
             _ring = Kit.At(Kit.Box(_root, "Ring", new Color(0.06f, 0.065f, 0.07f, 0.96f), Theme.C(t.accent), 38f).Item1.rectTransform,
                 342f, 6f, 76f, 76f);
             _ring.pivot = new Vector2(0.5f, 0.5f);
-            // Centred on the band's upper edge: 380 is half the 760 width and -44 sits inside the
-            // band's 90–174 strip.
+            // Centred where Kit.At put it: 380 is half the 760 width and 44 down leaves the 76-high
+            // ring above the band's 90–174 strip.
             _ring.anchoredPosition = new Vector2(380f, -44f);
             if (icon != null)
             {

@@ -42,7 +42,7 @@ internal static class Glyphs
             d = Mathf.Min( d, -1f );
           }
 
-          // Everything below row 14 fades out, giving the cloud a flat base.
+          // Everything below row 14 is cut away, giving the cloud a flat base.
           if ( y < 14 )
           {
             d = Mathf.Max( d, 14 - y );
