@@ -83,10 +83,6 @@ internal static class SavesView
             saves = saves.Where(s => Fejd.ShowOnly.Contains(s.Name.ToLowerInvariant())).ToList();
         foreach (var g in saves)
         {
-            // `g` changes on the next iteration and the lambdas below run after this
-            // one has ended. Without a copy of its own every one of them acted on the
-            // last save in the folder, i.e. a delete landed on whatever was listed last.
-            var save = g;
             bool isOpen = _open.Contains(g.Name);
             var backups = g.BackupFiles;
             // A deleted save takes its cloud or local source from its first backup. With no
@@ -100,7 +96,7 @@ internal static class SavesView
 
             var head = CampfireUi.Box(card.transform, "head", CampfireUi.NoColor, CampfireUi.NoColor, 1);
             CampfireUi.Place(head.rectTransform, 0, 0, w, 62);
-            CampfireUi.On(head, () => { if (!_open.Remove(save.Name)) _open.Add(save.Name); Paint(); });
+            CampfireUi.On(head, () => { if (!_open.Remove(g.Name)) _open.Add(g.Name); Paint(); });
             CampfireUi.Text(head.transform, g.IsDeleted ? g.Name + " (deleted)" : g.Name,
                 "title", 19, CampfireUi.White, 12, 5, w - 150, 30, TMPro.TextAlignmentOptions.MidlineLeft);
             string meta = g.IsDeleted ? "Deleted · backups only"
@@ -121,8 +117,8 @@ internal static class SavesView
             {
                 for (int bi = 0; bi < backups.Length; bi++)
                 {
-                    // This is a per-iteration copy of the index, for the same reason as `save`
-                    // above: the button lambdas run after the loop has moved on.
+                    // This is a per-iteration copy of the index: the button lambdas run after the
+                    // loop has moved on, and a for loop's index is shared by every pass.
                     int idx = bi;
                     var br = backups[bi];
                     CampfireUi.Place(CampfireUi.Img(card.transform, null, CampfireUi.C("line2"), "line").rectTransform,
@@ -136,14 +132,14 @@ internal static class SavesView
                     float bx = w - 12;
                     bx -= 60;
                     CampfireUi.Secondary(card.transform, "Delete", bx, oy + 2, 60, 28,
-                        () => { Pick(save, idx); Delete(br); }, !_busy, 12); bx -= 74;
+                        () => { Pick(g, idx); Delete(br); }, !_busy, 12); bx -= 74;
                     CampfireUi.Secondary(card.transform, "Restore", bx, oy + 2, 70, 28,
-                        () => { Pick(save, idx); Restore(br); }, !_busy, 12);
+                        () => { Pick(g, idx); Restore(br); }, !_busy, 12);
                     if (CanMove(br))
                     {
                         bx -= 104;
                         CampfireUi.Secondary(card.transform, MoveLabel(br), bx, oy + 2, 100, 28,
-                            () => { Pick(save, idx); Move(br); }, !_busy, 12);
+                            () => { Pick(g, idx); Move(br); }, !_busy, 12);
                     }
                     oy += 36;
                 }
@@ -154,9 +150,9 @@ internal static class SavesView
                     var f = g.PrimaryFile;
                     var acts = CampfireUi.Place(CampfireUi.Node(card.transform, "acts"), 12, oy + 4, w - 24, 34);
                     var bv = new System.Collections.Generic.List<(string, System.Action, bool)>();
-                    if (CanMove(f)) bv.Add((MoveLabel(f), () => { Pick(save, -1); Move(f); }, !_busy));
+                    if (CanMove(f)) bv.Add((MoveLabel(f), () => { Pick(g, -1); Move(f); }, !_busy));
                     bv.Add(("Open folder", () => OpenFolder(f), true));
-                    bv.Add(("Delete", () => { Pick(save, -1); Delete(f); }, !_busy));
+                    bv.Add(("Delete", () => { Pick(g, -1); Delete(f); }, !_busy));
                     CampfireUi.Acts(acts, 0, w - 24, false, bv.ToArray());
                     oy += 38;
                 }
