@@ -315,8 +315,7 @@ internal sealed class RecipeView
             n.alignment = TextAlignmentOptions.MidlineRight;
             Kit.At(n.rectTransform, 150f, 2f, 36f, 20f);
 
-            string c = cat;
-            hd.gameObject.AddComponent<Button>().onClick.AddListener(() => Fold(c));
+            hd.gameObject.AddComponent<Button>().onClick.AddListener(() => Fold(cat));
             y += 24f;
 
             // A shut category keeps its header and count; only its rows are skipped.

@@ -124,8 +124,6 @@ internal static class SmelterCard
             var (btn, fill) = Kit.Box(_root, "Mode", on ? Theme.C(t.accentSoft) : Theme.C(t.raised), on ? Theme.C(t.accent) : Theme.C(t.line2), 7f);
             Kit.At(btn.rectTransform, bx, 72, 62, 28);
             btn.raycastTarget = true;
-            // Copying the loop value gives each listener its own mode number.
-            int v = value;
             var mt = Kit.Text(btn.rectTransform, "T", label, Fonts.Medium, 11.5f, on ? Color.white : Theme.C(t.dim));
             mt.alignment = TextAlignmentOptions.Center;
             Kit.Fill(mt.rectTransform);
@@ -134,7 +132,7 @@ internal static class SmelterCard
             mt.fontSizeMax = 11.5f;
             // Changing the mode rebuilds the whole card so highlights and switch states match the
             // stored choice.
-            btn.gameObject.AddComponent<Button>().onClick.AddListener(() => { Smelters.SetMode(_for, v); Fill(t); });
+            btn.gameObject.AddComponent<Button>().onClick.AddListener(() => { Smelters.SetMode(_for, value); Fill(t); });
             bx += 64;
         }
 
@@ -167,19 +165,17 @@ internal static class SmelterCard
             Kit.At(Kit.Text(_root, "H", sName != null ? $"{Smelters.InChests(_for, sName)} in chests" : "", Fonts.Mono, 10.5f, Theme.C(t.mute)).rectTransform,
                 x, y + 19, 180, 15);
 
-            // Copying the prefab keeps each row's switch and reset bound to that row's item.
-            string p = prefab;
-            Switch(_root, 318, y + 7, Smelters.Takes(_for, p), () => { Smelters.SetTakes(_for, p, !Smelters.Takes(_for, p)); Fill(t); }, t);
+            Switch(_root, 318, y + 7, Smelters.Takes(_for, prefab), () => { Smelters.SetTakes(_for, prefab, !Smelters.Takes(_for, prefab)); Fill(t); }, t);
             // A per-station choice shows a reset link; without one the row follows the type-wide
             // setting.
-            if (Smelters.SetHere(_for, p))
+            if (Smelters.SetHere(_for, prefab))
             {
                 var here = Kit.Text(_root, "Reset", "set here · <u>reset</u>", Fonts.Medium, 10.5f, Theme.C(t.accent));
                 here.richText = true;
                 here.alignment = TextAlignmentOptions.Right;
                 Kit.At(here.rectTransform, 188, y + 8, 124, 20);
                 here.raycastTarget = true;
-                here.gameObject.AddComponent<Button>().onClick.AddListener(() => { Smelters.ResetTakes(_for, p); Fill(t); });
+                here.gameObject.AddComponent<Button>().onClick.AddListener(() => { Smelters.ResetTakes(_for, prefab); Fill(t); });
             }
             else
             {

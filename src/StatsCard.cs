@@ -179,10 +179,9 @@ namespace PriteVel
                     img.raycastTarget = true;
                     tl.transform.SetParent(img.transform, false);
                     tl.alignment = TextAlignmentOptions.Center; Kit.Fill(tl.rectTransform, 0); tl.raycastTarget = false;
-                    var a = act;
                     // Zeroing _next makes the next Tick redraw at once rather than up to half a
                     // second later.
-                    Kit.Lit(img.gameObject.AddComponent<Button>(), fill).onClick.AddListener(() => { a(); _next = 0f; });
+                    Kit.Lit(img.gameObject.AddComponent<Button>(), fill).onClick.AddListener(() => { act(); _next = 0f; });
                     tx += tw + 5f;
                 }
             }

@@ -415,7 +415,6 @@ namespace PriteVel
             // button. The line after this loop still adds the rest into the sell-all total.
             foreach (var v in vals.Take(9))
             {
-                var it = v;
                 int val = v.m_shared.m_value * v.m_stack;
                 total += val;
                 var (bx, _) = Kit.Box(_sell, "V", Theme.C(t.raised), Theme.C(t.glassLine), 8f);
@@ -440,7 +439,7 @@ namespace PriteVel
                 tip.Set(v.m_shared.m_name, $"Sell for {val:N0} coins");
                 bx.gameObject.AddComponent<Button>().onClick.AddListener(() =>
                 {
-                    if (Sell(g, it)) g.m_sellEffects.Create(g.transform.position,
+                    if (Sell(g, v)) g.m_sellEffects.Create(g.transform.position,
                         Quaternion.identity, null, 1f, -1, default);
                 });
                 x += 54f;

@@ -195,14 +195,13 @@ internal sealed class TextsPage
             var tx = Kit.Text(b.rectTransform, "T", Localization.instance.Localize(info.m_topic), Fonts.Medium, 13f, Theme.C(_t.dim));
             Kit.At(tx.rectTransform, 36, 0, 170, 38); tx.alignment = TextAlignmentOptions.MidlineLeft;
             tx.overflowMode = TextOverflowModes.Ellipsis;
-            var row = info;
             b.raycastTarget = true;
             b.gameObject.AddComponent<Button>().onClick.AddListener(() =>
             {
                 // Setup runs before ShowText so the panel holds the current player's data when the
                 // page is shown.
                 d.Setup(p);                           // the panel reads the local player it opens out of
-                ShowText?.Invoke(d, new object[] { row });
+                ShowText?.Invoke(d, new object[] { info });
                 // Embedding last lets the panel finish its own layout before its frame is
                 // stripped.
                 Embed(d);

@@ -75,7 +75,6 @@ namespace Elrivia.Campfire
                 var cur = Traverse.Create(Gui).Field("m_preset").GetValue();
                 foreach (var p in presets)
                 {
-                    var preset = p;
                     var label = Words(p.m_preset.ToString());
                     var cw = CampfireUi.BtnW(label, 13f, 12f);
                     // Wraps to a new row when the chip would pass the body width, except for the
@@ -88,7 +87,7 @@ namespace Elrivia.Campfire
                         object.Equals(cur, p.m_preset) ? CampfireUi.SegInk : CampfireUi.C("dim"), 0f, 0f, cw, ch).rectTransform, 0f);
                     // The applied preset has no click handler; choosing another applies it and
                     // repaints so the mark moves.
-                    if (!object.Equals(cur, p.m_preset)) { CampfireUi.On(chip, () => { Gui.OnPresetButton(preset); Paint(); }); CampfireUi.HoverLine(chip, CampfireUi.C("line2")); }
+                    if (!object.Equals(cur, p.m_preset)) { CampfireUi.On(chip, () => { Gui.OnPresetButton(p); Paint(); }); CampfireUi.HoverLine(chip, CampfireUi.C("line2")); }
                     cx += cw + gap;
                 }
                 y += ch + 12f;

@@ -296,8 +296,8 @@ namespace Elrivia.Campfire
                 _l.Align(t, TextAlignmentOptions.MidlineLeft);
                 // The placeholder text is set at once and then held by KeepText; the undo removes
                 // KeepText before restoring the earlier text.
-                if (t.name == "Placeholder") { var tx = t; string was = tx.text; var keep = tx.gameObject.AddComponent<KeepText>(); keep.T = "Search servers"; _l.Do(() => tx.text = "Search servers", () =>
-                { if (keep != null) UnityEngine.Object.Destroy(keep); if (tx != null) tx.text = was; }); }
+                if (t.name == "Placeholder") { string was = t.text; var keep = t.gameObject.AddComponent<KeepText>(); keep.T = "Search servers"; _l.Do(() => t.text = "Search servers", () =>
+                { if (keep != null) UnityEngine.Object.Destroy(keep); if (t != null) t.text = was; }); }
             }
         }
 
@@ -357,8 +357,7 @@ namespace Elrivia.Campfire
                 // Tinters already disabled are skipped, so undo never enables one the game had
                 // turned off.
                 if (!m.enabled) continue;
-                var mb = m;
-                _l.Do(() => mb.enabled = false, () => { if (mb != null) mb.enabled = true; });
+                _l.Do(() => m.enabled = false, () => { if (m != null) m.enabled = true; });
             }
         }
         private static void Dim(Transform t, float a)
