@@ -402,11 +402,10 @@ internal sealed class UnlocksPage
                 show.alignment = TextAlignmentOptions.Right;
                 Kit.At(show.rectTransform, limit, h + 4f, (small ? 610f : 626f) - limit, 26f);
                 show.raycastTarget = true;
-                var nameNow = name;
                 show.gameObject.AddComponent<Button>().onClick.AddListener(() =>
                 {
                     Pages.Show(null);
-                    CraftFilter.SetQuery(nameNow);
+                    CraftFilter.SetQuery(name);
                 });
             }
         }

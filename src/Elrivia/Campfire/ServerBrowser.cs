@@ -370,8 +370,7 @@ namespace Elrivia.Campfire
             g = t.gameObject.AddComponent<CanvasGroup>();
             g.alpha = a;
             g.blocksRaycasts = true;
-            var gg = g;
-            _l.Do(() => { }, () => { if (gg != null) UnityEngine.Object.Destroy(gg); });
+            _l.Do(() => { }, () => { if (g != null) UnityEngine.Object.Destroy(g); });
         }
 
         // Recolour an image, keeping its own alpha.
