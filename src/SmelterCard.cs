@@ -136,7 +136,7 @@ internal static class SmelterCard
             bx += 64;
         }
 
-        var line = (Graphic)Kit.Img(_root, "Line", null, Theme.C(t.line2), true);
+        var line = Kit.Img(_root, "Line", null, Theme.C(t.line2), true);
         Kit.At(line.rectTransform, 16f, 112f, 348f, 1f);
         Knots.Divider(line, false, Theme.C(t.accent));
 

@@ -174,13 +174,13 @@ namespace PriteVel
             cr.pivot = cr.anchorMin = cr.anchorMax = new Vector2(1f, 1f);
             cr.anchoredPosition = new Vector2(-40f, -34f);
 
-            TMP_Text label = (TMP_Text)Kit.Text(cr, "Label", "MODDED GAME", Fonts.Mono, 10.5f, Theme.C(t.stamina));
+            TMP_Text label = Kit.Text(cr, "Label", "MODDED GAME", Fonts.Mono, 10.5f, Theme.C(t.stamina));
             label.characterSpacing = 8f;
             Kit.At(label.rectTransform, 16f, 14f, 330f, 16f);
             if (modded != null)
             {
                 _l.Off(modded);
-                TMP_Text body = (TMP_Text)Kit.Text(cr, "Body", modded.text, Fonts.Medium, 12.5f, Theme.C(t.dim));
+                TMP_Text body = Kit.Text(cr, "Body", modded.text, Fonts.Medium, 12.5f, Theme.C(t.dim));
                 body.textWrappingMode = TextWrappingModes.Normal;
                 _body = body;
             }

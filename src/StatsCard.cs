@@ -126,7 +126,7 @@ namespace PriteVel
                     float vw = 0f;
                     if (value.Length > 0)
                     {
-                        var v = (TMP_Text)Kit.Text(into, "V", value, Fonts.Medium, 12.5f, Color.white);
+                        var v = Kit.Text(into, "V", value, Fonts.Medium, 12.5f, Color.white);
                         v.richText = true; v.textWrappingMode = TextWrappingModes.NoWrap;
                         v.alignment = TextAlignmentOptions.TopRight;
                         vw = Kit.W(v) + 8f;

@@ -65,14 +65,14 @@ internal sealed class UnlocksPage
             if (head == "TIME") col.alignment = TextAlignmentOptions.TopRight;
             x += w + 10f;
         }
-        var line = (Graphic)Kit.Img(Root, "Line", color: Theme.C(t.glassLine));
+        var line = Kit.Img(Root, "Line", color: Theme.C(t.glassLine));
         Kit.At(line.rectTransform, 0f, 158f, 642f, 1f);
         Knots.Divider(line, false, Theme.C(t.accent));
 
         _list = Pages.Scroll(Root, 0f, 166f, 642f, 572f);
 
         // footer: grouping note (left), mark seen and clear (right)
-        Kit.At(((Graphic)Kit.Img(Root, "Line", color: Theme.C(t.glassLine))).rectTransform,
+        Kit.At(Kit.Img(Root, "Line", color: Theme.C(t.glassLine)).rectTransform,
             0f, 744f, 642f, 1f);
         _foot = Kit.Text(Root, "Foot", "Kept for the whole character · " +
             "similar unlocks within 10 minutes are grouped", Fonts.Medium, 12f, Theme.C(t.mute));

@@ -103,13 +103,13 @@ namespace PriteVel
             cv.sortingOrder = 32004;
             panel.gameObject.AddComponent<GraphicRaycaster>();
 
-            var dim = (Graphic)Kit.Img(panel, "Dim", null, new Color(0, 0, 0, 0.55f));
+            var dim = Kit.Img(panel, "Dim", null, new Color(0, 0, 0, 0.55f));
             Kit.Fill(dim.rectTransform, 0);
             // Catches clicks so the interface underneath cannot be used until a choice is made.
             dim.raycastTarget = true;
 
-            var card = ((Graphic)Kit.Box(panel, "Card", new Color(0.059f, 0.063f, 0.067f, 0.94f),
-                Theme.C(theme.glassLine), 16).Item1).rectTransform;
+            var card = Kit.Box(panel, "Card", new Color(0.059f, 0.063f, 0.067f, 0.94f),
+                Theme.C(theme.glassLine), 16).Item1.rectTransform;
             card.pivot = card.anchorMax = card.anchorMin = new Vector2(0.5f, 0.5f);
             card.anchoredPosition = Vector2.zero;
             card.sizeDelta = new Vector2(720, 250);
