@@ -49,29 +49,29 @@ internal static class Smelters
         {
             return null;
         }
-        if ((UnityEngine.Object)(object)go.GetComponentInParent<Smelter>() != (UnityEngine.Object)null)
+        if (go.GetComponentInParent<Smelter>() != null)
         {
             return go.GetComponentInParent<Smelter>();
         }
         Fireplace fire = go.GetComponentInParent<Fireplace>();
         // Fires with infinite fuel or no fuel item have nothing to feed, so they fall through to
         // the other station types.
-        if ((UnityEngine.Object)fire != (UnityEngine.Object)null && !fire.m_infiniteFuel && (UnityEngine.Object)(object)fire.m_fuelItem != (UnityEngine.Object)null)
+        if (fire != null && !fire.m_infiniteFuel && fire.m_fuelItem != null)
         {
             return fire;
         }
         CookingStation oven = go.GetComponentInParent<CookingStation>();
         // Cooking stations count only when they burn fuel.
-        if ((UnityEngine.Object)oven != (UnityEngine.Object)null && oven.m_useFuel && (UnityEngine.Object)(object)oven.m_fuelItem != (UnityEngine.Object)null)
+        if (oven != null && oven.m_useFuel && oven.m_fuelItem != null)
         {
             return oven;
         }
         Component other = go.GetComponentInParent<ShieldGenerator>();
-        if ((UnityEngine.Object)other == (UnityEngine.Object)null)
+        if (other == null)
         {
             other = go.GetComponentInParent<Turret>();
         }
-        if ((UnityEngine.Object)other == (UnityEngine.Object)null)
+        if (other == null)
         {
             other = go.GetComponentInParent<Fermenter>();
         }
@@ -81,7 +81,7 @@ internal static class Smelters
     internal static int Mode(Component s)
     {
         ZNetView view = Smelters.ViewOf(s);
-        if (!((UnityEngine.Object)view != (UnityEngine.Object)null) || !view.IsValid())
+        if (!(view != null) || !view.IsValid())
         {
             return Follow;
         }
@@ -107,7 +107,7 @@ internal static class Smelters
     private static bool Feeds(Component s, long me)
     {
         ZNetView view = Smelters.ViewOf(s);
-        if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || !Smelters.Allowed(s))
+        if (view == null || !view.IsValid() || !Smelters.Allowed(s))
         {
             return false;
         }
@@ -138,7 +138,7 @@ internal static class Smelters
     internal static bool IsOff(Component s, string prefab)
     {
         ZNetView view = Smelters.ViewOf(s);
-        if ((UnityEngine.Object)view != (UnityEngine.Object)null && view.IsValid())
+        if (view != null && view.IsValid())
         {
             // Lists are stored as comma-joined prefab names. Wrapping both sides in commas makes a
             // name match whole entries only, so "Wood" does not match "FineWood". An empty list
@@ -157,7 +157,7 @@ internal static class Smelters
     {
         ZNetView view = Smelters.ViewOf(s);
         Player player = Player.m_localPlayer;
-        if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || (UnityEngine.Object)player == (UnityEngine.Object)null || !Smelters.Allowed(s))
+        if (view == null || !view.IsValid() || player == null || !Smelters.Allowed(s))
         {
             return;
         }
@@ -177,7 +177,7 @@ internal static class Smelters
     internal static bool ForcedIn(Component s, string prefab)
     {
         ZNetView view = Smelters.ViewOf(s);
-        if ((UnityEngine.Object)view != (UnityEngine.Object)null && view.IsValid())
+        if (view != null && view.IsValid())
         {
             return ("," + view.GetZDO().GetString("elrivia.forceon") + ",").Contains("," + prefab + ",");
         }
@@ -230,7 +230,7 @@ internal static class Smelters
     private static void SetList(Component s, string key, string prefab, bool add)
     {
         ZNetView view = Smelters.ViewOf(s);
-        if (!((UnityEngine.Object)view == (UnityEngine.Object)null) && view.IsValid() && Smelters.Allowed(s))
+        if (!(view == null) && view.IsValid() && Smelters.Allowed(s))
         {
             // Empty entries are dropped, so an empty stored string gives an empty list. Removing
             // before adding keeps each prefab at most once.
@@ -255,7 +255,7 @@ internal static class Smelters
     internal static void SetAutoFar(ZDO z, ZDOID id, string prefab, bool on)
     {
         Player player = Player.m_localPlayer;
-        if (z != null && !((UnityEngine.Object)player == (UnityEngine.Object)null) && !((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null) && ZNet.instance.IsServer())
+        if (z != null && !(player == null) && !(ZNet.instance == null) && ZNet.instance.IsServer())
         {
             z.Set("elrivia.auto", on ? ForcedOn : Follow);
             z.Set("elrivia.autoby", on ? player.GetPlayerID() : 0L);
@@ -270,7 +270,7 @@ internal static class Smelters
     internal static void SetOff(Component s, string prefab, bool off)
     {
         ZNetView view = Smelters.ViewOf(s);
-        if (!((UnityEngine.Object)view == (UnityEngine.Object)null) && view.IsValid() && Smelters.Allowed(s))
+        if (!(view == null) && view.IsValid() && Smelters.Allowed(s))
         {
             List<string> list = new List<string>(view.GetZDO().GetString("elrivia.off").Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries));
             list.Remove(prefab);
@@ -365,12 +365,12 @@ internal static class Smelters
     {
         // Only the local player's plain press of use is taken over, with the card key held.
         // Hold-interacts and other players' interacts run as normal.
-        if (!Smelters.On.Value || hold || (UnityEngine.Object)go == (UnityEngine.Object)null || (UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer || !Smelters.Held())
+        if (!Smelters.On.Value || hold || go == null || __instance != Player.m_localPlayer || !Smelters.Held())
         {
             return true;
         }
         Component station = Smelters.StationOf(go);
-        if ((UnityEngine.Object)station == (UnityEngine.Object)null || (UnityEngine.Object)Smelters.ViewOf(station) == (UnityEngine.Object)null || !Smelters.ViewOf(station).IsValid())
+        if (station == null || Smelters.ViewOf(station) == null || !Smelters.ViewOf(station).IsValid())
         {
             return true;
         }
@@ -397,7 +397,7 @@ internal static class Smelters
     {
         Player player = Player.m_localPlayer;
         SmelterCard.Tick();
-        if (!Smelters.On.Value || (UnityEngine.Object)player == (UnityEngine.Object)null || Time.time < _feedAt)
+        if (!Smelters.On.Value || player == null || Time.time < _feedAt)
         {
             return;
         }
@@ -413,7 +413,7 @@ internal static class Smelters
             Smelters._others.Clear();
             foreach (Piece piece in Smelters.AllPieces())
             {
-                if (!((UnityEngine.Object)piece == (UnityEngine.Object)null))
+                if (!(piece == null))
                 {
                     if (piece.TryGetComponent<Smelter>(out var smelter))
                     {
@@ -424,7 +424,7 @@ internal static class Smelters
                         Smelters._fires.Add(fire);
                     }
                     // Fuel-less cooking stations are left out here to match StationOf.
-                    if (piece.TryGetComponent<CookingStation>(out var oven) && oven.m_useFuel && (UnityEngine.Object)(object)oven.m_fuelItem != (UnityEngine.Object)null)
+                    if (piece.TryGetComponent<CookingStation>(out var oven) && oven.m_useFuel && oven.m_fuelItem != null)
                     {
                         Smelters._ovens.Add(oven);
                     }
@@ -449,7 +449,7 @@ internal static class Smelters
                 .Concat(Smelters._others))
             {
                 ZNetView view = ((station != null) ? Smelters.ViewOf(station) : null);
-                if (!((UnityEngine.Object)view == (UnityEngine.Object)null) && view.IsValid())
+                if (!(view == null) && view.IsValid())
                 {
                     // A station counts as this player's only when it is forced on (mode 1) and
                     // stamped with this player's ID. Follow-mode stations are never tracked here,
@@ -466,34 +466,34 @@ internal static class Smelters
                 }
             }
         }
-        Vector3 position = ((Component)player).transform.position;
+        Vector3 position = player.transform.position;
         long playerID = player.GetPlayerID();
         foreach (Smelter smelter in Smelters._smelters)
         {
             // A sqrMagnitude of 1600 is 40 squared, the Reach distance. Only stations within 40 m
             // of the player are fed.
-            if (!((UnityEngine.Object)smelter == (UnityEngine.Object)null) && !((((Component)smelter).transform.position - position).sqrMagnitude >= 1600f) && Smelters.Feeds(smelter, playerID))
+            if (!(smelter == null) && !((smelter.transform.position - position).sqrMagnitude >= 1600f) && Smelters.Feeds(smelter, playerID))
             {
                 Smelters.Feed(smelter, playerID);
             }
         }
         foreach (Fireplace fire in Smelters._fires)
         {
-            if (!((UnityEngine.Object)fire == (UnityEngine.Object)null) && !((((Component)fire).transform.position - position).sqrMagnitude >= 1600f) && Smelters.Feeds(fire, playerID))
+            if (!(fire == null) && !((fire.transform.position - position).sqrMagnitude >= 1600f) && Smelters.Feeds(fire, playerID))
             {
                 Smelters.FeedFire(fire, playerID);
             }
         }
         foreach (CookingStation oven in Smelters._ovens)
         {
-            if (!((UnityEngine.Object)oven == (UnityEngine.Object)null) && !((((Component)oven).transform.position - position).sqrMagnitude >= 1600f) && Smelters.Feeds(oven, playerID))
+            if (!(oven == null) && !((oven.transform.position - position).sqrMagnitude >= 1600f) && Smelters.Feeds(oven, playerID))
             {
                 Smelters.FeedOven(oven, playerID);
             }
         }
         foreach (Component other in Smelters._others)
         {
-            if (!((UnityEngine.Object)other == (UnityEngine.Object)null) && !((other.transform.position - position).sqrMagnitude >= 1600f) && Smelters.Feeds(other, playerID))
+            if (!(other == null) && !((other.transform.position - position).sqrMagnitude >= 1600f) && Smelters.Feeds(other, playerID))
             {
                 Smelters.FeedOther(other, playerID);
             }
@@ -503,19 +503,19 @@ internal static class Smelters
     private static void Feed(Smelter s, long id)
     {
         ZNetView view = Smelters.SmView(s);
-        if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid())
+        if (view == null || !view.IsValid())
         {
             return;
         }
         ZDO zdo = view.GetZDO();
-        Stock.Around(((Component)s).transform.position, Cfg.StackRange.Value, id, Smelters._chests);
+        Stock.Around(s.transform.position, Cfg.StackRange.Value, id, Smelters._chests);
         // With no reachable chest, neither fuel nor ore is attempted. _chests is shared scratch,
         // refilled by each Stock.Around call.
         if (Smelters._chests.Count == 0)
         {
             return;
         }
-        if ((UnityEngine.Object)s.m_fuelItem != (UnityEngine.Object)null && Smelters.Takes(s, ((UnityEngine.Object)((Component)s.m_fuelItem).gameObject).name) && zdo.GetFloat(ZDOVars.s_fuel) <= s.m_maxFuel - 1f && Smelters.Take(s.m_fuelItem.m_itemData.m_shared.m_name))
+        if (s.m_fuelItem != null && Smelters.Takes(s, s.m_fuelItem.gameObject.name) && zdo.GetFloat(ZDOVars.s_fuel) <= s.m_maxFuel - 1f && Smelters.Take(s.m_fuelItem.m_itemData.m_shared.m_name))
         {
             view.InvokeRPC("RPC_AddFuel");
         }
@@ -527,9 +527,9 @@ internal static class Smelters
         }
         foreach (Smelter.ItemConversion item in s.m_conversion)
         {
-            if (!((UnityEngine.Object)item.m_from == (UnityEngine.Object)null) && Smelters.Takes(s, ((UnityEngine.Object)((Component)item.m_from).gameObject).name) && Smelters.Take(item.m_from.m_itemData.m_shared.m_name))
+            if (!(item.m_from == null) && Smelters.Takes(s, item.m_from.gameObject.name) && Smelters.Take(item.m_from.m_itemData.m_shared.m_name))
             {
-                view.InvokeRPC("RPC_AddOre", ((UnityEngine.Object)((Component)item.m_from).gameObject).name, false);
+                view.InvokeRPC("RPC_AddOre", item.m_from.gameObject.name, false);
                 break;
             }
         }
@@ -538,7 +538,7 @@ internal static class Smelters
     private static void FeedFire(Fireplace f, long id)
     {
         ZNetView view = Smelters.FireView(f);
-        if ((!((UnityEngine.Object)view == (UnityEngine.Object)null) && view.IsValid()) && !((UnityEngine.Object)f.m_fuelItem == (UnityEngine.Object)null) && !f.m_infiniteFuel && Smelters.Takes(f, ((UnityEngine.Object)((Component)f.m_fuelItem).gameObject).name))
+        if ((!(view == null) && view.IsValid()) && !(f.m_fuelItem == null) && !f.m_infiniteFuel && Smelters.Takes(f, f.m_fuelItem.gameObject.name))
         {
             // On the first call this only claims ownership and returns. Fuel is added on a later
             // feed tick, 1.5 s on, once this client owns the ZDO. This keeps the fuel level read
@@ -549,7 +549,7 @@ internal static class Smelters
             }
             else if (!(view.GetZDO().GetFloat(ZDOVars.s_fuel) > f.m_maxFuel - 1f))
             {
-                Stock.Around(((Component)f).transform.position, Cfg.StackRange.Value, id, Smelters._chests);
+                Stock.Around(f.transform.position, Cfg.StackRange.Value, id, Smelters._chests);
                 if (Smelters.Take(f.m_fuelItem.m_itemData.m_shared.m_name))
                 {
                     view.InvokeRPC("RPC_AddFuel");
@@ -561,7 +561,7 @@ internal static class Smelters
     private static void FeedOven(CookingStation o, long id)
     {
         ZNetView view = Smelters.OvenView(o);
-        if ((!((UnityEngine.Object)view == (UnityEngine.Object)null) && view.IsValid()) && Smelters.Takes(o, ((UnityEngine.Object)((Component)o.m_fuelItem).gameObject).name))
+        if ((!(view == null) && view.IsValid()) && Smelters.Takes(o, o.m_fuelItem.gameObject.name))
         {
             if (!view.IsOwner())
             {
@@ -569,7 +569,7 @@ internal static class Smelters
             }
             else if (!(view.GetZDO().GetFloat(ZDOVars.s_fuel) > (float)(o.m_maxFuel - 1)))
             {
-                Stock.Around(((Component)o).transform.position, Cfg.StackRange.Value, id, Smelters._chests);
+                Stock.Around(o.transform.position, Cfg.StackRange.Value, id, Smelters._chests);
                 if (Smelters.Take(o.m_fuelItem.m_itemData.m_shared.m_name))
                 {
                     view.InvokeRPC("RPC_AddFuel");
@@ -581,7 +581,7 @@ internal static class Smelters
     private static void FeedOther(Component st, long id)
     {
         ZNetView view = Smelters.ViewOf(st);
-        if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid())
+        if (view == null || !view.IsValid())
         {
             return;
         }
@@ -599,11 +599,11 @@ internal static class Smelters
             {
                 return;
             }
-            Stock.Around(((Component)shieldGenerator).transform.position, Cfg.StackRange.Value, id, Smelters._chests);
+            Stock.Around(shieldGenerator.transform.position, Cfg.StackRange.Value, id, Smelters._chests);
             ItemDrop[] fuelItems = shieldGenerator.m_fuelItems;
             foreach (ItemDrop itemDrop in fuelItems)
             {
-                if (!((UnityEngine.Object)itemDrop == (UnityEngine.Object)null) && Smelters.Takes(shieldGenerator, ((UnityEngine.Object)((Component)itemDrop).gameObject).name) && Smelters.Take(itemDrop.m_itemData.m_shared.m_name))
+                if (!(itemDrop == null) && Smelters.Takes(shieldGenerator, itemDrop.gameObject.name) && Smelters.Take(itemDrop.m_itemData.m_shared.m_name))
                 {
                     view.InvokeRPC("RPC_AddFuel");
                     break;
@@ -620,14 +620,14 @@ internal static class Smelters
             // Ammo type matters only while the turret still holds ammo. Once it is empty, any
             // allowed ammo may be loaded.
             string loaded = ((ammo > 0) ? zdo.GetString(ZDOVars.s_ammoType) : "");
-            Stock.Around(((Component)turret).transform.position, Cfg.StackRange.Value, id, Smelters._chests);
+            Stock.Around(turret.transform.position, Cfg.StackRange.Value, id, Smelters._chests);
             foreach (Turret.AmmoType allowedAmmo in turret.m_allowedAmmo)
             {
-                if ((UnityEngine.Object)allowedAmmo.m_ammo == (UnityEngine.Object)null)
+                if (allowedAmmo.m_ammo == null)
                 {
                     continue;
                 }
-                string name = ((UnityEngine.Object)((Component)allowedAmmo.m_ammo).gameObject).name;
+                string name = allowedAmmo.m_ammo.gameObject.name;
                 // While loaded, only the same ammo type is offered, so the turret's current type
                 // is never mixed.
                 if ((loaded.Length <= 0 || !(name != loaded)) && Smelters.Takes(turret, name) && Smelters.Take(allowedAmmo.m_ammo.m_itemData.m_shared.m_name))
@@ -645,14 +645,14 @@ internal static class Smelters
             {
                 return;
             }
-            Stock.Around(((Component)fermenter).transform.position, Cfg.StackRange.Value, id, Smelters._chests);
+            Stock.Around(fermenter.transform.position, Cfg.StackRange.Value, id, Smelters._chests);
             foreach (Fermenter.ItemConversion item in fermenter.m_conversion)
             {
-                if (!((UnityEngine.Object)item.m_from == (UnityEngine.Object)null) && Smelters.Takes(fermenter, ((UnityEngine.Object)((Component)item.m_from).gameObject).name) && Smelters.Take(item.m_from.m_itemData.m_shared.m_name))
+                if (!(item.m_from == null) && Smelters.Takes(fermenter, item.m_from.gameObject.name) && Smelters.Take(item.m_from.m_itemData.m_shared.m_name))
                 {
                     // The fermenter RPC takes the prefab name's stable hash, not the name, unlike
                     // the smelter ore RPC.
-                    view.InvokeRPC("RPC_AddItem", ((UnityEngine.Object)((Component)item.m_from).gameObject).name.GetStableHashCode(), false);
+                    view.InvokeRPC("RPC_AddItem", item.m_from.gameObject.name.GetStableHashCode(), false);
                     break;
                 }
             }
@@ -679,7 +679,7 @@ internal static class Smelters
     internal static int InChests(Component s, string name)
     {
         Player player = Player.m_localPlayer;
-        if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+        if (player == null)
         {
             return 0;
         }
@@ -704,13 +704,13 @@ internal static class Smelters
     internal static string AutoLine(Component st)
     {
         // On is checked for null because hover text can be asked for before Bind has run.
-        if (Smelters.On == null || !Smelters.On.Value || (UnityEngine.Object)st == (UnityEngine.Object)null)
+        if (Smelters.On == null || !Smelters.On.Value || st == null)
         {
             return "";
         }
         ZNetView view = Smelters.ViewOf(st);
         Player player = Player.m_localPlayer;
-        if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || (UnityEngine.Object)player == (UnityEngine.Object)null)
+        if (view == null || !view.IsValid() || player == null)
         {
             return "";
         }

@@ -54,10 +54,10 @@ namespace Elrivia.Campfire
             if (Keys.Length > 0) return;
             // os campos so existem depois de o painel do jogo ligar uma vez: liga e devolve o estado de antes
             var panel = Fejd.F.m_startGamePanel.activeSelf;
-            var owner = ((Component)Gui).gameObject.activeSelf;
+            var owner = Gui.gameObject.activeSelf;
             Fejd.F.m_startGamePanel.SetActive(true);
-            ((Component)Gui).gameObject.SetActive(true);
-            ((Component)Gui).gameObject.SetActive(owner);
+            Gui.gameObject.SetActive(true);
+            Gui.gameObject.SetActive(owner);
             Fejd.F.m_startGamePanel.SetActive(panel);
         }
 
