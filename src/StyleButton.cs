@@ -72,20 +72,20 @@ internal static class StyleButton
         var gapBottom = gapTop - GapBelowStyle - favorite.rect.height - GapBelowStyle;
         // Tracks the highest active child that starts below the gap's top, which is the first one
         // the button could overlap.
-        var lowest = float.NegativeInfinity;
+        var highest = float.NegativeInfinity;
         foreach (Transform child in card)
         {
             if (child == favorite) continue;
 
             if (child is RectTransform other && other.gameObject.activeSelf && other.anchoredPosition.y < gapTop)
-                lowest = Mathf.Max(lowest, other.anchoredPosition.y);
+                highest = Mathf.Max(highest, other.anchoredPosition.y);
         }
 
         // How far that child reaches into the gap. Example: a child at -50 with gapBottom -82
         // shifts everything down by 32.
-        var by = lowest - gapBottom;
+        var by = highest - gapBottom;
         // With no child below, or less than half a unit of overlap, nothing moves.
-        if (float.IsNegativeInfinity(lowest) || by < SmallestShift) return;  //  Already room.
+        if (float.IsNegativeInfinity(highest) || by < SmallestShift) return;  //  Already room.
 
         foreach (Transform child in card)
         {

@@ -64,14 +64,14 @@ namespace PriteVel
             title.alignment = TextAlignmentOptions.Center;
             Kit.At(title.rectTransform, 0, 40, 600, 36);
 
-            string accent = ColorUtility.ToHtmlStringRGB(Theme.C(t.dim));
+            string dim = ColorUtility.ToHtmlStringRGB(Theme.C(t.dim));
             string text =
                   $"<b>{name}</b> is installed and works with chests, so PriteVel leaves these to it and switches its own off:\n\n"
-                + $"<color=#{accent}>•  Crafting and building from nearby chests\n"
+                + $"<color=#{dim}>•  Crafting and building from nearby chests\n"
                 + "•  Stations that top themselves up (Automation, and its tile in the inventory)\n"
                 + "•  The \"Used for crafting\" switch on chests</color>\n\n"
                 + $"PriteVel only fits its look around them. It does not decide how they work, so if one of them misbehaves, please report it to the author of <b>{name}</b>, not to PriteVel.\n\n"
-                + $"<color=#{accent}>Your PriteVel settings are kept and come back if {name} is removed. "
+                + $"<color=#{dim}>Your PriteVel settings are kept and come back if {name} is removed. "
                 + "This is shown once.</color>";
             var body = Kit.Text(c, "Body", text, Fonts.Medium, 15f, Theme.C(t.text));
             body.richText = true; body.textWrappingMode = TextWrappingModes.Normal;

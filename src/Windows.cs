@@ -143,22 +143,22 @@ namespace PriteVel
         }
 
         // An outline so the text reads over the world behind it; one material per font, kept in _outlined.
-        private static void Shadow(TMP_Text x)
+        private static void Shadow(TMP_Text txt)
         {
-            if (x.font == null || x.font.material == null) return;
+            if (txt.font == null || txt.font.material == null) return;
             // A cached material that has since been destroyed reads as null and is rebuilt.
-            if (!_outlined.TryGetValue(x.font, out Material m) || m == null)
+            if (!_outlined.TryGetValue(txt.font, out Material m) || m == null)
             {
                 // This is a copy, so the font asset's own material is never changed. Every
                 // outlined text in that font shares it.
-                m = new Material(x.font.material) { name = x.font.name + " outlined" };
+                m = new Material(txt.font.material) { name = txt.font.name + " outlined" };
                 m.EnableKeyword("OUTLINE_ON");
                 m.SetFloat("_OutlineWidth", 0.15f);
                 // Alpha 170 of 255 makes the outline about two-thirds opaque.
                 m.SetColor("_OutlineColor", new Color32(0, 0, 0, 170));
-                _outlined[x.font] = m;
+                _outlined[txt.font] = m;
             }
-            x.fontSharedMaterial = m;
+            txt.fontSharedMaterial = m;
         }
 
         // The console: a translucent background, mono text, a Console tab, the input as in chat.
