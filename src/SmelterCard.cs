@@ -53,9 +53,9 @@ internal static class SmelterCard
                 if (p.m_from != null)
                     items.Add((p.m_from.gameObject.name, p.m_from.m_itemData.GetIcon(), Localization.instance.Localize(p.m_from.m_itemData.m_shared.m_name), p.m_to != null ? p.m_to.m_itemData.GetIcon() : null));
         }
-        else if (_for is Fireplace f2 && !f2.m_infiniteFuel)
+        else if (_for is Fireplace fire && !fire.m_infiniteFuel)
         {
-            fuel = f2.m_fuelItem;
+            fuel = fire.m_fuelItem;
         }
         else if (_for is CookingStation cs)
         {
@@ -156,9 +156,9 @@ internal static class SmelterCard
                 r.preserveAspect = true;
             }
             float x = result != null ? 94 : 54;
-            var t1 = Kit.Text(_root, "N", name, Fonts.Medium, 13f, Color.white);
-            Kit.At(t1.rectTransform, x, y + 2, 180, 18);
-            t1.overflowMode = TextOverflowModes.Ellipsis;
+            var nm = Kit.Text(_root, "N", name, Fonts.Medium, 13f, Color.white);
+            Kit.At(nm.rectTransform, x, y + 2, 180, 18);
+            nm.overflowMode = TextOverflowModes.Ellipsis;
             // Stock is counted by shared item name, so a prefab that cannot be resolved shows an
             // empty count line instead of a number.
             var sName = ShareName(prefab);

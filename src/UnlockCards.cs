@@ -237,8 +237,8 @@ internal static class UnlockCards
         var r = box.rectTransform;
         r.pivot = r.anchorMin = r.anchorMax = new Vector2(0, 1);
         r.sizeDelta = new Vector2(w, h);
-        var g2 = r.gameObject.AddComponent<CanvasGroup>();
-        g2.blocksRaycasts = false; g2.alpha = 0;
+        var group = r.gameObject.AddComponent<CanvasGroup>();
+        group.blocksRaycasts = false; group.alpha = 0;
         var tile = Kit.Box(r, "Tile", Theme.C(th.raised), Theme.C(th.glassLine), 9f).Item1;
         Kit.At(tile.rectTransform, 8f, 8f, 42f, 42f);
         if (icon != null)
@@ -254,7 +254,7 @@ internal static class UnlockCards
         var nm = Kit.Text(r, "Name", name, Fonts.Bold, 15f, Color.white);
         Kit.At(nm.rectTransform, 60f, 27f, 230f, 22f);
         nm.overflowMode = TextOverflowModes.Ellipsis;
-        return new Card { Rt = r, Cg = g2, Born = now, H = h };
+        return new Card { Rt = r, Cg = group, Born = now, H = h };
     }
 
     internal static void Destroy()
@@ -354,12 +354,12 @@ internal static class BiomeBanner
         foreach (var (x, uv) in new[] {
             (450 - halfW - 200f, new Rect(0, 0, 0.5f, 1)), (450 + halfW, new Rect(0.5f, 0, 0.5f, 1))})
         {
-            var beam2 = Kit.Node(_root, "Line").gameObject.AddComponent<RawImage>();
-            beam2.texture = SkillBanner.FadeTex;
-            beam2.uvRect = uv;
-            beam2.color = new Color(0.13f, 0.84f, 0.49f, 0.80f);
-            beam2.raycastTarget = false;
-            Kit.At(beam2.rectTransform, x, 25.5f, 200f, 1f);
+            var beam = Kit.Node(_root, "Line").gameObject.AddComponent<RawImage>();
+            beam.texture = SkillBanner.FadeTex;
+            beam.uvRect = uv;
+            beam.color = new Color(0.13f, 0.84f, 0.49f, 0.80f);
+            beam.raycastTarget = false;
+            Kit.At(beam.rectTransform, x, 25.5f, 200f, 1f);
         }
 
         _name = Kit.Text(_root, "Name", biome.ToUpperInvariant(), Fonts.Bold, 46f, Color.white);
