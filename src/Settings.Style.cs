@@ -269,9 +269,9 @@ namespace PriteVel
             RectTransform content = Kit.Node(view, "Content");
             content.anchorMin = new Vector2(0, 1); content.anchorMax = Vector2.one;
             content.pivot = new Vector2(0.5f, 1); content.anchoredPosition = Vector2.zero;
-            ScrollRect rect = view.gameObject.AddComponent<ScrollRect>();
-            rect.content = content; rect.horizontal = false; rect.scrollSensitivity = 1500f;
-            rect.movementType = ScrollRect.MovementType.Clamped;
+            ScrollRect scroll = view.gameObject.AddComponent<ScrollRect>();
+            scroll.content = content; scroll.horizontal = false; scroll.scrollSensitivity = 1500f;
+            scroll.movementType = ScrollRect.MovementType.Clamped;
 
             // _rows and _used are per page. Build relies on them starting empty for each page.
             _rows.Clear(); _used.Clear();

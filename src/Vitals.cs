@@ -137,7 +137,7 @@ namespace PriteVel
       if (_together) Layout.Name("vitals", "Health and stamina"); // in the menu the bar's name follows the mode
 
       // The gauges stay hidden until Gauges passes values for them.
-      foreach (var gg in _gauge) gg.Show(false);
+      foreach (var gauge in _gauge) gauge.Show(false);
       Home(x, y);
     }
 
