@@ -256,7 +256,7 @@ internal static class BuildMenu
         var sr = tabs.gameObject.AddComponent<ScrollRect>();
         sr.content = _cats;
         sr.horizontal = false;
-        sr.scrollSensitivity = 1500;
+        sr.scrollSensitivity = Kit.ScrollSpeed;
         sr.movementType = ScrollRect.MovementType.Clamped;
         var table = Table(me);
         var y = 0f;
@@ -341,7 +341,7 @@ internal static class BuildMenu
         var sr2 = list.gameObject.AddComponent<ScrollRect>();
         sr2.content = _grid;
         sr2.horizontal = false;
-        sr2.scrollSensitivity = 1500;
+        sr2.scrollSensitivity = Kit.ScrollSpeed;
         sr2.movementType = ScrollRect.MovementType.Clamped;
 
         Kit.At(Kit.Img(x0, "FootLine", null, Theme.C(t.line2), true).rectTransform, 0, 576, W, 1);

@@ -76,7 +76,7 @@ namespace PriteVel
             _nav = Kit.At(Kit.Node(navView, "Nav"), 20, 0, 260, 640);
             var navScroll = navView.gameObject.AddComponent<ScrollRect>();
             navScroll.content = _nav; navScroll.horizontal = false;
-            navScroll.scrollSensitivity = 1500; navScroll.movementType = ScrollRect.MovementType.Clamped;
+            navScroll.scrollSensitivity = Kit.ScrollSpeed; navScroll.movementType = ScrollRect.MovementType.Clamped;
 
             // Only filled when empty; an existing Pages.T is kept.
             Pages.T = Pages.T ?? t;
@@ -99,7 +99,7 @@ namespace PriteVel
             _content.anchoredPosition = Vector2.zero;
             var scroll = view.gameObject.AddComponent<ScrollRect>();
             scroll.content = _content; scroll.horizontal = false;
-            scroll.scrollSensitivity = 1500; scroll.movementType = ScrollRect.MovementType.Clamped;
+            scroll.scrollSensitivity = Kit.ScrollSpeed; scroll.movementType = ScrollRect.MovementType.Clamped;
 
             BuildNav();
         }

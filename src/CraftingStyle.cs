@@ -557,7 +557,7 @@ namespace PriteVel
                             // Each rect gets its own copy and its own saved speed for undo.
                             ScrollRect srLocal = sr;
                             float was = sr.scrollSensitivity;
-                            _l.Do(() => srLocal.scrollSensitivity = 1500f,
+                            _l.Do(() => srLocal.scrollSensitivity = Kit.ScrollSpeed,
                                 () => { if (srLocal != null) { srLocal.scrollSensitivity = was; } });
                         }
                     }

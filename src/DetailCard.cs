@@ -111,7 +111,7 @@ namespace PriteVel
             _root.anchorMin = new Vector2(0f, 1f); _root.anchorMax = new Vector2(1f, 1f);
             _root.pivot = new Vector2(0.5f, 1f); _root.anchoredPosition = Vector2.zero;
             var sr = _view.gameObject.AddComponent<ScrollRect>();
-            sr.content = _root; sr.horizontal = false; sr.scrollSensitivity = 1500f;
+            sr.content = _root; sr.horizontal = false; sr.scrollSensitivity = Kit.ScrollSpeed;
             sr.movementType = ScrollRect.MovementType.Clamped;
 
             var bar = Kit.Node(_view, "Bar");
