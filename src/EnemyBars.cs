@@ -228,7 +228,7 @@ namespace PriteVel
             holder.anchoredPosition = src.anchoredPosition;
             holder.sizeDelta = new Vector2(620, 80);
             TMP_Text Txt(string n, string text, TMP_FontAsset f, float size, Color g, float y, TextAlignmentOptions al) {
-                var x = (TMP_Text)Kit.Text(holder, n, text, f, size, g);
+                var x = Kit.Text(holder, n, text, f, size, g);
                 var r = x.rectTransform; r.anchorMin = r.anchorMax = new Vector2(0.5f, 0.5f);
                 r.sizeDelta = new Vector2(600, 40); r.anchoredPosition = new Vector2(0f, y); x.alignment = al;
                 return x;
@@ -348,7 +348,7 @@ namespace PriteVel
                 Kit.Fill(pic.rectTransform, 7f);
                 // The picture starts disabled with no sprite.
                 pic.enabled = false;
-                var letter = (TMP_Text)Kit.Text(icon, "Letter", "", Fonts.Norse, 22f, Color.white);
+                var letter = Kit.Text(icon, "Letter", "", Fonts.Norse, 22f, Color.white);
                 letter.alignment = TextAlignmentOptions.Center;
                 Kit.Fill(letter.rectTransform, 0f);
             }

@@ -100,7 +100,7 @@ namespace PriteVel
         private static void Postfix(Humanoid __instance, bool __result)
         {
             // Only a successful equip by the local player re-sorts the row.
-            if (__result && (Object)__instance == (Object)Player.m_localPlayer) EqRow.Park((Player)(object)__instance);
+            if (__result && __instance == Player.m_localPlayer) EqRow.Park((Player)__instance);
         }
     }
 
@@ -110,7 +110,7 @@ namespace PriteVel
         private static void Postfix(Humanoid __instance)
         {
             // An unequipped item still sits on the row, and Park sends it to the pack.
-            if ((Object)__instance == (Object)Player.m_localPlayer) EqRow.Park((Player)(object)__instance);
+            if (__instance == Player.m_localPlayer) EqRow.Park((Player)__instance);
         }
     }
 
