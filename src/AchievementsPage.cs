@@ -122,8 +122,6 @@ sealed class AchievementsPage {
         float y = 0;
         foreach (var cat in new[] { "Summary", "Statistics" }.Concat(Model.Categories))
         {
-            // A per-iteration copy for the click closure.
-            var c = cat;
             bool on = _cat == cat;
             var (box, _) = Kit.Box(_nav, "Cat",
                 on ? Theme.C(_t.accentSoft) : new Color(0, 0, 0, 0),
@@ -143,7 +141,7 @@ sealed class AchievementsPage {
                 Kit.At(done.rectTransform, 100, 0, 52, 38);
             }
             box.raycastTarget = true;
-            box.gameObject.AddComponent<Button>().onClick.AddListener(() => { _cat = c; _open = null; _key = null; });
+            box.gameObject.AddComponent<Button>().onClick.AddListener(() => { _cat = cat; _open = null; _key = null; });
             // Only the Statistics entry gets the extra 8px, which opens a gap between the two
             // fixed entries and the groups.
             y += cat == "Statistics" ? 48 : 40;   // a wider gap under the two fixed entries
@@ -449,9 +447,7 @@ sealed class AchievementsPage {
             track.raycastTarget = true;
             var tb = track.gameObject.AddComponent<Button>();
             tb.targetGraphic = trackB;
-            // A per-row copy for the click closure.
-            var d2 = d;
-            tb.onClick.AddListener(() => { Model.ToggleTrack(d2); _key = null; });
+            tb.onClick.AddListener(() => { Model.ToggleTrack(d); _key = null; });
         }
 
         if (rows > 0)

@@ -370,11 +370,9 @@ internal sealed class AutomationPage
 
 				bool takes = Automation.TypeTakes(cat, tid);
 
-				string typeId = tid;
-
 				// takes is captured when the row is built, and every click rebuilds, so the
 				// captured value is current.
-				Switch(item.rectTransform, 530, 9, takes, delegate { Automation.SetTypeTakes(cat, typeId, !takes); }, t);
+				Switch(item.rectTransform, 530, 9, takes, delegate { Automation.SetTypeTakes(cat, tid, !takes); }, t);
 
 				y += 44;
 

@@ -218,8 +218,7 @@ namespace PriteVel
                 {
                     if (m != null && (m is ButtonTextColor || m is ButtonImageColor) && m.enabled)
                     {
-                        var mb = m;
-                        _l.Do(() => mb.enabled = false, () => { if (mb != null) mb.enabled = true; });
+                        _l.Do(() => m.enabled = false, () => { if (m != null) m.enabled = true; });
                     }
                 }
                 foreach (var t in b.GetComponentsInChildren<TMP_Text>(true))

@@ -209,15 +209,14 @@ namespace PriteVel
             float step = _modsMode ? 34f : 44f;
             foreach (var name in names)
             {
-                var txt = name;
-                bool on = txt == _sel;
-                var item = Kit.Text(_nav, txt, txt, Fonts.Bold, labelPx, on ? Theme.C(_t.accent) : new Color(1, 1, 1, 0.78f));
+                bool on = name == _sel;
+                var item = Kit.Text(_nav, name, name, Fonts.Bold, labelPx, on ? Theme.C(_t.accent) : new Color(1, 1, 1, 0.78f));
                 Kit.At(item.rectTransform, 0, y, 260, step);
                 item.alignment = TextAlignmentOptions.Left;
                 item.overflowMode = TextOverflowModes.Ellipsis;
                 item.raycastTarget = true;
                 // Choosing a tab rebuilds the nav so the mark moves, and the rows follow.
-                item.gameObject.AddComponent<Button>().onClick.AddListener(() => { _sel = txt; BuildNav(); });
+                item.gameObject.AddComponent<Button>().onClick.AddListener(() => { _sel = name; BuildNav(); });
                 Lift(item);
                 if (on)
                 {
@@ -426,11 +425,10 @@ namespace PriteVel
                 wimg.rectTransform.offsetMin = new Vector2(3, 3);
                 wimg.rectTransform.offsetMax = new Vector2(-3, -3);
                 wimg.raycastTarget = false;
-                string tk = token, lb = row.Title;
                 wheel.Item1.raycastTarget = true;
                 wheel.Item1.gameObject.AddComponent<Button>()
-                    .onClick.AddListener(() => ColourPicker.Show(_root, _t, tk, lb, tk == "glass",
-                        v => Pick(tk, v), 0.55f));
+                    .onClick.AddListener(() => ColourPicker.Show(_root, _t, token, row.Title, token == "glass",
+                        v => Pick(token, v), 0.55f));
 
                 x -= 6;
                 for (int p = row.Presets.Length - 1; p >= 0; p--)
@@ -591,8 +589,7 @@ namespace PriteVel
                 Kit.At(b.rectTransform, x, y + 2, w, 30);
 
                 bg.raycastTarget = true;
-                string val = s;
-                bg.gameObject.AddComponent<Button>().onClick.AddListener(() => { Set(e, val); BuildRows(); });
+                bg.gameObject.AddComponent<Button>().onClick.AddListener(() => { Set(e, s); BuildRows(); });
             }
         }
 

@@ -460,11 +460,10 @@ namespace PriteVel
                 Kit.At(txt.rectTransform, x, 0, w, 26);
                 txt.transform.SetAsLastSibling();
                 pill.raycastTarget = true;
-                string name = s;
                 pill.gameObject.AddComponent<Button>().onClick.AddListener(() =>
                 {
                     // Clicking the selected sub again clears it.
-                    Sub = Sub == name ? null : name;
+                    Sub = Sub == s ? null : s;
                     Apply();
                 });
                 x += w + 5;

@@ -554,11 +554,10 @@ namespace PriteVel
                     {
                         foreach (ScrollRect sr in enchUi.GetComponentsInChildren<ScrollRect>(true))
                         {
-                            // Each rect gets its own copy and its own saved speed for undo.
-                            ScrollRect srLocal = sr;
+                            // Each rect keeps its own saved speed for undo.
                             float was = sr.scrollSensitivity;
-                            _l.Do(() => srLocal.scrollSensitivity = Kit.ScrollSpeed,
-                                () => { if (srLocal != null) { srLocal.scrollSensitivity = was; } });
+                            _l.Do(() => sr.scrollSensitivity = Kit.ScrollSpeed,
+                                () => { if (sr != null) { sr.scrollSensitivity = was; } });
                         }
                     }
                 }
@@ -599,10 +598,9 @@ namespace PriteVel
                 // on the pill are not received.
                 cv = bt.gameObject.AddComponent<Canvas>();
                 GraphicRaycaster gr = bt.gameObject.AddComponent<GraphicRaycaster>();
-                Canvas cvv = cv;
                 // Undo-only entry. The raycaster goes before the canvas because a GraphicRaycaster
                 // requires a Canvas on the same object.
-                _l.Do(() => { }, () => { if (gr != null) { UnityEngine.Object.Destroy(gr); } if (cvv != null) { UnityEngine.Object.Destroy(cvv); } });
+                _l.Do(() => { }, () => { if (gr != null) { UnityEngine.Object.Destroy(gr); } if (cv != null) { UnityEngine.Object.Destroy(cv); } });
             }
             OnTop(cv);
             return (frame, face, img, txt);

@@ -92,9 +92,7 @@ namespace PriteVel
                     // no raycasts keep them unseen and unclickable.
                     var g0 = into.gameObject.AddComponent<CanvasGroup>(); g0.alpha = 0f; g0.blocksRaycasts = g0.interactable = false;
                 }
-                // Per-iteration copies, so each undo closure keeps its own element and group.
-                var to = into;
-                l.Do(() => r.SetParent(to, false),
+                l.Do(() => r.SetParent(into, false),
                      () => { if (r != null && parent != null) { r.SetParent(parent, false); r.SetSiblingIndex(at); } });
             }
 

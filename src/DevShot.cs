@@ -306,8 +306,7 @@ internal static class DevShot {
       RaidBanner.FakeUntil = UnityEngine.Time.unscaledTime + 8f;
       _skillShot = 40; return; }
     if (what.StartsWith("sprite-png:")) { // a sprite extracted whole, to look at next to the icon we drew
-      foreach (var nm in what.Substring(11).Split(',')) {
-        var name = nm;
+      foreach (var name in what.Substring(11).Split(',')) {
         // The names arrive lower-cased, so sprite names are lowered before they are compared.
         var s = Resources.FindObjectsOfTypeAll<Sprite>().FirstOrDefault(x => x.name.ToLowerInvariant() == name);
         if (s == null) { Log.Info("sprite " + name + ": none"); continue; }
