@@ -636,8 +636,7 @@ namespace PriteVel
             // The panel never gets narrower than MinW, so the header tools still fit when the grid
             // is small; 28px is left for the grid's margins.
             float w = Mathf.Max(MinW, gridW + 28);
-            float gridTop = GridTop;
-            float h = gridTop + gridH + Foot;
+            float h = GridTop + gridH + Foot;
             // beside the inventory, pulled in so the panel stays on screen
             float left = Mathf.Min(InventoryStyle.RightLeft, canvas.rect.width - 16 - w);
             // too tall to fit: it ends at the screen's bottom margin instead
@@ -701,8 +700,8 @@ namespace PriteVel
             Kit.At(_sub.rectTransform, 58, 33, w - 58 - tcl - Pad - 12, 16);
 
             float swW = 190;
-            Kit.At(_searchBox, Pad, gridTop - 42, w - Pad * 2 - swW - 8, Search);
-            Kit.At(_onlyTile, w - Pad - swW, gridTop - 41, swW, 30);
+            Kit.At(_searchBox, Pad, GridTop - 42, w - Pad * 2 - swW - 8, Search);
+            Kit.At(_onlyTile, w - Pad - swW, GridTop - 41, swW, 30);
             Kit.At(_wbar, Pad, h - 12 - 22, 280, 22);
             // the switch is right-aligned and rides its own label's width,
             // so the group never fouls the weight bar

@@ -610,9 +610,8 @@ namespace PriteVel
             // With Compact's 280 width each column is (280 − 12) / 2 = 134.
             float colw = (w - 12f) / 2;
             int col = 0;
-            foreach (var (key, valRaw) in rows)
+            foreach (var (key, val) in rows)
             {
-                string val = valRaw;
                 int par = val.IndexOf(" (", StringComparison.Ordinal);
                 string num = par > 0 ? val.Substring(0, par) : val;
                 string bits = par > 0 ? val.Substring(par + 1) : "";

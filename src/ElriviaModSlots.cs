@@ -263,8 +263,8 @@ namespace PriteVel
         // a free, unlocked bag cell, searched from row one on and row zero last - or none.
         private static Vector2i FreeBagCell(Inventory bag)
         {
-            // With start 3 the rows run 1, 2, then 3 % 3 = 0, so row zero is searched last.
-            int start = SpecialRows.Start, wrap = start;
+            // With Start 3 the rows run 1, 2, then 3 % 3 = 0, so row zero is searched last.
+            int wrap = SpecialRows.Start;
             for (int i = 1; i <= wrap; i++)
             {
                 int y = i % wrap;
