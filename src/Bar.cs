@@ -334,7 +334,7 @@ namespace PriteVel
                     _count.text = stack > 0 || ammo == 0 ? stack.ToString() : "";
                 }
                 // Max(1, ...) keeps a zero max durability from dividing by zero. For example, 45
-                // of 200 gives 23.
+                // of 200 gives 22.5, which rounds to the even 22.
                 int pct = it != null && it.m_shared.m_useDurability ? Mathf.RoundToInt(100 * Mathf.Clamp01(it.m_durability / Mathf.Max(1, it.GetMaxDurability()))) : -1;
                 if (pct != _durPct)
                 {

@@ -276,8 +276,6 @@ namespace PriteVel
             var (panel, panelFill) = Kit.Box(_frame, "Panel", Theme.C(t.glass),
                 Theme.C(t.line2), 14);
             Kit.Fill(panel.rectTransform);
-            // Locks, search and tooltip state are cleared so the first Tick after a rebuild reads
-            // everything fresh.
             panel.raycastTarget = true;    // swallows clicks so they never reach the world
             Knots.Corners(panel, panelFill, 14, Theme.C(t.accent));
 
@@ -427,6 +425,8 @@ namespace PriteVel
                 _caps.Add((cap.rectTransform, text));
             }
             _tip.gameObject.SetActive(false);
+            // Locks, search and tooltip state are cleared so the first Tick after a rebuild reads
+            // everything fresh.
             _shown = null;
             _used = -1;
             _locksRaw = null;

@@ -181,12 +181,12 @@ namespace PriteVel
             // the scroll index stays the same.
             if (key != _listKey) { _listKey = key; Filter(); _first = -1; }
 
-            // Only the rows around the scroll position are real; the pooled rows
-            // are refilled whenever the scroll moves past one.
-            int first = Mathf.Clamp(Mathf.FloorToInt(_list.anchoredPosition.y / RowH), 0, Mathf.Max(0, _rows.Count - Pool));
             // Turns the scroll offset into the index of the first pooled row, clamped so the 14
             // rows never run past the end. With 300 rows the highest first index is 286, and an
             // offset of 400 gives 400 / 40 = 10.
+            int first = Mathf.Clamp(Mathf.FloorToInt(_list.anchoredPosition.y / RowH), 0, Mathf.Max(0, _rows.Count - Pool));
+            // Only the rows around the scroll position are real; the pooled rows
+            // are refilled whenever the scroll moves past one.
             if (first != _first) { _first = first; FillRows(); }
 
             // The page key includes the expanded sections and the history length. "show all" or

@@ -260,10 +260,10 @@ namespace PriteVel
             _btns.Clear();
         }
 
-        // What an image should look like, decided by its sprite name; null leaves it alone.
         private static readonly HarmonyLib.AccessTools.FieldRef<ButtonImageColor, Color> BicDefault
             = HarmonyLib.AccessTools.FieldRefAccess<ButtonImageColor, Color>("m_defaultColor");
 
+        // What an image should look like, decided by its sprite name; null leaves it alone.
         private static (Sprite, Color)? Look(Image i, ThemeData t)
         {
             string sp = i.sprite != null ? i.sprite.name : null;
