@@ -48,8 +48,8 @@ internal static class ActionToast
     {
         if (_root == null) return;
         float a = Time.unscaledTime - _born;
-        // 2.5 is Fade + Hold, the moment the fade-out begins.
-        _cg.alpha = a < Fade ? a / Fade : a < 2.5f ? 1f : 1f - (a - Fade - Hold) / Fade;
+        // Fade + Hold is the moment the fade-out begins.
+        _cg.alpha = a < Fade ? a / Fade : a < Fade + Hold ? 1f : 1f - (a - Fade - Hold) / Fade;
         if (a > Fade + Hold + Fade) Destroy();
     }
 

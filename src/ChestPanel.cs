@@ -670,7 +670,7 @@ namespace PriteVel
                     // The target sits 130px below the canvas top, which is 32px for the panel plus
                     // the 98px down to where the grid starts, centred across the panel width.
                     var want = canvas.TransformPoint(new Vector3((left + (w - gridW) / 2) - canvas.rect.width / 2,
-                        canvas.rect.height / 2 - 130, 0));
+                        canvas.rect.height / 2 - (Top + GridTop), 0));
                     ((RectTransform)cell).GetWorldCorners(_c);
                     // The block is shifted by the gap between the target and the cell's top-left
                     // corner, which is corner index 1 from GetWorldCorners.
