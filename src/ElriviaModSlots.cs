@@ -501,7 +501,7 @@ namespace PriteVel
             var inv = ModSlots.For(p);
             if (x < 0 && ModSlots.RingsOn && ModSlots.IsRing(item) && inv != null)
                 // into the second ring slot only when the first is taken and the second free.
-                x = inv.GetItemAt(2, 0) == null || inv.GetItemAt(3, 0) != null ? 2 : 3;
+                x = inv.GetItemAt(ModSlots.RingX, 0) == null || inv.GetItemAt(ModSlots.RingX + 1, 0) != null ? ModSlots.RingX : ModSlots.RingX + 1;
             // An item outside the bag cannot be moved by Put, so the game handles it.
             if (x < 0 || inv == null || !p.GetInventory().ContainsItem(item)) return true;
             // a worn one steps back into the bag - if the bag cannot take it, the game equips as usual.

@@ -315,8 +315,8 @@ namespace PriteVel
             }.Concat(ModSlots.RingsOn
                 ? new[]
                 {
-                    new EqSlot(_doll, "Ring", null, 0, 281 - lift, t, tooltipPrefab, 60f, 2, 0),
-                    new EqSlot(_doll, "Ring", null, 180, 281 - lift, t, tooltipPrefab, 60f, 3, 0),
+                    new EqSlot(_doll, "Ring", null, 0, 281 - lift, t, tooltipPrefab, 60f, ModSlots.RingX, 0),
+                    new EqSlot(_doll, "Ring", null, 180, 281 - lift, t, tooltipPrefab, 60f, ModSlots.RingX + 1, 0),
                     new EqSlot(_doll, "Ammo", Ammo, 70, 288 - lift, t, tooltipPrefab, 46f, -1)
                 }
                 // Jewelcrafting's necklace and ring take the places of the rings, each while its
