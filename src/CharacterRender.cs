@@ -219,9 +219,9 @@ internal sealed class CharacterRender
         if (pv == null || _dollVis == null)
             return;
 
-        var z = VisNView.Invoke(pv);
-        if (VisNView.Invoke(_dollVis) != z)
-            VisNView.Invoke(_dollVis) = z;
+        var nview = VisNView.Invoke(pv);
+        if (VisNView.Invoke(_dollVis) != nview)
+            VisNView.Invoke(_dollVis) = nview;
 
         var sig = 17;
         foreach (var f in VisState)
@@ -231,8 +231,8 @@ internal sealed class CharacterRender
             f.SetValue(_dollVis, v);
         }
 
-        var z2 = pv.GetComponent<ZNetView>();
-        var zdo = z2?.GetZDO();
+        var view = pv.GetComponent<ZNetView>();
+        var zdo = view?.GetZDO();
         if (zdo is not null)
         {
             _dollVis.SetModel(zdo.GetInt(ZDOVars.s_modelIndex));
