@@ -315,8 +315,8 @@ namespace PriteVel
             // The favourite state is part of the key, so toggling the star rebuilds the card with
             // the new colours.
             string key = name + "\n" + desc + RecipeView.IsFav(r);
-            bool salv = !string.IsNullOrEmpty(name);   // blank at idle for both tabs
-            if (CraftingStyle.Salvaging) salv = false;    // nothing to craft here
+            bool show = !string.IsNullOrEmpty(name);   // blank at idle for both tabs
+            if (CraftingStyle.Salvaging) show = false;    // nothing to craft here
             // `SetActive` is called only when the state actually differs, not on every frame.
             if (_reqs != null && _reqs.gameObject.activeSelf == CraftingStyle.Salvaging)
                 _reqs.gameObject.SetActive(!CraftingStyle.Salvaging);
@@ -325,7 +325,7 @@ namespace PriteVel
 
             // title, stepper and Queue hide whenever the selection is blank or salvaging
             foreach (var o in new[] { _reqLabel?.gameObject, _step?.gameObject, _queue?.gameObject })
-                if (o != null && o.activeSelf != salv) o.SetActive(salv);
+                if (o != null && o.activeSelf != show) o.SetActive(show);
             // The card is rebuilt only when name, description or favourite state changes; the
             // controls above are updated every frame.
             if (key == _shown) return;
