@@ -749,15 +749,15 @@ internal static class BuildMenu
         var keys = Kit.At(Kit.Node(_detail, "Keys"), 712, 0, 340, Foot);
         var kx = 0f;
         HintRows.Register(keys.gameObject);
-        var kw = 22f;
-        kx += HoverCard.Row(keys, "Click", "place", kx, kw, t) + 16;
-        Kit.At(Kit.Img(keys, "Star", Kit.Star(), Theme.C(t.stamina)).rectTransform, kx + 2, kw + 3, 15, 15);
+        var ky = 22f;
+        kx += HoverCard.Row(keys, "Click", "place", kx, ky, t) + 16;
+        Kit.At(Kit.Img(keys, "Star", Kit.Star(), Theme.C(t.stamina)).rectTransform, kx + 2, ky + 3, 15, 15);
         var st = Kit.Text(keys, "What", "favourite", Fonts.Medium, 12.5f, Theme.C(t.dim));
         st.alignment = TextAlignmentOptions.Left;
         var st_w = Kit.W(st);
-        Kit.At(st.rectTransform, kx + 25, kw, st_w + 4, 21);
+        Kit.At(st.rectTransform, kx + 25, ky, st_w + 4, 21);
         kx += 25 + st_w + 16;
-        kx += HoverCard.Row(keys, "Esc", "close", kx, kw, t) + 16;
+        kx += HoverCard.Row(keys, "Esc", "close", kx, ky, t) + 16;
     }
 
     private static float FootChip(Sprite icon, string text, bool ok, Color color, float x)
