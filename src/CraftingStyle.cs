@@ -337,10 +337,10 @@ namespace PriteVel
             int n = 0;
             // n counts only tabs that exist. If Craft is missing, Upgrade takes the first slot and
             // the 57 width.
-            Button[] _nav = { gui.m_tabCraft, gui.m_tabUpgrade };
+            Button[] nav = { gui.m_tabCraft, gui.m_tabUpgrade };
             for (int ti = 0; ti < 2; ti++)
             {
-                Button b = _nav[ti];
+                Button b = nav[ti];
                 if (b == null) { continue; }
                 RectTransform rt = (RectTransform)b.transform;
                 Transform parent0 = rt.parent;

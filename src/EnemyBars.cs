@@ -197,9 +197,9 @@ namespace PriteVel
             Fill(tr, new Color32(0xd9, 0x44, 0x3f, 255), new Color(0f, 0f, 0f, 0.42f));
             var health = tr.Find("Health") as RectTransform;
             if (health == null) return;
-            TMP_Text Hp = _l.Own(Kit.Text(health, HpName, "", Fonts.Mono, 11f, new Color(1, 1, 1, 0.78f)));
-            Hp.alignment = TextAlignmentOptions.Right; Mat(Hp, Fonts.Edged(Fonts.Mono));
-            var hr = Hp.rectTransform;
+            TMP_Text hp = _l.Own(Kit.Text(health, HpName, "", Fonts.Mono, 11f, new Color(1, 1, 1, 0.78f)));
+            hp.alignment = TextAlignmentOptions.Right; Mat(hp, Fonts.Edged(Fonts.Mono));
+            var hr = hp.rectTransform;
             // The text is anchored at the bar's bottom-right corner with a top-right pivot, so it
             // hangs under the bar's right end.
             hr.anchorMin = hr.anchorMax = new Vector2(1f, 0f); hr.pivot = new Vector2(1f, 1f);
@@ -358,9 +358,9 @@ namespace PriteVel
             if (NumbersNow)
             {
                 HpBackdrop(health);
-                TMP_Text Hp = _l.Own(Kit.Text(health, HpName, "", Fonts.Mono, 11f, new Color(1, 1, 1, 0.9f)));
-                Hp.alignment = TextAlignmentOptions.Right; Mat(Hp, Fonts.Edged(Fonts.Mono));
-                var hr = Hp.rectTransform;
+                TMP_Text hp = _l.Own(Kit.Text(health, HpName, "", Fonts.Mono, 11f, new Color(1, 1, 1, 0.9f)));
+                hp.alignment = TextAlignmentOptions.Right; Mat(hp, Fonts.Edged(Fonts.Mono));
+                var hr = hp.rectTransform;
                 hr.anchorMin = hr.anchorMax = new Vector2(1f, 0f); hr.pivot = new Vector2(1f, 1f);
                 hr.anchoredPosition = new Vector2(0f, -5f); hr.sizeDelta = new Vector2(200f, 14f);
             }
