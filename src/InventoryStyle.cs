@@ -429,10 +429,10 @@ namespace PriteVel
             if (root != null) { _fade = root.GetComponent<CanvasGroup>() ?? _l.Added(root.gameObject.AddComponent<CanvasGroup>()); }
             if (_fade != null)
             {
-                var f0 = _fade;
+                var fade = _fade;
                 // The fade is left at whatever alpha Layout last gave it, so undo sets it back to
                 // fully visible.
-                _l.Do(() => { }, () => { if (f0 != null) { f0.alpha = 1; } });
+                _l.Do(() => { }, () => { if (fade != null) { fade.alpha = 1; } });
             }
         }
 
@@ -1132,12 +1132,12 @@ namespace PriteVel
             var lab = c.Find("elrivia-azuname") as RectTransform;
             if (lab == null)
             {
-                var q0 = Kit.Text(c, "elrivia-azuname", "", Fonts.Mono, 8.5f, new Color(1f, 1f, 1f, 0.35f));
-                q0.alignment = TextAlignmentOptions.Center;
-                q0.textWrappingMode = TextWrappingModes.Normal;
-                Kit.Fill(q0.rectTransform, 4);
-                q0.raycastTarget = false;
-                lab = q0.rectTransform;
+                var text = Kit.Text(c, "elrivia-azuname", "", Fonts.Mono, 8.5f, new Color(1f, 1f, 1f, 0.35f));
+                text.alignment = TextAlignmentOptions.Center;
+                text.textWrappingMode = TextWrappingModes.Normal;
+                Kit.Fill(text.rectTransform, 4);
+                text.raycastTarget = false;
+                lab = text.rectTransform;
             }
             var txt = lab.GetComponent<TextMeshProUGUI>();
             string word = item == null && s.Known ? s.Name : "";
@@ -1921,7 +1921,7 @@ namespace PriteVel
             foreach (Transform c in _for.m_playerGrid.m_gridRoot)
             {
                 var el = c.GetComponent<InventoryElement>();
-                var dim = c.Find("elrivia-lock")?.GetComponent<Image>();
+                var lockIcon = c.Find("elrivia-lock")?.GetComponent<Image>();
                 // The three special rows show a cell only when slot rows are turned on and that
                 // seat is open; the rest are hidden and skipped.
                 if (el != null && !esGrid && el.Position.y >= SpecialRows.Start && el.Position.y < SpecialRows.Start + SpecialRows.Count)
@@ -1932,9 +1932,9 @@ namespace PriteVel
                 }
                 // Cells in other mods' rows that were never styled (no lock image) are placed by
                 // Extra Slots or AzuEPI rules and skip lock, star and counting.
-                if (el != null && esGrid && el.Position.y >= SpecialRows.Start && dim == null) { if (Es.Drives) { EsCell(c, el, inv, origin); } else { AzuCell(c, el, inv, origin); } continue; }
+                if (el != null && esGrid && el.Position.y >= SpecialRows.Start && lockIcon == null) { if (Es.Drives) { EsCell(c, el, inv, origin); } else { AzuCell(c, el, inv, origin); } continue; }
 
-                if (el == null || dim == null) { continue; }
+                if (el == null || lockIcon == null) { continue; }
                 bool now = InvActions.Locked(el.Position.x, el.Position.y);
                 // Keys locks as y × 128 + x, so it holds only while the grid is under 128 columns.
                 // On other mods' grids a cell only counts as locked when it is in that set.
@@ -1945,9 +1945,9 @@ namespace PriteVel
                     if (fav != null && fav.sprite != Kit.Ring(10)) { fav.sprite = Kit.Ring(10); fav.type = Image.Type.Sliced; }
                 }
                 now &= keep;
-                if (dim.enabled != now)
+                if (lockIcon.enabled != now)
                 {
-                    dim.enabled = now;
+                    lockIcon.enabled = now;
                     var shade = c.Find("elrivia-dim")?.GetComponent<Image>();
                     if (shade) { shade.enabled = now; }
                 }
