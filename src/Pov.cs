@@ -349,15 +349,15 @@ namespace PriteVel {
       var page = _sheet.Find("Character stats");
       if (page == null) return null;
       // its page is shown and ticked so its rows are filled in, then kept invisible
-      var page0 = _sheetObj == null ? null : AccessTools.Property(_sheetObj.GetType(), "StatsSheet")?.GetValue(_sheetObj);
-      if (page0 == null) return null;
+      var statsSheet = _sheetObj == null ? null : AccessTools.Property(_sheetObj.GetType(), "StatsSheet")?.GetValue(_sheetObj);
+      if (statsSheet == null) return null;
       // Show is only called when the page is off; Tick runs every call so the values are current.
-      if (!page.gameObject.activeSelf) AccessTools.Method(page0.GetType(), "Show")?.Invoke(page0, new object[] {true});
-      AccessTools.Method(page0.GetType(), "Tick")?.Invoke(page0, new object[] {Player.m_localPlayer});
+      if (!page.gameObject.activeSelf) AccessTools.Method(statsSheet.GetType(), "Show")?.Invoke(statsSheet, new object[] {true});
+      AccessTools.Method(statsSheet.GetType(), "Tick")?.Invoke(statsSheet, new object[] {Player.m_localPlayer});
       // Alpha 0 with raycasts off is the mark StatsOff looks for to know the page was shown only
       // to be read.
-      var cg0 = page.GetComponent<CanvasGroup>() ?? page.gameObject.AddComponent<CanvasGroup>();
-      if (cg0.alpha != 0f) { cg0.alpha = 0f; cg0.blocksRaycasts = false; }
+      var cg = page.GetComponent<CanvasGroup>() ?? page.gameObject.AddComponent<CanvasGroup>();
+      if (cg.alpha != 0f) { cg.alpha = 0f; cg.blocksRaycasts = false; }
       try {
         var header = page.Find("Header");
         if (header != null) {
@@ -719,9 +719,9 @@ namespace PriteVel {
       }
       // keep its board shown while Elrivia's panel is up
       if (Gems != null && _sheetObj != null) {
-        var b0 = AccessTools.Property(_sheetObj.GetType(), "Board")?.GetValue(_sheetObj);
-        if (b0 != null && AccessTools.Property(b0.GetType(), "Shown")?.GetValue(b0) is bool open && !open)
-          AccessTools.Method(b0.GetType(), "Show")?.Invoke(b0, new object[] {true});
+        var boardPanel = AccessTools.Property(_sheetObj.GetType(), "Board")?.GetValue(_sheetObj);
+        if (boardPanel != null && AccessTools.Property(boardPanel.GetType(), "Shown")?.GetValue(boardPanel) is bool open && !open)
+          AccessTools.Method(boardPanel.GetType(), "Show")?.Invoke(boardPanel, new object[] {true});
       }
       // Closing the inventory drops the request, so the next open starts on the crafting page.
       if (!InventoryGui.IsVisible()) WantAppearance = false;
@@ -812,7 +812,7 @@ namespace PriteVel {
       // The hotbar hiding above runs every pass; the face pass below runs at most every 0.25 s.
       if (Time.unscaledTime < _pagesAt) return;
       _pagesAt = Time.unscaledTime + 0.25f;
-      var th2 = Plugin.Instance.ThemeData;
+      var theme = Plugin.Instance.ThemeData;
       foreach (var img in _sheet.GetComponentsInChildren<Image>(true)) {
         // Each "elrivia-face" image is removed once handled, so every button is restyled once;
         // inactive ones are included.
@@ -822,7 +822,7 @@ namespace PriteVel {
         foreach (var t in p.GetComponentsInChildren<TMP_Text>(true))
           if (!t.transform.IsChildOf(img.transform) && t.rectTransform.localScale == Vector3.zero) t.rectTransform.localScale = Vector3.one;
         var bg = p.GetComponent<Image>();
-        if (bg != null) { bg.sprite = Kit.Rounded(8); bg.type = Image.Type.Sliced; bg.color = Theme.C(th2.raised2); }
+        if (bg != null) { bg.sprite = Kit.Rounded(8); bg.type = Image.Type.Sliced; bg.color = Theme.C(theme.raised2); }
         UnityEngine.Object.Destroy(img.gameObject);
       }
     }
