@@ -120,8 +120,8 @@ namespace PriteVel
                 }
                 else
                 {
-                    string tag0 = m.Zdo.GetString(ZDOVars.s_tag, "");
-                    string shown = tag0.Length > 0 ? tag0 : Localization.instance.Localize("$piece_portal");
+                    string tag = m.Zdo.GetString(ZDOVars.s_tag, "");
+                    string shown = tag.Length > 0 ? tag : Localization.instance.Localize("$piece_portal");
                     if (m.Pin.m_name != shown) m.Pin.m_name = shown;
                 }
                 if (m.Icon != null && m.Pin.m_icon != m.Icon) m.Pin.m_icon = m.Icon;

@@ -733,8 +733,8 @@ internal static class MapStyle {
    foreach (var sheet in new[] { marker.parent,
      m.m_smallMarker != null ? m.m_smallMarker.parent : null })
     if (sheet != null)
-     foreach (Transform t2 in sheet)
-      if (t2.name == "elrivia-cone") UnityEngine.Object.Destroy(t2.gameObject);
+     foreach (Transform child in sheet)
+      if (child.name == "elrivia-cone") UnityEngine.Object.Destroy(child.gameObject);
    var cone = Kit.Img(marker.parent, "elrivia-cone", ConeSprite(), Color.white, false);
    _l.Own(cone); cone.raycastTarget = false;
    _cone = cone.rectTransform;

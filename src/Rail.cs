@@ -58,24 +58,24 @@ internal static class Rail
         slide.offsetMin = new Vector2(0f, inset);
         slide.offsetMax = new Vector2(0f, -inset);
 
-        var bar2 = bar.gameObject.AddComponent<Scrollbar>();
+        var scrollbar = bar.gameObject.AddComponent<Scrollbar>();
         // Bottom to top matches ScrollRect, where a vertical position of 1 is the top.
-        bar2.direction = Scrollbar.Direction.BottomToTop;
-        bar2.handleRect = handle.rectTransform;
-        bar2.targetGraphic = handle;
+        scrollbar.direction = Scrollbar.Direction.BottomToTop;
+        scrollbar.handleRect = handle.rectTransform;
+        scrollbar.targetGraphic = handle;
 
         if (scroll != null)
         {
-            scroll.verticalScrollbar = bar2;
+            scroll.verticalScrollbar = scrollbar;
             // With AutoHide the scroll panel itself hides the bar when the content fits.
             scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
             var keeper = scroll.gameObject.AddComponent<RailKeeper>();
             keeper.Scroll = scroll;
-            keeper.Bar = bar2;
+            keeper.Bar = scrollbar;
             keeper.Slide = slide;
             keeper.Least = least;
         }
-        return bar2;
+        return scrollbar;
     }
 }
 
