@@ -484,7 +484,7 @@ internal static class MapStyle {
    _groupCard.gameObject.SetActive(false);
 
    // Portal card: the portal's name and where it leads.
-   var (tip, _unused) = Kit.Box(overlay, "PortalTip", C(t.glass), C(t.glassLine), 8);
+   var (tip, _) = Kit.Box(overlay, "PortalTip", C(t.glass), C(t.glassLine), 8);
    _portalTip = tip.rectTransform;
    _portalTip.anchorMin = _portalTip.anchorMax = _portalTip.pivot = new Vector2(0, 1);
    _tipName = Kit.Text(_portalTip, "N", "", Fonts.Bold, 13, Color.white);
@@ -494,7 +494,7 @@ internal static class MapStyle {
    _portalTip.gameObject.SetActive(false);
 
    // A readout of the biome and position under the pointer.
-   var (readout, cbox) = Kit.Box(overlay, "Cursor", C(t.glass), C(t.glassLine), 8);
+   var (readout, _) = Kit.Box(overlay, "Cursor", C(t.glass), C(t.glassLine), 8);
    _cursor = Kit.At(readout.rectTransform, 376, 46, 250f, 30f);
    var lead = Kit.Text(_cursor, "L", "Under cursor", Fonts.Medium, 11.5f, C(t.mute));
    Kit.At(lead.rectTransform, 12, 0, 90, 30); lead.alignment = TextAlignmentOptions.MidlineLeft;
@@ -508,7 +508,7 @@ internal static class MapStyle {
    ZoomButton(overlay, "−", 86, 1.4f, t);
 
    // Centre on yourself.
-   var (me, _m) = Kit.Box(overlay, "Me", C(t.glass), C(t.glassLine), 8);
+   var (me, _) = Kit.Box(overlay, "Me", C(t.glass), C(t.glassLine), 8);
    Kit.At(me.rectTransform, 1832, 124, 32, 32);
    me.raycastTarget = true;
    me.gameObject.AddComponent<Button>().onClick.AddListener(() => {
@@ -518,7 +518,7 @@ internal static class MapStyle {
    Kit.At(meIcon.rectTransform, 7, 7, 18, 18); meIcon.preserveAspect = true;
 
    // Scale: a bar and its distance between lines, rebuilt as the zoom changes.
-   var (scaleBox, _u) = Kit.Box(overlay, "Scale", C(t.glass), C(t.glassLine), 8);
+   var (scaleBox, _) = Kit.Box(overlay, "Scale", C(t.glass), C(t.glassLine), 8);
    var scale = Kit.At(scaleBox.rectTransform, 376, 940, 90, 30);
    _scaleBar = Kit.At(Kit.Node(scale, "Bar"), 12, 11, 20, 8);
    var barB = Kit.Img(_scaleBar, "B", null, Color.white, true);
@@ -534,7 +534,7 @@ internal static class MapStyle {
    _scaleText.alignment = TextAlignmentOptions.MidlineLeft;
 
    // Settings card: position sharing, the cartography table's data, pin and name sizes.
-   var (card, _g) = Kit.Box(overlay, "Card", C(t.glass), C(t.glassLine), 10);
+   var (card, _) = Kit.Box(overlay, "Card", C(t.glass), C(t.glassLine), 10);
    _card = Kit.At(card.rectTransform, 1574, 830, 290, 140);
    card.raycastTarget = true;
    // The cartography table's icon, read from its prefab.
@@ -554,7 +554,7 @@ internal static class MapStyle {
 
   // A zoom button: each press scales the large map's zoom by k.
   static void ZoomButton(RectTransform o, string label, float y, float k, ThemeData t) {
-   var (b, _ig) = Kit.Box(o, "Zoom", C(t.glass), C(t.glassLine), 8);
+   var (b, _) = Kit.Box(o, "Zoom", C(t.glass), C(t.glassLine), 8);
    Kit.At(b.rectTransform, 1832, y, 32, 32);
    b.raycastTarget = true;
    b.gameObject.AddComponent<Button>().onClick.AddListener(
@@ -625,7 +625,7 @@ internal static class MapStyle {
     ("Middle", "ping"),         ("Drag", "move"),       ("Wheel", "zoom")
    };
    foreach (var p in pairs) x0 += HoverCard.Row(left, p.Item1, p.Item2, x0, 11f, t) + 18;
-   var (ubox, _r) = Kit.Box(bar, "Undo", C(t.raised), C(t.line2), 7);
+   var (ubox, _) = Kit.Box(bar, "Undo", C(t.raised), C(t.line2), 7);
    Kit.At(ubox.rectTransform, x0 + 6, 8, 92, 28);
    ubox.raycastTarget = true;
    ubox.gameObject.AddComponent<Button>().onClick.AddListener(UndoRemove);
@@ -650,7 +650,7 @@ internal static class MapStyle {
    var nf = _nameField = large.Find("NameField") as RectTransform;
    if (nf == null) return;
    _l.Img(nf.GetComponent<Image>(), Kit.Rounded(8), Color.clear, Image.Type.Sliced);
-   var (box, _ui) = Kit.Box(nf, "elrivia-field", C(t.raised), C(t.line2), 8);
+   var (box, _) = Kit.Box(nf, "elrivia-field", C(t.raised), C(t.line2), 8);
    _l.Own(box); box.raycastTarget = false;
    Kit.Fill(box.rectTransform); box.transform.SetAsFirstSibling();
    foreach (var tx in nf.GetComponentsInChildren<TMP_Text>(true)) {
@@ -672,7 +672,7 @@ internal static class MapStyle {
    }
    _l.Rect(nf, r => r.sizeDelta = new Vector2(236, 34));
 
-   var (addBack, _a) = Kit.Box(large, "elrivia-addpin", C(t.glass), C(t.glassLine), 10);
+   var (addBack, _) = Kit.Box(large, "elrivia-addpin", C(t.glass), C(t.glassLine), 10);
    _l.Own(addBack); addBack.raycastTarget = true;
    _addCard = addBack.rectTransform;
    _addCard.anchorMin = _addCard.anchorMax = nf.anchorMin;
