@@ -43,8 +43,8 @@ namespace PriteVel
             // The page sits two levels below the crafting panel's parent, so that parent is the
             // inventory node whose children get hidden; before Build it is null and nothing
             // happens.
-            var inv = _root != null ? _root.parent.parent : null;
-            if (inv == null) return;
+            var crafting = _root != null ? _root.parent.parent : null;
+            if (crafting == null) return;
             if (hide)
             {
                 var ig = InventoryGui.instance;
@@ -56,11 +56,11 @@ namespace PriteVel
                     if (ig.m_tabCraft) extra.Add(ig.m_tabCraft.transform);
                     if (ig.m_tabUpgrade) extra.Add(ig.m_tabUpgrade.transform);
                 }
-                foreach (var tr in inv.GetComponentsInChildren<Transform>(true))
+                foreach (var tr in crafting.GetComponentsInChildren<Transform>(true))
                     if (tr.name == "elrivia-upgrade-locked") extra.Add(tr);
                 // The list is copied first because adding CanvasGroups while enumerating the
                 // transform's children would disturb the iteration.
-                foreach (var c in inv.Cast<Transform>().Concat(extra).ToList())
+                foreach (var c in crafting.Cast<Transform>().Concat(extra).ToList())
                 {
                     // Our own panel and page, and the character page, stay visible; hiding the
                     // page's own parent would hide the page itself.
