@@ -40,8 +40,8 @@ namespace PriteVel
         }
         private static void HideCrafting(bool hide)
         {
-            // The page sits two levels below the crafting panel's parent, so that parent is the
-            // inventory node whose children get hidden; before Build it is null and nothing
+            // The page's content sits two levels below the crafting panel, so its grandparent is
+            // the crafting panel whose children get hidden; before Build it is null and nothing
             // happens.
             var crafting = _root != null ? _root.parent.parent : null;
             if (crafting == null) return;
@@ -52,7 +52,7 @@ namespace PriteVel
                 if (ig != null)
                 {
                     // The craft and upgrade tabs are hidden as well; they are included even when
-                    // they do not sit directly under the inventory node.
+                    // they do not sit directly under the crafting panel.
                     if (ig.m_tabCraft) extra.Add(ig.m_tabCraft.transform);
                     if (ig.m_tabUpgrade) extra.Add(ig.m_tabUpgrade.transform);
                 }

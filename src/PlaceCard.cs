@@ -46,8 +46,8 @@ internal static class PlaceCard
 
         // Rebuilt only when the piece, the counts or the station state change
         bool free = p.NoCostCheat() || ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost);
-        // The key joins the piece name, the free flag, each stock count and the station flag, for
-        // example "wood_wall|False|12|True". A change in any of these rebuilds the card.
+        // The key is the piece name, the free flag, each stock count after a '|' and the station
+        // flag, for example "wood_wallFalse|12True". A change in any of these rebuilds the card.
         var sb = new StringBuilder(piece.name).Append(free);
         Plugin.Timed("pc.count", () =>
         {
