@@ -779,7 +779,7 @@ internal sealed partial class HudView
 			{
 				if (i > 0)
 				{
-					var plus = (TMP_Text)Kit.Text(bar, "Plus", "+", Fonts.Medium, 12.5f, Theme.C(t.dim));
+					var plus = Kit.Text(bar, "Plus", "+", Fonts.Medium, 12.5f, Theme.C(t.dim));
 					plus.alignment = TextAlignmentOptions.Center;
 					Kit.At(plus.rectTransform, x, 0, 10f, 38);
 					// The plus is 10 wide; the next key starts 16 further on.
@@ -787,7 +787,7 @@ internal sealed partial class HudView
 				}
 
 				var ch = Kit.Box(bar, "Key", new Color(1, 1, 1, 0.08f), Theme.C(t.line2), 5).Item1.rectTransform;
-				var k  = (TMP_Text)Kit.Text(ch, "K", parts[i], Fonts.Mono, 11f, Theme.C(t.dim));
+				var k  = Kit.Text(ch, "K", parts[i], Fonts.Mono, 11f, Theme.C(t.dim));
 				k.alignment = TextAlignmentOptions.Center;
 
 				float cw = Kit.W(k) + 12f;

@@ -164,7 +164,7 @@ internal sealed class MinimapFrame
         if (wind != null) wind.color = bare ? Color.white : Theme.C(_t.dim);
         // The arrow gets a shadow only if its node is active. The bars are checked on their own
         // state.
-        if (_windShades.Count == 0) foreach (var g in _bars.Cast<Image>().Append(wind))
+        if (_windShades.Count == 0) foreach (var g in _bars.Append(wind))
             if (g != null && g.gameObject.activeSelf && (g != wind || _windArrow.gameObject.activeSelf))
             {
                 var s = UnityEngine.Object.Instantiate(g.gameObject, g.transform.parent); s.name = g.name + "-shade";

@@ -89,7 +89,7 @@ internal static class PlaceCard
         Kit.At(icon.rectTransform, 5, 5, 30, 30);
         icon.preserveAspect = true;
 
-        var name = (TMP_Text)Kit.Text(card, "Name", Localization.instance.Localize(piece.m_name), Fonts.Bold, 15, Color.white);
+        var name = Kit.Text(card, "Name", Localization.instance.Localize(piece.m_name), Fonts.Bold, 15, Color.white);
         Kit.At(name.rectTransform, 66, 12, 400, 20);
         name.overflowMode = TextOverflowModes.Ellipsis;
 
@@ -98,7 +98,7 @@ internal static class PlaceCard
         // An empty description takes no height, so the chips start at the icon row.
         if (desc.Length > 0)
         {
-            var dt = (TMP_Text)Kit.Text(card, "Desc", desc, Fonts.Medium, 12.5f, Theme.C(t.dim));
+            var dt = Kit.Text(card, "Desc", desc, Fonts.Medium, 12.5f, Theme.C(t.dim));
             dt.textWrappingMode = TextWrappingModes.Normal;
             descH = Mathf.Ceil(dt.GetPreferredValues(desc, 400, 0).y);
             Kit.At(dt.rectTransform, 66, ChipH, 400, descH);
@@ -129,7 +129,7 @@ internal static class PlaceCard
             Chip(card, n++, y0, piece.m_craftingStation.m_icon, Localization.instance.Localize(piece.m_craftingStation.m_name), st, t, true);
         if (n == 0)
         {
-            Kit.At(((TMP_Text)Kit.Text(card, "Free", "No cost", Fonts.Medium, 12, Theme.C(t.mute))).rectTransform, 14, y0, 200, 20);
+            Kit.At(Kit.Text(card, "Free", "No cost", Fonts.Medium, 12, Theme.C(t.mute)).rectTransform, 14, y0, 200, 20);
             // The "No cost" label takes up one chip row, so the height below still fits it.
             n = 1;
         }
@@ -153,7 +153,7 @@ internal static class PlaceCard
         Image im = Kit.Img(g.rectTransform, "I", icon, Color.white, false);
         Kit.At(im.rectTransform, 7, 6, 22, 22);
         im.preserveAspect = true;
-        var label = (TMP_Text)Kit.Text(g.rectTransform, "T", text, Fonts.Medium, 12,
+        var label = Kit.Text(g.rectTransform, "T", text, Fonts.Medium, 12,
             station ? (ok ? Theme.C(t.accent) : Theme.C(t.ember)) : Color.white);
         label.richText = true;
         label.alignment = TextAlignmentOptions.MidlineLeft;

@@ -768,7 +768,7 @@ namespace PriteVel {
         // Any earlier backing left under the same name is removed, so only one exists.
         foreach (Transform t in _sheet.parent) if (t.name == "elrivia-pov-pages") UnityEngine.Object.Destroy(t.gameObject);
         var th = Plugin.Instance.ThemeData;
-        var back = (Graphic)Kit.Box(_sheet.parent, "elrivia-pov-pages", Theme.C(th.glass), Theme.C(th.line2), 12).Item1;
+        var back = Kit.Box(_sheet.parent, "elrivia-pov-pages", Theme.C(th.glass), Theme.C(th.line2), 12).Item1;
         _pageBack = back.rectTransform;
         back.raycastTarget = true;
       }

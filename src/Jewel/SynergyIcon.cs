@@ -148,7 +148,7 @@ internal static class SynergyIcon
             }
 
             // Children without a RectTransform, and inactive ones, take up no room.
-            if (!(c as RectTransform is RectTransform r) || !c.gameObject.activeSelf)
+            if (!(c is RectTransform r) || !c.gameObject.activeSelf)
             {
                 continue;
             }
