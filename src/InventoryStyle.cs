@@ -724,7 +724,6 @@ namespace PriteVel
                     var graphicWas = button.targetGraphic;
                     var transitionWas = button.transition;
                     var colorsWas = button.colors;
-                    var lbl = label;
                     var cb = ColorBlock.defaultColorBlock;
                     cb.normalColor = Color.white;
                     // Tint values above 1 brighten the label on hover and selection, since the
@@ -734,7 +733,7 @@ namespace PriteVel
                     cb.colorMultiplier = 1;
                     _l.Do(() =>
                     {
-                        button.targetGraphic = lbl;
+                        button.targetGraphic = label;
                         button.transition = Selectable.Transition.ColorTint;
                         button.colors = cb;
                     }, () =>
@@ -1438,12 +1437,12 @@ namespace PriteVel
                 if (lum > 0.8f || c.a < 0.2f) { continue; }
                 var edged = Fonts.Edged(x.font);
                 if (edged == null || x.fontSharedMaterial == edged) { continue; }
-                var tx = x; var m0 = tx.fontSharedMaterial; var c0 = tx.color;
+                var m0 = x.fontSharedMaterial; var c0 = x.color;
                 // Gives the text an outlined material. Texts darker than 0.6, such as a mid grey
                 // at 0.5, are also lifted to the theme's dim colour with their own alpha kept.
                 // Both the material and colour go into the ledger so undo puts them back.
-                _l.Do(() => { tx.fontSharedMaterial = edged; if (lum < 0.6f) { tx.color = new Color(dim.r, dim.g, dim.b, c0.a); } },
-                      () => { if (tx != null) { tx.fontSharedMaterial = m0; tx.color = c0; } });
+                _l.Do(() => { x.fontSharedMaterial = edged; if (lum < 0.6f) { x.color = new Color(dim.r, dim.g, dim.b, c0.a); } },
+                      () => { if (x != null) { x.fontSharedMaterial = m0; x.color = c0; } });
             }
         }
 

@@ -407,7 +407,7 @@ internal static class MapStyle {
     cb.pressedColor = new Color(1, 1, 1, 0.10f);
     cb.selectedColor = Color.clear;
     btn.colors = cb;
-    var pin = p; btn.onClick.AddListener(() => FlyTo(pin));
+    btn.onClick.AddListener(() => FlyTo(p));
     // A crossed-off pin dims, the icon more than the name: clearly done, still findable.
     float al = p.m_checked ? 0.45f : 1f;
     var ic = Kit.Img(b.rectTransform, "I", p.m_icon, new Color(1, 1, 1, al), false);
@@ -655,13 +655,13 @@ internal static class MapStyle {
    Kit.Fill(box.rectTransform); box.transform.SetAsFirstSibling();
    foreach (var tx in nf.GetComponentsInChildren<TMP_Text>(true)) {
     _l.Txt(tx, Fonts.Medium, 15f, tx.name == "Placeholder" ? C(t.dim) : Color.white, FontStyles.Normal);
-    var tmp = tx; var a = tmp.alignment;
-    _l.Do(() => tmp.alignment = TextAlignmentOptions.MidlineLeft,
-          () => { if (tmp != null) tmp.alignment = a; });
+    var a = tx.alignment;
+    _l.Do(() => tx.alignment = TextAlignmentOptions.MidlineLeft,
+          () => { if (tx != null) tx.alignment = a; });
     if (tx.name == "Placeholder") {
-     string was = tmp.text;
-     _l.Do(() => tmp.text = "Name (optional)",
-           () => { if (tmp != null) tmp.text = was; });
+     string was = tx.text;
+     _l.Do(() => tx.text = "Name (optional)",
+           () => { if (tx != null) tx.text = was; });
     }
    }
    var input = nf.GetComponent<TMP_InputField>();
@@ -997,8 +997,7 @@ internal static class MapStyle {
     cb.normalColor = Color.clear; cb.highlightedColor = C(t.accentSoft); cb.pressedColor = C(t.accentSoft);
     cb.selectedColor = Color.clear;
     btn.colors = cb;
-    var pin = p;
-    btn.onClick.AddListener(() => { CloseGroup(); FlyTo(pin); ZoomTo(pin.m_pos, .35f); });
+    btn.onClick.AddListener(() => { CloseGroup(); FlyTo(p); ZoomTo(p.m_pos, .35f); });
     row.gameObject.AddComponent<GroupRow>().Pin = p;
     var icon = Kit.Img(row.rectTransform, "I", p.m_icon, new Color(1, 1, 1, p.m_checked ? .45f : 1), false);
     Kit.At(icon.rectTransform, 8, 6, 18, 18);

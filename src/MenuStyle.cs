@@ -251,7 +251,7 @@ namespace PriteVel
             // Inactive children are included, so plates hidden now are cleared too and come back
             // with their own colours.
             foreach (var plate in b.GetComponentsInChildren<Image>(true))
-            { var img = plate; var c0 = img.color; _l.Do(() => img.color = Color.clear, () => { if (img != null) img.color = c0; }); }
+            { var c0 = plate.color; _l.Do(() => plate.color = Color.clear, () => { if (plate != null) plate.color = c0; }); }
 
             var sel = b.GetComponent<Selectable>();
             if (sel != null)
