@@ -462,7 +462,6 @@ namespace PriteVel
                     // Pieces with no RectTransform are skipped.
                     if (piece == null || piece.Rt == null) continue;
                     var st = LayoutStore.Get(id);
-                    var pid = id; var piece2 = piece;
                     if (!any) { _opened.Add(id); any = true; }
                     var open = _opened.Contains(id);
                     y = Head((open ? "▾  " : "▸  ") + piece.Label, y);
@@ -476,18 +475,18 @@ namespace PriteVel
                     {
                         // Remove fails only when the piece is folded, so one click toggles it
                         // either way.
-                        if (!_opened.Remove(pid)) _opened.Add(pid);
+                        if (!_opened.Remove(id)) _opened.Add(id);
                         Fill();
                     });
                     if (!open) { y += 2; continue; }
-                    y = Check("Shown in play", y, st == null || !st.off, v => Change(piece2, s => s.off = !v));
+                    y = Check("Shown in play", y, st == null || !st.off, v => Change(piece, s => s.off = !v));
                     // Stored in 5% steps: 1.23 becomes 1.25 and shows as 125%.
-                    y = Slide("Size", y, 0.5f, 2f, st != null ? st.scale : 1, v => Change(piece2, s => s.scale = Mathf.Round(v * 20) / 20), v => Mathf.RoundToInt(Mathf.Round(v * 20) / 20 * 100) + "%");
-                    y = Slide("Opacity", y, 0.1f, 1f, st != null ? st.alpha : 1, v => Change(piece2, s => s.alpha = Mathf.Round(v * 20) / 20), v => Mathf.RoundToInt(Mathf.Round(v * 20) / 20 * 100) + "%");
+                    y = Slide("Size", y, 0.5f, 2f, st != null ? st.scale : 1, v => Change(piece, s => s.scale = Mathf.Round(v * 20) / 20), v => Mathf.RoundToInt(Mathf.Round(v * 20) / 20 * 100) + "%");
+                    y = Slide("Opacity", y, 0.1f, 1f, st != null ? st.alpha : 1, v => Change(piece, s => s.alpha = Mathf.Round(v * 20) / 20), v => Mathf.RoundToInt(Mathf.Round(v * 20) / 20 * 100) + "%");
                     // The extra 6 is added only when the piece has options.
-                    y = OptionRows.Draw(_content, _t, pid, y, w, null) + (Layout.OptionsOf(pid).Count > 0 ? 6 : 0);
+                    y = OptionRows.Draw(_content, _t, id, y, w, null) + (Layout.OptionsOf(id).Count > 0 ? 6 : 0);
                     // The bags' tabs can be put in another order here.
-                    if (pid == "tabs" && InventoryStyle.TabNames.Count > 0)
+                    if (id == "tabs" && InventoryStyle.TabNames.Count > 0)
                         for (var i = 0; i < InventoryStyle.TabNames.Count; i++)
                         {
                             // Copied per row so each row's buttons move their own tab.
@@ -499,14 +498,14 @@ namespace PriteVel
                             if (i < InventoryStyle.TabNames.Count - 1) Button(_content, "Down", 386, y + 1, 60, 26, () => MoveTab(at, +1));
                             y += 30;
                         }
-                    if (pid == "tabs" && InventoryStyle.TabNames.Count > 0) y += 6;
-                    Button(_content, "Reset this piece", 14, y, 150, 28, () => { LayoutMode.Step(); LayoutStore.Revert(pid); LayoutStore.Save(); Layout.Reapply(pid); Layout.Changed(); Fill(); });
+                    if (id == "tabs" && InventoryStyle.TabNames.Count > 0) y += 6;
+                    Button(_content, "Reset this piece", 14, y, 150, 28, () => { LayoutMode.Step(); LayoutStore.Revert(id); LayoutStore.Save(); Layout.Reapply(id); Layout.Changed(); Fill(); });
                     Button(_content, "Pick on screen", 172, y, 140, 28, () =>
                     {
                         // When Layout mode is off, this window is closed and Layout mode entered
                         // before the piece is selected.
                         if (!LayoutMode.On) { Close(); LayoutMode.Enter(); }
-                        LayoutMode.Select(pid);
+                        LayoutMode.Select(id);
                     });
                     y += 44;
                 }
@@ -645,14 +644,13 @@ namespace PriteVel
                     foreach (var (t, _, _, palette) in ConfigPage.ColourRows)
                         if (t == key) foreach (var p in palette)
                         {
-                            var swatch = p;
                             var (d, db) = Kit.Box(_content, "Ready", Theme.C(p), Theme.C(_t.line2), 6);
                             Kit.At(d.rectTransform, rx, y + 5, 20, 20);
                             d.raycastTarget = true;
                             rx += 26;
                             d.gameObject.AddComponent<Button>().onClick.AddListener(() =>
                             {
-                                Plugin.Instance.SetColour(key, swatch);
+                                Plugin.Instance.SetColour(key, p);
                                 _t = Plugin.Instance.ThemeData;
                                 Fill();
                             });
@@ -697,7 +695,6 @@ namespace PriteVel
                     var label = Kit.Text(_content, "Label", Words(e.Definition.Key), Fonts.Medium, 13, Theme.C(_t.dim));
                     Kit.At(label.rectTransform, 14, y, 260, 30);
                     label.alignment = TextAlignmentOptions.MidlineLeft;
-                    var entry = e;
                     var cur = (KeyboardShortcut)e.BoxedValue;
                     var txt = ReferenceEquals(_binding, e) ? "Press a key…"
                         : cur.MainKey == KeyCode.None ? "none" : HudView.Short(cur).Replace(" ", " + ");
@@ -705,7 +702,7 @@ namespace PriteVel
                     {
                         // Clicking the key being bound again cancels. Clicking another key
                         // switches the binding to that one.
-                        _binding = ReferenceEquals(_binding, entry) ? null : entry;
+                        _binding = ReferenceEquals(_binding, e) ? null : e;
                         Fill();
                     });
                     y += 32;

@@ -485,11 +485,11 @@ internal sealed class MinimalDock
         g.Y = -1;                                       // a bar is not a stock row
         if (g.Use == null && def.Use != null)
         {
-          // The for loop shares one `i` across iterations, so the lambda captures copies.
+          // The for loop shares one `i` across iterations, so the lambda captures a copy.
           // Otherwise every slot would fire with the final index. Use is set only once per proxy,
           // while it is still null.
-          var slot = i; var bd = def;                   // the row you click is the row that fires
-          g.Use = () => { try { bd.Use(slot); } catch (Exception e) { Log.Warn($"bar \"{bd.Id}\": use failed ({e.Message})"); } };
+          var slot = i;                                 // the row you click is the row that fires
+          g.Use = () => { try { def.Use(slot); } catch (Exception e) { Log.Warn($"bar \"{def.Id}\": use failed ({e.Message})"); } };
         }
       }
       bar.Tick(false, invOpen);

@@ -74,9 +74,8 @@ internal static class OptionRows
     {
         // The label column takes a third of the width, up to 200.
         float labelW = Mathf.Min(200f, width * 0.34f), x = 14f + labelW + 6f, right = width - 14f;
-        foreach (var o in Layout.OptionsOf(id))
+        foreach (var opt in Layout.OptionsOf(id))
         {
-            var opt = o;
             float value = Layout.Opt(id, opt.Key);
             void Set(float v) { Layout.SetOpt(id, opt.Key, v); changed?.Invoke(); }
             if (opt.Kind == OptKind.Switch)

@@ -451,11 +451,10 @@ namespace PriteVel
                 foreach (EventTrigger et in sr.GetComponentsInChildren<EventTrigger>(false))
                 {
                     if (et.triggers.Exists(e => e.eventID == EventTriggerType.Scroll)) continue;
-                    ScrollRect list = sr;
                     EventTrigger.Entry hook = new EventTrigger.Entry { eventID = EventTriggerType.Scroll };
                     hook.callback.AddListener((BaseEventData d) =>
                     {
-                        if (list != null && d is PointerEventData pe) list.OnScroll(pe);
+                        if (sr != null && d is PointerEventData pe) sr.OnScroll(pe);
                     });
                     et.triggers.Add(hook);
                 }
