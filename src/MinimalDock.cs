@@ -327,7 +327,7 @@ internal sealed class MinimalDock
       var foodW = (food != null ? food.Size.x + 10 : 0);
       // Other mods' own bags, the next one along (ExtraSlots stores them; a vanilla inventory has none).
       var bag = ModSlots.For(p);
-      var potions = Ensure("meads", "Meads", bag != null ? 3 : 0, false, false, MiniW, false, false, b => new Vector2(right + 16 + foodW, HotY));
+      var potions = Ensure("meads", "Meads", bag != null ? ModSlots.Meads : 0, false, false, MiniW, false, false, b => new Vector2(right + 16 + foodW, HotY));
       EsFill(tools, 0, ToolSamples, inv, invOpen);
       EsFill(food, 1, FoodSamples, inv, invOpen);
       EsFill(quiver, 2, ArrowSamples, inv, invOpen);
@@ -335,7 +335,7 @@ internal sealed class MinimalDock
       {
         for (var i = 0; i < potions.Count; i++)
         {
-          potions.Fill(i, bag.GetItemAt(i, 4) ?? Sample(MeadSamples, i), Key(2, i), invOpen);
+          potions.Fill(i, bag.GetItemAt(i, ModSlots.MeadRow) ?? Sample(MeadSamples, i), Key(2, i), invOpen);
           // Meads from another mod's bag have no stock row, so Y = −1.
           potions.Proxy(i).Y = -1;
         }
@@ -347,7 +347,7 @@ internal sealed class MinimalDock
     {
       // Quickslots / Potionslots turn into special rows the moment one is on - their floor row joins
       // the bar, so it follows the row's occupants.
-      var special = SpecialRows.On && inv.GetHeight() >= SpecialRows.Start + 3;
+      var special = SpecialRows.On && inv.GetHeight() >= SpecialRows.Start + SpecialRows.Count;
       var startRow = SpecialRows.Start;
       // The alchemy bag's quick slots are used only when special rows are off.
       var azu = !special && Azu.Drives;

@@ -371,7 +371,7 @@ namespace PriteVel
             Put(list, 8f, top, width - 16f, height - top - 6f);
             if (list == null) return;
             ScrollRect sr = list.GetComponent<ScrollRect>();
-            if (sr != null && sr.scrollSensitivity != 1500f) sr.scrollSensitivity = 1500f;
+            if (sr != null && sr.scrollSensitivity != Kit.ScrollSpeed) sr.scrollSensitivity = Kit.ScrollSpeed;
             // The scrollbar is added only once, as a 4-unit strip on the right edge with 4 units
             // of inset at the top and bottom.
             if (sr != null && list.Find("elrivia-bar") == null)
@@ -442,7 +442,7 @@ namespace PriteVel
             // The window background is at least 97 percent opaque, whatever alpha the theme gives.
             paper.a = Mathf.Max(paper.a, 0.97f);
             foreach (ScrollRect sr in w.GetComponentsInChildren<ScrollRect>(true))
-                if (sr.scrollSensitivity != 1500f) sr.scrollSensitivity = 1500f;
+                if (sr.scrollSensitivity != Kit.ScrollSpeed) sr.scrollSensitivity = Kit.ScrollSpeed;
             foreach (ScrollRect sr in w.GetComponentsInChildren<ScrollRect>(false))
             {
                 // EventTrigger takes scroll events itself, so the wheel never reaches the
