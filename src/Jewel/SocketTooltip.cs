@@ -204,10 +204,10 @@ internal static class SocketTooltip
             // Unused sockets are inactive and skipped.
             if (slot == null || !slot.gameObject.activeSelf) continue;
 
-            var texts = slot.GetComponent<TMP_Text>();
+            var label = slot.GetComponent<TMP_Text>();
             var border = slot.Find("Border/Transmute_1");
             var icon = border != null && border.gameObject.activeSelf ? border.GetComponent<Image>() : null;
-            string text = texts != null ? texts.text : "";
+            string text = label != null ? label.text : "";
             Sprite sprite = icon != null ? icon.sprite : null;
             found.Add((text, sprite));
             // The text and the sprite's instance id, 0 for none, make the key that a rebuild is
@@ -342,8 +342,8 @@ internal static class SocketTooltip
             float rowHeight = Mathf.Max(note ? NoteHeight : IconSize, row.text.GetPreferredValues(found[i].text, rowWidth, 0f).y);
             Kit.At(row.row, Inner, y, Width - Inner - Inner, rowHeight);
 
-            var texts = row.text.rectTransform;
-            Kit.At(texts, textIndent, 0f, rowWidth, rowHeight);
+            var textRect = row.text.rectTransform;
+            Kit.At(textRect, textIndent, 0f, rowWidth, rowHeight);
 
             // The frame is centred on the row's height.
             var frame = row.frame.rectTransform;

@@ -222,12 +222,12 @@ internal static class SynergyIcon
         textRect.offsetMin = new Vector2(TextLeft, 0f);
         textRect.offsetMax = Vector2.zero;
 
-        var mod = button.gameObject.AddComponent<Button>();
-        mod.targetGraphic = hit;
-        var colours = mod.colors;
+        var press = button.gameObject.AddComponent<Button>();
+        press.targetGraphic = hit;
+        var colours = press.colors;
         colours.highlightedColor = Palette.HoverBoost;
-        mod.colors = colours;
-        mod.onClick.AddListener(Toggle);
+        press.colors = colours;
+        press.onClick.AddListener(Toggle);
     }
 
     /// <summary>
