@@ -148,7 +148,7 @@ internal static class SynergyIcon
             }
 
             // Children without a RectTransform, and inactive ones, take up no room.
-            if (!(c as RectTransform is RectTransform r) || !c.gameObject.activeSelf)
+            if (!(c is RectTransform r) || !c.gameObject.activeSelf)
             {
                 continue;
             }
@@ -222,12 +222,12 @@ internal static class SynergyIcon
         textRect.offsetMin = new Vector2(TextLeft, 0f);
         textRect.offsetMax = Vector2.zero;
 
-        var mod = button.gameObject.AddComponent<Button>();
-        mod.targetGraphic = hit;
-        var colours = mod.colors;
+        var press = button.gameObject.AddComponent<Button>();
+        press.targetGraphic = hit;
+        var colours = press.colors;
         colours.highlightedColor = Palette.HoverBoost;
-        mod.colors = colours;
-        mod.onClick.AddListener(Toggle);
+        press.colors = colours;
+        press.onClick.AddListener(Toggle);
     }
 
     /// <summary>
