@@ -207,10 +207,9 @@ internal sealed partial class HudView
 		// and show only while the bar does.
 		var dock = Kit.Node(_root, "Dock");
 		{
-			var  dr = dock;
-			dr.anchorMin = dr.anchorMax = dr.pivot = Vector2.zero;
-			dr.anchoredPosition = Vector2.zero;
-			dr.sizeDelta        = Vector2.zero;
+			dock.anchorMin = dock.anchorMax = dock.pivot = Vector2.zero;
+			dock.anchoredPosition = Vector2.zero;
+			dock.sizeDelta        = Vector2.zero;
 		}
 		string[] names = { "HP", "ST", "EITR" };
 		for (int i = 0; i < 3; i++)
