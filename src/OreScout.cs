@@ -166,24 +166,21 @@ internal static class OreScout
         {
             _lastPos = player.transform.position;
         }
-        // Rocks loaded before OreDetect was switched on never ran the hooks, so they are gathered
-        // here once.
+        // Rocks loaded before OreDetect was switched on were passed over by the hooks, so the hooks
+        // are run on them here once.
         if (On.Value && !_wasOn)
         {
             foreach (MineRock5 rock5 in UnityEngine.Object.FindObjectsOfType<MineRock5>())
             {
-                _rocks.Add(rock5);
+                Rock5(rock5);
             }
             foreach (MineRock mineRock in UnityEngine.Object.FindObjectsOfType<MineRock>())
             {
-                _rocks.Add(mineRock);
+                Rock(mineRock);
             }
             foreach (Destructible destructible in UnityEngine.Object.FindObjectsOfType<Destructible>())
             {
-                if (OreName(destructible) != null)
-                {
-                    _rocks.Add(destructible);
-                }
+                Deposit(destructible);
             }
         }
         _wasOn = On.Value;
