@@ -284,7 +284,7 @@ namespace PriteVel.Deeds
                     fill.offsetMin = fill.offsetMax = Vector2.zero;
                 }
                 float sy = 44f;
-                foreach (var c in open.Take(3))
+                foreach (var c in open.Take(single ? 0 : 3))
                 {
                     Kit.At(Kit.Img(Root, "Dot", Kit.Circle(), new Color(1, 1, 1, 0.6f)).rectTransform, 40, sy + 5,
                         5, 5);

@@ -246,6 +246,7 @@ namespace PriteVel.Tests
             var tracker = Root.Canvas.transform.GetComponentsInChildren<Transform>(true).First(t => t.name == "Tracker");
             Assert.Equal("1", tracker.Find("Header/N").GetComponent<TMP_Text>().text);
             Assert.Single(tracker.Cast<Transform>(), t => t.name == "Card");
+            Assert.Null(tracker.Find("Card").Find("Line"));   // a single counted step shows on the bar alone
             Model.Tracked.Remove("Open");
             Host.Frame(2);
             Assert.False(tracker.gameObject.activeSelf);
