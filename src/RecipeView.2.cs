@@ -147,12 +147,12 @@ namespace PriteVel {
             }
             var items = Read(g);
             // The key folds in everything that changes the drawn rows: layout mode, grouping,
-            // favourites, selection, and each recipe's name, craftable flag and quality. When it
-            // is unchanged the frame rebuilds nothing.
+            // favourites, selection, and each recipe's name, craftable flag, quality and what it
+            // still lacks. When it is unchanged the frame rebuilds nothing.
             int sel = (int)Selected.Invoke(g, new object[] { false });
             string key = CraftFilter.Grid + "|" + CraftFilter.ByAvail + "|" + Favs + "|"
                        + sel + "|" + string.Join(",", items.Select(e => e.Recipe.name + (e.Can ? "1" : "0")
-                                                    + (e.Item?.m_quality ?? 0)));
+                                                    + (e.Item?.m_quality ?? 0) + (e.Can ? "" : Missing(e))));
             if (key == _key) return;
             _key = key;
 

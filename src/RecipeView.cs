@@ -219,13 +219,15 @@ internal sealed class RecipeView
         var entries = Read(g);
 
         // The key holds everything the rows depend on: grid mode, split, favourites, selection,
-        // salvage mode, folded categories, and each recipe's name, availability and quality.
+        // salvage mode, folded categories, and each recipe's name, availability, quality and
+        // what it still lacks.
         _sb.Clear().Append(CraftFilter.Grid).Append('|').Append(CraftFilter.ByAvail).Append('|')
            .Append(Favs).Append('|')
            .Append(sel).Append('|').Append(CraftingStyle.Salvaging).Append('|');
         foreach (var c in _shut) _sb.Append(c).Append(',');
         foreach (var e in entries)
-            _sb.Append('|').Append(e.Recipe.name).Append(e.Can ? '1' : '0').Append(e.Item?.m_quality ?? 0);
+            _sb.Append('|').Append(e.Recipe.name).Append(e.Can ? '1' : '0').Append(e.Item?.m_quality ?? 0)
+               .Append(e.Can ? "" : Missing(e));
         string key = _sb.ToString();
         // An equal key skips the destroy and rebuild, so the quarter-second timer alone costs only
         // building this string.

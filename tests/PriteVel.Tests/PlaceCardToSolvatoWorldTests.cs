@@ -241,6 +241,9 @@ namespace PriteVel.Tests
             Assert.Contains("MISSING SOMETHING · 1", text);
             Assert.Contains("Missing: ", text);
             Assert.Contains("×20", text);   // 40 needed, 20 carried
+            p.GetInventory().AddItem("Wood", 5, 1, 0, 0L, "");
+            Host.FrameFor(0.5f);
+            Assert.Contains("×15", Texts(view));
             Run.Quit();
         }
 
