@@ -33,16 +33,16 @@ namespace PriteVel
             if (AzuHold.Hold(p, it)) { from.RemoveItem(it); return Where.Hold; }
             from.RemoveItem(it);
             ItemDrop.DropItem(it, it.m_stack, p.transform.position + p.transform.forward * 0.5f + Vector3.up, Quaternion.identity);
-            _dropped++;
-            // The message shows at most once a second. A drop inside that window only adds to the
-            // count carried into the next message.
+            // Drops within a second of the first are one group: each shows the message again with
+            // the group's count, in place of the last.
             if (Time.unscaledTime - _saidAt > 1f)
             {
                 _saidAt = Time.unscaledTime;
-                MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
-                    $"{_dropped} item(s) had no room and were dropped at your feet", 0, null, false, true);
                 _dropped = 0;
             }
+            _dropped++;
+            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
+                $"{_dropped} item(s) had no room and were dropped at your feet", 0, null, false, true);
             return Where.Feet;
         }
 

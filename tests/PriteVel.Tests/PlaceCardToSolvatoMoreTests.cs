@@ -191,7 +191,11 @@ namespace PriteVel.Tests
             Assert.Equal(0, chest.GetInventory().CountItems("$item_club"));
             Assert.Equal(before + 1, Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Length);
             Host.Frame(2);
-            Assert.True(Shows("had no room and were dropped at your feet"));
+            Assert.True(Shows("1 item(s) had no room and were dropped at your feet"));
+            log = chest.GetInventory().AddItem("Club", 1, 1, 0, 0L, "");
+            Assert.Equal(Stow.Where.Feet, Stow.Put(p, chest.GetInventory(), log));
+            Host.Frame(2);
+            Assert.True(Shows("2 item(s) had no room and were dropped at your feet"));   // the same second: one message, counting both
             Run.Quit();
         }
     
