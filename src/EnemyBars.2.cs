@@ -104,13 +104,14 @@ namespace PriteVel
       {
         var root = hud.m_hudRoot;
         var existing = root.GetComponent<CanvasGroup>();
-        // An existing CanvasGroup is reused. On undo, a group this code added is destroyed; one
-        // that already existed only gets its alpha set back to 1.
+        // An existing CanvasGroup is reused. On undo, a group this code added is destroyed at
+        // once, so a re-apply in the same frame adds a live one; one that already existed only
+        // gets its alpha set back to 1.
         _cover = existing ?? root.AddComponent<CanvasGroup>();
         bool added = existing == null;
         var cg = _cover;
         _l.Do(() => { },
-          () => { if (cg != null) { if (added) Object.Destroy(cg); else cg.alpha = 1f; } });
+          () => { if (cg != null) { if (added) Object.DestroyImmediate(cg); else cg.alpha = 1f; } });
       }
 
       var theme = Plugin.Instance.ThemeData;
